@@ -1,0 +1,419 @@
+namespace App
+{
+    internal partial class Indexer
+    {
+        /// <summary>
+        /// Builds the display name of a contact from the name template in SettingsLoader.xm, or
+        /// copies the fallback when the setting flag is off. The result has spaces trimmed, so an
+        /// empty part leaves no stray separators at the ends.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void BuildDisplayName(ref PhoneStatusWindow.ContactGeneralInfo info, ref string name, ref string fallback)
+        {
+            // With the flag off, the caller's fallback (in BuildSortKey, the composed secondary
+            // key) becomes the name unchanged.
+            if (!SettingsLoader.IsEnabledFlag)
+            {
+                name = fallback;
+                return;
+            }
+
+            string lastPart = (string)bjn(info.GeneralField4);
+            string firstPart = (string)bjn(info.GeneralField3);
+            // A part is run through its template only when it is non-empty, so an absent part adds
+            // nothing to the composed name.
+            if (cua(lastPart) > 0)
+            {
+                lastPart = (string)bjn(SettingsLoader.xk, AppStrings.Resources2.byz(24674), lastPart);
+            }
+            if (cua(firstPart) > 0)
+            {
+                firstPart = (string)bjn(SettingsLoader.xi, AppStrings.Resources2.byz(24682), firstPart);
+            }
+
+            // The middle slot is always filled with an empty string here, so a template that names
+            // it never shows text for it.
+            object composed = bjn(bjn(bjn(SettingsLoader.xm, AppStrings.Resources2.byz(24690), firstPart), AppStrings.Resources2.byz(24702), ""), AppStrings.Resources2.byz(24714), lastPart);
+            char[] separators = new char[1];
+            separators[0] = ' ';
+            name = (string)cws(composed, separators);
+        }
+
+        /// <summary>
+        /// Returns the trailing bracketed part of the text, brackets included, or an empty string.
+        /// For "Smith [abc]" the result is "[abc]". Text of length 0 or 1, text not ending in ']',
+        /// or a second ']' met before any '[' all give an empty string.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private string ExtractBracketSuffix(string text)
+        {
+            string result = "";
+            if (text == null || cua(text) <= 1)
+            {
+                return result;
+            }
+            if (cvs(text, cua(text) - 1) != ']')
+            {
+                return result;
+            }
+
+            // The scan starts one before the closing bracket and walks back, so the nearest '['
+            // wins and nested or unbalanced brackets are rejected.
+            for (int index = cua(text) - 2; index >= 0; index--)
+            {
+                if (cvs(text, index) == '[')
+                {
+                    result = (string)cwd(text, index, cua(text) - index);
+                    return result;
+                }
+                if (cvs(text, index) == ']')
+                {
+                    return result;
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Fills the three sort keys plus description, owner and tag for one contact. When truncate
+        /// is set the values are shortened to ContactSettings.RetryCount characters. Unless keepRaw
+        /// is set, a replacement is applied to the three keys. Empty keys always end up holding a
+        /// resource default, so callers never see an empty key.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private SortKey BuildSortKey(ref PhoneStatusWindow.ContactGeneralInfo info, bool keepRaw, bool truncate, bool bracketAsPrimary, out string tertiaryValue)
+        {
+            SortKey key = new SortKey();
+            string preferredName = (string)bjn(info.GeneralField15);
+            string alternateName = (string)bjn(info.GeneralField16);
+            tertiaryValue = (string)cum(bjn(info.GeneralField11));
+
+            // When either stored name field is present, it is used as is and no template
+            // composition is done.
+            if (cua(preferredName) > 0 || cua(alternateName) > 0)
+            {
+                if (!SettingsLoader.IsEnabledFlag)
+                {
+                    alternateName = preferredName;
+                }
+                key.SecondaryKey = preferredName;
+                key.PrimaryKey = alternateName;
+                key.TertiaryKey = tertiaryValue;
+                // The tertiary value is dropped when the secondary key already starts with it, so
+                // the same text is not shown twice.
+                if (cua(key.SecondaryKey) >= cua(key.TertiaryKey)
+                    && cwn(cwd(key.SecondaryKey, 0, cua(key.TertiaryKey)), key.TertiaryKey))
+                {
+                    key.TertiaryKey = "";
+                }
+            }
+            else
+            {
+                // When set, the tertiary value stood in for the name, and it must not also be
+                // stored as the tertiary key.
+                bool useTertiaryAsName = false;
+                string part8 = (string)bjn(info.GeneralField8);
+                string part6 = (string)bjn(info.GeneralField6);
+                string bracketSource = (string)bjn(info.GeneralField9);
+                string part7 = "";
+                string part1 = "";
+                string part2 = "";
+
+                if (cua(part8) > 0)
+                {
+                    part8 = (string)bjn(SettingsLoader.xk, AppStrings.Resources2.byz(24726), part8);
+                }
+                if (cua(part6) > 0)
+                {
+                    part6 = (string)bjn(SettingsLoader.xi, AppStrings.Resources2.byz(24734), part6);
+                }
+                // Optional parts are read only when their template is configured, so an empty
+                // template hides that field entirely.
+                if (cua(SettingsLoader.xj) > 0)
+                {
+                    part7 = (string)bjn(info.GeneralField7);
+                    if (cua(part7) > 0)
+                    {
+                        part7 = (string)bjn(SettingsLoader.xj, AppStrings.Resources2.byz(24742), part7);
+                    }
+                }
+                if (cua(SettingsLoader.xh) > 0)
+                {
+                    part1 = (string)bjn(info.GeneralField1);
+                    if (cua(part1) > 0)
+                    {
+                        part1 = (string)bjn(SettingsLoader.xh, AppStrings.Resources2.byz(24750), part1);
+                    }
+                }
+                if (cua(SettingsLoader.xl) > 0)
+                {
+                    part2 = (string)bjn(info.GeneralField2);
+                    if (cua(part2) > 0)
+                    {
+                        part2 = (string)bjn(SettingsLoader.xl, AppStrings.Resources2.byz(24758), part2);
+                    }
+                }
+
+                object composed = bjn(bjn(bjn(bjn(bjn(SettingsLoader.xm, AppStrings.Resources2.byz(24766), part6), AppStrings.Resources2.byz(24778), part7), AppStrings.Resources2.byz(24790), part8), AppStrings.Resources2.byz(24802), part1), AppStrings.Resources2.byz(24814), part2);
+                char[] separators = new char[1];
+                separators[0] = ' ';
+                key.SecondaryKey = (string)cws(composed, separators);
+
+                // With no bracket source, the key comes only from the composed parts. If these and
+                // the display name are both empty, the tertiary value is used as the name.
+                if (cua(bracketSource) <= 0)
+                {
+                    BuildDisplayName(ref info, ref key.PrimaryKey, ref key.SecondaryKey);
+                    if (cua(key.SecondaryKey) <= 0 && cua(key.PrimaryKey) <= 0)
+                    {
+                        useTertiaryAsName = true;
+                        key.SecondaryKey = tertiaryValue;
+                        if (!SettingsLoader.IsEnabledFlag)
+                        {
+                            key.PrimaryKey = key.SecondaryKey;
+                        }
+                        else
+                        {
+                            key.PrimaryKey = (string)bjn(info.GeneralField5);
+                        }
+                    }
+                }
+                else
+                {
+                    string bracket = ExtractBracketSuffix(bracketSource);
+                    // Without a trailing bracket, the whole bracket source is combined with the
+                    // composed key by the xn template.
+                    if (cua(bracket) <= 0)
+                    {
+                        if (cua(key.SecondaryKey) <= 0)
+                        {
+                            key.SecondaryKey = bracketSource;
+                        }
+                        else
+                        {
+                            key.SecondaryKey = (string)bjn(bjn(SettingsLoader.xn, AppStrings.Resources2.byz(24850), key.SecondaryKey), AppStrings.Resources2.byz(24862), bracketSource);
+                        }
+                        BuildDisplayName(ref info, ref key.PrimaryKey, ref key.SecondaryKey);
+                    }
+                    else
+                    {
+                        // The bracket text with its first and last characters removed becomes the
+                        // primary key. For "[abc]" this gives "abc". The bracket is at least two
+                        // characters long here, so both removals are in range.
+                        if (bracketAsPrimary)
+                        {
+                            key.PrimaryKey = (string)cwb(bracket, 0, 1);
+                            key.PrimaryKey = (string)cwb(key.PrimaryKey, cua(key.PrimaryKey) - 1, 1);
+                        }
+                        else if (SettingsLoader.IsEnabledFlag)
+                        {
+                            BuildDisplayName(ref info, ref key.PrimaryKey, ref key.SecondaryKey);
+                        }
+
+                        // Removes the bracket from the source so only the remaining name text is
+                        // merged into the secondary key.
+                        bracketSource = (string)bjn(bracketSource, bracket, "");
+                        if (cua(bracketSource) > 0)
+                        {
+                            if (cua(key.SecondaryKey) <= 0)
+                            {
+                                key.SecondaryKey = bracketSource;
+                            }
+                            else
+                            {
+                                key.SecondaryKey = (string)bjn(bjn(SettingsLoader.xo, AppStrings.Resources2.byz(24826), key.SecondaryKey), AppStrings.Resources2.byz(24838), bracketSource);
+                            }
+                        }
+                    }
+                }
+
+                if (!useTertiaryAsName)
+                {
+                    key.TertiaryKey = tertiaryValue;
+                }
+            }
+
+            key.Description = (string)cum(bjn(info.GeneralField12));
+            key.Owner = (string)cum(bjn(info.GeneralField13));
+            key.Tag = (string)cum(bjn(info.GeneralField14));
+
+            // Each value keeps its first limit characters. The primary key is cut with no suffix,
+            // while the others get SettingsLoader.wx appended. With a limit of 10, a 15-character
+            // value loses its last 5 characters.
+            if (truncate)
+            {
+                int limit = ContactSettings.RetryCount;
+                if (cua(key.PrimaryKey) > limit)
+                {
+                    key.PrimaryKey = (string)cwb(key.PrimaryKey, limit, cua(key.PrimaryKey) - limit);
+                }
+                if (cua(key.SecondaryKey) > limit)
+                {
+                    key.SecondaryKey = (string)cwl(cwb(key.SecondaryKey, limit, cua(key.SecondaryKey) - limit), SettingsLoader.wx);
+                }
+                if (cua(key.TertiaryKey) > limit)
+                {
+                    key.TertiaryKey = (string)cwl(cwb(key.TertiaryKey, limit, cua(key.TertiaryKey) - limit), SettingsLoader.wx);
+                }
+                if (cua(key.Description) > limit)
+                {
+                    key.Description = (string)cwl(cwb(key.Description, limit, cua(key.Description) - limit), SettingsLoader.wx);
+                }
+                if (cua(key.Owner) > limit)
+                {
+                    key.Owner = (string)cwl(cwb(key.Owner, limit, cua(key.Owner) - limit), SettingsLoader.wx);
+                }
+                if (cua(key.Tag) > limit)
+                {
+                    key.Tag = (string)cwl(cwb(key.Tag, limit, cua(key.Tag) - limit), SettingsLoader.wx);
+                }
+            }
+
+            if (!keepRaw)
+            {
+                key.PrimaryKey = (string)bjn(key.PrimaryKey, AppStrings.Resources2.byz(24874), AppStrings.Resources2.byz(24880));
+                key.SecondaryKey = (string)bjn(key.SecondaryKey, AppStrings.Resources2.byz(24886), AppStrings.Resources2.byz(24892));
+                key.TertiaryKey = (string)bjn(key.TertiaryKey, AppStrings.Resources2.byz(24898), AppStrings.Resources2.byz(24904));
+            }
+
+            // These defaults are applied after truncation and replacement, so a value emptied by
+            // either one still gets a default.
+            if (cua(key.PrimaryKey) <= 0)
+            {
+                key.PrimaryKey = AppStrings.Resources2.byz(24910);
+            }
+            if (cua(key.SecondaryKey) <= 0)
+            {
+                key.SecondaryKey = AppStrings.Resources2.byz(24916);
+            }
+            if (cua(key.TertiaryKey) <= 0)
+            {
+                key.TertiaryKey = AppStrings.Resources2.byz(24922);
+            }
+            return key;
+        }
+
+        /// <summary>
+        /// Finds whether the text is already in Nodes. Otherwise it appends the text with a count
+        /// of 0. Index advances once per node passed, so on a miss it ends at its start value plus
+        /// the node count. That is the new node's number only if index starts at 0.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void RegisterText(string text, ref ushort index)
+        {
+            for (int nodeIndex = 0; nodeIndex < CountMarkers(Nodes); nodeIndex++)
+            {
+                if (cwo(Nodes[nodeIndex].Text, text))
+                {
+                    return;
+                }
+                index++;
+            }
+
+            TextItem item = new TextItem(true);
+            item.Text = text;
+            item.adt = index;
+            item.Codes.Add(0);
+            Nodes.Add(item);
+        }
+
+        /// <summary>
+        /// Counts a use of the text in the shared node table and records the node's number in the
+        /// clause. The search starts at node 2, so the first two entries are never matched. A new
+        /// node starts with a count of 1. The number is stored as a ushort, so tables with more
+        /// than 65535 nodes would wrap.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void AddClauseText(int clauseIndex, string text)
+        {
+            SortKey clause = Clauses[clauseIndex];
+            int nodeIndex;
+            for (nodeIndex = 2; nodeIndex < CountMarkers(Nodes); nodeIndex++)
+            {
+                TextItem node = Nodes[nodeIndex];
+                if (cwo(node.Text, text))
+                {
+                    node.Codes[0]++;
+                    clause.ShortValues.Add((ushort)node.adt);
+                    return;
+                }
+            }
+
+            TextItem created = new TextItem(true);
+            created.Text = text;
+            created.adt = nodeIndex;
+            created.Codes.Add(1);
+            Nodes.Add(created);
+            clause.ShortValues.Add((ushort)nodeIndex);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static string Render(object item, object pattern)
+        {
+            SortKey key = (SortKey)item;
+            pattern = bjn(pattern, AppStrings.Resources2.byz(24928), "");
+            string template = SettingsLoader.xt;
+            string tertiary = (string)cun(bjn(key.TertiaryKey, AppStrings.Resources2.byz(24934), ""));
+            string description = (string)bjn(key.Description, AppStrings.Resources2.byz(24940), "");
+            string owner = (string)bjn(key.Owner, AppStrings.Resources2.byz(24946), "");
+            string tag = (string)bjn(key.Tag, AppStrings.Resources2.byz(24952), "");
+            bool hasTertiary = true;
+
+            // A tertiary value equal to the pattern is treated as missing, and its slot is removed
+            // from the template.
+            if (cua(tertiary) <= 0 || cwn(tertiary, pattern))
+            {
+                hasTertiary = false;
+                template = (string)bjn(template, AppStrings.Resources2.byz(24958), "");
+            }
+
+            if (!hasTertiary && cua(description) <= 0 && cua(owner) <= 0 && cua(tag) <= 0)
+            {
+                return "";
+            }
+
+            // When the pattern equals the tertiary value joined with another field, that field's
+            // slot is removed so the pattern's text is not repeated.
+            string combined = (string)cwl(tertiary, description);
+            if (cwn(combined, pattern))
+            {
+                template = (string)bjn(bjn(template, AppStrings.Resources2.byz(24970), ""), AppStrings.Resources2.byz(24982), "");
+            }
+            combined = (string)cwl(tertiary, owner);
+            if (cwn(combined, pattern))
+            {
+                template = (string)bjn(bjn(template, AppStrings.Resources2.byz(24994), ""), AppStrings.Resources2.byz(25006), "");
+            }
+            combined = (string)cwl(tertiary, tag);
+            if (cwn(combined, pattern))
+            {
+                template = (string)bjn(bjn(template, AppStrings.Resources2.byz(25018), ""), AppStrings.Resources2.byz(25030), "");
+            }
+
+            // The comparison values above were stripped copies. The line is filled from the stored
+            // key fields, each passed through its own template only when non-empty.
+            tertiary = "";
+            description = "";
+            owner = "";
+            tag = "";
+            if (cua(key.TertiaryKey) > 0)
+            {
+                tertiary = (string)bjn(SettingsLoader.xp, AppStrings.Resources2.byz(25042), key.TertiaryKey);
+            }
+            if (cua(key.Description) > 0)
+            {
+                description = (string)bjn(SettingsLoader.xq, AppStrings.Resources2.byz(25050), key.Description);
+            }
+            if (cua(key.Owner) > 0)
+            {
+                owner = (string)bjn(SettingsLoader.xr, AppStrings.Resources2.byz(25058), key.Owner);
+            }
+            if (cua(key.Tag) > 0)
+            {
+                tag = (string)bjn(SettingsLoader.xs, AppStrings.Resources2.byz(25066), key.Tag);
+            }
+
+            return (string)bjn(bjn(bjn(bjn(template, AppStrings.Resources2.byz(25074), tertiary), AppStrings.Resources2.byz(25086), description), AppStrings.Resources2.byz(25098), owner), AppStrings.Resources2.byz(25110), tag);
+        }
+    }
+}

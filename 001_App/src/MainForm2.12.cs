@@ -1,0 +1,177 @@
+using System;
+using Microsoft.WindowsCE.Forms;
+using System.Windows.Forms;
+using Microsoft.WindowsMobile.Status;
+using System.Runtime.CompilerServices;
+using Microsoft.WindowsMobile.Telephony;
+using Microsoft.WindowsMobile.Forms;
+using Microsoft.WindowsMobile.PocketOutlook;
+namespace App
+{
+	internal partial class MainForm2 : Form
+	{
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void RenderRuns(Indexer.Kind kind, IntPtr target)
+		{
+			bool first = true;
+			Indexer.Kind mode = chx();
+			if (mode == Indexer.Kind.auto) {
+				mode = cie();
+			}
+			int sourceX;
+			switch (mode) {
+			case Indexer.Kind.top:
+				sourceX = kind == Indexer.Kind.down ? cqf(1) : cqf(0);
+				break;
+			case Indexer.Kind.last:
+				sourceX = kind == Indexer.Kind.up ? cqf(0) : cqf(1);
+				break;
+			case Indexer.Kind.bottom:
+			case Indexer.Kind.first:
+				sourceX = kind == Indexer.Kind.pageup ? cqf(1) : cqf(0);
+				break;
+			case Indexer.Kind.end:
+				sourceX = kind == Indexer.Kind.down ? cqf(0) : cqf(1);
+				break;
+			case Indexer.Kind.landscape:
+				sourceX = kind == Indexer.Kind.left ? cqf(1) : cqf(0);
+				break;
+			case Indexer.Kind.portrait:
+				sourceX = kind == Indexer.Kind.right ? cqf(0) : cqf(1);
+				break;
+			default:
+				sourceX = 0;
+				break;
+			}
+			int baseY = cqy(kind);
+			int scroll = cqu(kind);
+			int start = -scroll;
+			int visibleHeight = cih();
+			int visibleWidth = cig();
+			int index = 0;
+			SlotAllocator slot = PendingItems[index];
+			// When scroll is not positive and start falls outside the first slot's [Anchor,
+			// Cursor) range, drawing begins at the second slot.
+			if (scroll <= 0 && (start < slot.Anchor || slot.Cursor <= start)) {
+				index++;
+				slot = PendingItems[index];
+			}
+			int y = baseY;
+			int height = 0;
+			IntPtr dest = target;
+			// Drawing to the window goes through the Canvas back surface. Line 134 must swap it
+			// back before the flush.
+			if (ayr(target, WindowHandle)) {
+				clr(Canvas);
+				dest = csc(Canvas, DisplaySurface.backSurface, dest);
+			}
+			int clipWidth = 0;
+			for (; index < cnl(PendingItems); index++) {
+				slot = PendingItems[index];
+				y += height;
+				if (y >= visibleHeight + baseY) {
+					break;
+				}
+				int skip;
+				if (!first) {
+					skip = slot.HeadIndex;
+				}
+				else if (start < slot.Anchor - slot.HeadIndex + SlotAllocator.GlobalLevel) {
+					skip = start % SlotAllocator.GlobalLevel;
+				}
+				else {
+					skip = start % SlotAllocator.GlobalLevel + SlotAllocator.GlobalLevel;
+				}
+				// Clamps the run so the total never exceeds the visible height.
+				if (height + (slot.TailIndex - skip) <= visibleHeight) {
+					height = slot.TailIndex - skip;
+				}
+				else {
+					height = visibleHeight - height;
+				}
+				if (height > 0) {
+					int sourceY = 0;
+					int destX;
+					clipWidth = 0;
+					if (ayr(target, WindowHandle)) {
+						destX = 0;
+						if (age && (kind == Indexer.Kind.down || kind == Indexer.Kind.pagedown || kind == Indexer.Kind.home)) {
+							clipWidth = OriginMetrics.bbh;
+							sourceY = BaseLine;
+							if (cqm(FontLayoutLoader.Positions, 8, 0) == 0) {
+								destX = OriginMetrics.bbh;
+							}
+						}
+					}
+					else {
+						destX = sourceX;
+						clipWidth = 0;
+					}
+					// A negative skip means the first row starts below baseY. The gap above it is
+					// filled with background first, then the row is drawn shifted up by skip.
+					if (skip >= 0) {
+						GdiNative.azi(dest, destX, y, visibleWidth - clipWidth, height, handleTable[slot.Slot], sourceY, skip, GdiNative.Color2.SrcCopy);
+					}
+					else {
+						if (kind == Indexer.Kind.pageup) {
+							int done = 0;
+							do {
+								// Tiles the background in pieces, each ending on a tile boundary.
+								// With scroll 25 and a tile height of 10, the steps are 5, 10, 10.
+								// A zero remainder becomes a full tile so the loop always
+								// advances.
+								int step = (scroll - done) % clientMetrics.bbi;
+								if (step == 0) {
+									step = clientMetrics.bbi;
+								}
+								GdiNative.azi(dest, destX, baseY + done, clientMetrics.bbh - clipWidth, step, penHandle, sourceY, clientMetrics.bbi - step, GdiNative.Color2.SrcCopy);
+								done += step;
+							} while (done < scroll);
+						}
+						else {
+							GdiNative.azi(dest, destX, baseY, visibleWidth - clipWidth, cqc(skip), AltPen, sourceY, 0, GdiNative.Color2.SrcCopy);
+						}
+						GdiNative.azi(dest, destX, y - skip, visibleWidth - clipWidth, height + skip, handleTable[slot.Slot], sourceY, 0, GdiNative.Color2.SrcCopy);
+					}
+				}
+				// Only the first row uses the scroll-derived skip. Later rows start at their own
+				// HeadIndex.
+				first = false;
+			}
+			// Set after the first render, so the clipped-width branch applies only on later calls.
+			age = true;
+			if (ayr(target, WindowHandle)) {
+				ayr(Canvas, DisplaySurface.backSurface, ref dest);
+				cnm(Canvas);
+				crx(Canvas, 0, baseY, visibleWidth - clipWidth, visibleHeight);
+			}
+		}
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void LayoutSpans(int width, int yoffset, int height, int fontIndex)
+		{
+			int offset;
+			if (cnh(Indexer.Entries) > 0) {
+				offset = width - (Indexer.Entries[0].ads - cqy(Indexer.Kind.pageup) + 1);
+			}
+			else {
+				offset = width;
+			}
+			int step = 0;
+			int drawn = 0;
+			IntPtr src = handleTable[PendingItems[fontIndex].Slot];
+			do {
+				yoffset += step;
+				// Wraps the offset into one tile, then draws up to the tile's end, clamped to what
+				// is left. With a tile height of 10, offset 3 and height 20, the steps are 7, 10,
+				// 3.
+				offset = (offset + step) % clientMetrics.bbi;
+				step = clientMetrics.bbi - offset;
+				if (step > height - drawn) {
+					step = height - drawn;
+				}
+				GdiNative.azi(src, 0, yoffset, clientMetrics.bbh, step, penHandle, 0, offset, GdiNative.Color2.SrcCopy);
+				drawn += step;
+			} while (drawn < height);
+		}
+	}
+}

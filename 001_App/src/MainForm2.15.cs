@@ -1,0 +1,385 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+using Microsoft;
+using Microsoft.WindowsMobile;
+using Microsoft.WindowsMobile.Telephony;
+using Microsoft.WindowsCE;
+using Microsoft.WindowsCE.Forms;
+
+namespace App
+{
+	internal partial class MainForm2 : Form
+	{
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void DrawItems(nint target, Indexer.Kind kind, ref List<TextItem> items)
+		{
+			int left = 0;
+			int position = 0;
+			int y = position;
+			int offset = KindOffset(kind);
+			int limit = CurrentOffset();
+			FontLayoutLoader.LayoutSlot primary;
+			FontLayoutLoader.LayoutSlot secondary;
+			switch (kind)
+			{
+				case Indexer.Kind.データ情報通信モジュール相当:
+					primary = FontLayoutLoader.LayoutSlot.RapiConnection;
+					secondary = FontLayoutLoader.LayoutSlot.Cal;
+					break;
+				case Indexer.Kind.送信:
+					primary = FontLayoutLoader.LayoutSlot.Start;
+					secondary = FontLayoutLoader.LayoutSlot.Menu;
+					break;
+				default:
+					primary = FontLayoutLoader.LayoutSlot.Configation;
+					secondary = FontLayoutLoader.LayoutSlot.Phone;
+					break;
+			}
+
+			int iconX = PairAt(FontLayoutLoader.Positions, (int)primary, 0);
+			int iconY = PairAt(FontLayoutLoader.Positions, (int)primary, 1);
+			int textX = FontLayoutLoader.Baselines[(int)primary];
+			int textYOffset = PairAt(FontLayoutLoader.Placements, (int)primary, 1);
+			int textAlign = FontLayoutLoader.Kinds[(int)primary];
+			int textHeight = FontLayoutLoader.Heights[(int)primary];
+			int captionAlign = FontLayoutLoader.Kinds[(int)secondary];
+			int captionX = FontLayoutLoader.Baselines[(int)secondary];
+			int captionYOffset = PairAt(FontLayoutLoader.Placements, (int)secondary, 1);
+			int captionHeight = FontLayoutLoader.Heights[(int)secondary];
+			int textLeft = PairAt(FontLayoutLoader.Placements, (int)primary, 0);
+			int captionLeft = PairAt(FontLayoutLoader.Placements, (int)secondary, 0);
+			int textRight = FontLayoutLoader.Widths[(int)primary] + textLeft;
+			int captionRight = FontLayoutLoader.Widths[(int)primary] + captionLeft;
+			Codec.Tint textOutline = new Codec.Tint(FontLayoutLoader.Outlines[(int)primary].Value);
+			Codec.Tint textFill = new Codec.Tint(FontLayoutLoader.Fills[(int)primary].Value);
+			Codec.Tint captionOutline = new Codec.Tint(FontLayoutLoader.Outlines[(int)secondary].Value);
+			Codec.Tint captionFill = new Codec.Tint(FontLayoutLoader.Fills[(int)secondary].Value);
+			int headerAlign = FontLayoutLoader.Kinds[7];
+			int headerX = FontLayoutLoader.Baselines[7];
+			int headerYOffset = PairAt(FontLayoutLoader.Placements, 7, 1);
+
+			int index;
+			int slotIndex;
+			SyncBlockWindow<TextItem>(kind, ref items, offset, out index, out slotIndex, ref position);
+			// y is the row inside the current page buffer; position is the absolute list
+			// coordinate. When position modulo the page height drops below y, the item has wrapped
+			// into the next page.
+			y = position % SlotAllocator.GlobalLevel;
+			int anchor = PendingItems[slotIndex].Anchor;
+			Codec.Tint textTint = default(Codec.Tint);
+			Codec.Tint captionTint = default(Codec.Tint);
+			NativeMethods.BoundsRect bounds = default(NativeMethods.BoundsRect);
+			SlotAllocator slot = PendingItems[slotIndex];
+			nint hdc = handleTable[slot.Slot];
+
+			while (index < ItemCount(items))
+			{
+				TextItem item = items[index];
+				// A wrapped position means the previous page is full: save its anchor and move on
+				// to the next slot.
+				if (position % SlotAllocator.GlobalLevel < y)
+				{
+					slot.Anchor = anchor;
+					slotIndex++;
+					// If there are no more slots, the oldest one is recycled. Its buffer handle is
+					// reused for a new slot at the end, so the slot count stays fixed.
+					if (SlotCount(PendingItems) <= slotIndex)
+					{
+						SlotAllocator added = new SlotAllocator(PendingItems[0].Slot);
+						PendingItems.Add(added);
+						RemoveSlotAt(PendingItems, 0);
+						slotIndex--;
+					}
+					slot = PendingItems[slotIndex];
+					hdc = handleTable[slot.Slot];
+					anchor = slot.Anchor;
+				}
+				y = position % SlotAllocator.GlobalLevel;
+				int startY = y;
+				int startPosition = position;
+
+				// Owner values above 1 are entry rows, and the rest are section headers with a
+				// different height.
+				if ((int)item.Owner > 1)
+				{
+					// Repaint when outside the drawn range, or when IsActive and IsVisible
+					// disagree, so a selection change forces a redraw even inside the cached
+					// range.
+					if (position < slot.Anchor || slot.Cursor <= position || item.IsActive != item.IsVisible)
+					{
+						if (item.IsActive)
+						{
+							Codec.BlitBitmap(hdc, left, y, CharMetrics.Width, CharMetrics.Height, BackgroundBitmap, 0, 0, Codec.DrawMode.SourceCopy);
+							item.IsVisible = true;
+							textTint.CopyFrom(textFill);
+							captionTint.CopyFrom(captionFill);
+						}
+						else if (item.IsLocked)
+						{
+							Codec.BlitBitmap(hdc, left, y, CharMetrics.Width, CharMetrics.Height, CursorBitmap, 0, 0, Codec.DrawMode.SourceCopy);
+							item.IsVisible = false;
+							textTint.CopyFrom(textFill);
+							captionTint.CopyFrom(captionFill);
+						}
+						else
+						{
+							Codec.BlitBitmap(hdc, left, y, CharMetrics.Width, CharMetrics.Height, HighlightBitmap, 0, 0, Codec.DrawMode.SourceCopy);
+							item.IsVisible = false;
+							textTint.CopyFrom(textOutline);
+							captionTint.CopyFrom(captionOutline);
+						}
+
+						if (item.Owner == EntryKind.Op3)
+						{
+							nint icon;
+							if (kind != Indexer.Kind.データ情報通信モジュール相当)
+							{
+								icon = GetBitmap(Indexer.Records[item.Index].IconId);
+							}
+							else
+							{
+								icon = GetBitmap(Indexer.Entries2[item.Index].IconId);
+							}
+							Codec.BlitBitmap(hdc, iconX, y + iconY, TitleRegion.Width, TitleRegion.Height, ShadowBitmap, 0, 0, Codec.DrawMode.SourceAnd);
+							Codec.BlitBitmap(hdc, iconX, y + iconY, TitleRegion.Width, TitleRegion.Height, icon, 0, 0, Codec.DrawMode.SourcePaint);
+						}
+
+						Codec.SelectObject(hdc, ErrorBitmap);
+						Codec.SetTextAlign(hdc, textAlign);
+						Codec.SetTextColor(hdc, textTint.Value);
+						int textY = y + textYOffset;
+						int textTop = textY;
+						// Bit 8 of the text alignment is the baseline flag. The clip rectangle is
+						// then raised by the text height so it still covers the glyphs above the
+						// baseline.
+						if ((textAlign & 8) == 8)
+						{
+							textTop -= textHeight;
+						}
+						bounds.SetBounds(textLeft, textTop, textRight, textTop + textHeight);
+						Codec.ExtTextOut(hdc, textX, textY, 4u, ref bounds, item.Text, TextLength(item.Text), System.IntPtr.Zero);
+
+						if (TextLength(item.Caption) > 0)
+						{
+							Codec.SelectObject(hdc, ClearBitmap);
+							Codec.SetTextAlign(hdc, captionAlign);
+							Codec.SetTextColor(hdc, captionTint.Value);
+							int captionY = y + captionYOffset;
+							int captionTop = captionY;
+							if ((captionAlign & 8) == 8)
+							{
+								captionTop -= captionHeight;
+							}
+							// The caption clip uses the primary text height, not captionHeight.
+							bounds.SetBounds(captionLeft, captionTop, captionRight, captionTop + textHeight);
+							Codec.ExtTextOut(hdc, captionX, captionY, 4u, ref bounds, item.Caption, TextLength(item.Caption), System.IntPtr.Zero);
+						}
+					}
+					position += CharMetrics.Height;
+					y += CharMetrics.Height;
+				}
+				else
+				{
+					if (position < slot.Anchor || slot.Cursor <= position)
+					{
+						Codec.BlitBitmap(hdc, left, y, ItemMetrics.Width, ItemMetrics.Height, DimPen, 0, 0, Codec.DrawMode.SourceCopy);
+						Codec.SelectObject(hdc, HintBitmap);
+						Codec.SetTextAlign(hdc, headerAlign);
+						int headerY = y + headerYOffset;
+						DrawTextRun(hdc, FontLayoutLoader.Thicknesses[1], FontLayoutLoader.FrameKind.Pen, FontLayoutLoader.Outlines[7].Value, headerX, headerY, item.Text, ref bounds, false);
+					}
+					position += ItemMetrics.Height;
+					y += ItemMetrics.Height;
+				}
+
+				// Record the topmost row drawn in this page and the list position it maps to. A
+				// HeadIndex below zero means the page is still empty.
+				if (slot.HeadIndex < 0 || startY < slot.HeadIndex)
+				{
+					slot.HeadIndex = startY;
+					anchor = startPosition;
+				}
+				// Extend the page's drawn range downward. Cursor marks the first list position not
+				// yet painted.
+				if (slot.TailIndex < y)
+				{
+					slot.TailIndex = y;
+					slot.Cursor = position;
+				}
+				// Stop once the drawn extent passes the visible limit. Items beyond it are left
+				// for a later call.
+				if (position + offset >= limit)
+				{
+					break;
+				}
+				index++;
+			}
+			slot.Anchor = anchor;
+
+			// The list ran out before reaching the limit, so the remainder is filled with blank
+			// spacer rows. This keeps stale content from an earlier, longer list from showing.
+			if (index >= ItemCount(items))
+			{
+				while (position + offset < limit)
+				{
+					// Same page wrap as in the item loop, but Anchor is not carried over here.
+					// Spacer pages set their own Anchor below.
+					if (position % SlotAllocator.GlobalLevel < y)
+					{
+						slotIndex++;
+						if (SlotCount(PendingItems) <= slotIndex)
+						{
+							SlotAllocator added = new SlotAllocator(PendingItems[0].Slot);
+							PendingItems.Add(added);
+							RemoveSlotAt(PendingItems, 0);
+							slotIndex--;
+						}
+						slot = PendingItems[slotIndex];
+						hdc = handleTable[slot.Slot];
+					}
+					y = position % SlotAllocator.GlobalLevel;
+					int startY = y;
+					int startPosition = position;
+					if (position < slot.Anchor || slot.Cursor <= position)
+					{
+						Codec.BlitBitmap(hdc, left, y, SpaceMetrics.Width, SpaceMetrics.Height, AltPen, 0, 0, Codec.DrawMode.SourceCopy);
+					}
+					position += SpaceMetrics.Height;
+					y += SpaceMetrics.Height;
+					if (slot.HeadIndex < 0)
+					{
+						slot.HeadIndex = startY;
+						slot.Anchor = startPosition;
+					}
+					if (slot.TailIndex < y)
+					{
+						slot.TailIndex = y;
+						slot.Cursor = position;
+					}
+				}
+			}
+			Present(kind, target);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool IsPointInColumn(int x, int y)
+		{
+			int left = PairAt(FontLayoutLoader.Placements, 9, 0);
+			int top = PairAt(FontLayoutLoader.Placements, 9, 1);
+			int width = FontLayoutLoader.Widths[9];
+			int height = FontLayoutLoader.Heights[9];
+			// A zero configured height means the column stretches down to the top of the Main area
+			// at the current scroll offset.
+			if (height == 0)
+			{
+				int bottom = KindTop(Indexer.Kind.Main) + CurrentOffset();
+				height = bottom - top;
+			}
+			if (left <= x && x <= left + width && top <= y && y <= top + height)
+			{
+				return true;
+			}
+			return false;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool IsWithinBounds(int x, int y)
+		{
+			// The right edge is inclusive but the bottom edge is exclusive. Example: with a
+			// 240x320 backdrop, x=240 is inside and y=320 is not.
+			if (0 <= x && x <= BackdropSize.Width && 0 <= y && y < BackdropSize.Height)
+			{
+				return true;
+			}
+			return false;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool IsValidRow(int x, int y)
+		{
+			if (PairAt(FontLayoutLoader.Positions, 1, 0) <= x && x <= FooterSize.Width
+				&& PairAt(FontLayoutLoader.Positions, 1, 1) <= y && y < BackdropSize.Height)
+			{
+				return true;
+			}
+			return false;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool CanMoveVertically(int x, int y)
+		{
+			// True only in the strip MarginRegion.Width wide at the right edge of the backdrop,
+			// used for dragging the scroll.
+			if (BackdropSize.Width - MarginRegion.Width <= x && x <= BackdropSize.Width
+				&& 0 <= y && y < BackdropSize.Height)
+			{
+				return true;
+			}
+			return false;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool IsBelowLimit(int x, int y)
+		{
+			// Compares the point against the bottom of the visible area at the current scroll
+			// offset. The x value is ignored.
+			if (y > CurrentOffset() + BackdropSize.Height)
+			{
+				return true;
+			}
+			return false;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool CanPlaceAt(int x, int y)
+		{
+			int count;
+			int column;
+			switch (CurrentKind())
+			{
+				case Indexer.Kind.Beta:
+					count = ArrayLength(Indexer.BetaItems);
+					column = 2;
+					break;
+				case Indexer.Kind.Alpha:
+					count = ArrayLength(Indexer.AlphaItems);
+					column = 1;
+					break;
+				case Indexer.Kind.Columns:
+					count = ArrayLength(Indexer.Columns);
+					column = 5;
+					break;
+				default:
+					count = ArrayLength(Indexer.GammaItems);
+					column = 3;
+					break;
+			}
+			// Columns are numbered from 1. If the button would overrun the board width, it is
+			// right-aligned inside its cell instead.
+			int left = CellRegion.Width * (column - 1);
+			int right = left + ItemSize.Width;
+			if (right >= BoardRegion.Width)
+			{
+				right = CellRegion.Width * column;
+				left = right - ItemSize.Width;
+			}
+			if (left <= x && x <= right
+				&& BoundsSize.Height - CellRegion.Height - ItemSize.Height * count <= y
+				&& y <= BoundsSize.Height - CellRegion.Height)
+			{
+				return true;
+			}
+			return false;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void DialNumber(string number)
+		{
+			Phone phone = new Phone();
+			PlaceCall(phone, number);
+		}
+	}
+}

@@ -1,0 +1,529 @@
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace App
+{
+	internal partial class MainForm2 : Form
+	{
+		#region Methods
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void ApplyOperation(PhoneStatusWindow.NotificationEvent notification, int itemId)
+		{
+			bool wasSelected = false;
+			int itemIndex = 0;
+			int clauseIndex;
+			int lookupIndex;
+			SortKey clause;
+
+			// Deleted items are no longer in the store, so their index can only come from the
+			// local lookup or MapIndex below; every other notification is resolved against the
+			// store first.
+			if (notification != PhoneStatusWindow.NotificationEvent.ItemDeletedLocal
+				&& notification != PhoneStatusWindow.NotificationEvent.ItemDeletedRemote)
+			{
+				try
+				{
+					itemIndex = PhoneStatusWindow.IPOutlookItemCollection_GetIndex(PhoneStatusWindow.OutlookRootHandle, itemId);
+
+					// A negative index or a failing store call means the item cannot be placed, so
+					// the notification is dropped without touching the list.
+					if (itemIndex < 0)
+					{
+						return;
+					}
+
+					if (selectedIndex == itemId)
+					{
+						wasSelected = true;
+					}
+				}
+				catch
+				{
+					return;
+				}
+			}
+
+			switch (notification)
+			{
+			case PhoneStatusWindow.NotificationEvent.ItemCreatedLocal:
+			case PhoneStatusWindow.NotificationEvent.ItemCreatedRemote:
+				clause = new SortKey();
+				clause.Priority = itemIndex;
+				Indexer.Clauses.Add(clause);
+
+				// The new clause was just appended, so its position is the last index, count minus
+				// one.
+				clauseIndex = GetClauseCount(Indexer.Clauses) - 1;
+				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Added);
+
+				if (selectedIndex != 0)
+				{
+					ActiveIndex = LocateIndex(BlockLocator, selectedIndex);
+					SelectRow(Indexer.Lookups[ActiveIndex].Row);
+				}
+
+				return;
+
+			case PhoneStatusWindow.NotificationEvent.ItemDeletedLocal:
+			case PhoneStatusWindow.NotificationEvent.ItemDeletedRemote:
+				lookupIndex = LocateIndex(BlockLocator, itemId);
+
+				if (lookupIndex >= 0)
+				{
+					// For deletes the selection test compares lookup positions rather than item
+					// ids, because the store lookup above was skipped.
+					wasSelected = lookupIndex == ActiveIndex;
+					clauseIndex = Indexer.Lookups[lookupIndex].Row;
+				}
+				else
+				{
+					clauseIndex = MapIndex(itemId);
+
+					if (clauseIndex < 0)
+					{
+						return;
+					}
+				}
+
+				clause = Indexer.Clauses[clauseIndex];
+				itemIndex = clause.Priority;
+
+				// Only enabled clauses are detached; PendingCount is clamped to zero before the
+				// forced update so a negative count never carries over.
+				if (clause.IsEnabled)
+				{
+					DetachItem(clause);
+
+					if (PendingCount <= 0)
+					{
+						PendingCount = 0;
+						UpdateItems(true);
+					}
+				}
+
+				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Removed);
+
+				// When the removed item was selected, selection moves to the next item instead of
+				// being restored to selectedIndex.
+				if (wasSelected)
+				{
+					HandleKind(Indexer.Kind.Next);
+					return;
+				}
+
+				if (selectedIndex != 0)
+				{
+					ActiveIndex = LocateIndex(BlockLocator, selectedIndex);
+					SelectRow(Indexer.Lookups[ActiveIndex].Row);
+				}
+
+				return;
+
+			case PhoneStatusWindow.NotificationEvent.ItemChangedLocal:
+			case PhoneStatusWindow.NotificationEvent.ItemChangedRemote:
+				// A selected item uses the current index; any other is mapped from its id. The
+				// mapped index is used without a range check.
+				clauseIndex = wasSelected ? GetCurrentIndex() : MapIndex(itemId);
+				clause = Indexer.Clauses[clauseIndex];
+
+				if (clause.IsEnabled)
+				{
+					DetachItem(clause);
+
+					if (PendingCount <= 0)
+					{
+						PendingCount = 0;
+						UpdateItems(true);
+					}
+				}
+
+				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Changed);
+
+				if (selectedIndex != 0)
+				{
+					ActiveIndex = LocateIndex(BlockLocator, selectedIndex);
+
+					// LocateIndex may miss, so a negative result falls back to MapIndex to pick
+					// the row.
+					if (ActiveIndex >= 0)
+					{
+						SelectRow(Indexer.Lookups[ActiveIndex].Row);
+					}
+					else
+					{
+						SelectRow(MapIndex(selectedIndex));
+					}
+				}
+
+				return;
+			}
+		}
+
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void AdvanceSequence(bool force, Indexer.Kind kind)
+		{
+			// Without force, or once the flag is already set, the record mode is cleared and
+			// nothing is dispatched.
+			if (!force || Indexer.GetFlag(ref Indexer.Flag))
+			{
+				SetRecordMode(RecordBase.Mode2.None);
+				return;
+			}
+
+			PrepareKind(kind);
+			DispatchToken(kind);
+
+			// Pending changes start a sync thread while loading; otherwise they only mark the form
+			// busy for later.
+			if (HasChanges)
+			{
+				HasChanges = false;
+
+				if (IsLoading)
+				{
+					StartSyncThread(true);
+				}
+				else
+				{
+					IsBusy = true;
+				}
+			}
+
+			isPrimed = true;
+			PrimeInput();
+
+			if (ReadToken(true) == Indexer.Kind.Dialog)
+			{
+				RunGuardedSection();
+			}
+		}
+
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private Indexer.Kind ReadToken(bool wait)
+		{
+			Indexer.Kind kind;
+
+			if (!wait)
+			{
+				kind = ReadKind();
+
+				if (kind < Indexer.Kind.Modifier0 || kind > Indexer.Kind.Modifier7)
+				{
+					return kind;
+				}
+			}
+
+			while (true)
+			{
+				kind = ReadKindOrDefault(Indexer.Kind.Empty);
+
+				if (kind < Indexer.Kind.Modifier0 || kind > Indexer.Kind.Modifier7)
+				{
+					return kind;
+				}
+			}
+		}
+
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static Indexer.Kind FindToken(int position)
+		{
+			Indexer.Kind kind = ReadKind();
+			int counted = 0;
+			int index = 0;
+
+			// Counts only kinds in the First..State and Input..Redraw ranges; the one at the
+			// requested position is returned, and End if the list runs out first.
+			while (index <= GetKindLimit(Indexer.Kinds))
+			{
+				if ((kind >= Indexer.Kind.First && kind <= Indexer.Kind.State)
+					|| (kind >= Indexer.Kind.Input && kind <= Indexer.Kind.Redraw))
+				{
+					if (counted == position)
+					{
+						break;
+					}
+
+					counted++;
+				}
+
+				kind = Indexer.Kinds[index];
+				index++;
+			}
+
+			if (index <= GetKindLimit(Indexer.Kinds))
+			{
+				return kind;
+			}
+
+			return Indexer.Kind.End;
+		}
+
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void ProcessEntries(object state)
+		{
+			SetWorkerPriority(ThreadPriority.Highest);
+
+			if (!Indexer.GetFlag(ref Indexer.IsReady))
+			{
+				StopTimer();
+				return;
+			}
+
+			StopTimer();
+
+			if (ResolveKind(Indexer.Kind.Ready) != Indexer.Kind.Ready)
+			{
+				return;
+			}
+
+			Indexer.Kind kind = PeekKind(0);
+			// The kind is peeked before the flag is cleared and the table rebuilt, so the later
+			// dispatch uses the pre-rebuild value.
+			Indexer.SetFlag(ref Indexer.Flag, false);
+
+			RebuildContactTable();
+			SetLayoutActive(true);
+			ApplyDisplayMode(ContactSettings.DisplayModeSetting);
+
+			if (GetItemCount(Items) <= 0)
+			{
+				bool refreshed = RefreshViewWithPriority(true, true, ThreadPriority.BelowNormal);
+				AdvanceSequence(refreshed, kind);
+				return;
+			}
+
+			int index = 0;
+
+			// If every queued item is a creation, redraw is switched off while they are applied.
+			while (index < GetItemCount(Items)
+				&& (Items[index].Provider == PhoneStatusWindow.NotificationEvent.ItemCreatedLocal
+				|| Items[index].Provider == PhoneStatusWindow.NotificationEvent.ItemCreatedRemote))
+			{
+				index++;
+			}
+
+			if (index >= GetItemCount(Items))
+			{
+				SetRedraw(false, true);
+			}
+
+			for (index = 0; index < GetItemCount(Items); index++)
+			{
+				ApplyOperation(Items[index].Provider, Items[index].Generation);
+			}
+
+			// The queue is cleared only after all items are applied, and the thread priority is
+			// raised again afterwards.
+			ClearItems(Items);
+			AdvanceSequence(true, kind);
+			SetWorkerPriority(ThreadPriority.Highest);
+		}
+
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void RunGuardedSection()
+		{
+			// With the toggle on and the form unfocused, no detail view is opened.
+			if (!IsFocused && GetToggle() == ContactSettings.Toggle.On)
+			{
+				return;
+			}
+
+			GdiNative.Bounds bounds = new GdiNative.Bounds(0, 0);
+			GdiNative.Dimensions2 size = new GdiNative.Dimensions2(0, 0);
+			MainForm dialog = new MainForm(true, MainForm.ViewMode.Full, "", ref bounds, ref size);
+
+			try
+			{
+				ShowView(dialog);
+				CloseView(dialog);
+			}
+			finally
+			{
+				if (dialog != null)
+				{
+					ReleaseView(dialog);
+				}
+			}
+		}
+
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void DispatchToken(Indexer.Kind kind)
+		{
+			// Same unfocused guard as RunGuardedSection: only the selection is moved and the kind
+			// is not dispatched.
+			if (!IsFocused && GetToggle() == ContactSettings.Toggle.On)
+			{
+				MoveSelection();
+				return;
+			}
+
+			switch (kind)
+			{
+			case Indexer.Kind.Redraw:
+				RefreshDisplay();
+				return;
+
+			case Indexer.Kind.Repeat:
+				kind = PeekKind(1);
+				int value = GetKindValue(kind);
+
+				// Select is handled both before and after the input is forwarded, with the value
+				// read before either call.
+				if (kind == Indexer.Kind.Select)
+				{
+					HandleKind(kind);
+				}
+
+				HandleInput(TargetHandle, kind);
+
+				if (kind == Indexer.Kind.Select)
+				{
+					ApplyKind(kind, value);
+				}
+
+				return;
+
+			case Indexer.Kind.First:
+			case Indexer.Kind.Previous:
+			case Indexer.Kind.Next:
+			case Indexer.Kind.Select:
+			case Indexer.Kind.PageUp:
+			case Indexer.Kind.PageDown:
+				MoveSelection();
+				NotifyChange(kind);
+				return;
+
+			case Indexer.Kind.Input:
+			case Indexer.Kind.InputAlt:
+				HandleInput(TargetHandle, PeekKind(1));
+				return;
+
+			case Indexer.Kind.Refresh:
+				RefreshTables();
+				return;
+
+			case Indexer.Kind.Buffers:
+				UpdateBuffers();
+				return;
+
+			case Indexer.Kind.Reload:
+				ReloadTables();
+				return;
+
+			case Indexer.Kind.Reset:
+				ResetDisplay();
+				return;
+
+			case Indexer.Kind.State:
+				ApplyState();
+				return;
+
+			case Indexer.Kind.Bars:
+				RefreshBars();
+				return;
+
+			default:
+				return;
+			}
+		}
+
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void MoveSelection()
+		{
+			if (GetCurrentIndex() < 0)
+			{
+				return;
+			}
+
+			int previous = ActiveIndex;
+			ActiveIndex = LocateIndex(BlockLocator, selectedIndex);
+
+			if (ActiveIndex >= 0)
+			{
+				SelectRow(Indexer.Lookups[ActiveIndex].Row);
+			}
+			else
+			{
+				SelectRow(MapIndex(selectedIndex));
+			}
+
+			// If restoring the selection failed, it falls back to the previous position clamped to
+			// the last lookup, then to row 0 if only clauses remain. With no row, the entries are
+			// reset.
+			if (GetCurrentIndex() < 0)
+			{
+				if (GetLookupCount(Indexer.Lookups) > 0)
+				{
+					if (previous < 0)
+					{
+						ActiveIndex = 0;
+					}
+					else
+					{
+						ActiveIndex = previous;
+
+						if (ActiveIndex >= GetLookupCount(Indexer.Lookups))
+						{
+							ActiveIndex = GetLookupCount(Indexer.Lookups) - 1;
+						}
+					}
+
+					SelectRow(Indexer.Lookups[ActiveIndex].Row);
+				}
+				else if (GetClauseCount(Indexer.Clauses) > 0)
+				{
+					SelectRow(0);
+				}
+			}
+
+			if (GetCurrentIndex() >= 0)
+			{
+				ProcessQueue(ActiveIndex);
+				return;
+			}
+
+			ResetEntries(Indexer.Entries);
+			RefreshEntries(Indexer.Entries);
+		}
+
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void NotifyChange(Indexer.Kind kind)
+		{
+			BeginNotify();
+			CommitState();
+			NotifyKind(true, kind);
+			PostKind(WindowHandle, kind);
+			UpdateKind(kind, true);
+		}
+
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		protected override void OnPaintBackground(PaintEventArgs e)
+		{
+			if (RefreshSuspended)
+			{
+				IsActive = false;
+				PaintBackgroundBase(this, e);
+				return;
+			}
+
+			// While refresh runs, the background is painted only when active or when the client
+			// width has changed since BoundsSize was recorded.
+			if (IsActive || BoundsSize.Width != GetClientSize(this).Width)
+			{
+				PaintBackgroundBase(this, e);
+			}
+		}
+		#endregion Methods
+	}
+}

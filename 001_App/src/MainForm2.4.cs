@@ -1,0 +1,320 @@
+using System;
+using System.Windows.Forms;
+
+namespace App {
+	internal partial class MainForm2 : Form {
+		private void HandleMouseEvent2 (object sender, MouseEventArgs e) {
+			lock (SyncRoot) {
+				if (!IsDragging)
+					return;
+
+				Indexer.Kind kind = GetCurrentKind ();
+				switch (kind) {
+				case Indexer.Kind.NodeList:
+				case Indexer.Kind.LookupList:
+				case Indexer.Kind.CustomView:
+				case Indexer.Kind.GapList:
+				case Indexer.Kind.SlotList: {
+						BlockLocator.MoveTo (e.X, e.Y);
+						int delta = BlockLocator.GetDelta ();
+						// A positive delta starts or continues Forward, or reverses a Backward
+						// drag. A drag that has already reversed, or any other mode, is cancelled.
+						// A zero delta leaves the mode unchanged.
+						if (delta > 0) {
+							switch (currentMode) {
+							case PointerState.None:
+							case PointerState.Forward:
+								currentMode = PointerState.Forward;
+								break;
+							case PointerState.Backward:
+							case PointerState.BackwardReversed:
+								currentMode = PointerState.BackwardReversed;
+								break;
+							default:
+								currentMode = PointerState.Cancelled;
+								break;
+							}
+						} else if (delta < 0) {
+							switch (currentMode) {
+							// Only a GapList page may start a Backward drag. On every other list a
+							// first move in this direction cancels the drag.
+							case PointerState.None:
+							case PointerState.Backward:
+								if (MapKind (kind) == Indexer.Kind.GapList)
+									currentMode = PointerState.Backward;
+								else
+									currentMode = PointerState.Cancelled;
+								break;
+							case PointerState.Forward:
+							case PointerState.ForwardReversed:
+								currentMode = PointerState.ForwardReversed;
+								break;
+							default:
+								currentMode = PointerState.Cancelled;
+								break;
+							}
+						}
+						break;
+					}
+				case Indexer.Kind.RangeView:
+					BlockLocator.MoveTo (e.X, e.Y);
+					break;
+				case Indexer.Kind.GroupIndex: {
+						int barLeft = FontLayoutLoader.Placements [9, 0];
+						int barWidth = FontLayoutLoader.Widths [9];
+						// A touch on the letter bar jumps to the touched group's first entry and
+						// remembers that group. A drag elsewhere cycles through entries of the
+						// remembered group.
+						if (e.X >= barLeft && barLeft + barWidth >= e.X) {
+							for (int group = 0; group < Indexer.Groups.Count; group++) {
+								if (Indexer.Groups [group].Top > e.Y || e.Y > Indexer.Groups [group].Bottom)
+									continue;
+								if (SelectedItem != Indexer.Groups [group].FirstIndex) {
+									SelectedItem = Indexer.Groups [group].FirstIndex;
+									ClickCount = 0;
+									BlockLocator.ScrollTo (Indexer.Groups [group].FirstIndex);
+									UpdateLayout ();
+									Redraw (true);
+								}
+								FocusedIndex = group;
+								break;
+							}
+							break;
+						}
+
+						if (Indexer.Groups.Count <= FocusedIndex)
+							break;
+
+						// The count is the number of scroll stops in the focused group. With
+						// members, stop 0 is the group's first index and stops 1..n are its
+						// members. Without members, the count is the gap to the next group's first
+						// index, because the two +1 terms cancel. For example, FirstIndex 10 and a
+						// next group at 15 give 5. The last group measures up to Lookups.Count.
+						int count;
+						if (Indexer.Groups [FocusedIndex].Members.Count > 0) {
+							count = Indexer.Groups [FocusedIndex].Members.Count + 1;
+						} else {
+							if (Indexer.Groups.Count > FocusedIndex + 1)
+								count = Indexer.Groups [FocusedIndex + 1].FirstIndex + 1;
+							else
+								count = Indexer.Lookups.Count;
+							count -= Indexer.Groups [FocusedIndex].FirstIndex + 1;
+						}
+
+						if (barLeft > barWidth)
+							ScrollOffset = Math.Abs (barLeft - e.X);
+						else
+							ScrollOffset = Math.Abs (barWidth - e.X);
+
+						// The width beside the bar is split evenly into count steps. For example,
+						// a width of 240, a bar width of 40 and a count of 5 give 40 pixels per
+						// step, so an offset of 90 becomes step 2.
+						float scale = (float)(BoardRegion.Width - barWidth) / count;
+						ScrollOffset = (int)(ScrollOffset / scale);
+						// Without members the offset is added directly to FirstIndex, so it is
+						// clamped to stay inside the group.
+						if (Indexer.Groups [FocusedIndex].Members.Count == 0 && ScrollOffset >= count)
+							ScrollOffset = count - 1;
+
+						// ClickCount shifts the start of the cycle. The modulo wraps past the last
+						// stop back to the group's first index.
+						int position = (ClickCount + ScrollOffset) % count;
+						if (position == 0)
+							BlockLocator.ScrollTo (Indexer.Groups [FocusedIndex].FirstIndex);
+						else if (Indexer.Groups [FocusedIndex].Members.Count > 0)
+							BlockLocator.ScrollTo ((int)Indexer.Groups [FocusedIndex].Members [position - 1]);
+						else
+							BlockLocator.ScrollTo (Indexer.Groups [FocusedIndex].FirstIndex + ScrollOffset);
+						UpdateLayout ();
+						Redraw (true);
+						break;
+					}
+				}
+			}
+		}
+
+		private void HandleKeyDown (object sender, KeyEventArgs e) {
+			lock (SyncRoot) {
+				int step;
+				if (e.KeyCode == Keys.Up) {
+					Indexer.Kind kind = GetCurrentKind ();
+					if (kind == Indexer.Kind.NodeList || kind == Indexer.Kind.LookupList || kind == Indexer.Kind.CustomView) {
+						step = CharMetrics.Height * 2;
+						// The step is clamped so the scroll position never passes the locator's
+						// maximum.
+						if (GetScrollPosition () + step > BlockLocator.GetMaximum ())
+							step = BlockLocator.GetMaximum () - GetScrollPosition ();
+						ScrollBy (step);
+						Redraw (true);
+					}
+				}
+				if (e.KeyCode == Keys.Down) {
+					Indexer.Kind kind = GetCurrentKind ();
+					if (kind == Indexer.Kind.NodeList || kind == Indexer.Kind.LookupList || kind == Indexer.Kind.CustomView) {
+						step = -1 * CharMetrics.Height * 2;
+						// The step is clamped so the scroll position never drops below the
+						// locator's minimum.
+						if (GetScrollPosition () + step < BlockLocator.GetMinimum ())
+							step = BlockLocator.GetMinimum () - GetScrollPosition ();
+						ScrollBy (step);
+						Redraw (true);
+					}
+				}
+			}
+		}
+
+		private void HandleInput (IntPtr handle, Indexer.Kind kind) {
+			PrepareView (kind, false);
+			UpdateLayout ();
+			switch (kind) {
+			case Indexer.Kind.NodeList:
+				DrawItems (handle, kind, ref Indexer.Nodes);
+				break;
+			case Indexer.Kind.LookupList:
+				DrawTextRuns (handle, kind, ref Indexer.Lookups);
+				break;
+			case Indexer.Kind.CustomView:
+				DrawCustom (handle);
+				break;
+			// These kinds draw to TargetHandle instead of the passed handle.
+			case Indexer.Kind.RangeView:
+				DrawItems (TargetHandle, kind, ref Indexer.Ranges);
+				break;
+			case Indexer.Kind.GapList:
+				DrawItems (TargetHandle, kind, ref Indexer.Gaps);
+				break;
+			case Indexer.Kind.SlotList:
+				DrawItems (TargetHandle, kind, ref Indexer.Slots);
+				break;
+			}
+		}
+
+		private void HandleTimer (object sender, EventArgs e) {
+			bool moving = BlockLocator.IsMoving ();
+			switch (GetCurrentKind ()) {
+			case Indexer.Kind.NodeList:
+			case Indexer.Kind.LookupList:
+			case Indexer.Kind.CustomView:
+			case Indexer.Kind.RangeView:
+			case Indexer.Kind.GapList:
+			case Indexer.Kind.SlotList:
+				// While the locator is moving, ticks are counted. After TickLimit ticks the motion
+				// is forced to settle and the count restarts.
+				if (moving) {
+					SelectionStart++;
+					if (SelectionStart >= TickLimit) {
+						BlockLocator.Settle ();
+						SelectionStart = 0;
+					}
+				}
+				break;
+			}
+			// Runs on every tick for every page kind, whether or not anything is moving.
+			BlockLocator.Step ();
+			Redraw (true);
+		}
+
+		private void ResetStyles () {
+			// Both alternating node styles need at least two nodes.
+			if (Indexer.Nodes.Count >= 2) {
+				Indexer.Nodes [0].Style = SettingsLoader.NodeStyle;
+				Indexer.Nodes [1].Style = SettingsLoader.AltNodeStyle;
+			}
+			if (Indexer.Ranges.Count >= 1)
+				Indexer.Ranges [0].Style = SettingsLoader.RangeStyle;
+		}
+
+		private void LoadItems (IntPtr handle) {
+			// Each of the Modulus slots gets its own canvas and a new pending allocator, so every
+			// call adds Modulus entries to PendingItems.
+			for (int i = 0; i < SlotAllocator.Modulus; i++) {
+				handleTable [i] = SetCanvasSize (ref regionTable [i], ref boundsList [i], handle, BoardRegion.Width, baseOffset + SlotAllocator.GlobalLevel);
+				Codec.Activate (handleTable [i], 1);
+				PendingItems.Add (new SlotAllocator ());
+			}
+		}
+
+		private void Connect (bool reopen, bool probe) {
+			int options = 0;
+			try {
+				switch (ContactSettings.SearchScopeSetting) {
+				case ContactSettings.SearchScope.Auto:
+				case ContactSettings.SearchScope.Enabled:
+					if (Canvas.State != Canvas.ConnectionState.Standard) {
+						Canvas.Close ();
+						Canvas = new StandardConnection ();
+					}
+					if (reopen) {
+						Canvas.Close ();
+						// Option 256 is always set on reopen. 128 is added only when the scope is
+						// explicitly Enabled.
+						options = 256;
+						if (ContactSettings.SearchScopeSetting == ContactSettings.SearchScope.Enabled)
+							options |= 128;
+						if (Canvas.Open (DeviceHandle, BoardRegion.Width, BoardRegion.Height, ViewScale, DisplaySurface.Win32Flags.None, options) != 0)
+							throw new ApplicationException ();
+					}
+					// After a successful probe, Auto is stored as Enabled and the setting is
+					// applied once.
+					if (ContactSettings.SearchScopeSetting == ContactSettings.SearchScope.Auto && probe) {
+						if (!TryOpenDevice ())
+							throw new ApplicationException ();
+						ContactSettings.SearchScopeSetting = ContactSettings.SearchScope.Enabled;
+						ApplySetting ((ushort)168);
+					}
+					break;
+				default:
+					if (Canvas == null || Canvas.State != Canvas.ConnectionState.Offline) {
+						if (Canvas != null)
+							Canvas.Close ();
+						Canvas = new OfflineConnection ();
+					}
+					break;
+				}
+			} catch {
+				Canvas.Close ();
+				if (ContactSettings.SearchScopeSetting == ContactSettings.SearchScope.Auto)
+					ContactSettings.SearchScopeSetting = ContactSettings.SearchScope.Disabled;
+				if (Canvas.State != Canvas.ConnectionState.Offline)
+					WindowHandle = Codec.GetWindowHandle (DeviceHandle);
+				Canvas = new OfflineConnection ();
+			}
+			Canvas.Window = WindowHandle;
+		}
+
+		private bool TryOpenDevice () {
+			if (DisplaySurface.backSurface == IntPtr.Zero)
+				return false;
+
+			IntPtr surface = IntPtr.Zero;
+			bool result;
+			try {
+				surface = LockSurface (DisplaySurface.backSurface);
+				if (surface == IntPtr.Zero)
+					return false;
+
+				NativeMethods.BoundsRect bounds = new NativeMethods.BoundsRect (0, 0, BoardRegion.Width, BoardRegion.Height);
+				RenderRegion (surface, ref bounds);
+				DisplaySurface.UnlockSurface (DisplaySurface.backSurface, ref surface);
+				if (PresentRegion (0, 0, BoardRegion.Width, BoardRegion.Height) != 0)
+					return false;
+
+				long first = Device.GetTimestamp ();
+				PresentRegion (0, 0, 1, 1);
+				first = Device.GetElapsed (Device.GetTimestamp (), first);
+
+				long second = Device.GetTimestamp ();
+				PresentRegion (0, 0, 1, 1);
+				second = Device.GetElapsed (Device.GetTimestamp (), second);
+
+				// Returns true only when either 1x1 present takes 4000 or more elapsed units. The
+				// full-size present above must also have returned 0.
+				result = first >= 4000L || second >= 4000L;
+			} catch {
+				DisplaySurface.UnlockSurface (DisplaySurface.backSurface, ref surface);
+				result = false;
+			}
+			return result;
+		}
+	}
+}

@@ -1,0 +1,282 @@
+using System;
+using System.Drawing;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace App
+{
+    internal partial class MainForm2 : Form
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool RenderPage(bool reloadSkin, bool applySettings)
+        {
+            IsReady = false;
+            ReleaseDeviceContext();
+            Connect(true, IsFocused);
+            WindowHandle = OpenSurface(Canvas, DeviceHandle);
+            if (reloadSkin && !LoadLayout(drawContext, ContactSettings.SkinsFilePath))
+            {
+                return false;
+            }
+
+            HeaderFont = GetFontHandle(FontLayoutLoader.Fonts[0]);
+            ToolbarFont = GetFontHandle(FontLayoutLoader.Fonts[1]);
+            ItemFont = GetFontHandle(FontLayoutLoader.Fonts[2]);
+            any = GetFontHandle(FontLayoutLoader.Fonts[3]);
+            ErrorBitmap = GetFontHandle(FontLayoutLoader.Fonts[5]);
+            ClearBitmap = GetFontHandle(FontLayoutLoader.Fonts[6]);
+            HintBitmap = GetFontHandle(FontLayoutLoader.Fonts[7]);
+            glowHandle = GetFontHandle(FontLayoutLoader.Fonts[8]);
+            FallbackPen = GetFontHandle(FontLayoutLoader.Fonts[20]);
+            MixHandle = GetFontHandle(FontLayoutLoader.Fonts[11]);
+            TintHandle = GetFontHandle(FontLayoutLoader.Fonts[12]);
+            PixelHandle = GetFontHandle(FontLayoutLoader.Fonts[14]);
+            anchorValue = GetFontHandle(FontLayoutLoader.Fonts[13]);
+            ListFont = GetFontHandle(FontLayoutLoader.Fonts[4]);
+            ResetHandle = GetFontHandle(FontLayoutLoader.Fonts[16]);
+
+            string headerName = AppStrings.Resources2.GetString(18496);
+            string footerName = AppStrings.Resources2.GetString(18520);
+            string pageNumberName = AppStrings.Resources2.GetString(18556);
+            string highlightName = AppStrings.Resources2.GetString(18594);
+            string backgroundName = AppStrings.Resources2.GetString(18632);
+            string cursorName = AppStrings.Resources2.GetString(18670);
+            string dimPenName = AppStrings.Resources2.GetString(18708);
+            string paletteName = AppStrings.Resources2.GetString(18740);
+            string stringFormatName = AppStrings.Resources2.GetString(18778);
+            string spriteAName = AppStrings.Resources2.GetString(18816);
+            string spriteCName = AppStrings.Resources2.GetString(18858);
+            string spriteEName = AppStrings.Resources2.GetString(18900);
+            string statusName = AppStrings.Resources2.GetString(18942);
+            string spriteGName = AppStrings.Resources2.GetString(18984);
+            string spriteIName = AppStrings.Resources2.GetString(19026);
+            string spriteJName = AppStrings.Resources2.GetString(19068);
+            string spriteLName = AppStrings.Resources2.GetString(19110);
+
+            bool metricsChanged = false;
+            hasFailed = false;
+            int previousHeight = CharMetrics.Height;
+
+            // With a back buffer, the first text line is rendered against a DC borrowed from
+            // DeviceHandle; otherwise everything renders against the window surface.
+            IntPtr dc;
+            if (Canvas.BackBuffer != IntPtr.Zero)
+            {
+                dc = Codec.GetDC(DeviceHandle);
+            }
+            else
+            {
+                dc = WindowHandle;
+            }
+
+            BackgroundBitmap = DrawTextLine(ref angleHandle, ref CharMetrics, dc, ref backgroundName);
+            if (Canvas.BackBuffer != IntPtr.Zero)
+            {
+                Codec.ReleaseDC(DeviceHandle, dc);
+                // The borrowed DC is released straight after the first bitmap is built, and the
+                // rest of the cached bitmaps are created against that bitmap instead.
+                dc = BackgroundBitmap;
+            }
+
+            CursorBitmap = DrawTextLine(ref depthHandle, ref CharMetrics, dc, ref cursorName);
+            HighlightBitmap = DrawTextLine(ref keyHandle, ref CharMetrics, dc, ref highlightName);
+            // A change in character or item height means the locator's cell geometry is stale, so
+            // it is rebuilt further down only in that case.
+            if (previousHeight != CharMetrics.Height)
+            {
+                metricsChanged = true;
+            }
+
+            previousHeight = ItemMetrics.Height;
+            DimPen = DrawTextLine(ref tagHandle, ref ItemMetrics, dc, ref dimPenName);
+            if (previousHeight != ItemMetrics.Height)
+            {
+                metricsChanged = true;
+            }
+
+            HeaderBitmap = DrawTextLine(ref indexHandle, ref BackdropSize, dc, ref headerName);
+            FooterBitmap = DrawTextLine(ref linkHandle, ref FooterSize, dc, ref footerName);
+            PageNumberBitmap = DrawTextLine(ref offsetHandle, ref MarginRegion, dc, ref pageNumberName);
+            paletteHandle = DrawTextLine(ref lineHandle2, ref OriginMetrics, dc, ref paletteName);
+            stringFormatHandle = DrawTextLine(ref chipHandle, ref padSize, dc, ref stringFormatName);
+            SpriteHandleA = DrawTextLine(ref dropHandle, ref CellRegion, dc, ref spriteAName);
+            SpriteHandleC = DrawTextLine(ref sliderHandle, ref CellRegion, dc, ref spriteCName);
+            SpriteHandleE = DrawTextLine(ref pinHandle, ref CellRegion, dc, ref spriteEName);
+            statusHandle = DrawTextLine(ref hookHandle, ref CellRegion, dc, ref statusName);
+            SpriteHandleG = DrawTextLine(ref cursorPosHandle, ref CellRegion, dc, ref spriteGName);
+            SpriteHandleI = DrawTextLine(ref dotHandle, ref CellRegion, dc, ref spriteIName);
+            SpriteHandleJ = DrawTextLine(ref gapHandle, ref CellRegion, dc, ref spriteJName);
+            SpriteHandleL = DrawTextLine(ref messageHandle, ref CursorSize, dc, ref spriteLName);
+
+            // DrawTextLine reports trouble through hasFailed rather than a return value, so the
+            // flag is checked after each batch of bitmaps.
+            if (hasFailed)
+            {
+                return false;
+            }
+
+            if (applySettings)
+            {
+                SettingsLoader loader = new SettingsLoader();
+                ApplySettings(loader, title);
+                ResetStyles();
+            }
+
+            if (RedrawPending)
+            {
+                // baseOffset only ever grows here: it becomes the largest of its current value,
+                // the character height, the item height and layout position 14.
+                if (CharMetrics.Height > baseOffset)
+                {
+                    baseOffset = CharMetrics.Height;
+                }
+                if (ItemMetrics.Height > baseOffset)
+                {
+                    baseOffset = ItemMetrics.Height;
+                }
+                if (FontLayoutLoader.Positions[14, 1] > baseOffset)
+                {
+                    baseOffset = FontLayoutLoader.Positions[14, 1];
+                }
+
+                // The scrollable height is the board minus the header backdrop and one cell row,
+                // plus baseOffset. For example, a 320 board with a 26 backdrop, a 30 cell and a 20
+                // offset gives 284.
+                SetContentHeight(BoardRegion.Height - BackdropSize.Height - CellRegion.Height + baseOffset);
+                if (RefreshSuspended)
+                {
+                    Accumulator += stepDelta;
+                }
+
+                LoadItems(dc);
+                // The target canvas is twice the board width, so two pages can sit side by side.
+                TargetHandle = SetCanvasSize(ref marginHandle, ref PaddingSize, dc, BoardRegion.Width * 2, BoardRegion.Height);
+                // Background mode 1 makes text drawn into the target leave the existing pixels
+                // behind it untouched.
+                Codec.SetBkMode(TargetHandle, 1);
+                embossHandle = Codec.SelectObject(TargetHandle, HeaderFont);
+                cacheSlots[0] = Codec.SelectObject(handleTable[0], HeaderFont);
+                cacheSlots[1] = Codec.SelectObject(handleTable[1], HeaderFont);
+            }
+
+            // The marker and selected-page bitmaps are copied from the footer and page-number
+            // bitmaps, so those must already be built above.
+            MarkerBitmap = CopyPageRegion(ref commandHandle, dc, FooterBitmap, FooterSize, FontLayoutLoader.Overlays[0]);
+            SelectedPageBitmap = CopyPageRegion(ref actionHandle, dc, PageNumberBitmap, MarginRegion, FontLayoutLoader.Overlays[0]);
+            SpriteHandleM = CopyPageRegion(ref frameHandle2, dc, SpriteHandleL, CursorSize, FontLayoutLoader.Overlays[4]);
+
+            if (hasFailed)
+            {
+                return false;
+            }
+
+            if (reloadSkin)
+            {
+                // Skin slots are drawn at the highest thread priority, and the previous priority
+                // is put back once the graphics object is released.
+                ThreadPriority previousPriority = SetThreadPriority(ThreadPriority.Highest);
+                Graphics graphics = CreateGraphics();
+                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Backdrop, BackdropSize);
+                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Footer, FooterSize);
+                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Margin, MarginRegion);
+                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Cell, CellRegion);
+                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Character, CharMetrics);
+                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Label, CharMetrics);
+                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Item, ItemMetrics);
+                // Font slot 15 temporarily takes font 5 so the error text is drawn with it. It is
+                // cleared right afterwards, so slot 15 stays null outside this call.
+                FontLayoutLoader.Fonts[15] = FontLayoutLoader.Fonts[5];
+                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.ErrorText, CharMetrics);
+                FontLayoutLoader.Fonts[15] = null;
+                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Cursor, CursorSize);
+
+                // For layout revisions of 30000 and above, two positions are moved down by the
+                // backdrop height. Because this happens on every skin reload, it depends on
+                // LoadLayout having reset them first.
+                if (FontLayoutLoader.FileRevision >= 30000u)
+                {
+                    FontLayoutLoader.Positions[8, 1] += (short)BackdropSize.Height;
+                    FontLayoutLoader.Placements[9, 1] += (short)BackdropSize.Height;
+                }
+
+                ReleaseGraphics(graphics);
+                SetThreadPriority(previousPriority);
+
+                if (hasFailed)
+                {
+                    return false;
+                }
+            }
+
+            // The space bitmap is one character cell, filled with the skin background colour.
+            SpaceMetrics.SetSize(CharMetrics.Width, CharMetrics.Height);
+            AltPen = SetCanvasSize(ref boxHandle, ref SpaceMetrics, dc, SpaceMetrics.Width, SpaceMetrics.Height);
+            IntPtr brush = Codec.CreateSolidBrush(FontLayoutLoader.Background);
+            NativeMethods.BoundsRect rect = new NativeMethods.BoundsRect(0, 0, SpaceMetrics.Width, SpaceMetrics.Height);
+            Codec.FillRect(AltPen, ref rect, brush);
+            Codec.DeleteObject(brush);
+
+            // Scale is the board width divided by 240, rounded up. For example, 240 gives 1, 241
+            // gives 2 and 480 gives 2.
+            if (BoardRegion.Width % 240 > 0)
+            {
+                Scale = BoardRegion.Width / 240 + 1;
+            }
+            else
+            {
+                Scale = BoardRegion.Width / 240;
+            }
+
+            UpdateLevel((ushort)0);
+
+            if (metricsChanged)
+            {
+                ConfigureLocator(BlockLocator, BoardRegion.Width, BoardRegion.Height, CharMetrics.Height, ItemMetrics.Height);
+            }
+
+            // The locator covers the area between the header backdrop and the bottom cell row,
+            // with BoundsSize supplying the height.
+            SetLocatorBounds(BlockLocator, 0, BackdropSize.Height, BoardRegion.Width, BoundsSize.Height - BackdropSize.Height - CellRegion.Height);
+            // Padding is one fortieth of the width, so a 480 board gets 12.
+            Padding = BoardRegion.Width / 40;
+
+            // When app is set, the method stops here and RunPipeline is skipped.
+            if (app)
+            {
+                return true;
+            }
+
+            RunPipeline(reloadSkin, applySettings);
+            return !hasFailed;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void ApplyLevel(ushort level)
+        {
+            // A level of 0 keeps the current thumbnail width, and any other value replaces it.
+            if (level > 0)
+            {
+                ContactSettings.ThumbnailWidth = level;
+            }
+
+            api = Limit(5000, (int)GetTickCount());
+            // The scroll margins grow with Scale, and the speed factor is scaled by 50/1000. For
+            // example, a factor of 1000 gives 50.
+            ConfigureScroll(BlockLocator, Scale * 10, Scale * 10, (int)(GetSpeedFactor() * 50d / 1000d));
+            SetLocatorStep(BlockLocator, ContactSettings.ThumbnailWidth * 100);
+            // lineCount is the board width divided by the speed factor times 0.23. For example, a
+            // 480 board with a factor of 1000 gives 480 / 230, which is 2.
+            lineCount = (int)(BoardRegion.Width / (double)(GetSpeedFactor() * 230d / 1000d));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ResetView()
+        {
+            // The mode is chosen before the pipeline runs, and the pipeline both reloads the skin
+            // and applies the settings.
+            SelectMode(1);
+            RunPipeline(true, true);
+        }
+    }
+}

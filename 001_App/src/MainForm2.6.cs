@@ -1,0 +1,84 @@
+namespace App
+{
+    using System.Windows.Forms;
+    using Microsoft.WindowsCE.Forms;
+    using Microsoft.WindowsMobile.Status;
+    using Microsoft.WindowsMobile.Telephony;
+
+    using Microsoft.WindowsMobile.Forms;
+    using Microsoft.WindowsMobile.PocketOutlook.MessageInterception;
+    using Microsoft.WindowsMobile.PocketOutlook;
+    using App;
+    using System.Runtime.CompilerServices;
+
+    internal partial class MainForm2 : Form
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Navigate(string message)
+        {
+            // Shorthand that always passes notify as true.
+            Navigate(message, true);
+        }
+
+        /// <summary>
+        /// Runs ShowErrorMessage with message and notify through ckb, passed this form as the
+        /// target; the intro says the error text is shown on the form's thread.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Navigate(string message, bool notify)
+        {
+            MainForm2 form = this;
+            MainForm2.NavigateHandler handler = ShowErrorMessage;
+            object[] args = new object[] { message, notify };
+            ckb(form, handler, args);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Shutdown()
+        {
+            crk(Document, false);
+            // Any nonzero DisplayModeSetting takes the crl path; only zero falls through to cml.
+            if (ContactSettings.DisplayModeSetting != 0)
+            {
+                crl(Document, true);
+            }
+            else
+            {
+                cml(Document);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RunLocked(bool redraw)
+        {
+            object syncObject;
+            // The same object is kept in syncObject so cky releases exactly what ckx took, even if
+            // SyncRoot changes meanwhile.
+            ckx(syncObject = SyncRoot);
+            try
+            {
+                ckz(Document);
+                crc(redraw, true);
+            }
+            finally
+            {
+                cky(syncObject);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void FlushLocked(bool redraw)
+        {
+            object syncObject;
+            ckx(syncObject = SyncRoot);
+            try
+            {
+                cmm(Document);
+            }
+            finally
+            {
+                cky(syncObject);
+            }
+        }
+    }
+}

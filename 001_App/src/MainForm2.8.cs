@@ -1,0 +1,377 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using Microsoft.WindowsCE.Forms;
+
+namespace App
+{
+	internal partial class MainForm2 : Form
+	{
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private IntPtr DrawTextLine(ref IntPtr bitmap, ref Codec.ControlHandle size, IntPtr hdc, ref string imageName)
+		{
+		  bool fromFile;
+		  IntPtr image;
+		  string path, resourceName;
+		  Codec.Dimensions info;
+		  IntPtr sourceDc;
+		  Codec.ControlHandle original;
+		  IntPtr targetDc;
+		  IntPtr result;
+		  try
+		  {
+		    if (hasFailed)
+		    {
+		      result = IntPtr.Zero;
+		    }
+		    else
+		    {
+		      // A skin folder file wins over a data folder file, and both win over a built-in
+		      // resource. Once fromFile is true, the image is never rescaled.
+		      path = (string)ckc(cmu(ContactSettings.SkinsDirectory), AppStrings.Resources2.byz(21218), imageName);
+		      fromFile = cmv(path);
+		      if (!fromFile)
+		      {
+		        path = (string)ayr(ContactSettings.DataDirectory, imageName);
+		        fromFile = cmv(path);
+		      }
+		      if (fromFile)
+		      {
+		        image = Codec.ayx(path);
+		        if (ayr(image, IntPtr.Zero))
+		        {
+		          Navigate((string)ayr(path, AppStrings.Resources2.byz(21260)));
+		        }
+		        else
+		        {
+		          Codec.ayy(image, 24, out info);
+		          size.bbj(info.bae, info.baf);
+		        }
+		      }
+		      else
+		      {
+		        // Boards narrower than 320 use a prefixed resource name. The 320 case loads the
+		        // full-size resource and scales it down below.
+		        if (BoardRegion.bbh < 320)
+		        {
+		          resourceName = (string)ayr(AppStrings.Resources2.byz(21224), imageName);
+		        }
+		        else
+		        {
+		          resourceName = imageName;
+		        }
+		        image = LoadBitmapHandle(resourceName, out size.bbh, out size.bbi);
+		        if (ayr(image, IntPtr.Zero))
+		        {
+		          Navigate((string)ayr(path, AppStrings.Resources2.byz(21238)));
+		        }
+		      }
+		      // Both failed-load branches end here. They set hasFailed, so every later graphics
+		      // call returns zero without doing any work.
+		      if (ayr(image, IntPtr.Zero))
+		      {
+		        hasFailed = true;
+		        result = IntPtr.Zero;
+		      }
+		      else
+		      {
+		        // Two memory DCs are made from hdc: one holds the loaded image as the copy source,
+		        // the other holds the output bitmap.
+		        sourceDc = Codec.aze(hdc);
+		        image = Codec.azm(sourceDc, image);
+		        original = new Codec.ControlHandle(size.bbh, size.bbi);
+		        targetDc = Codec.aze(hdc);
+		        if (!fromFile && BoardRegion.bbh == 320)
+		        {
+		          // On a 320-wide board, built-in resource images are scaled by 320/480; a 480×96
+		          // image becomes 320×64. Images loaded from files keep their own size.
+		          size.bbj((int)ayr(original.bbh * 320d / 480d), (int)ayr(original.bbi * 320d / 480d));
+		        }
+		        bitmap = Codec.azd(hdc, size.bbh, size.bbi);
+		        bitmap = Codec.azm(targetDc, bitmap);
+		        if (!fromFile && BoardRegion.bbh == 320)
+		        {
+		          // The scaled case stretches the original size into the smaller target. The plain
+		          // copy below only works when source and target sizes match.
+		          ayr(targetDc, 0, 0, size.bbh, size.bbi, sourceDc, 0, 0, original.bbh, original.bbi, hdc);
+		        }
+		        else
+		        {
+		          Codec.azi(targetDc, 0, 0, size.bbh, size.bbi, sourceDc, 0, 0, Codec.DrawMode.SrcCopy);
+		        }
+		        // The source DC gets its original bitmap back here, so the loaded image can be
+		        // released. Only targetDc, which holds the new bitmap, leaves this method.
+		        FreeHandleTriple(ref sourceDc, ref image, ref ScratchHandle);
+		        result = targetDc;
+		      }
+		    }
+		  }
+		  catch
+		  {
+		    Navigate(SettingsLoader.te);
+		    hasFailed = true;
+		    result = IntPtr.Zero;
+		  }
+		  return result;
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private IntPtr SetCanvasSize(ref IntPtr bitmap, ref Codec.ControlHandle size, IntPtr hdc, int width, int height)
+		{
+		  IntPtr dc, result;
+		  try
+		  {
+		    if (hasFailed)
+		    {
+		      result = IntPtr.Zero;
+		    }
+		    else
+		    {
+		      bitmap = Codec.azd(hdc, width, height);
+		      size.bbh = width;
+		      size.bbi = height;
+		      dc = Codec.aze(hdc);
+		      bitmap = Codec.azm(dc, bitmap);
+		      result = dc;
+		    }
+		  }
+		  catch
+		  {
+		    Navigate(SettingsLoader.te);
+		    hasFailed = true;
+		    result = System.IntPtr.Zero;
+		  }
+		  return result;
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private IntPtr BlitRegion(IntPtr dc, ref IntPtr bitmap, ref Codec.ControlHandle size, IntPtr hdc, IntPtr extraDc, Codec.ControlHandle extraSize)
+		{
+		  int width, height;
+		  IntPtr newBitmap;
+		  IntPtr newDc;
+		  IntPtr result;
+		  try
+		  {
+		    if (hasFailed)
+		    {
+		      result = IntPtr.Zero;
+		    }
+		    else
+		    {
+		      width = size.bbh;
+		      // The extra picture is placed under the first one. The new width comes only from
+		      // size, so a wider extra picture is cut off on the right.
+		      height = size.bbi + extraSize.bbi;
+		      newBitmap = Codec.azd(hdc, width, height);
+		      newDc = Codec.aze(hdc);
+		      newBitmap = Codec.azm(newDc, newBitmap);
+		      Codec.azi(newDc, 0, 0, size.bbh, size.bbi, dc, 0, 0, Codec.DrawMode.SrcCopy);
+		      Codec.azi(newDc, 0, size.bbi, extraSize.bbh, extraSize.bbi, extraDc, 0, 0, Codec.DrawMode.SrcCopy);
+		      // The old DC and bitmap are released once their pixels have been copied, and the
+		      // caller's references then point at the joined result.
+		      FreeHandleTriple(ref dc, ref bitmap, ref ScratchHandle);
+		      bitmap = newBitmap;
+		      size.bbj(width, height);
+		      result = newDc;
+		    }
+		  }
+		  catch
+		  {
+		    Navigate(SettingsLoader.te);
+		    hasFailed = true;
+		    result = System.IntPtr.Zero;
+		  }
+		  return result;
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private IntPtr CopyPageRegion(ref IntPtr bitmap, IntPtr hdc, IntPtr sourceDc, Codec.ControlHandle size, Codec.Tint background)
+		{
+		  IntPtr maskDc, mask, targetDc, result;
+		  // This check comes before the try block, so if the mask DC or bitmap cannot be created
+		  // there, the exception goes to the caller.
+		  if (hasFailed)
+		  {
+		    return System.IntPtr.Zero;
+		  }
+		  maskDc = Codec.aze(hdc);
+		  // A 1-bit-per-pixel bitmap is used, so the NotSrcCopy blit turns each pixel into on or
+		  // off by comparing it with the source background colour.
+		  mask = Codec.azf(size.bbh, size.bbi, 1u, 1u, System.IntPtr.Zero);
+		  mask = Codec.azm(maskDc, mask);
+		  try
+		  {
+		    Codec.Tint previous = new Codec.Tint(0, 0, 0);
+		    // The background colour is set only for the mask blit and then put back, so drawing on
+		    // sourceDc later is not affected.
+		    previous.baz = Codec.azu(sourceDc, background.baz);
+		    Codec.azi(maskDc, 0, 0, size.bbh, size.bbi, sourceDc, 0, 0, Codec.DrawMode.NotSrcCopy);
+		    Codec.azu(sourceDc, previous.baz);
+		    targetDc = Codec.aze(hdc);
+		    bitmap = Codec.azd(hdc, size.bbh, size.bbi);
+		    bitmap = Codec.azm(targetDc, bitmap);
+		    // This changes sourceDc in place: SrcAnd with the mask clears the pixels in sourceDc
+		    // that the mask marks.
+		    Codec.azi(sourceDc, 0, 0, size.bbh, size.bbi, maskDc, 0, 0, Codec.DrawMode.SrcAnd);
+		    Codec.azi(targetDc, 0, 0, size.bbh, size.bbi, maskDc, 0, 0, Codec.DrawMode.NotSrcCopy);
+		    FreeHandleTriple(ref maskDc, ref mask, ref ScratchHandle);
+		    result = targetDc;
+		  }
+		  catch
+		  {
+		    Navigate(SettingsLoader.te);
+		    hasFailed = true;
+		    // Even when drawing fails, the mask DC and mask bitmap are released, so they never
+		    // leak.
+		    FreeHandleTriple(ref maskDc, ref mask, ref ScratchHandle);
+		    result = System.IntPtr.Zero;
+		  }
+		  return result;
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private IntPtr CreateFontHandle(string familyName, int size, FontStyle style)
+		{
+		  IntPtr handle = IntPtr.Zero;
+		  IntPtr result;
+		  try
+		  {
+		    if (hasFailed)
+		    {
+		      result = IntPtr.Zero;
+		    }
+		    else
+		    {
+		      Font font = new Font(familyName, size, style);
+		      try
+		      {
+		        if (font == null)
+		        {
+		          Navigate(SettingsLoader.te);
+		          hasFailed = true;
+		          return System.IntPtr.Zero;
+		        }
+		        handle = clo(font);
+		      }
+		      finally
+		      {
+		        if (font != null)
+		        {
+		          // The managed Font is passed to cle in every case, including after the early
+		          // return. Only the handle from clo is returned.
+		          cle(font);
+		        }
+		      }
+		      result = handle;
+		    }
+		  }
+		  catch
+		  {
+		    Navigate(SettingsLoader.te);
+		    hasFailed = true;
+		    result = System.IntPtr.Zero;
+		  }
+		  return result;
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private IntPtr GetFontHandle(Font font)
+		{
+		  IntPtr handle, result;
+		  try
+		  {
+		    if (hasFailed)
+		    {
+		      result = IntPtr.Zero;
+		    }
+		    else
+		    {
+		      if (font == null)
+		      {
+		        Navigate(SettingsLoader.te);
+		        hasFailed = true;
+		        result = IntPtr.Zero;
+		      }
+		      else
+		      {
+		        handle = clo(font);
+		        result = handle;
+		      }
+		    }
+		  }
+		  catch
+		  {
+		    Navigate(SettingsLoader.te);
+		    hasFailed = true;
+		    result = IntPtr.Zero;
+		  }
+		  return result;
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private void FreeHandle(IntPtr dc, ref IntPtr handle)
+		{
+		  // The handle is selected back into dc without being deleted; the caller keeps ownership
+		  // of the object that was swapped out.
+		  if (coh(handle, System.IntPtr.Zero))
+		  {
+		    Codec.azm(dc, handle);
+		    handle = System.IntPtr.Zero;
+		  }
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static void FreeHandleTriple(ref IntPtr dc, ref IntPtr bitmap, ref IntPtr extra)
+		{
+		  // Each object is selected out of dc and then deleted, before the DC itself is released,
+		  // and every released reference is set to zero so a second call does nothing.
+		  if (coh(extra, System.IntPtr.Zero))
+		  {
+		    Codec.azn(Codec.azm(dc, extra));
+		    extra = System.IntPtr.Zero;
+		  }
+		  if (coh(bitmap, System.IntPtr.Zero))
+		  {
+		    Codec.azn(Codec.azm(dc, bitmap));
+		    bitmap = System.IntPtr.Zero;
+		  }
+		  if (coh(dc, System.IntPtr.Zero))
+		  {
+		    Codec.azg(dc);
+		    dc = System.IntPtr.Zero;
+		  }
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static void FreeHandlePair(ref IntPtr dc, ref IntPtr bitmap, ref IntPtr extra)
+		{
+		  // Unlike FreeHandleTriple, extra is selected back but neither deleted nor set to zero,
+		  // so the caller keeps it.
+		  if (coh(extra, System.IntPtr.Zero))
+		  {
+		    Codec.azm(dc, extra);
+		  }
+		  if (coh(bitmap, System.IntPtr.Zero))
+		  {
+		    Codec.azn(Codec.azm(dc, bitmap));
+		    bitmap = System.IntPtr.Zero;
+		  }
+		  if (coh(dc, System.IntPtr.Zero))
+		  {
+		    Codec.azg(dc);
+		    dc = System.IntPtr.Zero;
+		  }
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static void FreeHandleSafe(ref IntPtr handle)
+		{
+		  if (coh(handle, System.IntPtr.Zero))
+		  {
+		    Codec.azn(handle);
+		    handle = System.IntPtr.Zero;
+		  }
+		}
+	}
+}

@@ -1,0 +1,373 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+
+namespace App
+{
+    internal partial class MainForm2 : Form
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void RenderFrame()
+        {
+            FreeHandleTriple(ref HighlightHandle, ref unlockHandle, ref ScratchHandle);
+            FreeHandleTriple(ref UnderlineHandle, ref syncHandle, ref ScratchHandle);
+            FreeHandleTriple(ref StrikeHandle, ref flushHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpriteHandleM, ref frameHandle2, ref ScratchHandle);
+            FreeHandleTriple(ref ShadowBitmap, ref zoomHandle, ref ScratchHandle);
+            FreeHandleTriple(ref MarkerBitmap, ref commandHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SelectedPageBitmap, ref actionHandle, ref ScratchHandle);
+            FreeHandleTriple(ref slotHandle, ref requestHandle, ref ScratchHandle);
+            FreeHandleTriple(ref rowHandle, ref responseHandle, ref ScratchHandle);
+            FreeHandleTriple(ref columnHandle, ref updateHandle, ref ScratchHandle);
+            FreeHandleTriple(ref sectionHandle, ref refreshHandle, ref ScratchHandle);
+            FreeHandleTriple(ref pageHandle, ref resizeHandle, ref ScratchHandle);
+            FreeHandleTriple(ref frameHandle, ref moveHandle, ref ScratchHandle);
+            FreeHandleTriple(ref HeaderBitmap, ref indexHandle, ref ScratchHandle);
+            FreeHandleTriple(ref FooterBitmap, ref linkHandle, ref ScratchHandle);
+            FreeHandleTriple(ref PageNumberBitmap, ref offsetHandle, ref ScratchHandle);
+            FreeHandleTriple(ref HighlightBitmap, ref keyHandle, ref ScratchHandle);
+            FreeHandleTriple(ref BackgroundBitmap, ref angleHandle, ref ScratchHandle);
+            FreeHandleTriple(ref CursorBitmap, ref depthHandle, ref ScratchHandle);
+            FreeHandleTriple(ref DimPen, ref tagHandle, ref ScratchHandle);
+            FreeHandleTriple(ref AltPen, ref boxHandle, ref ScratchHandle);
+            FreeHandleTriple(ref paletteHandle, ref lineHandle2, ref ScratchHandle);
+            FreeHandleTriple(ref stringFormatHandle, ref chipHandle, ref ScratchHandle);
+            FreeHandleTriple(ref CellBitmapAlt, ref zHandle, ref ScratchHandle);
+            FreeHandleTriple(ref CellBitmap, ref alphaHandle, ref ScratchHandle);
+            FreeHandleTriple(ref transformHandle, ref colorHandle, ref ScratchHandle);
+            FreeHandleTriple(ref penHandle, ref hueHandle, ref ScratchHandle);
+            FreeHandleTriple(ref gradientHandle, ref saturationHandle, ref ScratchHandle);
+            FreeHandleTriple(ref hatchHandle, ref brightnessHandle, ref ScratchHandle);
+            FreeHandleTriple(ref textureHandle, ref contrastHandle, ref ScratchHandle);
+            FreeHandleTriple(ref lineHandle, ref gammaHandle, ref ScratchHandle);
+            FreeHandleTriple(ref edgeHandle, ref ratioHandle, ref ScratchHandle);
+            FreeHandleTriple(ref outlineHandle, ref limitHandle, ref ScratchHandle);
+            FreeHandleTriple(ref fillHandle, ref thresholdHandle, ref ScratchHandle);
+            FreeHandleTriple(ref strokeHandle, ref marginHandle2, ref ScratchHandle);
+            FreeHandleTriple(ref glyphHandle, ref paddingHandle, ref ScratchHandle);
+            FreeHandleTriple(ref markerHandle, ref spacingHandle, ref ScratchHandle);
+            FreeHandleTriple(ref labelHandle, ref indentHandle, ref ScratchHandle);
+            FreeHandleTriple(ref borderHandle, ref leadingHandle, ref ScratchHandle);
+            FreeHandleTriple(ref gridHandle, ref trailingHandle, ref ScratchHandle);
+            FreeHandleTriple(ref tickHandle, ref hoverHandle, ref ScratchHandle);
+            FreeHandleTriple(ref axisHandle, ref focusHandle, ref ScratchHandle);
+            FreeHandleTriple(ref arrowHandle, ref pressHandle, ref ScratchHandle);
+            FreeHandleTriple(ref dashHandle, ref releaseHandle, ref ScratchHandle);
+            FreeHandleTriple(ref joinHandle, ref clickHandle, ref ScratchHandle);
+            FreeHandleTriple(ref capHandle, ref dragHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpriteHandleA, ref dropHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpriteHandleB, ref selectHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpriteHandleC, ref sliderHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpriteHandleD, ref filterHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpriteHandleE, ref pinHandle, ref ScratchHandle);
+            FreeHandleTriple(ref statusHandle, ref hookHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpriteHandleG, ref cursorPosHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpriteHandleH, ref stepHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpriteHandleI, ref dotHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpriteHandleJ, ref gapHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpriteHandleK, ref timerHandle, ref ScratchHandle);
+            FreeHandleTriple(ref ItemBitmap, ref eventHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SelectedItemBitmap, ref signalHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpriteHandleL, ref messageHandle, ref ScratchHandle);
+
+            // When the sprite array was never created, this whole group is skipped.
+            if (SpriteHandles != null)
+            {
+                // Exactly 15 sprite slots are walked. Empty slots are skipped, and each freed one
+                // is paired with the scrollTable entry at the same index.
+                for (int i = 0; i < 15; i++)
+                {
+                    if (!HandlesEqual(SpriteHandles[i], IntPtr.Zero))
+                    {
+                        FreeHandleTriple(ref SpriteHandles[i], ref scrollTable[i], ref ScratchHandle);
+                    }
+                }
+            }
+
+            FreeHandleTriple(ref BorderHandle, ref panHandle, ref ScratchHandle);
+            FreeHandleTriple(ref ErrorHandle, ref rotateHandle, ref ScratchHandle);
+            FreeHandleTriple(ref FrameHandle, ref flipHandle, ref ScratchHandle);
+            FreeHandleTriple(ref FallbackHandle, ref mirrorHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SecondaryDc, ref snapHandle, ref ScratchHandle);
+            FreeHandleTriple(ref TertiaryDc, ref gridSnapHandle, ref ScratchHandle);
+            FreeHandleTriple(ref BackBufferDc, ref lockHandle, ref ScratchHandle);
+
+            // Fonts and single objects have no partner handle, so they use the single-handle free
+            // after all the pairs are done.
+            FreeHandleSafe(ref HeaderFont);
+            FreeHandleSafe(ref ToolbarFont);
+            FreeHandleSafe(ref ItemFont);
+            FreeHandleSafe(ref ErrorBitmap);
+            FreeHandleSafe(ref HintBitmap);
+            FreeHandleSafe(ref anchorValue);
+            FreeHandleSafe(ref ClearBitmap);
+            FreeHandleSafe(ref glowHandle);
+            FreeHandleSafe(ref shadeHandle);
+            FreeHandleSafe(ref ListFont);
+            FreeHandleSafe(ref FallbackPen);
+            FreeHandleSafe(ref ResetHandle);
+            FreeHandleSafe(ref TintHandle);
+            FreeHandleSafe(ref PixelHandle);
+            FreeHandleSafe(ref MixHandle);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ProcessQueue(bool release)
+        {
+            // Every pooled slot up to Modulus is visited. The release flag picks the triple free,
+            // which also clears the cache slot, or the pair free.
+            for (int i = 0; i < SlotAllocator.Modulus; i++)
+            {
+                if (release)
+                {
+                    FreeHandleTriple(ref handleTable[i], ref regionTable[i], ref cacheSlots[i]);
+                }
+                else
+                {
+                    FreeHandlePair(ref handleTable[i], ref regionTable[i], ref cacheSlots[i]);
+                }
+            }
+
+            // Pending items are released first and then cleared, so no entry is left holding a
+            // freed resource.
+            if (PendingItems != null)
+            {
+                ReleaseAll(PendingItems);
+                ClearAll(PendingItems);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ReleaseGraphics(Graphics graphics)
+        {
+            if (graphics != null)
+            {
+                DisposeGraphics(graphics);
+                graphics = null;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ReleaseDeviceContext()
+        {
+            // WindowHandle is zeroed after release so a second shutdown does not hand the same DC
+            // back twice.
+            ReleaseCanvasDc(Canvas, DeviceHandle, WindowHandle);
+            WindowHandle = IntPtr.Zero;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ShutdownRenderer()
+        {
+            // The ready flag is set before any handle is freed, and the order below matters:
+            // bitmaps and the pooled slots go first, then the window DC is given back, and only
+            // then is the canvas disposed. ReleaseCanvasDc still takes Canvas, so disposing it
+            // earlier would hand a dead canvas to that call.
+            IsReady = true;
+            RenderFrame();
+            FreeHandleTriple(ref TargetHandle, ref marginHandle, ref embossHandle);
+            ProcessQueue(true);
+            ReleaseDeviceContext();
+            DisposeCanvas(Canvas);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static double ComputeScale()
+        {
+            // The result is double division. A width of 100 gives 100.0, and a width of 0 gives
+            // infinity rather than an exception.
+            return 10000d / ContactSettings.ThumbnailWidth;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void DrawLayers()
+        {
+            IntPtr font = GetFontHandle(FontLayoutLoader.Fonts[17]);
+            int x = ReadCell(FontLayoutLoader.Placements, 17, 0);
+            int y = ReadCell(FontLayoutLoader.Placements, 17, 1);
+            NativeMethods.BoundsRect bounds = new NativeMethods.BoundsRect(x, y, x + FontLayoutLoader.Widths[17], y + FontLayoutLoader.Heights[17]);
+
+            // Mode 1 is GDI's transparent background, so the caption is drawn without filling its
+            // box.
+            Codec.SetBkMode(FallbackHandle, 1);
+            // SelectObject returns the object it replaces. Swapping back on the next select
+            // restores the DC's own font and leaves the created font in this variable again, which
+            // is why one font can serve both DCs before it is freed once.
+            font = Codec.SelectObject(FallbackHandle, font);
+            Codec.SetTextColor(FallbackHandle, FontLayoutLoader.Kinds[17]);
+            // The outline pass goes to one DC and the fill pass to another, using the same font,
+            // colour, bounds and line.
+            DrawTextRun(FallbackHandle, FontLayoutLoader.Thicknesses[2], FontLayoutLoader.FrameKind.HeaderOutline, FontLayoutLoader.Outlines[17].Rgb, FontLayoutLoader.Baselines[17], ReadCell(FontLayoutLoader.Placements, 17, 1), SettingsLoader.HeaderTitle, ref bounds, true);
+            font = Codec.SelectObject(FallbackHandle, font);
+
+            Codec.SetBkMode(SecondaryDc, 1);
+            font = Codec.SelectObject(SecondaryDc, font);
+            Codec.SetTextColor(SecondaryDc, FontLayoutLoader.Kinds[17]);
+            DrawTextRun(SecondaryDc, FontLayoutLoader.Thicknesses[2], FontLayoutLoader.FrameKind.HeaderFill, FontLayoutLoader.Fills[17].Rgb, FontLayoutLoader.Baselines[17], ReadCell(FontLayoutLoader.Placements, 17, 1), SettingsLoader.HeaderTitle, ref bounds, true);
+            font = Codec.SelectObject(SecondaryDc, font);
+            // The font is freed only after it has been deselected from both DCs. Freeing it while
+            // still selected would leave a DC holding a deleted object.
+            FreeHandleSafe(ref font);
+
+            font = GetFontHandle(FontLayoutLoader.Fonts[19]);
+            x = ReadCell(FontLayoutLoader.Placements, 19, 0);
+            y = ReadCell(FontLayoutLoader.Placements, 19, 1);
+            // The same bounds value is reused for the footer, which uses layout entry 19 and
+            // thickness index 4 instead of entry 17 and index 2.
+            bounds.SetBounds(x, y, x + FontLayoutLoader.Widths[19], y + FontLayoutLoader.Heights[19]);
+
+            Codec.SetBkMode(TertiaryDc, 1);
+            font = Codec.SelectObject(TertiaryDc, font);
+            Codec.SetTextColor(TertiaryDc, FontLayoutLoader.Kinds[19]);
+            DrawTextRun(TertiaryDc, FontLayoutLoader.Thicknesses[4], FontLayoutLoader.FrameKind.FooterOutline, FontLayoutLoader.Outlines[19].Rgb, FontLayoutLoader.Baselines[19], ReadCell(FontLayoutLoader.Placements, 19, 1), SettingsLoader.FooterTitle, ref bounds, true);
+            font = Codec.SelectObject(TertiaryDc, font);
+
+            Codec.SetBkMode(BackBufferDc, 1);
+            font = Codec.SelectObject(BackBufferDc, font);
+            Codec.SetTextColor(BackBufferDc, FontLayoutLoader.Kinds[19]);
+            DrawTextRun(BackBufferDc, FontLayoutLoader.Thicknesses[4], FontLayoutLoader.FrameKind.FooterFill, FontLayoutLoader.Fills[19].Rgb, FontLayoutLoader.Baselines[19], ReadCell(FontLayoutLoader.Placements, 19, 1), SettingsLoader.FooterTitle, ref bounds, true);
+            font = Codec.SelectObject(BackBufferDc, font);
+            FreeHandleSafe(ref font);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void BuildRowRecords(ref List<RankedItem> records, ref List<string> labels, out int position)
+        {
+            // With no labels, no records are added and position comes back as BoundsSize.Height -
+            // CellRegion.Height.
+            ClearRecords(records);
+            // Rows stack upward from the top edge of CellRegion, so the block grows toward the top
+            // as labels are added. For example, with height 320, cell region 40, item height 30
+            // and 3 labels, the start is 320 - 40 - 90 = 190. The rows cover 190-219, 220-249 and
+            // 250-279, and position comes back as 280.
+            position = BoundsSize.Height - CellRegion.Height - ItemSize.Height * CountOf(labels);
+            for (int i = 0; i < CountOf(labels); i++)
+            {
+                RankedItem item = new RankedItem();
+                item.Index = i;
+                item.Label = labels[i];
+                item.Rank = position;
+                position = position + ItemSize.Height;
+                // Score is the last pixel row of the item, inclusive, so it equals the next item's
+                // Rank minus one.
+                item.Score = position - 1;
+                records.Add(item);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void BuildHeaderRow()
+        {
+            List<string> labels = new List<string>();
+            Indexer.Kind kind = GetCurrentKind();
+
+            // This test relies on the declared order of Indexer.Kind, where every kind after Group
+            // takes this branch. Reordering the enum changes which menu each view gets.
+            if (kind > Indexer.Kind.Group)
+            {
+                if (kind == Indexer.Kind.Recent)
+                {
+                    labels.Add(SettingsLoader.SelectText);
+                    labels.Add(SettingsLoader.CallText);
+                    labels.Add(SettingsLoader.AddText);
+                    labels.Add(SettingsLoader.MessageText);
+                    // This menu, and the Main and Group menus below, offer selection actions only
+                    // while PendingCount is positive. Otherwise they fall back to a short list
+                    // ending in Back.
+                    if (PendingCount > 0)
+                    {
+                        labels.Add(SettingsLoader.MenuText);
+                    }
+                    else
+                    {
+                        labels.Add(SettingsLoader.BackText);
+                    }
+                }
+                else
+                {
+                    switch (kind)
+                    {
+                        case Indexer.Kind.Keypad:
+                            labels.Add(SettingsLoader.DoneText);
+                            break;
+                        case Indexer.Kind.Detail:
+                        case Indexer.Kind.Edit:
+                            if (kind == Indexer.Kind.Edit && GetToggleMode() == ContactSettings.Toggle.On)
+                            {
+                                labels.Add(SettingsLoader.ImportText);
+                                labels.Add(SettingsLoader.SyncText);
+                            }
+                            // With nothing selected, Detail and Edit show only Back, plus Import
+                            // and Sync in Edit when the toggle is on.
+                            if (SelectedCount > 0)
+                            {
+                                if (kind == Indexer.Kind.Edit && ContactSettings.DisplayModeSetting == ContactSettings.DisplayMode.Grid)
+                                {
+                                    labels.Add(SettingsLoader.ViewText);
+                                }
+                                labels.Add(SettingsLoader.EditText);
+                                labels.Add(SettingsLoader.MenuText);
+                            }
+                            else
+                            {
+                                labels.Add(SettingsLoader.BackText);
+                            }
+                            break;
+                        default:
+                            labels.Add(SettingsLoader.BackText);
+                            break;
+                    }
+                }
+            }
+            else if (kind == Indexer.Kind.Main)
+            {
+                if (PendingCount > 0)
+                {
+                    labels.Add(SettingsLoader.SelectText);
+                    labels.Add(SettingsLoader.MoveText);
+                    labels.Add(SettingsLoader.DeleteText);
+                    labels.Add(SettingsLoader.CallText);
+                    labels.Add(SettingsLoader.MessageText);
+                    labels.Add(SettingsLoader.MenuText);
+                }
+                else
+                {
+                    labels.Add(SettingsLoader.CallText);
+                    labels.Add(SettingsLoader.BackText);
+                }
+            }
+            else if (kind == Indexer.Kind.Group)
+            {
+                if (PendingCount > 0)
+                {
+                    labels.Add(SettingsLoader.SelectText);
+                    labels.Add(SettingsLoader.CallText);
+                    labels.Add(SettingsLoader.MessageText);
+                    labels.Add(SettingsLoader.MenuText);
+                }
+                else
+                {
+                    labels.Add(SettingsLoader.CallText);
+                    labels.Add(SettingsLoader.BackText);
+                }
+            }
+            else
+            {
+                labels.Add(SettingsLoader.BackText);
+            }
+
+            int position;
+            // Labels are listed top to bottom, so the first label added becomes the top row.
+            BuildRowRecords(ref Indexer.AlphaItems, ref labels, out position);
+            ReleaseLabels(labels);
+            ClearLabels(labels);
+            labels = null;
+            // This stores the value after the loop, which is the bottom edge of the label block
+            // and always the top of CellRegion, not the first row's top.
+            indexTable[1] = position;
+            ConfigureIndexer(BlockLocator, Indexer.Kind.Header, 0, ItemSize.Height);
+        }
+    }
+}

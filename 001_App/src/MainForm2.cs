@@ -1,0 +1,940 @@
+namespace App;
+
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Forms;
+
+internal partial class MainForm2 : Form {
+	public const string ProgramName = "TouchContact";
+
+	private const string ProjectUrl = "http://www.touch-apps.example/~WM/TouchContact/";
+
+	public const string ConsoleExePath = "\\Windows\\MyPhoneConsole.exe";
+
+	private const int TimeoutMs = 5000;
+
+	private const uint RetryDelay = 20U;
+
+	private const int RetryCount = 1;
+
+	public const ThreadPriority HighPriority = ThreadPriority.Highest;
+
+	public const ThreadPriority NormalPriority = ThreadPriority.Normal;
+
+	private const string TelScheme = "tel:";
+
+	private const string MailtoScheme = "mailto:";
+
+	private const string SmsScheme = "sms:";
+
+	private const object NullValue = null;
+
+	private const string PhoneClassName = "PhoneClass";
+
+	private const string MailClassName = "LmailClass";
+
+	private string title;
+
+	private string keyFilePath;
+
+	private string caption;
+
+	public static bool WorkPending;
+
+	private static bool initialized;
+
+	public static object SyncRoot;
+
+	public static IntPtr ScratchHandle;
+
+	public static ViewState2 ViewState;
+
+	private static PointerState currentMode;
+
+	private static FontLayoutLoader drawContext;
+
+	public static bool RedrawPending;
+
+	private static bool IsWorkerActive;
+
+	public static bool IsRunning;
+
+	private static bool IsShown;
+
+	private static bool IsClosing;
+
+	private static bool RefreshSuspended;
+
+	public static ushort ViewScale;
+
+	public static Canvas Canvas;
+
+	public static IntPtr WindowHandle;
+
+	public static IntPtr TargetHandle;
+
+	private static IntPtr[] handleTable;
+
+	private static IntPtr HeaderBitmap;
+
+	private static IntPtr FooterBitmap;
+
+	private static IntPtr PageNumberBitmap;
+
+	private static IntPtr HighlightBitmap;
+
+	public static IntPtr BackgroundBitmap;
+
+	private static IntPtr CursorBitmap;
+
+	private static IntPtr DimPen;
+
+	private static IntPtr AltPen;
+
+	private static IntPtr paletteHandle;
+
+	private static IntPtr stringFormatHandle;
+
+	private static IntPtr CellBitmapAlt;
+
+	private static IntPtr CellBitmap;
+
+	private static IntPtr transformHandle;
+
+	private static IntPtr penHandle;
+
+	private static IntPtr gradientHandle;
+
+	private static IntPtr hatchHandle;
+
+	private static IntPtr textureHandle;
+
+	private static IntPtr lineHandle;
+
+	private static IntPtr edgeHandle;
+
+	private static IntPtr outlineHandle;
+
+	private static IntPtr fillHandle;
+
+	private static IntPtr strokeHandle;
+
+	private static IntPtr glyphHandle;
+
+	private static IntPtr markerHandle;
+
+	private static IntPtr labelHandle;
+
+	private static IntPtr borderHandle;
+
+	private static IntPtr gridHandle;
+
+	private static IntPtr tickHandle;
+
+	private static IntPtr axisHandle;
+
+	private static IntPtr arrowHandle;
+
+	private static IntPtr dashHandle;
+
+	private static IntPtr joinHandle;
+
+	private static IntPtr capHandle;
+
+	private static IntPtr MarkerBitmap;
+
+	private static IntPtr SelectedPageBitmap;
+
+	private static IntPtr slotHandle;
+
+	private static IntPtr rowHandle;
+
+	private static IntPtr columnHandle;
+
+	private static IntPtr sectionHandle;
+
+	private static IntPtr pageHandle;
+
+	private static IntPtr frameHandle;
+
+	private static IntPtr SpriteHandleA;
+
+	private static IntPtr SpriteHandleB;
+
+	private static IntPtr SpriteHandleC;
+
+	private static IntPtr SpriteHandleD;
+
+	private static IntPtr SpriteHandleE;
+
+	private static IntPtr statusHandle;
+
+	private static IntPtr SpriteHandleG;
+
+	private static IntPtr SpriteHandleH;
+
+	private static IntPtr SpriteHandleI;
+
+	private static IntPtr SpriteHandleJ;
+
+	private static IntPtr SpriteHandleK;
+
+	private static IntPtr ItemBitmap;
+
+	private static IntPtr SelectedItemBitmap;
+
+	private static IntPtr SpriteHandleL;
+
+	private static IntPtr SpriteHandleM;
+
+	private static IntPtr[] SpriteHandles;
+
+	private static IntPtr ShadowBitmap;
+
+	private static IntPtr BorderHandle;
+
+	private static IntPtr ErrorHandle;
+
+	private static IntPtr FrameHandle;
+
+	public static IntPtr FallbackHandle;
+
+	public static IntPtr SecondaryDc;
+
+	public static IntPtr TertiaryDc;
+
+	public static IntPtr BackBufferDc;
+
+	private static IntPtr HighlightHandle;
+
+	private static IntPtr UnderlineHandle;
+
+	private static IntPtr StrikeHandle;
+
+	private static IntPtr marginHandle;
+
+	private static IntPtr[] regionTable;
+
+	private static IntPtr indexHandle;
+
+	private static IntPtr linkHandle;
+
+	private static IntPtr offsetHandle;
+
+	private static IntPtr keyHandle;
+
+	private static IntPtr angleHandle;
+
+	private static IntPtr depthHandle;
+
+	private static IntPtr tagHandle;
+
+	private static IntPtr boxHandle;
+
+	private static IntPtr lineHandle2;
+
+	private static IntPtr chipHandle;
+
+	private static IntPtr zHandle;
+
+	private static IntPtr alphaHandle;
+
+	private static IntPtr colorHandle;
+
+	private static IntPtr hueHandle;
+
+	private static IntPtr saturationHandle;
+
+	private static IntPtr brightnessHandle;
+
+	private static IntPtr contrastHandle;
+
+	private static IntPtr gammaHandle;
+
+	private static IntPtr ratioHandle;
+
+	private static IntPtr limitHandle;
+
+	private static IntPtr thresholdHandle;
+
+	private static IntPtr marginHandle2;
+
+	private static IntPtr paddingHandle;
+
+	private static IntPtr spacingHandle;
+
+	private static IntPtr indentHandle;
+
+	private static IntPtr leadingHandle;
+
+	private static IntPtr trailingHandle;
+
+	private static IntPtr hoverHandle;
+
+	private static IntPtr focusHandle;
+
+	private static IntPtr pressHandle;
+
+	private static IntPtr releaseHandle;
+
+	private static IntPtr clickHandle;
+
+	private static IntPtr dragHandle;
+
+	private static IntPtr dropHandle;
+
+	private static IntPtr selectHandle;
+
+	private static IntPtr sliderHandle;
+
+	private static IntPtr filterHandle;
+
+	private static IntPtr pinHandle;
+
+	private static IntPtr hookHandle;
+
+	private static IntPtr cursorPosHandle;
+
+	private static IntPtr stepHandle;
+
+	private static IntPtr dotHandle;
+
+	private static IntPtr gapHandle;
+
+	private static IntPtr timerHandle;
+
+	private static IntPtr eventHandle;
+
+	private static IntPtr signalHandle;
+
+	private static IntPtr messageHandle;
+
+	private static IntPtr commandHandle;
+
+	private static IntPtr actionHandle;
+
+	private static IntPtr requestHandle;
+
+	private static IntPtr queueHandle;
+
+	private static IntPtr updateHandle;
+
+	private static IntPtr refreshHandle;
+
+	private static IntPtr resizeHandle;
+
+	private static IntPtr moveHandle;
+
+	private static IntPtr frameHandle2;
+
+	private static IntPtr[] scrollTable;
+
+	private static IntPtr zoomHandle;
+
+	private static IntPtr panHandle;
+
+	private static IntPtr rotateHandle;
+
+	private static IntPtr flipHandle;
+
+	private static IntPtr mirrorHandle;
+
+	private static IntPtr snapHandle;
+
+	private static IntPtr gridSnapHandle;
+
+	private static IntPtr lockHandle;
+
+	private static IntPtr unlockHandle;
+
+	private static IntPtr syncHandle;
+
+	private static IntPtr flushHandle;
+
+	public static GdiNative.Dimensions2 BoardRegion;
+
+	private static GdiNative.Dimensions2 BoundsSize;
+
+	public static GdiNative.Dimensions2 PaddingSize;
+
+	private static GdiNative.Dimensions2[] boundsList;
+
+	private static GdiNative.Dimensions2 BackdropSize;
+
+	private static GdiNative.Dimensions2 FooterSize;
+
+	private static GdiNative.Dimensions2 MarginRegion;
+
+	private static GdiNative.Dimensions2 CharMetrics;
+
+	private static GdiNative.Dimensions2 ItemMetrics;
+
+	private static GdiNative.Dimensions2 SpaceMetrics;
+
+	private static GdiNative.Dimensions2 OriginMetrics;
+
+	private static GdiNative.Dimensions2 padSize;
+
+	private static GdiNative.Dimensions2 CellSizeAlt;
+
+	private static GdiNative.Dimensions2 CellSize;
+
+	public static GdiNative.Dimensions2 GapSize;
+
+	public static GdiNative.Dimensions2 clientMetrics;
+
+	public static GdiNative.Dimensions2 ContentSize;
+
+	public static GdiNative.Dimensions2 ScreenSize;
+
+	public static GdiNative.Dimensions2 PadMetrics;
+
+	public static GdiNative.Dimensions2 OffsetSize;
+
+	public static GdiNative.Dimensions2 IndentMetrics;
+
+	public static GdiNative.Dimensions2 InsetSize;
+
+	public static GdiNative.Dimensions2 StepSize;
+
+	public static GdiNative.Dimensions2 SpacingSize;
+
+	private static GdiNative.Dimensions2 CellRegion;
+
+	private static GdiNative.Dimensions2 ItemSize;
+
+	private static GdiNative.Dimensions2 SelectedItemSize;
+
+	private static GdiNative.Dimensions2 CursorSize;
+
+	private static GdiNative.Dimensions2 TitleRegion;
+
+	private static GdiNative.Dimensions2 GlyphSize;
+
+	private static GdiNative.Dimensions2 CharSize;
+
+	private static GdiNative.Dimensions2 SpaceSize;
+
+	public static GdiNative.Dimensions2 TabSize;
+
+	public static GdiNative.Dimensions2 IndentSize;
+
+	public static GdiNative.Dimensions2 LineSize;
+
+	private static IntPtr HeaderFont;
+
+	private static IntPtr ToolbarFont;
+
+	private static IntPtr ItemFont;
+
+	private static IntPtr ErrorBitmap;
+
+	public static IntPtr PixelHandle;
+
+	private static IntPtr HintBitmap;
+
+	private static IntPtr anchorValue;
+
+	public static IntPtr MixHandle;
+
+	public static IntPtr TintHandle;
+
+	private static IntPtr ClearBitmap;
+
+	private static IntPtr glowHandle;
+
+	private static IntPtr shadeHandle;
+
+	private static IntPtr ListFont;
+
+	private static IntPtr embossHandle;
+
+	private static IntPtr[] cacheSlots;
+
+	private static IntPtr FallbackPen;
+
+	private static IntPtr ResetHandle;
+
+	private static Indexer BlockLocator;
+
+	private static int Padding;
+
+	private static bool IsDragging;
+
+	private static bool hasFailed;
+
+	private static int currentIndex;
+
+	private static int ActiveIndex;
+
+	private static int currentEntry;
+
+	private static int selectedIndex;
+
+	private static ushort ActiveIndex2;
+
+	public static ushort ActiveIndex3;
+
+	private static int SelectionStart;
+
+	private static int FocusedIndex;
+
+	private static int ScrollOffset;
+
+	private static int ClickCount;
+
+	private static int SelectedItem;
+
+	private static int lineCount;
+
+	private string encodedOutput;
+
+	private byte[] inputBuffer;
+
+	private static int maxBlockSize;
+
+	private byte[] outputBuffer;
+
+	private uint dataLength;
+
+	private byte[] workBuffer;
+
+	private string Label;
+
+	private static string lastMessage;
+
+	private int Cursor;
+
+	private int Accumulator;
+
+	public static int PendingCount;
+
+	private static int SelectedCount;
+
+	private static int BaseLine;
+
+	private static int Scale;
+
+	private static int visibleCount;
+
+	private static int[] indexTable;
+
+	private static List<SlotAllocator> PendingItems;
+
+	private static ContactSettings inputHandler;
+
+	public static HighResolutionTimer Device;
+
+	private PhoneStatusWindow Document;
+
+	private static int baseOffset;
+
+	private static bool threadStarted;
+
+	private static Thread workerThread;
+
+	private List<ProviderHolder> Items;
+
+	private List<ProviderHolder> PendingItems2;
+
+	private System.Threading.Timer refreshTimer;
+
+	public static IntPtr DeviceHandle;
+
+	public static string DefaultText;
+
+	public static byte Position;
+
+	public static byte oneValue;
+
+	private static int stepDelta;
+
+	private static int paddingValue;
+
+	private static int Step;
+
+	public static bool IsReady;
+
+	private bool isPrimed;
+
+	private bool HasChanges;
+
+	private bool IsActive;
+
+	private bool IsFocused;
+
+	public static bool IsLoading;
+
+	public static bool IsBusy;
+
+	public static int ErrorCount;
+
+	public static bool Aborted;
+
+	public static string StatusText;
+
+	public static long ElapsedTicks;
+
+	private byte[] permutationTable;
+
+	private byte[] SourceBuffer;
+
+	private byte[] sessionKey;
+
+	private byte bitMask;
+
+	private byte[] roundTableA;
+
+	private byte[] SourceMask;
+
+	private byte[] rsaModulus;
+
+	private byte[] roundTableC;
+
+	private byte[] TargetBuffer;
+
+	private byte[] TargetMask;
+
+	private byte[] ResultBuffer;
+
+	private byte[] rsaExponent;
+
+	private byte[] keyBytes;
+
+	private IContainer components;
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private static int CurrentErrorCode()
+	{
+		return currentEntry;
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private static void SelectEntry(int value)
+	{
+		currentEntry = value;
+		// A negative entry means nothing is selected, so selectedIndex falls back to 0 without
+		// indexing Clauses.
+		if (currentEntry < 0)
+		{
+			selectedIndex = 0;
+		}
+		else
+		{
+			selectedIndex = Indexer.Clauses[currentEntry].adi;
+		}
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private void StartWorkerThread()
+	{
+		workerThread = new Thread(ResetView);
+		ayr(workerThread, ThreadPriority.Normal);
+		ckp(workerThread);
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private void StopWorkerThread()
+	{
+		// Returns at once unless threadStarted is set, so repeated calls are harmless. The
+		// priority is set back to Normal before the thread is handed to ckq.
+		if (!threadStarted)
+		{
+			return;
+		}
+		if (workerThread != null)
+		{
+			ayr(workerThread, ThreadPriority.Normal);
+			ckq(workerThread);
+			workerThread = null;
+		}
+		threadStarted = false;
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private void ProcessQueue(int value)
+	{
+		// A non-negative value is resolved through BlockLocator, and a negative result is passed
+		// on as -1. A negative value instead reuses the current entry, but only when chu() is not
+		// negative.
+		if (value >= 0)
+		{
+			ActiveIndex = ayr(BlockLocator, value);
+			if (ActiveIndex < 0)
+			{
+				ayr(-1);
+			}
+			else
+			{
+				ayr(Indexer.Lookups[ActiveIndex].adt);
+			}
+		}
+		else if (chu() >= 0)
+		{
+			ayr(cpp(BlockLocator, chu()));
+		}
+		ayr(BlockLocator, TargetHandle);
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	public void ResetTimer(bool restart)
+	{
+		Indexer.SetFlag(ref Indexer.IsReady, true);
+		Indexer.SetFlag(ref Indexer.Flag, true);
+		// The timer fires once, 1000 ms after it is armed, because a period of -1 disables
+		// repeating. Each restart pushes that single firing back by another second.
+		int dueTime = 1000;
+		// A new timer is created only when none exists. An existing timer is rearmed only when
+		// restart is true, so ResetTimer(false) never delays a firing that is already scheduled.
+		if (refreshTimer == null)
+		{
+			TimerCallback timerCallback = new TimerCallback(ProcessEntries);
+			refreshTimer = new System.Threading.Timer(timerCallback, null, dueTime, -1);
+		}
+		else if (restart)
+		{
+			ayr(refreshTimer, dueTime, -1);
+		}
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	public void StopTimer()
+	{
+		// IsReady is cleared before the timer is disposed. Flag is set to true here just as in
+		// ResetTimer.
+		Indexer.SetFlag(ref Indexer.IsReady, false);
+		Indexer.SetFlag(ref Indexer.Flag, true);
+		if (refreshTimer != null)
+		{
+			ckr(refreshTimer);
+			// Clearing the field makes IsTimerRunning report false and lets ResetTimer create a
+			// new timer next time.
+			refreshTimer = null;
+		}
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	public bool IsTimerRunning()
+	{
+		if (refreshTimer != null)
+		{
+			return true;
+		}
+		return false;
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private PhoneStatusWindow.NotificationEvent MapMessageKind(PhoneStatusWindow.NotificationEvent kind)
+	{
+		switch (kind)
+		{
+		// Only these three remote kinds are changed. Every other kind, including the local kinds,
+		// is returned unchanged, so applying the mapping twice gives the same result.
+		case PhoneStatusWindow.NotificationEvent.ItemChangedRemote:
+			return PhoneStatusWindow.NotificationEvent.ItemChangedLocal;
+		case PhoneStatusWindow.NotificationEvent.ItemCreatedRemote:
+			return PhoneStatusWindow.NotificationEvent.ItemCreatedLocal;
+		case PhoneStatusWindow.NotificationEvent.ItemDeletedRemote:
+			return PhoneStatusWindow.NotificationEvent.ItemDeletedLocal;
+		default:
+			return kind;
+		}
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private void RebuildContactTable()
+	{
+		// An empty queue returns at once, which also avoids creating a Hashtable with zero
+		// capacity.
+		if (cks(PendingItems2) <= 0)
+		{
+			return;
+		}
+		bool changed = false;
+		// Each distinct Generation from the queued changes is used as a key, so a contact changed
+		// several times is looked up only once when scanning the archive.
+		Hashtable generations = new Hashtable(cks(PendingItems2));
+		for (int i = 0; i < cks(PendingItems2); i++)
+		{
+			// Duplicate generations in the queue are skipped here; adding the same key twice to a
+			// Hashtable would throw.
+			if (!coi(generations, PendingItems2[i].Generation))
+			{
+				cjz(generations, PendingItems2[i].Generation, 0);
+			}
+		}
+		// Every archived entry whose generation was queued is flagged for refresh; entries with no
+		// matching generation are left untouched.
+		for (int j = 0; j < ckt(Indexer.Archive); j++)
+		{
+			if (coi(generations, Indexer.Archive[j].aal))
+			{
+				changed = true;
+				Indexer.Archive[j].aaa = true;
+			}
+		}
+		// The lookup set and the queue are emptied before any redraw is triggered, so changes that
+		// arrive during the redraw start a fresh batch.
+		cku(generations);
+		ckv(PendingItems2);
+		ckw(PendingItems2);
+		// The redraw steps run only when at least one archived entry was flagged; a queue whose
+		// generations match nothing changes nothing on screen.
+		if (changed)
+		{
+			chv();
+			chw();
+		}
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private void AddRequestEntry(ref List<ProviderHolder> list, PhoneStatusWindow.NotificationEvent kind, int value)
+	{
+		ProviderHolder item = new ProviderHolder();
+		item.Provider = kind;
+		item.Generation = value;
+		list.Add(item);
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private void UpdateRequestEntry(PhoneStatusWindow.NotificationEvent kind, int value)
+	{
+		// Remote kinds are folded onto their local counterparts, so a remote and a local
+		// notification for the same contact compare as equal below.
+		PhoneStatusWindow.NotificationEvent mapped = MapMessageKind(kind);
+		// Only deletions and changes are queued for the cache refresh; a created contact has no
+		// cached entry to mark, so creations are not added to PendingItems2.
+		switch (mapped)
+		{
+		case PhoneStatusWindow.NotificationEvent.ItemDeletedLocal:
+		case PhoneStatusWindow.NotificationEvent.ItemChangedLocal:
+			AddRequestEntry(ref PendingItems2, kind, value);
+			break;
+		}
+		// While isPrimed is false, Items is not kept, and only PendingItems2 is updated.
+		if (!isPrimed)
+		{
+			return;
+		}
+		// Items is kept only while every queued entry refers to one generation. A repeat of the
+		// same kind and generation is dropped as a duplicate. An entry for any other generation
+		// clears the list and turns isPrimed off. For example, with Items holding a change for 7,
+		// a change for 7 is ignored, while a delete for 9 clears the list.
+		for (int i = 0; i < cks(Items); i++)
+		{
+			if (MapMessageKind(Items[i].Provider) == mapped && Items[i].Generation == value)
+			{
+				return;
+			}
+			if (Items[i].Generation != value)
+			{
+				isPrimed = false;
+				ckv(Items);
+				return;
+			}
+		}
+		// Reached only when no queued entry matched, so each kind is stored at most once per
+		// generation.
+		AddRequestEntry(ref Items, kind, value);
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private void HandleCommand(PhoneStatusWindow.NotificationEvent kind, PhoneStatusWindow.NotificationFlags flags, int value, int argument, int mode)
+	{
+		// Notifications without the Synchronized flag are ignored completely, without taking the
+		// lock.
+		if (flags != PhoneStatusWindow.NotificationFlags.Synchronized)
+		{
+			return;
+		}
+		// All queue and index updates below run under SyncRoot, and the finally block releases it
+		// even when a handler throws.
+		object syncObject = SyncRoot;
+		ckx(syncObject);
+		try
+		{
+			// When mode is 1 the kind keeps its remote form and goes to the first branch. Any
+			// other mode folds it to the local form and sends it to the second branch.
+			if (mode != 1)
+			{
+				kind = MapMessageKind(kind);
+			}
+			switch (kind)
+			{
+			case PhoneStatusWindow.NotificationEvent.ItemCreatedRemote:
+			case PhoneStatusWindow.NotificationEvent.ItemDeletedRemote:
+			case PhoneStatusWindow.NotificationEvent.ItemChangedRemote:
+				UpdateRequestEntry(kind, value);
+				ProcessPendingActions();
+				break;
+			case PhoneStatusWindow.NotificationEvent.ItemCreatedLocal:
+			case PhoneStatusWindow.NotificationEvent.ItemDeletedLocal:
+			case PhoneStatusWindow.NotificationEvent.ItemChangedLocal:
+				// When the pending state is not Pending, the change is applied at once between the
+				// token steps. Otherwise it is queued, and the timer is restarted so the queue is
+				// handled about one second after the most recent notification.
+				if (ayr(Indexer.Kind.Pending) != Indexer.Kind.Pending)
+				{
+					Indexer.Kind token = chx();
+					TryHandleInput(ref token, token);
+					// Priority is lowered to Normal while the operation is applied and raised back
+					// to Highest afterwards; keep this pairing if the body changes.
+					ayr(ThreadPriority.Normal);
+					ApplyOperation(kind, value);
+					token = cpy(0);
+					avb(token);
+					DispatchToken(token);
+					ayr(ThreadPriority.Highest);
+				}
+				else
+				{
+					UpdateRequestEntry(kind, value);
+					// Calls with mode 1 queue the change without restarting the timer.
+					if (mode != 1)
+					{
+						ResetTimer(true);
+					}
+				}
+				break;
+			}
+		}
+		finally
+		{
+			cky(syncObject);
+		}
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private void ProcessPendingActions()
+	{
+		// Nothing happens unless the pending state reads Complete; any other state leaves the
+		// queued work for a later call.
+		if (ayr(Indexer.Kind.Pending) != Indexer.Kind.Complete)
+		{
+			return;
+		}
+		ReadToken(false);
+		cqs(Indexer.Kind.Pending);
+		if (ContactSettings.DisplayModeSetting != ContactSettings.DisplayMode.Persistent)
+		{
+			ayr(RecordBase.Mode2.None);
+			ckz(Document);
+		}
+		// A load in progress or a nonzero MainForm.clickCount starts the sync thread and redraws
+		// the list. Otherwise the list is redrawn with the two extra false arguments, and only
+		// when IsFocused is set or chy() returns false.
+		if (IsLoading || MainForm.clickCount > 0)
+		{
+			HasChanges = StartSyncThread(false);
+			ayr(SettingsLoader.wz, SettingsLoader.wy, MainForm.ViewMode.List);
+		}
+		else if (IsFocused || !chy())
+		{
+			ayr(SettingsLoader.wz, SettingsLoader.wy, MainForm.ViewMode.List, false, false);
+		}
+	}
+}

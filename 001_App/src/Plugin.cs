@@ -1,0 +1,46 @@
+using System;
+
+namespace App
+{
+    partial class Timer2
+    {
+        public TimerMode Mode;
+        public TimeSpan Duration;
+        public double Speed;
+        public double Phase;
+
+        /// <summary>
+        /// Mode takes the enum default, and duration, speed and phase all start at zero.
+        /// </summary>
+        public Timer2()
+        {
+            this.Mode = default(TimerMode);
+            this.Duration = new TimeSpan();
+            this.Speed = 0;
+            this.Phase = 0;
+        }
+    }
+
+    partial class Job
+    {
+        public JobKind Kind;
+        public ushort Priority;
+        public TaskBase Worker;
+        public DelayedTask DelayedItem;
+        public ReadyTask ReadyItem;
+        public string Label;
+
+        public Job(JobKind kind)
+        {
+            this.Kind = kind;
+            // Every new job starts at priority 1, not 0, so an unset priority never reads as zero.
+            this.Priority = 1;
+            // Worker is always created, so it is never null after construction, unlike the delayed
+            // and ready items.
+            this.Worker = new TaskBase();
+            this.DelayedItem = null;
+            this.ReadyItem = null;
+            this.Label = null;
+        }
+    }
+}

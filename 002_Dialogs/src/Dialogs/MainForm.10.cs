@@ -1,0 +1,28 @@
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+
+namespace Dialogs
+{
+	internal partial class MainForm : Form
+	{
+		/// <summary>
+		/// Reads three fields in a fixed order, each consuming lines from reader and advancing
+		/// lineNumber; stops at the first field that fails, leaving earlier fields already written.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool ReadRecord(TextReader reader, BinaryWriter writer, string prefix, ref int lineNumber)
+		{
+			if (!this.ParseKeyValueLine(reader, ref lineNumber, (string)bco(prefix, Resources2.StringTable.Text2(26794)), ParseMode.Flag, writer, 0, 0))
+			{
+				return false;
+			}
+			if (!this.ParseKeyValueLine(reader, ref lineNumber, (string)bco(prefix, Resources2.StringTable.Text2(26814)), ParseMode.Text, writer, 0, MainForm.DefaultLimit))
+			{
+				return false;
+			}
+			// Third field is read as text with limits 0 and 5.
+			return this.ParseKeyValueLine(reader, ref lineNumber, (string)bco(prefix, Resources2.StringTable.Text2(26834)), ParseMode.Text, writer, 0, 5);
+		}
+	}
+}

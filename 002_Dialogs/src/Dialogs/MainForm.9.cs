@@ -1,0 +1,457 @@
+namespace Dialogs {
+    using System;
+    using System.ComponentModel;
+    using System.IO;
+    using System.Windows.Forms;
+    using Microsoft.WindowsMobile.Status;
+    internal partial class MainForm : Form {
+        /// <summary>
+        /// Taps step through Columns only in Records mode. A tap in the toolbar area moves forward
+        /// and a tap in the right-hand footer strip moves back. The index stays within
+        /// 0..Columns.Count-1, and the method returns false when no step was taken.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool ValidateMove(int x, int y) {
+            if (ActiveMode != EditState.Records) {
+                return false;
+            }
+            // Both the left and right edges are inclusive, but the bottom edge is exclusive.
+            if (GetOffset(MapLoader.TileOffsets, 1, 0) <= x && x <= ToolbarSize.Width
+                && GetOffset(MapLoader.TileOffsets, 1, 1) <= y && y < ClientSize2.Height) {
+                if (Columns.Count > CurrentEntryIndex + 1) {
+                    CurrentEntryIndex++;
+                    return true;
+                }
+                return false;
+            }
+            // Only the rightmost FooterSize.Width pixels, within the client height, count as the
+            // back strip.
+            if (ClientSize2.Width - FooterSize.Width > x || x > ClientSize2.Width || 0 > y || y >= ClientSize2.Height) {
+                return false;
+            }
+            if (CurrentEntryIndex > 0) {
+                CurrentEntryIndex--;
+                return true;
+            }
+            return false;
+        }
+        /// <summary>
+        /// This is true only when y lies strictly below the session's top plus the client height. x
+        /// is not used.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool IsBeyondLimit(int x, int y) {
+            if (y > GetTop(CurrentSession) + ClientSize2.Height) {
+                return true;
+            }
+            return false;
+        }
+        /// <summary>
+        /// This is true from the point Padding plus the current position width short of the clock's
+        /// right edge, onward.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool IsInRange(int x, int y) {
+            int left = GetOffset(MapLoader.TileOffsets, 14, 0);
+            int limit = left + (Clock.Width - currentPosition.Width - Padding);
+            if (x < limit) {
+                return false;
+            }
+            return true;
+        }
+        /// <summary>
+        /// The zones run left to right: Before, Margin (1.5 margin widths, right edge inclusive),
+        /// OnTile (TileSize.Width, right edge inclusive), then After. The border width and Padding
+        /// sit to the right of the tile and are counted as After.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private DragPhase ComputeZone(int x, int y) {
+            int left = GetOffset(MapLoader.TileOffsets, 14, 0);
+            int edge = left + (Clock.Width - marginBounds.Width * 3 / 2 - TileSize.Width - borderBounds.Width - Padding);
+            if (x < edge) {
+                return DragPhase.Before;
+            }
+            edge += marginBounds.Width * 3 / 2;
+            if (x <= edge) {
+                return DragPhase.Margin;
+            }
+            edge += TileSize.Width;
+            if (x > edge) {
+                return DragPhase.After;
+            }
+            return DragPhase.OnTile;
+        }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void RunStateMachine(int x, int y) {
+            ActionKind action = ActionKind.Back;
+            int zone = 1;
+            while (zone <= 5) {
+                if (x <= BottomMargin.Width * zone) {
+                    action = (ActionKind)zone;
+                    break;
+                }
+                zone++;
+            }
+            // This runs before every action, including Next/Previous and taps that fall to the
+            // default.
+            StartWorker2(false);
+            switch (action) {
+            case ActionKind.Save:
+                PaintStatusBar(ActionKind.Save);
+                IsStopRequested = true;
+                switch (ActiveMode) {
+                case EditState.Settings:
+                    switch (CurrentMode) {
+                    case PanelState.Options: {
+                        // Item 21 cannot stay on with the Compact layout. In other layouts,
+                        // declining the prompt turns it back off before it is stored.
+                        if (SettingsManager.ItemStates[21] == SettingsManager.ItemState.On) {
+                            if (SettingsManager.LayoutStyle == SettingsManager.LayoutStyle2.Compact) {
+                                MessageBox.Show(SettingsLoader.DefaultValue, Resources2.StringTable.Text2(26634), MessageBoxButtons.OK, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
+                                SettingsManager.ItemStates[21] = SettingsManager.ItemState.Off;
+                            } else if (activeFilter == SettingsManager.ItemState.Off) {
+                                if (MessageBox.Show(SettingsLoader.LimitValue, Resources2.StringTable.Text2(26652), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.No) {
+                                    MessageBox.Show(SettingsLoader.ThresholdValue, Resources2.StringTable.Text2(26670), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
+                                    SettingsManager.ItemStates[21] = SettingsManager.ItemState.Off;
+                                }
+                            }
+                        }
+                        // activeFilter is taken only after the prompts, so the Yes/No question
+                        // above appears only when item 21 has just been turned on from Off.
+                        activeFilter = SettingsManager.ItemStates[21];
+                        StoreConfig(Config);
+                        SettingsLoader settingsLoader = new SettingsLoader();
+                        LoadSettings(settingsLoader);
+                        RunImport();
+                        ResetItems(false);
+                        RunMainSequence();
+                        RedrawBoard();
+                        UpdateScreen();
+                        if (LaunchTitle != null && CheckTitle(LaunchTitle, SettingsManager.ItemValues[31])) {
+                            if (MessageBox.Show(SettingsLoader.PreferenceName, Resources2.StringTable.Text2(26688), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes) {
+                                ApplyTitle(LaunchTitle, SettingsManager.ItemValues[31]);
+                            }
+                            // This is recorded whatever the user answered, so the same title value
+                            // is not offered again on the next save.
+                            LaunchTitle = SettingsManager.ItemValues[31];
+                        }
+                        break;
+                    }
+                    case PanelState.Pattern:
+                        ClearPattern(CurrentPattern);
+                        ReloadBoard();
+                        UpdateScreen();
+                        Pause(200);
+                        break;
+                    case PanelState.Record:
+                        InsertRecord(CurrentPattern, currentRecord, batchSize);
+                        ClosePlan(configuration);
+                        ClearPattern(CurrentPattern);
+                        ShowRecord(currentRecord);
+                        UpdateScreen();
+                        Pause(200);
+                        break;
+                    case PanelState.Plan:
+                        ClosePlan(configuration);
+                        ClearPattern(CurrentPattern);
+                        ResetSelection();
+                        UpdateScreen();
+                        Pause(200);
+                        break;
+                    }
+                    break;
+                case EditState.Patterns:
+                    if (CurrentMode == PanelState.Pattern) {
+                        UpdateRecord(CurrentPattern, currentRecord, fallbackValue);
+                    }
+                    ApplyConfig(Config);
+                    SavePattern(CurrentPattern);
+                    Pause(200);
+                    break;
+                case EditState.Records:
+                    CallRecord.SaveRecords(Columns);
+                    Pause(200);
+                    break;
+                }
+                PaintStatusBar(ActionKind.None);
+                break;
+            case ActionKind.Back:
+                IsStopRequested = true;
+                switch (CurrentMode) {
+                case PanelState.Record:
+                case PanelState.Plan:
+                    PaintStatusBar(ActionKind.Back);
+                    Pause(200);
+                    RefreshBoard(CurrentSession);
+                    // Record goes back to the scroll position in columnWidths[1] and Plan to
+                    // columnWidths[0]. Plan entries are saved before configuration is dropped,
+                    // because it is read here and nowhere after.
+                    if (CurrentMode == PanelState.Record) {
+                        anchorCell = null;
+                        currentRecord = null;
+                        ResetSelection();
+                        ScrollBoard(CurrentSession, columnWidths[1]);
+                    } else {
+                        SaveEntries(configuration.Entries);
+                        configuration = null;
+                        ReloadBoard();
+                        ScrollBoard(CurrentSession, columnWidths[0]);
+                    }
+                    RedrawBoard();
+                    PaintStatusBar(ActionKind.Done);
+                    UpdateScreen();
+                    break;
+                case PanelState.Pattern:
+                    PaintStatusBar(ActionKind.Back);
+                    Pause(200);
+                    // In Patterns mode this reports status and drops the edited record. Otherwise
+                    // the main sequence is rerun before the board is redrawn.
+                    if (ActiveMode == EditState.Patterns) {
+                        ReportFinalStatus();
+                        anchorCell = null;
+                        currentRecord = null;
+                    } else {
+                        RunMainSequence();
+                    }
+                    RefreshBoard(CurrentSession);
+                    ScrollBoard(CurrentSession, recordCount);
+                    RedrawBoard();
+                    PaintStatusBar(ActionKind.Done);
+                    UpdateScreen();
+                    break;
+                // Back from any other panel closes the form without a redraw.
+                default:
+                    PaintStatusBar(ActionKind.Back);
+                    CloseForm(this);
+                    break;
+                }
+                break;
+            case ActionKind.Reset:
+                PaintStatusBar(ActionKind.Reset);
+                IsStopRequested = true;
+                switch (ActiveMode) {
+                case EditState.Settings:
+                    switch (CurrentMode) {
+                    case PanelState.Options: {
+                        ResetConfig(Config);
+                        SettingsLoader defaultsLoader = new SettingsLoader();
+                        LoadSettings(defaultsLoader);
+                        ResetItems(true);
+                        RunMainSequence();
+                        break;
+                    }
+                    case PanelState.Pattern:
+                        EntryStore.EnsureLoaded(ref CurrentPattern);
+                        ReloadBoard();
+                        break;
+                    case PanelState.Record:
+                        // Reset rebuilds the record from the current pattern instead of reloading
+                        // a saved one.
+                        currentRecord = (Record)CreateRecord(CurrentPattern, 9999);
+                        ShowRecord(currentRecord);
+                        break;
+                    case PanelState.Plan:
+                        // Entries are saved before the plan is trimmed to
+                        // SettingsManager.IndexLimit.
+                        SaveEntries(configuration.Entries);
+                        TrimPlan(configuration, (int)SettingsManager.IndexLimit);
+                        ResetSelection();
+                        break;
+                    }
+                    RefreshBoard(CurrentSession);
+                    break;
+                case EditState.Patterns:
+                    switch (CurrentMode) {
+                    case PanelState.Pattern:
+                        currentRecord = (Record)FindRecord(CurrentPattern, 999, true);
+                        InitRecord(currentRecord, fallbackValue);
+                        break;
+                    case PanelState.Options:
+                        LoadConfig(Config, false);
+                        ReportFinalStatus();
+                        break;
+                    }
+                    RefreshBoard(CurrentSession);
+                    break;
+                case EditState.Records: {
+                    // After a reset the list always holds exactly one fresh entry, and the index
+                    // points at it.
+                    CurrentEntryIndex = 0;
+                    ClearColumns(Columns);
+                    CallRecord entry = new CallRecord();
+                    InitEntry(entry);
+                    Columns.Add(entry);
+                    AppendColumn();
+                    break;
+                }
+                }
+                RedrawBoard();
+                UpdateScreen();
+                Pause(200);
+                PaintStatusBar(ActionKind.None);
+                break;
+            // Next and Previous do nothing here and leave IsStopRequested unchanged. Stepping is
+            // handled by ValidateMove.
+            case ActionKind.Next:
+            case ActionKind.Previous:
+                break;
+            default:
+                IsStopRequested = true;
+                break;
+            }
+        }
+        /// <summary>
+        /// The parsed value is kept in byteField even when it is rejected. It is written only if
+        /// min &lt;= value &lt;= max, so a rejected field adds nothing to the stream.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool WriteByteField(System.IO.BinaryWriter writer, string text, int min, int max) {
+            byteField = ParseByte(text);
+            if (min > byteField) {
+                return false;
+            }
+            if (byteField <= max) {
+                writer.Write(byteField);
+                return true;
+            }
+            return false;
+        }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool WriteUShortField(System.IO.BinaryWriter writer, string text, int min, int max) {
+            ushortField = ParseUShort(text);
+            if (min > ushortField) {
+                return false;
+            }
+            if (ushortField <= max) {
+                writer.Write(ushortField);
+                return true;
+            }
+            return false;
+        }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool WriteShortField(System.IO.BinaryWriter writer, string text, int min, int max) {
+            shortField = ParseShort(text);
+            if (min > shortField) {
+                return false;
+            }
+            if (shortField <= max) {
+                writer.Write(shortField);
+                return true;
+            }
+            return false;
+        }
+        /// <summary>
+        /// The uint value is compared with int bounds, and a max above int.MaxValue cannot be
+        /// expressed.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool WriteUIntField(System.IO.BinaryWriter writer, string text, int min, int max) {
+            uintField = ParseUInt(text);
+            if (min > uintField) {
+                return false;
+            }
+            if (uintField <= max) {
+                writer.Write(uintField);
+                return true;
+            }
+            return false;
+        }
+        /// <summary>
+        /// This reads the next meaningful line, which must be exactly "key=value". Blank lines and
+        /// lines starting with '#' are skipped, and lineNumber counts every line read, skipped ones
+        /// included. It returns false at end of input, on a key mismatch, on an out-of-range value
+        /// or on an unknown mode. The key is compared case-sensitively with no trimming of spaces.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool ParseKeyValueLine(System.IO.TextReader reader, ref int lineNumber, string key, ParseMode mode, System.IO.BinaryWriter writer, int min, int max) {
+            string line;
+            do {
+                line = reader.ReadLine();
+                if (line == null) {
+                    return false;
+                }
+                lineNumber = lineNumber + 1;
+            } while (line.Length == 0 || line[0] == '#');
+            char[] separators = new char[1];
+            separators[0] = '=';
+            // Only parts[1] is used, so anything after a second '=' is dropped. For example,
+            // "a=b=c" gives the value "b".
+            string[] parts = line.Split(separators);
+            if (parts.Length < 2) {
+                return false;
+            }
+            if (parts[0] != key) {
+                return false;
+            }
+            string value = parts[1];
+            switch (mode) {
+            case ParseMode.Byte:
+                return WriteByteField(writer, value, min, max);
+            case ParseMode.Short:
+                return WriteShortField(writer, value, min, max);
+            case ParseMode.UShort:
+                return WriteUShortField(writer, value, min, max);
+            case ParseMode.UInt:
+                return WriteUIntField(writer, value, min, max);
+            // Text is written through BinaryWriter.Write(string), which adds a length prefix
+            // before the characters.
+            case ParseMode.Text:
+                writer.Write(value);
+                return true;
+            }
+            return false;
+        }
+        /// <summary>
+        /// The two fields must appear in this order. A failure on the second one leaves the first
+        /// already written to the stream.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool ReadPairedEntry(System.IO.TextReader reader, System.IO.BinaryWriter writer, string prefix, ref int lineNumber) {
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26706), ParseMode.Short, writer, minFieldCount, maxLineLength)) {
+                return false;
+            }
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26712), ParseMode.Short, writer, minFieldCount, maxLineLength)) {
+                return false;
+            }
+            return true;
+        }
+        /// <summary>
+        /// The fields are read in a fixed order: a byte 0..9, a byte 0..1, then two ushorts up to
+        /// maxLineLength. Any failure stops the block, and the bytes written so far stay in the
+        /// stream.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool ReadEntryBlock(System.IO.TextReader reader, System.IO.BinaryWriter writer, string prefix, ref int lineNumber) {
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26718), ParseMode.Byte, writer, 0, 9)) {
+                return false;
+            }
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26734), ParseMode.Byte, writer, 0, 1)) {
+                return false;
+            }
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26746), ParseMode.UShort, writer, 0, maxLineLength)) {
+                return false;
+            }
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26760), ParseMode.UShort, writer, 0, maxLineLength)) {
+                return false;
+            }
+            return true;
+        }
+        /// <summary>
+        /// Three ushorts, each limited to maxFieldCount, are expected in this order under the given
+        /// prefix.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool ReadHeaderEntry(System.IO.TextReader reader, System.IO.BinaryWriter writer, string prefix, ref int lineNumber) {
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26776), ParseMode.UShort, writer, 0, maxFieldCount)) {
+                return false;
+            }
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26782), ParseMode.UShort, writer, 0, maxFieldCount)) {
+                return false;
+            }
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26788), ParseMode.UShort, writer, 0, maxFieldCount)) {
+                return false;
+            }
+            return true;
+        }
+    }
+}

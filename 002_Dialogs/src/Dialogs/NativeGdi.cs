@@ -1,0 +1,135 @@
+using System;
+using System.Drawing;
+using System.Runtime.InteropServices;
+
+namespace Dialogs
+{
+	internal partial class NativeGdi
+	{
+		#region Types
+		/// <summary>
+		/// Holds a single uint so it marshals by value exactly like a native COLORREF, as
+		/// CreateSolidBrush expects.
+		/// </summary>
+		public struct ColorRef
+		{
+			public uint Value;
+			public ColorRef(byte red, byte green, byte blue)
+			{
+			  // Packs as a Win32 COLORREF, 0x00BBGGRR: red in the low byte, blue in bits 16-23,
+			  // top byte zero. Example: (0x12, 0x34, 0x56) gives 0x00563412.
+			  Value = red | (uint)(green << 8) | (uint)(blue << 16);
+			}
+			/// <summary>
+			/// Taken as an already packed COLORREF; the top byte is not cleared, so callers must
+			/// pass 0x00BBGGRR.
+			/// </summary>
+			public ColorRef(uint value)
+			{
+			  Value = value;
+			}
+
+			public void Set(byte red, byte green, byte blue)
+			{
+			      Value = red | (uint)(green << 8) | (uint)(blue << 16);
+			}
+			public void Set(NativeGdi.ColorRef color)
+			{
+			      Value = color.Value;
+			}
+
+		}
+		/// <summary>
+		/// Field order Width then Height matches the native SIZE layout that GetTextExtentExPoint
+		/// fills through its out parameter.
+		/// </summary>
+		public struct NativeSize
+		{
+			public int Width;
+			public int Height;
+			public NativeSize(int width, int height)
+			{
+			  Width = width; Height = height;
+			}
+			public void SetDimensions(int width, int height)
+			{
+			      Width = width; Height = height;
+			}
+			public NativeSize(Bitmap bitmap)
+			{
+			  Width = bitmap.Width; Height = bitmap.Height;
+			}
+		}
+
+		/// <summary>
+		/// Two 16-bit fields in horizontal-then-vertical order, for native calls that take a pair
+		/// of WORD values.
+		/// </summary>
+		public struct UShortPair
+		{
+			public ushort Horizontal;
+			public ushort Vertical;
+		public UShortPair(ushort horizontal, ushort vertical)
+		{
+		  Horizontal = horizontal; Vertical = vertical;
+		}
+		public void Assign(ushort horizontal, ushort vertical)
+		{
+		      Horizontal = horizontal; Vertical = vertical;
+		}
+		}
+
+		#endregion Types
+
+		#region TFullScreen
+		[DllImport("aygshell.dll")]
+		public static extern bool SHFullScreen(IntPtr hwndRequester, uint state);
+		#endregion TFullScreen
+
+		#region Graphics
+		[DllImport("coredll.dll")]
+		public static extern IntPtr GetDC(IntPtr hWnd);
+		[DllImport("coredll.dll")]
+		public static extern IntPtr CreateCompatibleBitmap(IntPtr hdc, int width, int height);
+		[DllImport("coredll.dll")]
+		public static extern IntPtr CreateCompatibleDC(IntPtr hdc);
+		[DllImport("coredll.dll")]
+		public static extern IntPtr CreateBitmap(int width, int height, uint planes, uint bitsPerPixel, IntPtr bits);
+		[DllImport("coredll.dll")]
+		public static extern bool DeleteDC(IntPtr hdc);
+		[DllImport("coredll.dll")]
+		public static extern int ReleaseDC(IntPtr hWnd, IntPtr hdc);
+		[DllImport("coredll.dll")]
+		public static extern int BitBlt(IntPtr hdcDest, int xDest, int yDest, int width, int height, IntPtr hdcSrc, int xSrc, int ySrc, NativeGdi.RasterOp rasterOp);
+		[DllImport("coredll.dll")]
+		public static extern int StretchBlt(IntPtr hdcDest, int xDest, int yDest, int widthDest, int heightDest, IntPtr hdcSrc, int xSrc, int ySrc, int widthSrc, int heightSrc, NativeGdi.RasterOp rasterOp);
+		[DllImport("coredll.dll")]
+		public static extern int FillRect(IntPtr hdc, ref Drawing2.Rect rect, IntPtr brush);
+		[DllImport("coredll.dll")]
+		public static extern IntPtr SelectObject(IntPtr hdc, IntPtr gdiObject);
+		[DllImport("coredll.dll")]
+		public static extern bool DeleteObject(IntPtr gdiObject);
+		/// <summary>
+		/// Returns the previous alignment, which callers can restore after drawing.
+		/// </summary>
+		[DllImport("coredll.dll")]
+		public static extern uint SetTextAlign(IntPtr hdc, int align);
+		[DllImport("coredll.dll")]
+		public static extern bool ExtTextOut(IntPtr hdc, int x, int y, uint options, ref Drawing2.Rect clipRect, string text, int count, IntPtr dx);
+		[DllImport("coredll.dll")]
+		public static extern bool ExtTextOut(IntPtr hdc, int x, int y, uint options, IntPtr clipRect, string text, int count, IntPtr dx);
+		[DllImport("coredll.dll")]
+		public static extern IntPtr CreateSolidBrush(NativeGdi.ColorRef color);
+		[DllImport("coredll.dll")]
+		public static extern uint SetTextColor(IntPtr hdc, uint color);
+		[DllImport("coredll.dll")]
+		public static extern int GetTextExtentExPoint(IntPtr hdc, char[] text, int count, int maxExtent, IntPtr fit, IntPtr dx, out NativeGdi.NativeSize size);
+		[DllImport("coredll.dll")]
+		public static extern int GetTextExtentExPoint(IntPtr hdc, string text, int count, int maxExtent, IntPtr fit, IntPtr dx, out NativeGdi.NativeSize size);
+		[DllImport("coredll.dll")]
+		public static extern uint SetBkColor(IntPtr hdc, uint color);
+		[DllImport("coredll.dll")]
+		public static extern int SetBkMode(IntPtr hdc, int mode);
+		#endregion Graphics
+	}
+}
