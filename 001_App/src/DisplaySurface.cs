@@ -19,6 +19,15 @@ namespace App
 		public static ushort flags;
 		public static int windowInset;
 
+		public enum Win32Flags
+		{
+			None = 0,
+		}
+
+		public enum SurfaceMemory
+		{
+		}
+
 
 		[DllImport("DirectX.dll", EntryPoint="IDirectX_Init")]
 		private static extern int IDirectX_Init(IntPtr ScreenObj, out IntPtr PrimarySrfcObj, out IntPtr BackBufferSrfcObj, out IntPtr PrimarySpriteSrfcObj, 

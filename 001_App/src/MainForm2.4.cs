@@ -301,11 +301,11 @@ namespace App {
 
 				long first = Device.GetTimestamp ();
 				PresentRegion (0, 0, 1, 1);
-				first = Device.GetElapsed (Device.GetTimestamp (), first);
+				first = Device.GetElapsedMicroseconds (Device.GetTimestamp (), first);
 
 				long second = Device.GetTimestamp ();
 				PresentRegion (0, 0, 1, 1);
-				second = Device.GetElapsed (Device.GetTimestamp (), second);
+				second = Device.GetElapsedMicroseconds (Device.GetTimestamp (), second);
 
 				// Returns true only when either 1x1 present takes 4000 or more elapsed units. The
 				// full-size present above must also have returned 0.

@@ -30,6 +30,10 @@ namespace App {
             FallbackFlag = 5;
         }
 
+        internal static void RegisterInstance(NativeMethods instance)
+        {
+        }
+
         internal static int ToInt32(object value)
         {
             return Convert.ToInt32(value);
@@ -245,6 +249,12 @@ namespace App {
         private static extern bool ShellExecuteEx(ref NativeMethods.ShellExecInfo lpExecInfo);
 
         // Nested Types
+        public enum DrawMode
+        {
+            Normal = 1,
+            Minimize = 6,
+        }
+
         public struct Margins
         {
             public int Left;

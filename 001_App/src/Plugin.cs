@@ -21,8 +21,25 @@ namespace App
         }
     }
 
+    enum TimerMode : byte
+    {
+        None = 0,
+        Day = 1,
+        Evening = 2,
+        Night = 3,
+    }
+
     partial class Job
     {
+        public enum JobKind : byte
+        {
+            Basic = 0,
+            Pinned = 1,
+            Listed = 2,
+            ListedAlt = 3,
+            Prefix = 4,
+        }
+
         public JobKind Kind;
         public ushort Priority;
         public TaskBase Worker;

@@ -53,13 +53,13 @@ namespace Dialogs {
 			CallRecord record = (CallRecord)target;
 			// Indexing element 0 throws when the pattern has no entries, so an empty pattern ends
 			// here before any slot set is changed.
-			_ = MainForm.CurrentPattern.ie[0];
+			_ = MainForm.CurrentPattern.Entries[0];
 			bool usesPeak = false;
 			bool usesOffPeak = false;
 			bool usesWeekend = false;
 			// A slot set is needed when any active entry's session, extended or window state maps
 			// to its rate. An entry whose Source byte is 0 is skipped.
-			foreach (Record entry in MainForm.CurrentPattern.ie)
+			foreach (Record entry in MainForm.CurrentPattern.Entries)
 			{
 				if ((byte)entry.Source == 0)
 				{
@@ -67,15 +67,15 @@ namespace Dialogs {
 				}
 				// A state outside 1 to 3 makes IsRateApplicable return false, and that also turns
 				// on the set for this position.
-				if (entry.Session.gt != null && !CallRecord.IsRateApplicable(entry.Session.gt.State, ref usesPeak, ref usesOffPeak, ref usesWeekend, false, null))
+				if (entry.Session.CurrentSample != null && !CallRecord.IsRateApplicable(entry.Session.CurrentSample.State, ref usesPeak, ref usesOffPeak, ref usesWeekend, false, null))
 				{
 					usesPeak = true;
 				}
-				if (entry.Extended != null && entry.Extended.gt != null && !CallRecord.IsRateApplicable(entry.Extended.gt.State, ref usesPeak, ref usesOffPeak, ref usesWeekend, false, null))
+				if (entry.Extended != null && entry.Extended.CurrentSample != null && !CallRecord.IsRateApplicable(entry.Extended.CurrentSample.State, ref usesPeak, ref usesOffPeak, ref usesWeekend, false, null))
 				{
 					usesOffPeak = true;
 				}
-				if (entry.Window != null && entry.Window.gt != null && !CallRecord.IsRateApplicable(entry.Window.gt.State, ref usesPeak, ref usesOffPeak, ref usesWeekend, false, null))
+				if (entry.Window != null && entry.Window.CurrentSample != null && !CallRecord.IsRateApplicable(entry.Window.CurrentSample.State, ref usesPeak, ref usesOffPeak, ref usesWeekend, false, null))
 				{
 					usesWeekend = true;
 				}
@@ -122,17 +122,17 @@ namespace Dialogs {
 			switch (state)
 			{
 				case (Sample.SampleState)1:
-					if (!strict || record.Session == null || record.Session.gt == null)
+					if (!strict || record.Session == null || record.Session.CurrentSample == null)
 					{
 						usesPeak = true;
 					}
 					return true;
 				case (Sample.SampleState)2:
-					if (strict && record.Extended != null && record.Extended.gt != null)
+					if (strict && record.Extended != null && record.Extended.CurrentSample != null)
 					{
-						if (record.Extended.gt.State == (Sample.SampleState)2)
+						if (record.Extended.CurrentSample.State == (Sample.SampleState)2)
 						{
-							record.Extended.gt.State = (Sample.SampleState)0;
+							record.Extended.CurrentSample.State = (Sample.SampleState)0;
 						}
 					}
 					else
@@ -141,11 +141,11 @@ namespace Dialogs {
 					}
 					return true;
 				case (Sample.SampleState)3:
-					if (strict && record.Window != null && record.Window.gt != null)
+					if (strict && record.Window != null && record.Window.CurrentSample != null)
 					{
-						if (record.Window.gt.State == (Sample.SampleState)3)
+						if (record.Window.CurrentSample.State == (Sample.SampleState)3)
 						{
-							record.Window.gt.State = (Sample.SampleState)0;
+							record.Window.CurrentSample.State = (Sample.SampleState)0;
 						}
 					}
 					else
@@ -303,6 +303,11 @@ namespace Dialogs {
 		internal static void RefreshCharges()
 		{
 			Diagnostics2.AppConfig.Reset();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void InitializeRecord(object record)
+		{
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -18,6 +18,15 @@ internal partial class DirectXRenderer
 
     public static int ScreenOffset;
 
+    public enum DisplayMode
+    {
+        Default = 0,
+    }
+
+    public enum SurfaceDescription
+    {
+    }
+
     [DllImport("DirectX.dll", EntryPoint = "IDirectX_Init")]
     private static extern int NativeInit(IntPtr IDirectX, out IntPtr device, out IntPtr front, out IntPtr back, out IntPtr palette, int width, int height, DisplayMode mode, out ushort flip_flags, int option);
 
@@ -148,5 +157,9 @@ internal partial class DirectXRenderer
     internal static void RegisterInstance()
     {
         Diagnostics2.AppConfig.Reset();
+    }
+
+    internal static void RegisterInstance(DirectXRenderer instance)
+    {
     }
 }

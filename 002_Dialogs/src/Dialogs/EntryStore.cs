@@ -556,6 +556,18 @@ namespace Dialogs
 		{
 			Diagnostics2.AppConfig.Reset();
 		}
+		internal static void RegisterStore(object store)
+		{
+		}
+		// LoadRecord (false, true) fills a section the record lacks from Base; ExportChunk (true, false)
+		// hands the entry's section to Base.
+		internal static void MergeSession<T>(ref T target, T source, bool replace, bool fillMissing)
+		{
+			if (replace || (fillMissing && target == null))
+			{
+				target = source;
+			}
+		}
 		internal static void RemoveEntryAt(object list, int index)
 		{
 			((List<Record>)list).RemoveAt(index);

@@ -13,7 +13,8 @@ namespace Dialogs
         {
             Tile0, Tile1, Tile2, Tile3, Tile4, Tile5, Tile6, Tile7, Tile8, Tile9,
             Tile10, Tile11, Tile12, Tile13, Tile14, Tile15, Tile16, Tile17, Tile18, Tile19,
-            Tile20, Tile21, Tile22, Tile23, Tile24
+            Tile20, Tile21, Tile22, Tile23, Tile24,
+            Client = Tile0, Toolbar = Tile1, Footer = Tile2, Margin = Tile3, Clock = Tile13, ClockFace = Tile14
         }
 
         public enum FontVariant
@@ -43,7 +44,9 @@ namespace Dialogs
             Fixed,
             Scrolling,
             Paged,
-            ScrollingWide
+            ScrollingWide,
+            Framed = Scrolling,
+            FramedAlternate = ScrollingWide
         }
 
         public enum SlotId

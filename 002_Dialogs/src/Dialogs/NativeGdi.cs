@@ -79,6 +79,16 @@ namespace Dialogs
 		}
 		}
 
+		public enum RasterOp : uint
+		{
+			SrcCopy = 0x00CC0020,
+			SourceCopy = SrcCopy,
+			NotSrcCopy = 0x00330008,
+			SrcAnd = 0x008800C6,
+			SourceAnd = SrcAnd,
+			SourcePaint = 0x00EE0086,
+		}
+
 		#endregion Types
 
 		#region TFullScreen

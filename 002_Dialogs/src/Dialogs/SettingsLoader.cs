@@ -335,6 +335,10 @@ namespace Dialogs
 			RegisterInstance(this);
 		}
 
+		internal static void RegisterInstance(SettingsLoader instance)
+		{
+		}
+
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool LoadSettings()
 		{

@@ -99,7 +99,7 @@ namespace Dialogs
         public SettingsManager(string ByArgs, bool cTVArgs)
         {
             registryKey = StringTable.Text2(18840) + ByArgs;
-            AppDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + StringTable.Text2(18936);
+            AppDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + StringTable.Text2(18936);
             UserDirectory = AppDirectory + StringTable.Text2(18942);
             SkinFilePath = UserDirectory + StringTable.Text2(18958);
             // ImageDirectory is AppDirectory with one segment that includes ByArgs removed, so it
@@ -143,7 +143,7 @@ namespace Dialogs
         {
             string path;
             DocumentCache.EnsureDocument();
-            path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + StringTable.Text2(19364);
+            path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + StringTable.Text2(19364);
             try
             {
                 DocumentCache.LoadDocument(path);
@@ -158,7 +158,7 @@ namespace Dialogs
                 MessageBox.Show(StringTable.Text2(19396), StringTable.Text2(19440), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
                 return;
             }
-            path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + StringTable.Text2(19454);
+            path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + StringTable.Text2(19454);
             try
             {
                 DocumentCache.LoadDocument(path);
@@ -539,8 +539,8 @@ namespace Dialogs
 
                 LayoutStyle = (LayoutStyle2)ReadNumber(StringTable.Text2(21422), 0, 3, 0);
                 ThemeStyle = (ThemeStyle2)ReadNumber(StringTable.Text2(21448), 0, 7, 0);
-                // ScreenHeight accepts 1 to 49 and defaults to 30.
-                ScreenHeight = ReadNumber(StringTable.Text2(21480), 30, 50, 1);
+                // ScreenHeight accepts 1 to 50, the editor row's range, and defaults to 30.
+                ScreenHeight = ReadNumber(StringTable.Text2(21480), 30, 51, 1);
                 // The range 0 to 65535 fits the ushort cast exactly, so the cast cannot wrap.
                 CacheLimit = (ushort)ReadNumber(StringTable.Text2(21504), 0, 65536, 0);
                 DisplayDensity = (ushort)ReadNumber(StringTable.Text2(21538), 0, 65536, 0);
@@ -923,6 +923,77 @@ namespace Dialogs
                 Location = StringTable.Text2(23918);
                 Parameters = StringTable.Text2(23924);
             }
+
+            // The editor's names for the same five fields, in file order.
+            public ItemState State { get { return Visibility; } set { Visibility = value; } }
+            public string EnvironmentValue { get { return Caption; } set { Caption = value; } }
+            public ItemState AlternateState { get { return Availability; } set { Availability = value; } }
+            public string RegionValue { get { return Location; } set { Location = value; } }
+            public string CountryValue { get { return Parameters; } set { Parameters = value; } }
+        }
+
+        // Stored as a byte; the editor casts toggle depths 0 and 1 to it.
+        public enum ItemState : byte { Off = 0, Disabled = 0, On = 1, Enabled = 1 }
+
+        // Stored values 0..1; None and Active are the editor's names.
+        public enum ServiceMode2 { Disabled = 0, None = 0, Enabled = 1, Active = 1 }
+
+        public enum SyncMode2 { Off = 0, On = 1, Enabled = 1 }
+
+        // Stored values 0..2; SettingsLoader names the first two Standard and Alternative.
+        public enum DisplayMode2 { Default = 0, Standard = 0, Localized = 1, Alternative = 1, Document = 2 }
+
+        public enum LayoutStyle2 { Default = 0, Compact = 1 }
+
+        public enum ThemeStyle2 { Default = 0 }
+
+        public enum OrientationMode2 { Standard = 1 }
+
+        public enum ShortcutMode2 { None = 0 }
+
+        public enum BrightnessLevel2 { Default = 0 }
+
+        public enum BackgroundStyle2 { Large = 0, Small = 1 }
+
+        // Stored values 0..2: the device names None and Full, the renderer Software, Auto and Hardware.
+        public enum TransparencyLevel2 { None = 0, Software = 0, Full = 1, Auto = 1, Hardware = 2 }
+
+        public enum SystemParameterAction { GetOemInfo = 258 }
+
+        // A cache limit or display density of 0xFFFF means the option is off.
+        public enum Tag { None = 0xFFFF }
+
+        // Keys of the editor rows. Toggle and text rows index ItemStates and ItemValues; a group is
+        // its state at n, command at n+1 and arguments at n+2. Lower-case names are the edit
+        // switches' names for the same rows.
+        public enum SettingKey
+        {
+            UserName = 0, ServiceMode = 0, PasswordHint = 1, DisplayMode = 1, BackupPath = 2, LayoutStyle = 2,
+            TemplateName = 3, TransparencyLevel = 3, WindowCaption = 4, ScreenWidth = 4, ExportFormat = 5, ThemeStyle = 5,
+            ErrorMessage = 6, EntryCount = 6,
+            ImportFormat = 7, PrinterName = 8, DatabaseName = 9, ArchiveFolder = 10, selftimerMode = 10,
+            ThemeName = 11, CacheFolder = 12, TempFolder = 13, ReportTitle = 14, HeaderText = 15, FooterText = 16,
+            LanguageCode = 17, ScreenHeight = 17, ProfileName = 18, OrientationMode = 18, TimeoutValue = 19, ShortcutMode = 19,
+            LicenseKey = 20, snapVC = 20, ProxyPassword = 21, LogLevel = 22, IndexLimit = 22,
+            ProxyAddress = 23, ProxyUser = 24, SmtpHost = 25, SyncInterval = 26, BrightnessLevel = 26,
+            RetryPolicy = 27, BackgroundStyle = 27, SmtpSender = 28, VibrateLevel = 28, UpdateUrl = 29,
+            HelpUrl = 30, diskIndex = 30, ContactPhone = 31, pdsIndex = 31,
+            MenuLabel = 32, sortedFile = 33, sortedDir = 34, StatusText = 35, imageTableFile = 36, imageTableDir = 37,
+            ImagePath = 38, parametorFile = 39, parametorDir = 40, FirstDialog = 41, FirstGroup = 42, paramFile = 42,
+            ShortcutKey = 43, kadinstanceFile = 44, kadinstanceDir = 45, SecondDialog = 46, SecondGroup = 47, ocparamFile = 47,
+            ToolTipText = 48, layoutFile = 49, layoutDir = 50, ThirdDialog = 51, ThirdGroup = 52, layoutparamFile = 52,
+            IconName = 53, imageFile = 54, imageDir = 55, ViewMode = 56, fileFile = 57, fileDir = 58,
+            FilterMode = 59, genericFile = 60, genericDir = 61, FontFamily = 62, allFile = 63, allDir = 64,
+            ColorScheme = 65, modelFile = 66, modelDir = 67,
+            // Rows of the entry list, the plan texts and the pattern; they index no array.
+            SkinVisibility, dispCompOptVal = SkinVisibility, SkinAvailability, expCompOptVal = SkinAvailability,
+            SkinCaption, auxiliaryDirection = SkinCaption, SkinLocation, meterAbbrOnOff = SkinLocation,
+            SkinParameters, dispSS = SkinParameters, TraceFile, dispAv = TraceFile, PlanEntry, dispsnapCount = PlanEntry,
+            StartDate, PatternVersion = StartDate, Timeout, SessionSample, WindowSample, ExtendedSample,
+            cameraAfModeSelection, dispFinder, finderCompSel, expdButtons, previewPosType, expdCompSel, rawDeveloping,
+            previewPosX, previewPosY, dispButtons, dispPIOButton, dispAeb, finderSize, finderPos, focalX, focalY,
+            meterAF, meterEF, afInput, expdPosX, expdPosY, excpExpd, expdMeter, avCompDSPValSel, settingName,
+            startSassistRemocon, dateTime, av, shootingMeasure, finderInfoShootingIso
         }
         #endregion
         #endregion

@@ -1,0 +1,7 @@
+namespace Dialogs
+{
+	internal class ExtendedSession : Session
+	{
+		public SettingsManager.ItemState Binding;
+	}
+}

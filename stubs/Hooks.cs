@@ -1,0 +1,17 @@
+// Stand-in for the start-up hooks that the program's build tooling inserted (Diagnostics2.AppConfig,
+// Platform.Bootstrapper). Their runtime is not part of the program; here they do nothing.
+namespace Diagnostics2
+{
+    static class AppConfig
+    {
+        public static void Reset() { }
+    }
+}
+
+namespace Platform
+{
+    static class Bootstrapper
+    {
+        public static void Initialize() { }
+    }
+}
