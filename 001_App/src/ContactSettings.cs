@@ -1,3 +1,4 @@
+global using Toggle = App.ContactSettings.Toggle;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -214,7 +215,7 @@ namespace App
         {
             // AppDirectory is derived from the executing assembly's CodeBase, so it follows
             // wherever the program was installed, and every other path below is built from it.
-            AppDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + AppStrings.Resources2.GetString(26226);
+            AppDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + AppStrings.Resources2.GetString(26226);
             DataDirectory = AppDirectory + AppStrings.Resources2.GetString(26232);
             // UserDataPath is AppDirectory with a segment that includes appName removed. If that
             // segment is not found, Replace leaves AppDirectory unchanged.
@@ -996,6 +997,36 @@ namespace App
             SkinEntries.Add(secondEntry);
         }
         #endregion
+
+        public enum Toggle : byte { Off = 0, On = 1, Enabled = 1 }
+
+        // Stored values 0..1. Standard reads the call log, Extended keeps an updating reader.
+        public enum DisplayMode { Standard = 0, Normal = 0, CallLog = 0, Extended = 1, Update = 1, Persistent = 1, Grid = 1 }
+
+        public enum StateFlag { Inactive = 0, Active = 1 }
+
+        // Stored values 0..2; the index is grouped by letters (Latin) or by kana rows (Kana).
+        public enum PanelKind { Standard = 0, Latin = 0, Compact = 1, Kana = 1, Wide = 2 }
+
+        // Stored values 0..2; 0 leaves the form as it is when it closes.
+        public enum SortOrder { Close = 1, Minimize = 2 }
+
+        public enum LayoutStyle { }
+
+        public enum TimeFormat { }
+
+        public enum DateFormat { }
+
+        public enum ContactView { }
+
+        public enum ColorScheme { Standard = 0, Alternate = 1 }
+
+        // Stored values 0..2: the device names Default and Extended, the renderer Disabled, Auto and Enabled.
+        public enum SearchScope { Default = 0, Disabled = 0, Extended = 1, Auto = 1, Enabled = 2 }
+
+        public enum ValueScope { Legacy = 0, c = 0, Primary = 1, Secondary = 2 }
+
+        public enum SystemInfoKind { GetOemInfo = 258 }
 
         /// <summary>
         /// One skin entry as listed from the skins file or the built-in fallback.

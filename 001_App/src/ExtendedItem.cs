@@ -23,7 +23,7 @@ namespace App
 
         public IntPtr BufferHandle;
 
-        public Codec.ControlHandle Source;
+        public NativeGdi.NativeSize Source;
 
         public List<short> ShortItems;
 
@@ -35,6 +35,13 @@ namespace App
 
         public RecentEntry.Category Config;
         #endregion
+
+        public enum CellKind
+        {
+            Plain, Postal, PostalOnly, NameOnly, Foreign, MultiLine, Empty,
+            Title, Caption, Label, Note, Spacer, Divider, Separator, Button,
+            HeaderSmall, HeaderMedium, HeaderLarge, GroupStart, LabelRow, GroupText, LabelText, TextLine, ItemEnd, GroupEnd
+        }
 
         #region 辅助
         /// <summary>

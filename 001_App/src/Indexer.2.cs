@@ -479,7 +479,7 @@ namespace App
             }
             if (this.RemapEntries(Archive, newPosition, oldPosition, true, lookup))
             {
-                SaveArchive();
+                RecentEntry.SaveCache();
             }
         }
 
@@ -535,12 +535,12 @@ namespace App
             // archive also needs RefreshArchive.
             if (this.ClearEntryRefs<RecentEntry>(Entries2, position, false))
             {
-                SaveEntries();
+                RecentEntry.SaveApps();
             }
             if (this.ClearEntryRefs<RecentEntry>(Archive, position, true))
             {
-                SaveArchive();
-                RefreshArchive();
+                RecentEntry.SaveCache();
+                RecentEntry.PruneStaleEntries();
             }
         }
 
@@ -559,12 +559,12 @@ namespace App
             }
             if (RefreshEntries(Entries2, hashtable, false))
             {
-                SaveEntries();
+                RecentEntry.SaveApps();
             }
             if (RefreshEntries(Archive, hashtable, true))
             {
-                SaveArchive();
-                RefreshArchive();
+                RecentEntry.SaveCache();
+                RecentEntry.PruneStaleEntries();
             }
             ClearLookup(hashtable);
         }

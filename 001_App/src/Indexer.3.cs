@@ -50,11 +50,11 @@ namespace App
 		{
 			RecentEntry item = (RecentEntry) entry;
 			string text = item.Location;
-			// Over-long text keeps only its tail. For example, with RetryCount 10, a 14-character
-			// text yields its last 4 characters followed by the suffix.
+			// Over-long text keeps its first RetryCount characters. For example, with RetryCount
+			// 10, a 14-character text yields its first 10 characters followed by the suffix.
 			if (TextLength(text) > ContactSettings.RetryCount)
 			{
-				text = (string) Concat(Slice(text, ContactSettings.RetryCount, TextLength(text) - ContactSettings.RetryCount), SettingsLoader.Suffix);
+				text = (string) Concat(Slice(text, 0, ContactSettings.RetryCount), SettingsLoader.Suffix);
 			}
 			StringBuilder sb = new StringBuilder();
 			if (GetToggle() == ContactSettings.Toggle.Enabled)
@@ -137,7 +137,7 @@ namespace App
 				Append(builder, AppStrings.Resources2.GetString(24590));
 				Append(builder, timeSpan.Seconds.ToString(AppStrings.Resources2.GetString(24596)));
 			}
-			if (NeedsPrefix(entry))
+			if (item.IsPinned())
 			{
 				Append(builder, AppStrings.Resources2.GetString(24560));
 			}
@@ -225,7 +225,7 @@ namespace App
 				}
 				RecentEntry added = new RecentEntry();
 				added.UseCount = contactId;
-				added.Position = PositionOf(contactId);
+				added.Position = IndexOfRecord(contactId);
 				added.Location = (string) number;
 				// A labelIndex outside SettingsLoader.Items gives an empty label and the Unknown
 				// category.
@@ -320,8 +320,8 @@ namespace App
 					Records[i].Kind = RecentEntry.EntryKind.Resolved;
 				}
 			}
-			SaveState(true);
-			Commit(true, false);
+			Flush(true);
+			Apply(true, false);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -396,7 +396,7 @@ namespace App
 			// and the state is saved instead.
 			if (CountMarkers(Slots) <= count)
 			{
-				SaveState(false);
+				Flush(false);
 				return;
 			}
 			int removedLocked = 0;

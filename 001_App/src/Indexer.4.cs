@@ -15,13 +15,13 @@ namespace App
             switch (by)
             {
                 case ContactSettings.DisplayMode.CallLog:
-                    SelectMode(RecordBase.Mode2.CallLog);
+                    Process(RecordBase.Mode2.CallLog);
                     break;
                 case ContactSettings.DisplayMode.Update:
-                    SelectMode(RecordBase.Mode2.Update);
+                    Process(RecordBase.Mode2.Update);
                     break;
                 default:
-                    SelectMode(RecordBase.Mode2.CallLog);
+                    Process(RecordBase.Mode2.CallLog);
                     break;
             }
         }
@@ -56,7 +56,7 @@ namespace App
             int m_Count;
             bool m_Found;
             Hashtable m_Seen;
-            CallCharge m_Charge;
+            CallRecord m_Charge;
             bool m_ChargesChanged;
             string m_Text;
             string m_Detail;
@@ -82,19 +82,19 @@ namespace App
                         break;
                     }
                     RecentEntry m_Row = Records[m_i];
-                    string m_Key = (string)ToKey(m_Row.Location);
+                    string m_Key = (string)RecentEntry.NormalizePath(m_Row.Location);
                     if (HasKey(Index, m_Key))
                     {
-                        StoreEntry(m_Key, m_Row, (int)ReadKey(Index, m_Key));
+                        CopyFields(m_Key, m_Row, (int)ReadKey(Index, m_Key));
                     }
                     else if (by && m_i >= m_Count && !HasKey(m_Seen, m_Key))
                     {
-                        if (ResolveEntry(m_Key, m_Row))
+                        if (TryReadEntry(m_Key, m_Row))
                         {
                             m_Found = true;
                             // A freshly resolved entry was appended to Archive, so its position is
                             // the last index there.
-                            StoreEntry(m_Key, m_Row, CountEntries(Archive) - 1);
+                            CopyFields(m_Key, m_Row, CountEntries(Archive) - 1);
                         }
                         else
                         {
@@ -131,7 +131,7 @@ namespace App
                     // The limit stays at 100 unless charging is on, which keeps the per-row
                     // charging branch (limit <= 0) switched off when charges are disabled.
                     int m_Limit = 100;
-                    if (GetChargeMode() == ContactSettings.Toggle.On)
+                    if (RoamPlanCatalog.GetStatus() == ContactSettings.Toggle.On)
                     {
                         m_Limit = GetChargeLimit();
                     }
@@ -146,15 +146,15 @@ namespace App
                             RecentEntry m_SlotRow = Records[m_Slot.Index];
                             FormatEntry(m_SlotRow, out m_Text, out m_Detail, Kind.Calls);
                             m_Slot.Text = m_Text;
-                            m_Slot.Caption = (string)Describe(m_SlotRow, m_Detail);
+                            m_Slot.Caption = (string)FormatDuration(m_SlotRow, m_Detail);
                         }
                     }
 
                     int m_r = m_Count - 1;
                     m_RowDay = Records[m_r].LastUsed.Date;
-                    if (GetChargeMode() == ContactSettings.Toggle.On)
+                    if (RoamPlanCatalog.GetStatus() == ContactSettings.Toggle.On)
                     {
-                        m_Charge = CallCharge.FindCharge(Clock, ref m_RowDay, out m_Exact);
+                        m_Charge = CallRecord.FindCharge(Clock, ref m_RowDay, out m_Exact);
                     }
                     // Leading header and charge slots of the old list are dropped so the day
                     // boundary can be rebuilt against the new rows; removal stops at the first
@@ -172,7 +172,7 @@ namespace App
                             // billing periods, the old headers are kept and the day to compare
                             // against is reset to the new rows' day so a charge row gets inserted
                             // between them.
-                            if (DatesDiffer(m_RowDay, m_Day) && m_Charge != null && m_Charge != CallCharge.FindCharge(Clock, ref m_Day, out m_Exact))
+                            if (DatesDiffer(m_RowDay, m_Day) && m_Charge != null && m_Charge != CallRecord.FindCharge(Clock, ref m_Day, out m_Exact))
                             {
                                 m_Day = m_RowDay;
                                 break;
@@ -189,7 +189,7 @@ namespace App
 
                     if (m_Charge != null)
                     {
-                        m_Billed = m_Charge.LastBilled.ToUniversalTime();
+                        m_Billed = m_Charge.ModifiedAt.ToUniversalTime();
                     }
 
                     //prubezne generuju radky pro jednotlive hovory
@@ -211,14 +211,14 @@ namespace App
                             m_Day = m_RowDay;
                             if (m_Charge != null)
                             {
-                                CallCharge m_NextCharge = CallCharge.FindCharge(Clock, ref m_RowDay, out m_Exact);
+                                CallRecord m_NextCharge = CallRecord.FindCharge(Clock, ref m_RowDay, out m_Exact);
                                 // Crossing into another billing period emits the summary for the
                                 // period just finished before switching to the next charge.
                                 if (m_Charge != m_NextCharge)
                                 {
-                                    AddChargeRow(0, m_r + 1, m_Charge);
+                                    Format(0, m_r + 1, m_Charge);
                                     m_Charge = m_NextCharge;
-                                    m_Billed = m_Charge.LastBilled.ToUniversalTime();
+                                    m_Billed = m_Charge.ModifiedAt.ToUniversalTime();
                                 }
                             }
                         }
@@ -235,8 +235,8 @@ namespace App
                                 // Pending alerts are consumed one per applied call, oldest first.
                                 RemoveAlertAt(Labels, 0);
                             }
-                            ApplyCharge(m_Charge, Clock, m_Row, @as, m_Alert);
-                            m_Billed = m_Charge.LastBilled.ToUniversalTime();
+                            PlanStore.ExportToCalendar(m_Charge, Clock, m_Row, @as, m_Alert);
+                            m_Billed = m_Charge.ModifiedAt.ToUniversalTime();
                             m_ChargesChanged = true;
                         }
 
@@ -245,7 +245,7 @@ namespace App
                         m_RowItem.Owner = EntryKind.Call;
                         m_RowItem.Index = m_r;
                         m_RowItem.Text = m_Text;
-                        m_RowItem.Caption = (string)Describe(m_Row, m_Detail);
+                        m_RowItem.Caption = (string)FormatDuration(m_Row, m_Detail);
                         Slots.Insert(0, m_RowItem);
                     }
 
@@ -263,7 +263,7 @@ namespace App
                     m_FirstItem.Index = 0;
                     m_FirstItem.Text = m_FirstText;
                     Slots.Insert(0, m_FirstItem);
-                    AddChargeRow(0, 0, m_Charge);
+                    Format(0, 0, m_Charge);
 
                     if (Stamps != null && CountCharges(Stamps) > 0)
                     {
@@ -272,7 +272,7 @@ namespace App
                         // Scans from the end for the last stamp whose period ends after the oldest
                         // remaining call; every stamp after it covers only calls no longer in the
                         // list and is removed.
-                        while (m_c >= 0 && !IsAfter(Stamps[m_c].PeriodEnd, m_Oldest))
+                        while (m_c >= 0 && !IsAfter(Stamps[m_c].EndedAt, m_Oldest))
                         {
                             m_c--;
                         }
@@ -291,7 +291,7 @@ namespace App
                     // avoiding a write on every refresh.
                     if (m_ChargesChanged)
                     {
-                        CallCharge.SaveCharges(Stamps);
+                        CallRecord.SaveRecords(Stamps);
                     }
                 }
                 else if (@as || by)
@@ -304,14 +304,14 @@ namespace App
                             RecentEntry m_RefreshRow = Records[m_Refresh.Index];
                             FormatEntry(m_RefreshRow, out m_Text, out m_Detail, Kind.Calls);
                             m_Refresh.Text = m_Text;
-                            m_Refresh.Caption = (string)Describe(m_RefreshRow, m_Detail);
+                            m_Refresh.Caption = (string)FormatDuration(m_RefreshRow, m_Detail);
                         }
                     }
                 }
 
                 if (m_Found)
                 {
-                    NotifyNewEntries();
+                    RecentEntry.SaveCache();
                 }
             }
 
@@ -322,7 +322,7 @@ namespace App
         {
             StringBuilder @if;
             TextItem @in;
-            if (GetChargeMode() == ContactSettings.Toggle.Off)
+            if (RoamPlanCatalog.GetStatus() == ContactSettings.Toggle.Off)
             {
                 return;
             }
@@ -331,15 +331,15 @@ namespace App
                 return;
             }
             @if = new StringBuilder();
-            @if.Append(((CallCharge)@do).Rate.ToString(AppStrings.Resources2.GetString(24626)));
+            @if.Append(((CallRecord)@do).Charge.ToString(AppStrings.Resources2.GetString(24626)));
             @if.Append(AppStrings.Resources2.GetString(24632));
             // Hours are whole total hours, so a duration of 1 day 2 h 5 min shows as 26 hours,
             // while minutes and seconds are the components within the hour.
-            @if.Append(((int)((CallCharge)@do).TotalDuration.TotalHours).ToString());
+            @if.Append(((int)((CallRecord)@do).Duration.TotalHours).ToString());
             @if.Append(AppStrings.Resources2.GetString(24640));
-            @if.Append(((CallCharge)@do).TotalDuration.Minutes.ToString(AppStrings.Resources2.GetString(24646)));
+            @if.Append(((CallRecord)@do).Duration.Minutes.ToString(AppStrings.Resources2.GetString(24646)));
             @if.Append(AppStrings.Resources2.GetString(24654));
-            @if.Append(((CallCharge)@do).TotalDuration.Seconds.ToString(AppStrings.Resources2.GetString(24660)));
+            @if.Append(((CallRecord)@do).Duration.Seconds.ToString(AppStrings.Resources2.GetString(24660)));
             @if.Append(AppStrings.Resources2.GetString(24668));
             // An existing summary already at that slot is replaced, so repeated calls for the same
             // period never stack rows.
@@ -389,12 +389,12 @@ namespace App
             // Each item gets its top position in Rank and its last pixel in Score (exclusive end
             // minus one); for example, starting at 0 with a line height of 20, the first header
             // spans 0..19 and the next item starts at 20.
-            int m_MaxCisMillis = GetTop();
+            int m_MaxCisMillis = ReadCounter();
             for (int @in = 0; @in < List2.Count; @in++)
             {
                 @do = List2[@in];
                 @do.Rank = m_MaxCisMillis;
-                @if = GetStyle(@as);
+                @if = ReadKind(@as);
                 // Headers, and any kind ranked at or below them, use the single-line height; call
                 // and charge rows use the taller block height.
                 if (@do.Owner <= EntryKind.Header)

@@ -78,11 +78,11 @@ namespace App {
             int bound;
             // Uses whichever is smaller, the stored position or the padding, so the start bound
             // never goes past Padding.X. For example, a position of 12 with padding 8 gives 8.
-            if (ReadPosition(FontLayoutLoader.Positions, 10, 0) <= FontLayoutLoader.Padding.X) {
+            if (ReadPosition(FontLayoutLoader.Positions, 10, 0) <= FontLayoutLoader.Padding.Horizontal) {
                 bound = ReadPosition(FontLayoutLoader.Positions, 10, 0);
             }
             else {
-                bound = FontLayoutLoader.Padding.X;
+                bound = FontLayoutLoader.Padding.Horizontal;
             }
             return bound;
         }
@@ -91,11 +91,11 @@ namespace App {
         public static int ComputeEndBound() {
             int bound;
             // Same rule as ComputeStartBound, this time capped by Origin.Y.
-            if (ReadPosition(FontLayoutLoader.Positions, 10, 1) <= FontLayoutLoader.Origin.Y) {
+            if (ReadPosition(FontLayoutLoader.Positions, 10, 1) <= FontLayoutLoader.Origin.Vertical) {
                 bound = ReadPosition(FontLayoutLoader.Positions, 10, 1);
             }
             else {
-                bound = FontLayoutLoader.Origin.Y;
+                bound = FontLayoutLoader.Origin.Vertical;
             }
             return bound;
         }
@@ -128,7 +128,7 @@ namespace App {
                         }
                         // Decorative cell kinds are never selectable, even when the tap falls
                         // inside their rows.
-                        switch (Entries[entry.Index].CellType) {
+                        switch (Entries[entry.Index].Kind) {
                             case ExtendedItem.CellKind.Title:
                             case ExtendedItem.CellKind.Caption:
                             case ExtendedItem.CellKind.Label:
@@ -149,7 +149,7 @@ namespace App {
                         // rectangle starts at ReadWidth() across and ReadDepth() plus the group
                         // head's Rank down, and takes its size from Source. A miss here leaves
                         // IsActive untouched and moves on to the next row.
-                        if (Entries[entry.Index].CellType == ExtendedItem.CellKind.Button
+                        if (Entries[entry.Index].Kind == ExtendedItem.CellKind.Button
                             && (x < left || left + entry.Source.Width < x || y < top || top + entry.Source.Height < y)) {
                             continue;
                         }
@@ -368,6 +368,222 @@ namespace App {
             ResetCount = 0;
             Ratio = velocity;
             PendingRatio = BaseRatio;
+        }
+        
+        // List kinds come first, so their values index the per-kind arrays below; the other
+        // members are view, token, state, field and edge kinds. Modifier0..Modifier7 and the
+        // token ranges First..State and Input..Redraw are tested by order, and the view kinds
+        // after Group by "kind > Group".
+        public enum Kind {
+            Nodes = 0, NodeList = 0, Home = 0, Main = 0,
+            Details = 1,
+            Entries = 2, CustomView = 2, Layout = 2, Favorites = 2,
+            Lookups = 3, LookupList = 3, Group = 3, Contacts = 3,
+            Alpha = 4, AlphaList = 4,
+            Beta = 5, BetaList = 5,
+            Gamma = 6, GammaList = 6,
+            Columns = 7, ColumnList = 7,
+            Ranges = 8, RangeView = 8, Skins = 8, Groups = 8,
+            Gaps = 9, GapList = 9, History = 9,
+            Slots = 10, SlotList = 10, Calls = 10, Queue = 10, Recent = 10,
+            Ready = 11,
+            Header = 12,
+            GroupIndex = 13,
+            First, Previous, Next, Select, PageUp, PageDown, Refresh, Buffers, Reload, Reset, State,
+            Input, InputAlt, Redraw,
+            Dialog = 28,
+            Repeat, Bars,
+            Modifier0, Modifier7 = Modifier0 + 7,
+            Empty, End, Pending, Complete, Queued,
+            Expanded, Detail, Loading, Viewer, SlideUp, SlideUpAlt, CloseUp, CloseUpAlt, SlideDown, Expand, Static,
+            Backdrop, OpenDetail, StartLoading, OpenViewer, Keypad, Edit, Back, Board,
+            Name, Company, Mobile, Phone, Email, Address, Birthday, Notes, Search, CallLog, Messages, SpeedDial, Frequent,
+            auto, top, bottom, left, right, up, down, pageup, pagedown, home, end, first, last, landscape, portrait,
+            データ情報通信モジュール相当, 送信
+        }
+        
+        // FlingBack is FlingBackward and Rebound is Settling: ApplyRatio and ResetRatio set the
+        // names that RunStateMachine and UpdateProgress animate.
+        public enum Mode {
+            Idle, Backward, Forward, FlingBackward, FlingForward, Settling,
+            FlingBack = FlingBackward, Rebound = Settling
+        }
+        
+        public enum SegmentCursor {
+            Forward = 1
+        }
+        
+        public enum Cursor2 {
+            Added, Removed, Changed
+        }
+        
+        public static List<SortKey> Clauses;
+        public static List<RankedItem> Lookups, AlphaItems, BetaItems, GammaItems, Columns;
+        public static List<ExtendedItem> Entries;
+        public static List<TextItem> Groups, Nodes, Ranges, Gaps, Slots;
+        public static List<RecentEntry> Entries2, Records, Archive;
+        public static List<Alert> Labels;
+        public static System.Collections.Hashtable Index;
+        public static List<Kind> Kinds;
+        public static List<CallRecord> Stamps;
+        public static List<int> StartIndices, EndIndices;
+        public static bool Flag, IsReady;
+        public static RecordBase Current;
+        public static PlanStore Clock;
+        public static RoamPlanCatalog bdp;
+        // Per-kind scroll state, indexed by ReadKind: content depth, bounds, top, row size, scroll
+        // position and selected row; Visible is the height of the list area.
+        public static int[] Values = new int[128], Limits = new int[128], Offsets = new int[128], Spans = new int[128], Flags = new int[128];
+        public static int[] Tops = new int[128], Sizes = new int[128], Scrolls = new int[128], Selections = new int[128];
+        public static int Visible, Threshold;
+        public static long idleTimeoutTicks;
+        public static Kind CurrentSlot;
+        public int Cursor, Anchor, RunStart, RunEnd, Offset, ResetCount, maxAttempts, divisor, threshold, recentThreshold;
+        public float Ratio, PendingRatio, BaseRatio, offset;
+        public long elapsed;
+        private Mode mode;
+        private bool highlight;
+        
+        private static int FindRankedItem(ref List<RankedItem> list, int y, int width) { return list.FindIndex(item => y >= item.Rank + width && y <= item.Score + width); }
+        private static int FindTextItem(ref List<TextItem> list, int x, int y, int width) { return list.FindIndex(item => y >= item.Rank + width && y <= item.Score + width); }
+        private void SelectIndex(Kind kind, int index) { Selections[ReadKind(kind)] = index; }
+        private void SetHighlight(bool value) { highlight = value; }
+        private Mode GetMode() { return mode; }
+        private void SetMode(Mode value) { mode = value; }
+        private Kind CurrentKind() { return CurrentSlot; }
+        private static float AbsoluteRatio(float value) { return Math.Abs(value); }
+        private static int AbsoluteTotal(int value) { return Math.Abs(value); }
+        // The distance from the scroll position back to the nearer bound it has passed.
+        private int ReadRemaining() { return ReadIndex() > GetFlag() ? ReadIndex() - GetFlag() : GetOffset() - ReadIndex(); }
+        private int ReadProgress() { return ReadRemaining(); }
+        private bool CheckPending() { return GetMode() == Mode.Idle; }
+        private void ApplyPending() { ApplyRatio(ComputeRecentAverage()); }
+        internal static int ReadPosition(short[,] table, int row, int column) { return table[row, column]; }
+        internal static int bel(Kind kind) { return (int)kind; }
+        internal static Kind ben() { return CurrentSlot; }
+        internal static Kind ben(int index) { return (Kind)index; }
+        internal static Kind ben(Kind kind) { return kind; }
+        internal static Kind beo(Kind kind) { return kind; }
+        internal static Kind beq(Kind kind) { return kind; }
+        internal static void bep(Kind kind, bool value) { Flags[ReadKind(kind)] = value ? 1 : 0; }
+        internal static SegmentCursor bek(Kind kind) { return SegmentCursor.Forward; }
+        // Header rows step by the Header size, contact rows by the Lookups size.
+        internal static int beh(SegmentCursor cursor) { return (int)cursor * bei(Kind.Header); }
+        internal static int beg(SegmentCursor cursor) { return (int)cursor * bei(Kind.Lookups); }
+        internal static int beg(int rows) { return rows * bei(Kind.Lookups); }
+        internal static int bei(Kind kind) { return Sizes[ReadKind(kind)]; }
+        internal static int bfe() { return Scrolls[ReadKind(CurrentSlot)]; }
+        internal static int bfe(Kind kind) { return Scrolls[ReadKind(kind)]; }
+        internal static int bff() { return bfe(); }
+        internal static void bfh() { Array.Clear(Scrolls, 0, Scrolls.Length); }
+        internal static void bfj(int delta) { Scrolls[ReadKind(CurrentSlot)] += delta; }
+        internal static int bfq() { return Tops[ReadKind(CurrentSlot)]; }
+        internal static int bfq(Kind kind) { return Tops[ReadKind(kind)]; }
+        internal static int bfs() { return Visible; }
+        internal static bool bft(int value) { return value < 0; }
+        internal static bool bfu(int value) { return value > 0; }
+        internal static int ItemCount<T>(List<T> list) { return list.Count; }
+        internal static int CountOf<T>(List<T> list) { return list.Count; }
+        internal static int CountEntries(List<RecentEntry> list) { return list.Count; }
+        internal static int CountAlerts(List<Alert> list) { return list.Count; }
+        internal static int CountCharges(List<CallRecord> list) { return list.Count; }
+        internal static int CountSkins(List<ContactSettings.SkinEntry> list) { return list.Count; }
+        internal static void RemoveItemAt(List<int> list, int index) { list.RemoveAt(index); }
+        internal static void RemoveItem(List<TextItem> list, int index) { list.RemoveAt(index); }
+        internal static void RemoveSlotAt(List<TextItem> list, int index) { list.RemoveAt(index); }
+        internal static void RemoveRecordAt(List<RecentEntry> list, int index) { list.RemoveAt(index); }
+        internal static void RemoveAlertAt(List<Alert> list, int index) { list.RemoveAt(index); }
+        internal static void RemoveChargeRange(List<CallRecord> list, int index, int count) { list.RemoveRange(index, count); }
+        internal static bool HasKey(System.Collections.Hashtable table, object key) { return table.Contains(key); }
+        internal static void AddKey(System.Collections.Hashtable table, object key, object value) { table.Add(key, value); }
+        internal static void WriteKey(System.Collections.Hashtable table, object key, object value) { table[key] = value; }
+        internal static void SetItem(System.Collections.Hashtable table, object key, object value) { table[key] = value; }
+        internal static object ReadKey(System.Collections.Hashtable table, object key) { return table[key]; }
+        internal static void PrepareRanges(List<TextItem> list) { list.Sort(); }
+        internal static int TextLength(object text) { return ((string)text).Length; }
+        internal static int LengthOf(object text) { return ((string)text).Length; }
+        internal static object Concat(object first, object second) { return string.Concat(first, second); }
+        internal static object Concat(object first, object second, object third) { return string.Concat(first, second, third); }
+        internal static object ConcatText(object first, object second) { return string.Concat(first, second); }
+        internal static object ConcatChar(object text, char c) { return (string)text + c; }
+        internal static object JoinParts(object first, object second, object third) { return string.Concat(first, second, third); }
+        internal static object Slice(object text, int start, int length) { return ((string)text).Substring(start, length); }
+        internal static object SliceFrom(object text, int start) { return ((string)text).Substring(start); }
+        internal static char CharAt(object text, int index) { return ((string)text)[index]; }
+        internal static object TrimText(object text) { return ((string)text).Trim(); }
+        internal static object AsText(object value) { return value.ToString(); }
+        internal static object NormalizeText(object text) { return ((string)text).Trim(); }
+        internal static object NormalizeText(object text, bool trim) { return trim ? ((string)text).Trim() : (string)text; }
+        internal static object ReplaceText(object text, object oldText, object newText) { return ((string)text).Replace((string)oldText, (string)newText); }
+        internal static int FindText(object text, object part) { return ((string)text).IndexOf((string)part, StringComparison.Ordinal); }
+        internal static int IndexOfAny(object text, char[] chars) { return ((string)text).IndexOfAny(chars); }
+        internal static object InsertText(object text, int index, object part) { return ((string)text).Insert(index, (string)part); }
+        internal static void Append(object builder, object value) { ((System.Text.StringBuilder)builder).Append(value); }
+        internal static void AppendText(System.Text.StringBuilder builder, object value) { builder.Append(value); }
+        internal static void InsertAt(System.Text.StringBuilder builder, int index, object value) { builder.Insert(index, value); }
+        internal static int BuilderLength(System.Text.StringBuilder builder) { return builder.Length; }
+        internal static bool AreEqual(object first, object second) { return (string)first == (string)second; }
+        internal static bool SameText(object first, object second) { return (string)first == (string)second; }
+        internal static bool TextMatches(object first, object second) { return (string)first == (string)second; }
+        internal static bool Matches(object first, object second) { return (string)first == (string)second; }
+        // A title (the country line) reverses the address into Western order.
+        internal static bool TestText(object text) { return TextLength(text) > 0; }
+        internal static object bjn(object value) { return Convert.ToString(value); }
+        internal static object cwb(object text, int start, int count) { return ((string)text).Remove(start, count); }
+        internal static object cws(object text, char[] chars) { return ((string)text).Trim(chars); }
+        internal static DateTime CurrentDate() { return DateTime.Today; }
+        internal static DateTime GetNow() { return DateTime.Now; }
+        internal static DateTime GetToday() { return DateTime.Today; }
+        internal static bool MatchesDay(DateTime first, DateTime second) { return first.Date == second.Date; }
+        internal static bool IsNewDay(DateTime first, DateTime second) { return first.Date != second.Date; }
+        internal static bool DatesDiffer(DateTime first, DateTime second) { return first.Date != second.Date; }
+        internal static bool IsAfter(DateTime first, DateTime second) { return first > second; }
+        internal static bool IsBlankSpan(DateTime end, DateTime start) { return end == start; }
+        internal static bool IsShortSpan(DateTime end, DateTime start) { return end.Subtract(start).TotalSeconds < 1d; }
+        internal static int MapIndex(int index) { return Clauses.FindIndex(key => key.Priority == index); }
+        internal static bool NeedsProbe(object path) { return System.IO.File.Exists((string)path); }
+        internal static void Probe(object path) { System.IO.File.Delete((string)path); }
+        internal static void ResetKind(Kind kind) { Scrolls[ReadKind(kind)] = 0; }
+        // Removed rows above the view move the scroll position back by their height.
+        internal static void ScrollTo(Kind kind, int rows) { Scrolls[ReadKind(kind)] += rows * GetKindSize(kind); }
+        internal static void SetRefreshing(bool value) { Flag = value; }
+        internal static void SetReady(bool value) { IsReady = value; }
+        internal static void ClearView() { ClearMarkers(Slots); }
+        internal static bool TryGetCount(RecordBase record, ref int count) { return record.TryPeekValue(ref count); }
+        internal static ContactSettings.Toggle GetToggle() { return ContactSettings.Toggle.On; }
+        internal static int GetChargeLimit() { return 0; }
+        internal static int GetLineHeight(int slot) { return GetKindSize(Kind.Header); }
+        internal static int GetBlockHeight(int slot) { return Sizes[slot]; }
+        private void InsertItem(ExtendedItem.CellKind kind, int position, int owner, int rank, int score) { Entries.Insert(position, new ExtendedItem { Index = owner, Kind = kind, Rank = rank, Score = score }); }
+        
+        /// <summary>
+        /// Word-wraps text for the width in the font selected into hdc. Breaks gets the start of
+        /// every line and then the text length; count gets the widest line. Without wrap the text
+        /// stays one line.
+        /// </summary>
+        public static void ParseFieldIndices(IntPtr hdc, ref List<short> breaks, object text, IntPtr font, ushort width, ref int count, bool wrap) {
+            string s = (string)text ?? "";
+            NativeGdi.NativeSize size;
+            NativeGdi.SelectObject(hdc, font);
+            breaks = new List<short>();
+            breaks.Add(0);
+            count = 0;
+            int start = 0;
+            for (int end = 1; wrap && end <= s.Length; end++) {
+                NativeGdi.GetTextExtentExPoint(hdc, s.Substring(start, end - start), end - start, 0, IntPtr.Zero, IntPtr.Zero, out size);
+                if (size.Width > width && end - 1 > start) {
+                    breaks.Add((short)(start = end - 1));
+                }
+                else if (s[end - 1] == '\n') {
+                    breaks.Add((short)(start = end));
+                }
+                else {
+                    count = Math.Max(count, size.Width);
+                }
+            }
+            if (s.Length > start) {
+                breaks.Add((short)s.Length);
+            }
         }
     }
 }

@@ -31,7 +31,7 @@ namespace App
         {
             if (!force)
             {
-                ContactSettings.PanelKind kind = ContactSettings.box;
+                ContactSettings.PanelKind kind = ContactSettings.PanelKindSetting;
                 if (kind != ContactSettings.PanelKind.Latin && kind != ContactSettings.PanelKind.Kana)
                 {
                     return;
@@ -55,7 +55,7 @@ namespace App
         /// </summary>
         public static void LoadAllMappings()
         {
-            switch (ContactSettings.box)
+            switch (ContactSettings.PanelKindSetting)
             {
                 case ContactSettings.PanelKind.Latin:
                     SetupTables();
@@ -103,10 +103,12 @@ namespace App
             AddVoicedRow('さ', 'ぞ', 'サ', 'さ', 'さ', 2);
             AddHalfWidthRow('ｻ', 'ｿ', 'さ', 2);
 
-            // The small っ sits between ぢ and つ in code order and would throw off the pairing, so
-            // this row stops at ぢ. っ is mapped on its own, and つ restarts under head た.
+            // The small っ and ッ sit between ぢ and つ in code order and would throw off the
+            // pairing, so this row stops at ぢ. っ and ッ are mapped on their own, and つ restarts
+            // under head た.
             AddVoicedRow('た', 'ぢ', 'タ', 'た', 'た', 2);
             SecondaryMap.Add('っ', 'つ');
+            SecondaryMap.Add('ッ', 'つ');
             AddVoicedRow('つ', 'ど', 'ツ', 'つ', 'た', 2);
             AddHalfWidthRow('ﾀ', 'ﾁ', 'た', 2);
             SecondaryMap.Add('ｯ', 'つ');
@@ -277,6 +279,10 @@ namespace App
                 return ConvertChar(f);
             }
             return (char)GetEntry(SecondaryMap, f);
+        }
+
+        internal static void RegisterInstance(KanaConverter instance)
+        {
         }
 
         internal static void ClearAll(bool force)

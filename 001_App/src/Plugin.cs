@@ -1,3 +1,4 @@
+global using JobKind = App.Job.JobKind;
 using System;
 
 namespace App

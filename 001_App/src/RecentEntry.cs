@@ -1,3 +1,4 @@
+global using EntryKind = App.RecentEntry.EntryKind;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -10,6 +11,20 @@ namespace App
         private const string RecentAppsFile = "recent_apps.dat";
         private const string RecentCacheFile = "recent_cache.dat";
         private const int MaxCacheEntries = 65535;
+
+        // Stored as one byte. As a row owner, 0 and 1 are not picked, and 1 marks header rows.
+        public enum EntryKind : byte
+        {
+            None = 0,
+            Header = 1, Standard = 1, Recent = 1,
+            Call = 2, Item = 2, Op3 = 2,
+            Sms, Mms, Email, Contact, Message, Browser, Picture, Program, Folder, Document, Setting, Startup,
+            Outgoing, Resolved, Unresolved,
+            other
+        }
+
+        // Stored as text of a byte. Other values index SettingsLoader.Items.
+        public enum Category : byte { Custom = 254, Unknown = 255 }
 
         public EntryKind Kind;
         public bool IsBroken;
@@ -140,13 +155,13 @@ namespace App
                     }
                 }
 
-                WriteEntries("recent_apps.dat", AppsEntry,
+                WriteEntries("recent.dat", AppsEntry,
                     ContactSettings.ImageOpacity, false);
 
                 WriteEntries("recent_cache.dat", CacheEntry,
                     65535, true);
 
-                Indexer.TryProbe(ContactSettings.AppDirectory + "recent.dat");
+                Indexer.TryProbe(ContactSettings.AppDirectory + "recent_apps.dat");
             }
 
             PruneStaleEntries();
@@ -256,14 +271,14 @@ namespace App
             object labelText, object location, object arguments, object displayName)
         {
             InsertEntry<RecentEntry>(Indexer.Entries2, ContactSettings.ImageOpacity, kind, useCount, position, note, target, labelText, location, arguments, displayName, Category.Custom);
-            WriteEntries("contacts.dat", Indexer.Entries2, ContactSettings.ImageOpacity, false);
+            WriteEntries("recent.dat", Indexer.Entries2, ContactSettings.ImageOpacity, false);
         }
 
         public static void AddCacheEntry(int useCount, int position, object note, object target,
             object labelText, object location, object arguments, object displayName, Category category)
         {
             InsertEntry<RecentEntry>(Indexer.Archive, 65535, EntryKind.Call, useCount, position, note, target, labelText, location, arguments, displayName, category);
-            WriteEntries("recent.dat", Indexer.Archive, 65535, true);
+            WriteEntries("recent_cache.dat", Indexer.Archive, 65535, true);
             PruneStaleEntries();
         }
 
@@ -344,12 +359,12 @@ namespace App
 
         public static void SaveApps()
         {
-            WriteEntries("contacts.dat", Indexer.Entries2, ContactSettings.ImageOpacity, false);
+            WriteEntries("recent.dat", Indexer.Entries2, ContactSettings.ImageOpacity, false);
         }
 
         public static void SaveCache()
         {
-            WriteEntries("recent.dat", Indexer.Archive, 65535, true);
+            WriteEntries("recent_cache.dat", Indexer.Archive, 65535, true);
         }
 
         private static void WriteEntries(Object fileName, List<RecentEntry> entry, int count, bool withCategory)
@@ -374,9 +389,8 @@ namespace App
                             System.IO.FileMode.Create)
                         ))
                 {
-                    // The header holds the full count, including broken entries that the loop
-                    // skips.
-                    writer.Write(Convert.ToUInt16(entry.Count));
+                    // The header holds the count of entries written; broken entries are skipped.
+                    writer.Write(Convert.ToUInt16(entry.FindAll(e => !e.IsBroken).Count));
                     for (int i = 0; i < items; i++)
                     {
                         item = entry[i];

@@ -6,6 +6,10 @@ namespace App
     {
         public Mode2 Mode;
 
+        public enum Mode2 { None = 0, CallLog = 1, Update = 2 }
+
+        public enum RecordKind { }
+
         public RecordBase(IntPtr obj)
         {
             Mode = default(Mode2);

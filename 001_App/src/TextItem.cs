@@ -20,6 +20,17 @@ namespace App
         public List<short> Codes;
         #endregion
 
+        /// <summary>
+        /// Only items made with withCodes get a Codes list.
+        /// </summary>
+        public TextItem(bool withCodes)
+        {
+            if (withCodes)
+            {
+                Codes = new List<short>();
+            }
+        }
+
         #region 辅助函数
 
         /// <summary>

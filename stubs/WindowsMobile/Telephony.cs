@@ -2,20 +2,20 @@
 // would dial to standard output.
 using System;
 
-namespace Microsoft
-{
-}
-
-namespace Microsoft.WindowsMobile
-{
-}
-
+// The program imports these two namespaces without using a type from them; a namespace exists only
+// through a type in it.
 namespace Microsoft.WindowsMobile.Status
 {
+    internal static class NamespaceMarker
+    {
+    }
 }
 
 namespace Microsoft.WindowsMobile.PocketOutlook.MessageInterception
 {
+    internal static class NamespaceMarker
+    {
+    }
 }
 
 namespace Microsoft.WindowsMobile.Telephony

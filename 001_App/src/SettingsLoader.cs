@@ -1,0 +1,89 @@
+namespace App
+{
+	using System.Collections.Generic;
+
+	/// <summary>
+	/// The contacts window's text table, the twin of Dialogs.SettingsLoader. No hidden-string
+	/// number of any of its texts is known, so every text starts empty and each list holds as many
+	/// empty texts as its callers index.
+	/// </summary>
+	internal class SettingsLoader
+	{
+		public static string ErrorMessage = "";
+		public static string ErrorTitle = "";
+		public static string Caption = "";
+		public static string DateFormat = "";
+		public static string TimeFormat = "";
+		public static string TodayLabel = "";
+		public static string YesterdayLabel = "";
+		public static string DefaultLabel = "";
+		public static string Suffix = "";
+		public static string HeaderTitle = "";
+		public static string FooterTitle = "";
+		public static string NodeStyle = "";
+		public static string AltNodeStyle = "";
+		public static string RangeStyle = "";
+		public static string AddText = "";
+		public static string BackText = "";
+		public static string CallText = "";
+		public static string DeleteText = "";
+		public static string DoneText = "";
+		public static string EditText = "";
+		public static string ImportText = "";
+		public static string MenuText = "";
+		public static string MessageText = "";
+		public static string MoveText = "";
+		public static string SelectText = "";
+		public static string SyncText = "";
+		public static string ViewText = "";
+		public static string te = "";
+		public static string tf = "";
+		public static string tg = "";
+		public static string we = "";
+		public static string wf = "";
+		public static string wg = "";
+		public static string wh = "";
+		public static string wx = "";
+		public static string wy = "";
+		public static string wz = "";
+		public static string xc = "";
+		public static string xh = "";
+		public static string xi = "";
+		public static string xj = "";
+		public static string xk = "";
+		public static string xl = "";
+		public static string xm = "";
+		public static string xn = "";
+		public static string xo = "";
+		public static string xp = "";
+		public static string xq = "";
+		public static string xr = "";
+		public static string xs = "";
+		public static string xt = "";
+		public static string yb = "";
+		public static string yc = "";
+
+		public static char SeparatorChar;
+		public static char AltSeparatorChar;
+		public static bool IsEnabledFlag;
+
+		// Labels of the number fields, indexed by RecentEntry.Category.
+		public static string[] Items = new string[0];
+		// Captions and texts of the prompts; MainForm2 reads entry 9.
+		public static string[] ItemNames = new string[] { "", "", "", "", "", "", "", "", "", "" };
+		public static string[] ItemValues = new string[] { "", "", "", "", "", "", "", "", "", "" };
+
+		public static List<SettingEntry> Entries = new List<SettingEntry>();
+
+		/// <summary>
+		/// One labelled switch; a label that matches none of the entries takes DefaultEnabled.
+		/// </summary>
+		public class SettingEntry
+		{
+			public static bool DefaultEnabled;
+			public static string DefaultLabel = "";
+			public string Label;
+			public bool IsEnabled;
+		}
+	}
+}
