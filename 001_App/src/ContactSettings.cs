@@ -1000,7 +1000,7 @@ namespace App
 
         public enum Toggle : byte { Off = 0, On = 1, Enabled = 1 }
 
-        // Stored values 0..1. Standard reads the call log, Extended keeps an updating reader.
+        // Stored values 0..1; Extended is the default when the probe file exists.
         public enum DisplayMode { Standard = 0, Normal = 0, CallLog = 0, Extended = 1, Update = 1, Persistent = 1, Grid = 1 }
 
         public enum StateFlag { Inactive = 0, Active = 1 }

@@ -10,6 +10,27 @@ namespace App
 	internal partial class FontLayoutLoader
 	{
 		/// <summary>
+		/// The file's alignment byte, 0 to 3 (the same values as Dialogs.MapLoader.SceneLayout);
+		/// 1 and 3 size the label, 2 is rejected.
+		/// </summary>
+		public enum Alignment2 { Fixed, Scrolling, Paged, ScrollingWide }
+
+		/// <summary>
+		/// Index into Thicknesses and Gradients: frame 0 is slot 0's, 1 slot 7's, 2 and 3 slot 17's,
+		/// 4 and 5 slot 19's.
+		/// </summary>
+		public enum FrameKind { Normal, Pen, HeaderOutline, HeaderFill, FooterOutline, FooterFill }
+
+		/// <summary>
+		/// Slot index into the per-slot tables; names for one slot are the callers' names for it.
+		/// </summary>
+		public enum LayoutSlot
+		{
+			Backdrop = 0, Toolbar = 1, Footer = 1, Header = 2, Margin = 2, Cell = 4, Character = 5, Configation = 5,
+			Label = 6, Phone = 6, Item = 7, ErrorText = 15, Cursor = 20, RapiConnection = 21, Cal = 22, Start = 23, Menu = 24
+		}
+
+		/// <summary>
 		/// Revision number the loader is written against. LoadDocument only reads the file's own
 		/// revision against MaxSupportedRevision and never compares it with this value.
 		/// </summary>
@@ -30,7 +51,7 @@ namespace App
 
 		public static byte Mode;
 
-		public static Codec.Tint Background;
+		public static NativeGdi.ColorRef Background;
 
 		public static byte Category;
 
@@ -54,27 +75,27 @@ namespace App
 
 		public static ushort[] Heights;
 
-		public static Codec.Tint[] Outlines;
+		public static NativeGdi.ColorRef[] Outlines;
 
-		public static Codec.Tint[] Fills;
+		public static NativeGdi.ColorRef[] Fills;
 
 		public static bool[] Flags;
 
 		public static short[] Baselines;
 
-		public static Codec.Tint[] Overlays;
+		public static NativeGdi.ColorRef[] Overlays;
 
 		public static byte[] Thicknesses;
 
-		public static Codec.Tint[] Gradients;
+		public static NativeGdi.ColorRef[] Gradients;
 
 		public static Alignment2 Alignment;
 
-		public static Codec.Header Origin;
+		public static NativeGdi.UShortPair Origin;
 
-		public static Codec.Header Extent;
+		public static NativeGdi.UShortPair Extent;
 
-		public static Codec.Header Padding;
+		public static NativeGdi.UShortPair Padding;
 
 		public static ushort LabelWidth;
 
@@ -105,24 +126,24 @@ namespace App
 			displayWidth = screenWidth;
 			displayHeight = screenHeight;
 			FileRevision = 0u;
-			Background = default(Codec.Tint);
+			Background = default(NativeGdi.ColorRef);
 			Positions = new short[25, 2];
 			Fonts = new List<Font>();
 			Placements = new short[25, 2];
 			Kinds = new byte[25];
 			Widths = new ushort[25];
 			Heights = new ushort[25];
-			Outlines = new Codec.Tint[25];
-			Fills = new Codec.Tint[25];
+			Outlines = new NativeGdi.ColorRef[25];
+			Fills = new NativeGdi.ColorRef[25];
 			Flags = new bool[25];
 			Baselines = new short[25];
-			Overlays = new Codec.Tint[7];
+			Overlays = new NativeGdi.ColorRef[7];
 			Thicknesses = new byte[6];
-			Gradients = new Codec.Tint[6];
+			Gradients = new NativeGdi.ColorRef[6];
 			Alignment = default(Alignment2);
-			Origin = new Codec.Header(0, 0);
-			Extent = new Codec.Header(0, 0);
-			Padding = new Codec.Header(0, 0);
+			Origin = new NativeGdi.UShortPair(0, 0);
+			Extent = new NativeGdi.UShortPair(0, 0);
+			Padding = new NativeGdi.UShortPair(0, 0);
 			LabelWidth = 0;
 			LabelHeight = 0;
 		}
@@ -161,7 +182,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool ReadColor(BinaryReader reader, ref Codec.Tint color)
+		private bool ReadColor(BinaryReader reader, ref NativeGdi.ColorRef color)
 		{
 			int[] rgb = new int[3];
 			rgb[0] = ReadUShortValue(reader);
@@ -229,7 +250,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void LayoutItem(ref Graphics graphics, LayoutSlot slot, Codec.ControlHandle screen)
+		public void LayoutItem(ref Graphics graphics, LayoutSlot slot, NativeGdi.NativeSize screen)
 		{
 			SizeF textSize = new SizeF(0f, 0f);
 			int index = (int)slot;
@@ -332,7 +353,7 @@ namespace App
 				BinaryReader reader = new BinaryReader((Stream)OpenFile(path, FileMode.Open));
 				try
 				{
-					Codec.Tint color = default(Codec.Tint);
+					NativeGdi.ColorRef color = default(NativeGdi.ColorRef);
 					int slot;
 					int frame;
 					int value;
@@ -653,9 +674,9 @@ namespace App
 						}
 						SetElement(Positions, slot, 0, (short)(ReadInt16Value(reader) * scale));
 						SetElement(Positions, slot, 1, (short)(ReadInt16Value(reader) * scale));
-						Origin.Set((ushort)(ReadUShortValue(reader) * scale), (ushort)(ReadUShortValue(reader) * scale));
-						Extent.Set((ushort)(ReadUShortValue(reader) * scale), (ushort)(ReadUShortValue(reader) * scale));
-						Padding.Set((ushort)(ReadUShortValue(reader) * scale), (ushort)(ReadUShortValue(reader) * scale));
+						Origin.Assign((ushort)(ReadUShortValue(reader) * scale), (ushort)(ReadUShortValue(reader) * scale));
+						Extent.Assign((ushort)(ReadUShortValue(reader) * scale), (ushort)(ReadUShortValue(reader) * scale));
+						Padding.Assign((ushort)(ReadUShortValue(reader) * scale), (ushort)(ReadUShortValue(reader) * scale));
 					}
 					Fonts.Add(null);
 
@@ -816,9 +837,9 @@ namespace App
 						{
 							throw new ApplicationException();
 						}
-						Origin.Set((ushort)(ReadUShortValue(reader) * scale), (ushort)(ReadUShortValue(reader) * scale));
-						Extent.Set((ushort)(ReadUShortValue(reader) * scale), (ushort)(ReadUShortValue(reader) * scale));
-						Padding.Set((ushort)(ReadUShortValue(reader) * scale), (ushort)(ReadUShortValue(reader) * scale));
+						Origin.Assign((ushort)(ReadUShortValue(reader) * scale), (ushort)(ReadUShortValue(reader) * scale));
+						Extent.Assign((ushort)(ReadUShortValue(reader) * scale), (ushort)(ReadUShortValue(reader) * scale));
+						Padding.Assign((ushort)(ReadUShortValue(reader) * scale), (ushort)(ReadUShortValue(reader) * scale));
 
 						slot = 16;
 						SetElement(Positions, slot, 0, (short)(40f * scale));
@@ -1230,15 +1251,15 @@ namespace App
 					// Each dimension is the larger of two differences, and both must be
 					// non-negative. Example: origin x 100, slot 10 x 20, extent x 90 and padding x
 					// 10 give max(80, 80) = 80.
-					horizontal = Origin.X - GetElement(Positions, 10, 0);
-					available = Extent.X - Padding.X;
+					horizontal = Origin.Horizontal - GetElement(Positions, 10, 0);
+					available = Extent.Horizontal - Padding.Horizontal;
 					if (horizontal < 0 || available < 0)
 					{
 						throw new ArgumentOutOfRangeException();
 					}
 					LabelWidth = (ushort)(horizontal > available ? horizontal : available);
-					horizontal = Padding.Y - GetElement(Positions, 10, 1);
-					available = Extent.Y - Origin.Y;
+					horizontal = Padding.Vertical - GetElement(Positions, 10, 1);
+					available = Extent.Vertical - Origin.Vertical;
 					if (horizontal < 0 || available < 0)
 					{
 						throw new ArgumentOutOfRangeException();
@@ -1275,6 +1296,23 @@ namespace App
 		internal static void InitializeStatics()
 		{
 			global::Platform.Bootstrapper.Initialize();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void AttachInstance(FontLayoutLoader loader)
+		{
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void SetElement(short[,] table, int row, int column, short value)
+		{
+			table[row, column] = value;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static short GetElement(short[,] table, int row, int column)
+		{
+			return table[row, column];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

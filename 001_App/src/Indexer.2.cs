@@ -383,7 +383,7 @@ namespace App
                             if (hashtable.Contains(key))
                             {
                                 match = (RecentEntry) hashtable[key];
-                                entry.Position = newPosition;
+                                entry.Position = match.Position;
                                 entry.UseCount = match.UseCount;
                                 entry.Origin = match.Origin;
                                 entry.Label = match.Label;
@@ -413,8 +413,8 @@ namespace App
                                             entry.Position = IndexOfRecord(useCount);
                                             entry.UseCount = useCount;
                                         }
-                                        entry.Origin = (RecentEntry.Category) (byte) category;
-                                        entry.Label = SettingsLoader.Items[(byte) entry.Origin];
+                                        entry.Origin = category >= 0 && category < SettingsLoader.Items.Length ? (RecentEntry.Category) (byte) category : RecentEntry.Category.Unknown;
+                                        entry.Label = entry.Origin == RecentEntry.Category.Unknown ? "" : SettingsLoader.Items[(byte) entry.Origin];
                                         entry.IsBroken = false;
                                     }
                                     else

@@ -226,7 +226,7 @@ namespace App
                         // Only calls later than the charge's last billed time are applied, and
                         // each application advances that time so the same call is never charged
                         // twice in this pass.
-                        if (m_Limit <= 0 && IsAfter(m_Row.LastUsed.ToUniversalTime(), m_Billed))
+                        if (m_Limit <= 0 && m_Charge != null && IsAfter(m_Row.LastUsed.ToUniversalTime(), m_Billed))
                         {
                             Alert m_Alert = null;
                             if (CountAlerts(Labels) > 0)
@@ -364,7 +364,7 @@ namespace App
             for (int by = 0; by < CountSkins(ContactSettings.SkinEntries); by++)
             {
                 @as = ContactSettings.SkinEntries[by];
-                if (@as.IsDefault && TextLength(@as.Title) > 0)
+                if (@as.IsDefault == ContactSettings.Toggle.On && TextLength(@as.Title) > 0)
                 {
                     @do = new TextItem(false);
                     @do.Index = by;

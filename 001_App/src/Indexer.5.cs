@@ -22,18 +22,18 @@ namespace App
             string firstPart = (string)bjn(info.GeneralField3);
             // A part is run through its template only when it is non-empty, so an absent part adds
             // nothing to the composed name.
-            if (cua(lastPart) > 0)
+            if (TextLength(lastPart) > 0)
             {
-                lastPart = (string)bjn(SettingsLoader.xk, AppStrings.Resources2.byz(24674), lastPart);
+                lastPart = (string)ReplaceText(SettingsLoader.xk, AppStrings.Resources2.byz(24674), lastPart);
             }
-            if (cua(firstPart) > 0)
+            if (TextLength(firstPart) > 0)
             {
-                firstPart = (string)bjn(SettingsLoader.xi, AppStrings.Resources2.byz(24682), firstPart);
+                firstPart = (string)ReplaceText(SettingsLoader.xi, AppStrings.Resources2.byz(24682), firstPart);
             }
 
             // The middle slot is always filled with an empty string here, so a template that names
             // it never shows text for it.
-            object composed = bjn(bjn(bjn(SettingsLoader.xm, AppStrings.Resources2.byz(24690), firstPart), AppStrings.Resources2.byz(24702), ""), AppStrings.Resources2.byz(24714), lastPart);
+            object composed = ReplaceText(ReplaceText(ReplaceText(SettingsLoader.xm, AppStrings.Resources2.byz(24690), firstPart), AppStrings.Resources2.byz(24702), ""), AppStrings.Resources2.byz(24714), lastPart);
             char[] separators = new char[1];
             separators[0] = ' ';
             name = (string)cws(composed, separators);
@@ -48,25 +48,25 @@ namespace App
         private string ExtractBracketSuffix(string text)
         {
             string result = "";
-            if (text == null || cua(text) <= 1)
+            if (text == null || TextLength(text) <= 1)
             {
                 return result;
             }
-            if (cvs(text, cua(text) - 1) != ']')
+            if (CharAt(text, TextLength(text) - 1) != ']')
             {
                 return result;
             }
 
             // The scan starts one before the closing bracket and walks back, so the nearest '['
             // wins and nested or unbalanced brackets are rejected.
-            for (int index = cua(text) - 2; index >= 0; index--)
+            for (int index = TextLength(text) - 2; index >= 0; index--)
             {
-                if (cvs(text, index) == '[')
+                if (CharAt(text, index) == '[')
                 {
-                    result = (string)cwd(text, index, cua(text) - index);
+                    result = (string)Slice(text, index, TextLength(text) - index);
                     return result;
                 }
-                if (cvs(text, index) == ']')
+                if (CharAt(text, index) == ']')
                 {
                     return result;
                 }
@@ -86,11 +86,11 @@ namespace App
             SortKey key = new SortKey();
             string preferredName = (string)bjn(info.GeneralField15);
             string alternateName = (string)bjn(info.GeneralField16);
-            tertiaryValue = (string)cum(bjn(info.GeneralField11));
+            tertiaryValue = (string)TrimText(bjn(info.GeneralField11));
 
             // When either stored name field is present, it is used as is and no template
             // composition is done.
-            if (cua(preferredName) > 0 || cua(alternateName) > 0)
+            if (TextLength(preferredName) > 0 || TextLength(alternateName) > 0)
             {
                 if (!SettingsLoader.IsEnabledFlag)
                 {
@@ -101,8 +101,8 @@ namespace App
                 key.TertiaryKey = tertiaryValue;
                 // The tertiary value is dropped when the secondary key already starts with it, so
                 // the same text is not shown twice.
-                if (cua(key.SecondaryKey) >= cua(key.TertiaryKey)
-                    && cwn(cwd(key.SecondaryKey, 0, cua(key.TertiaryKey)), key.TertiaryKey))
+                if (TextLength(key.SecondaryKey) >= TextLength(key.TertiaryKey)
+                    && AreEqual(Slice(key.SecondaryKey, 0, TextLength(key.TertiaryKey)), key.TertiaryKey))
                 {
                     key.TertiaryKey = "";
                 }
@@ -119,52 +119,52 @@ namespace App
                 string part1 = "";
                 string part2 = "";
 
-                if (cua(part8) > 0)
+                if (TextLength(part8) > 0)
                 {
-                    part8 = (string)bjn(SettingsLoader.xk, AppStrings.Resources2.byz(24726), part8);
+                    part8 = (string)ReplaceText(SettingsLoader.xk, AppStrings.Resources2.byz(24726), part8);
                 }
-                if (cua(part6) > 0)
+                if (TextLength(part6) > 0)
                 {
-                    part6 = (string)bjn(SettingsLoader.xi, AppStrings.Resources2.byz(24734), part6);
+                    part6 = (string)ReplaceText(SettingsLoader.xi, AppStrings.Resources2.byz(24734), part6);
                 }
                 // Optional parts are read only when their template is configured, so an empty
                 // template hides that field entirely.
-                if (cua(SettingsLoader.xj) > 0)
+                if (TextLength(SettingsLoader.xj) > 0)
                 {
                     part7 = (string)bjn(info.GeneralField7);
-                    if (cua(part7) > 0)
+                    if (TextLength(part7) > 0)
                     {
-                        part7 = (string)bjn(SettingsLoader.xj, AppStrings.Resources2.byz(24742), part7);
+                        part7 = (string)ReplaceText(SettingsLoader.xj, AppStrings.Resources2.byz(24742), part7);
                     }
                 }
-                if (cua(SettingsLoader.xh) > 0)
+                if (TextLength(SettingsLoader.xh) > 0)
                 {
                     part1 = (string)bjn(info.GeneralField1);
-                    if (cua(part1) > 0)
+                    if (TextLength(part1) > 0)
                     {
-                        part1 = (string)bjn(SettingsLoader.xh, AppStrings.Resources2.byz(24750), part1);
+                        part1 = (string)ReplaceText(SettingsLoader.xh, AppStrings.Resources2.byz(24750), part1);
                     }
                 }
-                if (cua(SettingsLoader.xl) > 0)
+                if (TextLength(SettingsLoader.xl) > 0)
                 {
                     part2 = (string)bjn(info.GeneralField2);
-                    if (cua(part2) > 0)
+                    if (TextLength(part2) > 0)
                     {
-                        part2 = (string)bjn(SettingsLoader.xl, AppStrings.Resources2.byz(24758), part2);
+                        part2 = (string)ReplaceText(SettingsLoader.xl, AppStrings.Resources2.byz(24758), part2);
                     }
                 }
 
-                object composed = bjn(bjn(bjn(bjn(bjn(SettingsLoader.xm, AppStrings.Resources2.byz(24766), part6), AppStrings.Resources2.byz(24778), part7), AppStrings.Resources2.byz(24790), part8), AppStrings.Resources2.byz(24802), part1), AppStrings.Resources2.byz(24814), part2);
+                object composed = ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(SettingsLoader.xm, AppStrings.Resources2.byz(24766), part6), AppStrings.Resources2.byz(24778), part7), AppStrings.Resources2.byz(24790), part8), AppStrings.Resources2.byz(24802), part1), AppStrings.Resources2.byz(24814), part2);
                 char[] separators = new char[1];
                 separators[0] = ' ';
                 key.SecondaryKey = (string)cws(composed, separators);
 
                 // With no bracket source, the key comes only from the composed parts. If these and
                 // the display name are both empty, the tertiary value is used as the name.
-                if (cua(bracketSource) <= 0)
+                if (TextLength(bracketSource) <= 0)
                 {
                     BuildDisplayName(ref info, ref key.PrimaryKey, ref key.SecondaryKey);
-                    if (cua(key.SecondaryKey) <= 0 && cua(key.PrimaryKey) <= 0)
+                    if (TextLength(key.SecondaryKey) <= 0 && TextLength(key.PrimaryKey) <= 0)
                     {
                         useTertiaryAsName = true;
                         key.SecondaryKey = tertiaryValue;
@@ -183,15 +183,15 @@ namespace App
                     string bracket = ExtractBracketSuffix(bracketSource);
                     // Without a trailing bracket, the whole bracket source is combined with the
                     // composed key by the xn template.
-                    if (cua(bracket) <= 0)
+                    if (TextLength(bracket) <= 0)
                     {
-                        if (cua(key.SecondaryKey) <= 0)
+                        if (TextLength(key.SecondaryKey) <= 0)
                         {
                             key.SecondaryKey = bracketSource;
                         }
                         else
                         {
-                            key.SecondaryKey = (string)bjn(bjn(SettingsLoader.xn, AppStrings.Resources2.byz(24850), key.SecondaryKey), AppStrings.Resources2.byz(24862), bracketSource);
+                            key.SecondaryKey = (string)ReplaceText(ReplaceText(SettingsLoader.xn, AppStrings.Resources2.byz(24850), key.SecondaryKey), AppStrings.Resources2.byz(24862), bracketSource);
                         }
                         BuildDisplayName(ref info, ref key.PrimaryKey, ref key.SecondaryKey);
                     }
@@ -203,25 +203,25 @@ namespace App
                         if (bracketAsPrimary)
                         {
                             key.PrimaryKey = (string)cwb(bracket, 0, 1);
-                            key.PrimaryKey = (string)cwb(key.PrimaryKey, cua(key.PrimaryKey) - 1, 1);
+                            key.PrimaryKey = (string)cwb(key.PrimaryKey, TextLength(key.PrimaryKey) - 1, 1);
                         }
-                        else if (SettingsLoader.IsEnabledFlag)
+                        else
                         {
                             BuildDisplayName(ref info, ref key.PrimaryKey, ref key.SecondaryKey);
                         }
 
                         // Removes the bracket from the source so only the remaining name text is
                         // merged into the secondary key.
-                        bracketSource = (string)bjn(bracketSource, bracket, "");
-                        if (cua(bracketSource) > 0)
+                        bracketSource = (string)ReplaceText(bracketSource, bracket, "");
+                        if (TextLength(bracketSource) > 0)
                         {
-                            if (cua(key.SecondaryKey) <= 0)
+                            if (TextLength(key.SecondaryKey) <= 0)
                             {
                                 key.SecondaryKey = bracketSource;
                             }
                             else
                             {
-                                key.SecondaryKey = (string)bjn(bjn(SettingsLoader.xo, AppStrings.Resources2.byz(24826), key.SecondaryKey), AppStrings.Resources2.byz(24838), bracketSource);
+                                key.SecondaryKey = (string)ReplaceText(ReplaceText(SettingsLoader.xo, AppStrings.Resources2.byz(24826), key.SecondaryKey), AppStrings.Resources2.byz(24838), bracketSource);
                             }
                         }
                     }
@@ -233,9 +233,9 @@ namespace App
                 }
             }
 
-            key.Description = (string)cum(bjn(info.GeneralField12));
-            key.Owner = (string)cum(bjn(info.GeneralField13));
-            key.Tag = (string)cum(bjn(info.GeneralField14));
+            key.Description = (string)TrimText(bjn(info.GeneralField12));
+            key.Owner = (string)TrimText(bjn(info.GeneralField13));
+            key.Tag = (string)TrimText(bjn(info.GeneralField14));
 
             // Each value keeps its first limit characters. The primary key is cut with no suffix,
             // while the others get SettingsLoader.wx appended. With a limit of 10, a 15-character
@@ -243,50 +243,50 @@ namespace App
             if (truncate)
             {
                 int limit = ContactSettings.RetryCount;
-                if (cua(key.PrimaryKey) > limit)
+                if (TextLength(key.PrimaryKey) > limit)
                 {
-                    key.PrimaryKey = (string)cwb(key.PrimaryKey, limit, cua(key.PrimaryKey) - limit);
+                    key.PrimaryKey = (string)cwb(key.PrimaryKey, limit, TextLength(key.PrimaryKey) - limit);
                 }
-                if (cua(key.SecondaryKey) > limit)
+                if (TextLength(key.SecondaryKey) > limit)
                 {
-                    key.SecondaryKey = (string)cwl(cwb(key.SecondaryKey, limit, cua(key.SecondaryKey) - limit), SettingsLoader.wx);
+                    key.SecondaryKey = (string)Concat(cwb(key.SecondaryKey, limit, TextLength(key.SecondaryKey) - limit), SettingsLoader.wx);
                 }
-                if (cua(key.TertiaryKey) > limit)
+                if (TextLength(key.TertiaryKey) > limit)
                 {
-                    key.TertiaryKey = (string)cwl(cwb(key.TertiaryKey, limit, cua(key.TertiaryKey) - limit), SettingsLoader.wx);
+                    key.TertiaryKey = (string)Concat(cwb(key.TertiaryKey, limit, TextLength(key.TertiaryKey) - limit), SettingsLoader.wx);
                 }
-                if (cua(key.Description) > limit)
+                if (TextLength(key.Description) > limit)
                 {
-                    key.Description = (string)cwl(cwb(key.Description, limit, cua(key.Description) - limit), SettingsLoader.wx);
+                    key.Description = (string)Concat(cwb(key.Description, limit, TextLength(key.Description) - limit), SettingsLoader.wx);
                 }
-                if (cua(key.Owner) > limit)
+                if (TextLength(key.Owner) > limit)
                 {
-                    key.Owner = (string)cwl(cwb(key.Owner, limit, cua(key.Owner) - limit), SettingsLoader.wx);
+                    key.Owner = (string)Concat(cwb(key.Owner, limit, TextLength(key.Owner) - limit), SettingsLoader.wx);
                 }
-                if (cua(key.Tag) > limit)
+                if (TextLength(key.Tag) > limit)
                 {
-                    key.Tag = (string)cwl(cwb(key.Tag, limit, cua(key.Tag) - limit), SettingsLoader.wx);
+                    key.Tag = (string)Concat(cwb(key.Tag, limit, TextLength(key.Tag) - limit), SettingsLoader.wx);
                 }
             }
 
             if (!keepRaw)
             {
-                key.PrimaryKey = (string)bjn(key.PrimaryKey, AppStrings.Resources2.byz(24874), AppStrings.Resources2.byz(24880));
-                key.SecondaryKey = (string)bjn(key.SecondaryKey, AppStrings.Resources2.byz(24886), AppStrings.Resources2.byz(24892));
-                key.TertiaryKey = (string)bjn(key.TertiaryKey, AppStrings.Resources2.byz(24898), AppStrings.Resources2.byz(24904));
+                key.PrimaryKey = (string)ReplaceText(key.PrimaryKey, AppStrings.Resources2.byz(24874), AppStrings.Resources2.byz(24880));
+                key.SecondaryKey = (string)ReplaceText(key.SecondaryKey, AppStrings.Resources2.byz(24886), AppStrings.Resources2.byz(24892));
+                key.TertiaryKey = (string)ReplaceText(key.TertiaryKey, AppStrings.Resources2.byz(24898), AppStrings.Resources2.byz(24904));
             }
 
             // These defaults are applied after truncation and replacement, so a value emptied by
             // either one still gets a default.
-            if (cua(key.PrimaryKey) <= 0)
+            if (TextLength(key.PrimaryKey) <= 0)
             {
                 key.PrimaryKey = AppStrings.Resources2.byz(24910);
             }
-            if (cua(key.SecondaryKey) <= 0)
+            if (TextLength(key.SecondaryKey) <= 0)
             {
                 key.SecondaryKey = AppStrings.Resources2.byz(24916);
             }
-            if (cua(key.TertiaryKey) <= 0)
+            if (TextLength(key.TertiaryKey) <= 0)
             {
                 key.TertiaryKey = AppStrings.Resources2.byz(24922);
             }
@@ -303,7 +303,7 @@ namespace App
         {
             for (int nodeIndex = 0; nodeIndex < CountMarkers(Nodes); nodeIndex++)
             {
-                if (cwo(Nodes[nodeIndex].Text, text))
+                if (SameText(Nodes[nodeIndex].Text, text))
                 {
                     return;
                 }
@@ -312,7 +312,7 @@ namespace App
 
             TextItem item = new TextItem(true);
             item.Text = text;
-            item.adt = index;
+            item.Index = index;
             item.Codes.Add(0);
             Nodes.Add(item);
         }
@@ -331,17 +331,17 @@ namespace App
             for (nodeIndex = 2; nodeIndex < CountMarkers(Nodes); nodeIndex++)
             {
                 TextItem node = Nodes[nodeIndex];
-                if (cwo(node.Text, text))
+                if (SameText(node.Text, text))
                 {
                     node.Codes[0]++;
-                    clause.ShortValues.Add((ushort)node.adt);
+                    clause.ShortValues.Add((ushort)node.Index);
                     return;
                 }
             }
 
             TextItem created = new TextItem(true);
             created.Text = text;
-            created.adt = nodeIndex;
+            created.Index = nodeIndex;
             created.Codes.Add(1);
             Nodes.Add(created);
             clause.ShortValues.Add((ushort)nodeIndex);
@@ -351,43 +351,43 @@ namespace App
         public static string Render(object item, object pattern)
         {
             SortKey key = (SortKey)item;
-            pattern = bjn(pattern, AppStrings.Resources2.byz(24928), "");
+            pattern = ReplaceText(pattern, AppStrings.Resources2.byz(24928), "");
             string template = SettingsLoader.xt;
-            string tertiary = (string)cun(bjn(key.TertiaryKey, AppStrings.Resources2.byz(24934), ""));
-            string description = (string)bjn(key.Description, AppStrings.Resources2.byz(24940), "");
-            string owner = (string)bjn(key.Owner, AppStrings.Resources2.byz(24946), "");
-            string tag = (string)bjn(key.Tag, AppStrings.Resources2.byz(24952), "");
+            string tertiary = (string)TrimText(ReplaceText(key.TertiaryKey, AppStrings.Resources2.byz(24934), ""));
+            string description = (string)ReplaceText(key.Description, AppStrings.Resources2.byz(24940), "");
+            string owner = (string)ReplaceText(key.Owner, AppStrings.Resources2.byz(24946), "");
+            string tag = (string)ReplaceText(key.Tag, AppStrings.Resources2.byz(24952), "");
             bool hasTertiary = true;
 
             // A tertiary value equal to the pattern is treated as missing, and its slot is removed
             // from the template.
-            if (cua(tertiary) <= 0 || cwn(tertiary, pattern))
+            if (TextLength(tertiary) <= 0 || AreEqual(tertiary, pattern))
             {
                 hasTertiary = false;
-                template = (string)bjn(template, AppStrings.Resources2.byz(24958), "");
+                template = (string)ReplaceText(template, AppStrings.Resources2.byz(24958), "");
             }
 
-            if (!hasTertiary && cua(description) <= 0 && cua(owner) <= 0 && cua(tag) <= 0)
+            if (!hasTertiary && TextLength(description) <= 0 && TextLength(owner) <= 0 && TextLength(tag) <= 0)
             {
                 return "";
             }
 
             // When the pattern equals the tertiary value joined with another field, that field's
             // slot is removed so the pattern's text is not repeated.
-            string combined = (string)cwl(tertiary, description);
-            if (cwn(combined, pattern))
+            string combined = (string)Concat(tertiary, description);
+            if (AreEqual(combined, pattern))
             {
-                template = (string)bjn(bjn(template, AppStrings.Resources2.byz(24970), ""), AppStrings.Resources2.byz(24982), "");
+                template = (string)ReplaceText(ReplaceText(template, AppStrings.Resources2.byz(24970), ""), AppStrings.Resources2.byz(24982), "");
             }
-            combined = (string)cwl(tertiary, owner);
-            if (cwn(combined, pattern))
+            combined = (string)Concat(tertiary, owner);
+            if (AreEqual(combined, pattern))
             {
-                template = (string)bjn(bjn(template, AppStrings.Resources2.byz(24994), ""), AppStrings.Resources2.byz(25006), "");
+                template = (string)ReplaceText(ReplaceText(template, AppStrings.Resources2.byz(24994), ""), AppStrings.Resources2.byz(25006), "");
             }
-            combined = (string)cwl(tertiary, tag);
-            if (cwn(combined, pattern))
+            combined = (string)Concat(tertiary, tag);
+            if (AreEqual(combined, pattern))
             {
-                template = (string)bjn(bjn(template, AppStrings.Resources2.byz(25018), ""), AppStrings.Resources2.byz(25030), "");
+                template = (string)ReplaceText(ReplaceText(template, AppStrings.Resources2.byz(25018), ""), AppStrings.Resources2.byz(25030), "");
             }
 
             // The comparison values above were stripped copies. The line is filled from the stored
@@ -396,24 +396,24 @@ namespace App
             description = "";
             owner = "";
             tag = "";
-            if (cua(key.TertiaryKey) > 0)
+            if (TextLength(key.TertiaryKey) > 0)
             {
-                tertiary = (string)bjn(SettingsLoader.xp, AppStrings.Resources2.byz(25042), key.TertiaryKey);
+                tertiary = (string)ReplaceText(SettingsLoader.xp, AppStrings.Resources2.byz(25042), key.TertiaryKey);
             }
-            if (cua(key.Description) > 0)
+            if (TextLength(key.Description) > 0)
             {
-                description = (string)bjn(SettingsLoader.xq, AppStrings.Resources2.byz(25050), key.Description);
+                description = (string)ReplaceText(SettingsLoader.xq, AppStrings.Resources2.byz(25050), key.Description);
             }
-            if (cua(key.Owner) > 0)
+            if (TextLength(key.Owner) > 0)
             {
-                owner = (string)bjn(SettingsLoader.xr, AppStrings.Resources2.byz(25058), key.Owner);
+                owner = (string)ReplaceText(SettingsLoader.xr, AppStrings.Resources2.byz(25058), key.Owner);
             }
-            if (cua(key.Tag) > 0)
+            if (TextLength(key.Tag) > 0)
             {
-                tag = (string)bjn(SettingsLoader.xs, AppStrings.Resources2.byz(25066), key.Tag);
+                tag = (string)ReplaceText(SettingsLoader.xs, AppStrings.Resources2.byz(25066), key.Tag);
             }
 
-            return (string)bjn(bjn(bjn(bjn(template, AppStrings.Resources2.byz(25074), tertiary), AppStrings.Resources2.byz(25086), description), AppStrings.Resources2.byz(25098), owner), AppStrings.Resources2.byz(25110), tag);
+            return (string)ReplaceText(ReplaceText(ReplaceText(ReplaceText(template, AppStrings.Resources2.byz(25074), tertiary), AppStrings.Resources2.byz(25086), description), AppStrings.Resources2.byz(25098), owner), AppStrings.Resources2.byz(25110), tag);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private ushort DecodeCore(ushort filter, ref bool refresh)
 		{
-			ResetState();
+			ResetCounters();
 			ClearSpans(Lookups);
 			ClearMarkers(Groups);
 			// A filter at or beyond the marker count of Nodes is treated as 0, which disables
@@ -52,7 +52,7 @@ namespace App
 						continue;
 					}
 				}
-				char letter = NormalizeChar(CharAt(key.PrimaryKey, 0));
+				char letter = KanaConverter.LookupSecondary(CharAt(key.PrimaryKey, 0));
 				// The alternate separator is folded into the separator only at the start or
 				// directly after a separator run, so it never opens its own header there.
 				if ((lastHeader == ' ' || lastHeader == SettingsLoader.SeparatorChar) && letter == SettingsLoader.AltSeparatorChar)
@@ -69,12 +69,12 @@ namespace App
 					// 10 and a step of 2, the header gets Rank 10 and Score 11, and the next entry
 					// starts at 12.
 					header.Rank = position;
-					position += CursorStep(SegmentCursor.Forward);
+					position += ReadCursor(SegmentCursor.Forward);
 					header.Score = position - 1;
 					Lookups.Add(header);
 					// From here the letter holds its mapped form, used only for grouping. The
 					// header label above keeps the unmapped letter.
-					letter = MapChar(letter);
+					letter = KanaConverter.LookupPrimary(letter);
 					if (lastGroup != letter)
 					{
 						lastGroup = letter;
@@ -98,15 +98,15 @@ namespace App
 				RankedItem item = new RankedItem();
 				item.Index = index;
 				item.Rank = position;
-				position += CursorOffset(SegmentCursor.Forward);
+				position += GetCursorPosition(SegmentCursor.Forward);
 				item.Score = position - 1;
 				Lookups.Add(item);
 				marker++;
 			}
 			// The final position is stored as the Group total only after the whole pass, so it
 			// includes every header and item step.
-			SetKindValue(Kind.Group, position);
-			CloseKind(Kind.Group);
+			SetValue(Kind.Group, position);
+			UpdateState(Kind.Group);
 			SetReady(false);
 			return filter;
 		}
@@ -130,7 +130,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static void RunSafely(IntPtr handle, ref Codec.ControlHandle dimensions, IntPtr context)
+		public static void RunSafely(IntPtr handle, ref NativeGdi.NativeSize dimensions, IntPtr context)
 		{
 			// A zero alignment means no layout is loaded, so nothing is drawn.
 			if ((int)FontLayoutLoader.Alignment == 0)
@@ -141,8 +141,8 @@ namespace App
 			// rather than aborting the caller.
 			try
 			{
-				Codec.Header header = new Codec.Header((ushort)ValueAt(FontLayoutLoader.Positions, 10, 0), (ushort)ValueAt(FontLayoutLoader.Positions, 10, 1));
-				Codec.DrawLayout(handle, ref dimensions, header, FontLayoutLoader.Origin, FontLayoutLoader.Extent, FontLayoutLoader.Padding, FontLayoutLoader.LabelWidth, FontLayoutLoader.LabelHeight, context);
+				NativeGdi.UShortPair header = new NativeGdi.UShortPair((ushort)ReadPosition(FontLayoutLoader.Positions, 10, 0), (ushort)ReadPosition(FontLayoutLoader.Positions, 10, 1));
+				NativeGdi.DrawLayout(handle, ref dimensions, header, FontLayoutLoader.Origin, FontLayoutLoader.Extent, FontLayoutLoader.Padding, FontLayoutLoader.LabelWidth, FontLayoutLoader.LabelHeight, context);
 			}
 			catch
 			{
@@ -239,7 +239,7 @@ namespace App
 			note = (string)NormalizeText(note, false);
 			count = 0;
 			ExtendedItem item = new ExtendedItem();
-			item.CellType = ExtendedItem.CellKind.Plain;
+			item.Kind = ExtendedItem.CellKind.Plain;
 			bool showPostalMark = AreEqual(ContactSettings.StatusText, AppStrings.Resources2.GetString(25260));
 			bool reversed = TestText(title);
 			StringBuilder builder = new StringBuilder();
@@ -270,12 +270,12 @@ namespace App
 				string postal = ExpandTemplate((string)ReplaceText(ReplaceText(address, AppStrings.Resources2.GetString(25356), AppStrings.Resources2.GetString(25362)), AppStrings.Resources2.GetString(25368), AppStrings.Resources2.GetString(25374)));
 				if (reversed)
 				{
-					item.CellType = ExtendedItem.CellKind.Foreign;
+					item.Kind = ExtendedItem.CellKind.Foreign;
 					InsertAt(builder, 0, postal);
 				}
 				else
 				{
-					item.CellType = ExtendedItem.CellKind.Postal;
+					item.Kind = ExtendedItem.CellKind.Postal;
 					// The mark is added only for a bare 7-character code containing no mark, dash
 					// or space, and the text is split after the third character. For example,
 					// 1234567 becomes 〒 followed by 123, the split string and 4567.
@@ -337,13 +337,13 @@ namespace App
 			{
 				// With no name parts, the kind is narrowed. Postal becomes PostalOnly and Plain
 				// becomes NameOnly, and NameOnly can later fall to Empty when there is no note.
-				switch (item.CellType)
+				switch (item.Kind)
 				{
 				case ExtendedItem.CellKind.Postal:
-					item.CellType = ExtendedItem.CellKind.PostalOnly;
+					item.Kind = ExtendedItem.CellKind.PostalOnly;
 					break;
 				case ExtendedItem.CellKind.Plain:
-					item.CellType = ExtendedItem.CellKind.NameOnly;
+					item.Kind = ExtendedItem.CellKind.NameOnly;
 					break;
 				}
 			}
@@ -356,7 +356,7 @@ namespace App
 					// MultiLine.
 					if (lines.Length > 1)
 					{
-						item.CellType = ExtendedItem.CellKind.MultiLine;
+						item.Kind = ExtendedItem.CellKind.MultiLine;
 					}
 					InsertAt(builder, 0, AppStrings.Resources2.GetString(25422));
 					if (CharAt(note, LengthOf(note) - 1) != ',')
@@ -371,9 +371,9 @@ namespace App
 				}
 				count = 1;
 			}
-			else if (item.CellType == ExtendedItem.CellKind.NameOnly)
+			else if (item.Kind == ExtendedItem.CellKind.NameOnly)
 			{
-				item.CellType = ExtendedItem.CellKind.Empty;
+				item.Kind = ExtendedItem.CellKind.Empty;
 			}
 			item.Details = builder.ToString();
 			return item;
@@ -408,7 +408,7 @@ namespace App
 		public static string Render2(object source, object body)
 		{
 			StringBuilder builder = new StringBuilder();
-			WriteTo(builder, source, body);
+			RenderTo(builder, source, body);
 			return builder.ToString();
 		}
 

@@ -13,7 +13,7 @@ namespace App
 		{
 			ExtendedItem item = new ExtendedItem();
 			item.Index = index;
-			item.aeb = kind;
+			item.Kind = kind;
 			item.Rank = rank;
 			item.Score = score;
 			items.Add(item);
@@ -32,7 +32,7 @@ namespace App
 			// shifted by baseOffset. For example, baseOffset 100, offset 0 and groupSpacing 8 give
 			// Rank 100 and Score 107, and offset becomes 8.
 			int baseOffset = ReadKindValue(Kind.Layout);
-			int groupSpacing = bjn(FontLayoutLoader.Positions, 14, 1);
+			int groupSpacing = ReadPosition(FontLayoutLoader.Positions, 14, 1);
 			bool isFirst = true;
 			int offset = 0;
 			uint lastFlags = 0u;
@@ -47,18 +47,18 @@ namespace App
 				ExtendedItem item = Entries[index];
 				item.Index = index;
 				int mode = 0;
-				ExtendedItem.CellKind kind = item.aeb;
+				ExtendedItem.CellKind kind = item.Kind;
 				// A header consumes itself and the next two entries. Two entries must follow it,
 				// or Entries[++index] throws ArgumentOutOfRangeException.
 				if (kind == ExtendedItem.CellKind.HeaderSmall || kind == ExtendedItem.CellKind.HeaderMedium || kind == ExtendedItem.CellKind.HeaderLarge)
 				{
 					item.Rank = offset + baseOffset;
-					offset += bjn(FontLayoutLoader.Positions, 10, 1);
-					offset += item.Source.bbi;
-					// The header band is never shorter than amr.bbi.
-					if (MainForm2.amr.bbi > offset)
+					offset += ReadPosition(FontLayoutLoader.Positions, 10, 1);
+					offset += item.Source.Height;
+					// The header band is never shorter than amr.Height.
+					if (MainForm2.amr.Height > offset)
 					{
-						offset = MainForm2.amr.bbi;
+						offset = MainForm2.amr.Height;
 					}
 					item.Score = offset + baseOffset - 1;
 					item = Entries[++index];
@@ -86,7 +86,7 @@ namespace App
 					offset += groupSpacing;
 					ExtendedItem spacer = new ExtendedItem();
 					spacer.Index = index;
-					spacer.aeb = ExtendedItem.CellKind.Spacer;
+					spacer.Kind = ExtendedItem.CellKind.Spacer;
 					spacer.Rank = top;
 					spacer.Score = offset + baseOffset - 1;
 					// Inserting the spacer shifts the current item up by one, so the item now sits
@@ -105,12 +105,12 @@ namespace App
 					else
 					{
 						top = offset + baseOffset;
-						offset += MainForm2.amv.bbi;
+						offset += MainForm2.amv.Height;
 						InsertItem(ExtendedItem.CellKind.GroupStart, index, ownerIndex, top, offset + baseOffset - 1);
 						index++;
 					}
 				}
-				else if (FontLayoutLoader.FileRevision >= 30000u && !cwn(item.Label, lastLabel))
+				else if (FontLayoutLoader.FileRevision >= 30000u && !AreEqual(item.Label, lastLabel))
 				{
 					mode = 2;
 					ownerIndex = item.Index;
@@ -119,7 +119,7 @@ namespace App
 				else
 				{
 					top = offset + baseOffset;
-					offset += MainForm2.amw.bbi;
+					offset += MainForm2.amw.Height;
 					ownerIndex = item.Index;
 					index++;
 					InsertItem(ExtendedItem.CellKind.LabelRow, index, ownerIndex, top, offset + baseOffset - 1);
@@ -132,7 +132,7 @@ namespace App
 				// ShortItems holds segment boundaries, so n boundaries give n - 1 rows. For
 				// example, [0, 5, 12] gives rows of 5 and 7 characters. Fewer than two boundaries
 				// give no text rows.
-				for (int segment = 0; segment < cuz(item.ShortItems) - 1; segment++)
+				for (int segment = 0; segment < ItemCount(item.ShortItems) - 1; segment++)
 				{
 					top = offset + baseOffset;
 					int length = item.ShortItems[segment + 1] - item.ShortItems[segment];
@@ -140,29 +140,29 @@ namespace App
 					row.Index = item.Index;
 					// Only the first row of an item carries its label, and only when the group or
 					// the label changed.
-					if (segment == 0 && (item.Flags != lastFlags || !cwn(item.Label, lastLabel)))
+					if (segment == 0 && (item.Flags != lastFlags || !AreEqual(item.Label, lastLabel)))
 					{
 						row.Label = item.Label;
 					}
 					switch (mode)
 					{
 						case 1:
-							row.aeb = ExtendedItem.CellKind.GroupText;
-							offset += MainForm2.amv.bbi;
+							row.Kind = ExtendedItem.CellKind.GroupText;
+							offset += MainForm2.amv.Height;
 							break;
 						case 2:
-							row.aeb = ExtendedItem.CellKind.LabelText;
-							offset += MainForm2.amx.bbi;
+							row.Kind = ExtendedItem.CellKind.LabelText;
+							offset += MainForm2.amx.Height;
 							break;
 						default:
-							row.aeb = ExtendedItem.CellKind.TextLine;
-							offset += MainForm2.amy.bbi;
+							row.Kind = ExtendedItem.CellKind.TextLine;
+							offset += MainForm2.amy.Height;
 							break;
 					}
 					// mode is cleared so that only the first row uses the group or label style and
-					// its height. Later rows use amy.bbi.
+					// its height. Later rows use amy.Height.
 					mode = 0;
-					row.Details = (string)bjn(bjn(cwd(item.Details, (int)item.ShortItems[segment], length), AppStrings.Resources2.byz(25776), ""), AppStrings.Resources2.byz(25782), "");
+					row.Details = (string)ReplaceText(ReplaceText(Slice(item.Details, (int)item.ShortItems[segment], length), AppStrings.Resources2.byz(25776), ""), AppStrings.Resources2.byz(25782), "");
 					row.Rank = top;
 					row.Score = offset + baseOffset - 1;
 					row.IsActive = item.IsActive;
@@ -177,12 +177,12 @@ namespace App
 				// while a different group or the end of the list gives a GroupEnd.
 				if (index < CountSegments(Entries) && item.Flags == Entries[index].Flags)
 				{
-					offset += MainForm2.ana.bbi;
+					offset += MainForm2.ana.Height;
 					InsertItem(ExtendedItem.CellKind.ItemEnd, index, ownerIndex, top, offset + baseOffset - 1);
 				}
 				else
 				{
-					offset += MainForm2.amz.bbi;
+					offset += MainForm2.amz.Height;
 					InsertItem(ExtendedItem.CellKind.GroupEnd, index, ownerIndex, top, offset + baseOffset - 1);
 				}
 				index++;
@@ -195,14 +195,14 @@ namespace App
 			offset += groupSpacing;
 			ExtendedItem tail = new ExtendedItem();
 			tail.Index = index;
-			tail.aeb = ExtendedItem.CellKind.Spacer;
+			tail.Kind = ExtendedItem.CellKind.Spacer;
 			tail.Rank = top;
 			// Unlike the other rows, the tail's Score is not reduced by one, so it equals the
 			// total extent passed to SetThreshold.
 			tail.Score = offset + baseOffset;
 			Entries.Add(tail);
 			SetThreshold(offset + baseOffset);
-			cvj(Kind.Layout);
+			UpdateState(Kind.Layout);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -550,6 +550,8 @@ namespace App {
         internal static void SetReady(bool value) { IsReady = value; }
         internal static void ClearView() { ClearMarkers(Slots); }
         internal static bool TryGetCount(RecordBase record, ref int count) { return record.TryPeekValue(ref count); }
+        internal static bool GetFlag(ref bool flag) { return flag; }
+        internal static void SetFlag(ref bool flag, bool value) { flag = value; }
         internal static ContactSettings.Toggle GetToggle() { return ContactSettings.Toggle.On; }
         internal static int GetChargeLimit() { return 0; }
         internal static int GetLineHeight(int slot) { return GetKindSize(Kind.Header); }
@@ -557,31 +559,31 @@ namespace App {
         private void InsertItem(ExtendedItem.CellKind kind, int position, int owner, int rank, int score) { Entries.Insert(position, new ExtendedItem { Index = owner, Kind = kind, Rank = rank, Score = score }); }
         
         /// <summary>
-        /// Word-wraps text for the width in the font selected into hdc. Breaks gets the start of
-        /// every line and then the text length; count gets the widest line. Without wrap the text
-        /// stays one line.
+        /// Splits text into lines for the font: breaks gets the start of every line and then the
+        /// text length, and count the widest line. Lines end after a '\n' and, with wrap, also
+        /// where the next character would pass width.
         /// </summary>
         public static void ParseFieldIndices(IntPtr hdc, ref List<short> breaks, object text, IntPtr font, ushort width, ref int count, bool wrap) {
-            string s = (string)text ?? "";
+            string s = (string)text;
             NativeGdi.NativeSize size;
             NativeGdi.SelectObject(hdc, font);
             breaks = new List<short>();
             breaks.Add(0);
             count = 0;
             int start = 0;
-            for (int end = 1; wrap && end <= s.Length; end++) {
+            for (int end = 1; end <= s.Length; end++) {
                 NativeGdi.GetTextExtentExPoint(hdc, s.Substring(start, end - start), end - start, 0, IntPtr.Zero, IntPtr.Zero, out size);
-                if (size.Width > width && end - 1 > start) {
+                if (wrap && size.Width > width && end - 1 > start) {
                     breaks.Add((short)(start = end - 1));
-                }
-                else if (s[end - 1] == '\n') {
-                    breaks.Add((short)(start = end));
                 }
                 else {
                     count = Math.Max(count, size.Width);
                 }
+                if (s[end - 1] == '\n' && end < s.Length) {
+                    breaks.Add((short)(start = end));
+                }
             }
-            if (s.Length > start) {
+            if (s.Length > 0) {
                 breaks.Add((short)s.Length);
             }
         }

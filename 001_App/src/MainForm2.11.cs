@@ -12,13 +12,13 @@ namespace App
     internal partial class MainForm2 : Form {
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void DrawTextRuns(IntPtr target, Indexer.Kind kind, ref List<RankedItem> items) {
-            Codec.DrawMode copyMode = (Codec.DrawMode)0xCC0020;
+            NativeGdi.RasterOp copyMode = (NativeGdi.RasterOp)0xCC0020;
             int offset = 0;
             int slotOffset = offset;
             // Reserve is kept free at the bottom. Both loops stop before offset plus reserve
             // reaches the limit.
-            int reserve = cqu((Indexer.Kind)3);
-            int limit = cih();
+            int reserve = KindOffset((Indexer.Kind)3);
+            int limit = CurrentOffset();
             int itemIndex;
             int slotIndex;
             SyncBlockWindow<RankedItem>((Indexer.Kind)3, ref items, reserve, out itemIndex, out slotIndex, ref offset);
@@ -34,23 +34,23 @@ namespace App
             // Drawing to the window itself narrows every row by the origin width. It also moves
             // text by shift: for example, BaseLine 4 and origin width 10 give shift -6 in the
             // second case.
-            if (!ayr(target, WindowHandle)) {
-                itemWidth = ItemMetrics.bbh;
-                rowWidth = CharMetrics.bbh;
-                activeWidth = CharMetrics.bbh;
+            if (!NativeMethods.HandlesEqual(target, WindowHandle)) {
+                itemWidth = ItemMetrics.Width;
+                rowWidth = CharMetrics.Width;
+                activeWidth = CharMetrics.Width;
                 destX = 0;
                 srcX = 0;
             } else {
-                itemWidth = ItemMetrics.bbh - OriginMetrics.bbh;
-                rowWidth = CharMetrics.bbh - OriginMetrics.bbh;
+                itemWidth = ItemMetrics.Width - OriginMetrics.Width;
+                rowWidth = CharMetrics.Width - OriginMetrics.Width;
                 activeWidth = rowWidth;
                 destX = BaseLine;
-                if (cqm(FontLayoutLoader.Positions, 8, 0) != 0) {
+                if (Indexer.ReadPosition(FontLayoutLoader.Positions, 8, 0) != 0) {
                     srcX = 0;
                     shift = destX;
                 } else {
-                    srcX = OriginMetrics.bbh;
-                    shift = -1 * (OriginMetrics.bbh - BaseLine);
+                    srcX = OriginMetrics.Width;
+                    shift = -1 * (OriginMetrics.Width - BaseLine);
                 }
             }
 
@@ -58,30 +58,30 @@ namespace App
             int primaryFlags = FontLayoutLoader.Kinds[5];
             int secondaryFlags = FontLayoutLoader.Kinds[6];
             int primaryLeft = FontLayoutLoader.Baselines[5] + shift;
-            int primaryTop = cqm(FontLayoutLoader.Placements, 5, 1);
+            int primaryTop = Indexer.ReadPosition(FontLayoutLoader.Placements, 5, 1);
             int secondaryLeft = FontLayoutLoader.Baselines[6] + shift;
-            int secondaryTop = cqm(FontLayoutLoader.Placements, 6, 1);
+            int secondaryTop = Indexer.ReadPosition(FontLayoutLoader.Placements, 6, 1);
             int labelLeft = FontLayoutLoader.Baselines[7] + shift;
-            int labelTop = cqm(FontLayoutLoader.Placements, 7, 1);
-            int primaryBoxLeft = cqm(FontLayoutLoader.Placements, 5, 0) + shift;
-            int secondaryBoxLeft = cqm(FontLayoutLoader.Placements, 6, 0) + shift;
+            int labelTop = Indexer.ReadPosition(FontLayoutLoader.Placements, 7, 1);
+            int primaryBoxLeft = Indexer.ReadPosition(FontLayoutLoader.Placements, 5, 0) + shift;
+            int secondaryBoxLeft = Indexer.ReadPosition(FontLayoutLoader.Placements, 6, 0) + shift;
             int primaryWidth = FontLayoutLoader.Widths[5];
             int secondaryWidth = FontLayoutLoader.Widths[6];
             int primaryHeight = FontLayoutLoader.Heights[5];
             int secondaryHeight = FontLayoutLoader.Heights[6];
-            Codec.Tint primaryTint = default(Codec.Tint);
-            Codec.Tint secondaryTint = default(Codec.Tint);
-            Codec.Tint primaryOutline = new Codec.Tint(FontLayoutLoader.Outlines[5].baz);
-            Codec.Tint secondaryOutline = new Codec.Tint(FontLayoutLoader.Outlines[6].baz);
-            Codec.Tint primaryFill = new Codec.Tint(FontLayoutLoader.Fills[5].baz);
-            Codec.Tint secondaryFill = new Codec.Tint(FontLayoutLoader.Fills[6].baz);
+            NativeGdi.ColorRef primaryTint = default(NativeGdi.ColorRef);
+            NativeGdi.ColorRef secondaryTint = default(NativeGdi.ColorRef);
+            NativeGdi.ColorRef primaryOutline = new NativeGdi.ColorRef(FontLayoutLoader.Outlines[5].Value);
+            NativeGdi.ColorRef secondaryOutline = new NativeGdi.ColorRef(FontLayoutLoader.Outlines[6].Value);
+            NativeGdi.ColorRef primaryFill = new NativeGdi.ColorRef(FontLayoutLoader.Fills[5].Value);
+            NativeGdi.ColorRef secondaryFill = new NativeGdi.ColorRef(FontLayoutLoader.Fills[6].Value);
             SlotAllocator slot = PendingItems[slotIndex];
             NativeMethods.BoundsRect bounds = default(NativeMethods.BoundsRect);
             IntPtr hdc = handleTable[slot.Slot];
             int savedAnchor = slot.Anchor;
-            string nodeText = Indexer.Nodes[ActiveIndex2].aep;
+            string nodeText = Indexer.Nodes[ActiveIndex2].Text;
 
-            while (itemIndex < clf(items)) {
+            while (itemIndex < ArrayLength(items)) {
                 RankedItem item = items[itemIndex];
                 SortKey key = Indexer.Clauses[item.Index];
                 // A strip position that wraps below the previous one means this row starts in the
@@ -92,10 +92,10 @@ namespace App
                     // If no further slot exists, a new allocator is made on the same handle slot
                     // as the first one. The count changes and the index is stepped back by one so
                     // it addresses the slot chosen after cpv reorders the list.
-                    if (cnl(PendingItems) <= slotIndex) {
+                    if (SlotCount(PendingItems) <= slotIndex) {
                         SlotAllocator extra = new SlotAllocator(PendingItems[0].Slot);
                         PendingItems.Add(extra);
-                        cpv(PendingItems, 0);
+                        RemoveSlotAt(PendingItems, 0);
                         slotIndex--;
                     }
                     slot = PendingItems[slotIndex];
@@ -109,42 +109,42 @@ namespace App
                     // Rows inside [Anchor, Cursor) are already drawn in this strip and are
                     // skipped. Only rows outside that range are repainted.
                     if (offset < slot.Anchor || slot.Cursor <= offset) {
-                        Codec.azi(hdc, destX, slotOffset, itemWidth, ItemMetrics.bbi, DimPen, srcX, 0, copyMode);
-                        Codec.azm(hdc, HintBitmap);
-                        Codec.azp(hdc, labelFlags);
+                        NativeGdi.BitBlt(hdc, destX, slotOffset, itemWidth, ItemMetrics.Height, DimPen, srcX, 0, copyMode);
+                        NativeGdi.SelectObject(hdc, HintBitmap);
+                        NativeGdi.SetTextAlign(hdc, labelFlags);
                         int labelY = slotOffset + labelTop;
-                        DrawTextRun(hdc, FontLayoutLoader.Thicknesses[1], (FontLayoutLoader.FrameKind)1, FontLayoutLoader.Outlines[7].baz, labelLeft, labelY, item.Label, ref bounds, false);
+                        DrawTextRun(hdc, FontLayoutLoader.Thicknesses[1], (FontLayoutLoader.FrameKind)1, FontLayoutLoader.Outlines[7].Value, labelLeft, labelY, item.Label, ref bounds, false);
                     }
-                    offset += ItemMetrics.bbi;
-                    slotOffset += ItemMetrics.bbi;
+                    offset += ItemMetrics.Height;
+                    slotOffset += ItemMetrics.Height;
                 } else {
                     // Entry rows are also redrawn when IsActive and IsVisible disagree. This way a
                     // selection change repaints even inside the cached range.
                     if (offset < slot.Anchor || slot.Cursor <= offset || item.IsActive != item.IsVisible) {
                         if (item.IsActive) {
-                            Codec.azi(hdc, destX, slotOffset, activeWidth, CharMetrics.bbi, BackgroundBitmap, srcX, 0, copyMode);
+                            NativeGdi.BitBlt(hdc, destX, slotOffset, activeWidth, CharMetrics.Height, BackgroundBitmap, srcX, 0, copyMode);
                             // IsVisible records which background was painted, so the next pass can
                             // detect a change.
                             item.IsVisible = true;
-                            primaryTint.bbd(primaryFill);
-                            secondaryTint.bbd(secondaryFill);
+                            primaryTint.Set(primaryFill);
+                            secondaryTint.Set(secondaryFill);
                         } else if (key.IsEnabled) {
-                            Codec.azi(hdc, destX, slotOffset, activeWidth, CharMetrics.bbi, CursorBitmap, srcX, 0, copyMode);
+                            NativeGdi.BitBlt(hdc, destX, slotOffset, activeWidth, CharMetrics.Height, CursorBitmap, srcX, 0, copyMode);
                             item.IsVisible = false;
-                            primaryTint.bbd(primaryFill);
-                            secondaryTint.bbd(secondaryFill);
+                            primaryTint.Set(primaryFill);
+                            secondaryTint.Set(secondaryFill);
                         } else {
                             // Plain rows use rowWidth. Active and enabled rows use activeWidth.
                             // Both are the same value today, but they come from separate
                             // variables.
-                            Codec.azi(hdc, destX, slotOffset, rowWidth, CharMetrics.bbi, HighlightBitmap, srcX, 0, copyMode);
+                            NativeGdi.BitBlt(hdc, destX, slotOffset, rowWidth, CharMetrics.Height, HighlightBitmap, srcX, 0, copyMode);
                             item.IsVisible = false;
-                            primaryTint.bbd(primaryOutline);
-                            secondaryTint.bbd(secondaryOutline);
+                            primaryTint.Set(primaryOutline);
+                            secondaryTint.Set(secondaryOutline);
                         }
-                        Codec.azm(hdc, ErrorBitmap);
-                        Codec.azp(hdc, primaryFlags);
-                        Codec.azs(hdc, primaryTint.baz);
+                        NativeGdi.SelectObject(hdc, ErrorBitmap);
+                        NativeGdi.SetTextAlign(hdc, primaryFlags);
+                        NativeGdi.SetTextColor(hdc, primaryTint.Value);
                         int primaryY = slotOffset + primaryTop;
                         // When bit 8 of the flags is set, the clip box is moved up by its full
                         // height so that it ends at the text y. The text itself is still drawn at
@@ -153,24 +153,24 @@ namespace App
                             primaryY -= primaryHeight;
                         }
                         bounds.SetBounds(primaryBoxLeft, primaryY, primaryBoxLeft + primaryWidth, primaryY + primaryHeight);
-                        Codec.azq(hdc, primaryLeft, slotOffset + primaryTop, 4u, ref bounds, key.SecondaryKey, clp(key.SecondaryKey), IntPtr.Zero);
+                        NativeGdi.ExtTextOut(hdc, primaryLeft, slotOffset + primaryTop, 4u, ref bounds, key.SecondaryKey, TextLength(key.SecondaryKey), IntPtr.Zero);
                         string secondaryText = (string)cot(key, nodeText);
                         // The second line is optional. An empty or zero-length result draws
                         // nothing below the name.
-                        if (clp(secondaryText) > 0) {
-                            Codec.azm(hdc, ClearBitmap);
-                            Codec.azp(hdc, secondaryFlags);
-                            Codec.azs(hdc, secondaryTint.baz);
+                        if (TextLength(secondaryText) > 0) {
+                            NativeGdi.SelectObject(hdc, ClearBitmap);
+                            NativeGdi.SetTextAlign(hdc, secondaryFlags);
+                            NativeGdi.SetTextColor(hdc, secondaryTint.Value);
                             int secondaryY = slotOffset + secondaryTop;
                             if ((secondaryFlags & 8) == 8) {
                                 secondaryY -= secondaryHeight;
                             }
                             bounds.SetBounds(secondaryBoxLeft, secondaryY, secondaryBoxLeft + secondaryWidth, secondaryY + secondaryHeight);
-                            Codec.azq(hdc, secondaryLeft, slotOffset + secondaryTop, 4u, ref bounds, secondaryText, clp(secondaryText), IntPtr.Zero);
+                            NativeGdi.ExtTextOut(hdc, secondaryLeft, slotOffset + secondaryTop, 4u, ref bounds, secondaryText, TextLength(secondaryText), IntPtr.Zero);
                         }
                     }
-                    offset += CharMetrics.bbi;
-                    slotOffset += CharMetrics.bbi;
+                    offset += CharMetrics.Height;
+                    slotOffset += CharMetrics.Height;
                 }
                 // A HeadIndex below zero means the slot has no rows yet. Otherwise the head only
                 // moves upward, and savedAnchor follows it.
@@ -195,8 +195,8 @@ namespace App
             // savedAnchor so the skip test uses the old range.
             slot.Anchor = savedAnchor;
             // If items remain, the space is full, so no spacer rows are added.
-            if (itemIndex < clf(items)) {
-                ayr((Indexer.Kind)3, target);
+            if (itemIndex < ArrayLength(items)) {
+                RenderRuns((Indexer.Kind)3, target);
                 return;
             }
 
@@ -205,10 +205,10 @@ namespace App
             while (offset + reserve < limit) {
                 if (offset % SlotAllocator.GlobalLevel < slotOffset) {
                     slotIndex++;
-                    if (cnl(PendingItems) <= slotIndex) {
+                    if (SlotCount(PendingItems) <= slotIndex) {
                         SlotAllocator extra = new SlotAllocator(PendingItems[0].Slot);
                         PendingItems.Add(extra);
-                        cpv(PendingItems, 0);
+                        RemoveSlotAt(PendingItems, 0);
                         slotIndex--;
                     }
                     slot = PendingItems[slotIndex];
@@ -218,10 +218,10 @@ namespace App
                 int head = slotOffset;
                 int anchor = offset;
                 if (offset < slot.Anchor || slot.Cursor <= offset) {
-                    Codec.azi(hdc, destX, slotOffset, SpaceMetrics.bbh, SpaceMetrics.bbi, AltPen, srcX, 0, copyMode);
+                    NativeGdi.BitBlt(hdc, destX, slotOffset, SpaceMetrics.Width, SpaceMetrics.Height, AltPen, srcX, 0, copyMode);
                 }
-                offset += SpaceMetrics.bbi;
-                slotOffset += SpaceMetrics.bbi;
+                offset += SpaceMetrics.Height;
+                slotOffset += SpaceMetrics.Height;
                 // Spacers set the head only when the slot is still empty, so they never move an
                 // existing head.
                 if (slot.HeadIndex < 0) {
@@ -234,7 +234,7 @@ namespace App
                 }
                 itemIndex++;
             }
-            ayr((Indexer.Kind)3, target);
+            RenderRuns((Indexer.Kind)3, target);
         }
     }
 }

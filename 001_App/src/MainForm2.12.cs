@@ -14,7 +14,7 @@ namespace App
 		private static void RenderRuns(Indexer.Kind kind, IntPtr target)
 		{
 			bool first = true;
-			Indexer.Kind mode = chx();
+			Indexer.Kind mode = CurrentKind();
 			if (mode == Indexer.Kind.auto) {
 				mode = cie();
 			}
@@ -43,10 +43,10 @@ namespace App
 				sourceX = 0;
 				break;
 			}
-			int baseY = cqy(kind);
-			int scroll = cqu(kind);
+			int baseY = KindTop(kind);
+			int scroll = KindOffset(kind);
 			int start = -scroll;
-			int visibleHeight = cih();
+			int visibleHeight = CurrentOffset();
 			int visibleWidth = cig();
 			int index = 0;
 			SlotAllocator slot = PendingItems[index];
@@ -61,12 +61,12 @@ namespace App
 			IntPtr dest = target;
 			// Drawing to the window goes through the Canvas back surface. Line 134 must swap it
 			// back before the flush.
-			if (ayr(target, WindowHandle)) {
+			if (NativeMethods.HandlesEqual(target, WindowHandle)) {
 				clr(Canvas);
 				dest = csc(Canvas, DisplaySurface.backSurface, dest);
 			}
 			int clipWidth = 0;
-			for (; index < cnl(PendingItems); index++) {
+			for (; index < SlotCount(PendingItems); index++) {
 				slot = PendingItems[index];
 				y += height;
 				if (y >= visibleHeight + baseY) {
@@ -93,13 +93,13 @@ namespace App
 					int sourceY = 0;
 					int destX;
 					clipWidth = 0;
-					if (ayr(target, WindowHandle)) {
+					if (NativeMethods.HandlesEqual(target, WindowHandle)) {
 						destX = 0;
 						if (age && (kind == Indexer.Kind.down || kind == Indexer.Kind.pagedown || kind == Indexer.Kind.home)) {
-							clipWidth = OriginMetrics.bbh;
+							clipWidth = OriginMetrics.Width;
 							sourceY = BaseLine;
-							if (cqm(FontLayoutLoader.Positions, 8, 0) == 0) {
-								destX = OriginMetrics.bbh;
+							if (Indexer.ReadPosition(FontLayoutLoader.Positions, 8, 0) == 0) {
+								destX = OriginMetrics.Width;
 							}
 						}
 					}
@@ -110,7 +110,7 @@ namespace App
 					// A negative skip means the first row starts below baseY. The gap above it is
 					// filled with background first, then the row is drawn shifted up by skip.
 					if (skip >= 0) {
-						GdiNative.azi(dest, destX, y, visibleWidth - clipWidth, height, handleTable[slot.Slot], sourceY, skip, GdiNative.Color2.SrcCopy);
+						NativeGdi.BitBlt(dest, destX, y, visibleWidth - clipWidth, height, handleTable[slot.Slot], sourceY, skip, NativeGdi.RasterOp.SrcCopy);
 					}
 					else {
 						if (kind == Indexer.Kind.pageup) {
@@ -120,18 +120,18 @@ namespace App
 								// With scroll 25 and a tile height of 10, the steps are 5, 10, 10.
 								// A zero remainder becomes a full tile so the loop always
 								// advances.
-								int step = (scroll - done) % clientMetrics.bbi;
+								int step = (scroll - done) % clientMetrics.Height;
 								if (step == 0) {
-									step = clientMetrics.bbi;
+									step = clientMetrics.Height;
 								}
-								GdiNative.azi(dest, destX, baseY + done, clientMetrics.bbh - clipWidth, step, penHandle, sourceY, clientMetrics.bbi - step, GdiNative.Color2.SrcCopy);
+								NativeGdi.BitBlt(dest, destX, baseY + done, clientMetrics.Width - clipWidth, step, penHandle, sourceY, clientMetrics.Height - step, NativeGdi.RasterOp.SrcCopy);
 								done += step;
 							} while (done < scroll);
 						}
 						else {
-							GdiNative.azi(dest, destX, baseY, visibleWidth - clipWidth, cqc(skip), AltPen, sourceY, 0, GdiNative.Color2.SrcCopy);
+							NativeGdi.BitBlt(dest, destX, baseY, visibleWidth - clipWidth, cqc(skip), AltPen, sourceY, 0, NativeGdi.RasterOp.SrcCopy);
 						}
-						GdiNative.azi(dest, destX, y - skip, visibleWidth - clipWidth, height + skip, handleTable[slot.Slot], sourceY, 0, GdiNative.Color2.SrcCopy);
+						NativeGdi.BitBlt(dest, destX, y - skip, visibleWidth - clipWidth, height + skip, handleTable[slot.Slot], sourceY, 0, NativeGdi.RasterOp.SrcCopy);
 					}
 				}
 				// Only the first row uses the scroll-derived skip. Later rows start at their own
@@ -140,8 +140,8 @@ namespace App
 			}
 			// Set after the first render, so the clipped-width branch applies only on later calls.
 			age = true;
-			if (ayr(target, WindowHandle)) {
-				ayr(Canvas, DisplaySurface.backSurface, ref dest);
+			if (NativeMethods.HandlesEqual(target, WindowHandle)) {
+				Canvas.DrawBitmap(DisplaySurface.backSurface, ref dest);
 				cnm(Canvas);
 				crx(Canvas, 0, baseY, visibleWidth - clipWidth, visibleHeight);
 			}
@@ -151,7 +151,7 @@ namespace App
 		{
 			int offset;
 			if (cnh(Indexer.Entries) > 0) {
-				offset = width - (Indexer.Entries[0].ads - cqy(Indexer.Kind.pageup) + 1);
+				offset = width - (Indexer.Entries[0].Rank - KindTop(Indexer.Kind.pageup) + 1);
 			}
 			else {
 				offset = width;
@@ -164,12 +164,12 @@ namespace App
 				// Wraps the offset into one tile, then draws up to the tile's end, clamped to what
 				// is left. With a tile height of 10, offset 3 and height 20, the steps are 7, 10,
 				// 3.
-				offset = (offset + step) % clientMetrics.bbi;
-				step = clientMetrics.bbi - offset;
+				offset = (offset + step) % clientMetrics.Height;
+				step = clientMetrics.Height - offset;
 				if (step > height - drawn) {
 					step = height - drawn;
 				}
-				GdiNative.azi(src, 0, yoffset, clientMetrics.bbh, step, penHandle, 0, offset, GdiNative.Color2.SrcCopy);
+				NativeGdi.BitBlt(src, 0, yoffset, clientMetrics.Width, step, penHandle, 0, offset, NativeGdi.RasterOp.SrcCopy);
 				drawn += step;
 			} while (drawn < height);
 		}

@@ -36,9 +36,9 @@ namespace App
            // Board uses the main cell bitmap; Phone and Back-to-Phone use the alternate one at its
            // own size.
            if (kind == Indexer.Kind.Board)
-              Canvas.DrawBitmap (hdc, FontLayoutLoader.Positions[8, 0], FontLayoutLoader.Positions[8, 1], CellSize.Width, CellSize.Height, CellBitmap, 0, 0, Codec.DrawMode.SRCCOPY);
+              Canvas.DrawBitmap (hdc, FontLayoutLoader.Positions[8, 0], FontLayoutLoader.Positions[8, 1], CellSize.Width, CellSize.Height, CellBitmap, 0, 0, NativeGdi.RasterOp.SrcCopy);
            else
-              Canvas.DrawBitmap (hdc, FontLayoutLoader.Positions[8, 0], FontLayoutLoader.Positions[8, 1], CellSizeAlt.Width, CellSizeAlt.Height, CellBitmapAlt, 0, 0, Codec.DrawMode.SRCCOPY);
+              Canvas.DrawBitmap (hdc, FontLayoutLoader.Positions[8, 0], FontLayoutLoader.Positions[8, 1], CellSizeAlt.Width, CellSizeAlt.Height, CellBitmapAlt, 0, 0, NativeGdi.RasterOp.SrcCopy);
         }
 
       /* ************************************************************************************************* */
@@ -64,20 +64,20 @@ namespace App
            // nothing.
            int y = BoundsSize.Height - CellRegion.Height - ItemSize.Height * footerMenu.Count;
 
-           Codec.SelectObject (TargetHandle, ListFont);
-           Codec.SetTextAlign (TargetHandle, FontLayoutLoader.Kinds[4]);
+           NativeGdi.SelectObject (TargetHandle, ListFont);
+           NativeGdi.SetTextAlign (TargetHandle, FontLayoutLoader.Kinds[4]);
 
            for (int i = 0; i < footerMenu.Count; i++)
            {
               RankedItem item = footerMenu[i];
 
               if (item.IsActive)
-                 Codec.BitBlt (TargetHandle, x, y, SelectedItemSize.Width, SelectedItemSize.Height, SelectedItemBitmap, 0, 0, Codec.DrawMode.SRCCOPY);
+                 NativeGdi.BitBlt (TargetHandle, x, y, SelectedItemSize.Width, SelectedItemSize.Height, SelectedItemBitmap, 0, 0, NativeGdi.RasterOp.SrcCopy);
               else
-                 Codec.BitBlt (TargetHandle, x, y, ItemSize.Width, ItemSize.Height, ItemBitmap, 0, 0, Codec.DrawMode.SRCCOPY);
+                 NativeGdi.BitBlt (TargetHandle, x, y, ItemSize.Width, ItemSize.Height, ItemBitmap, 0, 0, NativeGdi.RasterOp.SrcCopy);
 
-              Codec.SetTextColor (TargetHandle, FontLayoutLoader.Outlines[4].Color);
-              Codec.ExtTextOut (TargetHandle, x + FontLayoutLoader.Baselines[4], y + FontLayoutLoader.Placements[4, 1], 4u, IntPtr.Zero, item.Label, item.Label.Length, IntPtr.Zero);
+              NativeGdi.SetTextColor (TargetHandle, FontLayoutLoader.Outlines[4].Value);
+              NativeGdi.ExtTextOut (TargetHandle, x + FontLayoutLoader.Baselines[4], y + FontLayoutLoader.Placements[4, 1], 4u, IntPtr.Zero, item.Label, item.Label.Length, IntPtr.Zero);
 
               y += ItemSize.Height;
            }
@@ -86,7 +86,7 @@ namespace App
       /* ************************************************************************************************* */
 
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void DrawCellBorder (nint mask, int x, int y, Codec.ControlHandle source, Codec.ControlHandle area)
+        private static void DrawCellBorder (nint mask, int x, int y, NativeGdi.NativeSize source, NativeGdi.NativeSize area)
         {
            // This draws a soft shadow through a scratch strip one board-width to the right. It
            // copies the cell there, darkens it through the mask offset by the shadow, then blends
@@ -104,12 +104,12 @@ namespace App
 
            // The copy must come before the AND, or the mask would darken pixels that were never
            // copied and the blend would bring back stale ones.
-           Codec.BitBlt (TargetHandle, x + BoardRegion.Width, y, area.Width, area.Height, TargetHandle, x, y, Codec.DrawMode.SRCCOPY);
-           Codec.BitBlt (TargetHandle, x + BoardRegion.Width + shadow, y + shadow, source.Width, source.Height, mask, 0, 0, Codec.DrawMode.SRCAND);
+           NativeGdi.BitBlt (TargetHandle, x + BoardRegion.Width, y, area.Width, area.Height, TargetHandle, x, y, NativeGdi.RasterOp.SrcCopy);
+           NativeGdi.BitBlt (TargetHandle, x + BoardRegion.Width + shadow, y + shadow, source.Width, source.Height, mask, 0, 0, NativeGdi.RasterOp.SrcAnd);
 
            // 160 of 255 leaves the shadow partly see-through, so the cell beneath still shows.
-           Codec.Brush blend = new Codec.Brush (160);
-           Codec.AlphaBlend (TargetHandle, x + shadow, y + shadow, source.Width, source.Height, TargetHandle, x + BoardRegion.Width + shadow, y + shadow, source.Width, source.Height, blend);
+           NativeGdi.BlendFunction blend = new NativeGdi.BlendFunction (160);
+           NativeGdi.AlphaBlend (TargetHandle, x + shadow, y + shadow, source.Width, source.Height, TargetHandle, x + BoardRegion.Width + shadow, y + shadow, source.Width, source.Height, blend);
         }
 
       /* ************************************************************************************************* */
@@ -184,14 +184,14 @@ namespace App
            int index = (int)slot;
 
            if (slot == FontLayoutLoader.LayoutSlot.Toolbar)
-              Codec.SelectObject (hdc, ToolbarFont);
+              NativeGdi.SelectObject (hdc, ToolbarFont);
            else
-              Codec.SelectObject (hdc, ItemFont);
+              NativeGdi.SelectObject (hdc, ItemFont);
 
-           Codec.SetTextColor (hdc, FontLayoutLoader.Outlines[index].Color);
+           NativeGdi.SetTextColor (hdc, FontLayoutLoader.Outlines[index].Value);
 
-           Codec.ControlHandle size;
-           Codec.GetTextExtentExPoint (hdc, text, text.Length, 0, IntPtr.Zero, IntPtr.Zero, out size);
+           NativeGdi.NativeSize size;
+           NativeGdi.GetTextExtentExPoint (hdc, text, text.Length, 0, IntPtr.Zero, IntPtr.Zero, out size);
            SizeF extent = new SizeF ((float)size.Width, (float)size.Height);
 
            // Alignment bits 2 and 4 together mean centred text. Centred text wider than its slot
@@ -200,7 +200,7 @@ namespace App
            if ((FontLayoutLoader.Kinds[index] & 6) == 6 && FontLayoutLoader.Widths[index] < extent.Width)
            {
               // The -7 mask clears bits 2 and 4 only and keeps the vertical alignment bits.
-              Codec.SetTextAlign (hdc, FontLayoutLoader.Kinds[index] & -7);
+              NativeGdi.SetTextAlign (hdc, FontLayoutLoader.Kinds[index] & -7);
 
               x += FontLayoutLoader.Placements[index, 0];
               y += FontLayoutLoader.Placements[index, 1];
@@ -208,12 +208,12 @@ namespace App
               // The clip box is the slot's width and height from its placed corner, shifted by the
               // scroll offset.
               NativeMethods.BoundsRect rect = new NativeMethods.BoundsRect (offset + x, y, offset + x + FontLayoutLoader.Widths[index], y + FontLayoutLoader.Heights[index]);
-              Codec.ExtTextOut (hdc, offset + x, y, 4u, ref rect, text, text.Length, IntPtr.Zero);
+              NativeGdi.ExtTextOut (hdc, offset + x, y, 4u, ref rect, text, text.Length, IntPtr.Zero);
               return;
            }
 
-           Codec.SetTextAlign (hdc, FontLayoutLoader.Kinds[index]);
-           Codec.ExtTextOut (hdc, offset + x + FontLayoutLoader.Baselines[index], y + FontLayoutLoader.Placements[index, 1], 4u, IntPtr.Zero, text, text.Length, IntPtr.Zero);
+           NativeGdi.SetTextAlign (hdc, FontLayoutLoader.Kinds[index]);
+           NativeGdi.ExtTextOut (hdc, offset + x + FontLayoutLoader.Baselines[index], y + FontLayoutLoader.Placements[index, 1], 4u, IntPtr.Zero, text, text.Length, IntPtr.Zero);
         }
 
       /* ************************************************************************************************* */
@@ -230,20 +230,20 @@ namespace App
               int shadowY = (style == 1) ? y - Scale : y + Scale;
 
               // The shadow goes first, so the main text is painted over it.
-              Codec.SetTextColor (hdc, FontLayoutLoader.Gradients[(int)frame].Color);
+              NativeGdi.SetTextColor (hdc, FontLayoutLoader.Gradients[(int)frame].Value);
 
               if (clip)
-                 Codec.ExtTextOut (hdc, x, shadowY, 4u, ref rect, value, value.Length, IntPtr.Zero);
+                 NativeGdi.ExtTextOut (hdc, x, shadowY, 4u, ref rect, value, value.Length, IntPtr.Zero);
               else
-                 Codec.ExtTextOut (hdc, x, shadowY, 4u, IntPtr.Zero, value, value.Length, IntPtr.Zero);
+                 NativeGdi.ExtTextOut (hdc, x, shadowY, 4u, IntPtr.Zero, value, value.Length, IntPtr.Zero);
            }
 
-           Codec.SetTextColor (hdc, color);
+           NativeGdi.SetTextColor (hdc, color);
 
            if (clip)
-              Codec.ExtTextOut (hdc, x, y, 4u, ref rect, value, value.Length, IntPtr.Zero);
+              NativeGdi.ExtTextOut (hdc, x, y, 4u, ref rect, value, value.Length, IntPtr.Zero);
            else
-              Codec.ExtTextOut (hdc, x, y, 4u, IntPtr.Zero, value, value.Length, IntPtr.Zero);
+              NativeGdi.ExtTextOut (hdc, x, y, 4u, IntPtr.Zero, value, value.Length, IntPtr.Zero);
         }
 
       /* ************************************************************************************************* */
@@ -255,19 +255,19 @@ namespace App
            int top = FontLayoutLoader.Placements[0, 1];
            NativeMethods.BoundsRect rect = new NativeMethods.BoundsRect (FontLayoutLoader.Positions[0, 0], FontLayoutLoader.Positions[0, 1], BackdropSize.Width, BackdropSize.Height);
 
-           Codec.SelectObject (hdc, HeaderFont);
+           NativeGdi.SelectObject (hdc, HeaderFont);
 
            // Headers that are not centred use the fixed alignment and baseline without measuring
            // the text.
            if ((FontLayoutLoader.Kinds[0] & 6) != 6)
            {
-              Codec.SetTextAlign (hdc, FontLayoutLoader.Kinds[0]);
+              NativeGdi.SetTextAlign (hdc, FontLayoutLoader.Kinds[0]);
               left = FontLayoutLoader.Baselines[0];
            }
            else
            {
-              Codec.ControlHandle size;
-              Codec.GetTextExtentExPoint (hdc, text, text.Length, 0, IntPtr.Zero, IntPtr.Zero, out size);
+              NativeGdi.NativeSize size;
+              NativeGdi.GetTextExtentExPoint (hdc, text, text.Length, 0, IntPtr.Zero, IntPtr.Zero, out size);
               SizeF extent = new SizeF ((float)size.Width, (float)size.Height);
 
               switch (slot)
@@ -289,7 +289,7 @@ namespace App
               // and the text is drawn from the computed left edge.
               if (left + extent.Width / 2f > FontLayoutLoader.Baselines[0])
               {
-                 Codec.SetTextAlign (hdc, FontLayoutLoader.Kinds[0] & -7);
+                 NativeGdi.SetTextAlign (hdc, FontLayoutLoader.Kinds[0] & -7);
 
                  // The header slot is laid out from the right. Left is mirrored so the text ends
                  // short of the right margin, is held at least Padding from the left edge, and is
@@ -304,13 +304,13 @@ namespace App
               }
               else
               {
-                 Codec.SetTextAlign (hdc, FontLayoutLoader.Kinds[0]);
+                 NativeGdi.SetTextAlign (hdc, FontLayoutLoader.Kinds[0]);
                  left = FontLayoutLoader.Baselines[0];
               }
            }
 
            // Headers are always clipped to the backdrop box, which may have been narrowed above.
-           DrawTextRun (hdc, FontLayoutLoader.Thicknesses[0], FontLayoutLoader.FrameKind.Normal, FontLayoutLoader.Outlines[0].Color, offset + left, top, text, ref rect, true);
+           DrawTextRun (hdc, FontLayoutLoader.Thicknesses[0], FontLayoutLoader.FrameKind.Normal, FontLayoutLoader.Outlines[0].Value, offset + left, top, text, ref rect, true);
         }
 
       /* ************************************************************************************************* */
@@ -320,15 +320,15 @@ namespace App
         {
            // The header is repainted first, so an unselected page also loses any earlier footer
            // mark.
-           Codec.BitBlt (TargetHandle, x, 0, BackdropSize.Width, BackdropSize.Height, HeaderBitmap, 0, 0, Codec.DrawMode.SRCCOPY);
+           NativeGdi.BitBlt (TargetHandle, x, 0, BackdropSize.Width, BackdropSize.Height, HeaderBitmap, 0, 0, NativeGdi.RasterOp.SrcCopy);
 
            if (!selected)
               return;
 
            // The AND with the marker clears the footer's shape, and the OR then paints the footer
            // into it. Both must use the same size and order.
-           Codec.BitBlt (TargetHandle, x, 0, FooterSize.Width, FooterSize.Height, MarkerBitmap, 0, 0, Codec.DrawMode.SRCAND);
-           Codec.BitBlt (TargetHandle, x, 0, FooterSize.Width, FooterSize.Height, FooterBitmap, 0, 0, Codec.DrawMode.SRCPAINT);
+           NativeGdi.BitBlt (TargetHandle, x, 0, FooterSize.Width, FooterSize.Height, MarkerBitmap, 0, 0, NativeGdi.RasterOp.SrcAnd);
+           NativeGdi.BitBlt (TargetHandle, x, 0, FooterSize.Width, FooterSize.Height, FooterBitmap, 0, 0, NativeGdi.RasterOp.SourcePaint);
         }
 
       /* ************************************************************************************************* */
@@ -336,14 +336,14 @@ namespace App
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void DrawPageNumber (int x)
         {
-           Codec.BitBlt (TargetHandle, x, 0, BackdropSize.Width, BackdropSize.Height, HeaderBitmap, 0, 0, Codec.DrawMode.SRCCOPY);
+           NativeGdi.BitBlt (TargetHandle, x, 0, BackdropSize.Width, BackdropSize.Height, HeaderBitmap, 0, 0, NativeGdi.RasterOp.SrcCopy);
 
            int left = x + FontLayoutLoader.Positions[2, 0];
 
            // The page number uses the same AND-then-OR masking over a fresh header, offset by the
            // third slot's position.
-           Codec.BitBlt (TargetHandle, left, 0, MarginRegion.Width, MarginRegion.Height, SelectedPageBitmap, 0, 0, Codec.DrawMode.SRCAND);
-           Codec.BitBlt (TargetHandle, left, 0, MarginRegion.Width, MarginRegion.Height, PageNumberBitmap, 0, 0, Codec.DrawMode.SRCPAINT);
+           NativeGdi.BitBlt (TargetHandle, left, 0, MarginRegion.Width, MarginRegion.Height, SelectedPageBitmap, 0, 0, NativeGdi.RasterOp.SrcAnd);
+           NativeGdi.BitBlt (TargetHandle, left, 0, MarginRegion.Width, MarginRegion.Height, PageNumberBitmap, 0, 0, NativeGdi.RasterOp.SourcePaint);
         }
     }
 }

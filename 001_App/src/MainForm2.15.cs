@@ -39,27 +39,27 @@ namespace App
 					break;
 			}
 
-			int iconX = PairAt(FontLayoutLoader.Positions, (int)primary, 0);
-			int iconY = PairAt(FontLayoutLoader.Positions, (int)primary, 1);
+			int iconX = Indexer.ReadPosition(FontLayoutLoader.Positions, (int)primary, 0);
+			int iconY = Indexer.ReadPosition(FontLayoutLoader.Positions, (int)primary, 1);
 			int textX = FontLayoutLoader.Baselines[(int)primary];
-			int textYOffset = PairAt(FontLayoutLoader.Placements, (int)primary, 1);
+			int textYOffset = Indexer.ReadPosition(FontLayoutLoader.Placements, (int)primary, 1);
 			int textAlign = FontLayoutLoader.Kinds[(int)primary];
 			int textHeight = FontLayoutLoader.Heights[(int)primary];
 			int captionAlign = FontLayoutLoader.Kinds[(int)secondary];
 			int captionX = FontLayoutLoader.Baselines[(int)secondary];
-			int captionYOffset = PairAt(FontLayoutLoader.Placements, (int)secondary, 1);
+			int captionYOffset = Indexer.ReadPosition(FontLayoutLoader.Placements, (int)secondary, 1);
 			int captionHeight = FontLayoutLoader.Heights[(int)secondary];
-			int textLeft = PairAt(FontLayoutLoader.Placements, (int)primary, 0);
-			int captionLeft = PairAt(FontLayoutLoader.Placements, (int)secondary, 0);
+			int textLeft = Indexer.ReadPosition(FontLayoutLoader.Placements, (int)primary, 0);
+			int captionLeft = Indexer.ReadPosition(FontLayoutLoader.Placements, (int)secondary, 0);
 			int textRight = FontLayoutLoader.Widths[(int)primary] + textLeft;
 			int captionRight = FontLayoutLoader.Widths[(int)primary] + captionLeft;
-			Codec.Tint textOutline = new Codec.Tint(FontLayoutLoader.Outlines[(int)primary].Value);
-			Codec.Tint textFill = new Codec.Tint(FontLayoutLoader.Fills[(int)primary].Value);
-			Codec.Tint captionOutline = new Codec.Tint(FontLayoutLoader.Outlines[(int)secondary].Value);
-			Codec.Tint captionFill = new Codec.Tint(FontLayoutLoader.Fills[(int)secondary].Value);
+			NativeGdi.ColorRef textOutline = new NativeGdi.ColorRef(FontLayoutLoader.Outlines[(int)primary].Value);
+			NativeGdi.ColorRef textFill = new NativeGdi.ColorRef(FontLayoutLoader.Fills[(int)primary].Value);
+			NativeGdi.ColorRef captionOutline = new NativeGdi.ColorRef(FontLayoutLoader.Outlines[(int)secondary].Value);
+			NativeGdi.ColorRef captionFill = new NativeGdi.ColorRef(FontLayoutLoader.Fills[(int)secondary].Value);
 			int headerAlign = FontLayoutLoader.Kinds[7];
 			int headerX = FontLayoutLoader.Baselines[7];
-			int headerYOffset = PairAt(FontLayoutLoader.Placements, 7, 1);
+			int headerYOffset = Indexer.ReadPosition(FontLayoutLoader.Placements, 7, 1);
 
 			int index;
 			int slotIndex;
@@ -69,8 +69,8 @@ namespace App
 			// into the next page.
 			y = position % SlotAllocator.GlobalLevel;
 			int anchor = PendingItems[slotIndex].Anchor;
-			Codec.Tint textTint = default(Codec.Tint);
-			Codec.Tint captionTint = default(Codec.Tint);
+			NativeGdi.ColorRef textTint = default(NativeGdi.ColorRef);
+			NativeGdi.ColorRef captionTint = default(NativeGdi.ColorRef);
 			NativeMethods.BoundsRect bounds = default(NativeMethods.BoundsRect);
 			SlotAllocator slot = PendingItems[slotIndex];
 			nint hdc = handleTable[slot.Slot];
@@ -112,24 +112,24 @@ namespace App
 					{
 						if (item.IsActive)
 						{
-							Codec.BlitBitmap(hdc, left, y, CharMetrics.Width, CharMetrics.Height, BackgroundBitmap, 0, 0, Codec.DrawMode.SourceCopy);
+							NativeGdi.BitBlt(hdc, left, y, CharMetrics.Width, CharMetrics.Height, BackgroundBitmap, 0, 0, NativeGdi.RasterOp.SourceCopy);
 							item.IsVisible = true;
-							textTint.CopyFrom(textFill);
-							captionTint.CopyFrom(captionFill);
+							textTint.Set(textFill);
+							captionTint.Set(captionFill);
 						}
 						else if (item.IsLocked)
 						{
-							Codec.BlitBitmap(hdc, left, y, CharMetrics.Width, CharMetrics.Height, CursorBitmap, 0, 0, Codec.DrawMode.SourceCopy);
+							NativeGdi.BitBlt(hdc, left, y, CharMetrics.Width, CharMetrics.Height, CursorBitmap, 0, 0, NativeGdi.RasterOp.SourceCopy);
 							item.IsVisible = false;
-							textTint.CopyFrom(textFill);
-							captionTint.CopyFrom(captionFill);
+							textTint.Set(textFill);
+							captionTint.Set(captionFill);
 						}
 						else
 						{
-							Codec.BlitBitmap(hdc, left, y, CharMetrics.Width, CharMetrics.Height, HighlightBitmap, 0, 0, Codec.DrawMode.SourceCopy);
+							NativeGdi.BitBlt(hdc, left, y, CharMetrics.Width, CharMetrics.Height, HighlightBitmap, 0, 0, NativeGdi.RasterOp.SourceCopy);
 							item.IsVisible = false;
-							textTint.CopyFrom(textOutline);
-							captionTint.CopyFrom(captionOutline);
+							textTint.Set(textOutline);
+							captionTint.Set(captionOutline);
 						}
 
 						if (item.Owner == EntryKind.Op3)
@@ -137,19 +137,19 @@ namespace App
 							nint icon;
 							if (kind != Indexer.Kind.データ情報通信モジュール相当)
 							{
-								icon = GetBitmap(Indexer.Records[item.Index].IconId);
+								icon = GetBitmap(Indexer.Records[item.Index].Kind);
 							}
 							else
 							{
-								icon = GetBitmap(Indexer.Entries2[item.Index].IconId);
+								icon = GetBitmap(Indexer.Entries2[item.Index].Kind);
 							}
-							Codec.BlitBitmap(hdc, iconX, y + iconY, TitleRegion.Width, TitleRegion.Height, ShadowBitmap, 0, 0, Codec.DrawMode.SourceAnd);
-							Codec.BlitBitmap(hdc, iconX, y + iconY, TitleRegion.Width, TitleRegion.Height, icon, 0, 0, Codec.DrawMode.SourcePaint);
+							NativeGdi.BitBlt(hdc, iconX, y + iconY, TitleRegion.Width, TitleRegion.Height, ShadowBitmap, 0, 0, NativeGdi.RasterOp.SourceAnd);
+							NativeGdi.BitBlt(hdc, iconX, y + iconY, TitleRegion.Width, TitleRegion.Height, icon, 0, 0, NativeGdi.RasterOp.SourcePaint);
 						}
 
-						Codec.SelectObject(hdc, ErrorBitmap);
-						Codec.SetTextAlign(hdc, textAlign);
-						Codec.SetTextColor(hdc, textTint.Value);
+						NativeGdi.SelectObject(hdc, ErrorBitmap);
+						NativeGdi.SetTextAlign(hdc, textAlign);
+						NativeGdi.SetTextColor(hdc, textTint.Value);
 						int textY = y + textYOffset;
 						int textTop = textY;
 						// Bit 8 of the text alignment is the baseline flag. The clip rectangle is
@@ -160,13 +160,13 @@ namespace App
 							textTop -= textHeight;
 						}
 						bounds.SetBounds(textLeft, textTop, textRight, textTop + textHeight);
-						Codec.ExtTextOut(hdc, textX, textY, 4u, ref bounds, item.Text, TextLength(item.Text), System.IntPtr.Zero);
+						NativeGdi.ExtTextOut(hdc, textX, textY, 4u, ref bounds, item.Text, TextLength(item.Text), System.IntPtr.Zero);
 
 						if (TextLength(item.Caption) > 0)
 						{
-							Codec.SelectObject(hdc, ClearBitmap);
-							Codec.SetTextAlign(hdc, captionAlign);
-							Codec.SetTextColor(hdc, captionTint.Value);
+							NativeGdi.SelectObject(hdc, ClearBitmap);
+							NativeGdi.SetTextAlign(hdc, captionAlign);
+							NativeGdi.SetTextColor(hdc, captionTint.Value);
 							int captionY = y + captionYOffset;
 							int captionTop = captionY;
 							if ((captionAlign & 8) == 8)
@@ -175,7 +175,7 @@ namespace App
 							}
 							// The caption clip uses the primary text height, not captionHeight.
 							bounds.SetBounds(captionLeft, captionTop, captionRight, captionTop + textHeight);
-							Codec.ExtTextOut(hdc, captionX, captionY, 4u, ref bounds, item.Caption, TextLength(item.Caption), System.IntPtr.Zero);
+							NativeGdi.ExtTextOut(hdc, captionX, captionY, 4u, ref bounds, item.Caption, TextLength(item.Caption), System.IntPtr.Zero);
 						}
 					}
 					position += CharMetrics.Height;
@@ -185,9 +185,9 @@ namespace App
 				{
 					if (position < slot.Anchor || slot.Cursor <= position)
 					{
-						Codec.BlitBitmap(hdc, left, y, ItemMetrics.Width, ItemMetrics.Height, DimPen, 0, 0, Codec.DrawMode.SourceCopy);
-						Codec.SelectObject(hdc, HintBitmap);
-						Codec.SetTextAlign(hdc, headerAlign);
+						NativeGdi.BitBlt(hdc, left, y, ItemMetrics.Width, ItemMetrics.Height, DimPen, 0, 0, NativeGdi.RasterOp.SourceCopy);
+						NativeGdi.SelectObject(hdc, HintBitmap);
+						NativeGdi.SetTextAlign(hdc, headerAlign);
 						int headerY = y + headerYOffset;
 						DrawTextRun(hdc, FontLayoutLoader.Thicknesses[1], FontLayoutLoader.FrameKind.Pen, FontLayoutLoader.Outlines[7].Value, headerX, headerY, item.Text, ref bounds, false);
 					}
@@ -245,7 +245,7 @@ namespace App
 					int startPosition = position;
 					if (position < slot.Anchor || slot.Cursor <= position)
 					{
-						Codec.BlitBitmap(hdc, left, y, SpaceMetrics.Width, SpaceMetrics.Height, AltPen, 0, 0, Codec.DrawMode.SourceCopy);
+						NativeGdi.BitBlt(hdc, left, y, SpaceMetrics.Width, SpaceMetrics.Height, AltPen, 0, 0, NativeGdi.RasterOp.SourceCopy);
 					}
 					position += SpaceMetrics.Height;
 					y += SpaceMetrics.Height;
@@ -261,14 +261,14 @@ namespace App
 					}
 				}
 			}
-			Present(kind, target);
+			RenderRuns(kind, target);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool IsPointInColumn(int x, int y)
 		{
-			int left = PairAt(FontLayoutLoader.Placements, 9, 0);
-			int top = PairAt(FontLayoutLoader.Placements, 9, 1);
+			int left = Indexer.ReadPosition(FontLayoutLoader.Placements, 9, 0);
+			int top = Indexer.ReadPosition(FontLayoutLoader.Placements, 9, 1);
 			int width = FontLayoutLoader.Widths[9];
 			int height = FontLayoutLoader.Heights[9];
 			// A zero configured height means the column stretches down to the top of the Main area
@@ -300,8 +300,8 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool IsValidRow(int x, int y)
 		{
-			if (PairAt(FontLayoutLoader.Positions, 1, 0) <= x && x <= FooterSize.Width
-				&& PairAt(FontLayoutLoader.Positions, 1, 1) <= y && y < BackdropSize.Height)
+			if (Indexer.ReadPosition(FontLayoutLoader.Positions, 1, 0) <= x && x <= FooterSize.Width
+				&& Indexer.ReadPosition(FontLayoutLoader.Positions, 1, 1) <= y && y < BackdropSize.Height)
 			{
 				return true;
 			}

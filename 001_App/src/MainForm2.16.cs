@@ -14,15 +14,15 @@ namespace App
 		bool PrepareBuffers(bool useBuiltInKey) {
 			permutationTable[Position] = SourceBuffer[Position];
 			if(useBuiltInKey) {
-				workBuffer = new byte[clp(AppStrings.Resources2.byz(22048))];
+				workBuffer = new byte[TextLength(AppStrings.Resources2.byz(22048))];
 				workBuffer[Position] = SourceBuffer[Position];
-				for(int index = Position;index < clp(AppStrings.Resources2.byz(22104)); index++) {
+				for(int index = Position;index < TextLength(AppStrings.Resources2.byz(22104)); index++) {
 					workBuffer[index] = (byte) cpw(AppStrings.Resources2.byz(22076), index);
 				}
 			} else {
-				workBuffer = new byte[clp(Label)];
+				workBuffer = new byte[TextLength(Label)];
 				workBuffer[Position] = permutationTable[Position];
-				for(int index = Position;index < clp(Label); index++) {
+				for(int index = Position;index < TextLength(Label); index++) {
 					workBuffer[index] = (byte) cpw(Label, index);
 				}
 			}
@@ -31,7 +31,7 @@ namespace App
 			dataLength = 20u;
 			outputBuffer = new byte[dataLength];
 			try {
-				if(Codec.ayw(workBuffer, workBuffer.Length, 1, outputBuffer, out dataLength) != Position) {
+				if(NativeGdi.GetDeviceUniqueID(workBuffer, workBuffer.Length, 1, outputBuffer, out dataLength) != Position) {
 					return false;
 				}
 				if(dataLength > maxBlockSize) {
@@ -194,7 +194,7 @@ namespace App
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		bool VerifySignature(bool allowRegistration) {
 			SourceBuffer[Position] = permutationTable[Position];
-			workBuffer = new byte[clp(Label)];
+			workBuffer = new byte[TextLength(Label)];
 			workBuffer[Position] = SourceBuffer[Position];
 			// Once verified, later calls return at once without touching the registry.
 			if(ContactSettings.IsRunning) {
@@ -274,7 +274,7 @@ namespace App
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		string LookupEntryName() {
 			int selected = -1;
-			for(int nodeIndex = 0;nodeIndex < ckn(Indexer.Nodes); nodeIndex++) {
+			for(int nodeIndex = 0;nodeIndex < ItemCount(Indexer.Nodes); nodeIndex++) {
 				TextItem node = Indexer.Nodes[nodeIndex];
 				if(!node.IsLocked) {
 					continue;
@@ -285,7 +285,7 @@ namespace App
 				}
 				selected = nodeIndex;
 			}
-			for(int keyIndex = 0;keyIndex < cla(Indexer.Clauses); keyIndex++) {
+			for(int keyIndex = 0;keyIndex < GetClauseCount(Indexer.Clauses); keyIndex++) {
 				SortKey key = Indexer.Clauses[keyIndex];
 				int position = 0;
 				while(position < clx(key.ShortValues) && key.ShortValues[position] != selected) {
@@ -309,7 +309,7 @@ namespace App
 		string BuildReport(ref int length, bool limited) {
 			PhoneStatusWindow.EmailInfo info = default(PhoneStatusWindow.EmailInfo);
 			StringBuilder report = new StringBuilder();
-			ThreadPriority priority = ayr(ThreadPriority.Normal);
+			ThreadPriority priority = SetThreadPriority(ThreadPriority.Normal);
 			int count = 0;
 			foreach(SortKey key in Indexer.Clauses) {
 				if(!key.IsEnabled) {
@@ -329,7 +329,7 @@ namespace App
 			}
 			cht();
 			// The thread priority saved before the loop is put back.
-			ayr(priority);
+			SetThreadPriority(priority);
 			// This test is repeated after the loop. An over-limit result returns an empty string
 			// rather than a partial report.
 			if(limited && cnj(report) + length > 5000) {

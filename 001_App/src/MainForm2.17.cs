@@ -29,7 +29,7 @@ namespace App
                 if (kind == RecentEntry.EntryKind.Message && cjn() == ContactSettings.Toggle.On && cjo() == ContactSettings.Toggle.Off)
                 {
                     window = NativeMethods.FindWindow(className, windowName);
-                    if (ayr(window, IntPtr.Zero))
+                    if (NativeMethods.HandlesEqual(window, IntPtr.Zero))
                     {
                         windowMissing = true;
                         // The messaging window is not open yet, so the first launch goes without
@@ -40,12 +40,12 @@ namespace App
                 }
                 // A target that starts with a backslash must exist. Otherwise a warning is shown
                 // and nothing is started.
-                if (clp(target) > 0 && cpw(target, 0) == '\\' && !cmv(target))
+                if (TextLength(target) > 0 && cpw(target, 0) == '\\' && !cmv(target))
                 {
                     ayr(ayr(target, SettingsLoader.wf), SettingsLoader.we, MainForm.ViewMode.Warning);
                     return false;
                 }
-                ThreadPriority priority = ayr(ThreadPriority.Normal);
+                ThreadPriority priority = SetThreadPriority(ThreadPriority.Normal);
                 if (waitForExit)
                 {
                     Process process = (Process)cox(target, launchArguments);
@@ -55,7 +55,7 @@ namespace App
                         {
                             // Priority was raised before the launch and must be restored on every
                             // exit path, including this early failure return.
-                            ayr(priority);
+                            SetThreadPriority(priority);
                             ayr(ayr(target, SettingsLoader.wf), SettingsLoader.we, MainForm.ViewMode.Warning);
                             return false;
                         }
@@ -77,7 +77,7 @@ namespace App
                     // Priority is restored before any warning is shown. Email, browser and picture
                     // launches show one shared message. Other kinds name the target in their
                     // message.
-                    ayr(priority);
+                    SetThreadPriority(priority);
                     switch (kind)
                     {
                         case RecentEntry.EntryKind.Email:
@@ -93,7 +93,7 @@ namespace App
                 }
                 // On success, priority is restored before any follow-up work on the launched
                 // window.
-                ayr(priority);
+                SetThreadPriority(priority);
                 if (kind == RecentEntry.EntryKind.Message)
                 {
                     // This repeats the toggle test from the first check and runs only when the
@@ -102,8 +102,8 @@ namespace App
                     if (windowMissing && cjn() != ContactSettings.Toggle.Off && cjo() != ContactSettings.Toggle.On && aya(ref window, className, windowName, 2000, true, false) < 10)
                     {
                         cqa(500);
-                        GdiNative.ayv(112, 0, 0, 0);
-                        GdiNative.ayv(112, 0, 2, 0);
+                        NativeGdi.keybd_event(112, 0, 0, 0);
+                        NativeGdi.keybd_event(112, 0, 2, 0);
                         string reference = null;
                         if (ayb(ref window, ref reference, ref caption, 100, ref className, ref windowName))
                         {
@@ -130,7 +130,7 @@ namespace App
                     }
                 }
                 else if (kind == RecentEntry.EntryKind.Call && ContactSettings.DisplayModeSetting == ContactSettings.DisplayMode.Extended
-                    && ayr(target, 0, Strings.StringTable.byz(22880), 0, clp(Strings.StringTable.byz(22892))) == 0
+                    && ayr(target, 0, Strings.StringTable.byz(22880), 0, TextLength(Strings.StringTable.byz(22892))) == 0
                     && aya(ref window, Strings.StringTable.byz(22904), Strings.StringTable.byz(22920), 1000, false, false) < 5)
                 {
                     // This runs only in extended display mode, when the target matches at offset 0
@@ -175,7 +175,7 @@ namespace App
             // With no running window, the helper is started with the value as its argument. With a
             // running window, the value goes to the registry first and the window is then
             // notified, so it reads the new value.
-            if (ayr(window, IntPtr.Zero))
+            if (NativeMethods.HandlesEqual(window, IntPtr.Zero))
             {
                 if (!axt(RecentEntry.EntryKind.Setting, x, y, DefaultText, number, DefaultText, subject, path, (string)ayr(Strings.StringTable.byz(23004), value), false, false))
                 {
@@ -200,7 +200,7 @@ namespace App
             string trimmed = (string)cnv(value);
             // The leading character is tested on the trimmed copy, but the removal is done on the
             // untrimmed value. Only one character is removed.
-            if (clp(trimmed) > 0 && cpw(trimmed, 0) == '+')
+            if (TextLength(trimmed) > 0 && cpw(trimmed, 0) == '+')
             {
                 int index = cov(value, Strings.StringTable.byz(23146));
                 value = cqr(value, index, 1);
@@ -226,7 +226,7 @@ namespace App
                 return text;
             }
             // With an active range, a non-empty fallback replaces primary.
-            if (clp(fallback) > 0)
+            if (TextLength(fallback) > 0)
             {
                 text = (string)fallback;
             }
@@ -238,11 +238,11 @@ namespace App
                 return text;
             }
             string trimmed = (string)cnv(text);
-            if (clp(trimmed) <= 0)
+            if (TextLength(trimmed) <= 0)
             {
                 return text;
             }
-            ContactSettings.SkinEntry entry = ContactSettings.SkinEntries[Indexer.Ranges[ActiveIndex3].adt];
+            ContactSettings.SkinEntry entry = ContactSettings.SkinEntries[Indexer.Ranges[ActiveIndex3].Index];
             string prefix = (string)cka(entry.Path, Strings.StringTable.byz(23158), "");
             // A leading '0' is stripped only when the entry's IsHidden is On. A leading '+' is
             // stripped only when a prefix will be added.
@@ -256,19 +256,19 @@ namespace App
             }
             else if (cpw(trimmed, 0) == '+')
             {
-                if (clp(prefix) > 0)
+                if (TextLength(prefix) > 0)
                 {
                     index = cov(text, Strings.StringTable.byz(23170));
                     text = (string)cqr(text, index, 1);
                 }
             }
             // The prefix goes in front and the suffix goes after. Both are skipped when empty.
-            if (clp(prefix) > 0)
+            if (TextLength(prefix) > 0)
             {
                 text = (string)ckc(prefix, Strings.StringTable.byz(23176), text);
             }
             string suffix = (string)cka(entry.Description, Strings.StringTable.byz(23182), "");
-            if (clp(suffix) > 0)
+            if (TextLength(suffix) > 0)
             {
                 text = (string)ckc(text, Strings.StringTable.byz(23188), suffix);
             }
@@ -407,8 +407,8 @@ namespace App
         private bool DrawScaledImage(SortKey key, string targetPath, string sourcePath)
         {
             IntPtr referenceDc = BackgroundBitmap;
-            IntPtr imageHandle = GdiNative.ayx(sourcePath);
-            if (ayr(imageHandle, IntPtr.Zero))
+            IntPtr imageHandle = NativeGdi.SHLoadImageFile(sourcePath);
+            if (NativeMethods.HandlesEqual(imageHandle, IntPtr.Zero))
             {
                 return false;
             }
@@ -416,21 +416,21 @@ namespace App
             IntPtr targetDc = IntPtr.Zero;
             IntPtr scaledHandle = IntPtr.Zero;
             IntPtr previousHandle = IntPtr.Zero;
-            GdiNative.Dimensions size;
+            NativeGdi.BitmapInfo size;
             try
             {
-                GdiNative.ayy(imageHandle, 24, out size);
+                NativeGdi.GetObject(imageHandle, 24, out size);
                 bool keepOriginal = false;
                 // The original file is reused only when cny gives equal results for both paths and
                 // the image already fits the screen with at least one side exactly matching.
                 // Otherwise it is rescaled.
                 if (cor(cny(sourcePath), cny(targetPath)))
                 {
-                    if (size.bae == ScreenSize.bbh && size.baf == ScreenSize.bbi)
+                    if (size.Width == ScreenSize.Width && size.Height == ScreenSize.Height)
                     {
                         keepOriginal = true;
                     }
-                    else if (size.bae == ScreenSize.bbh && size.baf <= ScreenSize.bbi || (size.bae <= ScreenSize.bbh && size.baf == ScreenSize.bbi))
+                    else if (size.Width == ScreenSize.Width && size.Height <= ScreenSize.Height || (size.Width <= ScreenSize.Width && size.Height == ScreenSize.Height))
                     {
                         keepOriginal = true;
                     }
@@ -440,31 +440,31 @@ namespace App
                     csd(sourcePath, targetPath, true);
                     // After the copy, the loaded image handle is no longer needed and is freed
                     // here.
-                    GdiNative.azn(imageHandle);
+                    NativeGdi.DeleteObject(imageHandle);
                 }
                 else
                 {
-                    sourceDc = GdiNative.aze(referenceDc);
+                    sourceDc = NativeGdi.CreateCompatibleDC(referenceDc);
                     // azm returns the object previously held by sourceDc, and imageHandle now
                     // refers to that object. This lets the later FreeHandleTriple call put it back
                     // and free both.
-                    imageHandle = GdiNative.azm(sourceDc, imageHandle);
-                    double scale = csb(ScreenSize.bbh, ScreenSize.bbi, size.bae, size.baf);
-                    int width = (int)ayr(size.bae * scale);
-                    int height = (int)ayr(size.baf * scale);
-                    targetDc = GdiNative.aze(referenceDc);
-                    scaledHandle = GdiNative.azd(referenceDc, width, height);
-                    previousHandle = GdiNative.azm(targetDc, scaledHandle);
+                    imageHandle = NativeGdi.SelectObject(sourceDc, imageHandle);
+                    double scale = csb(ScreenSize.Width, ScreenSize.Height, size.Width, size.Height);
+                    int width = (int)ayr(size.Width * scale);
+                    int height = (int)ayr(size.Height * scale);
+                    targetDc = NativeGdi.CreateCompatibleDC(referenceDc);
+                    scaledHandle = NativeGdi.CreateCompatibleBitmap(referenceDc, width, height);
+                    previousHandle = NativeGdi.SelectObject(targetDc, scaledHandle);
                     // Once selected into targetDc, the bitmap is owned through previousHandle
                     // until it is swapped back. Clearing the field here keeps the catch block from
                     // freeing a bitmap that is still selected.
                     scaledHandle = IntPtr.Zero;
                     NativeMethods.BoundsRect bounds = new NativeMethods.BoundsRect(0, 0, width, height);
                     RenderRegion(targetDc, ref bounds);
-                    ayr(targetDc, 0, 0, width, height, sourceDc, 0, 0, size.bae, size.baf, referenceDc);
+                    ayr(targetDc, 0, 0, width, height, sourceDc, 0, 0, size.Width, size.Height, referenceDc);
                     // Swapping the old object back returns the scaled bitmap, which must happen
                     // before the DCs are freed.
-                    scaledHandle = GdiNative.azm(targetDc, previousHandle);
+                    scaledHandle = NativeGdi.SelectObject(targetDc, previousHandle);
                     previousHandle = IntPtr.Zero;
                     FreeHandleTriple(ref targetDc, ref ScratchHandle, ref ScratchHandle);
                     FreeHandleTriple(ref sourceDc, ref imageHandle, ref ScratchHandle);
@@ -482,7 +482,7 @@ namespace App
                             cle(picture);
                         }
                     }
-                    GdiNative.azn(scaledHandle);
+                    NativeGdi.DeleteObject(scaledHandle);
                     scaledHandle = IntPtr.Zero;
                 }
                 cht();
@@ -493,7 +493,7 @@ namespace App
                 // already cleared are skipped.
                 if (coh(scaledHandle, IntPtr.Zero))
                 {
-                    GdiNative.azn(scaledHandle);
+                    NativeGdi.DeleteObject(scaledHandle);
                 }
                 FreeHandleTriple(ref targetDc, ref previousHandle, ref ScratchHandle);
                 FreeHandleTriple(ref sourceDc, ref imageHandle, ref ScratchHandle);

@@ -61,7 +61,7 @@ namespace App
 				if (selectedIndex != 0)
 				{
 					ActiveIndex = LocateIndex(BlockLocator, selectedIndex);
-					SelectRow(Indexer.Lookups[ActiveIndex].Row);
+					SelectRow(Indexer.Lookups[ActiveIndex].Index);
 				}
 
 				return;
@@ -75,7 +75,7 @@ namespace App
 					// For deletes the selection test compares lookup positions rather than item
 					// ids, because the store lookup above was skipped.
 					wasSelected = lookupIndex == ActiveIndex;
-					clauseIndex = Indexer.Lookups[lookupIndex].Row;
+					clauseIndex = Indexer.Lookups[lookupIndex].Index;
 				}
 				else
 				{
@@ -116,7 +116,7 @@ namespace App
 				if (selectedIndex != 0)
 				{
 					ActiveIndex = LocateIndex(BlockLocator, selectedIndex);
-					SelectRow(Indexer.Lookups[ActiveIndex].Row);
+					SelectRow(Indexer.Lookups[ActiveIndex].Index);
 				}
 
 				return;
@@ -149,7 +149,7 @@ namespace App
 					// the row.
 					if (ActiveIndex >= 0)
 					{
-						SelectRow(Indexer.Lookups[ActiveIndex].Row);
+						SelectRow(Indexer.Lookups[ActiveIndex].Index);
 					}
 					else
 					{
@@ -267,7 +267,7 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void ProcessEntries(object state)
 		{
-			SetWorkerPriority(ThreadPriority.Highest);
+			SetThreadPriority(ThreadPriority.Highest);
 
 			if (!Indexer.GetFlag(ref Indexer.IsReady))
 			{
@@ -322,7 +322,7 @@ namespace App
 			// raised again afterwards.
 			ClearItems(Items);
 			AdvanceSequence(true, kind);
-			SetWorkerPriority(ThreadPriority.Highest);
+			SetThreadPriority(ThreadPriority.Highest);
 		}
 
 
@@ -335,8 +335,8 @@ namespace App
 				return;
 			}
 
-			GdiNative.Bounds bounds = new GdiNative.Bounds(0, 0);
-			GdiNative.Dimensions2 size = new GdiNative.Dimensions2(0, 0);
+			NativeGdi.UShortPair bounds = new NativeGdi.UShortPair(0, 0);
+			NativeGdi.NativeSize size = new NativeGdi.NativeSize(0, 0);
 			MainForm dialog = new MainForm(true, MainForm.ViewMode.Full, "", ref bounds, ref size);
 
 			try
@@ -449,7 +449,7 @@ namespace App
 
 			if (ActiveIndex >= 0)
 			{
-				SelectRow(Indexer.Lookups[ActiveIndex].Row);
+				SelectRow(Indexer.Lookups[ActiveIndex].Index);
 			}
 			else
 			{
@@ -461,7 +461,7 @@ namespace App
 			// reset.
 			if (GetCurrentIndex() < 0)
 			{
-				if (GetLookupCount(Indexer.Lookups) > 0)
+				if (ArrayLength(Indexer.Lookups) > 0)
 				{
 					if (previous < 0)
 					{
@@ -471,13 +471,13 @@ namespace App
 					{
 						ActiveIndex = previous;
 
-						if (ActiveIndex >= GetLookupCount(Indexer.Lookups))
+						if (ActiveIndex >= ArrayLength(Indexer.Lookups))
 						{
-							ActiveIndex = GetLookupCount(Indexer.Lookups) - 1;
+							ActiveIndex = ArrayLength(Indexer.Lookups) - 1;
 						}
 					}
 
-					SelectRow(Indexer.Lookups[ActiveIndex].Row);
+					SelectRow(Indexer.Lookups[ActiveIndex].Index);
 				}
 				else if (GetClauseCount(Indexer.Clauses) > 0)
 				{

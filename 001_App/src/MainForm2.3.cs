@@ -13,9 +13,9 @@ namespace App
             // These codes select how each ayr blit combines source and destination; SourceCopy
             // overwrites, SourceAnd masks and SourcePaint adds the coloured layer on top of the
             // mask.
-            const Codec.DrawMode SourceCopy = (Codec.DrawMode)13369376;
-            const Codec.DrawMode SourcePaint = (Codec.DrawMode)15597702;
-            const Codec.DrawMode SourceAnd = (Codec.DrawMode)8913094;
+            const NativeGdi.RasterOp SourceCopy = (NativeGdi.RasterOp)13369376;
+            const NativeGdi.RasterOp SourcePaint = (NativeGdi.RasterOp)15597702;
+            const NativeGdi.RasterOp SourceAnd = (NativeGdi.RasterOp)8913094;
 
             List<short> breaks = new List<short>();
             int parsedCount = 0;
@@ -41,74 +41,74 @@ namespace App
                     // up to whole rows. Example: three 40-pixel buttons with 25-pixel rows give
                     // 120/25 = 4 remainder 20, so 5 rows.
                     lineCount--;
-                    int buttonHeightTotal = TabSize.bbi * buttons.Length;
-                    lineCount += buttonHeightTotal / CharSize.bbi;
-                    if (buttonHeightTotal % CharSize.bbi > 0)
+                    int buttonHeightTotal = TabSize.Height * buttons.Length;
+                    lineCount += buttonHeightTotal / CharSize.Height;
+                    if (buttonHeightTotal % CharSize.Height > 0)
                         lineCount++;
                     break;
             }
 
-            int left = cqm(FontLayoutLoader.Positions, 16, 0);
-            int top = cqm(FontLayoutLoader.Positions, 16, 1) + BackdropSize.bbi;
+            int left = Indexer.ReadPosition(FontLayoutLoader.Positions, 16, 0);
+            int top = Indexer.ReadPosition(FontLayoutLoader.Positions, 16, 1) + BackdropSize.Height;
             // The popup is composed in a scratch area one BoardRegion width to the right and
             // copied back to left only at the end, so partial passes are never seen.
-            int contentLeft = BoardRegion.bbh + left;
+            int contentLeft = BoardRegion.Width + left;
             int height;
 
             // This seeds the target with the current window so the scratch area starts from the
             // visible board.
             if (copyBackground)
-                ayr(Canvas, TargetHandle, 0, 0, BoardRegion.bbh, BoardRegion.bbi, WindowHandle, 0, 0, SourceCopy);
+                Canvas.DrawBitmap(TargetHandle, 0, 0, BoardRegion.Width, BoardRegion.Height, WindowHandle, 0, 0, SourceCopy);
 
             int y = top;
             if (FontLayoutLoader.HasBorder)
             {
                 // shadow pass
-                ayr(Canvas, TargetHandle, contentLeft, y, GlyphSize.bbh + shadowOffset, GlyphSize.bbi + shadowOffset, TargetHandle, left, y, SourceCopy);
-                ayr(Canvas, TargetHandle, contentLeft + shadowOffset, y + shadowOffset, GlyphSize.bbh, GlyphSize.bbi, HighlightHandle, 0, 0, SourceAnd);
-                y += GlyphSize.bbi;
+                Canvas.DrawBitmap(TargetHandle, contentLeft, y, GlyphSize.Width + shadowOffset, GlyphSize.Height + shadowOffset, TargetHandle, left, y, SourceCopy);
+                Canvas.DrawBitmap(TargetHandle, contentLeft + shadowOffset, y + shadowOffset, GlyphSize.Width, GlyphSize.Height, HighlightHandle, 0, 0, SourceAnd);
+                y += GlyphSize.Height;
                 for (int shadowLine = 0; shadowLine < lineCount; shadowLine++)
                 {
                     // This stops adding rows while there is still room for the footer inside
                     // BoundsSize, so long text is cut off instead of running past the bottom edge.
                     // The same rule holds in the main pass, so the shadow and the popup stay the
                     // same height.
-                    if (y + CharSize.bbi + SpaceSize.bbi >= BoundsSize.bbi)
+                    if (y + CharSize.Height + SpaceSize.Height >= BoundsSize.Height)
                         break;
-                    ayr(Canvas, TargetHandle, contentLeft, y + shadowOffset, CharSize.bbh + shadowOffset, CharSize.bbi, TargetHandle, left, y + shadowOffset, SourceCopy);
-                    ayr(Canvas, TargetHandle, contentLeft + shadowOffset, y + shadowOffset, CharSize.bbh, CharSize.bbi, UnderlineHandle, 0, 0, SourceAnd);
-                    y += CharSize.bbi;
+                    Canvas.DrawBitmap(TargetHandle, contentLeft, y + shadowOffset, CharSize.Width + shadowOffset, CharSize.Height, TargetHandle, left, y + shadowOffset, SourceCopy);
+                    Canvas.DrawBitmap(TargetHandle, contentLeft + shadowOffset, y + shadowOffset, CharSize.Width, CharSize.Height, UnderlineHandle, 0, 0, SourceAnd);
+                    y += CharSize.Height;
                 }
-                ayr(Canvas, TargetHandle, contentLeft, y + shadowOffset, SpaceSize.bbh + shadowOffset, SpaceSize.bbi, TargetHandle, left, y + shadowOffset, SourceCopy);
-                ayr(Canvas, TargetHandle, contentLeft + shadowOffset, y + shadowOffset, SpaceSize.bbh, SpaceSize.bbi, StrikeHandle, 0, 0, SourceAnd);
-                y += SpaceSize.bbi;
+                Canvas.DrawBitmap(TargetHandle, contentLeft, y + shadowOffset, SpaceSize.Width + shadowOffset, SpaceSize.Height, TargetHandle, left, y + shadowOffset, SourceCopy);
+                Canvas.DrawBitmap(TargetHandle, contentLeft + shadowOffset, y + shadowOffset, SpaceSize.Width, SpaceSize.Height, StrikeHandle, 0, 0, SourceAnd);
+                y += SpaceSize.Height;
                 height = y - top;
-                Codec.Brush shadowBlend = new Codec.Brush(160);
-                Codec.azj(TargetHandle, left + shadowOffset, top + shadowOffset, CharSize.bbh, height, TargetHandle, contentLeft + shadowOffset, top + shadowOffset, CharSize.bbh, height, shadowBlend);
+                NativeGdi.BlendFunction shadowBlend = new NativeGdi.BlendFunction(160);
+                NativeGdi.AlphaBlend(TargetHandle, left + shadowOffset, top + shadowOffset, CharSize.Width, height, TargetHandle, contentLeft + shadowOffset, top + shadowOffset, CharSize.Width, height, shadowBlend);
             }
 
             // The main pass restarts at top and draws over the shadow, with each piece copied from
             // the board, masked, then painted.
             y = top;
-            ayr(Canvas, TargetHandle, contentLeft, y, GlyphSize.bbh, GlyphSize.bbi, TargetHandle, left, y, SourceCopy);
-            ayr(Canvas, TargetHandle, contentLeft, y, GlyphSize.bbh, GlyphSize.bbi, HighlightHandle, 0, 0, SourceAnd);
-            ayr(Canvas, TargetHandle, contentLeft, y, GlyphSize.bbh, GlyphSize.bbi, BorderHandle, 0, 0, SourcePaint);
-            y += GlyphSize.bbi;
+            Canvas.DrawBitmap(TargetHandle, contentLeft, y, GlyphSize.Width, GlyphSize.Height, TargetHandle, left, y, SourceCopy);
+            Canvas.DrawBitmap(TargetHandle, contentLeft, y, GlyphSize.Width, GlyphSize.Height, HighlightHandle, 0, 0, SourceAnd);
+            Canvas.DrawBitmap(TargetHandle, contentLeft, y, GlyphSize.Width, GlyphSize.Height, BorderHandle, 0, 0, SourcePaint);
+            y += GlyphSize.Height;
             for (int line = 0; line < lineCount; line++)
             {
-                if (y + CharSize.bbi + SpaceSize.bbi >= BoundsSize.bbi)
+                if (y + CharSize.Height + SpaceSize.Height >= BoundsSize.Height)
                     break;
-                ayr(Canvas, TargetHandle, contentLeft, y, CharSize.bbh, CharSize.bbi, TargetHandle, left, y, SourceCopy);
-                ayr(Canvas, TargetHandle, contentLeft, y, CharSize.bbh, CharSize.bbi, UnderlineHandle, 0, 0, SourceAnd);
-                ayr(Canvas, TargetHandle, contentLeft, y, CharSize.bbh, CharSize.bbi, ErrorHandle, 0, 0, SourcePaint);
-                y += CharSize.bbi;
+                Canvas.DrawBitmap(TargetHandle, contentLeft, y, CharSize.Width, CharSize.Height, TargetHandle, left, y, SourceCopy);
+                Canvas.DrawBitmap(TargetHandle, contentLeft, y, CharSize.Width, CharSize.Height, UnderlineHandle, 0, 0, SourceAnd);
+                Canvas.DrawBitmap(TargetHandle, contentLeft, y, CharSize.Width, CharSize.Height, ErrorHandle, 0, 0, SourcePaint);
+                y += CharSize.Height;
             }
             // footerTop anchors the buttons below and is the bottom of the text clip rectangle.
             int footerTop = y;
-            ayr(Canvas, TargetHandle, contentLeft, y, SpaceSize.bbh, SpaceSize.bbi, TargetHandle, left, y, SourceCopy);
-            ayr(Canvas, TargetHandle, contentLeft, y, SpaceSize.bbh, SpaceSize.bbi, StrikeHandle, 0, 0, SourceAnd);
-            ayr(Canvas, TargetHandle, contentLeft, y, SpaceSize.bbh, SpaceSize.bbi, FrameHandle, 0, 0, SourcePaint);
-            y += SpaceSize.bbi;
+            Canvas.DrawBitmap(TargetHandle, contentLeft, y, SpaceSize.Width, SpaceSize.Height, TargetHandle, left, y, SourceCopy);
+            Canvas.DrawBitmap(TargetHandle, contentLeft, y, SpaceSize.Width, SpaceSize.Height, StrikeHandle, 0, 0, SourceAnd);
+            Canvas.DrawBitmap(TargetHandle, contentLeft, y, SpaceSize.Width, SpaceSize.Height, FrameHandle, 0, 0, SourcePaint);
+            y += SpaceSize.Height;
             height = y - top;
 
             int selLeft = 0, selTop = 0, selRight = 0, selBottom = 0;
@@ -118,12 +118,12 @@ namespace App
             // the board.
             if (FontLayoutLoader.Opacity != 255)
             {
-                Codec.Brush blend = new Codec.Brush(FontLayoutLoader.Opacity);
-                Codec.azj(TargetHandle, left, top, CharSize.bbh, height, TargetHandle, contentLeft, top, CharSize.bbh, height, blend);
+                NativeGdi.BlendFunction blend = new NativeGdi.BlendFunction(FontLayoutLoader.Opacity);
+                NativeGdi.AlphaBlend(TargetHandle, left, top, CharSize.Width, height, TargetHandle, contentLeft, top, CharSize.Width, height, blend);
             }
             else
             {
-                ayr(Canvas, TargetHandle, left, top, CharSize.bbh, height, TargetHandle, contentLeft, top, SourceCopy);
+                Canvas.DrawBitmap(TargetHandle, left, top, CharSize.Width, height, TargetHandle, contentLeft, top, SourceCopy);
             }
 
             IntPtr[] normalDcs = null;
@@ -138,35 +138,35 @@ namespace App
                 case (MainForm.ViewMode)3:
                     if (mode == (MainForm.ViewMode)1)
                     {
-                        viewLeft = left + cqm(FontLayoutLoader.Positions, 18, 0);
-                        viewTop = footerTop + cqm(FontLayoutLoader.Positions, 18, 1);
+                        viewLeft = left + Indexer.ReadPosition(FontLayoutLoader.Positions, 18, 0);
+                        viewTop = footerTop + Indexer.ReadPosition(FontLayoutLoader.Positions, 18, 1);
                     }
                     else
                     {
-                        selLeft = left + cqm(FontLayoutLoader.Positions, 19, 0);
-                        selTop = footerTop + cqm(FontLayoutLoader.Positions, 19, 1);
-                        ayr(Canvas, TargetHandle, selLeft, selTop, IndentSize.bbh, IndentSize.bbi, TertiaryDc, 0, 0, SourceCopy);
+                        selLeft = left + Indexer.ReadPosition(FontLayoutLoader.Positions, 19, 0);
+                        selTop = footerTop + Indexer.ReadPosition(FontLayoutLoader.Positions, 19, 1);
+                        Canvas.DrawBitmap(TargetHandle, selLeft, selTop, IndentSize.Width, IndentSize.Height, TertiaryDc, 0, 0, SourceCopy);
                         // Every fixed element is drawn twice, once at its visible position and
-                        // once BoardRegion.bbh to the right. This keeps the scratch copy in step
+                        // once BoardRegion.Width to the right. This keeps the scratch copy in step
                         // with the visible one; mirrorRect does the same for the text.
-                        ayr(Canvas, TargetHandle, selLeft + BoardRegion.bbh, selTop, IndentSize.bbh, IndentSize.bbi, TertiaryDc, 0, 0, SourceCopy);
+                        Canvas.DrawBitmap(TargetHandle, selLeft + BoardRegion.Width, selTop, IndentSize.Width, IndentSize.Height, TertiaryDc, 0, 0, SourceCopy);
                         // sel* and view* are the touch rectangles handed to the form. They stay
                         // zero when a mode does not use them.
-                        selRight = selLeft + TabSize.bbh;
-                        selBottom = selTop + IndentSize.bbi;
-                        viewLeft = left + cqm(FontLayoutLoader.Positions, 17, 0);
-                        viewTop = footerTop + cqm(FontLayoutLoader.Positions, 17, 1);
+                        selRight = selLeft + TabSize.Width;
+                        selBottom = selTop + IndentSize.Height;
+                        viewLeft = left + Indexer.ReadPosition(FontLayoutLoader.Positions, 17, 0);
+                        viewTop = footerTop + Indexer.ReadPosition(FontLayoutLoader.Positions, 17, 1);
                     }
-                    ayr(Canvas, TargetHandle, viewLeft, viewTop, TabSize.bbh, TabSize.bbi, FallbackHandle, 0, 0, SourceCopy);
-                    ayr(Canvas, TargetHandle, viewLeft + BoardRegion.bbh, viewTop, TabSize.bbh, TabSize.bbi, FallbackHandle, 0, 0, SourceCopy);
-                    viewRight = viewLeft + TabSize.bbh;
-                    viewBottom = viewTop + TabSize.bbi;
+                    Canvas.DrawBitmap(TargetHandle, viewLeft, viewTop, TabSize.Width, TabSize.Height, FallbackHandle, 0, 0, SourceCopy);
+                    Canvas.DrawBitmap(TargetHandle, viewLeft + BoardRegion.Width, viewTop, TabSize.Width, TabSize.Height, FallbackHandle, 0, 0, SourceCopy);
+                    viewRight = viewLeft + TabSize.Width;
+                    viewBottom = viewTop + TabSize.Height;
                     break;
                 case (MainForm.ViewMode)4:
                     {
                         // Buttons are the line width less a margin of 5 Scale units on each side;
                         // the result is relative here and made absolute at viewRight += viewLeft.
-                        viewRight = CharSize.bbh - Scale * 10;
+                        viewRight = CharSize.Width - Scale * 10;
                         string normalName = AppStrings.Resources2.byz(18340);
                         string lastName = AppStrings.Resources2.byz(18384);
                         string pressedName = AppStrings.Resources2.byz(18436);
@@ -176,8 +176,8 @@ namespace App
                         IntPtr normalImageOld = ScratchHandle;
                         IntPtr lastImageOld = ScratchHandle;
                         IntPtr pressedImageOld = ScratchHandle;
-                        Codec.ControlHandle buttonSize = default(Codec.ControlHandle);
-                        buttonSize.bbh = viewRight;
+                        NativeGdi.NativeSize buttonSize = default(NativeGdi.NativeSize);
+                        buttonSize.Width = viewRight;
                         normalImage = ResolveHandle(ref normalImageOld, ref buttonSize, FallbackHandle, ref normalName);
                         lastImage = ResolveHandle(ref lastImageOld, ref buttonSize, FallbackHandle, ref lastName);
                         pressedImage = ResolveHandle(ref pressedImageOld, ref buttonSize, FallbackHandle, ref pressedName);
@@ -192,75 +192,75 @@ namespace App
                         viewLeft = left + Scale * 5;
                         // The buttons are stacked upward from the footer so that the last slot
                         // lands in the footer row.
-                        viewTop = footerTop - TabSize.bbi * buttons.Length;
+                        viewTop = footerTop - TabSize.Height * buttons.Length;
                         y = viewTop;
                         NativeMethods.BoundsRect textRect = default(NativeMethods.BoundsRect);
-                        int textCenter = buttonSize.bbh / 2;
+                        int textCenter = buttonSize.Width / 2;
 
                         for (int index = 0; index <= buttons.Length; index++)
                         {
-                            normalDcs[index] = Codec.aze(normalImage);
-                            normalBitmaps[index] = Codec.azd(normalImage, buttonSize.bbh, buttonSize.bbi);
-                            normalBitmaps[index] = Codec.azm(normalDcs[index], normalBitmaps[index]);
-                            Codec.azv(normalDcs[index], 1);
-                            Codec.azp(normalDcs[index], 6);
+                            normalDcs[index] = NativeGdi.CreateCompatibleDC(normalImage);
+                            normalBitmaps[index] = NativeGdi.CreateCompatibleBitmap(normalImage, buttonSize.Width, buttonSize.Height);
+                            normalBitmaps[index] = NativeGdi.SelectObject(normalDcs[index], normalBitmaps[index]);
+                            NativeGdi.SetBkMode(normalDcs[index], 1);
+                            NativeGdi.SetTextAlign(normalDcs[index], 6);
 
                             // The pressed face is drawn into its own DC so the form can swap faces
                             // without redrawing the text.
-                            pressedDcs[index] = Codec.aze(normalImage);
-                            pressedBitmaps[index] = Codec.azd(normalImage, buttonSize.bbh, buttonSize.bbi);
-                            pressedBitmaps[index] = Codec.azm(pressedDcs[index], pressedBitmaps[index]);
-                            Codec.azv(pressedDcs[index], 1);
-                            Codec.azp(pressedDcs[index], 6);
+                            pressedDcs[index] = NativeGdi.CreateCompatibleDC(normalImage);
+                            pressedBitmaps[index] = NativeGdi.CreateCompatibleBitmap(normalImage, buttonSize.Width, buttonSize.Height);
+                            pressedBitmaps[index] = NativeGdi.SelectObject(pressedDcs[index], pressedBitmaps[index]);
+                            NativeGdi.SetBkMode(pressedDcs[index], 1);
+                            NativeGdi.SetTextAlign(pressedDcs[index], 6);
 
                             IntPtr normalFont = clo(FontLayoutLoader.Fonts[17]);
                             IntPtr pressedFont = clo(FontLayoutLoader.Fonts[17]);
-                            normalFont = Codec.azm(normalDcs[index], normalFont);
-                            pressedFont = Codec.azm(pressedDcs[index], pressedFont);
+                            normalFont = NativeGdi.SelectObject(normalDcs[index], normalFont);
+                            pressedFont = NativeGdi.SelectObject(pressedDcs[index], pressedFont);
 
                             if (index < buttons.Length)
                             {
-                                ayr(Canvas, normalDcs[index], 0, 0, buttonSize.bbh, buttonSize.bbi, normalImage, 0, 0, SourceCopy);
-                                ayr(Canvas, pressedDcs[index], 0, 0, buttonSize.bbh, buttonSize.bbi, pressedImage, 0, 0, SourceCopy);
-                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[2], (FontLayoutLoader.FrameKind)2, FontLayoutLoader.Outlines[17].baz, textCenter, cqm(FontLayoutLoader.Placements, 17, 1), buttons[index], ref textRect, false);
-                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[2], (FontLayoutLoader.FrameKind)3, FontLayoutLoader.Fills[17].baz, textCenter, cqm(FontLayoutLoader.Placements, 17, 1), buttons[index], ref textRect, false);
+                                Canvas.DrawBitmap(normalDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, normalImage, 0, 0, SourceCopy);
+                                Canvas.DrawBitmap(pressedDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, pressedImage, 0, 0, SourceCopy);
+                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[2], (FontLayoutLoader.FrameKind)2, FontLayoutLoader.Outlines[17].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1), buttons[index], ref textRect, false);
+                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[2], (FontLayoutLoader.FrameKind)3, FontLayoutLoader.Fills[17].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1), buttons[index], ref textRect, false);
                             }
                             else
                             {
-                                ayr(Canvas, normalDcs[index], 0, 0, buttonSize.bbh, buttonSize.bbi, lastImage, 0, 0, SourceCopy);
-                                ayr(Canvas, pressedDcs[index], 0, 0, buttonSize.bbh, buttonSize.bbi, pressedImage, 0, 0, SourceCopy);
-                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[4], (FontLayoutLoader.FrameKind)4, FontLayoutLoader.Outlines[19].baz, textCenter, cqm(FontLayoutLoader.Placements, 19, 1), SettingsLoader.xc, ref textRect, false);
-                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[4], (FontLayoutLoader.FrameKind)5, FontLayoutLoader.Fills[19].baz, textCenter, cqm(FontLayoutLoader.Placements, 19, 1), SettingsLoader.xc, ref textRect, false);
+                                Canvas.DrawBitmap(normalDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, lastImage, 0, 0, SourceCopy);
+                                Canvas.DrawBitmap(pressedDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, pressedImage, 0, 0, SourceCopy);
+                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[4], (FontLayoutLoader.FrameKind)4, FontLayoutLoader.Outlines[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.xc, ref textRect, false);
+                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[4], (FontLayoutLoader.FrameKind)5, FontLayoutLoader.Fills[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.xc, ref textRect, false);
                             }
 
                             // The fonts are freed on every pass; the DCs and bitmaps live on until
                             // after the form closes, because the form receives them.
                             FreeHandleSafe(ref normalFont);
                             FreeHandleSafe(ref pressedFont);
-                            ayr(Canvas, TargetHandle, viewLeft, y, buttonSize.bbh, buttonSize.bbi, normalDcs[index], 0, 0, SourceCopy);
-                            y += buttonSize.bbi;
+                            Canvas.DrawBitmap(TargetHandle, viewLeft, y, buttonSize.Width, buttonSize.Height, normalDcs[index], 0, 0, SourceCopy);
+                            y += buttonSize.Height;
                         }
 
                         FreeHandleTriple(ref normalImage, ref normalImageOld, ref ScratchHandle);
                         FreeHandleTriple(ref lastImage, ref lastImageOld, ref ScratchHandle);
                         FreeHandleTriple(ref pressedImage, ref pressedImageOld, ref ScratchHandle);
                         viewRight += viewLeft;
-                        viewBottom = viewTop + TabSize.bbi;
+                        viewBottom = viewTop + TabSize.Height;
                     }
                     break;
             }
 
-            contentLeft = cqm(FontLayoutLoader.Placements, 16, 0) + left;
+            contentLeft = Indexer.ReadPosition(FontLayoutLoader.Placements, 16, 0) + left;
             // The text is clipped to the line width and stops at footerTop, so runs never draw
             // over the footer or the buttons.
-            NativeMethods.BoundsRect lineRect = new NativeMethods.BoundsRect(contentLeft, top + GlyphSize.bbi + cqm(FontLayoutLoader.Placements, 16, 1), contentLeft + FontLayoutLoader.Widths[16], footerTop);
+            NativeMethods.BoundsRect lineRect = new NativeMethods.BoundsRect(contentLeft, top + GlyphSize.Height + Indexer.ReadPosition(FontLayoutLoader.Placements, 16, 1), contentLeft + FontLayoutLoader.Widths[16], footerTop);
             NativeMethods.BoundsRect mirrorRect = new NativeMethods.BoundsRect(lineRect);
-            mirrorRect.Left += BoardRegion.bbh;
-            mirrorRect.Right += BoardRegion.bbh;
+            mirrorRect.Left += BoardRegion.Width;
+            mirrorRect.Right += BoardRegion.Width;
 
-            Codec.azm(TargetHandle, ResetHandle);
-            Codec.azp(TargetHandle, FontLayoutLoader.Kinds[16]);
-            Codec.azs(TargetHandle, FontLayoutLoader.Outlines[16].baz);
+            NativeGdi.SelectObject(TargetHandle, ResetHandle);
+            NativeGdi.SetTextAlign(TargetHandle, FontLayoutLoader.Kinds[16]);
+            NativeGdi.SetTextColor(TargetHandle, FontLayoutLoader.Outlines[16].Value);
             contentLeft = FontLayoutLoader.Baselines[16] + left;
             y = lineRect.Top;
 
@@ -270,20 +270,20 @@ namespace App
                 // Two separator strings are stripped from each run before it is measured and
                 // drawn.
                 string runText = (string)cka(cka(cqn(text, breaks[run], runLength), AppStrings.Resources2.byz(18484), ""), AppStrings.Resources2.byz(18490), "");
-                Codec.azq(TargetHandle, contentLeft, y, 4u, ref lineRect, runText, clp(runText), IntPtr.Zero);
-                Codec.azq(TargetHandle, contentLeft + BoardRegion.bbh, y, 4u, ref mirrorRect, runText, clp(runText), IntPtr.Zero);
-                y += CharSize.bbi;
+                NativeGdi.ExtTextOut(TargetHandle, contentLeft, y, 4u, ref lineRect, runText, TextLength(runText), IntPtr.Zero);
+                NativeGdi.ExtTextOut(TargetHandle, contentLeft + BoardRegion.Width, y, 4u, ref mirrorRect, runText, TextLength(runText), IntPtr.Zero);
+                y += CharSize.Height;
             }
             clq(breaks);
 
-            Codec.Header inputPos = new Codec.Header(0, 0);
-            Codec.ControlHandle inputSize = new Codec.ControlHandle(0, 0);
+            NativeGdi.UShortPair inputPos = new NativeGdi.UShortPair(0, 0);
+            NativeGdi.NativeSize inputSize = new NativeGdi.NativeSize(0, 0);
             if (mode == (MainForm.ViewMode)3)
             {
                 // The input box sits one row below the last text run, inside the two extra rows
                 // reserved for mode 3.
-                inputPos.bbp((ushort)(left + Scale * 5), (ushort)(y + CharSize.bbi));
-                inputSize.bbj(CharSize.bbh - Scale * 10, CharSize.bbi);
+                inputPos.Assign((ushort)(left + Scale * 5), (ushort)(y + CharSize.Height));
+                inputSize.SetDimensions(CharSize.Width - Scale * 10, CharSize.Height);
             }
 
             // This starts as true; the form may clear it, and without the form the call reports
@@ -292,7 +292,7 @@ namespace App
 
             if (showForm)
             {
-                int frameWidth = CharSize.bbh + Scale * 2;
+                int frameWidth = CharSize.Width + Scale * 2;
                 int frameHeight = height + Scale * 2;
                 MainForm form = new MainForm(false, mode, (string)caption, ref inputPos, ref inputSize, ref normalDcs, ref pressedDcs);
                 try
@@ -305,8 +305,8 @@ namespace App
                     cqs((Indexer.Kind)28);
                     // The frame is 2 Scale units larger than the popup in each direction, to allow
                     // for the shadow offset.
-                    ayr(WindowHandle, left, top, frameWidth, frameHeight, BoardRegion.bbh, 5, true, true);
-                    ayr(Canvas, WindowHandle, 0, 0, BoardRegion.bbh, PaddingSize.bbi, TargetHandle, 0, 0, SourceCopy);
+                    ayr(WindowHandle, left, top, frameWidth, frameHeight, BoardRegion.Width, 5, true, true);
+                    Canvas.DrawBitmap(WindowHandle, 0, 0, BoardRegion.Width, PaddingSize.Height, TargetHandle, 0, 0, SourceCopy);
                     clc(form);
                     cqs((Indexer.Kind)11);
                     cld(form);

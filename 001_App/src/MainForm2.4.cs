@@ -67,12 +67,12 @@ namespace App {
 						// remembered group.
 						if (e.X >= barLeft && barLeft + barWidth >= e.X) {
 							for (int group = 0; group < Indexer.Groups.Count; group++) {
-								if (Indexer.Groups [group].Top > e.Y || e.Y > Indexer.Groups [group].Bottom)
+								if (Indexer.Groups [group].Rank > e.Y || e.Y > Indexer.Groups [group].Score)
 									continue;
-								if (SelectedItem != Indexer.Groups [group].FirstIndex) {
-									SelectedItem = Indexer.Groups [group].FirstIndex;
+								if (SelectedItem != Indexer.Groups [group].Index) {
+									SelectedItem = Indexer.Groups [group].Index;
 									ClickCount = 0;
-									BlockLocator.ScrollTo (Indexer.Groups [group].FirstIndex);
+									BlockLocator.ScrollTo (Indexer.Groups [group].Index);
 									UpdateLayout ();
 									Redraw (true);
 								}
@@ -91,14 +91,14 @@ namespace App {
 						// index, because the two +1 terms cancel. For example, FirstIndex 10 and a
 						// next group at 15 give 5. The last group measures up to Lookups.Count.
 						int count;
-						if (Indexer.Groups [FocusedIndex].Members.Count > 0) {
-							count = Indexer.Groups [FocusedIndex].Members.Count + 1;
+						if (Indexer.Groups [FocusedIndex].Codes.Count > 0) {
+							count = Indexer.Groups [FocusedIndex].Codes.Count + 1;
 						} else {
 							if (Indexer.Groups.Count > FocusedIndex + 1)
-								count = Indexer.Groups [FocusedIndex + 1].FirstIndex + 1;
+								count = Indexer.Groups [FocusedIndex + 1].Index + 1;
 							else
 								count = Indexer.Lookups.Count;
-							count -= Indexer.Groups [FocusedIndex].FirstIndex + 1;
+							count -= Indexer.Groups [FocusedIndex].Index + 1;
 						}
 
 						if (barLeft > barWidth)
@@ -113,18 +113,18 @@ namespace App {
 						ScrollOffset = (int)(ScrollOffset / scale);
 						// Without members the offset is added directly to FirstIndex, so it is
 						// clamped to stay inside the group.
-						if (Indexer.Groups [FocusedIndex].Members.Count == 0 && ScrollOffset >= count)
+						if (Indexer.Groups [FocusedIndex].Codes.Count == 0 && ScrollOffset >= count)
 							ScrollOffset = count - 1;
 
 						// ClickCount shifts the start of the cycle. The modulo wraps past the last
 						// stop back to the group's first index.
 						int position = (ClickCount + ScrollOffset) % count;
 						if (position == 0)
-							BlockLocator.ScrollTo (Indexer.Groups [FocusedIndex].FirstIndex);
-						else if (Indexer.Groups [FocusedIndex].Members.Count > 0)
-							BlockLocator.ScrollTo ((int)Indexer.Groups [FocusedIndex].Members [position - 1]);
+							BlockLocator.ScrollTo (Indexer.Groups [FocusedIndex].Index);
+						else if (Indexer.Groups [FocusedIndex].Codes.Count > 0)
+							BlockLocator.ScrollTo ((int)Indexer.Groups [FocusedIndex].Codes [position - 1]);
 						else
-							BlockLocator.ScrollTo (Indexer.Groups [FocusedIndex].FirstIndex + ScrollOffset);
+							BlockLocator.ScrollTo (Indexer.Groups [FocusedIndex].Index + ScrollOffset);
 						UpdateLayout ();
 						Redraw (true);
 						break;
@@ -217,11 +217,11 @@ namespace App {
 		private void ResetStyles () {
 			// Both alternating node styles need at least two nodes.
 			if (Indexer.Nodes.Count >= 2) {
-				Indexer.Nodes [0].Style = SettingsLoader.NodeStyle;
-				Indexer.Nodes [1].Style = SettingsLoader.AltNodeStyle;
+				Indexer.Nodes [0].Text = SettingsLoader.NodeStyle;
+				Indexer.Nodes [1].Text = SettingsLoader.AltNodeStyle;
 			}
 			if (Indexer.Ranges.Count >= 1)
-				Indexer.Ranges [0].Style = SettingsLoader.RangeStyle;
+				Indexer.Ranges [0].Text = SettingsLoader.RangeStyle;
 		}
 
 		private void LoadItems (IntPtr handle) {
@@ -229,7 +229,7 @@ namespace App {
 			// call adds Modulus entries to PendingItems.
 			for (int i = 0; i < SlotAllocator.Modulus; i++) {
 				handleTable [i] = SetCanvasSize (ref regionTable [i], ref boundsList [i], handle, BoardRegion.Width, baseOffset + SlotAllocator.GlobalLevel);
-				Codec.Activate (handleTable [i], 1);
+				NativeGdi.SetBkMode (handleTable [i], 1);
 				PendingItems.Add (new SlotAllocator ());
 			}
 		}
@@ -276,7 +276,7 @@ namespace App {
 				if (ContactSettings.SearchScopeSetting == ContactSettings.SearchScope.Auto)
 					ContactSettings.SearchScopeSetting = ContactSettings.SearchScope.Disabled;
 				if (Canvas.State != Canvas.ConnectionState.Offline)
-					WindowHandle = Codec.GetWindowHandle (DeviceHandle);
+					WindowHandle = NativeGdi.GetDC (DeviceHandle);
 				Canvas = new OfflineConnection ();
 			}
 			Canvas.Window = WindowHandle;

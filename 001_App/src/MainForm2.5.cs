@@ -63,7 +63,7 @@ namespace App
             IntPtr dc;
             if (Canvas.BackBuffer != IntPtr.Zero)
             {
-                dc = Codec.GetDC(DeviceHandle);
+                dc = NativeGdi.GetDC(DeviceHandle);
             }
             else
             {
@@ -73,7 +73,7 @@ namespace App
             BackgroundBitmap = DrawTextLine(ref angleHandle, ref CharMetrics, dc, ref backgroundName);
             if (Canvas.BackBuffer != IntPtr.Zero)
             {
-                Codec.ReleaseDC(DeviceHandle, dc);
+                NativeGdi.ReleaseDC(DeviceHandle, dc);
                 // The borrowed DC is released straight after the first bitmap is built, and the
                 // rest of the cached bitmaps are created against that bitmap instead.
                 dc = BackgroundBitmap;
@@ -154,10 +154,10 @@ namespace App
                 TargetHandle = SetCanvasSize(ref marginHandle, ref PaddingSize, dc, BoardRegion.Width * 2, BoardRegion.Height);
                 // Background mode 1 makes text drawn into the target leave the existing pixels
                 // behind it untouched.
-                Codec.SetBkMode(TargetHandle, 1);
-                embossHandle = Codec.SelectObject(TargetHandle, HeaderFont);
-                cacheSlots[0] = Codec.SelectObject(handleTable[0], HeaderFont);
-                cacheSlots[1] = Codec.SelectObject(handleTable[1], HeaderFont);
+                NativeGdi.SetBkMode(TargetHandle, 1);
+                embossHandle = NativeGdi.SelectObject(TargetHandle, HeaderFont);
+                cacheSlots[0] = NativeGdi.SelectObject(handleTable[0], HeaderFont);
+                cacheSlots[1] = NativeGdi.SelectObject(handleTable[1], HeaderFont);
             }
 
             // The marker and selected-page bitmaps are copied from the footer and page-number
@@ -210,12 +210,12 @@ namespace App
             }
 
             // The space bitmap is one character cell, filled with the skin background colour.
-            SpaceMetrics.SetSize(CharMetrics.Width, CharMetrics.Height);
+            SpaceMetrics.SetDimensions(CharMetrics.Width, CharMetrics.Height);
             AltPen = SetCanvasSize(ref boxHandle, ref SpaceMetrics, dc, SpaceMetrics.Width, SpaceMetrics.Height);
-            IntPtr brush = Codec.CreateSolidBrush(FontLayoutLoader.Background);
+            IntPtr brush = NativeGdi.CreateSolidBrush(FontLayoutLoader.Background);
             NativeMethods.BoundsRect rect = new NativeMethods.BoundsRect(0, 0, SpaceMetrics.Width, SpaceMetrics.Height);
-            Codec.FillRect(AltPen, ref rect, brush);
-            Codec.DeleteObject(brush);
+            NativeGdi.FillRect(AltPen, ref rect, brush);
+            NativeGdi.DeleteObject(brush);
 
             // Scale is the board width divided by 240, rounded up. For example, 240 gives 1, 241
             // gives 2 and 480 gives 2.

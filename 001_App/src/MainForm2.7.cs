@@ -459,7 +459,7 @@ namespace App
         /// stretches it into a new bitmap of size.Width by the image's own height; returns a memory
         /// DC holding that bitmap or IntPtr.Zero when no file or image loads.
         /// </summary>
-        private static IntPtr ResolveHandle(ref IntPtr bitmap, ref Codec.ControlHandle size, IntPtr deviceContext, ref string fileName)
+        private static IntPtr ResolveHandle(ref IntPtr bitmap, ref NativeGdi.NativeSize size, IntPtr deviceContext, ref string fileName)
         {
             string path = string.Concat(ContactSettings.SkinsDirectory.ToString(), AppStrings.Resources2.GetString(21212), fileName);
             if (File.Exists(path) == false)
@@ -471,28 +471,28 @@ namespace App
                 }
             }
 
-            IntPtr image = Codec.LoadImageFile(path);
+            IntPtr image = NativeGdi.SHLoadImageFile(path);
             if (image == IntPtr.Zero)
             {
                 return IntPtr.Zero;
             }
 
-            GdiNative.Dimensions info;
+            NativeGdi.BitmapInfo info;
             // 24 is passed as the size of the structure being filled.
-            Codec.GetObject(image, 24, out info);
+            NativeGdi.GetObject(image, 24, out info);
             // Only the height is taken from the file; the width stays as the caller supplied it.
             size.Height = info.Height;
 
-            IntPtr sourceDc = Codec.CreateCompatibleDC(deviceContext);
+            IntPtr sourceDc = NativeGdi.CreateCompatibleDC(deviceContext);
             // SelectObject returns the previously selected object, so image now holds the DC's
             // original object, to be restored or freed with sourceDc.
-            image = Codec.SelectObject(sourceDc, image);
-            IntPtr targetDc = Codec.CreateCompatibleDC(deviceContext);
-            bitmap = Codec.CreateCompatibleBitmap(deviceContext, size.Width, size.Height);
+            image = NativeGdi.SelectObject(sourceDc, image);
+            IntPtr targetDc = NativeGdi.CreateCompatibleDC(deviceContext);
+            bitmap = NativeGdi.CreateCompatibleBitmap(deviceContext, size.Width, size.Height);
             // bitmap likewise receives the target DC's original object; the new bitmap stays
             // selected in the returned DC.
-            bitmap = Codec.SelectObject(targetDc, bitmap);
-            Canvas.StretchBlt(targetDc, 0, 0, size.Width, size.Height, sourceDc, 0, 0, info.Width, info.Height, Codec.DrawMode.SourceCopy);
+            bitmap = NativeGdi.SelectObject(targetDc, bitmap);
+            Canvas.StretchBlt(targetDc, 0, 0, size.Width, size.Height, sourceDc, 0, 0, info.Width, info.Height, NativeGdi.RasterOp.SourceCopy);
             FreeHandleTriple(ref sourceDc, ref image, ref ScratchHandle);
             return targetDc;
         }

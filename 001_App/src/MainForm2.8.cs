@@ -8,14 +8,14 @@ namespace App
 	internal partial class MainForm2 : Form
 	{
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private IntPtr DrawTextLine(ref IntPtr bitmap, ref Codec.ControlHandle size, IntPtr hdc, ref string imageName)
+		private IntPtr DrawTextLine(ref IntPtr bitmap, ref NativeGdi.NativeSize size, IntPtr hdc, ref string imageName)
 		{
 		  bool fromFile;
 		  IntPtr image;
 		  string path, resourceName;
-		  Codec.Dimensions info;
+		  NativeGdi.BitmapInfo info;
 		  IntPtr sourceDc;
-		  Codec.ControlHandle original;
+		  NativeGdi.NativeSize original;
 		  IntPtr targetDc;
 		  IntPtr result;
 		  try
@@ -37,22 +37,22 @@ namespace App
 		      }
 		      if (fromFile)
 		      {
-		        image = Codec.ayx(path);
-		        if (ayr(image, IntPtr.Zero))
+		        image = NativeGdi.SHLoadImageFile(path);
+		        if (NativeMethods.HandlesEqual(image, IntPtr.Zero))
 		        {
 		          Navigate((string)ayr(path, AppStrings.Resources2.byz(21260)));
 		        }
 		        else
 		        {
-		          Codec.ayy(image, 24, out info);
-		          size.bbj(info.bae, info.baf);
+		          NativeGdi.GetObject(image, 24, out info);
+		          size.SetDimensions(info.Width, info.Height);
 		        }
 		      }
 		      else
 		      {
 		        // Boards narrower than 320 use a prefixed resource name. The 320 case loads the
 		        // full-size resource and scales it down below.
-		        if (BoardRegion.bbh < 320)
+		        if (BoardRegion.Width < 320)
 		        {
 		          resourceName = (string)ayr(AppStrings.Resources2.byz(21224), imageName);
 		        }
@@ -60,15 +60,15 @@ namespace App
 		        {
 		          resourceName = imageName;
 		        }
-		        image = LoadBitmapHandle(resourceName, out size.bbh, out size.bbi);
-		        if (ayr(image, IntPtr.Zero))
+		        image = LoadBitmapHandle(resourceName, out size.Width, out size.Height);
+		        if (NativeMethods.HandlesEqual(image, IntPtr.Zero))
 		        {
 		          Navigate((string)ayr(path, AppStrings.Resources2.byz(21238)));
 		        }
 		      }
 		      // Both failed-load branches end here. They set hasFailed, so every later graphics
 		      // call returns zero without doing any work.
-		      if (ayr(image, IntPtr.Zero))
+		      if (NativeMethods.HandlesEqual(image, IntPtr.Zero))
 		      {
 		        hasFailed = true;
 		        result = IntPtr.Zero;
@@ -77,27 +77,27 @@ namespace App
 		      {
 		        // Two memory DCs are made from hdc: one holds the loaded image as the copy source,
 		        // the other holds the output bitmap.
-		        sourceDc = Codec.aze(hdc);
-		        image = Codec.azm(sourceDc, image);
-		        original = new Codec.ControlHandle(size.bbh, size.bbi);
-		        targetDc = Codec.aze(hdc);
-		        if (!fromFile && BoardRegion.bbh == 320)
+		        sourceDc = NativeGdi.CreateCompatibleDC(hdc);
+		        image = NativeGdi.SelectObject(sourceDc, image);
+		        original = new NativeGdi.NativeSize(size.Width, size.Height);
+		        targetDc = NativeGdi.CreateCompatibleDC(hdc);
+		        if (!fromFile && BoardRegion.Width == 320)
 		        {
 		          // On a 320-wide board, built-in resource images are scaled by 320/480; a 480×96
 		          // image becomes 320×64. Images loaded from files keep their own size.
-		          size.bbj((int)ayr(original.bbh * 320d / 480d), (int)ayr(original.bbi * 320d / 480d));
+		          size.SetDimensions((int)ayr(original.Width * 320d / 480d), (int)ayr(original.Height * 320d / 480d));
 		        }
-		        bitmap = Codec.azd(hdc, size.bbh, size.bbi);
-		        bitmap = Codec.azm(targetDc, bitmap);
-		        if (!fromFile && BoardRegion.bbh == 320)
+		        bitmap = NativeGdi.CreateCompatibleBitmap(hdc, size.Width, size.Height);
+		        bitmap = NativeGdi.SelectObject(targetDc, bitmap);
+		        if (!fromFile && BoardRegion.Width == 320)
 		        {
 		          // The scaled case stretches the original size into the smaller target. The plain
 		          // copy below only works when source and target sizes match.
-		          ayr(targetDc, 0, 0, size.bbh, size.bbi, sourceDc, 0, 0, original.bbh, original.bbi, hdc);
+		          ayr(targetDc, 0, 0, size.Width, size.Height, sourceDc, 0, 0, original.Width, original.Height, hdc);
 		        }
 		        else
 		        {
-		          Codec.azi(targetDc, 0, 0, size.bbh, size.bbi, sourceDc, 0, 0, Codec.DrawMode.SrcCopy);
+		          NativeGdi.BitBlt(targetDc, 0, 0, size.Width, size.Height, sourceDc, 0, 0, NativeGdi.RasterOp.SrcCopy);
 		        }
 		        // The source DC gets its original bitmap back here, so the loaded image can be
 		        // released. Only targetDc, which holds the new bitmap, leaves this method.
@@ -116,7 +116,7 @@ namespace App
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private IntPtr SetCanvasSize(ref IntPtr bitmap, ref Codec.ControlHandle size, IntPtr hdc, int width, int height)
+		private IntPtr SetCanvasSize(ref IntPtr bitmap, ref NativeGdi.NativeSize size, IntPtr hdc, int width, int height)
 		{
 		  IntPtr dc, result;
 		  try
@@ -127,11 +127,11 @@ namespace App
 		    }
 		    else
 		    {
-		      bitmap = Codec.azd(hdc, width, height);
-		      size.bbh = width;
-		      size.bbi = height;
-		      dc = Codec.aze(hdc);
-		      bitmap = Codec.azm(dc, bitmap);
+		      bitmap = NativeGdi.CreateCompatibleBitmap(hdc, width, height);
+		      size.Width = width;
+		      size.Height = height;
+		      dc = NativeGdi.CreateCompatibleDC(hdc);
+		      bitmap = NativeGdi.SelectObject(dc, bitmap);
 		      result = dc;
 		    }
 		  }
@@ -145,7 +145,7 @@ namespace App
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private IntPtr BlitRegion(IntPtr dc, ref IntPtr bitmap, ref Codec.ControlHandle size, IntPtr hdc, IntPtr extraDc, Codec.ControlHandle extraSize)
+		private IntPtr BlitRegion(IntPtr dc, ref IntPtr bitmap, ref NativeGdi.NativeSize size, IntPtr hdc, IntPtr extraDc, NativeGdi.NativeSize extraSize)
 		{
 		  int width, height;
 		  IntPtr newBitmap;
@@ -159,20 +159,20 @@ namespace App
 		    }
 		    else
 		    {
-		      width = size.bbh;
+		      width = size.Width;
 		      // The extra picture is placed under the first one. The new width comes only from
 		      // size, so a wider extra picture is cut off on the right.
-		      height = size.bbi + extraSize.bbi;
-		      newBitmap = Codec.azd(hdc, width, height);
-		      newDc = Codec.aze(hdc);
-		      newBitmap = Codec.azm(newDc, newBitmap);
-		      Codec.azi(newDc, 0, 0, size.bbh, size.bbi, dc, 0, 0, Codec.DrawMode.SrcCopy);
-		      Codec.azi(newDc, 0, size.bbi, extraSize.bbh, extraSize.bbi, extraDc, 0, 0, Codec.DrawMode.SrcCopy);
+		      height = size.Height + extraSize.Height;
+		      newBitmap = NativeGdi.CreateCompatibleBitmap(hdc, width, height);
+		      newDc = NativeGdi.CreateCompatibleDC(hdc);
+		      newBitmap = NativeGdi.SelectObject(newDc, newBitmap);
+		      NativeGdi.BitBlt(newDc, 0, 0, size.Width, size.Height, dc, 0, 0, NativeGdi.RasterOp.SrcCopy);
+		      NativeGdi.BitBlt(newDc, 0, size.Height, extraSize.Width, extraSize.Height, extraDc, 0, 0, NativeGdi.RasterOp.SrcCopy);
 		      // The old DC and bitmap are released once their pixels have been copied, and the
 		      // caller's references then point at the joined result.
 		      FreeHandleTriple(ref dc, ref bitmap, ref ScratchHandle);
 		      bitmap = newBitmap;
-		      size.bbj(width, height);
+		      size.SetDimensions(width, height);
 		      result = newDc;
 		    }
 		  }
@@ -186,7 +186,7 @@ namespace App
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private IntPtr CopyPageRegion(ref IntPtr bitmap, IntPtr hdc, IntPtr sourceDc, Codec.ControlHandle size, Codec.Tint background)
+		private IntPtr CopyPageRegion(ref IntPtr bitmap, IntPtr hdc, IntPtr sourceDc, NativeGdi.NativeSize size, NativeGdi.ColorRef background)
 		{
 		  IntPtr maskDc, mask, targetDc, result;
 		  // This check comes before the try block, so if the mask DC or bitmap cannot be created
@@ -195,26 +195,26 @@ namespace App
 		  {
 		    return System.IntPtr.Zero;
 		  }
-		  maskDc = Codec.aze(hdc);
+		  maskDc = NativeGdi.CreateCompatibleDC(hdc);
 		  // A 1-bit-per-pixel bitmap is used, so the NotSrcCopy blit turns each pixel into on or
 		  // off by comparing it with the source background colour.
-		  mask = Codec.azf(size.bbh, size.bbi, 1u, 1u, System.IntPtr.Zero);
-		  mask = Codec.azm(maskDc, mask);
+		  mask = NativeGdi.CreateBitmap(size.Width, size.Height, 1u, 1u, System.IntPtr.Zero);
+		  mask = NativeGdi.SelectObject(maskDc, mask);
 		  try
 		  {
-		    Codec.Tint previous = new Codec.Tint(0, 0, 0);
+		    NativeGdi.ColorRef previous = new NativeGdi.ColorRef(0, 0, 0);
 		    // The background colour is set only for the mask blit and then put back, so drawing on
 		    // sourceDc later is not affected.
-		    previous.baz = Codec.azu(sourceDc, background.baz);
-		    Codec.azi(maskDc, 0, 0, size.bbh, size.bbi, sourceDc, 0, 0, Codec.DrawMode.NotSrcCopy);
-		    Codec.azu(sourceDc, previous.baz);
-		    targetDc = Codec.aze(hdc);
-		    bitmap = Codec.azd(hdc, size.bbh, size.bbi);
-		    bitmap = Codec.azm(targetDc, bitmap);
+		    previous.Value = NativeGdi.SetBkColor(sourceDc, background.Value);
+		    NativeGdi.BitBlt(maskDc, 0, 0, size.Width, size.Height, sourceDc, 0, 0, NativeGdi.RasterOp.NotSrcCopy);
+		    NativeGdi.SetBkColor(sourceDc, previous.Value);
+		    targetDc = NativeGdi.CreateCompatibleDC(hdc);
+		    bitmap = NativeGdi.CreateCompatibleBitmap(hdc, size.Width, size.Height);
+		    bitmap = NativeGdi.SelectObject(targetDc, bitmap);
 		    // This changes sourceDc in place: SrcAnd with the mask clears the pixels in sourceDc
 		    // that the mask marks.
-		    Codec.azi(sourceDc, 0, 0, size.bbh, size.bbi, maskDc, 0, 0, Codec.DrawMode.SrcAnd);
-		    Codec.azi(targetDc, 0, 0, size.bbh, size.bbi, maskDc, 0, 0, Codec.DrawMode.NotSrcCopy);
+		    NativeGdi.BitBlt(sourceDc, 0, 0, size.Width, size.Height, maskDc, 0, 0, NativeGdi.RasterOp.SrcAnd);
+		    NativeGdi.BitBlt(targetDc, 0, 0, size.Width, size.Height, maskDc, 0, 0, NativeGdi.RasterOp.NotSrcCopy);
 		    FreeHandleTriple(ref maskDc, ref mask, ref ScratchHandle);
 		    result = targetDc;
 		  }
@@ -316,7 +316,7 @@ namespace App
 		  // of the object that was swapped out.
 		  if (coh(handle, System.IntPtr.Zero))
 		  {
-		    Codec.azm(dc, handle);
+		    NativeGdi.SelectObject(dc, handle);
 		    handle = System.IntPtr.Zero;
 		  }
 		}
@@ -328,17 +328,17 @@ namespace App
 		  // and every released reference is set to zero so a second call does nothing.
 		  if (coh(extra, System.IntPtr.Zero))
 		  {
-		    Codec.azn(Codec.azm(dc, extra));
+		    NativeGdi.DeleteObject(NativeGdi.SelectObject(dc, extra));
 		    extra = System.IntPtr.Zero;
 		  }
 		  if (coh(bitmap, System.IntPtr.Zero))
 		  {
-		    Codec.azn(Codec.azm(dc, bitmap));
+		    NativeGdi.DeleteObject(NativeGdi.SelectObject(dc, bitmap));
 		    bitmap = System.IntPtr.Zero;
 		  }
 		  if (coh(dc, System.IntPtr.Zero))
 		  {
-		    Codec.azg(dc);
+		    NativeGdi.DeleteDC(dc);
 		    dc = System.IntPtr.Zero;
 		  }
 		}
@@ -350,16 +350,16 @@ namespace App
 		  // so the caller keeps it.
 		  if (coh(extra, System.IntPtr.Zero))
 		  {
-		    Codec.azm(dc, extra);
+		    NativeGdi.SelectObject(dc, extra);
 		  }
 		  if (coh(bitmap, System.IntPtr.Zero))
 		  {
-		    Codec.azn(Codec.azm(dc, bitmap));
+		    NativeGdi.DeleteObject(NativeGdi.SelectObject(dc, bitmap));
 		    bitmap = System.IntPtr.Zero;
 		  }
 		  if (coh(dc, System.IntPtr.Zero))
 		  {
-		    Codec.azg(dc);
+		    NativeGdi.DeleteDC(dc);
 		    dc = System.IntPtr.Zero;
 		  }
 		}
@@ -369,7 +369,7 @@ namespace App
 		{
 		  if (coh(handle, System.IntPtr.Zero))
 		  {
-		    Codec.azn(handle);
+		    NativeGdi.DeleteObject(handle);
 		    handle = System.IntPtr.Zero;
 		  }
 		}

@@ -79,7 +79,7 @@ namespace App
                 // is paired with the scrollTable entry at the same index.
                 for (int i = 0; i < 15; i++)
                 {
-                    if (!HandlesEqual(SpriteHandles[i], IntPtr.Zero))
+                    if (!NativeMethods.HandlesEqual(SpriteHandles[i], IntPtr.Zero))
                     {
                         FreeHandleTriple(ref SpriteHandles[i], ref scrollTable[i], ref ScratchHandle);
                     }
@@ -185,50 +185,50 @@ namespace App
         private void DrawLayers()
         {
             IntPtr font = GetFontHandle(FontLayoutLoader.Fonts[17]);
-            int x = ReadCell(FontLayoutLoader.Placements, 17, 0);
-            int y = ReadCell(FontLayoutLoader.Placements, 17, 1);
+            int x = Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 0);
+            int y = Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1);
             NativeMethods.BoundsRect bounds = new NativeMethods.BoundsRect(x, y, x + FontLayoutLoader.Widths[17], y + FontLayoutLoader.Heights[17]);
 
             // Mode 1 is GDI's transparent background, so the caption is drawn without filling its
             // box.
-            Codec.SetBkMode(FallbackHandle, 1);
+            NativeGdi.SetBkMode(FallbackHandle, 1);
             // SelectObject returns the object it replaces. Swapping back on the next select
             // restores the DC's own font and leaves the created font in this variable again, which
             // is why one font can serve both DCs before it is freed once.
-            font = Codec.SelectObject(FallbackHandle, font);
-            Codec.SetTextColor(FallbackHandle, FontLayoutLoader.Kinds[17]);
+            font = NativeGdi.SelectObject(FallbackHandle, font);
+            NativeGdi.SetTextColor(FallbackHandle, FontLayoutLoader.Kinds[17]);
             // The outline pass goes to one DC and the fill pass to another, using the same font,
             // colour, bounds and line.
-            DrawTextRun(FallbackHandle, FontLayoutLoader.Thicknesses[2], FontLayoutLoader.FrameKind.HeaderOutline, FontLayoutLoader.Outlines[17].Rgb, FontLayoutLoader.Baselines[17], ReadCell(FontLayoutLoader.Placements, 17, 1), SettingsLoader.HeaderTitle, ref bounds, true);
-            font = Codec.SelectObject(FallbackHandle, font);
+            DrawTextRun(FallbackHandle, FontLayoutLoader.Thicknesses[2], FontLayoutLoader.FrameKind.HeaderOutline, FontLayoutLoader.Outlines[17].Value, FontLayoutLoader.Baselines[17], Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1), SettingsLoader.HeaderTitle, ref bounds, true);
+            font = NativeGdi.SelectObject(FallbackHandle, font);
 
-            Codec.SetBkMode(SecondaryDc, 1);
-            font = Codec.SelectObject(SecondaryDc, font);
-            Codec.SetTextColor(SecondaryDc, FontLayoutLoader.Kinds[17]);
-            DrawTextRun(SecondaryDc, FontLayoutLoader.Thicknesses[2], FontLayoutLoader.FrameKind.HeaderFill, FontLayoutLoader.Fills[17].Rgb, FontLayoutLoader.Baselines[17], ReadCell(FontLayoutLoader.Placements, 17, 1), SettingsLoader.HeaderTitle, ref bounds, true);
-            font = Codec.SelectObject(SecondaryDc, font);
+            NativeGdi.SetBkMode(SecondaryDc, 1);
+            font = NativeGdi.SelectObject(SecondaryDc, font);
+            NativeGdi.SetTextColor(SecondaryDc, FontLayoutLoader.Kinds[17]);
+            DrawTextRun(SecondaryDc, FontLayoutLoader.Thicknesses[2], FontLayoutLoader.FrameKind.HeaderFill, FontLayoutLoader.Fills[17].Value, FontLayoutLoader.Baselines[17], Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1), SettingsLoader.HeaderTitle, ref bounds, true);
+            font = NativeGdi.SelectObject(SecondaryDc, font);
             // The font is freed only after it has been deselected from both DCs. Freeing it while
             // still selected would leave a DC holding a deleted object.
             FreeHandleSafe(ref font);
 
             font = GetFontHandle(FontLayoutLoader.Fonts[19]);
-            x = ReadCell(FontLayoutLoader.Placements, 19, 0);
-            y = ReadCell(FontLayoutLoader.Placements, 19, 1);
+            x = Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 0);
+            y = Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1);
             // The same bounds value is reused for the footer, which uses layout entry 19 and
             // thickness index 4 instead of entry 17 and index 2.
             bounds.SetBounds(x, y, x + FontLayoutLoader.Widths[19], y + FontLayoutLoader.Heights[19]);
 
-            Codec.SetBkMode(TertiaryDc, 1);
-            font = Codec.SelectObject(TertiaryDc, font);
-            Codec.SetTextColor(TertiaryDc, FontLayoutLoader.Kinds[19]);
-            DrawTextRun(TertiaryDc, FontLayoutLoader.Thicknesses[4], FontLayoutLoader.FrameKind.FooterOutline, FontLayoutLoader.Outlines[19].Rgb, FontLayoutLoader.Baselines[19], ReadCell(FontLayoutLoader.Placements, 19, 1), SettingsLoader.FooterTitle, ref bounds, true);
-            font = Codec.SelectObject(TertiaryDc, font);
+            NativeGdi.SetBkMode(TertiaryDc, 1);
+            font = NativeGdi.SelectObject(TertiaryDc, font);
+            NativeGdi.SetTextColor(TertiaryDc, FontLayoutLoader.Kinds[19]);
+            DrawTextRun(TertiaryDc, FontLayoutLoader.Thicknesses[4], FontLayoutLoader.FrameKind.FooterOutline, FontLayoutLoader.Outlines[19].Value, FontLayoutLoader.Baselines[19], Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.FooterTitle, ref bounds, true);
+            font = NativeGdi.SelectObject(TertiaryDc, font);
 
-            Codec.SetBkMode(BackBufferDc, 1);
-            font = Codec.SelectObject(BackBufferDc, font);
-            Codec.SetTextColor(BackBufferDc, FontLayoutLoader.Kinds[19]);
-            DrawTextRun(BackBufferDc, FontLayoutLoader.Thicknesses[4], FontLayoutLoader.FrameKind.FooterFill, FontLayoutLoader.Fills[19].Rgb, FontLayoutLoader.Baselines[19], ReadCell(FontLayoutLoader.Placements, 19, 1), SettingsLoader.FooterTitle, ref bounds, true);
-            font = Codec.SelectObject(BackBufferDc, font);
+            NativeGdi.SetBkMode(BackBufferDc, 1);
+            font = NativeGdi.SelectObject(BackBufferDc, font);
+            NativeGdi.SetTextColor(BackBufferDc, FontLayoutLoader.Kinds[19]);
+            DrawTextRun(BackBufferDc, FontLayoutLoader.Thicknesses[4], FontLayoutLoader.FrameKind.FooterFill, FontLayoutLoader.Fills[19].Value, FontLayoutLoader.Baselines[19], Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.FooterTitle, ref bounds, true);
+            font = NativeGdi.SelectObject(BackBufferDc, font);
             FreeHandleSafe(ref font);
         }
 
@@ -261,7 +261,7 @@ namespace App
         private void BuildHeaderRow()
         {
             List<string> labels = new List<string>();
-            Indexer.Kind kind = GetCurrentKind();
+            Indexer.Kind kind = CurrentKind();
 
             // This test relies on the declared order of Indexer.Kind, where every kind after Group
             // takes this branch. Reordering the enum changes which menu each view gets.

@@ -9,6 +9,29 @@ using System.Threading;
 using System.Windows.Forms;
 
 internal partial class MainForm2 : Form {
+	/// <summary>
+	/// The shape of ShowErrorMessage, which Navigate runs on the form's thread.
+	/// </summary>
+	public delegate void NavigateHandler(string message, bool close);
+
+	/// <summary>
+	/// The direction of a drag on a list; None until the first move.
+	/// </summary>
+	private enum PointerState {
+		None, Forward, Backward, ForwardReversed, BackwardReversed, Cancelled
+	}
+
+	/// <summary>
+	/// The page tabs; each value is its one-based footer column.
+	/// </summary>
+	private enum ViewMode {
+		Contacts = 1, History, Favorites, Compact, Detail
+	}
+
+	public enum ViewState2 {
+		None
+	}
+
 	public const string ProgramName = "TouchContact";
 
 	private const string ProjectUrl = "http://www.touch-apps.example/~WM/TouchContact/";
@@ -355,75 +378,75 @@ internal partial class MainForm2 : Form {
 
 	private static IntPtr flushHandle;
 
-	public static GdiNative.Dimensions2 BoardRegion;
+	public static NativeGdi.NativeSize BoardRegion;
 
-	private static GdiNative.Dimensions2 BoundsSize;
+	private static NativeGdi.NativeSize BoundsSize;
 
-	public static GdiNative.Dimensions2 PaddingSize;
+	public static NativeGdi.NativeSize PaddingSize;
 
-	private static GdiNative.Dimensions2[] boundsList;
+	private static NativeGdi.NativeSize[] boundsList;
 
-	private static GdiNative.Dimensions2 BackdropSize;
+	private static NativeGdi.NativeSize BackdropSize;
 
-	private static GdiNative.Dimensions2 FooterSize;
+	private static NativeGdi.NativeSize FooterSize;
 
-	private static GdiNative.Dimensions2 MarginRegion;
+	private static NativeGdi.NativeSize MarginRegion;
 
-	private static GdiNative.Dimensions2 CharMetrics;
+	private static NativeGdi.NativeSize CharMetrics;
 
-	private static GdiNative.Dimensions2 ItemMetrics;
+	private static NativeGdi.NativeSize ItemMetrics;
 
-	private static GdiNative.Dimensions2 SpaceMetrics;
+	private static NativeGdi.NativeSize SpaceMetrics;
 
-	private static GdiNative.Dimensions2 OriginMetrics;
+	private static NativeGdi.NativeSize OriginMetrics;
 
-	private static GdiNative.Dimensions2 padSize;
+	private static NativeGdi.NativeSize padSize;
 
-	private static GdiNative.Dimensions2 CellSizeAlt;
+	private static NativeGdi.NativeSize CellSizeAlt;
 
-	private static GdiNative.Dimensions2 CellSize;
+	private static NativeGdi.NativeSize CellSize;
 
-	public static GdiNative.Dimensions2 GapSize;
+	public static NativeGdi.NativeSize GapSize;
 
-	public static GdiNative.Dimensions2 clientMetrics;
+	public static NativeGdi.NativeSize clientMetrics;
 
-	public static GdiNative.Dimensions2 ContentSize;
+	public static NativeGdi.NativeSize ContentSize;
 
-	public static GdiNative.Dimensions2 ScreenSize;
+	public static NativeGdi.NativeSize ScreenSize;
 
-	public static GdiNative.Dimensions2 PadMetrics;
+	public static NativeGdi.NativeSize PadMetrics;
 
-	public static GdiNative.Dimensions2 OffsetSize;
+	public static NativeGdi.NativeSize OffsetSize;
 
-	public static GdiNative.Dimensions2 IndentMetrics;
+	public static NativeGdi.NativeSize IndentMetrics;
 
-	public static GdiNative.Dimensions2 InsetSize;
+	public static NativeGdi.NativeSize InsetSize;
 
-	public static GdiNative.Dimensions2 StepSize;
+	public static NativeGdi.NativeSize StepSize;
 
-	public static GdiNative.Dimensions2 SpacingSize;
+	public static NativeGdi.NativeSize SpacingSize;
 
-	private static GdiNative.Dimensions2 CellRegion;
+	private static NativeGdi.NativeSize CellRegion;
 
-	private static GdiNative.Dimensions2 ItemSize;
+	private static NativeGdi.NativeSize ItemSize;
 
-	private static GdiNative.Dimensions2 SelectedItemSize;
+	private static NativeGdi.NativeSize SelectedItemSize;
 
-	private static GdiNative.Dimensions2 CursorSize;
+	private static NativeGdi.NativeSize CursorSize;
 
-	private static GdiNative.Dimensions2 TitleRegion;
+	private static NativeGdi.NativeSize TitleRegion;
 
-	private static GdiNative.Dimensions2 GlyphSize;
+	private static NativeGdi.NativeSize GlyphSize;
 
-	private static GdiNative.Dimensions2 CharSize;
+	private static NativeGdi.NativeSize CharSize;
 
-	private static GdiNative.Dimensions2 SpaceSize;
+	private static NativeGdi.NativeSize SpaceSize;
 
-	public static GdiNative.Dimensions2 TabSize;
+	public static NativeGdi.NativeSize TabSize;
 
-	public static GdiNative.Dimensions2 IndentSize;
+	public static NativeGdi.NativeSize IndentSize;
 
-	public static GdiNative.Dimensions2 LineSize;
+	public static NativeGdi.NativeSize LineSize;
 
 	private static IntPtr HeaderFont;
 
@@ -625,7 +648,7 @@ internal partial class MainForm2 : Form {
 		}
 		else
 		{
-			selectedIndex = Indexer.Clauses[currentEntry].adi;
+			selectedIndex = Indexer.Clauses[currentEntry].Revision;
 		}
 	}
 
@@ -659,23 +682,23 @@ internal partial class MainForm2 : Form {
 	private void ProcessQueue(int value)
 	{
 		// A non-negative value is resolved through BlockLocator, and a negative result is passed
-		// on as -1. A negative value instead reuses the current entry, but only when chu() is not
+		// on as -1. A negative value instead reuses the current entry, but only when GetCurrentIndex() is not
 		// negative.
 		if (value >= 0)
 		{
-			ActiveIndex = ayr(BlockLocator, value);
+			ActiveIndex = LocateIndex(BlockLocator, value);
 			if (ActiveIndex < 0)
 			{
-				ayr(-1);
+				SelectRow(-1);
 			}
 			else
 			{
-				ayr(Indexer.Lookups[ActiveIndex].adt);
+				SelectRow(Indexer.Lookups[ActiveIndex].Index);
 			}
 		}
-		else if (chu() >= 0)
+		else if (GetCurrentIndex() >= 0)
 		{
-			ayr(cpp(BlockLocator, chu()));
+			SelectRow(cpp(BlockLocator, GetCurrentIndex()));
 		}
 		ayr(BlockLocator, TargetHandle);
 	}
@@ -750,15 +773,15 @@ internal partial class MainForm2 : Form {
 	{
 		// An empty queue returns at once, which also avoids creating a Hashtable with zero
 		// capacity.
-		if (cks(PendingItems2) <= 0)
+		if (GetItemCount(PendingItems2) <= 0)
 		{
 			return;
 		}
 		bool changed = false;
 		// Each distinct Generation from the queued changes is used as a key, so a contact changed
 		// several times is looked up only once when scanning the archive.
-		Hashtable generations = new Hashtable(cks(PendingItems2));
-		for (int i = 0; i < cks(PendingItems2); i++)
+		Hashtable generations = new Hashtable(GetItemCount(PendingItems2));
+		for (int i = 0; i < GetItemCount(PendingItems2); i++)
 		{
 			// Duplicate generations in the queue are skipped here; adding the same key twice to a
 			// Hashtable would throw.
@@ -769,18 +792,18 @@ internal partial class MainForm2 : Form {
 		}
 		// Every archived entry whose generation was queued is flagged for refresh; entries with no
 		// matching generation are left untouched.
-		for (int j = 0; j < ckt(Indexer.Archive); j++)
+		for (int j = 0; j < GetItemCount(Indexer.Archive); j++)
 		{
-			if (coi(generations, Indexer.Archive[j].aal))
+			if (coi(generations, Indexer.Archive[j].UseCount))
 			{
 				changed = true;
-				Indexer.Archive[j].aaa = true;
+				Indexer.Archive[j].IsBroken = true;
 			}
 		}
 		// The lookup set and the queue are emptied before any redraw is triggered, so changes that
 		// arrive during the redraw start a fresh batch.
 		cku(generations);
-		ckv(PendingItems2);
+		ClearItems(PendingItems2);
 		ckw(PendingItems2);
 		// The redraw steps run only when at least one archived entry was flagged; a queue whose
 		// generations match nothing changes nothing on screen.
@@ -824,7 +847,7 @@ internal partial class MainForm2 : Form {
 		// same kind and generation is dropped as a duplicate. An entry for any other generation
 		// clears the list and turns isPrimed off. For example, with Items holding a change for 7,
 		// a change for 7 is ignored, while a delete for 9 clears the list.
-		for (int i = 0; i < cks(Items); i++)
+		for (int i = 0; i < GetItemCount(Items); i++)
 		{
 			if (MapMessageKind(Items[i].Provider) == mapped && Items[i].Generation == value)
 			{
@@ -833,7 +856,7 @@ internal partial class MainForm2 : Form {
 			if (Items[i].Generation != value)
 			{
 				isPrimed = false;
-				ckv(Items);
+				ClearItems(Items);
 				return;
 			}
 		}
@@ -877,18 +900,18 @@ internal partial class MainForm2 : Form {
 				// When the pending state is not Pending, the change is applied at once between the
 				// token steps. Otherwise it is queued, and the timer is restarted so the queue is
 				// handled about one second after the most recent notification.
-				if (ayr(Indexer.Kind.Pending) != Indexer.Kind.Pending)
+				if (ResolveKind(Indexer.Kind.Pending) != Indexer.Kind.Pending)
 				{
-					Indexer.Kind token = chx();
+					Indexer.Kind token = CurrentKind();
 					TryHandleInput(ref token, token);
 					// Priority is lowered to Normal while the operation is applied and raised back
 					// to Highest afterwards; keep this pairing if the body changes.
-					ayr(ThreadPriority.Normal);
+					SetThreadPriority(ThreadPriority.Normal);
 					ApplyOperation(kind, value);
-					token = cpy(0);
-					avb(token);
+					token = PeekKind(0);
+					PrepareKind(token);
 					DispatchToken(token);
-					ayr(ThreadPriority.Highest);
+					SetThreadPriority(ThreadPriority.Highest);
 				}
 				else
 				{
@@ -913,7 +936,7 @@ internal partial class MainForm2 : Form {
 	{
 		// Nothing happens unless the pending state reads Complete; any other state leaves the
 		// queued work for a later call.
-		if (ayr(Indexer.Kind.Pending) != Indexer.Kind.Complete)
+		if (ResolveKind(Indexer.Kind.Pending) != Indexer.Kind.Complete)
 		{
 			return;
 		}
@@ -921,7 +944,7 @@ internal partial class MainForm2 : Form {
 		cqs(Indexer.Kind.Pending);
 		if (ContactSettings.DisplayModeSetting != ContactSettings.DisplayMode.Persistent)
 		{
-			ayr(RecordBase.Mode2.None);
+			SetRecordMode(RecordBase.Mode2.None);
 			ckz(Document);
 		}
 		// A load in progress or a nonzero MainForm.clickCount starts the sync thread and redraws

@@ -28,6 +28,7 @@ namespace App
         public byte             Version;
         public Job              CurrentPlan;
         public List<Job>        Plans;
+        public List<string>     Entries;
 
         #endregion
 
@@ -55,6 +56,7 @@ namespace App
             bwa(this);
             Version = 1;
             Plans = new List<Job>();
+            Entries = new List<string>();
 
             Job basePlan = new Job(JobKind.Basic);
             CurrentPlan = basePlan;
@@ -175,7 +177,7 @@ namespace App
             if ((int)duration.TotalSeconds % step > 0)
                 units++;
 
-            ((CallCharge)charge).Rate = ((CallCharge)charge).Rate + rate * units;
+            ((CallRecord)charge).Charge = ((CallRecord)charge).Charge + rate * units;
         }
 
         /// <summary>
@@ -193,14 +195,14 @@ namespace App
                     case TimerMode.Night:
                         {
                             task = ((PlanStore)store).CurrentPlan.DelayedItem;
-                            spans = ((CallCharge)charge).NightCharges;
+                            spans = ((CallRecord)charge).WeekendSlots;
                             break;
                         }
 
                     case TimerMode.Evening:
                         {
                             task = ((PlanStore)store).CurrentPlan.ReadyItem;
-                            spans = ((CallCharge)charge).EveningCharges;
+                            spans = ((CallRecord)charge).OffPeakSlots;
                             break;
                         }
 
@@ -210,7 +212,7 @@ namespace App
                     case TimerMode.Day:
                         {
                             task = ((PlanStore)store).CurrentPlan.Worker;
-                            spans = ((CallCharge)charge).DayCharges;
+                            spans = ((CallRecord)charge).PeakSlots;
                             break;
                         }
 
@@ -226,6 +228,47 @@ namespace App
                 if (mode == TimerMode.None)
                     return;
             }
+        }
+
+        /// <summary>
+        /// Bills a part's time against the free time of its timer first. A timer whose mode is None
+        /// has its own free time; any other mode uses the free time of the current plan's part that
+        /// ResolveRates reaches, counted in that part's spans. spans[(int)owner.Kind] is the free
+        /// time used in the charge's period. The covered time is billed at price per started step
+        /// and taken out of length, the rest is left to the caller, and the whole length goes into
+        /// the duration. With no free time left nothing changes and false is returned.
+        /// </summary>
+        private static bool bvn(object charge, ref TimeSpan[] spans, object store, Job plan, ref TimeSpan length, TaskBase baseTask, Timer2 timer, double price)
+        {
+            Job owner = plan;
+
+            if (timer.Mode != TimerMode.None)
+            {
+                ResolveRates(timer.Mode, ref baseTask, ref spans, charge, store);
+
+                if (baseTask == null)
+                    return false;
+
+                owner = ((PlanStore)store).CurrentPlan;
+                timer = baseTask.ActiveTimer;
+            }
+
+            if (spans == null)
+                return false;
+
+            TimeSpan covered = timer.Duration - spans[(int)owner.Kind];
+
+            if (covered.TotalSeconds < 1d)
+                return false;
+
+            if (covered > length)
+                covered = length;
+
+            spans[(int)owner.Kind] = spans[(int)owner.Kind] + covered;
+            AddUnits(charge, ref covered, price, plan.Priority);
+            ((CallRecord)charge).Duration = ((CallRecord)charge).Duration + length;
+            length = length - covered;
+            return true;
         }
 
         /// <summary>
@@ -255,15 +298,15 @@ namespace App
         public static void ExportToCalendar(object charge, object store, object entry, bool useCache, object alert)
         {
             // Nothing is billed unless the application is running. Calls shorter than one second
-            // are also skipped, though LastBilled is still updated for them.
+            // are also skipped, though ModifiedAt is still updated for them.
             if (!ContactSettings.IsRunning)
                 return;
 
-            CallCharge cost = (CallCharge)charge;
+            CallRecord cost = (CallRecord)charge;
             PlanStore plans = (PlanStore)store;
             RecentEntry recent = (RecentEntry)entry;
 
-            cost.LastBilled = recent.LastUsed;
+            cost.ModifiedAt = recent.LastUsed;
 
             DateTime startUtc = recent.LastUsed.ToUniversalTime();
             // The duration is taken from UTC so that a daylight-saving change during the call does
@@ -404,14 +447,14 @@ namespace App
                 if (IsOffPeakDay(plan.ReadyItem, recent.LastUsed.AddDays((double)day), useCache))
                 {
                     rateTask = plan.ReadyItem;
-                    spans = cost.EveningCharges;
+                    spans = cost.OffPeakSlots;
                     baseTask = plans.CurrentPlan.ReadyItem;
                     nightLength = default(TimeSpan);
                 }
                 else
                 {
                     rateTask = plan.Worker;
-                    spans = cost.DayCharges;
+                    spans = cost.PeakSlots;
                     baseTask = plans.CurrentPlan.Worker;
 
                     // Night time is only split out on normal days, and only when the night period
@@ -444,7 +487,7 @@ namespace App
                             AddUnits(charge, ref length, rateTask.Delay, plan.Priority);
 
                             if (!counted)
-                                cost.TotalDuration = cost.TotalDuration + length;
+                                cost.Duration = cost.Duration + length;
                         }
                     }
                     else
@@ -457,14 +500,14 @@ namespace App
                             AddUnits(charge, ref length, rateTask.Rate, plan.Priority);
 
                             if (!counted)
-                                cost.TotalDuration = cost.TotalDuration + length;
+                                cost.Duration = cost.Duration + length;
                         }
                     }
                 }
 
                 if (nightLength.TotalSeconds >= 1d)
                 {
-                    spans = cost.NightCharges;
+                    spans = cost.WeekendSlots;
                     bool nightCounted = false;
 
                     if (recent.Kind == EntryKind.Outgoing)
@@ -479,7 +522,7 @@ namespace App
                             AddUnits(charge, ref nightLength, plan.DelayedItem.Delay, plan.Priority);
 
                             if (!nightCounted)
-                                cost.TotalDuration = cost.TotalDuration + nightLength;
+                                cost.Duration = cost.Duration + nightLength;
                         }
                     }
                     else
@@ -492,7 +535,7 @@ namespace App
                             AddUnits(charge, ref nightLength, plan.DelayedItem.Rate, plan.Priority);
 
                             if (!nightCounted)
-                                cost.TotalDuration = cost.TotalDuration + nightLength;
+                                cost.Duration = cost.Duration + nightLength;
                         }
                     }
                 }
@@ -843,7 +886,7 @@ namespace App
             else
                 task.ActiveTimer.Mode = TimerMode.None;
 
-            task.ActiveTimer.buf = new TimeSpan(input.ReadInt64());
+            task.ActiveTimer.Duration = new TimeSpan(input.ReadInt64());
             task.ActiveTimer.Speed = input.ReadDouble();
             task.ActiveTimer.Phase = input.ReadDouble();
         }
@@ -941,6 +984,23 @@ namespace App
         internal static void ReleaseCache()
         {
             CacheHost.CacheManager.cab();
+        }
+
+        private static void bwa(PlanStore store)
+        {
+        }
+
+        private static DateTime dao(Appointment appointment)
+        {
+            return appointment.Start;
+        }
+
+        // A part is replaced by the source part when replace is set, or filled from it when
+        // fillMissing is set and the part is missing.
+        internal static void bvz<T>(ref T target, T source, bool replace, bool fillMissing)
+        {
+            if (replace || (fillMissing && target == null))
+                target = source;
         }
         #endregion
     }

@@ -110,12 +110,12 @@ namespace App
 		{
 			int planNumber = 0;
 
-			// Trimming happens before the null check, so the name must not be null here.
-			name = TrimText(name);
+			// A pinned entry's alert may carry no name; that finds no plan.
 			if (catalog == null || name == null)
 			{
 				return null;
 			}
+			name = TrimText(name);
 			if (GetLength(name) <= 0)
 			{
 				return null;
@@ -170,7 +170,9 @@ namespace App
 				}
 				catch
 				{
+					// A partly read plan is not used for billing, as in PlanStore.LoadPrefixPlan.
 					ShowError((object)SettingsLoader.tf, (object)SettingsLoader.we);
+					plan = null;
 				}
 			}
 			if (plan == null)
@@ -194,6 +196,11 @@ namespace App
 		internal static void ReportFault()
 		{
 			CacheHost.CacheManager.cab();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void AttachInstance(RoamPlanCatalog catalog)
+		{
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -10,7 +10,7 @@ namespace Dialogs
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private bool RunImport()
 		{
-			string outputPath = (string)bco(SettingsManager.AppDirectory, Resources2.StringTable.Text2(26856));
+			string outputPath = (string)ConcatText(SettingsManager.AppDirectory, Resources2.StringTable.Text2(26856));
 			// Layout and all four corners start at zero. A corner whose line is never reached
 			// keeps 0,0. This only matters when the layout check below runs, and that happens
 			// after a full parse.
@@ -22,14 +22,14 @@ namespace Dialogs
 			string inputPath = SettingsManager.ItemValues[30];
 			// This returns before the output file is opened, so nothing needs removing on this
 			// path.
-			if (!baq(inputPath))
+			if (!FileExists(inputPath))
 			{
-				aei(bco(inputPath, Resources2.StringTable.Text2(26892)), Resources2.StringTable.Text2(26914), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
+				ShowMessage(ConcatText(inputPath, Resources2.StringTable.Text2(26892)), Resources2.StringTable.Text2(26914), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 				return false;
 			}
 			// The install target is derived from the input file's path rather than from the
 			// application directory that holds outputPath.
-			string targetPath = (string)bco(azn(SettingsManager.ItemValues[30]), Resources2.StringTable.Text2(26928));
+			string targetPath = (string)ConcatText(GetFolder(SettingsManager.ItemValues[30]), Resources2.StringTable.Text2(26928));
 			// Both flags start pessimistic. failed is cleared only when every line parsed, and
 			// reportLine only when the first line is rejected.
 			bool reportLine = true;
@@ -50,14 +50,14 @@ namespace Dialogs
 							if (!ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(26958), ParseMode.UInt32, writer, 1, 30000))
 							{
 								reportLine = false;
-								aei(Resources2.StringTable.Text2(26984), Resources2.StringTable.Text2(27046), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
+								ShowMessage(Resources2.StringTable.Text2(26984), Resources2.StringTable.Text2(27046), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 							}
 							else
 							{
-								// uo is copied right after the first line is read and before later
+								// counterValue is copied right after the first line is read and before later
 								// reads can overwrite uintField. Every branch below tests this
 								// copy.
-								uo = uintField;
+								counterValue = uintField;
 								// The && chains stop at the first failing read. This leaves
 								// lineNumber on the offending line, and that number is later shown
 								// to the user.
@@ -72,7 +72,7 @@ namespace Dialogs
 									// share long common runs. Every call consumes exactly one or
 									// more lines in fixed order, so inserting, removing or
 									// reordering a call shifts every later field.
-									if (uo < 30000u)
+									if (counterValue < 30000u)
 									{
 										parsed = ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(27284), ParseMode.Byte, writer, 0, 1);
 									}
@@ -83,7 +83,7 @@ namespace Dialogs
 											&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27238), ref lineNumber);
 									}
 								}
-								if (parsed && uo < 30000u)
+								if (parsed && counterValue < 30000u)
 								{
 									parsed = ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27320), ref lineNumber)
 										&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27356), ref lineNumber);
@@ -95,7 +95,7 @@ namespace Dialogs
 									&& ReadEntryBlock(reader, writer, Resources2.StringTable.Text2(27478), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27512), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27548), ref lineNumber);
-								if (parsed && uo >= 30000u)
+								if (parsed && counterValue >= 30000u)
 								{
 									parsed = ReadPairedEntry(reader, writer, Resources2.StringTable.Text2(27596), ref lineNumber)
 										&& ReadRecord(reader, writer, Resources2.StringTable.Text2(27624), ref lineNumber)
@@ -111,7 +111,7 @@ namespace Dialogs
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27876), ref lineNumber);
 								if (parsed)
 								{
-									if (uo < 30000u)
+									if (counterValue < 30000u)
 									{
 										parsed = ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(27944), ParseMode.Byte, writer, 0, 1);
 									}
@@ -139,7 +139,7 @@ namespace Dialogs
 									&& ReadPairedEntry(reader, writer, Resources2.StringTable.Text2(28404), ref lineNumber)
 									&& ReadEntryBlock(reader, writer, Resources2.StringTable.Text2(28426), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(28448), ref lineNumber);
-								if (parsed && uo >= 30000u)
+								if (parsed && counterValue >= 30000u)
 								{
 									parsed = ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(28480), ParseMode.Byte, writer, 0, 2)
 										&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(28514), ref lineNumber);
@@ -159,7 +159,7 @@ namespace Dialogs
 									// in the file. For values below 30000, topLeft is read here,
 									// and layout and the other three corners are read near the
 									// end. At 30000 and above, all of them are read together here.
-									if (uo < 30000u)
+									if (counterValue < 30000u)
 									{
 										// Corner values are limited to the range
 										// minFieldCount..maxLineLength (signed) or
@@ -253,7 +253,7 @@ namespace Dialogs
 									&& ReadEntryBlock(reader, writer, Resources2.StringTable.Text2(29902), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(29934), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(29976), ref lineNumber);
-								if (parsed && uo < 30000u)
+								if (parsed && counterValue < 30000u)
 								{
 									parsed = ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(30030), ParseMode.None, writer, 0, 0)
 										&& ReadRecord(reader, writer, Resources2.StringTable.Text2(30074), ref lineNumber);
@@ -265,7 +265,7 @@ namespace Dialogs
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(30196), ref lineNumber);
 								if (parsed)
 								{
-									if (uo < 30000u)
+									if (counterValue < 30000u)
 									{
 										// This late position holds the layout and the three
 										// remaining corners when the value is below 30000. If
@@ -391,7 +391,7 @@ namespace Dialogs
 						lineMessage[1] = Resources2.StringTable.Text2(32524);
 						lineMessage[2] = lineNumber;
 						lineMessage[3] = Resources2.StringTable.Text2(32540);
-						aei(bbz(lineMessage), Resources2.StringTable.Text2(32558), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
+						ShowMessage(ConcatText(lineMessage), Resources2.StringTable.Text2(32558), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 					}
 					return false;
 				}
@@ -400,7 +400,7 @@ namespace Dialogs
 			{
 				// Any exception from opening, reading or writing lands here, reported with the
 				// line number reached so far. The output file is not passed on from this path.
-				aei(bdt(SettingsManager.ItemValues[30], Resources2.StringTable.Text2(32572), lineNumber), Resources2.StringTable.Text2(32588), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
+				ShowMessage(ConcatText(SettingsManager.ItemValues[30], Resources2.StringTable.Text2(32572), lineNumber), Resources2.StringTable.Text2(32588), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 				return false;
 			}
 			// The corner checks run only after the file has been fully read and only for the two
@@ -421,7 +421,7 @@ namespace Dialogs
 					array[5] = bottomRight.Horizontal;
 					array[6] = Resources2.StringTable.Text2(32688);
 					array[7] = bottomLeft.Horizontal;
-					aei(bbz(array), Resources2.StringTable.Text2(32702), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
+					ShowMessage(ConcatText(array), Resources2.StringTable.Text2(32702), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 					return false;
 				}
 				// The bottom corners must not lie above the top corners on the same side. Equal
@@ -437,7 +437,7 @@ namespace Dialogs
 					array2[5] = bottomRight.Vertical;
 					array2[6] = Resources2.StringTable.Text2(32802);
 					array2[7] = bottomLeft.Vertical;
-					aei(bbz(array2), Resources2.StringTable.Text2(32816), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
+					ShowMessage(ConcatText(array2), Resources2.StringTable.Text2(32816), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 					return false;
 				}
 				// One of these must hold: both sides are vertical, or both the top and bottom
@@ -464,7 +464,7 @@ namespace Dialogs
 					array3[13] = bottomRight.Vertical;
 					array3[14] = Resources2.StringTable.Text2(32962);
 					array3[15] = bottomLeft.Vertical;
-					aei(bbz(array3), Resources2.StringTable.Text2(32974), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
+					ShowMessage(ConcatText(array3), Resources2.StringTable.Text2(32974), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 					return false;
 				}
 			}
@@ -475,7 +475,7 @@ namespace Dialogs
 			}
 			catch
 			{
-				aei(Resources2.StringTable.Text2(32988), Resources2.StringTable.Text2(33012), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
+				ShowMessage(Resources2.StringTable.Text2(32988), Resources2.StringTable.Text2(33012), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 			}
 			// Errors while passing on the temporary file are ignored. Reaching this point still
 			// returns true.

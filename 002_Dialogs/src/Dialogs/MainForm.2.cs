@@ -9,7 +9,7 @@ namespace Dialogs
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private bool UpdateLayout()
 		{
-			if (!TryLoadSkin(Position, SettingsManager.SkinFilePath))
+			if (!Position.LoadMap(SettingsManager.SkinFilePath))
 			{
 				HasError = true;
 				return false;
@@ -81,31 +81,31 @@ namespace Dialogs
 				source = BackdropBitmap;
 			}
 
-			SidebarHandle = LoadBitmap(ref InsetHandle, ref SidebarSize, source, sidebarFile);
+			SidebarHandle = LoadBitmap(ref InsetHandle, ref previousPosition, source, sidebarFile);
 			ScrollbarHandle = LoadBitmap(ref OutsetHandle, ref TileSize, source, scrollbarFile);
 			TooltipHandle = LoadBitmap(ref FillHandle, ref marginBounds, source, tooltipFile);
 			ThumbHandle = LoadBitmap(ref StrokeHandle, ref borderBounds, source, thumbFile);
-			CursorHandle = LoadBitmap(ref GrainHandle, ref CursorSize, source, cursorFile);
-			HighlightHandle = LoadBitmap(ref RippleHandle, ref HighlightSize, source, highlightImageFile);
+			CursorHandle = LoadBitmap(ref GrainHandle, ref PrimarySize, source, cursorFile);
+			HighlightHandle = LoadBitmap(ref RippleHandle, ref SecondarySize, source, highlightImageFile);
 			BorderHandle = LoadBitmap(ref WaveHandle, ref Clock, source, borderImageFile);
-			ShadowHandle = LoadBitmap(ref SpreadHandle, ref ShadowSize, source, shadowImageFile);
-			TopHandle = LoadBitmap(ref ScaleHandle, ref TopSize, source, topFile);
+			ShadowHandle = LoadBitmap(ref SpreadHandle, ref TertiarySize, source, shadowImageFile);
+			TopHandle = LoadBitmap(ref ScaleHandle, ref QuaternarySize, source, topFile);
 			ShadowBitmap = LoadBitmapScaled(ref WidthHandle, ref ToolbarSize, source, shadowFile, true);
 			HighlightBitmap = LoadBitmapScaled(ref HeightHandle, ref FooterSize, source, highlightFile, true);
-			// Copy the cursor size before CompositeTile can change CursorSize, because the bottom
+			// Copy the cursor size before CompositeTile can change PrimarySize, because the bottom
 			// edge tile below is composited at the original cursor dimensions.
-			NativeGdi.NativeSize cursorSize = new NativeGdi.NativeSize(CursorSize.Width, CursorSize.Height);
+			NativeGdi.NativeSize cursorSize = new NativeGdi.NativeSize(PrimarySize.Width, PrimarySize.Height);
 
 			if (MapLoader.FileVersion >= 30000U)
 			{
-				CursorHandle = CompositeTile(CursorHandle, ref GrainHandle, ref CursorSize, source, BorderHandle, Clock);
+				CursorHandle = CompositeTile(CursorHandle, ref GrainHandle, ref PrimarySize, source, BorderHandle, Clock);
 			}
 
-			GridHandle = BuildPattern(ref SelectionHandle, source, CursorHandle, CursorSize, MapLoader.AccentColors[2]);
-			PaletteHandle = BuildPattern(ref MarkerHandle, source, HighlightHandle, HighlightSize, MapLoader.AccentColors[2]);
+			GridHandle = BuildPattern(ref SelectionHandle, source, CursorHandle, PrimarySize, MapLoader.AccentColors[2]);
+			PaletteHandle = BuildPattern(ref MarkerHandle, source, HighlightHandle, SecondarySize, MapLoader.AccentColors[2]);
 			TrailHandle = BuildPattern(ref PointerHandle, source, BorderHandle, Clock, MapLoader.AccentColors[2]);
-			BackHandle = BuildPattern(ref PreviewHandle, source, ShadowHandle, ShadowSize, MapLoader.AccentColors[2]);
-			FrontHandle = BuildPattern(ref GuideHandle, source, TopHandle, TopSize, MapLoader.AccentColors[2]);
+			BackHandle = BuildPattern(ref PreviewHandle, source, ShadowHandle, TertiarySize, MapLoader.AccentColors[2]);
+			FrontHandle = BuildPattern(ref GuideHandle, source, TopHandle, QuaternarySize, MapLoader.AccentColors[2]);
 			AccentBitmap = BuildPattern(ref RulerHandle, source, ShadowBitmap, ToolbarSize, MapLoader.AccentColors[0]);
 			MutedBitmap = BuildPattern(ref HatchHandle, source, HighlightBitmap, FooterSize, MapLoader.AccentColors[0]);
 
@@ -162,13 +162,13 @@ namespace Dialogs
 
 			CurrentSession.Spacing = 5 * BaseOffset;
 
-			// The slot and window bitmaps and the settings are rebuilt only while LayoutDirty is
+			// The slot and window bitmaps and the settings are rebuilt only while pendingRefresh is
 			// set; later calls reuse them.
-			if (LayoutDirty)
+			if (pendingRefresh)
 			{
-				LayoutDirty = false;
+				pendingRefresh = false;
 				SettingsLoader settings = new SettingsLoader();
-				LoadSettings(settings);
+				settings.LoadSettings();
 
 				// The row height is the largest of the tile heights, the tile offset and six
 				// spacing units, so no row is shorter than any tile it may hold. For example,
@@ -180,29 +180,29 @@ namespace Dialogs
 					rowHeight = Clock.Height;
 				}
 
-				if (CursorSize.Height > rowHeight)
+				if (PrimarySize.Height > rowHeight)
 				{
-					rowHeight = CursorSize.Height;
+					rowHeight = PrimarySize.Height;
 				}
 
-				if (HighlightSize.Height > rowHeight)
+				if (SecondarySize.Height > rowHeight)
 				{
-					rowHeight = HighlightSize.Height;
+					rowHeight = SecondarySize.Height;
 				}
 
-				if (ShadowSize.Height > rowHeight)
+				if (TertiarySize.Height > rowHeight)
 				{
-					rowHeight = ShadowSize.Height;
+					rowHeight = TertiarySize.Height;
 				}
 
-				if (TopSize.Height > rowHeight)
+				if (QuaternarySize.Height > rowHeight)
 				{
-					rowHeight = TopSize.Height;
+					rowHeight = QuaternarySize.Height;
 				}
 
-				if (GetTileValue(MapLoader.TileOffsets, 14, 1) > rowHeight)
+				if (GetOffset(MapLoader.TileOffsets, 14, 1) > rowHeight)
 				{
-					rowHeight = GetTileValue(MapLoader.TileOffsets, 14, 1);
+					rowHeight = GetOffset(MapLoader.TileOffsets, 14, 1);
 				}
 
 				if (CurrentSession.Spacing * 6 > rowHeight)
@@ -211,24 +211,24 @@ namespace Dialogs
 				}
 
 				// The content height is the screen height minus the top and bottom bars plus one
-				// row. It is taken before SlotTable.Base is added, so the base only enlarges the
+				// row. It is taken before SlotAllocator.GlobalLevel is added, so the base only enlarges the
 				// slot bitmaps.
 				SetContentHeight(ClientSize.Height - ClientSize2.Height - BottomMargin.Height + rowHeight);
-				rowHeight += SlotTable.Base;
+				rowHeight += SlotAllocator.GlobalLevel;
 
 				// Each slot gets one bitmap of full width and row height and one ItemList entry,
-				// so ItemList grows by SlotTable.Modulus each time the layout is rebuilt.
-				for (int slot = 0; slot < SlotTable.Modulus; slot++)
+				// so ItemList grows by SlotAllocator.Modulus each time the layout is rebuilt.
+				for (int slot = 0; slot < SlotAllocator.Modulus; slot++)
 				{
-					ImageHandles[slot] = ResizeBitmap(ref ClipOffsets[slot], ref SlotSizes[slot], source, ClientSize.Width, rowHeight);
+					ImageHandles[slot] = ResizeBitmap(ref ClipOffsets[slot], ref tileSizes[slot], source, ClientSize.Width, rowHeight);
 					// Background mode 1 makes text drawn into these bitmaps leave the background
 					// pixels as they are.
 					NativeGdi.SetBkMode(ImageHandles[slot], 1);
-					SlotTable slotEntry = new SlotTable();
+					SlotAllocator slotEntry = new SlotAllocator();
 					ItemList.Add(slotEntry);
 				}
 
-				windowHandle = ResizeBitmap(ref ClipHandle, ref WindowSize, source, ClientSize.Width, ClientSize.Height);
+				windowHandle = ResizeBitmap(ref ClipHandle, ref screenSize, source, ClientSize.Width, ClientSize.Height);
 				NativeGdi.SetBkMode(windowHandle, 1);
 			}
 
@@ -238,14 +238,14 @@ namespace Dialogs
 			}
 
 			Graphics graphics = (Graphics)CreateCanvas(this);
-			DrawTile(Position, ref graphics, MapLoader.TileId.Client, ClientSize2);
-			DrawTile(Position, ref graphics, MapLoader.TileId.Toolbar, ToolbarSize);
-			DrawTile(Position, ref graphics, MapLoader.TileId.Footer, FooterSize);
-			DrawTile(Position, ref graphics, MapLoader.TileId.Margin, BottomMargin);
-			DrawTile(Position, ref graphics, MapLoader.TileId.Clock, Clock);
-			DrawTile(Position, ref graphics, MapLoader.TileId.ClockFace, Clock);
+			Position.LayoutTile(ref graphics, MapLoader.TileId.Client, ClientSize2);
+			Position.LayoutTile(ref graphics, MapLoader.TileId.Toolbar, ToolbarSize);
+			Position.LayoutTile(ref graphics, MapLoader.TileId.Footer, FooterSize);
+			Position.LayoutTile(ref graphics, MapLoader.TileId.Margin, BottomMargin);
+			Position.LayoutTile(ref graphics, MapLoader.TileId.Clock, Clock);
+			Position.LayoutTile(ref graphics, MapLoader.TileId.ClockFace, Clock);
 			ReleaseGraphics(graphics);
-			FlushSkin(Position);
+			Position.DisposeFonts();
 
 			if (HasError)
 			{
@@ -310,7 +310,7 @@ namespace Dialogs
 			record.Status = SortableRecord.RecordStatus.Entry;
 			record.Names[0] = (string)text;
 			record.Height = Clock.Width;
-			Board.Records.Add(record);
+			Board.Items.Add(record);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -323,7 +323,7 @@ namespace Dialogs
 			record.Status = SortableRecord.RecordStatus.Record;
 			record.Names[0] = (string)text;
 			record.Height = Clock.Width;
-			Board.Records.Add(record);
+			Board.Items.Add(record);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -349,7 +349,7 @@ namespace Dialogs
 			}
 
 			record.Height = TileSize.Width;
-			Board.Records.Add(record);
+			Board.Items.Add(record);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -379,7 +379,7 @@ namespace Dialogs
 			}
 
 			record.Height = TileSize.Width;
-			Board.Records.Add(record);
+			Board.Items.Add(record);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -408,7 +408,7 @@ namespace Dialogs
 			record.Names[0] = Resources2.StringTable.Text2(25138);
 			record.Names[1] = Resources2.StringTable.Text2(25144);
 			record.Height = Clock.Width;
-			Board.Records.Add(record);
+			Board.Items.Add(record);
 		}
 	}
 }

@@ -362,7 +362,7 @@ namespace Dialogs
             foreach( string text_l in configuration.Entries ) {
                 row_l++;
                 number_l++;
-                AddRecord( ref index_l, row_l, JoinText( SettingsLoader.AttributeKey, Resources2.StringTable.Text2( 25178 ), number_l.ToString( ) ) );
+                AddRecord( ref index_l, row_l, CombineText( SettingsLoader.AttributeKey, Resources2.StringTable.Text2( 25178 ), number_l.ToString( ) ) );
                 AppendRecord( SettingsManager.SettingKey.PlanEntry, ref index_l, "", row_l, text_l );
                 AppendRecord( SettingsManager.SettingKey.TraceFile, ref index_l, "", row_l, SettingsLoader.TraceFile );
             };

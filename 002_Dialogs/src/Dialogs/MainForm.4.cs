@@ -20,7 +20,7 @@ namespace Dialogs
 			{
 				if (IsActive)
 				{
-					long elapsed = MeasureElapsed(Stopwatch, ReadTimer(Stopwatch), start);
+					long elapsed = ElapsedSince(Stopwatch, ReadTimer(Stopwatch), start);
 					if (elapsed < interval)
 					{
 						long remaining = interval - elapsed;
@@ -148,7 +148,7 @@ namespace Dialogs
 					PaintStatusBar(ActionKind.Commit);
 					UpdateLayout();
 					InvalidateBoard(CurrentSession);
-					RepaintAll();
+					RedrawBoard();
 					SetMode(CurrentSession, Board.BoardMode.Ready);
 					return;
 				}
@@ -156,8 +156,8 @@ namespace Dialogs
 				{
 					StartWorker2(false);
 					InvalidateBoard(CurrentSession);
-					RefreshView();
-					RepaintAll();
+					RedrawBoard();
+					RedrawBoard();
 					SetMode(CurrentSession, Board.BoardMode.Ready);
 					return;
 				}
@@ -203,7 +203,7 @@ namespace Dialogs
 					ScrollRecord(e, key, record);
 					return;
 				default:
-					RepaintAll();
+					RedrawBoard();
 					StartWorker(true);
 					return;
 				}
@@ -240,11 +240,11 @@ namespace Dialogs
 					// The old value is drawn in the first tile and the new one in the second;
 					// ScrollPosition 0 starts the slide from the first tile.
 					x = TileSize.Width / 2;
-					DrawCellText(windowHandle, key, record.Depth, x, top, record.Status);
+					DrawItemText(windowHandle, key, record.Depth, x, top, record.Status);
 					record.Depth++;
 					label = GetRecordLabel(record);
 					x += TileSize.Width;
-					DrawCellText(windowHandle, key, record.Depth, x, top, record.Status);
+					DrawItemText(windowHandle, key, record.Depth, x, top, record.Status);
 					SetMode(CurrentSession, Board.BoardMode.ScrollingForward);
 					ScrollPosition = 0;
 				}
@@ -258,17 +258,17 @@ namespace Dialogs
 					// Backward mirrors this: old value in the second tile, new in the first,
 					// starting from a full tile width.
 					x = TileSize.Width / 2 + TileSize.Width;
-					DrawCellText(windowHandle, key, record.Depth, x, top, record.Status);
+					DrawItemText(windowHandle, key, record.Depth, x, top, record.Status);
 					record.Depth--;
 					label = GetRecordLabel(record);
 					x -= TileSize.Width;
-					DrawCellText(windowHandle, key, record.Depth, x, top, record.Status);
+					DrawItemText(windowHandle, key, record.Depth, x, top, record.Status);
 					SetMode(CurrentSession, Board.BoardMode.ScrollingBack);
 					ScrollPosition = TileSize.Width;
 				}
-				ClearCodes(record.Codes);
+				ClearList(record.Codes);
 				Board.RenderLabel(windowHandle, ref record.Codes, label, HostWindowHandle, MapLoader.TileWidths[14], ref record.Width, false);
-				ApplyPropertyValue(key, false);
+				ApplySetting(key, false);
 				StartWorker2(true);
 				break;
 			}
@@ -289,7 +289,7 @@ namespace Dialogs
 
 		private string GetLocalizedText(string name)
 		{
-			return (string)LookupValue(SettingsLoader.SortOrder, Resources2.StringTable.Text2(25292), name);
+			return (string)CombineText(SettingsLoader.SortOrder, Resources2.StringTable.Text2(25292), name);
 		}
 	}
 }

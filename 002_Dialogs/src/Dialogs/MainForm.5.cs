@@ -7,6 +7,7 @@ using System.IO;
 using Microsoft.WindowsMobile.Status;
 using Microsoft.VisualBasic;
 using App.Folders;
+using BoardMode = Dialogs.Board.BoardMode;
 
 namespace Dialogs
 {
@@ -149,7 +150,7 @@ namespace Dialogs
                                         SaveUndoState();
                                         record.Window = null;
                                     }
-                                    ApplyRecordChanges();
+                                    RefreshPlayback();
                                     break;
                                 case SettingsManager.SettingKey.finderCompSel:
                                     // The anchor's window is used as the reference only in the
@@ -183,7 +184,7 @@ namespace Dialogs
                                         SaveUndoState();
                                         record.Extended = null;
                                     }
-                                    ApplyRecordChanges();
+                                    RefreshPlayback();
                                     break;
                                 case SettingsManager.SettingKey.previewPosType:
                                     // This writes into the extended session, so it needs that
@@ -212,7 +213,7 @@ namespace Dialogs
                                     break;
                                 case SettingsManager.SettingKey.dispCompOptVal:
                                 case SettingsManager.SettingKey.expCompOptVal:
-                                    EditRecord(keyIndex, state);
+                                    ApplyItemState(keyIndex, state);
                                     // Both compare options edit the record, but only the display
                                     // one also refreshes the display options and reports the
                                     // status.
@@ -362,13 +363,13 @@ namespace Dialogs
                                             SetDoubleValue(record, item, ref record.Session.Scale);
                                             break;
                                         case SettingsManager.SettingKey.dispButtons:
-                                            SetDurationValue(record, item, ref record.Session.CurrentSample.Period);
+                                            SetDurationValue(record, item, ref record.Session.CurrentSample.Duration);
                                             break;
                                         case SettingsManager.SettingKey.dispPIOButton:
-                                            SetDoubleValue(record, item, ref record.Session.CurrentSample.Low);
+                                            SetDoubleValue(record, item, ref record.Session.CurrentSample.Minimum);
                                             break;
                                         case SettingsManager.SettingKey.dispAeb:
-                                            SetDoubleValue(record, item, ref record.Session.CurrentSample.High);
+                                            SetDoubleValue(record, item, ref record.Session.CurrentSample.Maximum);
                                             break;
                                         case SettingsManager.SettingKey.finderSize:
                                             SetDurationFromText(record, item, ref record.Window.StartTime);
@@ -383,13 +384,13 @@ namespace Dialogs
                                             SetDoubleValue(record, item, ref record.Window.Scale);
                                             break;
                                         case SettingsManager.SettingKey.meterAF:
-                                            SetDoubleValue(record, item, ref record.Window.CurrentSample.Low);
+                                            SetDoubleValue(record, item, ref record.Window.CurrentSample.Minimum);
                                             break;
                                         case SettingsManager.SettingKey.meterEF:
-                                            SetDoubleValue(record, item, ref record.Window.CurrentSample.High);
+                                            SetDoubleValue(record, item, ref record.Window.CurrentSample.Maximum);
                                             break;
                                         case SettingsManager.SettingKey.afInput:
-                                            SetDurationValue(record, item, ref record.Window.CurrentSample.Period);
+                                            SetDurationValue(record, item, ref record.Window.CurrentSample.Duration);
                                             break;
                                         case SettingsManager.SettingKey.expdPosX:
                                             SetDoubleValue(record, item, ref record.Extended.Offset);
@@ -398,13 +399,13 @@ namespace Dialogs
                                             SetDoubleValue(record, item, ref record.Extended.Scale);
                                             break;
                                         case SettingsManager.SettingKey.excpExpd:
-                                            SetDoubleValue(record, item, ref record.Extended.CurrentSample.Low);
+                                            SetDoubleValue(record, item, ref record.Extended.CurrentSample.Minimum);
                                             break;
                                         case SettingsManager.SettingKey.expdMeter:
-                                            SetDoubleValue(record, item, ref record.Extended.CurrentSample.High);
+                                            SetDoubleValue(record, item, ref record.Extended.CurrentSample.Maximum);
                                             break;
                                         case SettingsManager.SettingKey.avCompDSPValSel:
-                                            SetDurationValue(record, item, ref record.Extended.CurrentSample.Period);
+                                            SetDurationValue(record, item, ref record.Extended.CurrentSample.Duration);
                                             break;
                                         case SettingsManager.SettingKey.dispsnapCount:
                                             // Timestamp is 1-based here too, so it points to entry
@@ -424,7 +425,7 @@ namespace Dialogs
                                                 entryText = configuration.Entries[entryIndex];
                                                 ValidateInput(record, item, ref entryText);
                                             }
-                                            configuration.Entries[entryIndex] = entryText; ShowConfiguration();
+                                            configuration.Entries[entryIndex] = entryText; ProcessStrings();
                                             break;
                                         case SettingsManager.SettingKey.settingName:
                                             SetStringValue(record, item, ref record.Label);
@@ -443,14 +444,14 @@ namespace Dialogs
                                                     case PanelState.ListEditor:
                                                         recordCount = CurrentSession.ScrollPosition;
                                                         CurrentSession.Reset();
-                                                        CurrentPattern = LoadPattern();
-                                                        ShowPattern();
+                                                        CurrentPattern = EntryStore.LoadStore();
+                                                        ProcessItems();
                                                         break;
                                                     case PanelState.ToggleEditor:
                                                         columnWidths[0] = CurrentSession.ScrollPosition;
                                                         CurrentSession.Reset();
                                                         configuration = LoadConfiguration();
-                                                        ShowConfiguration();
+                                                        ProcessStrings();
                                                         break;
                                                     case PanelState.PattenEditor:
                                                         columnWidths[1] = CurrentSession.ScrollPosition;
@@ -459,9 +460,9 @@ namespace Dialogs
                                                         // and picks the pattern entry to show; the
                                                         // summary-level entry becomes the new anchor.
                                                         batchSize = (int)item.Timestamp;
-                                                        currentRecord = CurrentPattern.GetEntry(batchSize);
-                                                        anchorCell = CurrentPattern.FindByLevel(Record.PriorityLevel.Summary);
-                                                        currentRecord.Display();
+                                                        currentRecord = EntryStore.LoadRecord(CurrentPattern, batchSize, true);
+                                                        anchorCell = EntryStore.FindByKind(CurrentPattern, Record.PriorityLevel.Summary);
+                                                        HandleEntry(currentRecord);
                                                         break;
                                                 }
                                                 PaintStatusBar(ActionKind.Refresh);
@@ -469,7 +470,7 @@ namespace Dialogs
                                             }
                                             else if (item.Timestamp >= nextIndex)
                                             {
-                                                EditRecord(keyIndex, SettingsManager.ItemState.Off);
+                                                ApplyItemState(keyIndex, SettingsManager.ItemState.Off);
                                             }
                                             break;
                                     }
@@ -568,15 +569,15 @@ namespace Dialogs
                 case EditState.InputType:
                     if (CurrentMode == PanelState.ConfigEditor)
                     {
-                        record.Display();
+                        HandleEntry(record);
                     }
                     else
                     {
-                        ShowPattern();
+                        ProcessItems();
                     }
                     break;
                 default:
-                    record.Apply(fallbackValue);
+                    ApplyCount(record, fallbackValue);
                     break;
             }
         }
@@ -652,15 +653,15 @@ namespace Dialogs
                 case EditState.InputType:
                     if (CurrentMode == PanelState.ConfigEditor)
                     {
-                        currentRecord.Display();
+                        HandleEntry(currentRecord);
                     }
                     else
                     {
-                        ShowPattern();
+                        ProcessItems();
                     }
                     break;
                 default:
-                    currentRecord.Apply(fallbackValue);
+                    ApplyCount(currentRecord, fallbackValue);
                     break;
             }
         }

@@ -50,9 +50,9 @@ namespace Dialogs
                 }
             }
 
-            // Timestamp minus zr gives the index into SettingsManager.Entries; for example
-            // Timestamp 12 with zr 10 selects entry 2.
-            int entry = (int)(Board.Items[index].Timestamp - zr);
+            // Timestamp minus nextIndex gives the index into SettingsManager.Entries; for example
+            // Timestamp 12 with nextIndex 10 selects entry 2.
+            int entry = (int)(Board.Items[index].Timestamp - nextIndex);
             // Positions above 5 match no case and change nothing.
             switch (position)
             {
@@ -66,7 +66,7 @@ namespace Dialogs
                         {
                             // The heading combines the field's name, a string from the table and
                             // the label of the entry's first row.
-                            SetControlText(dialog.HeadingLabel, FormatCaption(SettingsLoader.EnvironmentName, Resources2.StringTable.Text2(25798), Board.Items[first].Label));
+                            SetControlText(dialog.HeadingLabel, CombineText(SettingsLoader.EnvironmentName, Resources2.StringTable.Text2(25798), Board.Items[first].Label));
                             SetControlText(dialog.BodyLabel, "");
                             SetControlText(dialog.InputBox, SettingsManager.Entries[entry].EnvironmentValue);
                             // The environment value is entered with Hiragana input, while the
@@ -100,7 +100,7 @@ namespace Dialogs
                         SettingsDialog dialog = new SettingsDialog(SettingsLoader.LogFileName);
                         try
                         {
-                            SetControlText(dialog.HeadingLabel, FormatCaption(SettingsLoader.RegionName, Resources2.StringTable.Text2(25806), Board.Items[first].Label));
+                            SetControlText(dialog.HeadingLabel, CombineText(SettingsLoader.RegionName, Resources2.StringTable.Text2(25806), Board.Items[first].Label));
                             SetControlText(dialog.BodyLabel, "");
                             SetControlText(dialog.InputBox, SettingsManager.Entries[entry].RegionValue);
                             dialog.ConversionMode = SettingsDialog.ImeConversionMode.Alphanumeric;
@@ -125,7 +125,7 @@ namespace Dialogs
                         SettingsDialog dialog = new SettingsDialog(SettingsLoader.LogFileName);
                         try
                         {
-                            SetControlText(dialog.HeadingLabel, FormatCaption(SettingsLoader.CountryName, Resources2.StringTable.Text2(25814), Board.Items[first].Label));
+                            SetControlText(dialog.HeadingLabel, CombineText(SettingsLoader.CountryName, Resources2.StringTable.Text2(25814), Board.Items[first].Label));
                             SetControlText(dialog.BodyLabel, "");
                             SetControlText(dialog.InputBox, SettingsManager.Entries[entry].CountryValue);
                             dialog.ConversionMode = SettingsDialog.ImeConversionMode.Alphanumeric;
@@ -149,13 +149,13 @@ namespace Dialogs
                     // Entries seem to count from 1 here, while Entries above is indexed from 0, so
                     // the index goes up by one before the pattern is looked up.
                     entry++;
-                    zt = GetVisibleCount(ze);
-                    RefreshBoard(ze);
-                    // zy becomes the chosen entry and zz the pattern's Summary entry; ApplySetting
-                    // later uses both as target and owner of linked samples.
-                    zy = (Record)GetEntry(CurrentPattern, entry, true);
-                    zz = (Record)FindEntry(CurrentPattern, Record.PriorityLevel.Summary);
-                    SelectEntry(zy, entry);
+                    recordCount = CurrentSession.ScrollPosition;
+                    CurrentSession.Reset();
+                    // currentRecord becomes the chosen entry and anchorCell the pattern's Summary
+                    // entry; ApplySetting later uses both as target and owner of linked samples.
+                    currentRecord = EntryStore.LoadRecord(CurrentPattern, entry, true);
+                    anchorCell = EntryStore.FindByKind(CurrentPattern, Record.PriorityLevel.Summary);
+                    ApplyCount(currentRecord, entry);
                     PaintStatusBar(ActionKind.Refresh);
                     UpdateLayout();
                     break;
@@ -206,7 +206,7 @@ namespace Dialogs
             // Sets the text alignment flags before drawing; 4u in ExtTextOut asks GDI to clip to a
             // rectangle, and a null rectangle is given.
             NativeGdi.SetTextAlign(hdc, 6);
-            NativeGdi.SetTextColor(hdc, zb.Value);
+            NativeGdi.SetTextColor(hdc, activeStyle.Value);
             NativeGdi.ExtTextOut(hdc, x, y, 4u, IntPtr.Zero, text, GetTextLength(text), IntPtr.Zero);
         }
 
@@ -226,9 +226,9 @@ namespace Dialogs
             SortableRecord item = Board.Items[index];
             Record owner;
             Record target;
-            // Current-entry mode, or no edit mode with the panel Linked, makes sample links use zz
-            // and zy in place of the pattern's own entries.
-            bool useCurrent = (ActiveMode == EditState.None && uy == PanelState.Linked) || ActiveMode == EditState.Current;
+            // Current-entry mode, or no edit mode with the panel Linked, makes sample links use
+            // anchorCell and currentRecord in place of the pattern's own entries.
+            bool useCurrent = (ActiveMode == EditState.None && CurrentMode == PanelState.Linked) || ActiveMode == EditState.Current;
             switch (item.Category)
             {
                 case SettingsManager.SettingKey.ServiceMode:
@@ -250,7 +250,7 @@ namespace Dialogs
                     // Changing the width also updates the screen size straight away; changing the
                     // height does not.
                     SettingsManager.ScreenWidth = (ushort)item.Depth;
-                    ApplyScreenSize(0);
+                    ApplyScale(0);
                     break;
                 case SettingsManager.SettingKey.ScreenHeight:
                     SettingsManager.ScreenHeight = item.Depth;
@@ -288,7 +288,7 @@ namespace Dialogs
                             CurrentPattern.Entries[(int)item.Timestamp - 1].TimeoutSeconds = (ushort)item.Depth;
                             break;
                         case EditState.Current:
-                            zy.TimeoutSeconds = (ushort)item.Depth;
+                            currentRecord.TimeoutSeconds = (ushort)item.Depth;
                             break;
                     }
                     break;
@@ -299,8 +299,8 @@ namespace Dialogs
                     {
                         if (useCurrent)
                         {
-                            owner = zz;
-                            target = zy;
+                            owner = anchorCell;
+                            target = currentRecord;
                         }
                         else
                         {
@@ -309,7 +309,7 @@ namespace Dialogs
                             owner = CurrentPattern.Entries[0];
                             target = CurrentPattern.Entries[(int)item.Timestamp - 1];
                         }
-                        LinkSample(owner, owner.Session, target, target.Session.CurrentSample, item.Depth, apply);
+                        UpdateSampleState(owner, owner.Session, target, target.Session.CurrentSample, item.Depth, apply);
                     }
                     break;
                 case SettingsManager.SettingKey.WindowSample:
@@ -317,15 +317,15 @@ namespace Dialogs
                     {
                         if (useCurrent)
                         {
-                            owner = zz;
-                            target = zy;
+                            owner = anchorCell;
+                            target = currentRecord;
                         }
                         else
                         {
                             owner = CurrentPattern.Entries[0];
                             target = CurrentPattern.Entries[(int)item.Timestamp - 1];
                         }
-                        LinkSample(owner, owner.Window, target, target.Window.CurrentSample, item.Depth, apply);
+                        UpdateSampleState(owner, owner.Window, target, target.Window.CurrentSample, item.Depth, apply);
                     }
                     break;
                 case SettingsManager.SettingKey.ExtendedSample:
@@ -333,15 +333,15 @@ namespace Dialogs
                     {
                         if (useCurrent)
                         {
-                            owner = zz;
-                            target = zy;
+                            owner = anchorCell;
+                            target = currentRecord;
                         }
                         else
                         {
                             owner = CurrentPattern.Entries[0];
                             target = CurrentPattern.Entries[(int)item.Timestamp - 1];
                         }
-                        LinkSample(owner, owner.Extended, target, target.Extended.CurrentSample, item.Depth, apply);
+                        UpdateSampleState(owner, owner.Extended, target, target.Extended.CurrentSample, item.Depth, apply);
                     }
                     break;
             }
@@ -382,7 +382,7 @@ namespace Dialogs
             }
             if (refresh)
             {
-                InvalidateView();
+                RedrawBoard();
             }
         }
 
@@ -393,24 +393,24 @@ namespace Dialogs
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void AdvanceItemValue(nint hdc, ushort step)
         {
-            int itemIndex = (int)Board.Items[zi].SortKey;
+            int itemIndex = (int)Board.Items[selectedIndex].SortKey;
             SortableRecord item = Board.Items[itemIndex];
-            // A value that is already at Scale is not changed; zk is set to the tile width and
+            // A value that is already at Scale is not changed; ScrollPosition is set to the tile width and
             // nothing is drawn.
             if (item.Depth >= item.Scale)
             {
-                zk = yp.Width;
+                ScrollPosition = TileSize.Width;
                 return;
             }
 
             int x = 0;
-            int y = yc.Height + GetTileOffset(MapLoader.TileCoords, 14, 1);
+            int y = ClientSize2.Height + GetOffset(MapLoader.TileCoords, 14, 1);
             // Paints the background tile twice, side by side, to clear both text cells before
             // drawing.
-            NativeGdi.BitBlt(hdc, x, yc.Height, yp.Width, yp.Height, wn, 0, 0, NativeGdi.RasterOp.SourceCopy);
-            x += yp.Width;
-            NativeGdi.BitBlt(hdc, x, yc.Height, yp.Width, yp.Height, wn, 0, 0, NativeGdi.RasterOp.SourceCopy);
-            x = yp.Width / 2;
+            NativeGdi.BitBlt(hdc, x, ClientSize2.Height, TileSize.Width, TileSize.Height, ScrollbarHandle, 0, 0, NativeGdi.RasterOp.SourceCopy);
+            x += TileSize.Width;
+            NativeGdi.BitBlt(hdc, x, ClientSize2.Height, TileSize.Width, TileSize.Height, ScrollbarHandle, 0, 0, NativeGdi.RasterOp.SourceCopy);
+            x = TileSize.Width / 2;
             // This draws the value from before the increase in the left cell.
             DrawItemText(hdc, itemIndex, item.Depth, x, y, item.Status);
 
@@ -449,13 +449,13 @@ namespace Dialogs
                 text = item.Names[0];
             }
 
-            x += yp.Width;
+            x += TileSize.Width;
             DrawItemText(hdc, itemIndex, item.Depth, x, y, item.Status);
-            zk = 0;
+            ScrollPosition = 0;
             // The old value codes are released first, because DrawValue fills item.Codes again by
             // reference.
-            ReleaseCodes(item.Codes);
-            Board.DrawValue(hdc, ref item.Codes, text, HostWindowHandle, MapLoader.TileWidths[14], ref item.Width, false);
+            ClearList(item.Codes);
+            Board.RenderLabel(hdc, ref item.Codes, text, HostWindowHandle, MapLoader.TileWidths[14], ref item.Width, false);
         }
     }
 }

@@ -10,8 +10,8 @@ namespace Dialogs
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void PaintPage(nint hdc, ushort step)
 		{
-			int recordIndex = (int)Board.Records[selectedIndex].SortKey;
-			SortableRecord record = Board.Records[recordIndex];
+			int recordIndex = (int)Board.Items[selectedIndex].SortKey;
+			SortableRecord record = Board.Items[recordIndex];
 			// The value is already at its minimum, so nothing is stepped or redrawn.
 			if (record.Depth <= record.Offset)
 			{
@@ -19,12 +19,12 @@ namespace Dialogs
 				return;
 			}
 			int x = 0;
-			int y = ClientSize2.Height + GetGridValue(MapLoader.TileCoords, 14, 1);
+			int y = ClientSize2.Height + GetOffset(MapLoader.TileCoords, 14, 1);
 			NativeGdi.BitBlt(hdc, x, ClientSize2.Height, TileSize.Width, TileSize.Height, ScrollbarHandle, 0, 0, NativeGdi.RasterOp.SrcCopy);
 			x += TileSize.Width;
 			NativeGdi.BitBlt(hdc, x, ClientSize2.Height, TileSize.Width, TileSize.Height, ScrollbarHandle, 0, 0, NativeGdi.RasterOp.SrcCopy);
 			x = TileSize.Width / 2 + TileSize.Width;
-			DrawCellText(hdc, recordIndex, record.Depth, x, y, record.Status);
+			DrawItemText(hdc, recordIndex, record.Depth, x, y, record.Status);
 			// The step grows while the control is held, because FrameCounter counts repeats.
 			// Repeats 0 to 9 step by 1, 10 to 19 by 10, and 20 or more by 50.
 			if (step >= 20)
@@ -59,13 +59,13 @@ namespace Dialogs
 				text = record.Names[0];
 			}
 			x -= TileSize.Width;
-			DrawCellText(hdc, recordIndex, record.Depth, x, y, record.Status);
+			DrawItemText(hdc, recordIndex, record.Depth, x, y, record.Status);
 			// The scroll is reset to the far edge so the animation backward starts again from the
 			// full tile width.
 			ScrollPosition = TileSize.Width;
 			// The previous label handle is released before RenderLabel creates a new one into
 			// record.Codes.
-			ReleaseItem(record.Codes);
+			ClearList(record.Codes);
 			Board.RenderLabel(hdc, ref record.Codes, text, HostWindowHandle, MapLoader.TileWidths[14], ref record.Width, false);
 		}
 
@@ -73,10 +73,10 @@ namespace Dialogs
 		private void RunMainLoop()
 		{
 			RefreshBoard(CurrentSession);
-			Board.BoardMode mode = GetBoardMode(CurrentSession);
+			Board.BoardMode mode = GetMode(CurrentSession);
 			if (mode == Board.BoardMode.Idle)
 			{
-				UpdateDisplay();
+				RedrawBoard();
 				// The worker is restarted only when the board state is zero and no stop is
 				// requested.
 				if (IsStopRequested || (int)GetBoardState(CurrentSession) != 0)
@@ -96,11 +96,11 @@ namespace Dialogs
 				if (selectedIndex < 0)
 				{
 					StartWorker2(false);
-					SetBoardMode(CurrentSession, Board.BoardMode.Idle);
-					UpdateDisplay();
+					SetMode(CurrentSession, Board.BoardMode.Idle);
+					RedrawBoard();
 					return;
 				}
-				int recordKey = (int)Board.Records[selectedIndex].SortKey;
+				int recordKey = (int)Board.Items[selectedIndex].SortKey;
 				// ScrollPosition runs between 0 and TileSize.Width. Passing either end triggers
 				// one more step while the control is held, or commits the value and returns to
 				// Idle once it is released.
@@ -110,7 +110,7 @@ namespace Dialogs
 					if (IsStopRequested)
 					{
 						FrameCounter++;
-						PaintRow(windowHandle, FrameCounter);
+						AdvanceItemValue(windowHandle, FrameCounter);
 					}
 					else
 					{
@@ -118,12 +118,12 @@ namespace Dialogs
 						// steps.
 						FrameCounter = 0;
 						StartWorker2(false);
-						SetBoardMode(CurrentSession, Board.BoardMode.Idle);
-						ApplyPropertyValue(recordKey, true);
+						SetMode(CurrentSession, Board.BoardMode.Idle);
+						ApplySetting(recordKey, true);
 					}
 				}
 				MarkMatchingRecords(recordKey);
-				UpdateDisplay();
+				RedrawBoard();
 				break;
 			}
 			case Board.BoardMode.ScrollBackward:
@@ -131,11 +131,11 @@ namespace Dialogs
 				if (selectedIndex < 0)
 				{
 					StartWorker2(false);
-					SetBoardMode(CurrentSession, Board.BoardMode.Idle);
-					UpdateDisplay();
+					SetMode(CurrentSession, Board.BoardMode.Idle);
+					RedrawBoard();
 					return;
 				}
-				int recordKey = (int)Board.Records[selectedIndex].SortKey;
+				int recordKey = (int)Board.Items[selectedIndex].SortKey;
 				ScrollPosition -= ScrollStep;
 				if (ScrollPosition < 0)
 				{
@@ -148,12 +148,12 @@ namespace Dialogs
 					{
 						FrameCounter = 0;
 						StartWorker2(false);
-						SetBoardMode(CurrentSession, Board.BoardMode.Idle);
-						ApplyPropertyValue(recordKey, true);
+						SetMode(CurrentSession, Board.BoardMode.Idle);
+						ApplySetting(recordKey, true);
 					}
 				}
 				MarkMatchingRecords(recordKey);
-				UpdateDisplay();
+				RedrawBoard();
 				break;
 			}
 			}
@@ -283,7 +283,7 @@ namespace Dialogs
 						// 150x45 on anything narrower.
 						size.SetDimensions(imageSize.Width / 2, imageSize.Height / 2);
 					}
-					DisposeImage(bitmap);
+					DisposeObject(bitmap);
 				}
 				nint sourceDc = NativeGdi.CreateCompatibleDC(hdc);
 				bitmapHandle = NativeGdi.SelectObject(sourceDc, bitmapHandle);

@@ -56,30 +56,30 @@ namespace Dialogs
         {
             // A null Graphics is skipped, so this can be called before one was ever created.
             if (g != null)
-                bay(g);
+                DisposeObject(g);
         }
         
         private void CleanupBuffers()
         {
             // The shared tile and bitmap handles go first, then the per-slot buffers for every
-            // slot below SlotTable.Modulus.
+            // slot below SlotAllocator.Modulus.
             DrawTiles();
             ReleaseHandles(ref windowHandle, ref ClipHandle, ref CanvasHandle);
-            for (int i = 0; i < SlotTable.Modulus; i++)
+            for (int i = 0; i < SlotAllocator.Modulus; i++)
             {
                 ReleaseHandles(ref ImageHandles[i], ref ClipOffsets[i], ref TileOffsets[i]);
             }
             // The item list is only touched when it exists.
             if (ItemList != null)
             {
-                baz(ItemList);
+                ClearList(ItemList);
                 bba(ItemList);
             }
             aei(Canvas, ContextHandle, ActiveHandle);
             // Cleared right after aei, so ActiveHandle no longer holds the value that was passed
             // to it.
             ActiveHandle = IntPtr.Zero;
-            aym(Canvas);
+            ReleaseContext(Canvas);
         }
         
         private static double ComputeScale()
@@ -119,7 +119,7 @@ namespace Dialogs
                 segmentHeight = ActiveSurface.Height - sourceTop;
                 if (segmentHeight > height - drawn)
                     segmentHeight = height - drawn;
-                NativeGdi.BitBlt(ImageHandles[ItemList[index].Bucket], 0, top, ActiveSurface.Width, segmentHeight, BackdropBitmap, 0, sourceTop, NativeGdi.RasterOp.SrcCopy);
+                NativeGdi.BitBlt(ImageHandles[ItemList[index].Slot], 0, top, ActiveSurface.Width, segmentHeight, BackdropBitmap, 0, sourceTop, NativeGdi.RasterOp.SrcCopy);
                 drawn += segmentHeight;
             }
             while (drawn < height);

@@ -100,7 +100,7 @@ namespace Dialogs {
                 PaintStatusBar(ActionKind.Save);
                 IsStopRequested = true;
                 switch (ActiveMode) {
-                case EditState.Settings:
+                case EditState.Caption:
                     switch (CurrentMode) {
                     case PanelState.Options: {
                         // Item 21 cannot stay on with the Compact layout. In other layouts,
@@ -119,9 +119,9 @@ namespace Dialogs {
                         // activeFilter is taken only after the prompts, so the Yes/No question
                         // above appears only when item 21 has just been turned on from Off.
                         activeFilter = SettingsManager.ItemStates[21];
-                        StoreConfig(Config);
+                        Config.SaveSettings();
                         SettingsLoader settingsLoader = new SettingsLoader();
-                        LoadSettings(settingsLoader);
+                        settingsLoader.LoadSettings();
                         RunImport();
                         ResetItems(false);
                         RunMainSequence();
@@ -129,7 +129,7 @@ namespace Dialogs {
                         UpdateScreen();
                         if (LaunchTitle != null && CheckTitle(LaunchTitle, SettingsManager.ItemValues[31])) {
                             if (MessageBox.Show(SettingsLoader.PreferenceName, Resources2.StringTable.Text2(26688), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes) {
-                                ApplyTitle(LaunchTitle, SettingsManager.ItemValues[31]);
+                                CopyFilesBetweenFolders(LaunchTitle, SettingsManager.ItemValues[31]);
                             }
                             // This is recorded whatever the user answered, so the same title value
                             // is not offered again on the next save.
@@ -138,23 +138,23 @@ namespace Dialogs {
                         break;
                     }
                     case PanelState.Pattern:
-                        ClearPattern(CurrentPattern);
-                        ReloadBoard();
+                        EntryStore.SaveAll(CurrentPattern);
+                        ProcessItems();
                         UpdateScreen();
                         Pause(200);
                         break;
                     case PanelState.Record:
-                        InsertRecord(CurrentPattern, currentRecord, batchSize);
+                        EntryStore.ExportChunk(CurrentPattern, currentRecord, batchSize);
                         ClosePlan(configuration);
-                        ClearPattern(CurrentPattern);
-                        ShowRecord(currentRecord);
+                        EntryStore.SaveAll(CurrentPattern);
+                        HandleEntry(currentRecord);
                         UpdateScreen();
                         Pause(200);
                         break;
                     case PanelState.Plan:
                         ClosePlan(configuration);
-                        ClearPattern(CurrentPattern);
-                        ResetSelection();
+                        EntryStore.SaveAll(CurrentPattern);
+                        ProcessStrings();
                         UpdateScreen();
                         Pause(200);
                         break;
@@ -162,10 +162,10 @@ namespace Dialogs {
                     break;
                 case EditState.Patterns:
                     if (CurrentMode == PanelState.Pattern) {
-                        UpdateRecord(CurrentPattern, currentRecord, fallbackValue);
+                        EntryStore.ExportChunk(CurrentPattern, currentRecord, fallbackValue);
                     }
-                    ApplyConfig(Config);
-                    SavePattern(CurrentPattern);
+                    Config.SaveEntries();
+                    EntryStore.Reconcile(CurrentPattern);
                     Pause(200);
                     break;
                 case EditState.Records:
@@ -189,12 +189,12 @@ namespace Dialogs {
                     if (CurrentMode == PanelState.Record) {
                         anchorCell = null;
                         currentRecord = null;
-                        ResetSelection();
+                        ProcessStrings();
                         ScrollBoard(CurrentSession, columnWidths[1]);
                     } else {
                         SaveEntries(configuration.Entries);
                         configuration = null;
-                        ReloadBoard();
+                        ProcessItems();
                         ScrollBoard(CurrentSession, columnWidths[0]);
                     }
                     RedrawBoard();
@@ -230,32 +230,32 @@ namespace Dialogs {
                 PaintStatusBar(ActionKind.Reset);
                 IsStopRequested = true;
                 switch (ActiveMode) {
-                case EditState.Settings:
+                case EditState.Caption:
                     switch (CurrentMode) {
                     case PanelState.Options: {
-                        ResetConfig(Config);
+                        Config.ResetDefaults();
                         SettingsLoader defaultsLoader = new SettingsLoader();
-                        LoadSettings(defaultsLoader);
+                        defaultsLoader.LoadSettings();
                         ResetItems(true);
                         RunMainSequence();
                         break;
                     }
                     case PanelState.Pattern:
                         EntryStore.EnsureLoaded(ref CurrentPattern);
-                        ReloadBoard();
+                        ProcessItems();
                         break;
                     case PanelState.Record:
                         // Reset rebuilds the record from the current pattern instead of reloading
                         // a saved one.
-                        currentRecord = (Record)CreateRecord(CurrentPattern, 9999);
-                        ShowRecord(currentRecord);
+                        currentRecord = EntryStore.LoadRecord(CurrentPattern, 9999, true);
+                        HandleEntry(currentRecord);
                         break;
                     case PanelState.Plan:
                         // Entries are saved before the plan is trimmed to
                         // SettingsManager.IndexLimit.
                         SaveEntries(configuration.Entries);
                         TrimPlan(configuration, (int)SettingsManager.IndexLimit);
-                        ResetSelection();
+                        ProcessStrings();
                         break;
                     }
                     RefreshBoard(CurrentSession);
@@ -263,11 +263,11 @@ namespace Dialogs {
                 case EditState.Patterns:
                     switch (CurrentMode) {
                     case PanelState.Pattern:
-                        currentRecord = (Record)FindRecord(CurrentPattern, 999, true);
+                        currentRecord = EntryStore.LoadRecord(CurrentPattern, 999, true);
                         InitRecord(currentRecord, fallbackValue);
                         break;
                     case PanelState.Options:
-                        LoadConfig(Config, false);
+                        Config.BuildEntries(false);
                         ReportFinalStatus();
                         break;
                     }
@@ -277,11 +277,11 @@ namespace Dialogs {
                     // After a reset the list always holds exactly one fresh entry, and the index
                     // points at it.
                     CurrentEntryIndex = 0;
-                    ClearColumns(Columns);
+                    ClearList(Columns);
                     CallRecord entry = new CallRecord();
-                    InitEntry(entry);
+                    CallRecord.ClearRecord(entry);
                     Columns.Add(entry);
-                    AppendColumn();
+                    ShowCurrentEntry();
                     break;
                 }
                 }

@@ -28,6 +28,14 @@ namespace Dialogs
             Settings = 1,
             Import = 2,
             Records = 3,
+            // The other files' names for the same modes: the settings editor, the entry list and
+            // the call records.
+            InputType = Caption,
+            None = Caption,
+            ConfigType = Settings,
+            Current = Settings,
+            Patterns = Settings,
+            ParametersConfigType = Records,
         };
 
         public static EditState ActiveMode;
@@ -39,6 +47,30 @@ namespace Dialogs
             Bottom = 2,
             Left = 3,
             Right = 4,
+            // The four screens; the names after the first of each line are the other files' names.
+            Overview = 5, Options = Overview, ListEditor = Overview,
+            Items = 6, Pattern = Items, ToggleEditor = Items,
+            Plan = 7, PattenEditor = Plan,
+            Entry = 8, Record = Entry, ConfigEditor = Entry, Linked = Entry,
+        };
+
+        // Zones 1 to 5 of the bottom bar, in the order RunStateMachine handles them, then the
+        // other looks of the bar.
+        public enum ActionKind
+        {
+            None = 0, Save = 1, Back = 2, Reset = 3, Next = 4, Previous = 5, Commit, Refresh, Done,
+        };
+
+        // Zones of a choice row from left to right (ComputeZone), under ScrollRecord's names.
+        public enum DragPhase
+        {
+            Before = 0, None = Before, Margin = 1, Backward = Margin, OnTile = 2, Tap = OnTile, After = 3, Forward = After,
+        };
+
+        // How ParseKeyValueLine writes a value. Text, None and Flag are the length-prefixed string.
+        public enum ParseMode
+        {
+            Byte, Short, UShort, UInt, Text, Int16 = Short, UInt16 = UShort, UInt32 = UInt, None = Text, Flag = Text,
         };
 
         private static PanelState CurrentMode;
@@ -154,7 +186,7 @@ namespace Dialogs
         private static Board CurrentSession;
         private static SettingsManager Config;
         public static HighResolutionTimer Stopwatch;
-        private static List<SlotTable> ItemList;
+        private static List<SlotAllocator> ItemList;
         private static Int32 selectedIndex;
         private static Int32 dragDelta;
         private static Int32 ScrollPosition;
@@ -245,7 +277,7 @@ namespace Dialogs
             }
 
             Stopwatch = new HighResolutionTimer();
-            SetBoardMode(CurrentSession, Board.BoardMode.Normal);
+            SetMode(CurrentSession, Board.BoardMode.Normal);
             LaunchTitle = SettingsManager.ItemValues[31];
 
             // The mode switch runs only after the layout check passed. Import runs its work and
@@ -257,9 +289,9 @@ namespace Dialogs
                     CaptionText = Resources2.StringTable.Text2(23958);
                     break;
                 case EditState.Settings:
-                    SetConfigFlag(Config, true);
+                    Config.BuildEntries(true);
                     ReportFinalStatus();
-                    CurrentPattern = (EntryStore)LoadEntryStore();
+                    CurrentPattern = EntryStore.LoadStore();
                     break;
                 case EditState.Import:
                     RunImport();
@@ -268,9 +300,9 @@ namespace Dialogs
                 case EditState.Records:
                     CaptionText = SettingsLoader.OutputDirectory;
                     Columns = new List<CallRecord>();
-                    CurrentPattern = (EntryStore)LoadEntryStore();
+                    CurrentPattern = EntryStore.LoadStore();
                     CallRecord.LoadRecords(Columns);
-                    StartRecordWorker();
+                    ShowCurrentEntry();
                     break;
             }
 
@@ -291,7 +323,7 @@ namespace Dialogs
                 {
                     // A surface that is missing or not attached is replaced before use, so the
                     // hardware path never works on a null Canvas.
-                    if (Canvas == null || Canvas.State != DrawingSurface.ConnectionState.Attached)
+                    if (Canvas == null || Canvas.State != RenderContext.ConnectionState.Attached)
                     {
                         ReleaseContext(Canvas);
                         Canvas = new LocalSession();
@@ -307,7 +339,7 @@ namespace Dialogs
                         {
                             flags |= 128;
                         }
-                        int result = CreateDevice(ContextHandle, ClientSize.Width, ClientSize.Height, VerticalOffset, DirectXRenderer.DisplayMode.Default, flags);
+                        int result = DirectXRenderer.Initialize(ContextHandle, ClientSize.Width, ClientSize.Height, VerticalOffset, DirectXRenderer.DisplayMode.Default, flags);
                         // A non-zero result from CreateDevice is turned into an exception so the
                         // catch below handles the fallback.
                         if (result != 0)
@@ -327,10 +359,10 @@ namespace Dialogs
                         // After one successful check, Auto is pinned to Hardware, so later calls
                         // skip the measurement.
                         SettingsManager.TransparencyLevel = SettingsManager.TransparencyLevel2.Hardware;
-                        SendCommand((UInt16)168);
+                        ApplyScale((UInt16)168);
                     }
                 }
-                else if (Canvas == null || Canvas.State != DrawingSurface.ConnectionState.Detached)
+                else if (Canvas == null || Canvas.State != RenderContext.ConnectionState.Detached)
                 {
                     ReleaseContext(Canvas);
                     Canvas = new FallbackSession();
@@ -347,7 +379,7 @@ namespace Dialogs
                 }
                 // If the old surface was attached, the window's GDI device context becomes the
                 // drawing target for the fallback session.
-                if (Canvas.State == DrawingSurface.ConnectionState.Attached)
+                if (Canvas.State == RenderContext.ConnectionState.Attached)
                 {
                     ActiveHandle = NativeGdi.GetDC(ContextHandle);
                 }
@@ -373,7 +405,7 @@ namespace Dialogs
             bool ready;
             try
             {
-                surface = LockSurface(DirectXRenderer.BackSurface);
+                surface = DirectXRenderer.LockSurface(DirectXRenderer.BackSurface);
                 if (surface == IntPtr.Zero)
                 {
                     return false;
@@ -385,18 +417,18 @@ namespace Dialogs
 
                 // The first present only checks that presenting works. A non-zero return means
                 // failure. It is not timed, so one-off start-up cost stays out of the measurement.
-                if (PresentRegion(0, 0, ClientSize.Width, ClientSize.Height) != 0)
+                if (DirectXRenderer.Flip(0, 0, ClientSize.Width, ClientSize.Height) != 0)
                 {
                     return false;
                 }
 
                 // Two separate presents are timed, each against its own start reading.
                 long first = ReadTimer(Stopwatch);
-                PresentRegion(0, 0, ClientSize.Width, ClientSize.Height);
+                DirectXRenderer.Flip(0, 0, ClientSize.Width, ClientSize.Height);
                 first = ElapsedSince(Stopwatch, ReadTimer(Stopwatch), first);
 
                 long second = ReadTimer(Stopwatch);
-                PresentRegion(0, 0, ClientSize.Width, ClientSize.Height);
+                DirectXRenderer.Flip(0, 0, ClientSize.Width, ClientSize.Height);
                 second = ElapsedSince(Stopwatch, ReadTimer(Stopwatch), second);
 
                 // Integer average of the two timings. For example, 7000 and 9000 give 8000, which

@@ -141,5 +141,15 @@ namespace Dialogs
 		[DllImport("coredll.dll")]
 		public static extern int SetBkMode(IntPtr hdc, int mode);
 		#endregion Graphics
+
+		/// <summary>
+		/// Draws the contacts window's framed label: the corners top-left, top-right, bottom-right
+		/// and bottom-left, and the label size (FontLayoutLoader). It was the program's own helper,
+		/// not a GDI call, and no stand-in has it; the GDI stand-in draws no pixels, so this does
+		/// nothing.
+		/// </summary>
+		public static void DrawLayout(IntPtr hdc, ref NativeGdi.NativeSize size, NativeGdi.UShortPair topLeft, NativeGdi.UShortPair topRight, NativeGdi.UShortPair bottomRight, NativeGdi.UShortPair bottomLeft, ushort width, ushort height, IntPtr context)
+		{
+		}
 	}
 }
