@@ -1,7 +1,7 @@
 // Stand-in for Pocket Outlook's contact store and the phone's call log, which are device data: the
 // files contacts.txt and calls.txt beside the exe (samples in stubs/data/) take their place, and a
 // change of contacts.txt while the program runs is reported as created/changed/deleted
-// notifications.
+// notifications. A contact's e-mail addresses are its Email1Address..Email3Address fields there.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -23,16 +23,19 @@ namespace App
             public string GeneralField9, GeneralField11, GeneralField12, GeneralField13, GeneralField14, GeneralField15, GeneralField16;
         }
 
+        // The e-mail fields of one contact ("" when unset).
         public struct EmailInfo
         {
+            public string Email1Address, Email2Address, Email3Address;
         }
 
-        // One line of contacts.txt: "id|GeneralField<n>=text|Number<k>=number|...", k being the
-        // number field (an index into SettingsLoader.Items).
+        // One line of contacts.txt: "id|GeneralField<n>=text|Number<k>=number|Email<n>Address=
+        // address|...", k being the number field (an index into SettingsLoader.Items).
         public class Contact
         {
             public int Id;
             public ContactGeneralInfo Info;
+            public EmailInfo Email = new EmailInfo { Email1Address = "", Email2Address = "", Email3Address = "" };
             public SortedDictionary<int, string> Numbers = new SortedDictionary<int, string>();
             public string Line;
         }
@@ -104,6 +107,7 @@ namespace App
                     continue;
                 contact.Line = line;
                 object info = contact.Info;
+                object email = contact.Email;
                 for (int i = 1; i < parts.Length; i++)
                 {
                     int split = parts[i].IndexOf('=');
@@ -113,8 +117,11 @@ namespace App
                         contact.Numbers[int.Parse(name.Substring(6))] = value;
                     else if (typeof(ContactGeneralInfo).GetField(name) != null)
                         typeof(ContactGeneralInfo).GetField(name).SetValue(info, value);
+                    else if (typeof(EmailInfo).GetField(name) != null)
+                        typeof(EmailInfo).GetField(name).SetValue(email, value);
                 }
                 contact.Info = (ContactGeneralInfo)info;
+                contact.Email = (EmailInfo)email;
                 contacts.Add(contact);
             }
             return contacts;
@@ -145,6 +152,19 @@ namespace App
             oid = 0;
             category = -1;
             return 1;
+        }
+
+        /// <summary>
+        /// Reads the e-mail fields of the contact with the id into info. Gives 0, or 1 when no
+        /// contact has the id.
+        /// </summary>
+        public static int IContact_GetEmailInfo(IntPtr app, int oid, ref EmailInfo info)
+        {
+            Contact contact = Contacts.Find(c => c.Id == oid);
+            if (contact == null)
+                return 1;
+            info = contact.Email;
+            return 0;
         }
 
         /// <summary>

@@ -9,6 +9,11 @@ using Xunit;
 
 namespace App.Tests
 {
+    // Message boxes are closed through the process-wide form list, so these tests run alone.
+    [CollectionDefinition("Message boxes", DisableParallelization = true)]
+    public class MessageBoxes { }
+
+    [Collection("Message boxes")]
     public class MapLoaderTests : IDisposable
     {
         // Theme files in LoadMap's read order: c colour, f font (Tahoma 8, style n, default
@@ -55,7 +60,7 @@ namespace App.Tests
             return Theme(Current, version, detail, color, style, layout, tr, br, brv, bl, blv);
         }
 
-        // Loads with this thread's message boxes closed as they open; their captions are kept.
+        // Loads with the message boxes closed as they open; their captions are kept.
         bool Load(MapLoader loader, string path)
         {
             using (Timer timer = new Timer { Interval = 20 })
@@ -63,11 +68,10 @@ namespace App.Tests
                 timer.Tick += delegate
                 {
                     foreach (Form form in new ArrayList(Application.OpenForms))
-                        if (!form.InvokeRequired)
-                        {
-                            captions.Add(form.Text);
-                            form.Close();
-                        }
+                    {
+                        captions.Add(form.Text);
+                        form.Close();
+                    }
                 };
                 timer.Start();
                 return loader.LoadMap(path);

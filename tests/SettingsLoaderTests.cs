@@ -6,6 +6,7 @@ using Xunit;
 
 namespace App.Tests
 {
+    using SettingsLoader = Dialogs.SettingsLoader;
     // SettingsLoader and SettingsManager keep their state in static fields.
     [Collection("Dialogs.SettingsManager statics")]
     public class SettingsLoaderTests

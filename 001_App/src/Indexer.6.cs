@@ -421,5 +421,30 @@ namespace App
 			Append(target, tail);
 			Append(target, AppStrings.Resources2.GetString(25544));
 		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public static void ProcessRecord(StringBuilder report, ref PhoneStatusWindow.EmailInfo info, ref int length, SortKey key)
+		{
+			// The contact is found by its item id. One missing from the store adds nothing.
+			if (PhoneStatusWindow.IContact_GetEmailInfo(PhoneStatusWindow.OutlookAppHandle, key.Revision, ref info) != 0)
+			{
+				return;
+			}
+			// Each address becomes one recipient under the display name, and length counts the
+			// recipients. A separator goes only between recipients, as in JoinRecentEntries.
+			foreach (string address in new string[] { info.Email1Address, info.Email2Address, info.Email3Address })
+			{
+				if (TextLength(address) <= 0)
+				{
+					continue;
+				}
+				if (BuilderLength(report) > 0)
+				{
+					Append(report, AppStrings.Resources2.byz(22168));
+				}
+				RenderTo(report, key.SecondaryKey, address);
+				length++;
+			}
+		}
 	}
 }

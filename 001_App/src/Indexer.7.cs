@@ -55,10 +55,10 @@ namespace App
 					item.Rank = offset + baseOffset;
 					offset += ReadPosition(FontLayoutLoader.Positions, 10, 1);
 					offset += item.Source.Height;
-					// The header band is never shorter than amr.Height.
-					if (MainForm2.amr.Height > offset)
+					// The header band is never shorter than GapSize.Height.
+					if (MainForm2.GapSize.Height > offset)
 					{
-						offset = MainForm2.amr.Height;
+						offset = MainForm2.GapSize.Height;
 					}
 					item.Score = offset + baseOffset - 1;
 					item = Entries[++index];
@@ -105,7 +105,7 @@ namespace App
 					else
 					{
 						top = offset + baseOffset;
-						offset += MainForm2.amv.Height;
+						offset += MainForm2.PadMetrics.Height;
 						InsertItem(ExtendedItem.CellKind.GroupStart, index, ownerIndex, top, offset + baseOffset - 1);
 						index++;
 					}
@@ -119,7 +119,7 @@ namespace App
 				else
 				{
 					top = offset + baseOffset;
-					offset += MainForm2.amw.Height;
+					offset += MainForm2.OffsetSize.Height;
 					ownerIndex = item.Index;
 					index++;
 					InsertItem(ExtendedItem.CellKind.LabelRow, index, ownerIndex, top, offset + baseOffset - 1);
@@ -148,15 +148,15 @@ namespace App
 					{
 						case 1:
 							row.Kind = ExtendedItem.CellKind.GroupText;
-							offset += MainForm2.amv.Height;
+							offset += MainForm2.PadMetrics.Height;
 							break;
 						case 2:
 							row.Kind = ExtendedItem.CellKind.LabelText;
-							offset += MainForm2.amx.Height;
+							offset += MainForm2.IndentMetrics.Height;
 							break;
 						default:
 							row.Kind = ExtendedItem.CellKind.TextLine;
-							offset += MainForm2.amy.Height;
+							offset += MainForm2.InsetSize.Height;
 							break;
 					}
 					// mode is cleared so that only the first row uses the group or label style and
@@ -177,12 +177,12 @@ namespace App
 				// while a different group or the end of the list gives a GroupEnd.
 				if (index < CountSegments(Entries) && item.Flags == Entries[index].Flags)
 				{
-					offset += MainForm2.ana.Height;
+					offset += MainForm2.SpacingSize.Height;
 					InsertItem(ExtendedItem.CellKind.ItemEnd, index, ownerIndex, top, offset + baseOffset - 1);
 				}
 				else
 				{
-					offset += MainForm2.amz.Height;
+					offset += MainForm2.StepSize.Height;
 					InsertItem(ExtendedItem.CellKind.GroupEnd, index, ownerIndex, top, offset + baseOffset - 1);
 				}
 				index++;

@@ -81,7 +81,7 @@ namespace App
             int savedAnchor = slot.Anchor;
             string nodeText = Indexer.Nodes[ActiveIndex2].Text;
 
-            while (itemIndex < ArrayLength(items)) {
+            while (itemIndex < Indexer.ItemCount(items)) {
                 RankedItem item = items[itemIndex];
                 SortKey key = Indexer.Clauses[item.Index];
                 // A strip position that wraps below the previous one means this row starts in the
@@ -92,7 +92,7 @@ namespace App
                     // If no further slot exists, a new allocator is made on the same handle slot
                     // as the first one. The count changes and the index is stepped back by one so
                     // it addresses the slot chosen after cpv reorders the list.
-                    if (SlotCount(PendingItems) <= slotIndex) {
+                    if (Indexer.ItemCount(PendingItems) <= slotIndex) {
                         SlotAllocator extra = new SlotAllocator(PendingItems[0].Slot);
                         PendingItems.Add(extra);
                         RemoveSlotAt(PendingItems, 0);
@@ -153,11 +153,11 @@ namespace App
                             primaryY -= primaryHeight;
                         }
                         bounds.SetBounds(primaryBoxLeft, primaryY, primaryBoxLeft + primaryWidth, primaryY + primaryHeight);
-                        NativeGdi.ExtTextOut(hdc, primaryLeft, slotOffset + primaryTop, 4u, ref bounds, key.SecondaryKey, TextLength(key.SecondaryKey), IntPtr.Zero);
-                        string secondaryText = (string)cot(key, nodeText);
+                        NativeGdi.ExtTextOut(hdc, primaryLeft, slotOffset + primaryTop, 4u, ref bounds, key.SecondaryKey, Indexer.TextLength(key.SecondaryKey), IntPtr.Zero);
+                        string secondaryText = Indexer.Render(key, nodeText);
                         // The second line is optional. An empty or zero-length result draws
                         // nothing below the name.
-                        if (TextLength(secondaryText) > 0) {
+                        if (Indexer.TextLength(secondaryText) > 0) {
                             NativeGdi.SelectObject(hdc, ClearBitmap);
                             NativeGdi.SetTextAlign(hdc, secondaryFlags);
                             NativeGdi.SetTextColor(hdc, secondaryTint.Value);
@@ -166,7 +166,7 @@ namespace App
                                 secondaryY -= secondaryHeight;
                             }
                             bounds.SetBounds(secondaryBoxLeft, secondaryY, secondaryBoxLeft + secondaryWidth, secondaryY + secondaryHeight);
-                            NativeGdi.ExtTextOut(hdc, secondaryLeft, slotOffset + secondaryTop, 4u, ref bounds, secondaryText, TextLength(secondaryText), IntPtr.Zero);
+                            NativeGdi.ExtTextOut(hdc, secondaryLeft, slotOffset + secondaryTop, 4u, ref bounds, secondaryText, Indexer.TextLength(secondaryText), IntPtr.Zero);
                         }
                     }
                     offset += CharMetrics.Height;
@@ -195,7 +195,7 @@ namespace App
             // savedAnchor so the skip test uses the old range.
             slot.Anchor = savedAnchor;
             // If items remain, the space is full, so no spacer rows are added.
-            if (itemIndex < ArrayLength(items)) {
+            if (itemIndex < Indexer.ItemCount(items)) {
                 RenderRuns((Indexer.Kind)3, target);
                 return;
             }
@@ -205,7 +205,7 @@ namespace App
             while (offset + reserve < limit) {
                 if (offset % SlotAllocator.GlobalLevel < slotOffset) {
                     slotIndex++;
-                    if (SlotCount(PendingItems) <= slotIndex) {
+                    if (Indexer.ItemCount(PendingItems) <= slotIndex) {
                         SlotAllocator extra = new SlotAllocator(PendingItems[0].Slot);
                         PendingItems.Add(extra);
                         RemoveSlotAt(PendingItems, 0);
@@ -235,6 +235,40 @@ namespace App
                 itemIndex++;
             }
             RenderRuns((Indexer.Kind)3, target);
+        }
+
+        /// <summary>
+        /// Finds where drawing starts for the scroll position: the first row that reaches the top
+        /// of the view, its position in the list (rows are laid out from the list's top), and the
+        /// first strip.
+        /// </summary>
+        private static void SyncBlockWindow<T>(Indexer.Kind kind, ref List<T> items, int scroll, out int itemIndex, out int slotIndex, ref int offset) where T : RankedItem
+        {
+            int top = KindTop(kind);
+            itemIndex = items.FindIndex(item => item.Score - top >= -scroll);
+            if (itemIndex < 0)
+            {
+                itemIndex = Indexer.ItemCount(items);
+            }
+            offset = itemIndex < Indexer.ItemCount(items) ? items[itemIndex].Rank - top : 0;
+            slotIndex = 0;
+        }
+
+        private static void RemoveSlotAt(List<SlotAllocator> slots, int index)
+        {
+            slots.RemoveAt(index);
+        }
+
+        // The scroll position of kind.
+        private static int KindOffset(Indexer.Kind kind)
+        {
+            return Indexer.Scrolls[Indexer.ReadKind(kind)];
+        }
+
+        // The height of the list area.
+        private static int CurrentOffset()
+        {
+            return Indexer.Visible;
         }
     }
 }

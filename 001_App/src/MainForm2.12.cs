@@ -59,14 +59,14 @@ namespace App
 			int y = baseY;
 			int height = 0;
 			IntPtr dest = target;
-			// Drawing to the window goes through the Canvas back surface. Line 134 must swap it
+			// Drawing to the window goes through the Canvas back surface. The end of this method swaps it
 			// back before the flush.
 			if (NativeMethods.HandlesEqual(target, WindowHandle)) {
-				clr(Canvas);
-				dest = csc(Canvas, DisplaySurface.backSurface, dest);
+				Canvas.Lock();
+				dest = Canvas.LockSurface(DisplaySurface.backSurface, dest);
 			}
 			int clipWidth = 0;
-			for (; index < SlotCount(PendingItems); index++) {
+			for (; index < Indexer.ItemCount(PendingItems); index++) {
 				slot = PendingItems[index];
 				y += height;
 				if (y >= visibleHeight + baseY) {
@@ -95,7 +95,7 @@ namespace App
 					clipWidth = 0;
 					if (NativeMethods.HandlesEqual(target, WindowHandle)) {
 						destX = 0;
-						if (age && (kind == Indexer.Kind.down || kind == Indexer.Kind.pagedown || kind == Indexer.Kind.home)) {
+						if (initialized && (kind == Indexer.Kind.down || kind == Indexer.Kind.pagedown || kind == Indexer.Kind.home)) {
 							clipWidth = OriginMetrics.Width;
 							sourceY = BaseLine;
 							if (Indexer.ReadPosition(FontLayoutLoader.Positions, 8, 0) == 0) {
@@ -129,7 +129,7 @@ namespace App
 							} while (done < scroll);
 						}
 						else {
-							NativeGdi.BitBlt(dest, destX, baseY, visibleWidth - clipWidth, cqc(skip), AltPen, sourceY, 0, NativeGdi.RasterOp.SrcCopy);
+							NativeGdi.BitBlt(dest, destX, baseY, visibleWidth - clipWidth, Math.Abs(skip), AltPen, sourceY, 0, NativeGdi.RasterOp.SrcCopy);
 						}
 						NativeGdi.BitBlt(dest, destX, y - skip, visibleWidth - clipWidth, height + skip, handleTable[slot.Slot], sourceY, 0, NativeGdi.RasterOp.SrcCopy);
 					}
@@ -139,18 +139,18 @@ namespace App
 				first = false;
 			}
 			// Set after the first render, so the clipped-width branch applies only on later calls.
-			age = true;
+			initialized = true;
 			if (NativeMethods.HandlesEqual(target, WindowHandle)) {
-				Canvas.DrawBitmap(DisplaySurface.backSurface, ref dest);
-				cnm(Canvas);
-				crx(Canvas, 0, baseY, visibleWidth - clipWidth, visibleHeight);
+				Canvas.UnlockSurface(DisplaySurface.backSurface, ref dest);
+				Canvas.Unlock();
+				Canvas.Present(0, baseY, visibleWidth - clipWidth, visibleHeight);
 			}
 		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static void LayoutSpans(int width, int yoffset, int height, int fontIndex)
 		{
 			int offset;
-			if (cnh(Indexer.Entries) > 0) {
+			if (Indexer.ItemCount(Indexer.Entries) > 0) {
 				offset = width - (Indexer.Entries[0].Rank - KindTop(Indexer.Kind.pageup) + 1);
 			}
 			else {
@@ -172,6 +172,28 @@ namespace App
 				NativeGdi.BitBlt(src, 0, yoffset, clientMetrics.Width, step, penHandle, 0, offset, NativeGdi.RasterOp.SrcCopy);
 				drawn += step;
 			} while (drawn < height);
+		}
+
+		// Auto follows the board: landscape when it is wider than high.
+		private static Indexer.Kind cie()
+		{
+			return BoardRegion.Width > BoardRegion.Height ? Indexer.Kind.landscape : Indexer.Kind.portrait;
+		}
+
+		private static int cig()
+		{
+			return BoardRegion.Width;
+		}
+
+		// Page 0 is the board, page 1 the strip beside it.
+		private static int cqf(int page)
+		{
+			return page * BoardRegion.Width;
+		}
+
+		private static int KindTop(Indexer.Kind kind)
+		{
+			return Indexer.Tops[Indexer.ReadKind(kind)];
 		}
 	}
 }

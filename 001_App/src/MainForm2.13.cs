@@ -345,5 +345,37 @@ namespace App
            NativeGdi.BitBlt (TargetHandle, left, 0, MarginRegion.Width, MarginRegion.Height, SelectedPageBitmap, 0, 0, NativeGdi.RasterOp.SrcAnd);
            NativeGdi.BitBlt (TargetHandle, left, 0, MarginRegion.Width, MarginRegion.Height, PageNumberBitmap, 0, 0, NativeGdi.RasterOp.SourcePaint);
         }
+
+      /* ************************************************************************************************* */
+
+        // Kinds from Name on are the contact pages, so an unknown kind falls back to Name.
+        [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static Indexer.Kind KindAt (int index)
+        {
+           return (Indexer.Kind)((int)Indexer.Kind.Name + index);
+        }
+
+      /* ************************************************************************************************* */
+
+        /// <summary>
+        /// Draws the header band of the page at start in the target: Contacts marks the footer,
+        /// History the page number, then the title and the status bar. A redraw copies the band
+        /// to the window.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void RenderPage (Indexer.Kind kind, ViewMode mode, bool redraw, int start)
+        {
+           if (mode == ViewMode.History)
+              DrawPageNumber (start);
+           else
+              DrawPageFooter (mode == ViewMode.Contacts, start);
+
+           string title = SettingsLoader.HeaderTitle;
+           DrawColumnHeader (TargetHandle, ref title, FontLayoutLoader.LayoutSlot.Header, start);
+           BeginPage (TargetHandle);
+
+           if (redraw)
+              Canvas.DrawBitmap (WindowHandle, 0, 0, BackdropSize.Width, BackdropSize.Height, TargetHandle, start, 0, NativeGdi.RasterOp.SrcCopy);
+        }
     }
 }

@@ -75,7 +75,7 @@ namespace App
 			SlotAllocator slot = PendingItems[slotIndex];
 			nint hdc = handleTable[slot.Slot];
 
-			while (index < ItemCount(items))
+			while (index < Indexer.ItemCount(items))
 			{
 				TextItem item = items[index];
 				// A wrapped position means the previous page is full: save its anchor and move on
@@ -86,7 +86,7 @@ namespace App
 					slotIndex++;
 					// If there are no more slots, the oldest one is recycled. Its buffer handle is
 					// reused for a new slot at the end, so the slot count stays fixed.
-					if (SlotCount(PendingItems) <= slotIndex)
+					if (Indexer.ItemCount(PendingItems) <= slotIndex)
 					{
 						SlotAllocator added = new SlotAllocator(PendingItems[0].Slot);
 						PendingItems.Add(added);
@@ -137,11 +137,11 @@ namespace App
 							nint icon;
 							if (kind != Indexer.Kind.データ情報通信モジュール相当)
 							{
-								icon = GetBitmap(Indexer.Records[item.Index].Kind);
+								icon = ResolveSprite(Indexer.Records[item.Index].Kind);
 							}
 							else
 							{
-								icon = GetBitmap(Indexer.Entries2[item.Index].Kind);
+								icon = ResolveSprite(Indexer.Entries2[item.Index].Kind);
 							}
 							NativeGdi.BitBlt(hdc, iconX, y + iconY, TitleRegion.Width, TitleRegion.Height, ShadowBitmap, 0, 0, NativeGdi.RasterOp.SourceAnd);
 							NativeGdi.BitBlt(hdc, iconX, y + iconY, TitleRegion.Width, TitleRegion.Height, icon, 0, 0, NativeGdi.RasterOp.SourcePaint);
@@ -160,9 +160,9 @@ namespace App
 							textTop -= textHeight;
 						}
 						bounds.SetBounds(textLeft, textTop, textRight, textTop + textHeight);
-						NativeGdi.ExtTextOut(hdc, textX, textY, 4u, ref bounds, item.Text, TextLength(item.Text), System.IntPtr.Zero);
+						NativeGdi.ExtTextOut(hdc, textX, textY, 4u, ref bounds, item.Text, Indexer.TextLength(item.Text), System.IntPtr.Zero);
 
-						if (TextLength(item.Caption) > 0)
+						if (Indexer.TextLength(item.Caption) > 0)
 						{
 							NativeGdi.SelectObject(hdc, ClearBitmap);
 							NativeGdi.SetTextAlign(hdc, captionAlign);
@@ -175,7 +175,7 @@ namespace App
 							}
 							// The caption clip uses the primary text height, not captionHeight.
 							bounds.SetBounds(captionLeft, captionTop, captionRight, captionTop + textHeight);
-							NativeGdi.ExtTextOut(hdc, captionX, captionY, 4u, ref bounds, item.Caption, TextLength(item.Caption), System.IntPtr.Zero);
+							NativeGdi.ExtTextOut(hdc, captionX, captionY, 4u, ref bounds, item.Caption, Indexer.TextLength(item.Caption), System.IntPtr.Zero);
 						}
 					}
 					position += CharMetrics.Height;
@@ -221,7 +221,7 @@ namespace App
 
 			// The list ran out before reaching the limit, so the remainder is filled with blank
 			// spacer rows. This keeps stale content from an earlier, longer list from showing.
-			if (index >= ItemCount(items))
+			if (index >= Indexer.ItemCount(items))
 			{
 				while (position + offset < limit)
 				{
@@ -230,7 +230,7 @@ namespace App
 					if (position % SlotAllocator.GlobalLevel < y)
 					{
 						slotIndex++;
-						if (SlotCount(PendingItems) <= slotIndex)
+						if (Indexer.ItemCount(PendingItems) <= slotIndex)
 						{
 							SlotAllocator added = new SlotAllocator(PendingItems[0].Slot);
 							PendingItems.Add(added);
@@ -341,19 +341,19 @@ namespace App
 			switch (CurrentKind())
 			{
 				case Indexer.Kind.Beta:
-					count = ArrayLength(Indexer.BetaItems);
+					count = Indexer.ItemCount(Indexer.BetaItems);
 					column = 2;
 					break;
 				case Indexer.Kind.Alpha:
-					count = ArrayLength(Indexer.AlphaItems);
+					count = Indexer.ItemCount(Indexer.AlphaItems);
 					column = 1;
 					break;
 				case Indexer.Kind.Columns:
-					count = ArrayLength(Indexer.Columns);
+					count = Indexer.ItemCount(Indexer.Columns);
 					column = 5;
 					break;
 				default:
-					count = ArrayLength(Indexer.GammaItems);
+					count = Indexer.ItemCount(Indexer.GammaItems);
 					column = 3;
 					break;
 			}
@@ -379,7 +379,7 @@ namespace App
 		private void DialNumber(string number)
 		{
 			Phone phone = new Phone();
-			PlaceCall(phone, number);
+			phone.Talk(number);
 		}
 	}
 }

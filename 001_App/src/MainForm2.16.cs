@@ -14,15 +14,15 @@ namespace App
 		bool PrepareBuffers(bool useBuiltInKey) {
 			permutationTable[Position] = SourceBuffer[Position];
 			if(useBuiltInKey) {
-				workBuffer = new byte[TextLength(AppStrings.Resources2.byz(22048))];
+				workBuffer = new byte[Indexer.TextLength(AppStrings.Resources2.byz(22048))];
 				workBuffer[Position] = SourceBuffer[Position];
-				for(int index = Position;index < TextLength(AppStrings.Resources2.byz(22104)); index++) {
+				for(int index = Position;index < Indexer.TextLength(AppStrings.Resources2.byz(22104)); index++) {
 					workBuffer[index] = (byte) cpw(AppStrings.Resources2.byz(22076), index);
 				}
 			} else {
-				workBuffer = new byte[TextLength(Label)];
+				workBuffer = new byte[Indexer.TextLength(Label)];
 				workBuffer[Position] = permutationTable[Position];
-				for(int index = Position;index < TextLength(Label); index++) {
+				for(int index = Position;index < Indexer.TextLength(Label); index++) {
 					workBuffer[index] = (byte) cpw(Label, index);
 				}
 			}
@@ -194,7 +194,7 @@ namespace App
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		bool VerifySignature(bool allowRegistration) {
 			SourceBuffer[Position] = permutationTable[Position];
-			workBuffer = new byte[TextLength(Label)];
+			workBuffer = new byte[Indexer.TextLength(Label)];
 			workBuffer[Position] = SourceBuffer[Position];
 			// Once verified, later calls return at once without touching the registry.
 			if(ContactSettings.IsRunning) {
@@ -274,7 +274,7 @@ namespace App
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		string LookupEntryName() {
 			int selected = -1;
-			for(int nodeIndex = 0;nodeIndex < ItemCount(Indexer.Nodes); nodeIndex++) {
+			for(int nodeIndex = 0;nodeIndex < Indexer.ItemCount(Indexer.Nodes); nodeIndex++) {
 				TextItem node = Indexer.Nodes[nodeIndex];
 				if(!node.IsLocked) {
 					continue;
@@ -285,7 +285,7 @@ namespace App
 				}
 				selected = nodeIndex;
 			}
-			for(int keyIndex = 0;keyIndex < GetClauseCount(Indexer.Clauses); keyIndex++) {
+			for(int keyIndex = 0;keyIndex < Indexer.ItemCount(Indexer.Clauses); keyIndex++) {
 				SortKey key = Indexer.Clauses[keyIndex];
 				int position = 0;
 				while(position < clx(key.ShortValues) && key.ShortValues[position] != selected) {
@@ -336,6 +336,86 @@ namespace App
 				return "";
 			}
 			return report.ToString();
+		}
+
+		void auw(bool pending) {
+			WorkPending = pending;
+		}
+
+		static DateTime cjh() {
+			return DateTime.Now;
+		}
+
+		static Encoding cji() {
+			return Encoding.Unicode;
+		}
+
+		static object ayr(Encoding encoding, object bytes, int index, int count) {
+			return encoding.GetString((byte[]) bytes, index, count);
+		}
+
+		static object ayr(object first, object second) {
+			return string.Concat(first, second);
+		}
+
+		static void ayr(object source, object target, int index) {
+			((Array) source).CopyTo((Array) target, index);
+		}
+
+		static void ayr(object settings, ContactSettings.ValueScope scope) {
+			((ContactSettings) settings).ResetSettings(scope);
+		}
+
+		static void ayr(object rsa, RSAParameters parameters) {
+			((RSA) rsa).ImportParameters(parameters);
+		}
+
+		static bool ayr(object rsa, object data, object hash, object signature) {
+			return ((RSACryptoServiceProvider) rsa).VerifyData((byte[]) data, hash, (byte[]) signature);
+		}
+
+		static object ckd(Rijndael algorithm, byte[] key, byte[] iv) {
+			return algorithm.CreateDecryptor(key, iv);
+		}
+
+		static int clx(List<ushort> list) {
+			return list.Count;
+		}
+
+		static int cly(List<byte> list) {
+			return list.Count;
+		}
+
+		static void clz(List<byte> list) {
+			list.Clear();
+		}
+
+		static int cnj(StringBuilder builder) {
+			return builder.Length;
+		}
+
+		static object cnn(byte[] bytes) {
+			return Convert.ToBase64String(bytes);
+		}
+
+		static int cno(Stream stream) {
+			return stream.ReadByte();
+		}
+
+		static void cnp(Stream stream) {
+			stream.Close();
+		}
+
+		static void cnq(SymmetricAlgorithm algorithm) {
+			algorithm.Clear();
+		}
+
+		static char cpw(object text, int index) {
+			return ((string) text)[index];
+		}
+
+		static int cqj(int value) {
+			return System.Net.IPAddress.HostToNetworkOrder(value);
 		}
 	}
 }

@@ -14,7 +14,7 @@ namespace App
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool StartAndWatchProcess(RecentEntry.EntryKind kind, int x, int y, string title, string number, string text, string subject, string target, string arguments, bool waitForExit)
         {
-            if (cor(target, Strings.StringTable.byz(22724)))
+            if (string.Equals(target, Strings.StringTable.byz(22724)))
             {
                 WriteStartupEntry(x, y, title, number, subject, arguments);
             }
@@ -26,7 +26,7 @@ namespace App
                 IntPtr window = IntPtr.Zero;
                 bool windowMissing = false;
                 string launchArguments = arguments;
-                if (kind == RecentEntry.EntryKind.Message && cjn() == ContactSettings.Toggle.On && cjo() == ContactSettings.Toggle.Off)
+                if (kind == RecentEntry.EntryKind.Message && ContactSettings.GetPrimaryFlag4() == ContactSettings.Toggle.On && ContactSettings.GetPrimaryFlag8() == ContactSettings.Toggle.Off)
                 {
                     window = NativeMethods.FindWindow(className, windowName);
                     if (NativeMethods.HandlesEqual(window, IntPtr.Zero))
@@ -40,15 +40,15 @@ namespace App
                 }
                 // A target that starts with a backslash must exist. Otherwise a warning is shown
                 // and nothing is started.
-                if (TextLength(target) > 0 && cpw(target, 0) == '\\' && !cmv(target))
+                if (Indexer.TextLength(target) > 0 && cpw(target, 0) == '\\' && !System.IO.File.Exists(target))
                 {
-                    ayr(ayr(target, SettingsLoader.wf), SettingsLoader.we, MainForm.ViewMode.Warning);
+                    ayr(string.Concat(target, SettingsLoader.wf), SettingsLoader.we, MainForm.ViewMode.Warning);
                     return false;
                 }
                 ThreadPriority priority = SetThreadPriority(ThreadPriority.Normal);
                 if (waitForExit)
                 {
-                    Process process = (Process)cox(target, launchArguments);
+                    Process process = Process.Start(target, launchArguments);
                     try
                     {
                         if (process == null)
@@ -56,11 +56,11 @@ namespace App
                             // Priority was raised before the launch and must be restored on every
                             // exit path, including this early failure return.
                             SetThreadPriority(priority);
-                            ayr(ayr(target, SettingsLoader.wf), SettingsLoader.we, MainForm.ViewMode.Warning);
+                            ayr(string.Concat(target, SettingsLoader.wf), SettingsLoader.we, MainForm.ViewMode.Warning);
                             return false;
                         }
-                        cnt(process);
-                        cnu(process);
+                        process.WaitForExit();
+                        process.Close();
                     }
                     finally
                     {
@@ -72,7 +72,7 @@ namespace App
                         }
                     }
                 }
-                else if (!ayr(target, launchArguments, NativeMethods.DrawMode.Normal))
+                else if (!NativeMethods.ExecuteShell(target, launchArguments, NativeMethods.DrawMode.Normal))
                 {
                     // Priority is restored before any warning is shown. Email, browser and picture
                     // launches show one shared message. Other kinds name the target in their
@@ -86,7 +86,7 @@ namespace App
                             ayr(SettingsLoader.wg, SettingsLoader.we, MainForm.ViewMode.Warning);
                             break;
                         default:
-                            ayr(ayr(target, SettingsLoader.wf), SettingsLoader.we, MainForm.ViewMode.Warning);
+                            ayr(string.Concat(target, SettingsLoader.wf), SettingsLoader.we, MainForm.ViewMode.Warning);
                             break;
                     }
                     return false;
@@ -99,9 +99,9 @@ namespace App
                     // This repeats the toggle test from the first check and runs only when the
                     // window was missing before launch. It waits up to 2000 for the window, and
                     // the result must be under 10 before the second launch is tried.
-                    if (windowMissing && cjn() != ContactSettings.Toggle.Off && cjo() != ContactSettings.Toggle.On && aya(ref window, className, windowName, 2000, true, false) < 10)
+                    if (windowMissing && ContactSettings.GetPrimaryFlag4() != ContactSettings.Toggle.Off && ContactSettings.GetPrimaryFlag8() != ContactSettings.Toggle.On && aya(ref window, className, windowName, 2000, true, false) < 10)
                     {
-                        cqa(500);
+                        Thread.Sleep(500);
                         NativeGdi.keybd_event(112, 0, 0, 0);
                         NativeGdi.keybd_event(112, 0, 2, 0);
                         string reference = null;
@@ -110,13 +110,13 @@ namespace App
                             // This pause comes before the second launch with the full arguments,
                             // so the newly found window has time to settle before it receives
                             // them.
-                            cqa(3000);
-                            Process second = (Process)cox(target, arguments);
+                            Thread.Sleep(3000);
+                            Process second = Process.Start(target, arguments);
                             try
                             {
                                 if (second != null)
                                 {
-                                    cnu(second);
+                                    second.Close();
                                 }
                             }
                             finally
@@ -130,14 +130,14 @@ namespace App
                     }
                 }
                 else if (kind == RecentEntry.EntryKind.Call && ContactSettings.DisplayModeSetting == ContactSettings.DisplayMode.Extended
-                    && ayr(target, 0, Strings.StringTable.byz(22880), 0, TextLength(Strings.StringTable.byz(22892))) == 0
+                    && string.Compare(target, 0, Strings.StringTable.byz(22880), 0, Indexer.TextLength(Strings.StringTable.byz(22892))) == 0
                     && aya(ref window, Strings.StringTable.byz(22904), Strings.StringTable.byz(22920), 1000, false, false) < 5)
                 {
                     // This runs only in extended display mode, when the target matches at offset 0
                     // and the window appears within 1000 with a result under 5. The two calls are
                     // a matched pair and must stay in this order.
-                    ayr(window, 256, 13, 0);
-                    ayr(window, 257, 13, 0);
+                    NativeMethods.PostMessageToWindow(window, 256, 13, 0);
+                    NativeMethods.PostMessageToWindow(window, 257, 13, 0);
                 }
             }
             // These kinds are not recorded after launch. Every other kind is added through ayr and
@@ -151,8 +151,8 @@ namespace App
                 case RecentEntry.EntryKind.Setting:
                     return true;
             }
-            ayr(kind, x, y, title, number, text, subject, target, arguments);
-            ciz();
+            RecentEntry.AddAppEntry(kind, x, y, title, number, text, subject, target, arguments);
+            RecentEntry.SaveApps();
             return true;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -166,7 +166,7 @@ namespace App
             }
             string path = Strings.StringTable.byz(22938);
             // The helper program path must exist, or the entry is not written.
-            if (!cmv(path))
+            if (!System.IO.File.Exists(path))
             {
                 return false;
             }
@@ -177,7 +177,7 @@ namespace App
             // notified, so it reads the new value.
             if (NativeMethods.HandlesEqual(window, IntPtr.Zero))
             {
-                if (!axt(RecentEntry.EntryKind.Setting, x, y, DefaultText, number, DefaultText, subject, path, (string)ayr(Strings.StringTable.byz(23004), value), false, false))
+                if (!axt(RecentEntry.EntryKind.Setting, x, y, DefaultText, number, DefaultText, subject, path, string.Concat(Strings.StringTable.byz(23004), value), false, false))
                 {
                     return false;
                 }
@@ -186,23 +186,23 @@ namespace App
             {
                 string keyName = Strings.StringTable.byz(23014);
                 string valueName = Strings.StringTable.byz(23100);
-                ayr(keyName, valueName, value, RegistryValueKind.String);
-                ayr(window, 5122, 5122, 0);
+                Registry.SetValue(keyName, valueName, value, RegistryValueKind.String);
+                NativeMethods.PostMessageToWindow(window, 5122, 5122, 0);
             }
             // This is recorded whichever branch ran, unless starting the helper failed.
-            ayr(RecentEntry.EntryKind.Startup, x, y, title, number, DefaultText, subject, Strings.StringTable.byz(23122), value);
-            ciz();
+            RecentEntry.AddAppEntry(RecentEntry.EntryKind.Startup, x, y, title, number, DefaultText, subject, Strings.StringTable.byz(23122), value);
+            RecentEntry.SaveApps();
             return true;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string NormalizeValue(object value)
         {
-            string trimmed = (string)cnv(value);
+            string trimmed = (string)Indexer.TrimText(value);
             // The leading character is tested on the trimmed copy, but the removal is done on the
             // untrimmed value. Only one character is removed.
-            if (TextLength(trimmed) > 0 && cpw(trimmed, 0) == '+')
+            if (Indexer.TextLength(trimmed) > 0 && cpw(trimmed, 0) == '+')
             {
-                int index = cov(value, Strings.StringTable.byz(23146));
+                int index = Indexer.FindText(value, Strings.StringTable.byz(23146));
                 value = cqr(value, index, 1);
             }
             return (string)value;
@@ -226,58 +226,58 @@ namespace App
                 return text;
             }
             // With an active range, a non-empty fallback replaces primary.
-            if (TextLength(fallback) > 0)
+            if (Indexer.TextLength(fallback) > 0)
             {
                 text = (string)fallback;
             }
-            int index = cov(text, Strings.StringTable.byz(23152));
+            int index = Indexer.FindText(text, Strings.StringTable.byz(23152));
             // Text that already contains the marker is returned as is, so the prefix is never
             // added twice.
             if (index >= 0)
             {
                 return text;
             }
-            string trimmed = (string)cnv(text);
-            if (TextLength(trimmed) <= 0)
+            string trimmed = (string)Indexer.TrimText(text);
+            if (Indexer.TextLength(trimmed) <= 0)
             {
                 return text;
             }
             ContactSettings.SkinEntry entry = ContactSettings.SkinEntries[Indexer.Ranges[ActiveIndex3].Index];
-            string prefix = (string)cka(entry.Path, Strings.StringTable.byz(23158), "");
+            string prefix = (string)NativeMethods.ReplaceText(entry.Path, Strings.StringTable.byz(23158), "");
             // A leading '0' is stripped only when the entry's IsHidden is On. A leading '+' is
             // stripped only when a prefix will be added.
             if (cpw(trimmed, 0) == '0')
             {
                 if (entry.IsHidden == ContactSettings.Toggle.On)
                 {
-                    index = cov(text, Strings.StringTable.byz(23164));
+                    index = Indexer.FindText(text, Strings.StringTable.byz(23164));
                     text = (string)cqr(text, index, 1);
                 }
             }
             else if (cpw(trimmed, 0) == '+')
             {
-                if (TextLength(prefix) > 0)
+                if (Indexer.TextLength(prefix) > 0)
                 {
-                    index = cov(text, Strings.StringTable.byz(23170));
+                    index = Indexer.FindText(text, Strings.StringTable.byz(23170));
                     text = (string)cqr(text, index, 1);
                 }
             }
             // The prefix goes in front and the suffix goes after. Both are skipped when empty.
-            if (TextLength(prefix) > 0)
+            if (Indexer.TextLength(prefix) > 0)
             {
-                text = (string)ckc(prefix, Strings.StringTable.byz(23176), text);
+                text = string.Concat(prefix, Strings.StringTable.byz(23176), text);
             }
-            string suffix = (string)cka(entry.Description, Strings.StringTable.byz(23182), "");
-            if (TextLength(suffix) > 0)
+            string suffix = (string)NativeMethods.ReplaceText(entry.Description, Strings.StringTable.byz(23182), "");
+            if (Indexer.TextLength(suffix) > 0)
             {
-                text = (string)ckc(text, Strings.StringTable.byz(23188), suffix);
+                text = string.Concat(text, Strings.StringTable.byz(23188), suffix);
             }
             return text;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsSameText(string first, string second)
         {
-            if (coy(first, second) == 0)
+            if (string.Compare(first, second) == 0)
             {
                 return true;
             }
@@ -296,25 +296,33 @@ namespace App
             switch (order)
             {
                 case ContactSettings.SortOrder.Close:
-                    ckh(this);
+                    Close();
                     return true;
                 case ContactSettings.SortOrder.Minimize:
-                    cpr(BlockLocator, 0);
-                    clw(BlockLocator);
+                    BlockLocator.ApplyRatio(0);
+                    BlockLocator.ResetRatio();
                     NativeMethods.ShowWindow(DeviceHandle, NativeMethods.DrawMode.Minimize);
                     return true;
                 default:
                     return false;
             }
         }
+        // With Minimize chosen, closing the window minimises it instead.
+        private void HandleClosing(object sender, FormClosingEventArgs e)
+        {
+            if (e.CloseReason == CloseReason.UserClosing && ContactSettings.SortOrderSetting == ContactSettings.SortOrder.Minimize)
+            {
+                e.Cancel = ReleaseResources(true);
+            }
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ShowStatusMessage(string prefix, string number, string title, int x, int y, RecentEntry.Category category)
         {
-            string fullNumber = (string)coz(prefix, number);
-            string prompt = (string)cka(SettingsLoader.ItemValues[9], Strings.StringTable.byz(23194), fullNumber);
+            string fullNumber = string.Concat(prefix, number);
+            string prompt = (string)NativeMethods.ReplaceText(SettingsLoader.ItemValues[9], Strings.StringTable.byz(23194), fullNumber);
             // Confirmation is asked only when that toggle is On. Declining returns false before
             // any dialing or recording.
-            if (cjj() == ContactSettings.Toggle.On && !ayr(prompt, SettingsLoader.ItemNames[9], MainForm.ViewMode.Question))
+            if (ContactSettings.GetPrimaryFlag1() == ContactSettings.Toggle.On && !ayr(prompt, SettingsLoader.ItemNames[9], MainForm.ViewMode.Question))
             {
                 return false;
             }
@@ -322,16 +330,16 @@ namespace App
             {
                 return false;
             }
-            if (cjk() == ContactSettings.Toggle.Off)
+            if (ContactSettings.GetPrimaryFlag2() == ContactSettings.Toggle.Off)
             {
                 return false;
             }
             // The dial string is built from the prefixed number. The route is chosen by the cjp
             // toggle, then by display mode.
-            string dialString = (string)cka(fullNumber, Strings.StringTable.byz(23202), "");
-            if (cjp() == ContactSettings.Toggle.On)
+            string dialString = (string)NativeMethods.ReplaceText(fullNumber, Strings.StringTable.byz(23202), "");
+            if (ContactSettings.GetPrimaryFlag16() == ContactSettings.Toggle.On)
             {
-                dialString = (string)cka(ContactSettings.AddressBookPath, Strings.StringTable.byz(23208), dialString);
+                dialString = (string)NativeMethods.ReplaceText(ContactSettings.AddressBookPath, Strings.StringTable.byz(23208), dialString);
                 axt(RecentEntry.EntryKind.Call, x, y, prompt, DefaultText, title, fullNumber, ContactSettings.PrimaryNumber, dialString, false, false);
             }
             else if (ContactSettings.DisplayModeSetting == ContactSettings.DisplayMode.Normal)
@@ -340,12 +348,12 @@ namespace App
             }
             else
             {
-                dialString = (string)ayr(Strings.StringTable.byz(23216), dialString);
+                dialString = string.Concat(Strings.StringTable.byz(23216), dialString);
                 axt(RecentEntry.EntryKind.Call, x, y, prompt, DefaultText, title, fullNumber, dialString, DefaultText, false, false);
             }
             // The call is recorded with the prefixed number and the original number for every dial
             // route.
-            ayr(x, y, DefaultText, DefaultText, title, fullNumber, DefaultText, number, category);
+            RecentEntry.AddCacheEntry(x, y, DefaultText, DefaultText, title, fullNumber, DefaultText, number, category);
             return true;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -353,11 +361,11 @@ namespace App
         {
             // False means only that the path is missing. Declined confirmation or failed
             // activation still return true.
-            if (!cmv(path))
+            if (!System.IO.File.Exists(path))
             {
                 return false;
             }
-            if (cjj() == ContactSettings.Toggle.On && !ayr(SettingsLoader.yc, SettingsLoader.yb, MainForm.ViewMode.Question))
+            if (ContactSettings.GetPrimaryFlag1() == ContactSettings.Toggle.On && !ayr(SettingsLoader.yc, SettingsLoader.yb, MainForm.ViewMode.Question))
             {
                 return true;
             }
@@ -365,12 +373,12 @@ namespace App
             {
                 return true;
             }
-            if (cjk() == ContactSettings.Toggle.Off)
+            if (ContactSettings.GetPrimaryFlag2() == ContactSettings.Toggle.Off)
             {
                 return true;
             }
             // This pause comes before the start.
-            cqa(1500);
+            Thread.Sleep(1500);
             axt(Strings.StringTable.byz(23228), path, false, true);
             return true;
         }
@@ -383,11 +391,11 @@ namespace App
             {
                 // The dialog is always released in finally, even when the user cancels, which
                 // yields null.
-                crm(dialog, true);
-                cpa(dialog, Strings.StringTable.byz(23272));
-                if (DialogResult.OK == cnw(dialog))
+                dialog.ShowDrmContent = true;
+                dialog.Title = Strings.StringTable.byz(23272);
+                if (DialogResult.OK == dialog.ShowDialog())
                 {
-                    fileName = (string)cnx(dialog);
+                    fileName = dialog.FileName;
                 }
                 else
                 {
@@ -424,7 +432,7 @@ namespace App
                 // The original file is reused only when cny gives equal results for both paths and
                 // the image already fits the screen with at least one side exactly matching.
                 // Otherwise it is rescaled.
-                if (cor(cny(sourcePath), cny(targetPath)))
+                if (string.Equals(System.IO.Path.GetExtension(sourcePath), System.IO.Path.GetExtension(targetPath)))
                 {
                     if (size.Width == ScreenSize.Width && size.Height == ScreenSize.Height)
                     {
@@ -437,7 +445,7 @@ namespace App
                 }
                 if (keepOriginal)
                 {
-                    csd(sourcePath, targetPath, true);
+                    System.IO.File.Copy(sourcePath, targetPath, true);
                     // After the copy, the loaded image handle is no longer needed and is freed
                     // here.
                     NativeGdi.DeleteObject(imageHandle);
@@ -450,8 +458,8 @@ namespace App
                     // and free both.
                     imageHandle = NativeGdi.SelectObject(sourceDc, imageHandle);
                     double scale = csb(ScreenSize.Width, ScreenSize.Height, size.Width, size.Height);
-                    int width = (int)ayr(size.Width * scale);
-                    int height = (int)ayr(size.Height * scale);
+                    int width = (int)Math.Round(size.Width * scale);
+                    int height = (int)Math.Round(size.Height * scale);
                     targetDc = NativeGdi.CreateCompatibleDC(referenceDc);
                     scaledHandle = NativeGdi.CreateCompatibleBitmap(referenceDc, width, height);
                     previousHandle = NativeGdi.SelectObject(targetDc, scaledHandle);
@@ -470,10 +478,10 @@ namespace App
                     FreeHandleTriple(ref sourceDc, ref imageHandle, ref ScratchHandle);
                     // A managed Bitmap is made from the handle and saved. The native handle is
                     // still freed separately afterwards.
-                    Bitmap picture = (Bitmap)crv(scaledHandle);
+                    Bitmap picture = Image.FromHbitmap(scaledHandle);
                     try
                     {
-                        cke(picture, targetPath, cjq());
+                        picture.Save(targetPath, cjq());
                     }
                     finally
                     {
@@ -500,6 +508,58 @@ namespace App
                 return false;
             }
             return true;
+        }
+
+        // Starts the program at path with the arguments, waiting for it when asked.
+        private static void axt(string path, string arguments, bool wait, bool hidden)
+        {
+            Process process = Process.Start(path, arguments);
+            if (wait && process != null)
+            {
+                process.WaitForExit();
+            }
+        }
+
+        private bool axt(RecentEntry.EntryKind kind, int x, int y, string title, string number, string text, string subject, string target, string arguments, bool waitForExit, bool hidden)
+        {
+            return StartAndWatchProcess(kind, x, y, title, number, text, subject, target, arguments, waitForExit);
+        }
+
+        /// <summary>
+        /// Waits up to timeout milliseconds, in steps of 100, for the window to appear; returns the
+        /// number of steps waited.
+        /// </summary>
+        private static int aya(ref IntPtr window, string className, string windowName, int timeout, bool visible, bool foreground)
+        {
+            int steps = 0;
+            while ((window = NativeMethods.FindWindow(className, windowName)) == IntPtr.Zero && steps * 100 < timeout)
+            {
+                Thread.Sleep(100);
+                steps++;
+            }
+            return steps;
+        }
+
+        private static bool ayb(ref IntPtr window, ref string reference, ref string caption, int timeout, ref string className, ref string windowName)
+        {
+            window = NativeMethods.FindWindow(className, caption);
+            return window != IntPtr.Zero;
+        }
+
+        private static System.Drawing.Imaging.ImageFormat cjq()
+        {
+            return System.Drawing.Imaging.ImageFormat.Jpeg;
+        }
+
+        private static object cqr(object text, int index, int count)
+        {
+            return ((string)text).Remove(index, count);
+        }
+
+        // The scale that fits width by height into the screen.
+        private static double csb(int screenWidth, int screenHeight, int width, int height)
+        {
+            return Math.Min((double)screenWidth / width, (double)screenHeight / height);
         }
     }
 }

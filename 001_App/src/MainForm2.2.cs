@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -55,13 +57,13 @@ namespace App
 
 				// The new clause was just appended, so its position is the last index, count minus
 				// one.
-				clauseIndex = GetClauseCount(Indexer.Clauses) - 1;
+				clauseIndex = Indexer.ItemCount(Indexer.Clauses) - 1;
 				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Added);
 
 				if (selectedIndex != 0)
 				{
 					ActiveIndex = LocateIndex(BlockLocator, selectedIndex);
-					SelectRow(Indexer.Lookups[ActiveIndex].Index);
+					SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 				}
 
 				return;
@@ -116,7 +118,7 @@ namespace App
 				if (selectedIndex != 0)
 				{
 					ActiveIndex = LocateIndex(BlockLocator, selectedIndex);
-					SelectRow(Indexer.Lookups[ActiveIndex].Index);
+					SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 				}
 
 				return;
@@ -125,7 +127,7 @@ namespace App
 			case PhoneStatusWindow.NotificationEvent.ItemChangedRemote:
 				// A selected item uses the current index; any other is mapped from its id. The
 				// mapped index is used without a range check.
-				clauseIndex = wasSelected ? GetCurrentIndex() : MapIndex(itemId);
+				clauseIndex = wasSelected ? CurrentErrorCode() : MapIndex(itemId);
 				clause = Indexer.Clauses[clauseIndex];
 
 				if (clause.IsEnabled)
@@ -149,11 +151,11 @@ namespace App
 					// the row.
 					if (ActiveIndex >= 0)
 					{
-						SelectRow(Indexer.Lookups[ActiveIndex].Index);
+						SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 					}
 					else
 					{
-						SelectRow(MapIndex(selectedIndex));
+						SelectEntry(MapIndex(selectedIndex));
 					}
 				}
 
@@ -169,7 +171,7 @@ namespace App
 			// nothing is dispatched.
 			if (!force || Indexer.GetFlag(ref Indexer.Flag))
 			{
-				SetRecordMode(RecordBase.Mode2.None);
+				Indexer.Process(RecordBase.Mode2.None);
 				return;
 			}
 
@@ -289,9 +291,9 @@ namespace App
 
 			RebuildContactTable();
 			SetLayoutActive(true);
-			ApplyDisplayMode(ContactSettings.DisplayModeSetting);
+			Indexer.Process(ContactSettings.DisplayModeSetting);
 
-			if (GetItemCount(Items) <= 0)
+			if (Indexer.ItemCount(Items) <= 0)
 			{
 				bool refreshed = RefreshViewWithPriority(true, true, ThreadPriority.BelowNormal);
 				AdvanceSequence(refreshed, kind);
@@ -301,19 +303,19 @@ namespace App
 			int index = 0;
 
 			// If every queued item is a creation, redraw is switched off while they are applied.
-			while (index < GetItemCount(Items)
+			while (index < Indexer.ItemCount(Items)
 				&& (Items[index].Provider == PhoneStatusWindow.NotificationEvent.ItemCreatedLocal
 				|| Items[index].Provider == PhoneStatusWindow.NotificationEvent.ItemCreatedRemote))
 			{
 				index++;
 			}
 
-			if (index >= GetItemCount(Items))
+			if (index >= Indexer.ItemCount(Items))
 			{
 				SetRedraw(false, true);
 			}
 
-			for (index = 0; index < GetItemCount(Items); index++)
+			for (index = 0; index < Indexer.ItemCount(Items); index++)
 			{
 				ApplyOperation(Items[index].Provider, Items[index].Generation);
 			}
@@ -330,7 +332,7 @@ namespace App
 		private void RunGuardedSection()
 		{
 			// With the toggle on and the form unfocused, no detail view is opened.
-			if (!IsFocused && GetToggle() == ContactSettings.Toggle.On)
+			if (!IsFocused && ContactSettings.GetPrimaryFlag64() == ContactSettings.Toggle.On)
 			{
 				return;
 			}
@@ -348,7 +350,7 @@ namespace App
 			{
 				if (dialog != null)
 				{
-					ReleaseView(dialog);
+					cle(dialog);
 				}
 			}
 		}
@@ -359,7 +361,7 @@ namespace App
 		{
 			// Same unfocused guard as RunGuardedSection: only the selection is moved and the kind
 			// is not dispatched.
-			if (!IsFocused && GetToggle() == ContactSettings.Toggle.On)
+			if (!IsFocused && ContactSettings.GetPrimaryFlag64() == ContactSettings.Toggle.On)
 			{
 				MoveSelection();
 				return;
@@ -439,7 +441,7 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void MoveSelection()
 		{
-			if (GetCurrentIndex() < 0)
+			if (CurrentErrorCode() < 0)
 			{
 				return;
 			}
@@ -449,19 +451,19 @@ namespace App
 
 			if (ActiveIndex >= 0)
 			{
-				SelectRow(Indexer.Lookups[ActiveIndex].Index);
+				SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 			}
 			else
 			{
-				SelectRow(MapIndex(selectedIndex));
+				SelectEntry(MapIndex(selectedIndex));
 			}
 
 			// If restoring the selection failed, it falls back to the previous position clamped to
 			// the last lookup, then to row 0 if only clauses remain. With no row, the entries are
 			// reset.
-			if (GetCurrentIndex() < 0)
+			if (CurrentErrorCode() < 0)
 			{
-				if (ArrayLength(Indexer.Lookups) > 0)
+				if (Indexer.ItemCount(Indexer.Lookups) > 0)
 				{
 					if (previous < 0)
 					{
@@ -471,27 +473,27 @@ namespace App
 					{
 						ActiveIndex = previous;
 
-						if (ActiveIndex >= ArrayLength(Indexer.Lookups))
+						if (ActiveIndex >= Indexer.ItemCount(Indexer.Lookups))
 						{
-							ActiveIndex = ArrayLength(Indexer.Lookups) - 1;
+							ActiveIndex = Indexer.ItemCount(Indexer.Lookups) - 1;
 						}
 					}
 
-					SelectRow(Indexer.Lookups[ActiveIndex].Index);
+					SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 				}
-				else if (GetClauseCount(Indexer.Clauses) > 0)
+				else if (Indexer.ItemCount(Indexer.Clauses) > 0)
 				{
-					SelectRow(0);
+					SelectEntry(0);
 				}
 			}
 
-			if (GetCurrentIndex() >= 0)
+			if (CurrentErrorCode() >= 0)
 			{
 				ProcessQueue(ActiveIndex);
 				return;
 			}
 
-			ResetEntries(Indexer.Entries);
+			Indexer.ClearSegments(Indexer.Entries);
 			RefreshEntries(Indexer.Entries);
 		}
 
@@ -525,5 +527,197 @@ namespace App
 			}
 		}
 		#endregion Methods
+
+		/// <summary>
+		/// The clause of the contact with the item id, or -1.
+		/// </summary>
+		private static int MapIndex(int itemId)
+		{
+			return Indexer.Clauses.FindIndex(key => key.Revision == itemId);
+		}
+
+		/// <summary>
+		/// Brings one clause in line with the store after a change: an added or changed contact
+		/// is read again from its store position, a removed one leaves the list. The rows are
+		/// then rebuilt, and the node index comes back within the node list.
+		/// </summary>
+		private static ushort UpdateCursor(ushort node, int clauseIndex, int storeIndex, int itemId, Indexer.Cursor2 change)
+		{
+			if (change == Indexer.Cursor2.Removed)
+			{
+				Indexer.Clauses.RemoveAt(clauseIndex);
+			}
+			else if (storeIndex < Indexer.ItemCount(PhoneStatusWindow.Contacts))
+			{
+				FillClause(Indexer.Clauses[clauseIndex], PhoneStatusWindow.Contacts[storeIndex], storeIndex);
+			}
+			Indexer.Clauses.Sort();
+			LayoutLookups();
+			return node < Indexer.ItemCount(Indexer.Nodes) ? node : (ushort)0;
+		}
+
+		// A marked clause is unmarked and leaves the marked count.
+		private static void DetachItem(SortKey clause)
+		{
+			clause.IsEnabled = false;
+			PendingCount--;
+		}
+
+		private void UpdateItems(bool force)
+		{
+			BuildHeaderRow();
+		}
+
+		// The navigation tokens move the selected row; Select keeps it.
+		private static void HandleKind(Indexer.Kind kind)
+		{
+			int rows = Indexer.ItemCount(Indexer.Lookups);
+			switch (kind)
+			{
+			case Indexer.Kind.First:
+				ActiveIndex = 0;
+				break;
+			case Indexer.Kind.Previous:
+				ActiveIndex--;
+				break;
+			case Indexer.Kind.Next:
+				ActiveIndex++;
+				break;
+			case Indexer.Kind.PageUp:
+				ActiveIndex -= lineCount;
+				break;
+			case Indexer.Kind.PageDown:
+				ActiveIndex += lineCount;
+				break;
+			}
+			ActiveIndex = Math.Max(0, Math.Min(ActiveIndex, rows - 1));
+			if (rows > 0)
+			{
+				SelectEntry(Indexer.Lookups[ActiveIndex].Index);
+			}
+		}
+
+		private static int GetKindValue(Indexer.Kind kind)
+		{
+			return ActiveIndex;
+		}
+
+		private void ApplyKind(Indexer.Kind kind, int value)
+		{
+			ProcessQueue(value);
+		}
+
+		private void BeginNotify()
+		{
+			UpdateLayout();
+		}
+
+		private void CommitState()
+		{
+			BuildHeaderRow();
+		}
+
+		private static void NotifyKind(bool move, Indexer.Kind kind)
+		{
+			if (move)
+			{
+				HandleKind(kind);
+			}
+		}
+
+		private static void PostKind(IntPtr handle, Indexer.Kind kind)
+		{
+			HandleInput(handle, CurrentKind());
+		}
+
+		private static void UpdateKind(Indexer.Kind kind, bool redraw)
+		{
+			Redraw(redraw);
+		}
+
+		// The sequence is done: redrawing is on again.
+		private static void PrimeInput()
+		{
+			RefreshSuspended = false;
+		}
+
+		private void SetLayoutActive(bool active)
+		{
+			IsActive = active;
+		}
+
+		private bool RefreshViewWithPriority(bool reloadContacts, bool applySettings, ThreadPriority priority)
+		{
+			ThreadPriority previous = SetThreadPriority(priority);
+			RunPipeline(reloadContacts, applySettings);
+			SetThreadPriority(previous);
+			return !hasFailed;
+		}
+
+		private static void SetRedraw(bool redraw, bool force)
+		{
+			RefreshSuspended = !redraw;
+		}
+
+		private static void RefreshDisplay()
+		{
+			Redraw(true);
+		}
+
+		private void RefreshTables()
+		{
+			RunPipeline(false, false);
+		}
+
+		private void UpdateBuffers()
+		{
+			RenderPage(false, false);
+		}
+
+		private void ReloadTables()
+		{
+			RunPipeline(true, true);
+		}
+
+		private static void ResetDisplay()
+		{
+			Array.Clear(Indexer.Scrolls, 0, Indexer.Scrolls.Length);
+			Redraw(true);
+		}
+
+		private void ApplyState()
+		{
+			UpdateView();
+		}
+
+		private void RefreshBars()
+		{
+			BuildHeaderRow();
+		}
+
+		private static void RefreshEntries(List<ExtendedItem> entries)
+		{
+			Indexer.UpdateState(Indexer.Kind.Entries);
+		}
+
+		private static void ShowView(MainForm dialog)
+		{
+			dialog.ShowDialog();
+		}
+
+		private static void CloseView(MainForm dialog)
+		{
+			dialog.Close();
+		}
+
+		private void PaintBackgroundBase(Form form, PaintEventArgs e)
+		{
+			base.OnPaintBackground(e);
+		}
+
+		private static System.Drawing.Size GetClientSize(Form form)
+		{
+			return form.ClientSize;
+		}
 	}
 }

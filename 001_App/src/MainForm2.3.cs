@@ -23,7 +23,7 @@ namespace App
             Indexer.ParseFieldIndices(TargetHandle, ref breaks, text, ListFont, FontLayoutLoader.Widths[16], ref parsedCount, FontLayoutLoader.Flags[16]);
             // breaks holds the start offset of each wrapped run plus an end offset, so N+1 entries
             // give N text lines; clq frees the list after the runs are drawn.
-            int lineCount = cln(breaks) - 1;
+            int lineCount = Indexer.ItemCount(breaks) - 1;
 
             switch (mode)
             {
@@ -264,17 +264,17 @@ namespace App
             contentLeft = FontLayoutLoader.Baselines[16] + left;
             y = lineRect.Top;
 
-            for (int run = 0; run < cln(breaks) - 1; run++)
+            for (int run = 0; run < Indexer.ItemCount(breaks) - 1; run++)
             {
                 int runLength = breaks[run + 1] - breaks[run];
                 // Two separator strings are stripped from each run before it is measured and
                 // drawn.
-                string runText = (string)cka(cka(cqn(text, breaks[run], runLength), AppStrings.Resources2.byz(18484), ""), AppStrings.Resources2.byz(18490), "");
-                NativeGdi.ExtTextOut(TargetHandle, contentLeft, y, 4u, ref lineRect, runText, TextLength(runText), IntPtr.Zero);
-                NativeGdi.ExtTextOut(TargetHandle, contentLeft + BoardRegion.Width, y, 4u, ref mirrorRect, runText, TextLength(runText), IntPtr.Zero);
+                string runText = (string)NativeMethods.ReplaceText(NativeMethods.ReplaceText(Indexer.Slice(text, breaks[run], runLength), AppStrings.Resources2.byz(18484), ""), AppStrings.Resources2.byz(18490), "");
+                NativeGdi.ExtTextOut(TargetHandle, contentLeft, y, 4u, ref lineRect, runText, Indexer.TextLength(runText), IntPtr.Zero);
+                NativeGdi.ExtTextOut(TargetHandle, contentLeft + BoardRegion.Width, y, 4u, ref mirrorRect, runText, Indexer.TextLength(runText), IntPtr.Zero);
                 y += CharSize.Height;
             }
-            clq(breaks);
+            ClearItems(breaks);
 
             NativeGdi.UShortPair inputPos = new NativeGdi.UShortPair(0, 0);
             NativeGdi.NativeSize inputSize = new NativeGdi.NativeSize(0, 0);
@@ -307,9 +307,9 @@ namespace App
                     // for the shadow offset.
                     ayr(WindowHandle, left, top, frameWidth, frameHeight, BoardRegion.Width, 5, true, true);
                     Canvas.DrawBitmap(WindowHandle, 0, 0, BoardRegion.Width, PaddingSize.Height, TargetHandle, 0, 0, SourceCopy);
-                    clc(form);
+                    ShowView(form);
                     cqs((Indexer.Kind)11);
-                    cld(form);
+                    CloseView(form);
                 }
                 finally
                 {
@@ -334,6 +334,47 @@ namespace App
 
             cht();
             return Aborted;
+        }
+
+        /// <summary>
+        /// The skinned pop-up with no input and no extra buttons, shown over a copy of the board.
+        /// </summary>
+        private static bool ayr(object text, object caption, MainForm.ViewMode mode, bool showForm = true, bool copyBackground = true)
+        {
+            string[] buttons = null;
+            return DrawTextRuns(text, caption, mode, showForm, copyBackground, null, ref buttons);
+        }
+
+        // The frame of the pop-up is copied to the window from the composed copy beside the board.
+        private static void ayr(IntPtr window, int left, int top, int width, int height, int sourceOffset, int steps, bool shadow, bool wait)
+        {
+            Canvas.DrawBitmap(window, left, top, width, height, TargetHandle, left + sourceOffset, top, NativeGdi.RasterOp.SrcCopy);
+        }
+
+        private static void cht()
+        {
+            Application.DoEvents();
+        }
+
+        // The board under the closed pop-up is drawn again.
+        private static void chz()
+        {
+            Redraw(true);
+        }
+
+        private static IntPtr clo(Font font)
+        {
+            return font.ToHfont();
+        }
+
+        private static void col(Control box, object value)
+        {
+            box.Text = (string)value;
+        }
+
+        private static void cle(IDisposable item)
+        {
+            item.Dispose();
         }
     }
 }

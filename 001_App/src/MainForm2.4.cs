@@ -8,15 +8,15 @@ namespace App {
 				if (!IsDragging)
 					return;
 
-				Indexer.Kind kind = GetCurrentKind ();
+				Indexer.Kind kind = CurrentKind ();
 				switch (kind) {
 				case Indexer.Kind.NodeList:
 				case Indexer.Kind.LookupList:
 				case Indexer.Kind.CustomView:
 				case Indexer.Kind.GapList:
 				case Indexer.Kind.SlotList: {
-						BlockLocator.MoveTo (e.X, e.Y);
-						int delta = BlockLocator.GetDelta ();
+						BlockLocator.Advance (e.X, e.Y);
+						int delta = BlockLocator.Offset;
 						// A positive delta starts or continues Forward, or reverses a Backward
 						// drag. A drag that has already reversed, or any other mode, is cancelled.
 						// A zero delta leaves the mode unchanged.
@@ -40,7 +40,7 @@ namespace App {
 							// first move in this direction cancels the drag.
 							case PointerState.None:
 							case PointerState.Backward:
-								if (MapKind (kind) == Indexer.Kind.GapList)
+								if (Indexer.GetKindSlot (kind) == Indexer.Kind.GapList)
 									currentMode = PointerState.Backward;
 								else
 									currentMode = PointerState.Cancelled;
@@ -57,7 +57,7 @@ namespace App {
 						break;
 					}
 				case Indexer.Kind.RangeView:
-					BlockLocator.MoveTo (e.X, e.Y);
+					BlockLocator.Advance (e.X, e.Y);
 					break;
 				case Indexer.Kind.GroupIndex: {
 						int barLeft = FontLayoutLoader.Placements [9, 0];
@@ -72,7 +72,7 @@ namespace App {
 								if (SelectedItem != Indexer.Groups [group].Index) {
 									SelectedItem = Indexer.Groups [group].Index;
 									ClickCount = 0;
-									BlockLocator.ScrollTo (Indexer.Groups [group].Index);
+									ScrollTo (Indexer.Groups [group].Index);
 									UpdateLayout ();
 									Redraw (true);
 								}
@@ -120,11 +120,11 @@ namespace App {
 						// stop back to the group's first index.
 						int position = (ClickCount + ScrollOffset) % count;
 						if (position == 0)
-							BlockLocator.ScrollTo (Indexer.Groups [FocusedIndex].Index);
+							ScrollTo (Indexer.Groups [FocusedIndex].Index);
 						else if (Indexer.Groups [FocusedIndex].Codes.Count > 0)
-							BlockLocator.ScrollTo ((int)Indexer.Groups [FocusedIndex].Codes [position - 1]);
+							ScrollTo ((int)Indexer.Groups [FocusedIndex].Codes [position - 1]);
 						else
-							BlockLocator.ScrollTo (Indexer.Groups [FocusedIndex].Index + ScrollOffset);
+							ScrollTo (Indexer.Groups [FocusedIndex].Index + ScrollOffset);
 						UpdateLayout ();
 						Redraw (true);
 						break;
@@ -137,25 +137,25 @@ namespace App {
 			lock (SyncRoot) {
 				int step;
 				if (e.KeyCode == Keys.Up) {
-					Indexer.Kind kind = GetCurrentKind ();
+					Indexer.Kind kind = CurrentKind ();
 					if (kind == Indexer.Kind.NodeList || kind == Indexer.Kind.LookupList || kind == Indexer.Kind.CustomView) {
 						step = CharMetrics.Height * 2;
 						// The step is clamped so the scroll position never passes the locator's
 						// maximum.
-						if (GetScrollPosition () + step > BlockLocator.GetMaximum ())
-							step = BlockLocator.GetMaximum () - GetScrollPosition ();
+						if (ScrollPosition () + step > BlockLocator.GetSpan ())
+							step = BlockLocator.GetSpan () - ScrollPosition ();
 						ScrollBy (step);
 						Redraw (true);
 					}
 				}
 				if (e.KeyCode == Keys.Down) {
-					Indexer.Kind kind = GetCurrentKind ();
+					Indexer.Kind kind = CurrentKind ();
 					if (kind == Indexer.Kind.NodeList || kind == Indexer.Kind.LookupList || kind == Indexer.Kind.CustomView) {
 						step = -1 * CharMetrics.Height * 2;
 						// The step is clamped so the scroll position never drops below the
 						// locator's minimum.
-						if (GetScrollPosition () + step < BlockLocator.GetMinimum ())
-							step = BlockLocator.GetMinimum () - GetScrollPosition ();
+						if (ScrollPosition () + step < BlockLocator.GetLimit ())
+							step = BlockLocator.GetLimit () - ScrollPosition ();
 						ScrollBy (step);
 						Redraw (true);
 					}
@@ -163,7 +163,7 @@ namespace App {
 			}
 		}
 
-		private void HandleInput (IntPtr handle, Indexer.Kind kind) {
+		private static void HandleInput (IntPtr handle, Indexer.Kind kind) {
 			PrepareView (kind, false);
 			UpdateLayout ();
 			switch (kind) {
@@ -190,8 +190,8 @@ namespace App {
 		}
 
 		private void HandleTimer (object sender, EventArgs e) {
-			bool moving = BlockLocator.IsMoving ();
-			switch (GetCurrentKind ()) {
+			bool moving = BlockLocator.Ratio != 0f;
+			switch (CurrentKind ()) {
 			case Indexer.Kind.NodeList:
 			case Indexer.Kind.LookupList:
 			case Indexer.Kind.CustomView:
@@ -203,14 +203,14 @@ namespace App {
 				if (moving) {
 					SelectionStart++;
 					if (SelectionStart >= TickLimit) {
-						BlockLocator.Settle ();
+						BlockLocator.ApplyRatio (0);
 						SelectionStart = 0;
 					}
 				}
 				break;
 			}
 			// Runs on every tick for every page kind, whether or not anything is moving.
-			BlockLocator.Step ();
+			BlockLocator.UpdateProgress ();
 			Redraw (true);
 		}
 
@@ -289,22 +289,22 @@ namespace App {
 			IntPtr surface = IntPtr.Zero;
 			bool result;
 			try {
-				surface = LockSurface (DisplaySurface.backSurface);
+				surface = DisplaySurface.LockSurface (DisplaySurface.backSurface);
 				if (surface == IntPtr.Zero)
 					return false;
 
 				NativeMethods.BoundsRect bounds = new NativeMethods.BoundsRect (0, 0, BoardRegion.Width, BoardRegion.Height);
 				RenderRegion (surface, ref bounds);
 				DisplaySurface.UnlockSurface (DisplaySurface.backSurface, ref surface);
-				if (PresentRegion (0, 0, BoardRegion.Width, BoardRegion.Height) != 0)
+				if (Canvas.Present (0, 0, BoardRegion.Width, BoardRegion.Height) != 0)
 					return false;
 
 				long first = Device.GetTimestamp ();
-				PresentRegion (0, 0, 1, 1);
+				Canvas.Present (0, 0, 1, 1);
 				first = Device.GetElapsedMicroseconds (Device.GetTimestamp (), first);
 
 				long second = Device.GetTimestamp ();
-				PresentRegion (0, 0, 1, 1);
+				Canvas.Present (0, 0, 1, 1);
 				second = Device.GetElapsedMicroseconds (Device.GetTimestamp (), second);
 
 				// Returns true only when either 1x1 present takes 4000 or more elapsed units. The
@@ -315,6 +315,97 @@ namespace App {
 				result = false;
 			}
 			return result;
+		}
+
+		// A touch starts a drag sample on the locator.
+		private void HandleMouseDown (object sender, MouseEventArgs e) {
+			lock (SyncRoot) {
+				IsDragging = true;
+				currentMode = PointerState.None;
+				SelectionStart = 0;
+				BlockLocator.Record (e.X, e.Y);
+			}
+		}
+
+		/// <summary>
+		/// A drag ends in a fling. A tap goes to the hit tests: the open menu, the bottom
+		/// cell row, the header band and its strips, then the rows of the list.
+		/// </summary>
+		private void HandleMouseUp (object sender, MouseEventArgs e) {
+			lock (SyncRoot) {
+				IsDragging = false;
+				if (currentMode != PointerState.None) {
+					BlockLocator.FlushPending ();
+					return;
+				}
+				Indexer.Kind kind = CurrentKind ();
+				if (kind >= Indexer.Kind.AlphaList && kind <= Indexer.Kind.ColumnList) {
+					int item = CanPlaceAt (e.X, e.Y) ? BlockLocator.Locate (e.X, e.Y) : -1;
+					SetKind (LastKind);
+					// Back closes or minimises the window, as the settings say.
+					if (item >= 0 && Indexer.AlphaItems [item].Label == SettingsLoader.BackText)
+						ReleaseResources (true);
+				} else if (IsBelowLimit (e.X, e.Y)) {
+					BuildHeaderRow ();
+					SetKind (Indexer.Kind.AlphaList);
+				} else if (IsPointInColumn (e.X, e.Y)) {
+					SetKind (Indexer.Kind.GroupIndex);
+				} else if (CanMoveVertically (e.X, e.Y) || IsValidRow (e.X, e.Y) || IsWithinBounds (e.X, e.Y)) {
+					ResetDisplay ();
+				} else {
+					ProcessQueue (BlockLocator.Locate (e.X, e.Y));
+				}
+				Redraw (true);
+			}
+		}
+
+		// The list scrolls so that the row at index is at the top.
+		private static void ScrollTo (int index) {
+			Indexer.Scrolls [Indexer.ReadKind (CurrentKind ())] = KindTop (Indexer.Kind.Lookups) - Indexer.Lookups [index].Rank;
+		}
+
+		private static void ScrollBy (int delta) {
+			Indexer.Scrolls [Indexer.ReadKind (CurrentKind ())] += delta;
+		}
+
+		private static int ScrollPosition () {
+			return Indexer.Scrolls [Indexer.ReadKind (CurrentKind ())];
+		}
+
+		private static void DrawCustom (IntPtr handle) {
+			BlockLocator.LayoutSegments (handle);
+		}
+
+		private static void PrepareView (Indexer.Kind kind, bool redraw) {
+			Indexer.UpdateState (kind);
+		}
+
+		private static void UpdateLayout () {
+			Indexer.UpdateState (CurrentKind ());
+		}
+
+		/// <summary>
+		/// Draws the list of the current page to the window; a full redraw draws the page around
+		/// it first. Nothing is drawn before the strips exist.
+		/// </summary>
+		private static void Redraw (bool full) {
+			if (RefreshSuspended || Indexer.ItemCount (PendingItems) == 0)
+				return;
+			if (full)
+				RenderPage (CurrentKind (), true);
+			HandleInput (WindowHandle, CurrentKind ());
+		}
+
+		// The pinned setting is announced to the window.
+		private void ApplySetting (ushort setting) {
+			NativeMethods.PostMessageToWindow (DeviceHandle, setting, 0, 0);
+		}
+
+		// The area is filled with the skin background colour.
+		private static void RenderRegion (IntPtr dc, ref NativeMethods.BoundsRect bounds) {
+			IntPtr brush = NativeGdi.CreateSolidBrush (FontLayoutLoader.Background);
+			NativeGdi.FillRect (dc, ref bounds, brush);
+			NativeGdi.DeleteObject (brush);
 		}
 	}
 }

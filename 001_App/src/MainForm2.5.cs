@@ -14,8 +14,8 @@ namespace App
             IsReady = false;
             ReleaseDeviceContext();
             Connect(true, IsFocused);
-            WindowHandle = OpenSurface(Canvas, DeviceHandle);
-            if (reloadSkin && !LoadLayout(drawContext, ContactSettings.SkinsFilePath))
+            WindowHandle = Canvas.GetDC(DeviceHandle);
+            if (reloadSkin && !drawContext.LoadDocument(ContactSettings.SkinsFilePath))
             {
                 return false;
             }
@@ -23,7 +23,7 @@ namespace App
             HeaderFont = GetFontHandle(FontLayoutLoader.Fonts[0]);
             ToolbarFont = GetFontHandle(FontLayoutLoader.Fonts[1]);
             ItemFont = GetFontHandle(FontLayoutLoader.Fonts[2]);
-            any = GetFontHandle(FontLayoutLoader.Fonts[3]);
+            shadeHandle = GetFontHandle(FontLayoutLoader.Fonts[3]);
             ErrorBitmap = GetFontHandle(FontLayoutLoader.Fonts[5]);
             ClearBitmap = GetFontHandle(FontLayoutLoader.Fonts[6]);
             HintBitmap = GetFontHandle(FontLayoutLoader.Fonts[7]);
@@ -143,7 +143,7 @@ namespace App
                 // The scrollable height is the board minus the header backdrop and one cell row,
                 // plus baseOffset. For example, a 320 board with a 26 backdrop, a 30 cell and a 20
                 // offset gives 284.
-                SetContentHeight(BoardRegion.Height - BackdropSize.Height - CellRegion.Height + baseOffset);
+                SlotAllocator.SetGlobalLevel(BoardRegion.Height - BackdropSize.Height - CellRegion.Height + baseOffset);
                 if (RefreshSuspended)
                 {
                     Accumulator += stepDelta;
@@ -177,19 +177,19 @@ namespace App
                 // is put back once the graphics object is released.
                 ThreadPriority previousPriority = SetThreadPriority(ThreadPriority.Highest);
                 Graphics graphics = CreateGraphics();
-                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Backdrop, BackdropSize);
-                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Footer, FooterSize);
-                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Margin, MarginRegion);
-                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Cell, CellRegion);
-                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Character, CharMetrics);
-                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Label, CharMetrics);
-                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Item, ItemMetrics);
+                drawContext.LayoutItem(ref graphics, FontLayoutLoader.LayoutSlot.Backdrop, BackdropSize);
+                drawContext.LayoutItem(ref graphics, FontLayoutLoader.LayoutSlot.Footer, FooterSize);
+                drawContext.LayoutItem(ref graphics, FontLayoutLoader.LayoutSlot.Margin, MarginRegion);
+                drawContext.LayoutItem(ref graphics, FontLayoutLoader.LayoutSlot.Cell, CellRegion);
+                drawContext.LayoutItem(ref graphics, FontLayoutLoader.LayoutSlot.Character, CharMetrics);
+                drawContext.LayoutItem(ref graphics, FontLayoutLoader.LayoutSlot.Label, CharMetrics);
+                drawContext.LayoutItem(ref graphics, FontLayoutLoader.LayoutSlot.Item, ItemMetrics);
                 // Font slot 15 temporarily takes font 5 so the error text is drawn with it. It is
                 // cleared right afterwards, so slot 15 stays null outside this call.
                 FontLayoutLoader.Fonts[15] = FontLayoutLoader.Fonts[5];
-                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.ErrorText, CharMetrics);
+                drawContext.LayoutItem(ref graphics, FontLayoutLoader.LayoutSlot.ErrorText, CharMetrics);
                 FontLayoutLoader.Fonts[15] = null;
-                DrawSlot(drawContext, ref graphics, FontLayoutLoader.LayoutSlot.Cursor, CursorSize);
+                drawContext.LayoutItem(ref graphics, FontLayoutLoader.LayoutSlot.Cursor, CursorSize);
 
                 // For layout revisions of 30000 and above, two positions are moved down by the
                 // backdrop height. Because this happens on every skin reload, it depends on
@@ -228,7 +228,7 @@ namespace App
                 Scale = BoardRegion.Width / 240;
             }
 
-            UpdateLevel((ushort)0);
+            ApplyLevel((ushort)0);
 
             if (metricsChanged)
             {
@@ -260,14 +260,14 @@ namespace App
                 ContactSettings.ThumbnailWidth = level;
             }
 
-            api = Limit(5000, (int)GetTickCount());
+            api = Limit(5000, (int)NativeGdi.GetTickCount());
             // The scroll margins grow with Scale, and the speed factor is scaled by 50/1000. For
             // example, a factor of 1000 gives 50.
-            ConfigureScroll(BlockLocator, Scale * 10, Scale * 10, (int)(GetSpeedFactor() * 50d / 1000d));
+            ConfigureScroll(BlockLocator, Scale * 10, Scale * 10, (int)(ComputeScale() * 50d / 1000d));
             SetLocatorStep(BlockLocator, ContactSettings.ThumbnailWidth * 100);
             // lineCount is the board width divided by the speed factor times 0.23. For example, a
             // 480 board with a factor of 1000 gives 480 / 230, which is 2.
-            lineCount = (int)(BoardRegion.Width / (double)(GetSpeedFactor() * 230d / 1000d));
+            lineCount = (int)(BoardRegion.Width / (double)(ComputeScale() * 230d / 1000d));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -277,6 +277,151 @@ namespace App
             // and applies the settings.
             SelectMode(1);
             RunPipeline(true, true);
+        }
+
+        /// <summary>
+        /// Row heights for the lists: contact rows are rowHeight high, header rows headerHeight.
+        /// </summary>
+        private static void ConfigureLocator(Indexer locator, int width, int height, int rowHeight, int headerHeight)
+        {
+            for (int i = 0; i < Indexer.Sizes.Length; i++)
+            {
+                Indexer.Sizes[i] = rowHeight;
+            }
+            Indexer.Sizes[Indexer.ReadKind(Indexer.Kind.Header)] = headerHeight;
+        }
+
+        // Every list starts at top, and height of it is visible.
+        private static void SetLocatorBounds(Indexer locator, int left, int top, int width, int height)
+        {
+            for (int i = 0; i < Indexer.Tops.Length; i++)
+            {
+                Indexer.Tops[i] = top;
+            }
+            Indexer.Visible = height;
+        }
+
+        // A fling averages the last samples and decays after maxAttempts ticks.
+        private static void ConfigureScroll(Indexer locator, int samples, int threshold, int decayTicks)
+        {
+            locator.divisor = samples;
+            locator.threshold = threshold;
+            locator.maxAttempts = decayTicks;
+        }
+
+        private static void SetLocatorStep(Indexer locator, int step)
+        {
+            locator.elapsed = step;
+        }
+
+        private static int Limit(int limit, int value)
+        {
+            return Math.Min(limit, value);
+        }
+
+        private void ApplySettings(SettingsLoader loader, string title)
+        {
+            Text = title ?? ProgramName;
+        }
+
+        // Mode 1 marks the contacts as loading until the pipeline has run.
+        private static void SelectMode(int mode)
+        {
+            IsLoading = mode != 0;
+        }
+
+        /// <summary>
+        /// Loads the contacts of the store into the index when asked, lays out the rows and
+        /// the menu, and draws the page.
+        /// </summary>
+        private void RunPipeline(bool reloadContacts, bool applySettings)
+        {
+            lock (SyncRoot)
+            {
+                if (reloadContacts)
+                {
+                    Indexer.Clauses.Clear();
+                    for (int i = 0; i < Indexer.ItemCount(PhoneStatusWindow.Contacts); i++)
+                    {
+                        SortKey key = new SortKey();
+                        FillClause(key, PhoneStatusWindow.Contacts[i], i);
+                        Indexer.Clauses.Add(key);
+                    }
+                    Indexer.Clauses.Sort();
+                    PendingCount = 0;
+                }
+                LayoutLookups();
+                if (applySettings)
+                {
+                    BuildHeaderRow();
+                }
+                IsLoading = false;
+            }
+            Redraw(true);
+        }
+
+        /// <summary>
+        /// A clause for one contact: its display name, the item id and the store position.
+        /// </summary>
+        private static void FillClause(SortKey key, PhoneStatusWindow.Contact contact, int storeIndex)
+        {
+            string first = contact.Info.GeneralField4 ?? "";
+            string last = contact.Info.GeneralField3 ?? "";
+            key.SecondaryKey = (first + " " + last).Trim();
+            key.PrimaryKey = (last + " " + first).Trim();
+            key.Revision = contact.Id;
+            key.Priority = storeIndex;
+        }
+
+        /// <summary>
+        /// One row per clause, under a header row for each first letter; the letter bar gets one
+        /// group per header. Rows are laid out from the list's top, as Indexer.Layout does; header
+        /// rows are ItemMetrics high and contact rows CharMetrics high.
+        /// </summary>
+        private static void LayoutLookups()
+        {
+            Indexer.Lookups.Clear();
+            Indexer.Groups.Clear();
+            int position = KindTop(Indexer.Kind.Lookups);
+            string letter = null;
+            for (int i = 0; i < Indexer.ItemCount(Indexer.Clauses); i++)
+            {
+                string name = Indexer.Clauses[i].PrimaryKey ?? "";
+                string first = name.Length > 0 ? name.Substring(0, 1).ToUpper() : "";
+                if (first != letter)
+                {
+                    letter = first;
+                    RankedItem header = new RankedItem();
+                    header.Owner = EntryKind.Header;
+                    header.Label = letter;
+                    header.Index = i;
+                    header.Rank = position;
+                    position += ItemMetrics.Height;
+                    header.Score = position - 1;
+                    TextItem group = new TextItem(true);
+                    group.Text = letter;
+                    group.Index = Indexer.ItemCount(Indexer.Lookups);
+                    Indexer.Groups.Add(group);
+                    Indexer.Lookups.Add(header);
+                }
+                RankedItem row = new RankedItem();
+                row.Owner = EntryKind.Item;
+                row.Index = i;
+                row.Rank = position;
+                position += CharMetrics.Height;
+                row.Score = position - 1;
+                Indexer.Lookups.Add(row);
+            }
+            // The letter bar is split evenly between the groups.
+            int barTop = FontLayoutLoader.Placements[9, 1];
+            int barHeight = Math.Max(FontLayoutLoader.Heights[9], Indexer.Visible);
+            for (int i = 0; i < Indexer.ItemCount(Indexer.Groups); i++)
+            {
+                Indexer.Groups[i].Rank = barTop + barHeight * i / Indexer.ItemCount(Indexer.Groups);
+                Indexer.Groups[i].Score = barTop + barHeight * (i + 1) / Indexer.ItemCount(Indexer.Groups) - 1;
+            }
+            Indexer.Values[Indexer.ReadKind(Indexer.Kind.Lookups)] = position;
+            Indexer.UpdateState(Indexer.Kind.Lookups);
         }
     }
 }

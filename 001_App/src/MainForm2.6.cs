@@ -30,21 +30,21 @@ namespace App
             MainForm2 form = this;
             MainForm2.NavigateHandler handler = ShowErrorMessage;
             object[] args = new object[] { message, notify };
-            ckb(form, handler, args);
+            form.Invoke(handler, args);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Shutdown()
         {
-            crk(Document, false);
+            Document.SetBusy(false);
             // Any nonzero DisplayModeSetting takes the crl path; only zero falls through to cml.
             if (ContactSettings.DisplayModeSetting != 0)
             {
-                crl(Document, true);
+                Document.SetBusy(true);
             }
             else
             {
-                cml(Document);
+                Document.SetBusy(true);
             }
         }
 
@@ -54,15 +54,15 @@ namespace App
             object syncObject;
             // The same object is kept in syncObject so cky releases exactly what ckx took, even if
             // SyncRoot changes meanwhile.
-            ckx(syncObject = SyncRoot);
+            System.Threading.Monitor.Enter(syncObject = SyncRoot);
             try
             {
-                ckz(Document);
-                crc(redraw, true);
+                Document.Reload();
+                RenderPage(redraw, true);
             }
             finally
             {
-                cky(syncObject);
+                System.Threading.Monitor.Exit(syncObject);
             }
         }
 
@@ -70,14 +70,14 @@ namespace App
         public void FlushLocked(bool redraw)
         {
             object syncObject;
-            ckx(syncObject = SyncRoot);
+            System.Threading.Monitor.Enter(syncObject = SyncRoot);
             try
             {
-                cmm(Document);
+                Document.Reload();
             }
             finally
             {
-                cky(syncObject);
+                System.Threading.Monitor.Exit(syncObject);
             }
         }
     }

@@ -20,7 +20,7 @@ namespace App
             lock (SyncRoot)
             {
                 bool active = !IsPaused();
-                BlockLocator.SetActive(active, false);
+                SetActive(BlockLocator, active, false);
                 // The active flag above is set even when this returns early, so a pause is
                 // recorded whether or not loading is in progress.
                 if (IsLoading == false)
@@ -120,7 +120,7 @@ namespace App
 
             // BlockLocator is reset before the kind is inspected, so every tick starts from a
             // cleared locator state.
-            BlockLocator.Reset();
+            BlockLocator.ResetRatio();
             Indexer.Kind kind = CurrentKind();
             switch (kind)
             {
@@ -133,7 +133,7 @@ namespace App
                     Redraw(false);
                     // Background sync and updates resume only when BlockLocator reports no pending
                     // blocks; otherwise a later call retries.
-                    if (BlockLocator.GetPendingCount() == 0)
+                    if (BlockLocator.Ratio == 0f)
                     {
                         StartSyncThread(false);
                         ResumeUpdates();
@@ -187,7 +187,7 @@ namespace App
                     }
                     // Unlike SlideUp, closing also resets the kind and clears the selection before
                     // the queued kind is applied.
-                    ResetKind(Indexer.Kind.Reset);
+                    Indexer.ResetKind(Indexer.Kind.Reset);
                     ClearSelection();
                     next = NextKind(Indexer.Kind.Queued);
                     if (next == Indexer.Kind.Viewer)
@@ -217,7 +217,7 @@ namespace App
                     {
                         return;
                     }
-                    BlockLocator.Select(Indexer.Kind.Home);
+                    SetKind(Indexer.Kind.Home);
                     next = NextKind(Indexer.Kind.Queued);
                     if (next == Indexer.Kind.Viewer)
                     {
@@ -246,7 +246,7 @@ namespace App
                     // Expand starts the sync thread before selecting Expanded and does not stop
                     // the session, unlike SlideDown and OpenViewer.
                     StartSyncThread(false);
-                    BlockLocator.Select(Indexer.Kind.Expanded);
+                    SetKind(Indexer.Kind.Expanded);
                     next = NextKind(Indexer.Kind.Queued);
                     if (next == Indexer.Kind.Viewer)
                     {
@@ -355,7 +355,7 @@ namespace App
                     {
                         return;
                     }
-                    BlockLocator.Select(Indexer.Kind.Viewer);
+                    SetKind(Indexer.Kind.Viewer);
                     next = NextKind(Indexer.Kind.Queued);
                     if (next == Indexer.Kind.Viewer)
                     {
@@ -498,5 +498,154 @@ namespace App
         }
 
         #endregion
+
+        private static Indexer.Kind CurrentKind()
+        {
+            return Indexer.CurrentSlot;
+        }
+
+        private static Indexer.Kind PreviousKind()
+        {
+            return LastKind;
+        }
+
+        private static void SetKind(Indexer.Kind kind)
+        {
+            LastKind = Indexer.CurrentSlot;
+            Indexer.CurrentSlot = kind;
+        }
+
+        /// <summary>
+        /// The kind is queued for the end of a slide, or shown at once without one.
+        /// </summary>
+        private static void SelectKind(Indexer.Kind kind, bool slide)
+        {
+            QueuedKind = kind;
+            SetKind(slide ? Indexer.Kind.SlideUp : kind);
+        }
+
+        private static Indexer.Kind NextKind(Indexer.Kind slot)
+        {
+            return QueuedKind;
+        }
+
+        // The timer steps a page transition while one runs.
+        private void HandleTransition(object sender, EventArgs e)
+        {
+            if (CurrentKind() >= Indexer.Kind.SlideUp && CurrentKind() <= Indexer.Kind.OpenViewer)
+            {
+                RefreshLayout();
+            }
+        }
+
+        // A slide up ends with the page above the board, a slide down back at 0.
+        private static int ScrollBound(int end)
+        {
+            return end == 0 ? -BoardRegion.Height : 0;
+        }
+
+        private static object GetContent()
+        {
+            return CurrentKind();
+        }
+
+        private static int GetTop(object content)
+        {
+            return Indexer.Tops[Indexer.ReadKind((Indexer.Kind)content)];
+        }
+
+        private static void MoveContent(int step)
+        {
+            Indexer.Tops[Indexer.ReadKind(CurrentKind())] += step;
+        }
+
+        private static int GetViewportTop()
+        {
+            return KindTop(CurrentKind());
+        }
+
+        private bool IsPaused()
+        {
+            return !IsFocused;
+        }
+
+        // A paused locator stops moving.
+        private static void SetActive(Indexer locator, bool active, bool reset)
+        {
+            if (!active)
+            {
+                locator.ApplyRatio(0);
+            }
+        }
+
+        private static void StopSession()
+        {
+            BlockLocator.ApplyRatio(0);
+        }
+
+        // Contact changes queued during the transition are handled now.
+        private void ResumeUpdates()
+        {
+            ResetTimer(false);
+        }
+
+        private static void ClearSelection()
+        {
+            SelectEntry(-1);
+        }
+
+        private void ActivateFirstItem()
+        {
+            ProcessQueue(0);
+        }
+
+        private void UpdateView()
+        {
+            BuildHeaderRow();
+        }
+
+        private static void UpdateWindow(IntPtr window)
+        {
+            Control control = Control.FromHandle(window);
+            if (control != null)
+            {
+                control.Update();
+            }
+        }
+
+        private static object GetImageKey(object source)
+        {
+            return Path.GetFileNameWithoutExtension((string)source);
+        }
+
+        private static Bitmap GetImage1()
+        {
+            return new Bitmap(typeof(MainForm2).Assembly.GetManifestResourceStream(AppStrings.Resources2.GetString(21002)));
+        }
+
+        private static Bitmap GetImage2()
+        {
+            return new Bitmap(typeof(MainForm2).Assembly.GetManifestResourceStream(AppStrings.Resources2.GetString(21030)));
+        }
+
+        private static Bitmap GetImage3()
+        {
+            return new Bitmap(typeof(MainForm2).Assembly.GetManifestResourceStream(AppStrings.Resources2.GetString(21058)));
+        }
+
+        private static Bitmap GetImage4()
+        {
+            return new Bitmap(typeof(MainForm2).Assembly.GetManifestResourceStream(AppStrings.Resources2.GetString(21092)));
+        }
+
+        private static Bitmap GetImage5()
+        {
+            return new Bitmap(typeof(MainForm2).Assembly.GetManifestResourceStream(AppStrings.Resources2.GetString(21130)));
+        }
+
+        private static Bitmap GetImage6()
+        {
+            return new Bitmap(typeof(MainForm2).Assembly.GetManifestResourceStream(AppStrings.Resources2.GetString(21168)));
+        }
     }
 }

@@ -28,19 +28,19 @@ namespace App
 		    {
 		      // A skin folder file wins over a data folder file, and both win over a built-in
 		      // resource. Once fromFile is true, the image is never rescaled.
-		      path = (string)ckc(cmu(ContactSettings.SkinsDirectory), AppStrings.Resources2.byz(21218), imageName);
-		      fromFile = cmv(path);
+		      path = string.Concat(System.IO.Path.GetDirectoryName(ContactSettings.SkinsDirectory), AppStrings.Resources2.byz(21218), imageName);
+		      fromFile = System.IO.File.Exists(path);
 		      if (!fromFile)
 		      {
-		        path = (string)ayr(ContactSettings.DataDirectory, imageName);
-		        fromFile = cmv(path);
+		        path = string.Concat(ContactSettings.DataDirectory, imageName);
+		        fromFile = System.IO.File.Exists(path);
 		      }
 		      if (fromFile)
 		      {
 		        image = NativeGdi.SHLoadImageFile(path);
 		        if (NativeMethods.HandlesEqual(image, IntPtr.Zero))
 		        {
-		          Navigate((string)ayr(path, AppStrings.Resources2.byz(21260)));
+		          Navigate(string.Concat(path, AppStrings.Resources2.byz(21260)));
 		        }
 		        else
 		        {
@@ -54,7 +54,7 @@ namespace App
 		        // full-size resource and scales it down below.
 		        if (BoardRegion.Width < 320)
 		        {
-		          resourceName = (string)ayr(AppStrings.Resources2.byz(21224), imageName);
+		          resourceName = string.Concat(AppStrings.Resources2.byz(21224), imageName);
 		        }
 		        else
 		        {
@@ -63,7 +63,7 @@ namespace App
 		        image = LoadBitmapHandle(resourceName, out size.Width, out size.Height);
 		        if (NativeMethods.HandlesEqual(image, IntPtr.Zero))
 		        {
-		          Navigate((string)ayr(path, AppStrings.Resources2.byz(21238)));
+		          Navigate(string.Concat(path, AppStrings.Resources2.byz(21238)));
 		        }
 		      }
 		      // Both failed-load branches end here. They set hasFailed, so every later graphics
@@ -85,7 +85,7 @@ namespace App
 		        {
 		          // On a 320-wide board, built-in resource images are scaled by 320/480; a 480×96
 		          // image becomes 320×64. Images loaded from files keep their own size.
-		          size.SetDimensions((int)ayr(original.Width * 320d / 480d), (int)ayr(original.Height * 320d / 480d));
+		          size.SetDimensions((int)Math.Round(original.Width * 320d / 480d), (int)Math.Round(original.Height * 320d / 480d));
 		        }
 		        bitmap = NativeGdi.CreateCompatibleBitmap(hdc, size.Width, size.Height);
 		        bitmap = NativeGdi.SelectObject(targetDc, bitmap);
@@ -372,6 +372,17 @@ namespace App
 		    NativeGdi.DeleteObject(handle);
 		    handle = System.IntPtr.Zero;
 		  }
+		}
+
+		// The copy is stretched to the target size; the reference DC is not needed for it.
+		private static void ayr(IntPtr target, int x, int y, int width, int height, IntPtr source, int sourceX, int sourceY, int sourceWidth, int sourceHeight, IntPtr reference)
+		{
+		  Canvas.StretchBlt(target, x, y, width, height, source, sourceX, sourceY, sourceWidth, sourceHeight, NativeGdi.RasterOp.SrcCopy);
+		}
+
+		private static bool coh(IntPtr first, IntPtr second)
+		{
+		  return first != second;
 		}
 	}
 }

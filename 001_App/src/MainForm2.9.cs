@@ -19,7 +19,7 @@ namespace App
             FreeHandleTriple(ref MarkerBitmap, ref commandHandle, ref ScratchHandle);
             FreeHandleTriple(ref SelectedPageBitmap, ref actionHandle, ref ScratchHandle);
             FreeHandleTriple(ref slotHandle, ref requestHandle, ref ScratchHandle);
-            FreeHandleTriple(ref rowHandle, ref responseHandle, ref ScratchHandle);
+            FreeHandleTriple(ref rowHandle, ref queueHandle, ref ScratchHandle);
             FreeHandleTriple(ref columnHandle, ref updateHandle, ref ScratchHandle);
             FreeHandleTriple(ref sectionHandle, ref refreshHandle, ref ScratchHandle);
             FreeHandleTriple(ref pageHandle, ref resizeHandle, ref ScratchHandle);
@@ -134,8 +134,8 @@ namespace App
             // freed resource.
             if (PendingItems != null)
             {
-                ReleaseAll(PendingItems);
-                ClearAll(PendingItems);
+                TrimItems(PendingItems);
+                ClearItems(PendingItems);
             }
         }
 
@@ -144,7 +144,7 @@ namespace App
         {
             if (graphics != null)
             {
-                DisposeGraphics(graphics);
+                cle(graphics);
                 graphics = null;
             }
         }
@@ -154,7 +154,7 @@ namespace App
         {
             // WindowHandle is zeroed after release so a second shutdown does not hand the same DC
             // back twice.
-            ReleaseCanvasDc(Canvas, DeviceHandle, WindowHandle);
+            Canvas.ReleaseDC(DeviceHandle, WindowHandle);
             WindowHandle = IntPtr.Zero;
         }
 
@@ -170,7 +170,7 @@ namespace App
             FreeHandleTriple(ref TargetHandle, ref marginHandle, ref embossHandle);
             ProcessQueue(true);
             ReleaseDeviceContext();
-            DisposeCanvas(Canvas);
+            Canvas.Close();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -237,13 +237,13 @@ namespace App
         {
             // With no labels, no records are added and position comes back as BoundsSize.Height -
             // CellRegion.Height.
-            ClearRecords(records);
+            Indexer.ClearSpans(records);
             // Rows stack upward from the top edge of CellRegion, so the block grows toward the top
             // as labels are added. For example, with height 320, cell region 40, item height 30
             // and 3 labels, the start is 320 - 40 - 90 = 190. The rows cover 190-219, 220-249 and
             // 250-279, and position comes back as 280.
-            position = BoundsSize.Height - CellRegion.Height - ItemSize.Height * CountOf(labels);
-            for (int i = 0; i < CountOf(labels); i++)
+            position = BoundsSize.Height - CellRegion.Height - ItemSize.Height * Indexer.ItemCount(labels);
+            for (int i = 0; i < Indexer.ItemCount(labels); i++)
             {
                 RankedItem item = new RankedItem();
                 item.Index = i;
@@ -294,7 +294,7 @@ namespace App
                             break;
                         case Indexer.Kind.Detail:
                         case Indexer.Kind.Edit:
-                            if (kind == Indexer.Kind.Edit && GetToggleMode() == ContactSettings.Toggle.On)
+                            if (kind == Indexer.Kind.Edit && ContactSettings.GetPrimaryFlag128() == ContactSettings.Toggle.On)
                             {
                                 labels.Add(SettingsLoader.ImportText);
                                 labels.Add(SettingsLoader.SyncText);
@@ -361,13 +361,20 @@ namespace App
             int position;
             // Labels are listed top to bottom, so the first label added becomes the top row.
             BuildRowRecords(ref Indexer.AlphaItems, ref labels, out position);
-            ReleaseLabels(labels);
-            ClearLabels(labels);
+            TrimItems(labels);
+            ClearItems(labels);
             labels = null;
             // This stores the value after the loop, which is the bottom edge of the label block
             // and always the top of CellRegion, not the first row's top.
             indexTable[1] = position;
             ConfigureIndexer(BlockLocator, Indexer.Kind.Header, 0, ItemSize.Height);
+        }
+
+        // The menu rows of kind start at the offset and are size high.
+        private static void ConfigureIndexer(Indexer locator, Indexer.Kind kind, int offset, int size)
+        {
+            Indexer.Scrolls[Indexer.ReadKind(kind)] = offset;
+            Indexer.Spans[Indexer.ReadKind(kind)] = size;
         }
     }
 }

@@ -630,6 +630,27 @@ internal partial class MainForm2 : Form {
 
 	private IContainer components;
 
+	// Set while the constructor loads the skin; the worker thread runs the pipeline then.
+	private static bool app;
+
+	private static int api;
+
+	// Ticks of the animation timer after which a moving list is made to settle.
+	private const int TickLimit = 20;
+
+	// The state read through ResolveKind: Ready, or Dialog while a pop-up is shown, or Pending
+	// after a remote sync until the next pop-up.
+	private static Indexer.Kind StateKind = Indexer.Kind.Ready;
+
+	// The page a transition ends on, and the page before the current one.
+	private static Indexer.Kind QueuedKind = Indexer.Kind.Home;
+
+	private static Indexer.Kind LastKind = Indexer.Kind.Home;
+
+	private System.Windows.Forms.Timer animationTimer;
+
+	private Thread syncThread;
+
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private static int CurrentErrorCode()
 	{
@@ -656,8 +677,8 @@ internal partial class MainForm2 : Form {
 	private void StartWorkerThread()
 	{
 		workerThread = new Thread(ResetView);
-		ayr(workerThread, ThreadPriority.Normal);
-		ckp(workerThread);
+		workerThread.Priority = ThreadPriority.Normal;
+		workerThread.Start();
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
@@ -671,8 +692,8 @@ internal partial class MainForm2 : Form {
 		}
 		if (workerThread != null)
 		{
-			ayr(workerThread, ThreadPriority.Normal);
-			ckq(workerThread);
+			workerThread.Priority = ThreadPriority.Normal;
+			workerThread.Abort();
 			workerThread = null;
 		}
 		threadStarted = false;
@@ -682,25 +703,25 @@ internal partial class MainForm2 : Form {
 	private void ProcessQueue(int value)
 	{
 		// A non-negative value is resolved through BlockLocator, and a negative result is passed
-		// on as -1. A negative value instead reuses the current entry, but only when GetCurrentIndex() is not
+		// on as -1. A negative value instead reuses the current entry, but only when CurrentErrorCode() is not
 		// negative.
 		if (value >= 0)
 		{
-			ActiveIndex = LocateIndex(BlockLocator, value);
+			ActiveIndex = ayr(BlockLocator, value);
 			if (ActiveIndex < 0)
 			{
-				SelectRow(-1);
+				SelectEntry(-1);
 			}
 			else
 			{
-				SelectRow(Indexer.Lookups[ActiveIndex].Index);
+				SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 			}
 		}
-		else if (GetCurrentIndex() >= 0)
+		else if (CurrentErrorCode() >= 0)
 		{
-			SelectRow(cpp(BlockLocator, GetCurrentIndex()));
+			SelectEntry(cpp(BlockLocator, CurrentErrorCode()));
 		}
-		ayr(BlockLocator, TargetHandle);
+		BlockLocator.LayoutSegments(TargetHandle);
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
@@ -720,7 +741,7 @@ internal partial class MainForm2 : Form {
 		}
 		else if (restart)
 		{
-			ayr(refreshTimer, dueTime, -1);
+			refreshTimer.Change(dueTime, -1);
 		}
 	}
 
@@ -733,7 +754,7 @@ internal partial class MainForm2 : Form {
 		Indexer.SetFlag(ref Indexer.Flag, true);
 		if (refreshTimer != null)
 		{
-			ckr(refreshTimer);
+			cle(refreshTimer);
 			// Clearing the field makes IsTimerRunning report false and lets ResetTimer create a
 			// new timer next time.
 			refreshTimer = null;
@@ -773,28 +794,28 @@ internal partial class MainForm2 : Form {
 	{
 		// An empty queue returns at once, which also avoids creating a Hashtable with zero
 		// capacity.
-		if (GetItemCount(PendingItems2) <= 0)
+		if (Indexer.ItemCount(PendingItems2) <= 0)
 		{
 			return;
 		}
 		bool changed = false;
 		// Each distinct Generation from the queued changes is used as a key, so a contact changed
 		// several times is looked up only once when scanning the archive.
-		Hashtable generations = new Hashtable(GetItemCount(PendingItems2));
-		for (int i = 0; i < GetItemCount(PendingItems2); i++)
+		Hashtable generations = new Hashtable(Indexer.ItemCount(PendingItems2));
+		for (int i = 0; i < Indexer.ItemCount(PendingItems2); i++)
 		{
 			// Duplicate generations in the queue are skipped here; adding the same key twice to a
 			// Hashtable would throw.
-			if (!coi(generations, PendingItems2[i].Generation))
+			if (!Indexer.HasKey(generations, PendingItems2[i].Generation))
 			{
-				cjz(generations, PendingItems2[i].Generation, 0);
+				Indexer.AddKey(generations, PendingItems2[i].Generation, 0);
 			}
 		}
 		// Every archived entry whose generation was queued is flagged for refresh; entries with no
 		// matching generation are left untouched.
-		for (int j = 0; j < GetItemCount(Indexer.Archive); j++)
+		for (int j = 0; j < Indexer.ItemCount(Indexer.Archive); j++)
 		{
-			if (coi(generations, Indexer.Archive[j].UseCount))
+			if (Indexer.HasKey(generations, Indexer.Archive[j].UseCount))
 			{
 				changed = true;
 				Indexer.Archive[j].IsBroken = true;
@@ -802,15 +823,15 @@ internal partial class MainForm2 : Form {
 		}
 		// The lookup set and the queue are emptied before any redraw is triggered, so changes that
 		// arrive during the redraw start a fresh batch.
-		cku(generations);
+		Indexer.ClearLookup(generations);
 		ClearItems(PendingItems2);
-		ckw(PendingItems2);
+		TrimItems(PendingItems2);
 		// The redraw steps run only when at least one archived entry was flagged; a queue whose
 		// generations match nothing changes nothing on screen.
 		if (changed)
 		{
-			chv();
-			chw();
+			Indexer.ResolveStates();
+			Redraw(true);
 		}
 	}
 
@@ -847,7 +868,7 @@ internal partial class MainForm2 : Form {
 		// same kind and generation is dropped as a duplicate. An entry for any other generation
 		// clears the list and turns isPrimed off. For example, with Items holding a change for 7,
 		// a change for 7 is ignored, while a delete for 9 clears the list.
-		for (int i = 0; i < GetItemCount(Items); i++)
+		for (int i = 0; i < Indexer.ItemCount(Items); i++)
 		{
 			if (MapMessageKind(Items[i].Provider) == mapped && Items[i].Generation == value)
 			{
@@ -877,7 +898,7 @@ internal partial class MainForm2 : Form {
 		// All queue and index updates below run under SyncRoot, and the finally block releases it
 		// even when a handler throws.
 		object syncObject = SyncRoot;
-		ckx(syncObject);
+		System.Threading.Monitor.Enter(syncObject);
 		try
 		{
 			// When mode is 1 the kind keeps its remote form and goes to the first branch. Any
@@ -927,7 +948,7 @@ internal partial class MainForm2 : Form {
 		}
 		finally
 		{
-			cky(syncObject);
+			System.Threading.Monitor.Exit(syncObject);
 		}
 	}
 
@@ -944,8 +965,8 @@ internal partial class MainForm2 : Form {
 		cqs(Indexer.Kind.Pending);
 		if (ContactSettings.DisplayModeSetting != ContactSettings.DisplayMode.Persistent)
 		{
-			SetRecordMode(RecordBase.Mode2.None);
-			ckz(Document);
+			Indexer.Process(RecordBase.Mode2.None);
+			Document.Reload();
 		}
 		// A load in progress or a nonzero MainForm.clickCount starts the sync thread and redraws
 		// the list. Otherwise the list is redrawn with the two extra false arguments, and only
@@ -959,5 +980,225 @@ internal partial class MainForm2 : Form {
 		{
 			ayr(SettingsLoader.wz, SettingsLoader.wy, MainForm.ViewMode.List, false, false);
 		}
+	}
+
+	/// <summary>
+	/// Start-up: settings, timer, screen size, render path, skin, fonts and locator, then the
+	/// store notifications, the animation timer, the input handlers and the worker thread that
+	/// loads the contacts.
+	/// </summary>
+	public MainForm2()
+	{
+		components = new Container();
+		SyncRoot = new object();
+		Items = new List<ProviderHolder>();
+		PendingItems2 = new List<ProviderHolder>();
+		PendingItems = new List<SlotAllocator>();
+		handleTable = new IntPtr[SlotAllocator.Modulus];
+		regionTable = new IntPtr[SlotAllocator.Modulus];
+		cacheSlots = new IntPtr[SlotAllocator.Modulus];
+		boundsList = new NativeGdi.NativeSize[SlotAllocator.Modulus];
+		SpriteHandles = new IntPtr[15];
+		scrollTable = new IntPtr[15];
+		indexTable = new int[2];
+		inputHandler = new ContactSettings(ProgramName, true);
+		// The licence data is not part of this program: empty buffers let the check run and fail.
+		Label = ProgramName;
+		permutationTable = new byte[1];
+		SourceBuffer = new byte[1];
+		Device = new HighResolutionTimer();
+		FormBorderStyle = FormBorderStyle.None;
+		Size = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Size;
+		DeviceHandle = Handle;
+		ScreenSize = new NativeGdi.NativeSize(Size.Width, Size.Height);
+		BoardRegion = new NativeGdi.NativeSize(ClientSize.Width, ClientSize.Height);
+		BoundsSize = BoardRegion;
+		ViewScale = (ushort)(ScreenSize.Height - BoardRegion.Height);
+		drawContext = new FontLayoutLoader(BoardRegion.Width, BoardRegion.Height);
+		BlockLocator = new Indexer();
+		Canvas = new OfflineConnection();
+		RedrawPending = true;
+		app = true;
+		// Without a skin there is nothing to show: the window closes as soon as it opens.
+		if (!RenderPage(true, true))
+		{
+			ShowErrorMessage(SettingsLoader.te, false);
+			Shown += delegate { Close(); };
+			return;
+		}
+		app = false;
+		Document = new PhoneStatusWindow(HandleCommand);
+		animationTimer = new System.Windows.Forms.Timer(components);
+		animationTimer.Interval = 50;
+		animationTimer.Tick += HandleTimer;
+		animationTimer.Tick += HandleTransition;
+		MouseDown += HandleMouseDown;
+		MouseMove += HandleMouseEvent2;
+		MouseUp += HandleMouseUp;
+		KeyDown += HandleKeyDown;
+		FormClosing += HandleClosing;
+		// Activation resumes the paused locator and deactivation pauses it.
+		Activated += delegate { IsFocused = true; RunLifecycle(true); };
+		Deactivate += delegate { IsFocused = false; RunLifecycle(false); };
+		animationTimer.Enabled = true;
+		StartWorkerThread();
+		threadStarted = true;
+	}
+
+	/// <summary>
+	/// Frees what start-up made: the timers and threads first, then the store and the drawing
+	/// handles.
+	/// </summary>
+	protected override void Dispose(bool disposing)
+	{
+		if (disposing)
+		{
+			StopTimer();
+			StopWorkerThread();
+			if (components != null)
+			{
+				components.Dispose();
+			}
+			if (Document != null)
+			{
+				Shutdown();
+			}
+			ShutdownRenderer();
+		}
+		base.Dispose(disposing);
+	}
+
+	private static void ClearItems<T>(List<T> list)
+	{
+		list.Clear();
+	}
+
+	private static void TrimItems<T>(List<T> list)
+	{
+		list.TrimExcess();
+	}
+
+	/// <summary>
+	/// The Lookups row of the contact with the item id, or -1.
+	/// </summary>
+	private static int LocateIndex(Indexer locator, int itemId)
+	{
+		return Indexer.Lookups.FindIndex(item => item.Owner > EntryKind.Header && Indexer.Clauses[item.Index].Revision == itemId);
+	}
+
+	// A contact row of the list is kept; a header row or a row past the end becomes -1.
+	private static int ayr(Indexer locator, int row)
+	{
+		return row < Indexer.ItemCount(Indexer.Lookups) && Indexer.Lookups[row].Owner > EntryKind.Header ? row : -1;
+	}
+
+	// A clause index still in the list is kept; any other becomes -1.
+	private static int cpp(Indexer locator, int entry)
+	{
+		return entry < Indexer.ItemCount(Indexer.Clauses) ? entry : -1;
+	}
+
+	// The queued change is followed by a redraw token, which the caller dispatches.
+	private static void TryHandleInput(ref Indexer.Kind token, Indexer.Kind kind)
+	{
+		Indexer.Kinds.Insert(0, Indexer.Kind.Redraw);
+	}
+
+	private static void cqs(Indexer.Kind kind)
+	{
+		StateKind = kind;
+	}
+
+	/// <summary>
+	/// Ready reads every state as itself, except Pending, which reads Complete because nothing
+	/// waits; any other state reads Pending.
+	/// </summary>
+	private static Indexer.Kind ResolveKind(Indexer.Kind kind)
+	{
+		if (StateKind != Indexer.Kind.Ready)
+		{
+			return Indexer.Kind.Pending;
+		}
+		return kind == Indexer.Kind.Pending ? Indexer.Kind.Complete : kind;
+	}
+
+	private static ThreadPriority SetThreadPriority(ThreadPriority priority)
+	{
+		ThreadPriority previous = Thread.CurrentThread.Priority;
+		Thread.CurrentThread.Priority = priority;
+		return previous;
+	}
+
+	private bool chy()
+	{
+		return WindowState == FormWindowState.Minimized;
+	}
+
+	/// <summary>
+	/// Starts the thread that reads the call records again. While one runs, the request stays
+	/// pending and true is returned.
+	/// </summary>
+	private bool StartSyncThread(bool wait)
+	{
+		if (syncThread != null && syncThread.IsAlive)
+		{
+			return true;
+		}
+		syncThread = new Thread(SyncRecords);
+		syncThread.Start();
+		if (wait)
+		{
+			syncThread.Join();
+		}
+		return false;
+	}
+
+	private void SyncRecords()
+	{
+		int count = 0;
+		lock (SyncRoot)
+		{
+			if (Indexer.Current != null && Indexer.TryGetCount(Indexer.Current, ref count) && count > 0)
+			{
+				Indexer.ResolveStates();
+			}
+			IsBusy = false;
+		}
+		Redraw(false);
+	}
+
+	/// <summary>
+	/// The tokens queue: PeekKind looks, ReadKind takes the first (Empty when none is left) and
+	/// PrepareKind takes the one about to be dispatched.
+	/// </summary>
+	private static Indexer.Kind PeekKind(int position)
+	{
+		return position < Indexer.ItemCount(Indexer.Kinds) ? Indexer.Kinds[position] : Indexer.Kind.Empty;
+	}
+
+	private static Indexer.Kind ReadKind()
+	{
+		return ReadKindOrDefault(Indexer.Kind.Empty);
+	}
+
+	private static Indexer.Kind ReadKindOrDefault(Indexer.Kind fallback)
+	{
+		if (Indexer.ItemCount(Indexer.Kinds) == 0)
+		{
+			return fallback;
+		}
+		Indexer.Kind kind = Indexer.Kinds[0];
+		Indexer.Kinds.RemoveAt(0);
+		return kind;
+	}
+
+	private static void PrepareKind(Indexer.Kind kind)
+	{
+		Indexer.Kinds.Remove(kind);
+	}
+
+	private static int GetKindLimit(List<Indexer.Kind> kinds)
+	{
+		return Indexer.ItemCount(kinds) - 1;
 	}
 }

@@ -6,12 +6,19 @@ namespace App
     static class Program
     {
         /// <summary>
-        /// No argument starts the contacts window.
+        /// No argument starts the contacts window; an EditState name (Caption, Settings, Import,
+        /// Records) starts the companion window in that mode.
         /// </summary>
         [STAThread]
         static void Main(string[] args)
         {
-            Application.Run(new MainForm2());
+            if (args.Length == 0)
+            {
+                Application.Run(new MainForm2());
+                return;
+            }
+            Dialogs.MainForm.ActiveMode = (Dialogs.MainForm.EditState)Enum.Parse(typeof(Dialogs.MainForm.EditState), args[0]);
+            Application.Run(new Dialogs.MainForm());
         }
     }
 }

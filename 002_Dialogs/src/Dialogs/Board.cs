@@ -35,18 +35,19 @@ namespace Dialogs
         public int DeltaY;
         // Speed of the spring back into MinScroll..MaxScroll.
         public int Momentum;
-        // True while the pointer has not left the press point by more than Tolerance.
+        // True while a press on a row has not left the press point by more than Tolerance.
         public bool IsTap;
         public int ScrollPosition;
         public int MaxScroll;
         public int MinScroll;
         // Visible height of the list, pixels allowed past either end, pointer tolerance, loss of
-        // speed per frame in percent, and flick speed in 1/10000.
+        // speed per frame in percent, flick speed in 1/10000 and the highest flick speed.
         public int Height;
         public int Margin;
         public int Tolerance;
         public int Friction;
         public int Speed;
+        public int MaxSpeed;
         private int startX, startY, lastX, lastY;
 
         public void SetPointer(int x, int y)
@@ -54,8 +55,7 @@ namespace Dialogs
             startX = lastX = x;
             startY = lastY = y;
             DeltaX = 0;
-            DeltaY = 0;
-            IsTap = true;
+            IsTap = false;
         }
 
         public void TrackPointer(int x, int y)
@@ -116,6 +116,7 @@ namespace Dialogs
             {
                 if (DeltaY != 0)
                 {
+                    DeltaY = Math.Max(-MaxSpeed, Math.Min(MaxSpeed, DeltaY));
                     ScrollBy(DeltaY * Speed / 10000);
                     DeltaY = DeltaY * (100 - Friction) / 100;
                     if (ScrollPosition > MaxScroll + Margin || ScrollPosition < MinScroll - Margin)

@@ -159,6 +159,45 @@ namespace Dialogs {
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
+		public static CallRecord FindCharge(PlanStore store, ref DateTime day, out bool exact)
+		{
+			exact = false;
+			// Without a loaded list no charges are kept.
+			if (Indexer.Stamps == null)
+			{
+				return null;
+			}
+			// The list runs newest period first, so the first record starting on or before the day
+			// is the only one that can hold it.
+			int index = 0;
+			while (index < Indexer.Stamps.Count && Indexer.Stamps[index].StartedAt > day)
+			{
+				index++;
+			}
+			exact = index < Indexer.Stamps.Count && day < Indexer.Stamps[index].EndedAt;
+			if (exact)
+			{
+				return Indexer.Stamps[index];
+			}
+			// A period runs a month, from the store's start day (Version, 1 to 31) up to the same
+			// day of the next month. It is added in its place in the list.
+			DateTime month = new DateTime(day.Year, day.Month, 1);
+			if (day < CallRecord.PeriodStart(store, month))
+			{
+				month = month.AddMonths(-1);
+			}
+			CallRecord record = new CallRecord();
+			record.StartedAt = CallRecord.PeriodStart(store, month);
+			record.EndedAt = CallRecord.PeriodStart(store, month.AddMonths(1));
+			// The plan's timers may count free time in any of the three sets, so all start at zero.
+			record.PeakSlots = new TimeSpan[17];
+			record.OffPeakSlots = new TimeSpan[17];
+			record.WeekendSlots = new TimeSpan[17];
+			Indexer.Stamps.Insert(index, record);
+			return record;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void LoadRecords(List<CallRecord> Summary)
 		{
 			Summary.Clear();
@@ -303,6 +342,13 @@ namespace Dialogs {
 		internal static void RefreshCharges()
 		{
 			Diagnostics2.AppConfig.Reset();
+		}
+
+		// A start day past the end of a short month moves to that month's last day.
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static DateTime PeriodStart(PlanStore store, DateTime month)
+		{
+			return month.AddDays(Math.Min(store.Version, DateTime.DaysInMonth(month.Year, month.Month)) - 1);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -488,5 +488,40 @@ namespace Dialogs
 			}
 			return true;
 		}
+
+		private static Encoding ayf()
+		{
+			return Encoding.Default;
+		}
+
+		private static Stream bbu(string path)
+		{
+			return File.Create(path);
+		}
+
+		private static void bbv(TextReader reader)
+		{
+			reader.Close();
+		}
+
+		private static void bbw(FileStream stream)
+		{
+			stream.Close();
+		}
+
+		private static void bbx(BinaryWriter writer)
+		{
+			writer.Close();
+		}
+
+		private static void bby(string path)
+		{
+			File.Delete(path);
+		}
+
+		private static void beb(string source, string target, bool overwrite)
+		{
+			File.Copy(source, target, overwrite);
+		}
 	}
 }

@@ -252,7 +252,7 @@ namespace Dialogs
 				return false;
 			}
 
-			SetZoom(0);
+			ApplyScale(0);
 			// The session is sized to the full client area with a step of 32 pixels per 240-pixel
 			// unit, and its bounds then sit between the top and bottom bars.
 			ResizeSession(CurrentSession, ClientSize.Width, ClientSize.Height, BaseOffset * 32, 0);
@@ -409,6 +409,82 @@ namespace Dialogs
 			record.Names[1] = Resources2.StringTable.Text2(25144);
 			record.Height = Clock.Width;
 			Board.Items.Add(record);
+		}
+
+		private static string GetFontName(Font font)
+		{
+			return font.Name;
+		}
+
+		private static float GetFontSize(Font font)
+		{
+			return font.Size;
+		}
+
+		private static FontStyle GetFontStyle(Font font)
+		{
+			return font.Style;
+		}
+
+		private static int GetOffset(short[,] table, int row, int column)
+		{
+			return table[row, column];
+		}
+
+		private static void SetTileValue(short[,] table, int row, int column, short value)
+		{
+			table[row, column] = value;
+		}
+
+		private static Graphics CreateCanvas(Form form)
+		{
+			return form.CreateGraphics();
+		}
+
+		private static float GetDpi()
+		{
+			using (Graphics graphics = Graphics.FromHwnd(ContextHandle))
+			{
+				return graphics.DpiX;
+			}
+		}
+
+		/// <summary>
+		/// The slot bitmaps are one row high, plus SlotAllocator.GlobalLevel.
+		/// </summary>
+		private static int GetRowHeight()
+		{
+			return tileSizes[0].Height - SlotAllocator.GlobalLevel;
+		}
+
+		// The list area is first the screen between the bars plus one row, then SetSessionBounds
+		// gives it its exact height.
+		private static void SetContentHeight(int height)
+		{
+			CurrentSession.Height = height;
+		}
+
+		private static void SetSessionBounds(Board board, int left, int top, int width, int height)
+		{
+			board.Height = height;
+		}
+
+		// A flick moves at most maxSpeed pixels a frame.
+		private static void ResizeSession(Board board, int width, int height, int maxSpeed, int minSpeed)
+		{
+			board.MaxSpeed = maxSpeed;
+		}
+
+		private static void SetSessionMargins(Board board, int top, int bottom, int tolerance)
+		{
+			board.Margin = Math.Max(top, bottom);
+			board.Tolerance = tolerance;
+		}
+
+		private static void SetSessionScale(Board board, int friction, int speed)
+		{
+			board.Friction = friction;
+			board.Speed = speed;
 		}
 	}
 }

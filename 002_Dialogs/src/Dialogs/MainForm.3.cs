@@ -66,7 +66,7 @@ namespace Dialogs
             record_l.SortKey = index++;
             record_l.Category = key;
             record_l.Timestamp = row;
-            record_l.Status = SortableRecord.RecordStatus.Choice;
+            record_l.Status = SortableRecord.RecordStatus.Text;
             // The value is cast to string, so any lookup value passed here must already be a
             // string or the cast throws.
             record_l.Names[0] = ( string ) value;
@@ -312,7 +312,7 @@ namespace Dialogs
             };
 
             ShowSession( CurrentSession, windowHandle );
-            UpdateView( );
+            RedrawBoard( );
         }
 
         /// <summary>
@@ -339,7 +339,7 @@ namespace Dialogs
             WriteEntryFields( item, ref index_l, row_l, fallbackValue );
 
             ShowSession( CurrentSession, windowHandle );
-            UpdateView( );
+            RedrawBoard( );
         }
 
         /// <summary>
@@ -368,7 +368,7 @@ namespace Dialogs
             };
 
             ShowSession( CurrentSession, windowHandle );
-            UpdateView( );
+            RedrawBoard( );
         }
 
         /// <summary>
@@ -388,7 +388,149 @@ namespace Dialogs
             WriteEntryFields( item, ref index_l, row_l, batchSize );
 
             ShowSession( CurrentSession, windowHandle );
-            UpdateView( );
+            RedrawBoard( );
+        }
+        #endregion
+
+        #region Board Handling
+        private static void ClearList<T>( System.Collections.Generic.List<T> list ) {
+            list.Clear( );
+        }
+
+        private static int CountList<T>( System.Collections.Generic.List<T> list ) {
+            return list.Count;
+        }
+
+        /// <summary>
+        /// Puts the value in place of the token in the template.
+        /// </summary>
+        private static string CombineText( string template, string token, object value ) {
+            return template.Replace( token, ( string ) value );
+        }
+
+        /// <summary>
+        /// Places the rows one below the other, measures their values and draws the screen.
+        /// </summary>
+        private static void ShowSession( Board board, IntPtr hdc ) {
+            int top_l = 0;
+
+            activeStyle = MapLoader.PrimaryColors[14];
+            foreach( SortableRecord record_l in Board.Items ) {
+                record_l.Top = top_l;
+                if( !record_l.IsHidden ) {
+                    top_l += GetRowHeight( );
+                };
+                ClearList( record_l.Codes );
+                Board.RenderLabel( hdc, ref record_l.Codes, GetValueText( record_l ), HostWindowHandle, MapLoader.TileWidths[14], ref record_l.Width, false );
+            };
+            board.MinScroll = Math.Min( 0, board.Height - top_l );
+            UpdateScreen( );
+            RedrawBoard( );
+        }
+
+        private static string GetValueText( SortableRecord record ) {
+            if( record.Status == SortableRecord.RecordStatus.Choice || record.Status == SortableRecord.RecordStatus.Toggle ) {
+                return record.Names[record.Depth];
+            };
+            return record.Names[0];
+        }
+
+        /// <summary>
+        /// Add the rows of one pattern entry: its title, its state, its label for the custom levels,
+        /// its timeout, then the rate sections it has. The pattern list (count below 0) also gets
+        /// the row that opens the plan under the Base entry.
+        /// </summary>
+        private static void WriteEntryFields( object item, ref uint index, uint row, int count ) {
+            Record record_l = ( Record ) item;
+
+            AddEntry( ref index, row, SettingsLoader.ConfigEntries[( byte ) record_l.Level] );
+            AddTypedRecord( SettingsManager.SettingKey.rawDeveloping, ref index, SettingsLoader.EndDate, row, record_l.Source );
+            if( record_l.Level == Record.PriorityLevel.CustomA || record_l.Level == Record.PriorityLevel.CustomB ) {
+                AppendRecord( SettingsManager.SettingKey.settingName, ref index, SettingsLoader.ReferenceId, row, record_l.Label );
+            };
+            AddValueRecord( SettingsManager.SettingKey.Timeout, ref index, SettingsLoader.ParentId, row, record_l.TimeoutSeconds, 3600, 1, 1 );
+            AppendRecord( SettingsManager.SettingKey.previewPosX, ref index, SettingsLoader.ObjectId, row, record_l.Session.Offset.ToString( ) );
+            AppendRecord( SettingsManager.SettingKey.previewPosY, ref index, SettingsLoader.ItemName, row, record_l.Session.Scale.ToString( ) );
+            WriteSampleFields( record_l.Session, SettingsManager.SettingKey.cameraAfModeSelection, ref index, row );
+            AddTypedRecord( SettingsManager.SettingKey.dispFinder, ref index, SettingsLoader.NodeKey, row, ( SettingsManager.ItemState ) ( record_l.Window != null ? 1 : 0 ) );
+            if( record_l.Window != null ) {
+                AppendRecord( SettingsManager.SettingKey.finderSize, ref index, SettingsLoader.TextValue, row, record_l.Window.StartTime.ToString( ) );
+                AppendRecord( SettingsManager.SettingKey.finderPos, ref index, SettingsLoader.LabelText, row, record_l.Window.EndTime.ToString( ) );
+                AppendRecord( SettingsManager.SettingKey.focalX, ref index, SettingsLoader.ObjectId, row, record_l.Window.Offset.ToString( ) );
+                AppendRecord( SettingsManager.SettingKey.focalY, ref index, SettingsLoader.ItemName, row, record_l.Window.Scale.ToString( ) );
+                WriteSampleFields( record_l.Window, SettingsManager.SettingKey.finderCompSel, ref index, row );
+            };
+            AddTypedRecord( SettingsManager.SettingKey.expdButtons, ref index, SettingsLoader.CaptionText, row, ( SettingsManager.ItemState ) ( record_l.Extended != null ? 1 : 0 ) );
+            if( record_l.Extended != null ) {
+                AddTypedRecord( SettingsManager.SettingKey.previewPosType, ref index, SettingsLoader.TitleText, row, record_l.Extended.Binding );
+                AppendRecord( SettingsManager.SettingKey.expdPosX, ref index, SettingsLoader.ObjectId, row, record_l.Extended.Offset.ToString( ) );
+                AppendRecord( SettingsManager.SettingKey.expdPosY, ref index, SettingsLoader.ItemName, row, record_l.Extended.Scale.ToString( ) );
+                WriteSampleFields( record_l.Extended, SettingsManager.SettingKey.expdCompSel, ref index, row );
+            };
+            if( count < 0 && record_l.Level == Record.PriorityLevel.Base ) {
+                AppendRecord( SettingsManager.SettingKey.TraceFile, ref index, "", row, SettingsLoader.TraceFile );
+            };
+        }
+
+        /// <summary>
+        /// Add the toggle for a section's own sample and, when it has one, the sample's state,
+        /// duration, minimum and maximum. The keys of the three sections follow each other in
+        /// SettingKey only for the toggles, so each section's keys are picked here.
+        /// </summary>
+        private static void WriteSampleFields( Session session, SettingsManager.SettingKey toggle, ref uint index, uint row ) {
+            SettingsManager.SettingKey[] keys_l;
+            Sample sample_l = session.CurrentSample;
+
+            if( toggle == SettingsManager.SettingKey.cameraAfModeSelection ) {
+                keys_l = new SettingsManager.SettingKey[] { SettingsManager.SettingKey.SessionSample, SettingsManager.SettingKey.dispButtons, SettingsManager.SettingKey.dispPIOButton, SettingsManager.SettingKey.dispAeb };
+            } else if( toggle == SettingsManager.SettingKey.finderCompSel ) {
+                keys_l = new SettingsManager.SettingKey[] { SettingsManager.SettingKey.WindowSample, SettingsManager.SettingKey.afInput, SettingsManager.SettingKey.meterAF, SettingsManager.SettingKey.meterEF };
+            } else {
+                keys_l = new SettingsManager.SettingKey[] { SettingsManager.SettingKey.ExtendedSample, SettingsManager.SettingKey.avCompDSPValSel, SettingsManager.SettingKey.excpExpd, SettingsManager.SettingKey.expdMeter };
+            };
+            AddTypedRecord( toggle, ref index, SettingsLoader.ListName, row, ( SettingsManager.ItemState ) ( sample_l != null ? 1 : 0 ) );
+            if( sample_l == null ) {
+                return;
+            };
+            AddRecordWithNames( keys_l[0], ref index, SettingsLoader.GroupKey, row, ( int ) sample_l.State, ref SettingsLoader.ElementNames );
+            AppendRecord( keys_l[1], ref index, SettingsLoader.FieldKey, row, sample_l.Duration.TotalSeconds.ToString( ) );
+            AppendRecord( keys_l[2], ref index, SettingsLoader.ElementName, row, sample_l.Minimum.ToString( ) );
+            AppendRecord( keys_l[3], ref index, SettingsLoader.ContainerName, row, sample_l.Maximum.ToString( ) );
+        }
+
+        /// <summary>
+        /// Fill the board with the call record at CurrentEntryIndex: its charge and duration, then
+        /// per pattern entry the times of the rate sets it has; the entry's rows carry its index
+        /// plus two.
+        /// </summary>
+        private static void ShowCurrentEntry( ) {
+            uint index_l = 0;
+            CallRecord column_l = Columns[CurrentEntryIndex];
+            Record record_l;
+            uint row_l;
+
+            ClearList( Board.Items );
+            AddEntry( ref index_l, 1, column_l.StartedAt.ToString( ) );
+            AppendRecord( SettingsManager.SettingKey.startSassistRemocon, ref index_l, SettingsLoader.SourceName, 1, column_l.Charge.ToString( Resources2.StringTable.Text2( 25406 ) ) );
+            AppendRecord( SettingsManager.SettingKey.dateTime, ref index_l, SettingsLoader.TargetName, 1, column_l.Duration.ToString( ) );
+            for( int i = 0 ; i < CurrentPattern.Entries.Count ; i++ ) {
+                record_l = CurrentPattern.Entries[i];
+                row_l = ( uint ) i + 2;
+                if( ( byte ) record_l.Level >= SettingsLoader.ConfigEntries.Length ) {
+                    continue;
+                };
+                AddEntry( ref index_l, row_l, SettingsLoader.ConfigEntries[( byte ) record_l.Level] );
+                if( column_l.PeakSlots != null ) {
+                    AppendRecord( SettingsManager.SettingKey.av, ref index_l, SettingsLoader.FooterLabel, row_l, column_l.PeakSlots[( int ) record_l.Level].ToString( ) );
+                };
+                if( column_l.OffPeakSlots != null ) {
+                    AppendRecord( SettingsManager.SettingKey.shootingMeasure, ref index_l, SettingsLoader.BodyText, row_l, column_l.OffPeakSlots[( int ) record_l.Level].ToString( ) );
+                };
+                if( column_l.WeekendSlots != null ) {
+                    AppendRecord( SettingsManager.SettingKey.finderInfoShootingIso, ref index_l, SettingsLoader.SectionName, row_l, column_l.WeekendSlots[( int ) record_l.Level].ToString( ) );
+                };
+            };
+            ShowSession( CurrentSession, windowHandle );
         }
         #endregion
     }

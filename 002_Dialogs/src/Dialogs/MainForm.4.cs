@@ -291,5 +291,116 @@ namespace Dialogs
 		{
 			return (string)CombineText(SettingsLoader.SortOrder, Resources2.StringTable.Text2(25292), name);
 		}
+
+		// Timer units (microseconds) between two redraws while the pointer is down, in hundreds.
+		private static long GetRefreshDelay()
+		{
+			return 300;
+		}
+
+		private void HandleRefreshTick(object sender, EventArgs e)
+		{
+			lock (syncRoot)
+			{
+				RedrawBoard();
+			}
+		}
+
+		/// <summary>
+		/// With true starts the redraw worker unless it runs; with false it ends after its current
+		/// tick.
+		/// </summary>
+		private void StartWorker(bool run)
+		{
+			if (run && !IsActive)
+			{
+				IsActive = true;
+				new Thread(new ThreadStart(UpdateLoop)).Start();
+				return;
+			}
+			IsActive = run;
+		}
+
+		private static void SetPointer(Board board, int x, int y)
+		{
+			board.SetPointer(x, y);
+		}
+
+		private static Board.BoardCommand GetCommand(Board board)
+		{
+			if (board.DeltaY != 0 || board.Momentum != 0)
+			{
+				return Board.BoardCommand.Stop;
+			}
+			return Board.BoardCommand.None;
+		}
+
+		private static Board.BoardMode GetMode(Board board)
+		{
+			return board.Mode;
+		}
+
+		private static void SetMode(Board board, Board.BoardMode mode)
+		{
+			board.Mode = mode;
+		}
+
+		// A press that left the board in the given mode was taken by the row's control, so its
+		// release is no tap.
+		private static void ApplyMode(Board board, Board.BoardMode mode)
+		{
+			if (board.Mode == mode)
+			{
+				board.IsTap = false;
+			}
+		}
+
+		// The list's flick speed; 0 stops it.
+		private static void SetScroll(Board board, int speed)
+		{
+			board.DeltaY = speed;
+			board.ResetMomentum();
+		}
+
+		/// <summary>
+		/// Back to the top of the list; in Records mode the list is first rebuilt for the record
+		/// now shown.
+		/// </summary>
+		private static void InvalidateBoard(Board board)
+		{
+			if (ActiveMode == EditState.Records)
+			{
+				ShowCurrentEntry();
+			}
+			board.Reset();
+		}
+
+		private static bool IsPointInBounds(int x, int y)
+		{
+			return y < ClientSize2.Height;
+		}
+
+		/// <summary>
+		/// The index of the shown row under the point, or -1. Only a press on a row can be a tap.
+		/// </summary>
+		private static int HitTest(Board board, int x, int y)
+		{
+			int offset = y - ClientSize2.Height - board.ScrollPosition;
+			for (int i = 0; i < Board.Items.Count; i++)
+			{
+				SortableRecord item = Board.Items[i];
+				if (!item.IsHidden && offset >= item.Top && offset < item.Top + GetRowHeight())
+				{
+					board.IsTap = true;
+					return i;
+				}
+			}
+			return -1;
+		}
+
+		private static void MarkMatchingRecords(int key)
+		{
+			DrawRows(key);
+		}
 	}
 }

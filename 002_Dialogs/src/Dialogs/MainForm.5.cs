@@ -219,7 +219,7 @@ namespace Dialogs
                                     // status.
                                     if (item.Category == SettingsManager.SettingKey.dispCompOptVal)
                                     {
-                                        UpdateDisplayOptions(); ReportFinalStatus();
+                                        EntryStore.Reconcile(CurrentPattern); ReportFinalStatus();
                                     }
                                     break;
                                 case SettingsManager.SettingKey.rawDeveloping:
@@ -423,7 +423,7 @@ namespace Dialogs
                                             else
                                             {
                                                 entryText = configuration.Entries[entryIndex];
-                                                ValidateInput(record, item, ref entryText);
+                                                SetStringValue(record, item, ref entryText);
                                             }
                                             configuration.Entries[entryIndex] = entryText; ProcessStrings();
                                             break;
@@ -746,6 +746,142 @@ namespace Dialogs
                 {
                 }
             }
+        }
+
+        // Nothing in the program reads back a state kept before an edit, so there is nothing to keep.
+        private static void SaveUndoState()
+        {
+        }
+        /// <summary>
+        /// On gives the section a sample of its own, a copy of the reference's or a new one; Off
+        /// drops it, so the section uses the shared sample. The record is then shown again.
+        /// </summary>
+        private static void ApplySessionState(Record.PriorityLevel level, Session session, Session reference, SettingsManager.ItemState state)
+        {
+            if ((session.CurrentSample != null) == (state == SettingsManager.ItemState.On))
+            {
+                return;
+            }
+            session.CurrentSample = null;
+            if (state == SettingsManager.ItemState.On)
+            {
+                session.CurrentSample = new Sample();
+                if (reference != null && reference.CurrentSample != null)
+                {
+                    session.CurrentSample.State = reference.CurrentSample.State;
+                    session.CurrentSample.Duration = reference.CurrentSample.Duration;
+                    session.CurrentSample.Minimum = reference.CurrentSample.Minimum;
+                    session.CurrentSample.Maximum = reference.CurrentSample.Maximum;
+                }
+            }
+            RefreshPlayback();
+        }
+        /// <summary>
+        /// Ends the selection; with true the rows are measured and drawn again.
+        /// </summary>
+        private static void ResetItems(bool redraw)
+        {
+            selectedIndex = -1;
+            if (redraw)
+            {
+                ShowSession(CurrentSession, windowHandle);
+            }
+        }
+        /// <summary>
+        /// Chooses a program file for a file row and the folder row after it; a tap on the folder
+        /// row opens the same dialog.
+        /// </summary>
+        private static void ShowFileDialog(int keyIndex, ref string file, ref string folder, string title, string text)
+        {
+            if (Board.Items[keyIndex - 1].Status != SortableRecord.RecordStatus.Toggle)
+            {
+                keyIndex--;
+            }
+            using (OpenFileDialog dialog = new OpenFileDialog())
+            {
+                dialog.Title = text;
+                dialog.Filter = ExeFilter;
+                dialog.InitialDirectory = folder;
+                dialog.FileName = file;
+                if (dialog.ShowDialog() == DialogResult.OK)
+                {
+                    Board.Items[keyIndex].Names[0] = file = Path.GetFileName(dialog.FileName);
+                    Board.Items[keyIndex + 1].Names[0] = folder = Path.GetDirectoryName(dialog.FileName);
+                }
+            }
+        }
+        /// <summary>
+        /// Asks for a new text for the row's value; null when the dialog is cancelled.
+        /// </summary>
+        private static string EditValue(SortableRecord item, string value)
+        {
+            using (SettingsDialog dialog = new SettingsDialog(SettingsLoader.LogFileName))
+            {
+                SetControlText(dialog.HeadingLabel, item.Label);
+                SetControlText(dialog.InputBox, value);
+                if (ShowDialogFor(dialog) == DialogResult.OK)
+                {
+                    return (string)GetControlText(dialog.InputBox);
+                }
+                return null;
+            }
+        }
+        private static void SetStringValue(Record record, SortableRecord item, ref string value)
+        {
+            string text = EditValue(item, value);
+            if (text != null)
+            {
+                item.Names[0] = value = text;
+            }
+        }
+        private static void SetDoubleValue(Record record, SortableRecord item, ref double value)
+        {
+            SetDoubleValueFormatted(record, item, ref value, null);
+        }
+        // Text that is not a number leaves the value as it was.
+        private static void SetDoubleValueFormatted(Record record, SortableRecord item, ref double value, string format)
+        {
+            double number;
+            if (double.TryParse(EditValue(item, value.ToString(format)), out number))
+            {
+                value = number;
+                item.Names[0] = number.ToString(format);
+            }
+        }
+        // The duration is entered in seconds.
+        private static void SetDurationValue(Record record, SortableRecord item, ref TimeSpan value)
+        {
+            double seconds;
+            if (double.TryParse(EditValue(item, value.TotalSeconds.ToString()), out seconds))
+            {
+                value = TimeSpan.FromSeconds(seconds);
+                item.Names[0] = seconds.ToString();
+            }
+        }
+        // The time is entered as hours:minutes:seconds.
+        private static void SetDurationFromText(Record record, SortableRecord item, ref TimeSpan value)
+        {
+            TimeSpan time;
+            if (TimeSpan.TryParse(EditValue(item, value.ToString()), out time))
+            {
+                value = time;
+                item.Names[0] = time.ToString();
+            }
+        }
+        // A text on the clipboard is offered as the new plan text.
+        private static bool CanOfferDefaultEntry()
+        {
+            return Clipboard.ContainsText();
+        }
+        private static string NewEntryText()
+        {
+            return Clipboard.GetText();
+        }
+        private static PlanStore LoadConfiguration()
+        {
+            PlanStore store = new PlanStore();
+            TrimPlan(store, SettingsManager.IndexLimit);
+            return store;
         }
     }
 }

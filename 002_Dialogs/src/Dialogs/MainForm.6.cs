@@ -457,5 +457,30 @@ namespace Dialogs
             ClearList(item.Codes);
             Board.RenderLabel(hdc, ref item.Codes, text, HostWindowHandle, MapLoader.TileWidths[14], ref item.Width, false);
         }
+
+        private static void SetControlText(Control control, string text)
+        {
+            control.Text = text;
+        }
+
+        private static string GetControlText(Control control)
+        {
+            return control.Text;
+        }
+
+        private static DialogResult ShowDialogFor(Form form)
+        {
+            return form.ShowDialog();
+        }
+
+        private static void DisposeObject(IDisposable value)
+        {
+            value.Dispose();
+        }
+
+        private static int GetTextLength(string text)
+        {
+            return text.Length;
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
@@ -524,6 +525,276 @@ namespace Dialogs
 				NativeGdi.DeleteObject(handle);
 				handle = IntPtr.Zero;
 			}
+		}
+
+		private static void RedrawBoard()
+		{
+			DrawRows(-1);
+		}
+
+		/// <summary>
+		/// Draws the rows of the group headed by key, or the list's background and all its rows
+		/// when key is negative, to the screen. Each row is first drawn into a slot bitmap.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void DrawRows(int key)
+		{
+			int rowHeight = GetRowHeight();
+			int top = ClientSize2.Height;
+			int bottom = top + CurrentSession.Height;
+			for (int y = top; key < 0 && y < bottom; y += ActiveSurface.Height)
+			{
+				NativeGdi.BitBlt(Canvas.TargetHandle, 0, y, ActiveSurface.Width, Math.Min(ActiveSurface.Height, bottom - y), BackdropBitmap, 0, 0, NativeGdi.RasterOp.SrcCopy);
+			}
+			for (int i = 0; i < Board.Items.Count; i++)
+			{
+				SortableRecord item = Board.Items[i];
+				int y = top + CurrentSession.ScrollPosition + item.Top;
+				if (item.IsHidden || (key >= 0 && item.SortKey != key) || y + rowHeight <= top || y >= bottom)
+				{
+					continue;
+				}
+				int slot = i % ItemList.Count;
+				nint hdc = ImageHandles[ItemList[slot].Slot];
+				DrawTileRow(item.Top, 0, rowHeight, slot);
+				DrawRow(hdc, i, rowHeight);
+				int skip = Math.Max(0, top - y);
+				NativeGdi.BitBlt(Canvas.TargetHandle, 0, y + skip, ClientSize.Width, Math.Min(rowHeight, bottom - y) - skip, hdc, 0, skip, NativeGdi.RasterOp.SrcCopy);
+			}
+		}
+
+		/// <summary>
+		/// Draws one row into a slot bitmap: its card, its label and its value. Choices and numbers
+		/// show the value in a tile between two arrows, toggles their state, other rows their text.
+		/// The selected group uses the highlight card.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void DrawRow(nint hdc, int index, int rowHeight)
+		{
+			SortableRecord item = Board.Items[index];
+			bool active = selectedIndex >= 0 && selectedIndex < Board.Items.Count && Board.Items[selectedIndex].SortKey == item.SortKey;
+			int left = MapLoader.TileOffsets[14, 0];
+			int right = left + Clock.Width - Padding;
+			int cellTop = (rowHeight - TileSize.Height) / 2;
+			int textTop = cellTop + MapLoader.TileCoords[14, 1];
+			string label = item.Label;
+			if (active)
+			{
+				DrawMasked(hdc, left, 0, HighlightHandle, PaletteHandle, SecondarySize);
+			}
+			else
+			{
+				DrawMasked(hdc, left, 0, BorderHandle, TrailHandle, Clock);
+			}
+			switch (item.Status)
+			{
+			case SortableRecord.RecordStatus.Choice:
+			case SortableRecord.RecordStatus.Numeric:
+				right -= borderBounds.Width;
+				NativeGdi.BitBlt(hdc, right, cellTop, borderBounds.Width, borderBounds.Height, ThumbHandle, 0, 0, NativeGdi.RasterOp.SrcCopy);
+				right -= TileSize.Width;
+				// While a value steps, the tile shows the strip of old and new value that
+				// ScrollRecord drew in the window bitmap, from ScrollPosition on.
+				if (active && CurrentSession.Mode >= Board.BoardMode.ScrollingForward)
+				{
+					NativeGdi.BitBlt(hdc, right, cellTop, TileSize.Width, TileSize.Height, windowHandle, ScrollPosition, ClientSize2.Height, NativeGdi.RasterOp.SrcCopy);
+				}
+				else
+				{
+					NativeGdi.BitBlt(hdc, right, cellTop, TileSize.Width, TileSize.Height, ScrollbarHandle, 0, 0, NativeGdi.RasterOp.SrcCopy);
+					DrawValueText(hdc, item, right + TileSize.Width / 2, textTop, 0);
+				}
+				right -= marginBounds.Width;
+				NativeGdi.BitBlt(hdc, right, cellTop, marginBounds.Width, marginBounds.Height, TooltipHandle, 0, 0, NativeGdi.RasterOp.SrcCopy);
+				break;
+			case SortableRecord.RecordStatus.Toggle:
+				// A toggle being dragged shows its state moved by the drag.
+				DrawValueText(hdc, item, right - currentPosition.Width / 2, textTop, active && CurrentSession.Mode == Board.BoardMode.Dragging ? dragDelta : 0);
+				break;
+			default:
+				label = item.Names[0];
+				break;
+			}
+			DrawText(hdc, GutterHandle, MapLoader.PrimaryColors[13], 0, left + Padding, MapLoader.TileCoords[13, 1], label, label.Length);
+		}
+
+		// The part of the value that fits its tile, measured when the board was shown, centred.
+		private static void DrawValueText(nint hdc, SortableRecord item, int x, int y, int shift)
+		{
+			string text = GetValueText(item);
+			DrawText(hdc, HostWindowHandle, activeStyle, 6, x + shift, y, text, Math.Min(item.Codes[0], text.Length));
+		}
+
+		private static void DrawText(nint hdc, nint font, NativeGdi.ColorRef color, int align, int x, int y, string text, int count)
+		{
+			NativeGdi.SelectObject(hdc, font);
+			NativeGdi.SetTextAlign(hdc, align);
+			NativeGdi.SetTextColor(hdc, color.Value);
+			NativeGdi.ExtTextOut(hdc, x, y, 0u, IntPtr.Zero, text, count, IntPtr.Zero);
+		}
+
+		// Draws an image through the mask BuildPattern made for it, so its transparent pixels keep
+		// what is below.
+		private static void DrawMasked(nint hdc, int x, int y, nint image, nint mask, NativeGdi.NativeSize size)
+		{
+			NativeGdi.BitBlt(hdc, x, y, size.Width, size.Height, mask, 0, 0, NativeGdi.RasterOp.SrcAnd);
+			NativeGdi.BitBlt(hdc, x, y, size.Width, size.Height, image, 0, 0, NativeGdi.RasterOp.SourcePaint);
+		}
+
+		/// <summary>
+		/// Draws the title bar with the caption, in Records mode with the buttons that page
+		/// through the records, and copies it to the screen.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void UpdateScreen()
+		{
+			NativeGdi.BitBlt(windowHandle, 0, 0, ClientSize2.Width, ClientSize2.Height, FrameBitmap, 0, 0, NativeGdi.RasterOp.SrcCopy);
+			if (ActiveMode == EditState.Records)
+			{
+				DrawMasked(windowHandle, MapLoader.TileOffsets[1, 0], MapLoader.TileOffsets[1, 1], ShadowBitmap, AccentBitmap, ToolbarSize);
+				DrawMasked(windowHandle, MapLoader.TileCoords[2, 0], 0, HighlightBitmap, MutedBitmap, FooterSize);
+			}
+			DrawText(windowHandle, DefaultFont, MapLoader.PrimaryColors[0], MapLoader.TileKinds[0], MapLoader.TileCenters[0], MapLoader.TileCoords[0, 1], CaptionText, CaptionText.Length);
+			NativeGdi.BitBlt(Canvas.TargetHandle, 0, 0, ClientSize2.Width, ClientSize2.Height, windowHandle, 0, 0, NativeGdi.RasterOp.SrcCopy);
+		}
+
+		/// <summary>
+		/// Shows the bottom bar image for the action below the list: None, Save, Back and Reset have
+		/// the first four images, Commit, Refresh and Done the last three.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void PaintStatusBar(ActionKind kind)
+		{
+			nint[] bars = new nint[] { LabelBitmap, TitleBitmap, BorderBitmap, HoverBitmap, PressedBitmap, DisabledBitmap, DialogHandle };
+			int y = ClientSize2.Height + CurrentSession.Height;
+			nint bar = bars[kind <= ActionKind.Reset ? (int)kind : (int)kind - 2];
+			NativeGdi.BitBlt(windowHandle, 0, y, BottomMargin.Width, BottomMargin.Height, bar, 0, 0, NativeGdi.RasterOp.SrcCopy);
+			NativeGdi.BitBlt(Canvas.TargetHandle, 0, y, BottomMargin.Width, BottomMargin.Height, windowHandle, 0, y, NativeGdi.RasterOp.SrcCopy);
+		}
+
+		// Nonzero while the list still moves.
+		private static int GetBoardState(Board board)
+		{
+			if (board.DeltaY != 0 || board.Momentum != 0)
+			{
+				return 1;
+			}
+			return 0;
+		}
+
+		private static void EnterIdle()
+		{
+			IsRunning = false;
+		}
+
+		/// <summary>
+		/// Moves the list by the 20 ms frames passed since the last move; elapsedTicks holds the
+		/// timer reading of that move, 0 when timing starts again.
+		/// </summary>
+		private static void RefreshBoard(Board board)
+		{
+			long now = ReadTimer(Stopwatch);
+			if (elapsedTicks == 0L)
+			{
+				elapsedTicks = now;
+			}
+			int frames = (int)(ElapsedSince(Stopwatch, now, elapsedTicks) / 20000L);
+			if (frames > 0)
+			{
+				board.Step(frames);
+				elapsedTicks = now;
+			}
+		}
+
+		private static string ConcatText(params object[] parts)
+		{
+			return string.Concat(parts);
+		}
+
+		private static string GetFolder(string path)
+		{
+			return Path.GetDirectoryName(path);
+		}
+
+		private static bool FileExists(string path)
+		{
+			return File.Exists(path);
+		}
+
+		// A built-in image is known by its file name without extension.
+		private static string GetImageKey(string fileName)
+		{
+			return Path.GetFileNameWithoutExtension(fileName);
+		}
+
+		private static Bitmap GetEmbeddedImage0()
+		{
+			return new Bitmap(typeof(MainForm).Assembly.GetManifestResourceStream(Resources2.StringTable.Text2(25828)));
+		}
+
+		private static Bitmap GetEmbeddedImage1()
+		{
+			return new Bitmap(typeof(MainForm).Assembly.GetManifestResourceStream(Resources2.StringTable.Text2(25856)));
+		}
+
+		private static Bitmap GetEmbeddedImage2()
+		{
+			return new Bitmap(typeof(MainForm).Assembly.GetManifestResourceStream(Resources2.StringTable.Text2(25898)));
+		}
+
+		private static Bitmap GetEmbeddedImage3()
+		{
+			return new Bitmap(typeof(MainForm).Assembly.GetManifestResourceStream(Resources2.StringTable.Text2(25944)));
+		}
+
+		private static Bitmap GetEmbeddedImage4()
+		{
+			return new Bitmap(typeof(MainForm).Assembly.GetManifestResourceStream(Resources2.StringTable.Text2(25992)));
+		}
+
+		private static Bitmap GetEmbeddedImage5()
+		{
+			return new Bitmap(typeof(MainForm).Assembly.GetManifestResourceStream(Resources2.StringTable.Text2(26024)));
+		}
+
+		private static Bitmap GetEmbeddedImage6()
+		{
+			return new Bitmap(typeof(MainForm).Assembly.GetManifestResourceStream(Resources2.StringTable.Text2(26076)));
+		}
+
+		private static nint GetBitmapHandle(Bitmap bitmap)
+		{
+			return bitmap.GetHbitmap();
+		}
+
+		private static int GetImageWidth(Bitmap bitmap)
+		{
+			return bitmap.Width;
+		}
+
+		private static int GetImageHeight(Bitmap bitmap)
+		{
+			return bitmap.Height;
+		}
+
+		private static double RoundValue(double value)
+		{
+			return Math.Round(value);
+		}
+
+		private static void ShowMessage(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton)
+		{
+			MessageBox.Show(text, caption, buttons, icon, defaultButton);
+		}
+
+		private static void ShowError(string text)
+		{
+			MessageBox.Show(text);
+		}
+
+		private static nint ToFontHandle(Font font)
+		{
+			return font.ToHfont();
 		}
 	}
 }

@@ -124,5 +124,21 @@ namespace Dialogs
             }
             while (drawn < height);
         }
+
+        private static void aei(RenderContext canvas, IntPtr window, IntPtr hdc)
+        {
+            NativeGdi.ReleaseDC(window, hdc);
+        }
+
+        private static void bba(System.Collections.Generic.List<SlotAllocator> list)
+        {
+            list.TrimExcess();
+        }
+
+        private static void RenderFrame(ref IntPtr hdc)
+        {
+            aei(Canvas, ContextHandle, hdc);
+            hdc = IntPtr.Zero;
+        }
     }
 }

@@ -264,7 +264,7 @@ namespace Dialogs {
                     switch (CurrentMode) {
                     case PanelState.Pattern:
                         currentRecord = EntryStore.LoadRecord(CurrentPattern, 999, true);
-                        InitRecord(currentRecord, fallbackValue);
+                        ApplyCount(currentRecord, fallbackValue);
                         break;
                     case PanelState.Options:
                         Config.BuildEntries(false);
@@ -416,13 +416,13 @@ namespace Dialogs {
             return true;
         }
         /// <summary>
-        /// The fields are read in a fixed order: a byte 0..9, a byte 0..1, then two ushorts up to
+        /// The fields are read in a fixed order: a byte 0..8, a byte 0..1, then two ushorts up to
         /// maxLineLength. Any failure stops the block, and the bytes written so far stay in the
         /// stream.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private bool ReadEntryBlock(System.IO.TextReader reader, System.IO.BinaryWriter writer, string prefix, ref int lineNumber) {
-            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26718), ParseMode.Byte, writer, 0, 9)) {
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26718), ParseMode.Byte, writer, 0, 8)) {
                 return false;
             }
             if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26734), ParseMode.Byte, writer, 0, 1)) {
@@ -452,6 +452,57 @@ namespace Dialogs {
                 return false;
             }
             return true;
+        }
+
+        private static void Pause(int milliseconds) {
+            System.Threading.Thread.Sleep(milliseconds);
+        }
+        private static bool CheckTitle(string previous, string current) {
+            return previous != current;
+        }
+        private static void ClosePlan(PlanStore store) {
+            SaveEntries(store.Entries);
+        }
+        /// <summary>
+        /// The plan's texts are the labels of the prefix records numbered from 1; a record is
+        /// written only when its text changed.
+        /// </summary>
+        private static void SaveEntries(System.Collections.Generic.List<string> entries) {
+            for (int i = 0; i < entries.Count; i++) {
+                Record record = EntryStore.LoadRecord(CurrentPattern, i + 1, true);
+                if (record.Label != entries[i]) {
+                    record.Label = entries[i];
+                    EntryStore.ExportChunk(CurrentPattern, record, i + 1);
+                }
+            }
+        }
+        // The plan keeps count texts: later ones are dropped, missing ones read from their records.
+        private static void TrimPlan(PlanStore store, int count) {
+            if (store.Entries.Count > count) {
+                store.Entries.RemoveRange(count, store.Entries.Count - count);
+            }
+            while (store.Entries.Count < count) {
+                store.Entries.Add(EntryStore.LoadRecord(CurrentPattern, store.Entries.Count + 1, true).Label);
+            }
+        }
+        private static void ScrollBoard(Board board, int position) {
+            board.ScrollPosition = position;
+        }
+        // The height of the list; a tap below it and the title bar is on the bottom bar.
+        private static int GetTop(Board board) {
+            return board.Height;
+        }
+        private static byte ParseByte(string text) {
+            return byte.Parse(text);
+        }
+        private static ushort ParseUShort(string text) {
+            return ushort.Parse(text);
+        }
+        private static short ParseShort(string text) {
+            return short.Parse(text);
+        }
+        private static uint ParseUInt(string text) {
+            return uint.Parse(text);
         }
     }
 }

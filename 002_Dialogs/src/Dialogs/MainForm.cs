@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
+using System.Runtime.InteropServices;
 
 namespace Dialogs
 {
@@ -258,8 +259,8 @@ namespace Dialogs
             // WaitForReady reads Stopwatch, which is only created further down.
             ApplyMode(true, false);
             ActiveHandle = AttachContext(Canvas, ContextHandle);
-            // Getting DeviceHandle back from AttachContext counts as an error. Startup carries on
-            // anyway and only records it in HasError.
+            // Getting DeviceHandle back from AttachContext counts as an error; UpdateLayout then
+            // stops at its HasError check and the form closes.
             if (ActiveHandle == DeviceHandle)
             {
                 HasError = true;
@@ -441,6 +442,134 @@ namespace Dialogs
                 ready = false;
             }
             return ready;
+        }
+
+        /// <summary>
+        /// Creates the shared state the form's files use: the lock, the per-slot handle arrays and
+        /// the value limits of the skin import.
+        /// </summary>
+        private static void PrepareStartup()
+        {
+            syncRoot = new Object();
+            ItemList = new List<SlotAllocator>();
+            ImageHandles = new IntPtr[SlotAllocator.Modulus];
+            ClipOffsets = new IntPtr[SlotAllocator.Modulus];
+            TileOffsets = new IntPtr[SlotAllocator.Modulus];
+            tileSizes = new NativeGdi.NativeSize[SlotAllocator.Modulus];
+            // Scroll positions kept while the plan (0) or a record (1) is open.
+            columnWidths = new Int32[2];
+            pendingRefresh = true;
+            // Coordinates are 16-bit, colour channels and font sizes one byte.
+            maxLineLength = Int16.MaxValue;
+            minFieldCount = Int16.MinValue;
+            maxFieldCount = Byte.MaxValue;
+            DefaultLimit = Byte.MaxValue;
+        }
+
+        /// <summary>
+        /// A borderless window over the whole screen that takes the pointer, keys and activation.
+        /// </summary>
+        private void InitializeView(MainForm form)
+        {
+            form.FormBorderStyle = FormBorderStyle.None;
+            form.Size = GetScreenBounds(GetPrimaryScreen()).Size;
+            form.MouseDown += new MouseEventHandler(form.OnMouseDown);
+            form.MouseMove += new MouseEventHandler(form.HandleMouseMove);
+            form.MouseUp += new MouseEventHandler(form.HandleMouseUp);
+            form.KeyDown += new KeyEventHandler(form.HandleKeyDown);
+            form.Activated += new EventHandler(form.OnStopRequested);
+            form.Deactivate += new EventHandler(form.OnStartRequested);
+            form.Paint += delegate
+            {
+                lock (syncRoot)
+                {
+                    UpdateScreen();
+                    RedrawBoard();
+                    PaintStatusBar(ActionKind.None);
+                }
+            };
+        }
+
+        private void LoadResources()
+        {
+            this.components = new System.ComponentModel.Container();
+        }
+
+        /// <summary>
+        /// The settings editor builds its first screen here; the other modes built theirs in the
+        /// constructor.
+        /// </summary>
+        private void CompleteStartup()
+        {
+            if (ActiveMode == EditState.Caption)
+            {
+                RunMainSequence();
+            }
+            PaintStatusBar(ActionKind.None);
+        }
+
+        private static IntPtr GetWindowHandle(Form form)
+        {
+            return form.Handle;
+        }
+
+        private static Size GetFormSize(Form form)
+        {
+            return form.Size;
+        }
+
+        private static Screen GetPrimaryScreen()
+        {
+            return Screen.PrimaryScreen;
+        }
+
+        private static Rectangle GetScreenBounds(Screen screen)
+        {
+            return screen.Bounds;
+        }
+
+        private static void CloseForm(Form form)
+        {
+            form.Close();
+        }
+
+        /// <summary>
+        /// A DirectX session draws to the back surface, a GDI session to the window's device context.
+        /// </summary>
+        private static IntPtr AttachContext(RenderContext canvas, IntPtr window)
+        {
+            if (canvas.RenderMode != 0)
+            {
+                return DirectXRenderer.BackSurface;
+            }
+            return NativeGdi.GetDC(window);
+        }
+
+        private static void ReleaseContext(RenderContext canvas)
+        {
+            if (canvas != null && canvas.State == RenderContext.ConnectionState.Attached)
+            {
+                DirectXRenderer.Shutdown();
+            }
+        }
+
+        /// <summary>
+        /// Clears the locked surface in the area, two bytes a pixel.
+        /// </summary>
+        private static void CopyPixels(IntPtr surface, ref Drawing2.Rect area)
+        {
+            int length = (area.Right - area.Left) * (area.Bottom - area.Top) * 2;
+            Marshal.Copy(new byte[length], 0, surface, length);
+        }
+
+        private static long ReadTimer(HighResolutionTimer timer)
+        {
+            return timer.GetTimestamp();
+        }
+
+        private static long ElapsedSince(HighResolutionTimer timer, long now, long before)
+        {
+            return timer.GetElapsedMicroseconds(now, before);
         }
     }
 }

@@ -89,6 +89,36 @@ namespace Dialogs
 			SourcePaint = 0x00EE0086,
 		}
 
+		/// <summary>
+		/// BLENDFUNCTION, passed to AlphaBlend by value as four bytes; only the constant alpha
+		/// varies (255 is opaque).
+		/// </summary>
+		public struct BlendFunction
+		{
+			public byte BlendOp;
+			public byte BlendFlags;
+			public byte SourceConstantAlpha;
+			public byte AlphaFormat;
+			public BlendFunction(byte alpha)
+			{
+			  BlendOp = 0; BlendFlags = 0; SourceConstantAlpha = alpha; AlphaFormat = 0;
+			}
+		}
+
+		/// <summary>
+		/// BITMAP as GetObject fills it; callers pass its device size, 24.
+		/// </summary>
+		public struct BitmapInfo
+		{
+			public int Type;
+			public int Width;
+			public int Height;
+			public int WidthBytes;
+			public ushort Planes;
+			public ushort BitsPixel;
+			public IntPtr Bits;
+		}
+
 		#endregion Types
 
 		#region TFullScreen
@@ -140,7 +170,30 @@ namespace Dialogs
 		public static extern uint SetBkColor(IntPtr hdc, uint color);
 		[DllImport("coredll.dll")]
 		public static extern int SetBkMode(IntPtr hdc, int mode);
+		[DllImport("coredll.dll")]
+		public static extern bool AlphaBlend(IntPtr hdcDest, int xDest, int yDest, int widthDest, int heightDest, IntPtr hdcSrc, int xSrc, int ySrc, int widthSrc, int heightSrc, NativeGdi.BlendFunction blend);
+		[DllImport("coredll.dll")]
+		public static extern int GetObject(IntPtr gdiObject, int size, out NativeGdi.BitmapInfo bitmap);
+		[DllImport("coredll.dll")]
+		public static extern int FillRect(IntPtr hdc, ref NativeMethods.BoundsRect rect, IntPtr brush);
+		[DllImport("coredll.dll")]
+		public static extern bool ExtTextOut(IntPtr hdc, int x, int y, uint options, ref NativeMethods.BoundsRect clipRect, string text, int count, IntPtr dx);
+		[DllImport("aygshell.dll")]
+		public static extern IntPtr SHLoadImageFile(string fileName);
 		#endregion Graphics
+
+		#region Device
+		[DllImport("coredll.dll")]
+		public static extern uint GetTickCount();
+		[DllImport("coredll.dll")]
+		public static extern void keybd_event(byte virtualKey, byte scanCode, int flags, int extraInfo);
+		/// <summary>
+		/// Fills deviceId with the device's hash for applicationData (20 bytes for version 1);
+		/// returns 0 on success.
+		/// </summary>
+		[DllImport("coredll.dll")]
+		public static extern int GetDeviceUniqueID(byte[] applicationData, int applicationDataLength, int version, byte[] deviceId, out uint deviceIdLength);
+		#endregion Device
 
 		/// <summary>
 		/// Draws the contacts window's framed label: the corners top-left, top-right, bottom-right

@@ -69,6 +69,9 @@ namespace App.Folders
             this.treeView.PathSeparator = StringTable.Text2(34174);
             this.RefreshTree();
         }
+        internal static void PrepareForm(DirectoryPickerForm form)
+        {
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         [SpecialName]
         public string GetSelectedPath()

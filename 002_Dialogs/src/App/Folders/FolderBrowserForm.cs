@@ -45,6 +45,10 @@ namespace App.Folders
             saveHelper = new FileSaveHelper();
         }
 
+        internal static void PrepareForm(FolderBrowserForm form)
+        {
+        }
+
         /// <summary>
         /// Clean up any resources being used.
         /// </summary>

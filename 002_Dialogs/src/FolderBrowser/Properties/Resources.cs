@@ -90,6 +90,10 @@ namespace FolderBrowser.Properties
             Diagnostics2.AppConfig.Reset();
         }
 
+        internal static void Warmup(object instance)
+        {
+        }
+
         internal static bool AlwaysTrue()
         {
             return true;

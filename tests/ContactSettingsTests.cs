@@ -127,10 +127,13 @@ namespace App.Tests
         [Fact]
         public void AMissingSkinsFileFallsBackToTheDataFolderWithAMessage()
         {
-            Clear("_27076");
+            // The stored skins folder points where no skins file is.
+            byte[] missing = System.Text.Encoding.Unicode.GetBytes(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "skins") + "\0");
+            ContactSettings.RegSetValueEx(SettingsKey(), "_27076", 0, 1, missing, missing.Length);
             ContactSettings settings = null;
 
             Assert.Equal("_26476", Answer(() => settings = new ContactSettings("App", true)));
+            Clear("_27076");
             Assert.Equal(ContactSettings.DataDirectory + "_26308", ContactSettings.SkinsDirectory);
             Assert.Equal(ContactSettings.DataDirectory + "_26330", ContactSettings.SkinsFilePath);
         }

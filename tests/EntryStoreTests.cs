@@ -8,6 +8,7 @@ using Record = Dialogs.Record;
 
 namespace App.Tests
 {
+    using MainForm = Dialogs.MainForm;
     // SettingsManager.AppDirectory and Entries are static: same collection as the other SettingsManager tests.
     [Collection("Dialogs.SettingsManager statics")]
     public class EntryStoreTests : IDisposable
