@@ -43,7 +43,8 @@ namespace App
         public static string ContactsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "contacts.txt");
         public static string CallsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "calls.txt");
         public static IntPtr OutlookAppHandle = new IntPtr(1), OutlookRootHandle = new IntPtr(2), contactTypeHandle = new IntPtr(3);
-        public static string ActiveProfileName;
+        // The appointment category that marks a holiday (as in the sample appointments.txt).
+        public static string ActiveProfileName = "Holiday";
         public static List<Contact> Contacts = ReadContacts();
 
         private readonly Action<NotificationEvent, NotificationFlags, int, int, int> notify;
@@ -61,6 +62,7 @@ namespace App
             watcher.Changed += delegate { Reload(); };
             watcher.Created += delegate { Reload(); };
             watcher.Deleted += delegate { Reload(); };
+            watcher.Renamed += delegate { Reload(); };
             watcher.EnableRaisingEvents = true;
         }
 

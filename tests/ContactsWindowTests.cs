@@ -1,36 +1,92 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Windows.Forms;
 using Dialogs;
 using Xunit;
 using Kind = App.Indexer.Kind;
+using EntryKind = App.RecentEntry.EntryKind;
 
 namespace App.Tests
 {
     // MainForm2 and Indexer keep their state in static fields. The window is made without its
-    // constructor, which needs a skin, so only the fields each job reads are set.
+    // constructor, which needs a skin; the fields start-up sets are set here for a 240x320 board:
+    // a 26-high header band, list rows 20 and header rows 10 high from y 26, 264 visible, 48-wide
+    // bottom cells 30 high, and the letter bar 20 wide at the left edge. The handlers then draw
+    // through the GDI stand-in with empty handles.
     [Collection("App.Indexer statics")]
-    public class ContactsWindowTests
+    public class ContactsWindowTests : IDisposable
     {
         readonly MainForm2 form = (MainForm2)FormatterServices.GetUninitializedObject(typeof(MainForm2));
+        readonly Indexer locator = new Indexer();
+        readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
 
         public ContactsWindowTests()
         {
+            Directory.CreateDirectory(dir);
+            ContactSettings.AppDirectory = dir;
+            ContactSettings.ThumbnailWidth = 200;
+            ContactSettings.SortOrderSetting = 0;
+            ContactSettings.PanelKindSetting = ContactSettings.PanelKind.Latin;
+            KanaConverter.LoadAllMappings();
             new FontLayoutLoader(240, 320);
+            FontLayoutLoader.Placements[9, 1] = 26;
+            FontLayoutLoader.Widths[9] = 20;
+            FontLayoutLoader.Heights[9] = 260;
             Set("SyncRoot", new object());
-            Set("PendingItems", new List<SlotAllocator>());
             Set("Items", new List<ProviderHolder>());
             Set("PendingItems2", new List<ProviderHolder>());
+            Set("StateKind", Kind.Ready);
+            Set("BlockLocator", locator);
+            Set("Scale", 1);
+            Set("IsFocused", true);
+            Set("Document", FormatterServices.GetUninitializedObject(typeof(PhoneStatusWindow)));
+            Run("SelectEntry", -1);
+            MainForm2.PendingCount = 0;
+            Set("handleTable", new IntPtr[2]);
+            Set("indexTable", new int[2]);
+            Set("SpriteHandles", new IntPtr[15]);
+            Set("PendingItems", new List<SlotAllocator> { new SlotAllocator(0), new SlotAllocator(1) });
+            SlotAllocator.SetGlobalLevel(288);
+            MainForm2.Canvas = new OfflineConnection();
+            MainForm2.BoardRegion = new NativeGdi.NativeSize(240, 320);
+            Set("BoundsSize", MainForm2.BoardRegion);
+            Set("BackdropSize", new NativeGdi.NativeSize(240, 26));
+            Set("FooterSize", new NativeGdi.NativeSize(26, 26));
+            Set("MarginRegion", new NativeGdi.NativeSize(26, 26));
+            Set("CellRegion", new NativeGdi.NativeSize(48, 30));
+            Set("ItemSize", new NativeGdi.NativeSize(96, 30));
             Set("CharMetrics", new NativeGdi.NativeSize(240, 20));
             Set("ItemMetrics", new NativeGdi.NativeSize(240, 10));
-            Set("StateKind", Kind.Ready);
-            Indexer.Clauses.Clear(); Indexer.Lookups.Clear(); Indexer.Groups.Clear(); Indexer.Kinds.Clear();
-            Array.Clear(Indexer.Tops, 0, Indexer.Tops.Length);
+            Set("SpaceMetrics", new NativeGdi.NativeSize(240, 20));
+            MainForm2.InsetSize = MainForm2.PadMetrics = MainForm2.IndentMetrics = new NativeGdi.NativeSize(240, 20);
+            Indexer.Kinds.Clear();
             Array.Clear(Indexer.Scrolls, 0, Indexer.Scrolls.Length);
-            Indexer.Visible = 100;
-            Indexer.CurrentSlot = Kind.Lookups;
+            Indexer.CurrentSlot = Kind.Contacts;
+            Run("ConfigureLocator", locator, 240, 320, 20, 10);
+            Run("SetLocatorBounds", locator, 0, 26, 240, 264);
+            Run("ApplyLevel", (ushort)0);
+            // Twenty contacts Adams..Young, one a letter, with a number each; the first also has
+            // a second number and an address. Two calls a day apart.
+            string[] last = { "Adams", "Baker", "Clark", "Davis", "Evans", "Fisher", "Garcia", "Harris", "Irwin", "Jones", "King", "Lewis", "Moore", "Nash", "Owen", "Parker", "Quinn", "Reed", "Scott", "Young" };
+            File.WriteAllLines(PhoneStatusWindow.ContactsFile = dir + "contacts.txt", last.Select((name, i) =>
+                (101 + i) + "|GeneralField3=F" + i + "|GeneralField4=" + name + "|GeneralField6=First" + i + "|GeneralField8=" + name + "|Number0=555" + i
+                + (i == 0 ? "|Number2=0312345678|Email1Address=adams@example.com" : "")));
+            PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
+            File.WriteAllLines(PhoneStatusWindow.CallsFile = dir + "calls.txt", new[] {
+                "2026-12-14 18:02:10|2026-12-14 18:09:45|5550|Call", "2026-12-15 09:30:00|2026-12-15 09:31:12|5551|Call" });
+            Indexer.Current = null;
+            Indexer.Process(RecordBase.Mode2.CallLog);
+            Run("RunPipeline", true, true);
+        }
+
+        public void Dispose()
+        {
+            form.StopTimer();
+            Directory.Delete(dir, true);
         }
 
         void Set(string name, object value)
@@ -46,40 +102,240 @@ namespace App.Tests
         object Run(string name, params object[] args)
         {
             MethodInfo method = typeof(MainForm2).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
-                .Single(m => m.Name == name && m.GetParameters().Length == args.Length);
+                .Single(m => m.Name == name && m.GetParameters().Length == args.Length && (args.Length == 0 || m.GetParameters()[0].ParameterType.IsInstanceOfType(args[0])));
             try
             {
                 return method.Invoke(form, args);
             }
             catch (TargetInvocationException e)
             {
-                throw e.InnerException;
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                return null;
             }
         }
 
-        static PhoneStatusWindow.Contact Contact(int id, string first, string last)
+        // A touch as WinForms delivers it: down, the moves, up.
+        void Touch(int x, params int[] ys)
         {
-            PhoneStatusWindow.Contact contact = new PhoneStatusWindow.Contact();
-            contact.Id = id;
-            contact.Info.GeneralField4 = first;
-            contact.Info.GeneralField3 = last;
-            return contact;
+            Run("HandleMouseDown", form, new MouseEventArgs(MouseButtons.Left, 1, x, ys[0], 0));
+            foreach (int y in ys.Skip(1))
+                Run("HandleMouseEvent2", form, new MouseEventArgs(MouseButtons.Left, 0, x, y, 0));
+            Run("HandleMouseUp", form, new MouseEventArgs(MouseButtons.Left, 1, x, ys.Last(), 0));
+        }
+
+        void Key(Keys key)
+        {
+            Run("HandleKeyDown", form, new KeyEventArgs(key));
+        }
+
+        // Animation timer ticks, both handlers as the constructor joins them.
+        void Tick(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Run("HandleTimer", form, EventArgs.Empty);
+                Run("HandleTransition", form, EventArgs.Empty);
+            }
+        }
+
+        static int Scroll(Kind kind)
+        {
+            return Indexer.Scrolls[(int)kind];
+        }
+
+        int Selected()
+        {
+            return (int)Get("selectedIndex");
         }
 
         [Fact]
-        public void LoadingContactsSortsThemUnderOneHeaderPerLetter()
+        public void StartLoadsTheStoreIntoTheListUnderLetterHeadersAndTheCallLog()
         {
-            PhoneStatusWindow.Contacts = new List<PhoneStatusWindow.Contact> { Contact(7, "Zoe", "Brown"), Contact(3, "Al", "Adams"), Contact(5, "Bo", "Baker") };
-            Run("RunPipeline", true, false);
-
-            Assert.Equal(new[] { "Adams Al", "Baker Bo", "Brown Zoe" }, Indexer.Clauses.Select(k => k.PrimaryKey));
-            Assert.Equal(new[] { 3, 5, 7 }, Indexer.Clauses.Select(k => k.Revision));
-            Assert.Equal(new[] { "A", null, "B", null, null }, Indexer.Lookups.Select(r => r.Label));
-            // Headers are 10 high and contact rows 20: A 0-9, Adams 10-29, B 30-39, Baker 40-59.
-            Assert.Equal(new[] { 0, 10, 30, 40, 60 }, Indexer.Lookups.Select(r => r.Rank));
-            Assert.Equal(new[] { "A", "B" }, Indexer.Groups.Select(g => g.Text));
-            Assert.Equal(new[] { 0, 2 }, Indexer.Groups.Select(g => g.Index));
+            // Shown by first and last name, sorted by the reading, last name first.
+            Assert.Equal("First0 Adams", Indexer.Clauses[0].SecondaryKey);
+            Assert.Equal("Adams F0", Indexer.Clauses[0].PrimaryKey);
+            Assert.Equal(Enumerable.Range(101, 20), Indexer.Clauses.Select(k => k.Revision));
+            // Each letter is a 10-high header with its own group on the letter bar, which is
+            // split evenly between the groups.
+            Assert.Equal(new[] { "A", null, "B", null }, Indexer.Lookups.Take(4).Select(r => r.Label));
+            Assert.Equal(new[] { 26, 36, 56, 66 }, Indexer.Lookups.Take(4).Select(r => r.Rank));
+            Assert.Equal(20, Indexer.Groups.Count);
+            Assert.Equal(new[] { 'A', 'B' }, Indexer.Groups.Take(2).Select(g => g.Separator));
+            Assert.Equal(new[] { 0, 2 }, Indexer.Groups.Take(2).Select(g => g.Index));
+            Assert.Equal(new[] { 26, 39 }, Indexer.Groups.Take(2).Select(g => g.Rank));
+            Assert.Equal(2, Indexer.Nodes.Count);
+            // The call log: newest day first, each day under a header.
+            Assert.Equal(new[] { EntryKind.Header, EntryKind.Call, EntryKind.Header, EntryKind.Call }, Indexer.Slots.Select(s => s.Owner).ToArray());
+            Assert.Equal(new[] { 0, 1 }, Indexer.Slots.Where(s => s.Owner == EntryKind.Call).Select(s => s.Index));
             Assert.False(MainForm2.IsLoading);
+        }
+
+        [Fact]
+        public void TappingARowSelectsItsContactAndMovesTheMark()
+        {
+            Touch(100, 40);
+            Assert.Equal(101, Selected());
+            Assert.True(Indexer.Lookups[1].IsActive);
+            // Baker's row, 66-85, after the B header.
+            Touch(100, 70);
+            Assert.Equal(102, Selected());
+            Assert.Equal(new[] { 3 }, Indexer.Lookups.Select((r, i) => r.IsActive ? i : -1).Where(i => i >= 0));
+            // A header row is no contact: the selection stays.
+            Touch(100, 58);
+            Assert.Equal(102, Selected());
+        }
+
+        [Fact]
+        public void TheLetterBarJumpsToAGroupAndScrubsThroughIt()
+        {
+            // The bar's fourth group, D at y 65-77: the D header (list position 90) goes to the top.
+            Run("HandleMouseDown", form, new MouseEventArgs(MouseButtons.Left, 1, 10, 70, 0));
+            Assert.Equal(Kind.GroupIndex, Indexer.CurrentSlot);
+            Assert.Equal(-90, Scroll(Kind.Contacts));
+            // Beside the bar the 220 pixels are split between the group's two stops, the header
+            // and Davis; past half way the list is at Davis.
+            Run("HandleMouseEvent2", form, new MouseEventArgs(MouseButtons.Left, 0, 150, 70, 0));
+            Assert.Equal(-100, Scroll(Kind.Contacts));
+            Run("HandleMouseUp", form, new MouseEventArgs(MouseButtons.Left, 1, 150, 70, 0));
+            Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);
+            // Y jumps as far as the list goes: its last row ends at the bottom, one row beyond.
+            Touch(10, 280);
+            Assert.Equal(locator.GetOffset(Kind.Contacts), Scroll(Kind.Contacts));
+        }
+
+        [Fact]
+        public void KeysDragsAndFlingsScrollAndSettleOnTheTimer()
+        {
+            Key(Keys.Down);
+            Assert.Equal(-40, Scroll(Kind.Contacts));
+            // Up past the top overshoots by one row, and the next tick brings the list back.
+            Key(Keys.Up);
+            Key(Keys.Up);
+            Assert.Equal(20, Scroll(Kind.Contacts));
+            Tick(2);
+            Assert.Equal(0, Scroll(Kind.Contacts));
+            // A drag moves the list with the finger; let go, it flings on and slows down.
+            Touch(100, 250, 220, 190, 160);
+            Assert.Equal(-90, Scroll(Kind.Contacts));
+            Tick(1);
+            int first = Scroll(Kind.Contacts) + 90;
+            Tick(1);
+            int second = Scroll(Kind.Contacts) + 90 - first;
+            Assert.True(first < 0 && second < 0, first + " " + second);
+            Tick(40);
+            int rest = Scroll(Kind.Contacts);
+            Tick(5);
+            Assert.Equal(rest, Scroll(Kind.Contacts));
+            Assert.InRange(rest, locator.GetOffset(Kind.Contacts), 0);
+        }
+
+        [Fact]
+        public void TheToolbarIconSlidesToTheCallLogAndTheCellRowOpensItsMenu()
+        {
+            Touch(10, 10);
+            Assert.Equal(Kind.SlideUp, Indexer.CurrentSlot);
+            Tick(40);
+            Assert.Equal(Kind.SlotList, Indexer.CurrentSlot);
+            // The call log's menu: Select, Call, Add, Message and Back, stacked above the first
+            // cell. A tap beside it closes it again.
+            Touch(20, 300);
+            Assert.Equal(Kind.AlphaList, Indexer.CurrentSlot);
+            Assert.Equal(new[] { 140, 170, 200, 230, 260 }, Indexer.AlphaItems.Select(r => r.Rank));
+            Touch(200, 100);
+            Assert.Equal(Kind.SlotList, Indexer.CurrentSlot);
+            // The recent list, then back to the contacts.
+            Touch(10, 10);
+            Tick(40);
+            Assert.Equal(Kind.GapList, Indexer.CurrentSlot);
+            Touch(10, 10);
+            Tick(40);
+            Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);
+        }
+
+        [Fact]
+        public void TheActionKeyOpensTheSelectedContactsDetailAndEscapeLeavesIt()
+        {
+            Key(Keys.Return);
+            Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);
+            Touch(100, 40);
+            Key(Keys.Return);
+            Tick(40);
+            Assert.Equal(Kind.CustomView, Indexer.CurrentSlot);
+            Assert.Equal(new[] { "5550", "0312345678", "adams@example.com" }, Indexer.Entries.Where(e => e.Kind >= ExtendedItem.CellKind.GroupText && e.Kind <= ExtendedItem.CellKind.TextLine).Select(e => e.Details));
+            Key(Keys.Escape);
+            Tick(40);
+            Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);
+        }
+
+        [Fact]
+        public void DeactivationStopsAFlingAndMinimiseKeepsTheWindowOpen()
+        {
+            locator.ApplyRatio(-30);
+            Set("IsFocused", false);
+            form.RunLifecycle(false);
+            Tick(3);
+            Assert.Equal(0, Scroll(Kind.Contacts));
+
+            FormClosingEventArgs closing = new FormClosingEventArgs(CloseReason.UserClosing, false);
+            Run("HandleClosing", form, closing);
+            Assert.False(closing.Cancel);
+            ContactSettings.SortOrderSetting = ContactSettings.SortOrder.Minimize;
+            Run("HandleClosing", form, closing);
+            Assert.True(closing.Cancel);
+        }
+
+        [Fact]
+        public void NavigationTokensMoveTheSelectionPastHeadersAndStopAtTheEnds()
+        {
+            Touch(100, 40);
+            Run("DispatchToken", Kind.Next);
+            Assert.Equal(102, Selected());
+            Assert.True(Indexer.Lookups[3].IsActive);
+            Assert.False(Indexer.Lookups[1].IsActive);
+            Run("DispatchToken", Kind.Previous);
+            Run("DispatchToken", Kind.Previous);
+            Assert.Equal(101, Selected());
+            Run("DispatchToken", Kind.PageDown);
+            Run("DispatchToken", Kind.PageDown);
+            Run("DispatchToken", Kind.PageDown);
+            Run("DispatchToken", Kind.PageDown);
+            Run("DispatchToken", Kind.PageDown);
+            Run("DispatchToken", Kind.PageDown);
+            Run("DispatchToken", Kind.Next);
+            Assert.Equal(120, Selected());
+            Run("DispatchToken", Kind.First);
+            Assert.Equal(101, Selected());
+        }
+
+        [Fact]
+        public void TokensSkipModifiersAndRunOutAsEnd()
+        {
+            Indexer.Kinds.AddRange(new[] { Kind.Modifier0, Kind.Modifier7, Kind.Next, Kind.Redraw });
+            Assert.Equal(Kind.Next, Run("ReadToken", true));
+            Assert.Equal(Kind.Redraw, Run("ReadToken", false));
+            Assert.Equal(Kind.Empty, Run("ReadToken", true));
+
+            Indexer.Kinds.AddRange(new[] { Kind.Home, Kind.Next });
+            Assert.Equal(Kind.End, Run("FindToken", 1));
+        }
+
+        [Fact]
+        public void HitTestsKnowEachRegion()
+        {
+            // The letter bar: its 20-pixel column from the header band down.
+            Assert.Equal(new[] { true, true, false, false }, new[] { (0, 26), (20, 286), (21, 100), (10, 25) }.Select(p => (bool)Run("IsPointInColumn", p.Item1, p.Item2)));
+            // The header band includes its right edge but not its bottom row; the toolbar icon
+            // is its first 26 pixels and the scroll strip its last.
+            Assert.Equal(new[] { true, false }, new[] { (240, 25), (0, 26) }.Select(p => (bool)Run("IsWithinBounds", p.Item1, p.Item2)));
+            Assert.Equal(new[] { true, false }, new[] { (26, 0), (27, 0) }.Select(p => (bool)Run("IsValidRow", p.Item1, p.Item2)));
+            Assert.Equal(new[] { true, false }, new[] { (214, 0), (213, 0) }.Select(p => (bool)Run("CanMoveVertically", p.Item1, p.Item2)));
+            // Below the list is the bottom cell row.
+            Assert.Equal(new[] { true, false }, new[] { (0, 291), (0, 290) }.Select(p => (bool)Run("IsBelowLimit", p.Item1, p.Item2)));
+            // An open menu of two rows sits above its cell, 96 wide, from the board's left.
+            Indexer.CurrentSlot = Kind.AlphaList;
+            Indexer.AlphaItems.Clear();
+            Indexer.AlphaItems.AddRange(new[] { new RankedItem(), new RankedItem() });
+            Assert.Equal(new[] { true, true, false, false }, new[] { (0, 230), (96, 290), (97, 250), (50, 229) }.Select(p => (bool)Run("CanPlaceAt", p.Item1, p.Item2)));
         }
 
         [Fact]
@@ -107,17 +363,10 @@ namespace App.Tests
         {
             Set("StateKind", Kind.Dialog);
             Set("isPrimed", true);
-            try
-            {
-                Run("HandleCommand", PhoneStatusWindow.NotificationEvent.ItemChangedLocal, PhoneStatusWindow.NotificationFlags.Synchronized, 9, 0, 0);
-                Run("HandleCommand", PhoneStatusWindow.NotificationEvent.ItemChangedRemote, PhoneStatusWindow.NotificationFlags.Synchronized, 9, 0, 0);
-                Run("HandleCommand", PhoneStatusWindow.NotificationEvent.ItemCreatedLocal, PhoneStatusWindow.NotificationFlags.Synchronized, 9, 0, 0);
-                Assert.True(form.IsTimerRunning());
-            }
-            finally
-            {
-                form.StopTimer();
-            }
+            Run("HandleCommand", PhoneStatusWindow.NotificationEvent.ItemChangedLocal, PhoneStatusWindow.NotificationFlags.Synchronized, 9, 0, 0);
+            Run("HandleCommand", PhoneStatusWindow.NotificationEvent.ItemChangedRemote, PhoneStatusWindow.NotificationFlags.Synchronized, 9, 0, 0);
+            Run("HandleCommand", PhoneStatusWindow.NotificationEvent.ItemCreatedLocal, PhoneStatusWindow.NotificationFlags.Synchronized, 9, 0, 0);
+            Assert.True(form.IsTimerRunning());
 
             // The remote change folds onto the local one, so one change and one creation are kept;
             // only the change waits for the archive refresh.
@@ -134,18 +383,6 @@ namespace App.Tests
 
             Assert.False(form.IsTimerRunning());
             Assert.Empty((List<ProviderHolder>)Get("PendingItems2"));
-        }
-
-        [Fact]
-        public void TokensSkipModifiersAndRunOutAsEnd()
-        {
-            Indexer.Kinds.AddRange(new[] { Kind.Modifier0, Kind.Modifier7, Kind.Next, Kind.Redraw });
-            Assert.Equal(Kind.Next, Run("ReadToken", true));
-            Assert.Equal(Kind.Redraw, Run("ReadToken", false));
-            Assert.Equal(Kind.Empty, Run("ReadToken", true));
-
-            Indexer.Kinds.AddRange(new[] { Kind.Home, Kind.Next });
-            Assert.Equal(Kind.End, Run("FindToken", 1));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Dialogs;
 using Xunit;
 using Record = Dialogs.Record;
@@ -228,6 +229,29 @@ namespace App.Tests
             EntryStore.Reconcile(store);
             Assert.Equal(SettingsManager.ItemState.Enabled, baseRecord.Source);
             Assert.True(File.Exists(At("_968")));
+        }
+
+        // The companion's plan (a PlanStore) as its window loads and saves it.
+        private static PlanStore Plan(string method, params object[] args)
+        {
+            return (PlanStore)typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        }
+
+        [Fact]
+        public void PlanTextsLoadFromTheNumberedRecordsAndAChangedTextIsSaved()
+        {
+            MainForm.CurrentPattern = DefaultPattern();
+            EntryStore.ExportChunk(MainForm.CurrentPattern, new Record(Record.PriorityLevel.CustomA) { Label = "0800" }, 1);
+            File.Move(At("_1202_1222"), At("_1096_1116"));
+            SettingsManager.IndexLimit = 1;
+
+            PlanStore plan = Plan("LoadConfiguration");
+            Assert.Equal(new[] { "0800" }, plan.Entries);
+            plan.Entries[0] = "0900";
+            Plan("SaveEntries", plan.Entries);
+            File.Copy(At("_1202_1222"), At("_1096_1116"), true);
+            Assert.Equal(new[] { "0900" }, Plan("LoadConfiguration").Entries);
+            SettingsManager.IndexLimit = 0;
         }
 
         private static EntryStore PatternUsingPeak()

@@ -31,6 +31,7 @@ namespace App.Tests
             Indexer.Ranges.Clear(); Indexer.Gaps.Clear(); Indexer.Slots.Clear(); Indexer.Entries.Clear();
             Indexer.Entries2.Clear(); Indexer.Records.Clear(); Indexer.Archive.Clear(); Indexer.Index.Clear();
             Indexer.Current = null;
+            Indexer.Stamps = null;
             foreach (int[] values in new int[][] { Indexer.Values, Indexer.Limits, Indexer.Offsets, Indexer.Spans, Indexer.Flags, Indexer.Tops, Indexer.Scrolls })
                 Array.Clear(values, 0, values.Length);
             for (int i = 0; i <= (int)Kind.Slots; i++)
@@ -78,18 +79,25 @@ namespace App.Tests
         // --- contact index ---
 
         [Fact]
-        public void SortKeyIsComposedFromTheNameTemplate()
+        public void ContactsOfTheStoreAreKeyedSortedAndGrouped()
         {
-            SettingsLoader.xk = "_24726"; SettingsLoader.xi = "_24734"; SettingsLoader.xm = "_24790 _24766";
+            SettingsLoader.xk = "_24726"; SettingsLoader.xi = "_24734"; SettingsLoader.xm = "_24790 _24766"; SettingsLoader.xo = "_24826";
             SettingsLoader.IsEnabledFlag = false;
-            PhoneStatusWindow.ContactGeneralInfo info = new PhoneStatusWindow.ContactGeneralInfo();
-            info.GeneralField6 = "Taro"; info.GeneralField8 = "Yamada"; info.GeneralField11 = "Acme";
-            object[] args = { info, true, false, false, null };
-            SortKey key = (SortKey)Run(new Indexer(), "BuildSortKey", args);
-            Assert.Equal("Yamada Taro", key.SecondaryKey);
-            Assert.Equal("Yamada Taro", key.PrimaryKey);
-            Assert.Equal("Acme", key.TertiaryKey);
-            Assert.Equal("Acme", args[4]);
+            File.WriteAllText(PhoneStatusWindow.ContactsFile, "101|GeneralField6=Taro|GeneralField8=Yamada|GeneralField11=Acme\n102|GeneralField6=John|GeneralField8=Smith|GeneralField9=Smith [brown]\n103|GeneralField8=abe\n");
+            Letters(ContactSettings.PanelKind.Latin);
+            Indexer indexer = new Indexer();
+            foreach (PhoneStatusWindow.Contact contact in PhoneStatusWindow.ReadContacts())
+            {
+                SortKey key = (SortKey)Run(indexer, "BuildSortKey", contact.Info, true, false, true, null);
+                key.Revision = contact.Id;
+                Indexer.Clauses.Add(key);
+            }
+            Indexer.Clauses.Sort();
+            indexer.Decode(0);
+            Assert.Equal("[A] abe [B] brown [Y] Yamada Taro", Labels());
+            Assert.Equal(new string[] { "abe", "Smith John", "Yamada Taro" }, Indexer.Clauses.ConvertAll(k => k.SecondaryKey).ToArray());
+            Assert.Equal("Acme", Indexer.Clauses[2].TertiaryKey);
+            Assert.Equal(5, indexer.IndexOfLink(101));
         }
 
         [Fact]
@@ -233,7 +241,7 @@ namespace App.Tests
 
         void Contacts()
         {
-            File.WriteAllText(PhoneStatusWindow.ContactsFile, "101|GeneralField6=Taro|GeneralField8=Yamada|Number0=09012345678\n102|GeneralField8=Ito|Number2=03-1234-5678\n");
+            File.WriteAllText(PhoneStatusWindow.ContactsFile, "101|Number0=09012345678\n102|Number2=03-1234-5678\n");
             PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
             SortKey key = Key("Yamada Taro", 101);
             Indexer.Clauses.Add(key);
@@ -273,9 +281,9 @@ namespace App.Tests
             DateTime today = DateTime.Today.AddHours(9);
             File.WriteAllLines(PhoneStatusWindow.CallsFile, new string[] {
                 today.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss") + "|" + today.AddDays(-1).AddMinutes(2).ToString("yyyy-MM-dd HH:mm:ss") + "|0999999999",
-                today.ToString("yyyy-MM-dd HH:mm:ss") + "|" + today.AddMinutes(1).ToString("yyyy-MM-dd HH:mm:ss") + "|0555",
+                today.ToString("yyyy-MM-dd HH:mm:ss") + "|" + today.AddMinutes(1).ToString("yyyy-MM-dd HH:mm:ss") + "|0555" + new string('7', 28),
                 today.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss") + "|" + today.AddHours(1).AddMinutes(5).ToString("yyyy-MM-dd HH:mm:ss") + "|+81 90 1234 5678" });
-            Indexer.Process(RecordBase.Mode2.CallLog);
+            Indexer.Process(ContactSettings.DisplayMode.Standard);
             // New rows show their numbers; a rescan of rows already read finds the contact.
             Indexer.Apply(true, true);
             Assert.Equal("+81 90 1234 5678", Indexer.Slots[1].Text);
@@ -284,25 +292,46 @@ namespace App.Tests
                 Indexer.Slots.ConvertAll(s => s.Owner).ToArray());
             Assert.Equal(new int[] { 0, 0, 1, 2, 2 }, Indexer.Slots.ConvertAll(s => s.Index).ToArray());
             Assert.Equal("Yamada Taro", Indexer.Slots[1].Text);
-            Assert.Equal("0555", Indexer.Slots[2].Text);
+            // An over-long number keeps its first RetryCount (30) characters.
+            Assert.Equal("0555" + new string('7', 26), Indexer.Slots[2].Text);
             Assert.Equal(0, Indexer.Index["+819012345678"]);
+            // A call that leaves the log takes its row along; the rows below follow it.
+            Indexer.AdvanceSlots(2);
+            Assert.Equal(new int[] { 0, 0, 1, 1 }, Indexer.Slots.ConvertAll(s => s.Index).ToArray());
         }
 
         [Fact]
-        public void ChargeSummaryRowIsAddedOnlyWithCallPlans()
+        public void WithCallPlansTheCallLogGetsAChargeRowButUnlicensedNothingIsBilled()
         {
             FieldInfo flags = typeof(ContactSettings).GetField("primaryFlags", BindingFlags.NonPublic | BindingFlags.Static);
-            CallRecord charge = new CallRecord();
-            charge.Duration = new TimeSpan(1, 2, 3);
-            flags.SetValue(null, 0u);
-            Run(null, "Format", 0, 7, charge);
-            Assert.Empty(Indexer.Slots);
             flags.SetValue(null, 16384u);
-            Run(null, "Format", 0, 7, charge);
-            Assert.Equal(RecentEntry.EntryKind.Item, Indexer.Slots[0].Owner);
-            Assert.Equal(7, Indexer.Slots[0].Index);
-            Assert.Contains("_24640", Indexer.Slots[0].Text);
-            flags.SetValue(null, 0u);
+            try
+            {
+                // Loaded as MainForm2 loads them; the charge periods live in the companion's folder.
+                SettingsManager.AppDirectory = ContactSettings.AppDirectory;
+                Assert.True(PlanStore.TryLoad(ref Indexer.Clock, true));
+                Dialogs.MainForm.CurrentPattern = EntryStore.LoadStore();
+                Indexer.Stamps = new List<CallRecord>();
+                CallRecord.LoadRecords(Indexer.Stamps);
+                DateTime start = DateTime.Today.AddHours(9);
+                File.WriteAllText(PhoneStatusWindow.CallsFile, start.ToString("yyyy-MM-dd HH:mm:ss") + "|" + start.AddMinutes(3).ToString("yyyy-MM-dd HH:mm:ss") + "|0555|Outgoing");
+                Indexer.Process(ContactSettings.DisplayMode.Standard);
+                Indexer.Apply(true, true);
+                Assert.Equal(new RecentEntry.EntryKind[] { RecentEntry.EntryKind.Item, RecentEntry.EntryKind.Header, RecentEntry.EntryKind.Call },
+                    Indexer.Slots.ConvertAll(s => s.Owner).ToArray());
+                Assert.Contains("_24640", Indexer.Slots[0].Text);
+                // The period of today is the only one kept, and it was saved; unlicensed, the call is not billed.
+                CallRecord charge = Assert.Single(Indexer.Stamps);
+                Assert.True(charge.StartedAt <= start && start < charge.EndedAt);
+                Assert.Equal(0d, charge.Charge);
+                Assert.Equal(TimeSpan.Zero, charge.Duration);
+                Assert.Equal(DateTime.MinValue, charge.ModifiedAt);
+                Assert.True(File.Exists(SettingsManager.AppDirectory + "_254"));
+            }
+            finally
+            {
+                flags.SetValue(null, 0u);
+            }
         }
 
         [Fact]
@@ -315,6 +344,45 @@ namespace App.Tests
             Assert.Equal(RecentEntry.EntryKind.Header, Indexer.Gaps[0].Owner);
             Assert.Equal("Calc", Indexer.Gaps[1].Text);
             Assert.Equal(10 + 2 * 20, Indexer.Values[(int)Kind.Gaps]);
+        }
+
+        static RecentEntry Link(List<RecentEntry> list, int contactId, int position, string number)
+        {
+            RecentEntry entry = new RecentEntry();
+            entry.UseCount = contactId;
+            entry.Position = position;
+            entry.DisplayName = number;
+            list.Add(entry);
+            return entry;
+        }
+
+        [Fact]
+        public void RecentLinksFollowContactsThatAreAddedMovedOrDeleted()
+        {
+            File.WriteAllText(PhoneStatusWindow.ContactsFile, "101|Number0=111\n102|Number2=0222\n");
+            PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
+            Indexer.Clauses.Add(Key("Abe", 101)); Indexer.Clauses.Add(Key("Ito", 102));
+            RecentEntry recentAbe = Link(Indexer.Entries2, 101, 0, ""), recentIto = Link(Indexer.Entries2, 102, 1, "");
+            RecentEntry cachedAbe = Link(Indexer.Archive, 101, 0, "111"), cachedIto = Link(Indexer.Archive, 102, 1, "0222");
+            Indexer indexer = new Indexer();
+            // Added in front: every link moves down one row.
+            Indexer.Clauses.Insert(0, Key("Aaron", 100));
+            indexer.RebuildIndex();
+            Assert.Equal(new int[] { 1, 2, 1, 2 }, new int[] { recentAbe.Position, recentIto.Position, cachedAbe.Position, cachedIto.Position });
+            // Deleted: a recent link is dropped, a cached one is marked broken, later rows move up.
+            Indexer.Clauses.RemoveAt(1);
+            Run(indexer, "RemoveEntry", 1);
+            Assert.Equal(-1, recentAbe.Position);
+            Assert.True(cachedAbe.IsBroken);
+            Assert.Equal(1, recentIto.Position);
+            // Moved to the top: the cached number is checked against the store again.
+            Indexer.Clauses.Reverse();
+            Indexer.Clauses[0].Priority = 5;
+            Run(indexer, "ShiftEntryIndex", 5, 1, true);
+            Assert.Equal(0, recentIto.Position);
+            Assert.Equal(0, cachedIto.Position);
+            Assert.Equal("W", cachedIto.Label);
+            Assert.True(File.Exists(ContactSettings.AppDirectory + "recent_cache.dat"));
         }
 
         // --- detail rows, prefixes, export ---

@@ -259,6 +259,37 @@ namespace App.Tests
             Assert.Single(store.Plans);
         }
 
+        static object Rule(string name, params object[] args)
+        {
+            return typeof(PlanStore).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args);
+        }
+
+        [Fact]
+        public void CallPartsSplitIntoNightAndOffPeakDaysWithHolidaysFromTheCalendar()
+        {
+            // A night from 22:00 to 06:00 in steps of 60 s: 21:59:30 to 22:01:00 has 60 s of night,
+            // 05:59:30 to 06:00:30 has 60 s before 06:00, and a day call has none.
+            TimeSpan from = TimeSpan.FromHours(22), to = TimeSpan.FromHours(6);
+            Func<string, string, object> night = (a, b) => Rule("CountPeriodOverlap", from, to, TimeSpan.Parse(a), TimeSpan.Parse(b), (ushort)60);
+            Assert.Equal(TimeSpan.FromSeconds(60), night("21:59:30", "22:01:00"));
+            Assert.Equal(TimeSpan.FromSeconds(60), night("05:59:30", "06:00:30"));
+            Assert.Equal(TimeSpan.Zero, night("12:00:00", "12:30:00"));
+
+            // Weekends are off-peak; a weekday only with a holiday appointment and the plan's
+            // holiday switch on.
+            Microsoft.WindowsMobile.PocketOutlook.OutlookSession.DataFile = dir + "appointments.txt";
+            File.WriteAllText(dir + "appointments.txt", "2024-03-05 00:00|Holiday|Closed\n2024-03-06 10:00|Work|Meeting\n");
+            ReadyTask offPeak = new ReadyTask();
+            offPeak.Callback = ContactSettings.Toggle.On;
+            Func<int, bool> offPeakDay = day => (bool)Rule("IsOffPeakDay", offPeak, new DateTime(2024, 3, day), false);
+            Assert.True(offPeakDay(2));
+            Assert.True(offPeakDay(5));
+            Assert.False(offPeakDay(6));
+            offPeak.Callback = ContactSettings.Toggle.Off;
+            Assert.False(offPeakDay(5));
+            Assert.False((bool)Rule("IsOffPeakDay", null, new DateTime(2024, 3, 2), false));
+        }
+
         [Fact]
         public void RoamingPlansAreFoundByNameAndMergedWithTheBaseRoamingPlan()
         {

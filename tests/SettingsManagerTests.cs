@@ -233,6 +233,42 @@ namespace App.Tests
         }
 
         [Fact]
+        public void DocumentModeLoadsTheTextDocumentsBesideTheProgramOrFallsBackToDefault()
+        {
+            // The documents are read from beside the program's folder, so they go there for the test.
+            string bin = Path.GetDirectoryName(typeof(SettingsManager).Assembly.Location);
+            string xml = "<root><_15232><_15262>Ver</_15262></_15232>";
+            foreach (int tag in new[] { 15376, 15446, 16076, 16178, 16240, 16544, 16684, 16938, 17144, 18782 })
+            {
+                xml += "<_" + tag + "/>";
+            }
+            SettingsManager config = Start();
+            WithValidKey(config, key =>
+            {
+                try
+                {
+                    Set(key, "_21394", 2);
+                    Assert.Equal("_19440", Answer(config.LoadSettings));
+                    Assert.Equal(SettingsManager.DisplayMode2.Default, SettingsManager.DisplayMode);
+
+                    File.WriteAllText(bin + "_19364", "<root/>");
+                    File.WriteAllText(bin + "_19454", xml + "</root>");
+                    Assert.Null(Answer(config.LoadSettings));
+                    Assert.Equal(SettingsManager.DisplayMode2.Document, SettingsManager.DisplayMode);
+                    Assert.True(new Dialogs.SettingsLoader().LoadSettings());
+                    Assert.Equal("Ver", Dialogs.SettingsLoader.VersionText);
+                }
+                finally
+                {
+                    File.Delete(bin + "_19364");
+                    File.Delete(bin + "_19454");
+                    DocumentCache.ReleaseDocument();
+                    SettingsManager.DisplayMode = SettingsManager.DisplayMode2.Default;
+                }
+            });
+        }
+
+        [Fact]
         public void SavedEntryListHasTheBinaryFormatThatLoadReadsBackCappedAndPadded()
         {
             SettingsManager config = Start();

@@ -399,7 +399,9 @@ namespace App {
             Backdrop, OpenDetail, StartLoading, OpenViewer, Keypad, Edit, Back, Board,
             Name, Company, Mobile, Phone, Email, Address, Birthday, Notes, Search, CallLog, Messages, SpeedDial, Frequent,
             auto, top, bottom, left, right, up, down, pageup, pagedown, home, end, first, last, landscape, portrait,
-            データ情報通信モジュール相当, 送信
+            // The two lists DrawItems draws with icons: the recent list (icons from Entries2) and
+            // the call log.
+            データ情報通信モジュール相当 = GapList, 送信 = SlotList
         }
         
         // FlingBack is FlingBackward and Rebound is Settling: ApplyRatio and ResetRatio set the
@@ -453,9 +455,10 @@ namespace App {
         private Kind CurrentKind() { return CurrentSlot; }
         private static float AbsoluteRatio(float value) { return Math.Abs(value); }
         private static int AbsoluteTotal(int value) { return Math.Abs(value); }
-        // The distance from the scroll position back to the nearer bound it has passed.
-        private int ReadRemaining() { return ReadIndex() > GetFlag() ? ReadIndex() - GetFlag() : GetOffset() - ReadIndex(); }
-        private int ReadProgress() { return ReadRemaining(); }
+        // The distance from the scroll position back to the nearer bound it has passed; ReadRemaining
+        // gives it in hundredths, as UpdateProgress divides it by 100 more than ReadProgress.
+        private int ReadRemaining() { return ReadProgress() * 100; }
+        private int ReadProgress() { return ReadIndex() > GetFlag() ? ReadIndex() - GetFlag() : GetOffset() - ReadIndex(); }
         private bool CheckPending() { return GetMode() == Mode.Idle; }
         private void ApplyPending() { ApplyRatio(ComputeRecentAverage()); }
         internal static int ReadPosition(short[,] table, int row, int column) { return table[row, column]; }
@@ -552,6 +555,8 @@ namespace App {
         internal static bool TryGetCount(RecordBase record, ref int count) { return record.TryPeekValue(ref count); }
         internal static bool GetFlag(ref bool flag) { return flag; }
         internal static void SetFlag(ref bool flag, bool value) { flag = value; }
+        // The code names no setting for these two: the row details stay shown, and calls are
+        // charged whenever call plans are on.
         internal static ContactSettings.Toggle GetToggle() { return ContactSettings.Toggle.On; }
         internal static int GetChargeLimit() { return 0; }
         internal static int GetLineHeight(int slot) { return GetKindSize(Kind.Header); }

@@ -252,6 +252,9 @@ namespace App
             }
             offset = itemIndex < Indexer.ItemCount(items) ? items[itemIndex].Rank - top : 0;
             slotIndex = 0;
+            // The strips start empty on every draw, so rows moved, marked or changed since the
+            // last one are never shown stale.
+            PendingItems.ForEach(slot => slot.HeadIndex = slot.TailIndex = slot.Anchor = slot.Cursor = -1);
         }
 
         private static void RemoveSlotAt(List<SlotAllocator> slots, int index)

@@ -44,7 +44,7 @@ namespace App
       /* ************************************************************************************************* */
 
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void DrawMenuItems (List<RankedItem> footerMenu, ViewMode mode)
+        private static void DrawMenuItems (List<RankedItem> footerMenu, ViewMode mode)
         {
            // The view mode's number is its one-based footer column. The menu opens above that
            // column in the scratch strip right of the board.

@@ -510,6 +510,51 @@ namespace App
             return true;
         }
 
+        // A tapped menu row runs its command. The labels are hidden texts that read alike here, so a
+        // row is known by its place in BuildHeaderRow's lists: the last is Back, or Menu while
+        // contacts are marked, with Message above it; Call stands above those two.
+        private void RunMenuCommand(int row)
+        {
+            int fromEnd = Indexer.ItemCount(Indexer.AlphaItems) - 1 - row;
+            bool recent = CurrentKind() == Indexer.Kind.Recent;
+            if (fromEnd == 0 && PendingCount <= 0)
+                ReleaseResources(true);
+            else if (fromEnd == 1 && (PendingCount > 0 || recent))
+                SendMessage();
+            else if (fromEnd == (recent ? 3 : PendingCount > 0 ? 2 : 1))
+                CallSelected();
+        }
+
+        // Call: the selected contact's first number, through the dial plan.
+        private void CallSelected()
+        {
+            if (CurrentErrorCode() < 0)
+                return;
+            SortKey key = Indexer.Clauses[CurrentErrorCode()];
+            foreach (System.Collections.Generic.KeyValuePair<int, string> field in PhoneStatusWindow.Contacts[key.Priority].Numbers)
+            {
+                ShowStatusMessage(DefaultText, ComposeDisplayText(null, field.Value), key.SecondaryKey, key.Revision, key.Priority, (RecentEntry.Category)field.Key);
+                return;
+            }
+        }
+
+        // Message: on the recent page to the marked entries, otherwise a mail to the marked
+        // contacts, named after their group when they are exactly its members.
+        private void SendMessage()
+        {
+            int length = 0;
+            if (CurrentKind() == Indexer.Kind.Recent)
+                axt(RecentEntry.EntryKind.Sms, 0, 0, DefaultText, DefaultText, DefaultText, DefaultText, SmsScheme + JoinRecentEntries(Indexer.Slots, Indexer.Entries2), DefaultText, false, false);
+            else
+                axt(RecentEntry.EntryKind.Email, 0, 0, LookupEntryName() ?? DefaultText, DefaultText, DefaultText, DefaultText, MailtoScheme + BuildReport(ref length, true), DefaultText, false, false);
+        }
+
+        private static void MarkEntry(SortKey key)
+        {
+            key.IsEnabled = !key.IsEnabled;
+            PendingCount += key.IsEnabled ? 1 : -1;
+        }
+
         // Starts the program at path with the arguments, waiting for it when asked.
         private static void axt(string path, string arguments, bool wait, bool hidden)
         {

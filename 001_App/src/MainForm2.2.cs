@@ -568,7 +568,8 @@ namespace App
 			BuildHeaderRow();
 		}
 
-		// The navigation tokens move the selected row; Select keeps it.
+		// The navigation tokens move the selected and marked row past the header rows; Select
+		// keeps it.
 		private static void HandleKind(Indexer.Kind kind)
 		{
 			int rows = Indexer.ItemCount(Indexer.Lookups);
@@ -591,8 +592,16 @@ namespace App
 				break;
 			}
 			ActiveIndex = Math.Max(0, Math.Min(ActiveIndex, rows - 1));
+			int step = kind == Indexer.Kind.Previous || kind == Indexer.Kind.PageUp ? -1 : 1;
+			// At an end of the list a header is passed over the other way.
+			while (rows > 0 && Indexer.Lookups[ActiveIndex].Owner <= EntryKind.Header)
+			{
+				step = ActiveIndex + step < 0 || ActiveIndex + step >= rows ? -step : step;
+				ActiveIndex += step;
+			}
 			if (rows > 0)
 			{
+				ActiveIndex = ayr(BlockLocator, ActiveIndex);
 				SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 			}
 		}

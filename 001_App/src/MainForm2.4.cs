@@ -160,6 +160,12 @@ namespace App {
 						Redraw (true);
 					}
 				}
+				// The action key opens the selected contact's detail and Escape leaves it.
+				if (e.KeyCode == Keys.Return && CurrentErrorCode () >= 0)
+					ApplyMode (Indexer.Kind.CustomView);
+				if (e.KeyCode == Keys.Escape && CurrentKind () == Indexer.Kind.CustomView)
+					ApplyMode (Indexer.Kind.Contacts);
+				BlockLocator.ResetRatio ();
 			}
 		}
 
@@ -171,6 +177,7 @@ namespace App {
 				DrawItems (handle, kind, ref Indexer.Nodes);
 				break;
 			case Indexer.Kind.LookupList:
+			case Indexer.Kind.GroupIndex:
 				DrawTextRuns (handle, kind, ref Indexer.Lookups);
 				break;
 			case Indexer.Kind.CustomView:
@@ -186,7 +193,17 @@ namespace App {
 			case Indexer.Kind.SlotList:
 				DrawItems (TargetHandle, kind, ref Indexer.Slots);
 				break;
+			case Indexer.Kind.AlphaList:
+				// The open menu is drawn beside the board and copied over the list, above the
+				// bottom cell row.
+				DrawMenuItems (Indexer.AlphaItems, ViewMode.Contacts);
+				int top = BoundsSize.Height - CellRegion.Height - ItemSize.Height * Indexer.AlphaItems.Count;
+				Canvas.DrawBitmap (handle, 0, top, BoardRegion.Width, ItemSize.Height * Indexer.AlphaItems.Count, TargetHandle, BoardRegion.Width, top, NativeGdi.RasterOp.SrcCopy);
+				break;
 			}
+			// The lists drawn into the target are then shown from its first page.
+			if (kind == Indexer.Kind.RangeView || kind == Indexer.Kind.GapList || kind == Indexer.Kind.SlotList)
+				Canvas.DrawBitmap (handle, 0, KindTop (kind), BoardRegion.Width, CurrentOffset (), TargetHandle, 0, KindTop (kind), NativeGdi.RasterOp.SrcCopy);
 		}
 
 		private void HandleTimer (object sender, EventArgs e) {
@@ -204,6 +221,7 @@ namespace App {
 					SelectionStart++;
 					if (SelectionStart >= TickLimit) {
 						BlockLocator.ApplyRatio (0);
+						BlockLocator.ResetRatio ();
 						SelectionStart = 0;
 					}
 				}
@@ -324,6 +342,11 @@ namespace App {
 				currentMode = PointerState.None;
 				SelectionStart = 0;
 				BlockLocator.Record (e.X, e.Y);
+				// A touch on the letter bar jumps at once and scrubs while the finger moves.
+				if (IsPointInColumn (e.X, e.Y)) {
+					SetKind (Indexer.Kind.GroupIndex);
+					HandleMouseEvent2 (sender, e);
+				}
 			}
 		}
 
@@ -336,32 +359,40 @@ namespace App {
 				IsDragging = false;
 				if (currentMode != PointerState.None) {
 					BlockLocator.FlushPending ();
+					// Without a fling, a list dragged past its end springs back.
+					BlockLocator.ResetRatio ();
 					return;
 				}
 				Indexer.Kind kind = CurrentKind ();
 				if (kind >= Indexer.Kind.AlphaList && kind <= Indexer.Kind.ColumnList) {
 					int item = CanPlaceAt (e.X, e.Y) ? BlockLocator.Locate (e.X, e.Y) : -1;
 					SetKind (LastKind);
-					// Back closes or minimises the window, as the settings say.
-					if (item >= 0 && Indexer.AlphaItems [item].Label == SettingsLoader.BackText)
-						ReleaseResources (true);
+					if (item >= 0)
+						RunMenuCommand (item);
+				} else if (kind == Indexer.Kind.GroupIndex) {
+					SetKind (LastKind);
 				} else if (IsBelowLimit (e.X, e.Y)) {
 					BuildHeaderRow ();
 					SetKind (Indexer.Kind.AlphaList);
-				} else if (IsPointInColumn (e.X, e.Y)) {
-					SetKind (Indexer.Kind.GroupIndex);
-				} else if (CanMoveVertically (e.X, e.Y) || IsValidRow (e.X, e.Y) || IsWithinBounds (e.X, e.Y)) {
+				} else if (IsValidRow (e.X, e.Y)) {
+					// The toolbar icon turns to the next view: contacts, call log, recent list.
+					ApplyMode (kind == Indexer.Kind.Contacts ? Indexer.Kind.SlotList : kind == Indexer.Kind.SlotList ? Indexer.Kind.GapList : Indexer.Kind.Contacts);
+				} else if (CanMoveVertically (e.X, e.Y) || IsWithinBounds (e.X, e.Y)) {
 					ResetDisplay ();
 				} else {
-					ProcessQueue (BlockLocator.Locate (e.X, e.Y));
+					int row = BlockLocator.Locate (e.X, e.Y);
+					// A tap on the row already selected marks or unmarks its contact.
+					if (row >= 0 && row == ActiveIndex && CurrentErrorCode () >= 0)
+						MarkEntry (Indexer.Clauses [CurrentErrorCode ()]);
+					ProcessQueue (row);
 				}
 				Redraw (true);
 			}
 		}
 
-		// The list scrolls so that the row at index is at the top.
+		// The contact list scrolls so that the row at index is at the top, or as far as it goes.
 		private static void ScrollTo (int index) {
-			Indexer.Scrolls [Indexer.ReadKind (CurrentKind ())] = KindTop (Indexer.Kind.Lookups) - Indexer.Lookups [index].Rank;
+			Indexer.Scrolls [Indexer.ReadKind (Indexer.Kind.Lookups)] = Math.Max (KindTop (Indexer.Kind.Lookups) - Indexer.Lookups [index].Rank, BlockLocator.GetOffset (Indexer.Kind.Lookups));
 		}
 
 		private static void ScrollBy (int delta) {
@@ -372,8 +403,34 @@ namespace App {
 			return Indexer.Scrolls [Indexer.ReadKind (CurrentKind ())];
 		}
 
+		// The detail rows of the selected contact from the scroll position down, over the skin
+		// background, in the font LayoutSegments measured them with.
 		private static void DrawCustom (IntPtr handle) {
-			BlockLocator.LayoutSegments (handle);
+			int top = KindTop (Indexer.Kind.CustomView);
+			int scroll = KindOffset (Indexer.Kind.CustomView);
+			NativeMethods.BoundsRect bounds = new NativeMethods.BoundsRect (0, top, BoardRegion.Width, top + CurrentOffset ());
+			RenderRegion (handle, ref bounds);
+			NativeGdi.SelectObject (handle, PixelHandle);
+			NativeGdi.SetTextAlign (handle, FontLayoutLoader.Kinds [14]);
+			NativeGdi.SetTextColor (handle, FontLayoutLoader.Outlines [14].Value);
+			foreach (ExtendedItem row in Indexer.Entries)
+				if (row.Kind >= ExtendedItem.CellKind.GroupText && row.Kind <= ExtendedItem.CellKind.TextLine)
+					NativeGdi.ExtTextOut (handle, FontLayoutLoader.Baselines [14], row.Rank + scroll + FontLayoutLoader.Placements [14, 1], 4u, ref bounds, row.Details, Indexer.TextLength (row.Details), IntPtr.Zero);
+		}
+
+		// The detail of the selected contact: a cell for each of its numbers and mail addresses,
+		// laid out with the fonts of the handle.
+		private static void BuildDetail (Indexer locator, IntPtr handle) {
+			Indexer.Entries.Clear ();
+			if (CurrentErrorCode () < 0)
+				return;
+			PhoneStatusWindow.Contact contact = PhoneStatusWindow.Contacts [Indexer.Clauses [CurrentErrorCode ()].Priority];
+			foreach (System.Collections.Generic.KeyValuePair<int, string> field in contact.Numbers)
+				Indexer.Entries.Add (new ExtendedItem { Details = field.Value, Config = (RecentEntry.Category)field.Key });
+			foreach (string address in new string [] { contact.Email.Email1Address, contact.Email.Email2Address, contact.Email.Email3Address })
+				if (address.Length > 0)
+					Indexer.Entries.Add (new ExtendedItem { Details = address, Flags = 1 });
+			locator.LayoutSegments (handle);
 		}
 
 		private static void PrepareView (Indexer.Kind kind, bool redraw) {

@@ -108,6 +108,14 @@ namespace App
             SpriteHandleI = DrawTextLine(ref dotHandle, ref CellRegion, dc, ref spriteIName);
             SpriteHandleJ = DrawTextLine(ref gapHandle, ref CellRegion, dc, ref spriteJName);
             SpriteHandleL = DrawTextLine(ref messageHandle, ref CursorSize, dc, ref spriteLName);
+            // Menu rows take the size of a bottom cell; no code here makes their own images.
+            ItemSize = SelectedItemSize = CellRegion;
+            // Detail rows take the list's row height and their ends the header's, for the same reason.
+            PadMetrics = IndentMetrics = InsetSize = OffsetSize = CharMetrics;
+            SpacingSize = StepSize = ItemMetrics;
+            // Pop-up rows take the list's row size and its buttons a bottom cell's, for the same reason.
+            GlyphSize = CharSize = SpaceSize = CharMetrics;
+            TabSize = IndentSize = CellRegion;
 
             // DrawTextLine reports trouble through hasFailed rather than a return value, so the
             // flag is checked after each batch of bitmaps.
@@ -307,6 +315,9 @@ namespace App
             locator.divisor = samples;
             locator.threshold = threshold;
             locator.maxAttempts = decayTicks;
+            // After those ticks a fling keeps this share of its speed per tick, rising towards the
+            // locator's cap of 0.98.
+            locator.BaseRatio = 0.9f;
         }
 
         private static void SetLocatorStep(Indexer locator, int step)
@@ -349,6 +360,15 @@ namespace App
                     }
                     Indexer.Clauses.Sort();
                     PendingCount = 0;
+                    // Nodes 0 and 1 are the two list styles; categories would follow them.
+                    Indexer.Nodes.Clear();
+                    Indexer.Nodes.Add(new TextItem(true));
+                    Indexer.Nodes.Add(new TextItem(true));
+                    ResetStyles();
+                    // The recent list and the call log are the other two views.
+                    RecentEntry.LoadEntries(Indexer.Entries2, Indexer.Archive);
+                    Indexer.BuildSchedule();
+                    Indexer.Apply(true, true);
                 }
                 LayoutLookups();
                 if (applySettings)
@@ -361,58 +381,32 @@ namespace App
         }
 
         /// <summary>
-        /// A clause for one contact: its display name, the item id and the store position.
+        /// A clause for one contact, as Indexer.BuildSortKey reads the fields: the name shown
+        /// (first name 6, last name 8), the reading it sorts by (last 4, first 3), each standing
+        /// in for the other when missing, the fields the second line shows, the item id and the
+        /// store position.
         /// </summary>
         private static void FillClause(SortKey key, PhoneStatusWindow.Contact contact, int storeIndex)
         {
-            string first = contact.Info.GeneralField4 ?? "";
-            string last = contact.Info.GeneralField3 ?? "";
-            key.SecondaryKey = (first + " " + last).Trim();
-            key.PrimaryKey = (last + " " + first).Trim();
+            string name = (contact.Info.GeneralField6 + " " + contact.Info.GeneralField8).Trim();
+            string reading = (contact.Info.GeneralField4 + " " + contact.Info.GeneralField3).Trim();
+            key.SecondaryKey = name.Length > 0 ? name : reading;
+            key.PrimaryKey = reading.Length > 0 ? reading : name;
+            key.TertiaryKey = contact.Info.GeneralField11 ?? "";
+            key.Description = contact.Info.GeneralField12 ?? "";
+            key.Owner = contact.Info.GeneralField13 ?? "";
+            key.Tag = contact.Info.GeneralField14 ?? "";
             key.Revision = contact.Id;
             key.Priority = storeIndex;
         }
 
         /// <summary>
-        /// One row per clause, under a header row for each first letter; the letter bar gets one
-        /// group per header. Rows are laid out from the list's top, as Indexer.Layout does; header
-        /// rows are ItemMetrics high and contact rows CharMetrics high.
+        /// The rows of the chosen category under their letter and kana headers (Indexer.Decode);
+        /// the letter bar is then split evenly between the groups.
         /// </summary>
         private static void LayoutLookups()
         {
-            Indexer.Lookups.Clear();
-            Indexer.Groups.Clear();
-            int position = KindTop(Indexer.Kind.Lookups);
-            string letter = null;
-            for (int i = 0; i < Indexer.ItemCount(Indexer.Clauses); i++)
-            {
-                string name = Indexer.Clauses[i].PrimaryKey ?? "";
-                string first = name.Length > 0 ? name.Substring(0, 1).ToUpper() : "";
-                if (first != letter)
-                {
-                    letter = first;
-                    RankedItem header = new RankedItem();
-                    header.Owner = EntryKind.Header;
-                    header.Label = letter;
-                    header.Index = i;
-                    header.Rank = position;
-                    position += ItemMetrics.Height;
-                    header.Score = position - 1;
-                    TextItem group = new TextItem(true);
-                    group.Text = letter;
-                    group.Index = Indexer.ItemCount(Indexer.Lookups);
-                    Indexer.Groups.Add(group);
-                    Indexer.Lookups.Add(header);
-                }
-                RankedItem row = new RankedItem();
-                row.Owner = EntryKind.Item;
-                row.Index = i;
-                row.Rank = position;
-                position += CharMetrics.Height;
-                row.Score = position - 1;
-                Indexer.Lookups.Add(row);
-            }
-            // The letter bar is split evenly between the groups.
+            BlockLocator.Decode(ActiveIndex2);
             int barTop = FontLayoutLoader.Placements[9, 1];
             int barHeight = Math.Max(FontLayoutLoader.Heights[9], Indexer.Visible);
             for (int i = 0; i < Indexer.ItemCount(Indexer.Groups); i++)
@@ -420,8 +414,6 @@ namespace App
                 Indexer.Groups[i].Rank = barTop + barHeight * i / Indexer.ItemCount(Indexer.Groups);
                 Indexer.Groups[i].Score = barTop + barHeight * (i + 1) / Indexer.ItemCount(Indexer.Groups) - 1;
             }
-            Indexer.Values[Indexer.ReadKind(Indexer.Kind.Lookups)] = position;
-            Indexer.UpdateState(Indexer.Kind.Lookups);
         }
     }
 }

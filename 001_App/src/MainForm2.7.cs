@@ -118,9 +118,9 @@ namespace App
             int step;
             Indexer.Kind next;
 
-            // BlockLocator is reset before the kind is inspected, so every tick starts from a
+            // BlockLocator is stopped before the kind is inspected, so every tick starts from a
             // cleared locator state.
-            BlockLocator.ResetRatio();
+            BlockLocator.ApplyRatio(0);
             Indexer.Kind kind = CurrentKind();
             switch (kind)
             {
@@ -521,6 +521,7 @@ namespace App
         private static void SelectKind(Indexer.Kind kind, bool slide)
         {
             QueuedKind = kind;
+            Indexer.ResetKind(Indexer.Kind.SlideUp);
             SetKind(slide ? Indexer.Kind.SlideUp : kind);
         }
 

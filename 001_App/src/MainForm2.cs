@@ -568,7 +568,7 @@ internal partial class MainForm2 : Form {
 
 	public static IntPtr DeviceHandle;
 
-	public static string DefaultText;
+	public static string DefaultText = "";
 
 	public static byte Position;
 
@@ -690,7 +690,8 @@ internal partial class MainForm2 : Form {
 		{
 			return;
 		}
-		if (workerThread != null)
+		// Mono aborts the process when a finished thread's priority is set.
+		if (workerThread != null && workerThread.IsAlive)
 		{
 			workerThread.Priority = ThreadPriority.Normal;
 			workerThread.Abort();
@@ -721,7 +722,7 @@ internal partial class MainForm2 : Form {
 		{
 			SelectEntry(cpp(BlockLocator, CurrentErrorCode()));
 		}
-		BlockLocator.LayoutSegments(TargetHandle);
+		BuildDetail(BlockLocator, TargetHandle);
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
@@ -1002,6 +1003,15 @@ internal partial class MainForm2 : Form {
 		scrollTable = new IntPtr[15];
 		indexTable = new int[2];
 		inputHandler = new ContactSettings(ProgramName, true);
+		// The letter and kana groups of the list follow the panel setting.
+		KanaConverter.LoadAllMappings();
+		// The call plans and the charge periods of the call log, loaded the way the companion
+		// window loads them for its records.
+		PlanStore.TryLoad(ref Indexer.Clock, true);
+		RoamPlanCatalog.TryLoadPlans(Indexer.Clock, ref Indexer.bdp, true);
+		Dialogs.MainForm.CurrentPattern = EntryStore.LoadStore();
+		Indexer.Stamps = new List<CallRecord>();
+		CallRecord.LoadRecords(Indexer.Stamps);
 		// The licence data is not part of this program: empty buffers let the check run and fail.
 		Label = ProgramName;
 		permutationTable = new byte[1];
@@ -1018,11 +1028,14 @@ internal partial class MainForm2 : Form {
 		BlockLocator = new Indexer();
 		Canvas = new OfflineConnection();
 		RedrawPending = true;
+		// The window opens on the contact list.
+		Indexer.CurrentSlot = Indexer.Kind.Contacts;
 		app = true;
 		// Without a skin there is nothing to show: the window closes as soon as it opens.
 		if (!RenderPage(true, true))
 		{
-			ShowErrorMessage(SettingsLoader.te, false);
+			// The layout loader has shown its own message.
+			ShowErrorMessage(null, false);
 			Shown += delegate { Close(); };
 			return;
 		}
@@ -1086,10 +1099,17 @@ internal partial class MainForm2 : Form {
 		return Indexer.Lookups.FindIndex(item => item.Owner > EntryKind.Header && Indexer.Clauses[item.Index].Revision == itemId);
 	}
 
-	// A contact row of the list is kept; a header row or a row past the end becomes -1.
+	// A contact row of the list is kept and becomes the one marked row; a header row or a row
+	// past the end becomes -1.
 	private static int ayr(Indexer locator, int row)
 	{
-		return row < Indexer.ItemCount(Indexer.Lookups) && Indexer.Lookups[row].Owner > EntryKind.Header ? row : -1;
+		Indexer.Lookups.ForEach(item => item.IsActive = false);
+		if (row < Indexer.ItemCount(Indexer.Lookups) && Indexer.Lookups[row].Owner > EntryKind.Header)
+		{
+			Indexer.Lookups[row].IsActive = true;
+			return row;
+		}
+		return -1;
 	}
 
 	// A clause index still in the list is kept; any other becomes -1.
@@ -1153,15 +1173,12 @@ internal partial class MainForm2 : Form {
 		return false;
 	}
 
+	// The call log takes the calls that came in since it was last read.
 	private void SyncRecords()
 	{
-		int count = 0;
 		lock (SyncRoot)
 		{
-			if (Indexer.Current != null && Indexer.TryGetCount(Indexer.Current, ref count) && count > 0)
-			{
-				Indexer.ResolveStates();
-			}
+			Indexer.Apply(false, false);
 			IsBusy = false;
 		}
 		Redraw(false);

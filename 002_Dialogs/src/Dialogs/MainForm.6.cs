@@ -281,11 +281,12 @@ namespace Dialogs
                     break;
                 case SettingsManager.SettingKey.Timeout:
                     // In EditState.None Timestamp counts from 1, so the pattern entry is Timestamp
-                    // - 1; any other mode besides Current leaves the timeout unchanged.
+                    // - 1, and the record screen (Linked) edits its record; any other mode besides
+                    // Current leaves the timeout unchanged.
                     switch (ActiveMode)
                     {
                         case EditState.None:
-                            CurrentPattern.Entries[(int)item.Timestamp - 1].TimeoutSeconds = (ushort)item.Depth;
+                            (useCurrent ? currentRecord : CurrentPattern.Entries[(int)item.Timestamp - 1]).TimeoutSeconds = (ushort)item.Depth;
                             break;
                         case EditState.Current:
                             currentRecord.TimeoutSeconds = (ushort)item.Depth;

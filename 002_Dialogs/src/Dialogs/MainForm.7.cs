@@ -689,7 +689,8 @@ namespace Dialogs
 
 		/// <summary>
 		/// Moves the list by the 20 ms frames passed since the last move; elapsedTicks holds the
-		/// timer reading of that move, 0 when timing starts again.
+		/// timer reading of that move, 0 when timing starts again. A pass waits for its frame, as
+		/// presenting one does, so a value slides over as many frames as it takes steps.
 		/// </summary>
 		private static void RefreshBoard(Board board)
 		{
@@ -698,12 +699,12 @@ namespace Dialogs
 			{
 				elapsedTicks = now;
 			}
-			int frames = (int)(ElapsedSince(Stopwatch, now, elapsedTicks) / 20000L);
-			if (frames > 0)
+			for (; ElapsedSince(Stopwatch, now, elapsedTicks) < 20000L; now = ReadTimer(Stopwatch))
 			{
-				board.Step(frames);
-				elapsedTicks = now;
+				System.Threading.Thread.Sleep(1);
 			}
+			board.Step((int)(ElapsedSince(Stopwatch, now, elapsedTicks) / 20000L));
+			elapsedTicks = now;
 		}
 
 		private static string ConcatText(params object[] parts)

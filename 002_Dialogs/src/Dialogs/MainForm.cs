@@ -476,6 +476,9 @@ namespace Dialogs
             form.MouseDown += new MouseEventHandler(form.OnMouseDown);
             form.MouseMove += new MouseEventHandler(form.HandleMouseMove);
             form.MouseUp += new MouseEventHandler(form.HandleMouseUp);
+            // Mono hands the keys back to a window without controls only when it is first
+            // activated, so after a tap, which may have shown a dialog, the window takes them.
+            form.MouseUp += delegate { form.Focus(); };
             form.KeyDown += new KeyEventHandler(form.HandleKeyDown);
             form.Activated += new EventHandler(form.OnStopRequested);
             form.Deactivate += new EventHandler(form.OnStartRequested);
@@ -528,8 +531,15 @@ namespace Dialogs
             return screen.Bounds;
         }
 
+        // A window not shown yet (the constructor's, before the message loop shows it) closes as
+        // it loads.
         private static void CloseForm(Form form)
         {
+            if (!form.Visible)
+            {
+                form.Load += delegate { form.Close(); };
+                return;
+            }
             form.Close();
         }
 
@@ -540,9 +550,9 @@ namespace Dialogs
         {
             if (canvas.RenderMode != 0)
             {
-                return DirectXRenderer.BackSurface;
+                return canvas.TargetHandle = DirectXRenderer.BackSurface;
             }
-            return NativeGdi.GetDC(window);
+            return canvas.TargetHandle = NativeGdi.GetDC(window);
         }
 
         private static void ReleaseContext(RenderContext canvas)

@@ -29,6 +29,7 @@ namespace Dialogs
             Controls.AddRange(new Control[] { cancel, ok, InputBox, BodyLabel, HeadingLabel });
             AcceptButton = ok;
             CancelButton = cancel;
+            ActiveControl = InputBox;
             Text = title;
         }
 
