@@ -236,6 +236,7 @@ namespace App.Tests
             Set("ItemMetrics", new NativeGdi.NativeSize(240, 10));
             Set("BlockLocator", new Indexer());
             Set("IsFocused", true);
+            KanaConverter.LoadAllMappings();
             Run("RunPipeline", true, false);
             Run("SelectEntry", 0);
             store = new PhoneStatusWindow((Action<Event, PhoneStatusWindow.NotificationFlags, int, int, int>)Delegate.CreateDelegate(
