@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
 using Xunit;
+using static App.Tests.TestSupport;
 using Toggle = App.ContactSettings.Toggle;
 
 namespace App.Tests
@@ -12,27 +13,6 @@ namespace App.Tests
     [Collection("App.ContactSettings statics")]
     public class ContactSettingsTests
     {
-        // Runs the action and closes the message box it shows, if any; returns that box's caption.
-        static string Answer(Action action)
-        {
-            string caption = null;
-            Timer timer = new Timer();
-            timer.Interval = 50;
-            timer.Tick += delegate
-            {
-                foreach (Form form in Application.OpenForms)
-                {
-                    caption = form.Text;
-                    form.Close();
-                    break;
-                }
-            };
-            timer.Start();
-            try { action(); }
-            finally { timer.Dispose(); }
-            return caption;
-        }
-
         static void InTempFolder(Action<string> test)
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
@@ -48,19 +28,6 @@ namespace App.Tests
                 ContactSettings.AppDirectory = saved;
                 Directory.Delete(dir, true);
             }
-        }
-
-        // The settings key that LoadSettings opens in the coredll registry stand-in.
-        static IntPtr SettingsKey()
-        {
-            IntPtr key;
-            Assert.Equal(0, ContactSettings.RegCreateKeyEx(ContactSettings.HkeyCurrentUser, "_26924", 0, null, 0, 0, IntPtr.Zero, out key, IntPtr.Zero));
-            return key;
-        }
-
-        static void SetDword(string name, int value)
-        {
-            ContactSettings.RegSetValueEx(SettingsKey(), name, 0, 4, ref value, 4);
         }
 
         static int? GetDword(string name)

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Dialogs;
 using Xunit;
+using static App.Tests.TestSupport;
 using Event = App.PhoneStatusWindow.NotificationEvent;
 using Kind = App.Indexer.Kind;
 using Toggle = App.ContactSettings.Toggle;
@@ -33,17 +34,17 @@ namespace App.Tests
         {
             Directory.CreateDirectory(dir);
             new FontLayoutLoader(240, 320);
-            Set("SyncRoot", new object());
-            Set("PendingItems", new List<SlotAllocator>());
-            Set("Items", new List<ProviderHolder>());
-            Set("PendingItems2", new List<ProviderHolder>());
-            Set("StateKind", Kind.Ready);
-            Set("CharSize", new NativeGdi.NativeSize(200, 20));
+            Set(form, "SyncRoot", new object());
+            Set(form, "PendingItems", new List<SlotAllocator>());
+            Set(form, "Items", new List<ProviderHolder>());
+            Set(form, "PendingItems2", new List<ProviderHolder>());
+            Set(form, "StateKind", Kind.Ready);
+            Set(form, "CharSize", new NativeGdi.NativeSize(200, 20));
             MainForm2.TabSize = new NativeGdi.NativeSize(180, 30);
-            Set("Label", "TouchContact");
-            Set("permutationTable", new byte[1]);
-            Set("SourceBuffer", new byte[1]);
-            Set("inputHandler", new ContactSettings("App", false));
+            Set(form, "Label", "TouchContact");
+            Set(form, "permutationTable", new byte[1]);
+            Set(form, "SourceBuffer", new byte[1]);
+            Set(form, "inputHandler", new ContactSettings("App", false));
             MainForm2.Canvas = new OfflineConnection();
             MainForm2.PendingCount = 0;
             ContactSettings.IsRunning = false;
@@ -66,11 +67,6 @@ namespace App.Tests
             if (store != null)
                 ((FileSystemWatcher)typeof(PhoneStatusWindow).GetField("watcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(store)).EnableRaisingEvents = false;
             Directory.Delete(dir, true);
-        }
-
-        void Set(string name, object value)
-        {
-            typeof(MainForm2).GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).SetValue(form, value);
         }
 
         // Runs the form's method; each skinned pop-up gets answer when it asks, OK otherwise, and
@@ -189,7 +185,7 @@ namespace App.Tests
             Assert.Equal(false, Run("DrawTextRuns", "_1", "_2", (MainForm.ViewMode)4, true, false, null, none));
             Run("DrawTextRuns", "_1", "_2", (MainForm.ViewMode)4, true, false, null, new[] { "_3", "_4" });
             // Unfocused, the full dialog waits while the setting asks for that.
-            Set("IsFocused", true);
+            Set(form, "IsFocused", true);
             Run("RunGuardedSection");
             Run("ShowErrorMessage", "_5", false);
             Assert.Equal(new[] { "3:_2:_1", "4:_2:_1", "5::", "box:" }, popups);
@@ -232,26 +228,26 @@ namespace App.Tests
         [Fact]
         public void ContactsFileEditsReachTheListAndTheSelectionFollows()
         {
-            Set("CharMetrics", new NativeGdi.NativeSize(240, 20));
-            Set("ItemMetrics", new NativeGdi.NativeSize(240, 10));
-            Set("BlockLocator", new Indexer());
-            Set("IsFocused", true);
+            Set(form, "CharMetrics", new NativeGdi.NativeSize(240, 20));
+            Set(form, "ItemMetrics", new NativeGdi.NativeSize(240, 10));
+            Set(form, "BlockLocator", new Indexer());
+            Set(form, "IsFocused", true);
             KanaConverter.LoadAllMappings();
             Run("RunPipeline", true, false);
             Run("SelectEntry", 0);
             store = new PhoneStatusWindow((Action<Event, PhoneStatusWindow.NotificationFlags, int, int, int>)Delegate.CreateDelegate(
                 typeof(Action<Event, PhoneStatusWindow.NotificationFlags, int, int, int>), form, typeof(MainForm2).GetMethod("HandleCommand", BindingFlags.NonPublic | BindingFlags.Instance)));
-            Set("Document", store);
+            Set(form, "Document", store);
 
             File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "101|GeneralField4=Aki", "102|GeneralField4=Hanako|Number0=5551234", "103|GeneralField4=Zed" });
             Assert.True(Within(5000, () => Names() == "Aki,Hanako,Zed"));
             Assert.Equal("Hanako", Indexer.Clauses[(int)Run("CurrentErrorCode")].SecondaryKey);
 
-            Set("StateKind", Kind.Dialog);
-            Set("isPrimed", true);
+            Set(form, "StateKind", Kind.Dialog);
+            Set(form, "isPrimed", true);
             File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "101|GeneralField4=Aki", "103|GeneralField4=Zed" });
             Assert.True(Within(5000, () => form.IsTimerRunning()));
-            Set("StateKind", Kind.Ready);
+            Set(form, "StateKind", Kind.Ready);
             Assert.Equal("Aki,Hanako,Zed", Names());
             Assert.True(Within(3000, () => Names() == "Aki,Zed"));
             Assert.Equal("Zed", Indexer.Clauses[(int)Run("CurrentErrorCode")].SecondaryKey);
@@ -263,8 +259,8 @@ namespace App.Tests
         [Fact]
         public void QueuedNotificationsDropRepeatsAndEndTheBatchForAnotherContact()
         {
-            Set("StateKind", Kind.Dialog);
-            Set("isPrimed", true);
+            Set(form, "StateKind", Kind.Dialog);
+            Set(form, "isPrimed", true);
             List<ProviderHolder> items = (List<ProviderHolder>)typeof(MainForm2).GetField("Items", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             List<ProviderHolder> archive = (List<ProviderHolder>)typeof(MainForm2).GetField("PendingItems2", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 

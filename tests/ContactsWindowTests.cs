@@ -7,6 +7,7 @@ using System.Runtime.Serialization;
 using System.Windows.Forms;
 using Dialogs;
 using Xunit;
+using static App.Tests.TestSupport;
 using Kind = App.Indexer.Kind;
 using EntryKind = App.RecentEntry.EntryKind;
 
@@ -36,32 +37,32 @@ namespace App.Tests
             FontLayoutLoader.Placements[9, 1] = 26;
             FontLayoutLoader.Widths[9] = 20;
             FontLayoutLoader.Heights[9] = 260;
-            Set("SyncRoot", new object());
-            Set("Items", new List<ProviderHolder>());
-            Set("PendingItems2", new List<ProviderHolder>());
-            Set("StateKind", Kind.Ready);
-            Set("BlockLocator", locator);
-            Set("Scale", 1);
-            Set("IsFocused", true);
-            Set("Document", FormatterServices.GetUninitializedObject(typeof(PhoneStatusWindow)));
+            Set(form, "SyncRoot", new object());
+            Set(form, "Items", new List<ProviderHolder>());
+            Set(form, "PendingItems2", new List<ProviderHolder>());
+            Set(form, "StateKind", Kind.Ready);
+            Set(form, "BlockLocator", locator);
+            Set(form, "Scale", 1);
+            Set(form, "IsFocused", true);
+            Set(form, "Document", FormatterServices.GetUninitializedObject(typeof(PhoneStatusWindow)));
             Run("SelectEntry", -1);
             MainForm2.PendingCount = 0;
-            Set("handleTable", new IntPtr[2]);
-            Set("indexTable", new int[2]);
-            Set("SpriteHandles", new IntPtr[15]);
-            Set("PendingItems", new List<SlotAllocator> { new SlotAllocator(0), new SlotAllocator(1) });
+            Set(form, "handleTable", new IntPtr[2]);
+            Set(form, "indexTable", new int[2]);
+            Set(form, "SpriteHandles", new IntPtr[15]);
+            Set(form, "PendingItems", new List<SlotAllocator> { new SlotAllocator(0), new SlotAllocator(1) });
             SlotAllocator.SetGlobalLevel(288);
             MainForm2.Canvas = new OfflineConnection();
             MainForm2.BoardRegion = new NativeGdi.NativeSize(240, 320);
-            Set("BoundsSize", MainForm2.BoardRegion);
-            Set("BackdropSize", new NativeGdi.NativeSize(240, 26));
-            Set("FooterSize", new NativeGdi.NativeSize(26, 26));
-            Set("MarginRegion", new NativeGdi.NativeSize(26, 26));
-            Set("CellRegion", new NativeGdi.NativeSize(48, 30));
-            Set("ItemSize", new NativeGdi.NativeSize(96, 30));
-            Set("CharMetrics", new NativeGdi.NativeSize(240, 20));
-            Set("ItemMetrics", new NativeGdi.NativeSize(240, 10));
-            Set("SpaceMetrics", new NativeGdi.NativeSize(240, 20));
+            Set(form, "BoundsSize", MainForm2.BoardRegion);
+            Set(form, "BackdropSize", new NativeGdi.NativeSize(240, 26));
+            Set(form, "FooterSize", new NativeGdi.NativeSize(26, 26));
+            Set(form, "MarginRegion", new NativeGdi.NativeSize(26, 26));
+            Set(form, "CellRegion", new NativeGdi.NativeSize(48, 30));
+            Set(form, "ItemSize", new NativeGdi.NativeSize(96, 30));
+            Set(form, "CharMetrics", new NativeGdi.NativeSize(240, 20));
+            Set(form, "ItemMetrics", new NativeGdi.NativeSize(240, 10));
+            Set(form, "SpaceMetrics", new NativeGdi.NativeSize(240, 20));
             MainForm2.InsetSize = MainForm2.PadMetrics = MainForm2.IndentMetrics = new NativeGdi.NativeSize(240, 20);
             Indexer.Kinds.Clear();
             Array.Clear(Indexer.Scrolls, 0, Indexer.Scrolls.Length);
@@ -87,11 +88,6 @@ namespace App.Tests
         {
             form.StopTimer();
             Directory.Delete(dir, true);
-        }
-
-        void Set(string name, object value)
-        {
-            typeof(MainForm2).GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).SetValue(form, value);
         }
 
         object Get(string name)
@@ -271,7 +267,7 @@ namespace App.Tests
         public void DeactivationStopsAFlingAndMinimiseKeepsTheWindowOpen()
         {
             locator.ApplyRatio(-30);
-            Set("IsFocused", false);
+            Set(form, "IsFocused", false);
             form.RunLifecycle(false);
             Tick(3);
             Assert.Equal(0, Scroll(Kind.Contacts));
@@ -361,8 +357,8 @@ namespace App.Tests
         [Fact]
         public void AStoreChangeDuringAPopupIsQueuedForTheTimer()
         {
-            Set("StateKind", Kind.Dialog);
-            Set("isPrimed", true);
+            Set(form, "StateKind", Kind.Dialog);
+            Set(form, "isPrimed", true);
             Run("HandleCommand", PhoneStatusWindow.NotificationEvent.ItemChangedLocal, PhoneStatusWindow.NotificationFlags.Synchronized, 9, 0, 0);
             Run("HandleCommand", PhoneStatusWindow.NotificationEvent.ItemChangedRemote, PhoneStatusWindow.NotificationFlags.Synchronized, 9, 0, 0);
             Run("HandleCommand", PhoneStatusWindow.NotificationEvent.ItemCreatedLocal, PhoneStatusWindow.NotificationFlags.Synchronized, 9, 0, 0);
@@ -378,7 +374,7 @@ namespace App.Tests
         [Fact]
         public void NotificationsWithoutTheSynchronizedFlagAreIgnored()
         {
-            Set("StateKind", Kind.Dialog);
+            Set(form, "StateKind", Kind.Dialog);
             Run("HandleCommand", PhoneStatusWindow.NotificationEvent.ItemDeletedLocal, PhoneStatusWindow.NotificationFlags.None, 9, 0, 0);
 
             Assert.False(form.IsTimerRunning());
@@ -396,9 +392,9 @@ namespace App.Tests
         [Fact]
         public void TheLicenceCheckFailsWithoutADeviceId()
         {
-            Set("Label", "TouchContact");
-            Set("permutationTable", new byte[1]);
-            Set("SourceBuffer", new byte[1]);
+            Set(form, "Label", "TouchContact");
+            Set(form, "permutationTable", new byte[1]);
+            Set(form, "SourceBuffer", new byte[1]);
             ContactSettings.IsRunning = false;
 
             Assert.Equal(false, Run("VerifySignature", false));

@@ -6,6 +6,7 @@ using System.IO;
 using System.Windows.Forms;
 using Dialogs;
 using Xunit;
+using static App.Tests.TestSupport;
 
 namespace App.Tests
 {
@@ -16,15 +17,6 @@ namespace App.Tests
     [Collection("Message boxes")]
     public class MapLoaderTests : IDisposable
     {
-        // Theme files in LoadMap's read order: c colour, f font (Tahoma 8, style n, default
-        // Regular), p placement (40, 20, align n, flag 0, size 0x0), o offset (10, 4), u1/u2/u4
-        // numbers (value n, default 0), s string; {n} come from the arguments.
-        const string Legacy = "u4:{0} u1:{1} c  f p u1 c c  o f p c c  f p c u1  f p c  f p c c  f p c c  f p c  "
-            + "f c c o u2  u2 u2 u2 u2  s o  f p c  f p c  o c f p c c  f p c c  s f p u2 u2 u2 u2 u2 u2 u1 u2 u2 u2 u2 u2 u2";
-        const string Current = "u4:{0} u1:{1} c:{2}  f:{3} p c u1 c  o f p c c  o f p c c  f p c u1  f p c  f p c c  f p c c  f p c u1 c  "
-            + "f c c o u2  u2 u2 u2 u2  u1:{4} o u2:{5} u2 u2:{6} u2:{7} u2:{8} u2:{9}  f p c  f p c  o c f p c c  f p c c  p c c  "
-            + "o c u1 u2:4660 u1 f p c  o f p c c u1 c c  o  o f p c c u1 c c  o c f p c  o c p c c  p c c  o c p c c  p c c";
-
         readonly string dir = Path.Combine(Path.GetTempPath(), "maploader-" + Guid.NewGuid().ToString("N"));
         readonly List<string> captions = new List<string>();
 
@@ -34,25 +26,7 @@ namespace App.Tests
 
         string Theme(string recipe, params object[] args)
         {
-            string path = Path.Combine(dir, Guid.NewGuid().ToString("N"));
-            using (BinaryWriter w = new BinaryWriter(File.Create(path)))
-                foreach (string token in string.Format(recipe, args).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    string[] t = token.Split(':');
-                    int n = t.Length > 1 ? int.Parse(t[1]) : -1, v = Math.Max(n, 0);
-                    switch (t[0])
-                    {
-                        case "u4": w.Write((uint)v); break;
-                        case "u2": w.Write((ushort)v); break;
-                        case "u1": w.Write((byte)v); break;
-                        case "s": w.Write(""); break;
-                        case "o": w.Write((short)10); w.Write((short)4); break;
-                        case "c": for (int i = 0; i < 3; i++) w.Write((ushort)(n < 0 ? 7 : n)); break;
-                        case "f": w.Write("Tahoma"); w.Write((byte)8); w.Write((byte)(n < 0 ? 2 : n)); break;
-                        case "p": w.Write((short)40); w.Write((short)20); w.Write((byte)v); w.Write((byte)0); w.Write(0); break;
-                    }
-                }
-            return path;
+            return WriteLayout(dir, recipe, args);
         }
 
         string CurrentTheme(int layout = 0, int tr = 0, int br = 0, int brv = 0, int bl = 0, int blv = 0, int color = 7, int style = 2, uint version = 30000, int detail = 0)

@@ -5,6 +5,7 @@ using System.IO;
 using System.Windows.Forms;
 using Dialogs;
 using Xunit;
+using static App.Tests.TestSupport;
 
 namespace App.Tests
 {
@@ -12,15 +13,6 @@ namespace App.Tests
     [Collection("App.ContactSettings statics")]
     public class PlanStoreTests : IDisposable
     {
-        // Layout files in LoadDocument's read order: c colour (n, default 7), f font (Tahoma 8,
-        // style n, default Regular), p placement (40, 20, kind n, flag 0, size 0x0), o point
-        // (10, 4), u1/u2/u4 numbers (n, default 0), s string; {n} come from the arguments.
-        const string Legacy = "u4:{0} u1:{1} c  f p u1 c c  o f p c c  f p c u1  f p c  f p c c  f p c c  f p c  "
-            + "f c c o u2  u2 u2 u2 u2  s o  f p c  f p c  o c f p c c  f p c c  s f p u2 u2 u2 u2 u2 u2  u1 u2 u2 u2 u2 u2 u2";
-        const string Current = "u4:{0} u1:{1} c:{2}  f:{3} p c u1 c  o f p c c  o f p c c  f p c u1  f p c  f p c c  f p c c  f p c u1 c  "
-            + "f c c o u2  u2 u2 u2 u2  u1:{4} o u2:{5} u2 u2:{6} u2:{7} u2:{8} u2:{9}  f p c  f p c  o c f p c c  f p c c  p c c  "
-            + "o c u1 u2:4660 u1 f p c  o f p c c u1 c c  o  o f p c c u1 c c  o c f p c  o c p c c  p c c  o c p c c  p c c";
-
         readonly string dir = Path.Combine(Path.GetTempPath(), "planstore-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
         readonly string savedDirectory = ContactSettings.AppDirectory;
 
@@ -59,25 +51,7 @@ namespace App.Tests
 
         string Layout(string recipe, params object[] args)
         {
-            string path = dir + Guid.NewGuid().ToString("N");
-            using (BinaryWriter w = new BinaryWriter(File.Create(path)))
-                foreach (string token in string.Format(recipe, args).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    string[] t = token.Split(':');
-                    int n = t.Length > 1 ? int.Parse(t[1]) : -1, v = Math.Max(n, 0);
-                    switch (t[0])
-                    {
-                        case "u4": w.Write((uint)v); break;
-                        case "u2": w.Write((ushort)v); break;
-                        case "u1": w.Write((byte)v); break;
-                        case "s": w.Write(""); break;
-                        case "o": w.Write((short)10); w.Write((short)4); break;
-                        case "c": for (int i = 0; i < 3; i++) w.Write((ushort)(n < 0 ? 7 : n)); break;
-                        case "f": w.Write("Tahoma"); w.Write((byte)8); w.Write((byte)(n < 0 ? 2 : n)); break;
-                        case "p": w.Write((short)40); w.Write((short)20); w.Write((byte)v); w.Write((byte)0); w.Write(0); break;
-                    }
-                }
-            return path;
+            return WriteLayout(dir, recipe, args);
         }
 
         string CurrentLayout(int alignment = 0, int topRight = 0, int bottomRight = 0, int bottomRightY = 0, int bottomLeft = 0, int bottomLeftY = 0, int color = 7, int style = 2, uint revision = 30000)
@@ -193,10 +167,7 @@ namespace App.Tests
         // Turns call plans on (primary flag 16384) through the settings in the registry stand-in.
         void CallPlans(bool on)
         {
-            IntPtr key;
-            int value = on ? 16384 : 0;
-            Assert.Equal(0, ContactSettings.RegCreateKeyEx(ContactSettings.HkeyCurrentUser, "_26924", 0, null, 0, 0, IntPtr.Zero, out key, IntPtr.Zero));
-            ContactSettings.RegSetValueEx(key, "_29066", 0, 4, ref value, 4);
+            SetDword("_29066", on ? 16384 : 0);
             new ContactSettings("App", false);
             ContactSettings.AppDirectory = dir;
         }

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Dialogs;
 using Microsoft.Win32;
 using Xunit;
+using static App.Tests.TestSupport;
 using ItemState = Dialogs.SettingsManager.ItemState;
 
 namespace App.Tests
@@ -14,27 +15,6 @@ namespace App.Tests
     [Collection("Dialogs.SettingsManager statics")]
     public class SettingsManagerTests
     {
-        // Runs the action and closes the message box it shows, if any; returns that box's caption.
-        static string Answer(Action action)
-        {
-            string caption = null;
-            Timer timer = new Timer();
-            timer.Interval = 50;
-            timer.Tick += delegate
-            {
-                foreach (Form form in Application.OpenForms)
-                {
-                    caption = form.Text;
-                    form.Close();
-                    break;
-                }
-            };
-            timer.Start();
-            try { action(); }
-            finally { timer.Dispose(); }
-            return caption;
-        }
-
         // The companion window's own start: the key is "_18840_23930", which the registry rejects.
         static SettingsManager Start()
         {
