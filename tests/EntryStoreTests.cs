@@ -238,14 +238,16 @@ namespace App.Tests
         }
 
         [Fact]
-        public void PlanTextsLoadFromTheNumberedRecordsAndAChangedTextIsSaved()
+        public void PlanTextsLoadFromTheNumberedRecordsAndANewOrChangedTextIsSaved()
         {
             MainForm.CurrentPattern = DefaultPattern();
-            EntryStore.ExportChunk(MainForm.CurrentPattern, new Record(Record.PriorityLevel.CustomA) { Label = "0800" }, 1);
-            File.Move(At("_1202_1222"), At("_1096_1116"));
             SettingsManager.IndexLimit = 1;
-
             PlanStore plan = Plan("LoadConfiguration");
+            plan.Entries[0] = "0800";
+            Plan("SaveEntries", plan.Entries);
+            File.Move(At("_1202_1222"), At("_1096_1116"));
+
+            plan = Plan("LoadConfiguration");
             Assert.Equal(new[] { "0800" }, plan.Entries);
             plan.Entries[0] = "0900";
             Plan("SaveEntries", plan.Entries);

@@ -471,6 +471,8 @@ namespace Dialogs {
             for (int i = 0; i < entries.Count; i++) {
                 Record record = EntryStore.LoadRecord(CurrentPattern, i + 1, true);
                 if (record.Label != entries[i]) {
+                    // A record not yet saved is Base; only the custom levels store a label.
+                    if (record.Level == Record.PriorityLevel.Base) record.Level = Record.PriorityLevel.CustomA;
                     record.Label = entries[i];
                     EntryStore.ExportChunk(CurrentPattern, record, i + 1);
                 }
