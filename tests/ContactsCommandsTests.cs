@@ -224,9 +224,10 @@ namespace App.Tests
 
         // Job 5: edits of contacts.txt reach the list through the store's notifications, applied at
         // once while idle and, during a pop-up, by the one-second timer after the last one. The
-        // selection stays on its contact, and moves on when that contact goes.
+        // selection stays on its contact, and moves on when that contact goes; a recent entry
+        // follows its contact and is unlinked when it goes.
         [Fact]
-        public void ContactsFileEditsReachTheListAndTheSelectionFollows()
+        public void ContactsFileEditsReachTheListAndTheSelectionAndRecentLinksFollow()
         {
             Set(form, "CharMetrics", new NativeGdi.NativeSize(240, 20));
             Set(form, "ItemMetrics", new NativeGdi.NativeSize(240, 10));
@@ -238,10 +239,13 @@ namespace App.Tests
             store = new PhoneStatusWindow((Action<Event, PhoneStatusWindow.NotificationFlags, int, int, int>)Delegate.CreateDelegate(
                 typeof(Action<Event, PhoneStatusWindow.NotificationFlags, int, int, int>), form, typeof(MainForm2).GetMethod("HandleCommand", BindingFlags.NonPublic | BindingFlags.Instance)));
             Set(form, "Document", store);
+            RecentEntry recent = new RecentEntry { UseCount = 102, Position = 0 };
+            Indexer.Entries2.Add(recent);
 
             File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "101|GeneralField4=Aki", "102|GeneralField4=Hanako|Number0=5551234", "103|GeneralField4=Zed" });
             Assert.True(Within(5000, () => Names() == "Aki,Hanako,Zed"));
             Assert.Equal("Hanako", Indexer.Clauses[(int)Run("CurrentErrorCode")].SecondaryKey);
+            Assert.Equal(1, recent.Position);
 
             Set(form, "StateKind", Kind.Dialog);
             Set(form, "isPrimed", true);
@@ -251,6 +255,7 @@ namespace App.Tests
             Assert.Equal("Aki,Hanako,Zed", Names());
             Assert.True(Within(3000, () => Names() == "Aki,Zed"));
             Assert.Equal("Zed", Indexer.Clauses[(int)Run("CurrentErrorCode")].SecondaryKey);
+            Assert.Equal(-1, recent.Position);
         }
 
         // The queue: a repeat of one contact's notification is dropped, remote and local alike;

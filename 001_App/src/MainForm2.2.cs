@@ -538,8 +538,8 @@ namespace App
 
 		/// <summary>
 		/// Brings one clause in line with the store after a change: an added or changed contact
-		/// is read again from its store position, a removed one leaves the list. The rows are
-		/// then rebuilt, and the node index comes back within the node list.
+		/// is read again from its store position, a removed one leaves the list. The rows and the
+		/// recent lists' links are then rebuilt, and the node index comes back within the node list.
 		/// </summary>
 		private static ushort UpdateCursor(ushort node, int clauseIndex, int storeIndex, int itemId, Indexer.Cursor2 change)
 		{
@@ -552,6 +552,7 @@ namespace App
 				FillClause(Indexer.Clauses[clauseIndex], PhoneStatusWindow.Contacts[storeIndex], storeIndex);
 			}
 			Indexer.Clauses.Sort();
+			BlockLocator.RebuildIndex();
 			LayoutLookups();
 			return node < Indexer.ItemCount(Indexer.Nodes) ? node : (ushort)0;
 		}

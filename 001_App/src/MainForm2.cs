@@ -1006,7 +1006,8 @@ internal partial class MainForm2 : Form {
 		// The letter and kana groups of the list follow the panel setting.
 		KanaConverter.LoadAllMappings();
 		// The call plans and the charge periods of the call log, loaded the way the companion
-		// window loads them for its records.
+		// window loads them for its records, from the companion's folder.
+		SettingsManager.AppDirectory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + Resources2.StringTable.Text2(18936);
 		PlanStore.TryLoad(ref Indexer.Clock, true);
 		RoamPlanCatalog.TryLoadPlans(Indexer.Clock, ref Indexer.bdp, true);
 		Dialogs.MainForm.CurrentPattern = EntryStore.LoadStore();
@@ -1040,6 +1041,9 @@ internal partial class MainForm2 : Form {
 			return;
 		}
 		app = false;
+		// The dialling-prefix list of the range page.
+		inputHandler.BuildSkinEntries();
+		BlockLocator.Rebuild();
 		Document = new PhoneStatusWindow(HandleCommand);
 		animationTimer = new System.Windows.Forms.Timer(components);
 		animationTimer.Interval = 50;
