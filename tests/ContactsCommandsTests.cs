@@ -52,11 +52,11 @@ namespace App.Tests
             Indexer.Clauses.Clear(); Indexer.Lookups.Clear(); Indexer.Kinds.Clear(); Indexer.Entries2.Clear(); Indexer.Archive.Clear(); Indexer.Nodes.Clear();
             Indexer.CurrentSlot = Kind.Contacts;
             File.WriteAllLines(PhoneStatusWindow.ContactsFile = dir + "contacts.txt", new[] {
-                "101|GeneralField4=Taro|Number2=0312345678|Email1Address=taro@example.com",
-                "102|GeneralField4=Hanako|Number0=5551234|Email1Address=hanako@example.com|Email2Address=ito@example.com" });
+                "101|GeneralField9=Taro|Number2=0312345678|Email1Address=taro@example.com",
+                "102|GeneralField9=Hanako|Number0=5551234|Email1Address=hanako@example.com|Email2Address=ito@example.com" });
             PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
             for (int i = 0; i < 2; i++)
-                Indexer.Clauses.Add(new SortKey { SecondaryKey = PhoneStatusWindow.Contacts[i].Info.GeneralField4, Revision = PhoneStatusWindow.Contacts[i].Id, Priority = i });
+                Indexer.Clauses.Add(new SortKey { SecondaryKey = PhoneStatusWindow.Contacts[i].Info.GeneralField9, Revision = PhoneStatusWindow.Contacts[i].Id, Priority = i });
             Console.SetOut(output);
         }
 
@@ -242,20 +242,62 @@ namespace App.Tests
             RecentEntry recent = new RecentEntry { UseCount = 102, Position = 0 };
             Indexer.Entries2.Add(recent);
 
-            File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "101|GeneralField4=Aki", "102|GeneralField4=Hanako|Number0=5551234", "103|GeneralField4=Zed" });
+            File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "101|GeneralField9=Aki", "102|GeneralField9=Hanako|Number0=5551234", "103|GeneralField9=Zed" });
             Assert.True(Within(5000, () => Names() == "Aki,Hanako,Zed"));
             Assert.Equal("Hanako", Indexer.Clauses[(int)Run("CurrentErrorCode")].SecondaryKey);
             Assert.Equal(1, recent.Position);
 
             Set(form, "StateKind", Kind.Dialog);
             Set(form, "isPrimed", true);
-            File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "101|GeneralField4=Aki", "103|GeneralField4=Zed" });
+            File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "101|GeneralField9=Aki", "103|GeneralField9=Zed" });
             Assert.True(Within(5000, () => form.IsTimerRunning()));
             Set(form, "StateKind", Kind.Ready);
             Assert.Equal("Aki,Hanako,Zed", Names());
             Assert.True(Within(3000, () => Names() == "Aki,Zed"));
             Assert.Equal("Zed", Indexer.Clauses[(int)Run("CurrentErrorCode")].SecondaryKey);
             Assert.Equal(-1, recent.Position);
+        }
+
+        // After a contact goes, another comes in further down and a third moves to the end, Call
+        // on each row still dials that row's own contact: the store positions follow the store.
+        [Fact]
+        public void AfterStoreChangesEachRowCallsItsOwnContact()
+        {
+            Set(form, "BlockLocator", new Indexer());
+            KanaConverter.LoadAllMappings();
+            ContactSettings.SetPrimaryFlag1(Toggle.On);
+            SettingsLoader.ItemValues[9] = "_23194";
+            string[] lines = Enumerable.Range(201, 5).Select(id => id + "|GeneralField9=N" + id + "|Number0=0" + id).ToArray();
+            File.WriteAllLines(PhoneStatusWindow.ContactsFile, lines);
+            PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
+            Run("RunPipeline", true, false);
+            Run("SelectEntry", -1);
+
+            lines[0] = "201|GeneralField9=Z201|Number0=0201";
+            File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { lines[0], lines[2], lines[3], "206|GeneralField9=N206|Number0=0206", lines[4] });
+            PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
+            Notify(Event.ItemDeletedLocal, 202, 0);
+            Notify(Event.ItemCreatedLocal, 206, 0);
+            Notify(Event.ItemChangedLocal, 201, 0);
+            Assert.Equal(new[] { 203, 204, 205, 206, 201 }, Indexer.Clauses.Select(k => k.Revision));
+            for (int i = 0; i < Indexer.Clauses.Count; i++)
+            {
+                Run("SelectEntry", i);
+                Run(DialogResult.No, "CallSelected");
+            }
+            Assert.Equal(Indexer.Clauses.Select(k => "0::0" + k.Revision), popups);
+        }
+
+        // Recent entries come back from their file without a row; the start links each to its
+        // contact's row again.
+        [Fact]
+        public void SavedRecentEntriesAreLinkedToTheirContactsAtStart()
+        {
+            Set(form, "BlockLocator", new Indexer());
+            KanaConverter.LoadAllMappings();
+            RecentEntry.AddAppEntry(RecentEntry.EntryKind.Email, 101, 0, "", "Taro", "", "mailto:taro@example.com", "", "Taro");
+            Run("RunPipeline", true, false);
+            Assert.Equal(1, Indexer.Entries2.Single().Position);
         }
 
         // The queue: a repeat of one contact's notification is dropped, remote and local alike;

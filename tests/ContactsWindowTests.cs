@@ -70,11 +70,11 @@ namespace App.Tests
             Run("ConfigureLocator", locator, 240, 320, 20, 10);
             Run("SetLocatorBounds", locator, 0, 26, 240, 264);
             Run("ApplyLevel", (ushort)0);
-            // Twenty contacts Adams..Young, one a letter, with a number each; the first also has
-            // a second number and an address. Two calls a day apart.
+            // Twenty contacts Adams..Young, one a letter, each named "name [reading]" with a number;
+            // the first also has a second number and an address. Two calls a day apart.
             string[] last = { "Adams", "Baker", "Clark", "Davis", "Evans", "Fisher", "Garcia", "Harris", "Irwin", "Jones", "King", "Lewis", "Moore", "Nash", "Owen", "Parker", "Quinn", "Reed", "Scott", "Young" };
             File.WriteAllLines(PhoneStatusWindow.ContactsFile = dir + "contacts.txt", last.Select((name, i) =>
-                (101 + i) + "|GeneralField3=F" + i + "|GeneralField4=" + name + "|GeneralField6=First" + i + "|GeneralField8=" + name + "|Number0=555" + i
+                (101 + i) + "|GeneralField9=First" + i + " " + name + " [" + name + " F" + i + "]|Number0=555" + i
                 + (i == 0 ? "|Number2=0312345678|Email1Address=adams@example.com" : "")));
             PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
             File.WriteAllLines(PhoneStatusWindow.CallsFile = dir + "calls.txt", new[] {
@@ -147,8 +147,8 @@ namespace App.Tests
         [Fact]
         public void StartLoadsTheStoreIntoTheListUnderLetterHeadersAndTheCallLog()
         {
-            // Shown by first and last name, sorted by the reading, last name first.
-            Assert.Equal("First0 Adams", Indexer.Clauses[0].SecondaryKey);
+            // Shown by the name before the bracket, sorted by the reading in it.
+            Assert.Equal("First0 Adams ", Indexer.Clauses[0].SecondaryKey);
             Assert.Equal("Adams F0", Indexer.Clauses[0].PrimaryKey);
             Assert.Equal(Enumerable.Range(101, 20), Indexer.Clauses.Select(k => k.Revision));
             // Each letter is a 10-high header with its own group on the letter bar, which is
@@ -164,6 +164,27 @@ namespace App.Tests
             Assert.Equal(new[] { EntryKind.Header, EntryKind.Call, EntryKind.Header, EntryKind.Call }, Indexer.Slots.Select(s => s.Owner).ToArray());
             Assert.Equal(new[] { 0, 1 }, Indexer.Slots.Where(s => s.Owner == EntryKind.Call).Select(s => s.Index));
             Assert.False(MainForm2.IsLoading);
+        }
+
+        // Each contact is keyed by BuildSortKey's own rules: "name [reading]", the stored name, or
+        // with no name the defaults. Each category gets a node after the two fixed ones, counts
+        // its members, and as the chosen category shows only them.
+        [Fact]
+        public void ContactsAreKeyedByTheirFieldsAndCountedIntoTheirCategories()
+        {
+            File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "201|GeneralField9=山田 太郎 [やまだ たろう]|GeneralField11=Golf",
+                "202|GeneralField15=Zed Support|GeneralField11=Work", "203|Number0=0311112222", "204|GeneralField9=Abe [abe]|GeneralField11=Work" });
+            PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
+            Run("RunPipeline", true, false);
+            Assert.Equal(new[] { "_24910", "abe", "Zed Support", "やまだ たろう" }, Indexer.Clauses.Select(k => k.PrimaryKey));
+            Assert.Equal(new[] { "_24916", "Abe ", "Zed Support", "山田 太郎 " }, Indexer.Clauses.Select(k => k.SecondaryKey));
+            Assert.Equal(new[] { "Golf", "Work" }, Indexer.Nodes.Skip(2).Select(n => n.Text));
+            Assert.Equal(new[] { 1, 2 }, Indexer.Nodes.Skip(2).Select(n => (int)n.Codes[0]));
+
+            Set(form, "ActiveIndex2", (ushort)3);
+            Run("RunPipeline", false, false);
+            Assert.Equal(new[] { 204, 202 }, Indexer.Lookups.Where(r => r.Owner > EntryKind.Header).Select(r => Indexer.Clauses[r.Index].Revision));
+            Set(form, "ActiveIndex2", (ushort)0);
         }
 
         [Fact]

@@ -84,15 +84,10 @@ namespace App.Tests
             SettingsLoader.xk = "_24726"; SettingsLoader.xi = "_24734"; SettingsLoader.xm = "_24790 _24766"; SettingsLoader.xo = "_24826";
             SettingsLoader.IsEnabledFlag = false;
             File.WriteAllText(PhoneStatusWindow.ContactsFile, "101|GeneralField6=Taro|GeneralField8=Yamada|GeneralField11=Acme\n102|GeneralField6=John|GeneralField8=Smith|GeneralField9=Smith [brown]\n103|GeneralField8=abe\n");
+            PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
             Letters(ContactSettings.PanelKind.Latin);
             Indexer indexer = new Indexer();
-            foreach (PhoneStatusWindow.Contact contact in PhoneStatusWindow.ReadContacts())
-            {
-                SortKey key = (SortKey)Run(indexer, "BuildSortKey", contact.Info, true, false, true, null);
-                key.Revision = contact.Id;
-                Indexer.Clauses.Add(key);
-            }
-            Indexer.Clauses.Sort();
+            indexer.LoadContacts();
             indexer.Decode(0);
             Assert.Equal("[A] abe [B] brown [Y] Yamada Taro", Labels());
             Assert.Equal(new string[] { "abe", "Smith John", "Yamada Taro" }, Indexer.Clauses.ConvertAll(k => k.SecondaryKey).ToArray());

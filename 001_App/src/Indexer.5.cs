@@ -347,6 +347,85 @@ namespace App
             clause.ShortValues.Add((ushort)nodeIndex);
         }
 
+        /// <summary>
+        /// Loads every contact of the store into Clauses in sort order. Nodes starts again with
+        /// its two fixed nodes, and each category that the contacts name follows them.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void LoadContacts()
+        {
+            Clauses.Clear();
+            Nodes.Clear();
+            Nodes.Add(new TextItem(true));
+            Nodes.Add(new TextItem(true));
+            for (int storeIndex = 0; storeIndex < ItemCount(PhoneStatusWindow.Contacts); storeIndex++)
+            {
+                Clauses.Add(null);
+                LoadContact(storeIndex, storeIndex);
+            }
+            Clauses.Sort();
+        }
+
+        /// <summary>
+        /// Reads the store contact at storeIndex into the clause at clauseIndex: its keys through
+        /// BuildSortKey, its id and store position, and its category (the tertiary value) counted
+        /// into Nodes. Values are cut to ContactSettings.RetryCount when primary flag 256 is on.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void LoadContact(int clauseIndex, int storeIndex)
+        {
+            PhoneStatusWindow.Contact contact = PhoneStatusWindow.Contacts[storeIndex];
+            string category;
+            Clauses[clauseIndex] = BuildSortKey(ref contact.Info, true, ContactSettings.GetPrimaryFlag256() == ContactSettings.Toggle.On, true, out category);
+            Clauses[clauseIndex].Revision = contact.Id;
+            Clauses[clauseIndex].Priority = storeIndex;
+            if (TextLength(category) > 0)
+            {
+                AddClauseText(clauseIndex, category);
+            }
+        }
+
+        /// <summary>
+        /// Brings the clause at clauseIndex in line with the store after its contact at storeIndex
+        /// was added, changed or removed. A removed clause leaves Clauses and its links go with it
+        /// (RemoveEntry). An added or changed one is read again and sorted into place, and the
+        /// links follow it there (ShiftEntryIndex). The store positions after an added or removed
+        /// contact move with the store, and the old category of the clause is counted out.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void UpdateClause(int clauseIndex, int storeIndex, Cursor2 change)
+        {
+            if (change != Cursor2.Added)
+            {
+                foreach (ushort node in Clauses[clauseIndex].ShortValues)
+                {
+                    Nodes[node].Codes[0]--;
+                }
+            }
+            for (int index = 0; index < ItemCount(Clauses); index++)
+            {
+                if (change == Cursor2.Removed && Clauses[index].Priority > storeIndex)
+                {
+                    Clauses[index].Priority--;
+                }
+                else if (change == Cursor2.Added && index != clauseIndex && Clauses[index].Priority >= storeIndex)
+                {
+                    Clauses[index].Priority++;
+                }
+            }
+            if (change == Cursor2.Removed)
+            {
+                Clauses.RemoveAt(clauseIndex);
+                RemoveEntry(clauseIndex);
+                return;
+            }
+            LoadContact(clauseIndex, storeIndex);
+            Clauses.Sort();
+            // An added clause moves from the end of the list to its place. Archived links of the
+            // clause are checked against the store again.
+            ShiftEntryIndex(storeIndex, clauseIndex, true);
+        }
+
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static string Render(object item, object pattern)
         {

@@ -62,7 +62,7 @@ namespace App
 
 				if (selectedIndex != 0)
 				{
-					ActiveIndex = LocateIndex(BlockLocator, selectedIndex);
+					ActiveIndex = BlockLocator.IndexOfLink(selectedIndex);
 					SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 				}
 
@@ -70,7 +70,7 @@ namespace App
 
 			case PhoneStatusWindow.NotificationEvent.ItemDeletedLocal:
 			case PhoneStatusWindow.NotificationEvent.ItemDeletedRemote:
-				lookupIndex = LocateIndex(BlockLocator, itemId);
+				lookupIndex = BlockLocator.IndexOfLink(itemId);
 
 				if (lookupIndex >= 0)
 				{
@@ -117,7 +117,7 @@ namespace App
 
 				if (selectedIndex != 0)
 				{
-					ActiveIndex = LocateIndex(BlockLocator, selectedIndex);
+					ActiveIndex = BlockLocator.IndexOfLink(selectedIndex);
 					SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 				}
 
@@ -145,9 +145,9 @@ namespace App
 
 				if (selectedIndex != 0)
 				{
-					ActiveIndex = LocateIndex(BlockLocator, selectedIndex);
+					ActiveIndex = BlockLocator.IndexOfLink(selectedIndex);
 
-					// LocateIndex may miss, so a negative result falls back to MapIndex to pick
+					// IndexOfLink may miss, so a negative result falls back to MapIndex to pick
 					// the row.
 					if (ActiveIndex >= 0)
 					{
@@ -447,7 +447,7 @@ namespace App
 			}
 
 			int previous = ActiveIndex;
-			ActiveIndex = LocateIndex(BlockLocator, selectedIndex);
+			ActiveIndex = BlockLocator.IndexOfLink(selectedIndex);
 
 			if (ActiveIndex >= 0)
 			{
@@ -537,24 +537,13 @@ namespace App
 		}
 
 		/// <summary>
-		/// Brings one clause in line with the store after a change: an added or changed contact
-		/// is read again from its store position, a removed one leaves the list. The rows and the
-		/// recent lists' links are then rebuilt, and the node index comes back within the node list.
+		/// Brings one clause in line with the store after a change (Indexer.UpdateClause) and lays
+		/// out the rows again; the node index comes back as Decode leaves it.
 		/// </summary>
 		private static ushort UpdateCursor(ushort node, int clauseIndex, int storeIndex, int itemId, Indexer.Cursor2 change)
 		{
-			if (change == Indexer.Cursor2.Removed)
-			{
-				Indexer.Clauses.RemoveAt(clauseIndex);
-			}
-			else if (storeIndex < Indexer.ItemCount(PhoneStatusWindow.Contacts))
-			{
-				FillClause(Indexer.Clauses[clauseIndex], PhoneStatusWindow.Contacts[storeIndex], storeIndex);
-			}
-			Indexer.Clauses.Sort();
-			BlockLocator.RebuildIndex();
-			LayoutLookups();
-			return node < Indexer.ItemCount(Indexer.Nodes) ? node : (ushort)0;
+			BlockLocator.UpdateClause(clauseIndex, storeIndex, change);
+			return LayoutLookups(node);
 		}
 
 		// A marked clause is unmarked and leaves the marked count.

@@ -351,26 +351,17 @@ namespace App
             {
                 if (reloadContacts)
                 {
-                    Indexer.Clauses.Clear();
-                    for (int i = 0; i < Indexer.ItemCount(PhoneStatusWindow.Contacts); i++)
-                    {
-                        SortKey key = new SortKey();
-                        FillClause(key, PhoneStatusWindow.Contacts[i], i);
-                        Indexer.Clauses.Add(key);
-                    }
-                    Indexer.Clauses.Sort();
+                    BlockLocator.LoadContacts();
                     PendingCount = 0;
-                    // Nodes 0 and 1 are the two list styles; categories would follow them.
-                    Indexer.Nodes.Clear();
-                    Indexer.Nodes.Add(new TextItem(true));
-                    Indexer.Nodes.Add(new TextItem(true));
                     ResetStyles();
-                    // The recent list and the call log are the other two views.
+                    // The recent list and the call log are the other two views. Recent entries
+                    // come back from their files without a row, and are linked by contact id.
                     RecentEntry.LoadEntries(Indexer.Entries2, Indexer.Archive);
+                    BlockLocator.RebuildIndex();
                     Indexer.BuildSchedule();
                     Indexer.Apply(true, true);
                 }
-                LayoutLookups();
+                ActiveIndex2 = LayoutLookups(ActiveIndex2);
                 if (applySettings)
                 {
                     BuildHeaderRow();
@@ -381,32 +372,13 @@ namespace App
         }
 
         /// <summary>
-        /// A clause for one contact, as Indexer.BuildSortKey reads the fields: the name shown
-        /// (first name 6, last name 8), the reading it sorts by (last 4, first 3), each standing
-        /// in for the other when missing, the fields the second line shows, the item id and the
-        /// store position.
-        /// </summary>
-        private static void FillClause(SortKey key, PhoneStatusWindow.Contact contact, int storeIndex)
-        {
-            string name = (contact.Info.GeneralField6 + " " + contact.Info.GeneralField8).Trim();
-            string reading = (contact.Info.GeneralField4 + " " + contact.Info.GeneralField3).Trim();
-            key.SecondaryKey = name.Length > 0 ? name : reading;
-            key.PrimaryKey = reading.Length > 0 ? reading : name;
-            key.TertiaryKey = contact.Info.GeneralField11 ?? "";
-            key.Description = contact.Info.GeneralField12 ?? "";
-            key.Owner = contact.Info.GeneralField13 ?? "";
-            key.Tag = contact.Info.GeneralField14 ?? "";
-            key.Revision = contact.Id;
-            key.Priority = storeIndex;
-        }
-
-        /// <summary>
         /// The rows of the chosen category under their letter and kana headers (Indexer.Decode);
-        /// the letter bar is then split evenly between the groups.
+        /// the letter bar is then split evenly between the groups. Gives the category as Decode
+        /// leaves it.
         /// </summary>
-        private static void LayoutLookups()
+        private static ushort LayoutLookups(ushort filter)
         {
-            BlockLocator.Decode(ActiveIndex2);
+            filter = BlockLocator.Decode(filter);
             int barTop = FontLayoutLoader.Placements[9, 1];
             int barHeight = Math.Max(FontLayoutLoader.Heights[9], Indexer.Visible);
             for (int i = 0; i < Indexer.ItemCount(Indexer.Groups); i++)
@@ -414,6 +386,7 @@ namespace App
                 Indexer.Groups[i].Rank = barTop + barHeight * i / Indexer.ItemCount(Indexer.Groups);
                 Indexer.Groups[i].Score = barTop + barHeight * (i + 1) / Indexer.ItemCount(Indexer.Groups) - 1;
             }
+            return filter;
         }
     }
 }

@@ -1095,14 +1095,6 @@ internal partial class MainForm2 : Form {
 		list.TrimExcess();
 	}
 
-	/// <summary>
-	/// The Lookups row of the contact with the item id, or -1.
-	/// </summary>
-	private static int LocateIndex(Indexer locator, int itemId)
-	{
-		return Indexer.Lookups.FindIndex(item => item.Owner > EntryKind.Header && Indexer.Clauses[item.Index].Revision == itemId);
-	}
-
 	// A contact row of the list is kept and becomes the one marked row; a header row or a row
 	// past the end becomes -1.
 	private static int ayr(Indexer locator, int row)
