@@ -422,4 +422,50 @@ namespace App.Tests
             Assert.False(ContactSettings.IsRunning);
         }
     }
+    // The window's own start on a skin folder whose image _18632 is a text file: the code shows its
+    // box, and the window closes once the message loop shows it, as with a missing layout.
+    [Collection("Message boxes")]
+    public class ContactsWindowStartTests
+    {
+        [Fact]
+        public void ASkinImageThatFailsToLoadShowsTheBoxAndTheWindowClosesOnceShown()
+        {
+            string bin = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            string appDirectory = SettingsManager.AppDirectory;
+            Directory.CreateDirectory(dir);
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(bin), Path.GetFileName(bin) + "_*"))
+                File.Copy(file, dir + "skin" + Path.GetFileName(file).Substring(Path.GetFileName(bin).Length));
+            File.WriteAllText(dir + "skin_21218_18632", "not an image");
+            byte[] skins = System.Text.Encoding.Unicode.GetBytes(dir + "skin" + Path.DirectorySeparatorChar + "x");
+            ContactSettings.RegSetValueEx(SettingsKey(), "_27076", 0, 1, skins, skins.Length);
+            List<string> boxes = new List<string>();
+            MainForm2 form;
+            try
+            {
+                using (Timer timer = new Timer { Interval = 50 })
+                {
+                    timer.Tick += delegate
+                    {
+                        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm2) && f.Visible).ToList())
+                        {
+                            boxes.Add(box.Text);
+                            box.Close();
+                        }
+                    };
+                    timer.Start();
+                    form = new MainForm2();
+                    Application.Run(form);
+                }
+            }
+            finally
+            {
+                ContactSettings.RegDeleteValue(SettingsKey(), "_27076");
+                SettingsManager.AppDirectory = appDirectory;
+                Directory.Delete(dir, true);
+            }
+            Assert.Single(boxes);
+            Assert.True(form.IsDisposed);
+        }
+    }
 }

@@ -448,7 +448,9 @@ namespace App
                 // Cleared after Abort so a second call does not abort the same thread again.
                 workerThread = null;
             }
-            if (close == true)
+            // While the constructor loads the skin (app set), it closes the window itself once the
+            // window is shown: closed here, the window would be gone before Application.Run.
+            if (close == true && !app)
             {
                 Close();
             }
