@@ -1,7 +1,9 @@
 // Stand-in for Pocket Outlook's contact store and the phone's call log, which are device data: the
 // files contacts.txt and calls.txt beside the exe (samples in stubs/data/) take their place, and a
 // change of contacts.txt while the program runs is reported as created/changed/deleted
-// notifications. A contact's e-mail addresses are its Email1Address..Email3Address fields there.
+// notifications. A contact's e-mail addresses are its Email1Address..Email3Address fields there,
+// its home, business and other postal address Address1..Address3 with Street, City, State,
+// PostalCode and Country (Address1City=...), and its note Notes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,6 +31,12 @@ namespace App
             public string Email1Address, Email2Address, Email3Address;
         }
 
+        // One postal address of a contact (null when unset).
+        public struct AddressInfo
+        {
+            public string Street, City, State, PostalCode, Country;
+        }
+
         // One line of contacts.txt: "id|GeneralField<n>=text|Number<k>=number|Email<n>Address=
         // address|...", k being the number field (an index into SettingsLoader.Items).
         public class Contact
@@ -37,6 +45,8 @@ namespace App
             public ContactGeneralInfo Info;
             public EmailInfo Email = new EmailInfo { Email1Address = "", Email2Address = "", Email3Address = "" };
             public SortedDictionary<int, string> Numbers = new SortedDictionary<int, string>();
+            public AddressInfo[] Addresses = new AddressInfo[3];
+            public string Notes = "";
             public string Line;
         }
 
@@ -121,6 +131,14 @@ namespace App
                         typeof(ContactGeneralInfo).GetField(name).SetValue(info, value);
                     else if (typeof(EmailInfo).GetField(name) != null)
                         typeof(EmailInfo).GetField(name).SetValue(email, value);
+                    else if (name.StartsWith("Address") && typeof(AddressInfo).GetField(name.Substring(8)) != null)
+                    {
+                        object address = contact.Addresses[name[7] - '1'];
+                        typeof(AddressInfo).GetField(name.Substring(8)).SetValue(address, value);
+                        contact.Addresses[name[7] - '1'] = (AddressInfo)address;
+                    }
+                    else if (name == "Notes")
+                        contact.Notes = value;
                 }
                 contact.Info = (ContactGeneralInfo)info;
                 contact.Email = (EmailInfo)email;
