@@ -63,7 +63,8 @@ namespace App.Tests
             Set(form, "CharMetrics", new NativeGdi.NativeSize(240, 20));
             Set(form, "ItemMetrics", new NativeGdi.NativeSize(240, 10));
             Set(form, "SpaceMetrics", new NativeGdi.NativeSize(240, 20));
-            MainForm2.InsetSize = MainForm2.PadMetrics = MainForm2.IndentMetrics = new NativeGdi.NativeSize(240, 20);
+            Set(form, "clientMetrics", new NativeGdi.NativeSize(240, 20));
+            MainForm2.InsetSize = MainForm2.PadMetrics = MainForm2.IndentMetrics = MainForm2.GapSize = new NativeGdi.NativeSize(240, 20);
             Indexer.Kinds.Clear();
             Array.Clear(Indexer.Scrolls, 0, Indexer.Scrolls.Length);
             Indexer.CurrentSlot = Kind.Contacts;
@@ -71,11 +72,13 @@ namespace App.Tests
             Run("SetLocatorBounds", locator, 0, 26, 240, 264);
             Run("ApplyLevel", (ushort)0);
             // Twenty contacts Adams..Young, one a letter, with a number each; the first also has
-            // a second number and an address. Two calls a day apart.
+            // a company, a second number, a mail address, a home postal code and a business
+            // address, the second an address without a postal code. Two calls a day apart.
             string[] last = { "Adams", "Baker", "Clark", "Davis", "Evans", "Fisher", "Garcia", "Harris", "Irwin", "Jones", "King", "Lewis", "Moore", "Nash", "Owen", "Parker", "Quinn", "Reed", "Scott", "Young" };
             File.WriteAllLines(PhoneStatusWindow.ContactsFile = dir + "contacts.txt", last.Select((name, i) =>
                 (101 + i) + "|GeneralField3=F" + i + "|GeneralField4=" + name + "|GeneralField6=First" + i + "|GeneralField8=" + name + "|Number0=555" + i
-                + (i == 0 ? "|Number2=0312345678|Email1Address=adams@example.com" : "")));
+                + (i == 0 ? "|GeneralField11=Acme|Number2=0312345678|Email1Address=adams@example.com|Address1PostalCode=2200012|Address2PostalCode=1000005|Address2City=Chiyoda|Address2Street=1-1" : "")
+                + (i == 1 ? "|Address1City=London|Address1Street=1 Baker St" : "")));
             PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
             File.WriteAllLines(PhoneStatusWindow.CallsFile = dir + "calls.txt", new[] {
                 "2026-12-14 18:02:10|2026-12-14 18:09:45|5550|Call", "2026-12-15 09:30:00|2026-12-15 09:31:12|5551|Call" });
@@ -248,19 +251,60 @@ namespace App.Tests
             Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);
         }
 
+        // The detail's text rows, in the order they are drawn.
+        static IEnumerable<ExtendedItem> DetailTexts()
+        {
+            return Indexer.Entries.Where(e => e.Kind >= ExtendedItem.CellKind.GroupText && e.Kind <= ExtendedItem.CellKind.TextLine);
+        }
+
         [Fact]
         public void TheActionKeyOpensTheSelectedContactsDetailAndEscapeLeavesIt()
         {
+            // The setting under which postal codes get their mark.
+            ContactSettings.StatusText = "_25260";
             Key(Keys.Return);
             Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);
             Touch(100, 40);
             Key(Keys.Return);
             Tick(40);
             Assert.Equal(Kind.CustomView, Indexer.CurrentSlot);
-            Assert.Equal(new[] { "5550", "0312345678", "adams@example.com" }, Indexer.Entries.Where(e => e.Kind >= ExtendedItem.CellKind.GroupText && e.Kind <= ExtendedItem.CellKind.TextLine).Select(e => e.Details));
+            // The header with the name and company, then the numbers, the mail address and the
+            // two postal addresses, the complete one first, each group opened by a spacer.
+            Assert.Equal(new[] { "First0 Adams", "Acme" }, Indexer.Entries.Skip(1).Take(2).Select(e => e.Details));
+            Assert.Equal(new[] { "5550", "0312345678", "adams@example.com" }, DetailTexts().Take(3).Select(e => e.Details));
+            Assert.Equal(new[] { "〒100_253800005_25386Chiyoda_253981-1", "〒220_253800012_25386" }, DetailTexts().Skip(3).Select(e => e.Details));
+            Assert.Equal(4, Indexer.Entries.Count(e => e.Kind == ExtendedItem.CellKind.Spacer));
+            // Drawn through the strips from the header at the top of the view down to the row that
+            // crosses its bottom (264), the second address, which ends at 281.
+            Assert.Equal(new[] { 0, 281 }, new[] { ((List<SlotAllocator>)Get("PendingItems"))[0].Anchor, ((List<SlotAllocator>)Get("PendingItems"))[0].Cursor });
             Key(Keys.Escape);
             Tick(40);
             Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);
+        }
+
+        [Fact]
+        public void AMarkedContactsFirstNumberMailAndAddressTakePart()
+        {
+            Touch(100, 40);
+            Assert.All(DetailTexts(), e => Assert.False(e.IsLocked));
+            // A second tap marks the contact.
+            Touch(100, 40);
+            Assert.Equal(new[] { true, false, true, true, false }, DetailTexts().Select(e => e.IsLocked));
+            Touch(100, 40);
+            Assert.All(DetailTexts(), e => Assert.False(e.IsLocked));
+        }
+
+        [Fact]
+        public void EachContactsAddressesGiveTheirOwnCellKind()
+        {
+            // Adams: postal code and address, then only a postal code. Baker: an address without
+            // a postal code. Clark: no address, so no address row.
+            Touch(100, 40);
+            Assert.Equal(new[] { ExtendedItem.CellKind.Postal, ExtendedItem.CellKind.PostalOnly }, Indexer.Entries.Where(e => e.Flags == 2 && e.Rank < 0).Select(e => e.Kind).ToArray());
+            Touch(100, 70);
+            Assert.Equal(new[] { ExtendedItem.CellKind.Plain }, Indexer.Entries.Where(e => e.Flags == 2 && e.Rank < 0).Select(e => e.Kind).ToArray());
+            Touch(100, 100);
+            Assert.DoesNotContain(Indexer.Entries, e => e.Flags == 2);
         }
 
         [Fact]

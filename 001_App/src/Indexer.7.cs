@@ -19,6 +19,92 @@ namespace App
 			items.Add(item);
 		}
 
+		/// <summary>
+		/// Builds the detail of the selected contact (the marked row of Lookups) and lays it out
+		/// with the fonts of the handle: a header row with the picture size in Source, the name
+		/// and company rows, then its numbers, mail addresses, postal addresses (the most complete
+		/// first) and note as field rows grouped by Flags. No selection leaves the detail empty.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void BuildDetail(IntPtr handle)
+		{
+			ClearSegments(Entries);
+			int row = Lookups.FindIndex(entry => entry.IsActive);
+			if (row < 0)
+			{
+				return;
+			}
+			SortKey key = Clauses[Lookups[row].Index];
+			PhoneStatusWindow.Contact contact = PhoneStatusWindow.Contacts[GetGroupId(row)];
+			// The store holds no picture, so the header's Source stays empty.
+			AppendSegment(ref Entries, ExtendedItem.CellKind.HeaderSmall, 0, 0, 0);
+			AppendSegment(ref Entries, ExtendedItem.CellKind.Title, 1, 0, 0);
+			AppendSegment(ref Entries, ExtendedItem.CellKind.Caption, 2, 0, 0);
+			Entries[1].Details = key.SecondaryKey;
+			Entries[2].Details = key.TertiaryKey;
+			int place = 0;
+			foreach (KeyValuePair<int, string> number in contact.Numbers)
+			{
+				ExtendedItem item = new ExtendedItem();
+				item.Details = number.Value;
+				item.Config = (RecentEntry.Category)number.Key;
+				// A number field outside SettingsLoader.Items has no label.
+				AddField(key, item, 0u, place++, number.Key < SettingsLoader.Items.Length ? SettingsLoader.Items[number.Key] : "");
+			}
+			place = 0;
+			foreach (string address in new string[] { contact.Email.Email1Address, contact.Email.Email2Address, contact.Email.Email3Address })
+			{
+				if (TextLength(address) > 0)
+				{
+					ExtendedItem item = new ExtendedItem();
+					item.Details = address;
+					AddField(key, item, 1u, place++, "");
+				}
+			}
+			// Each postal address is one cell of country, postal code, state, city and street. An
+			// empty one gives no row, and a cell goes before those that weigh less.
+			List<ExtendedItem> cells = new List<ExtendedItem>();
+			foreach (PhoneStatusWindow.AddressInfo address in contact.Addresses)
+			{
+				int count;
+				ExtendedItem cell = ParseArguments(out count, (string)bjn(address.Country), (string)bjn(address.PostalCode), (string)bjn(address.State), (string)bjn(address.City), (string)bjn(address.Street));
+				if (count > 0)
+				{
+					int at = cells.FindIndex(other => CellWeight(other.Kind) < CellWeight(cell.Kind));
+					cells.Insert(at < 0 ? cells.Count : at, cell);
+				}
+			}
+			for (place = 0; place < cells.Count; place++)
+			{
+				AddField(key, cells[place], 2u, place, "");
+			}
+			if (TextLength(contact.Notes) > 0)
+			{
+				ExtendedItem note = new ExtendedItem();
+				note.Kind = ExtendedItem.CellKind.Note;
+				note.Details = contact.Notes;
+				AddField(key, note, 3u, 0, "");
+			}
+			LayoutSegments(handle);
+		}
+
+		// A field row of the detail, not laid out itself (Rank -1), in the group Flags. A field
+		// whose label is switched off is left out. A marked contact's row is marked when its
+		// code, the group times 16 plus its place in the group, is one the contact takes part with.
+		private void AddField(SortKey key, ExtendedItem item, uint group, int place, string label)
+		{
+			if (!HasMatchingFlag(label))
+			{
+				return;
+			}
+			item.Flags = group;
+			item.Label = label;
+			item.Rank = -1;
+			item.Score = -1;
+			MarkFlags(key, item, (byte)(group * 16 + place));
+			Entries.Add(item);
+		}
+
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void LayoutSegments(IntPtr handle)
 		{

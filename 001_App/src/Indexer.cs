@@ -377,7 +377,7 @@ namespace App {
         public enum Kind {
             Nodes = 0, NodeList = 0, Home = 0, Main = 0,
             Details = 1,
-            Entries = 2, CustomView = 2, Layout = 2, Favorites = 2,
+            Entries = 2, CustomView = 2, Layout = 2, Favorites = 2, pageup = 2,
             Lookups = 3, LookupList = 3, Group = 3, Contacts = 3,
             Alpha = 4, AlphaList = 4,
             Beta = 5, BetaList = 5,
@@ -398,7 +398,7 @@ namespace App {
             Expanded, Detail, Loading, Viewer, SlideUp, SlideUpAlt, CloseUp, CloseUpAlt, SlideDown, Expand, Static,
             Backdrop, OpenDetail, StartLoading, OpenViewer, Keypad, Edit, Back, Board,
             Name, Company, Mobile, Phone, Email, Address, Birthday, Notes, Search, CallLog, Messages, SpeedDial, Frequent,
-            auto, top, bottom, left, right, up, down, pageup, pagedown, home, end, first, last, landscape, portrait,
+            auto, top, bottom, left, right, up, down, pagedown, home, end, first, last, landscape, portrait,
             // The two lists DrawItems draws with icons: the recent list (icons from Entries2) and
             // the call log.
             データ情報通信モジュール相当 = GapList, 送信 = SlotList

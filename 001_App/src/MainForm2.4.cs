@@ -403,34 +403,68 @@ namespace App {
 			return Indexer.Scrolls [Indexer.ReadKind (CurrentKind ())];
 		}
 
-		// The detail rows of the selected contact from the scroll position down, over the skin
-		// background, in the font LayoutSegments measured them with.
+		// The detail rows of the selected contact from the scroll position down, drawn as DrawItems
+		// draws a list: each row over the detail background tiled into its page strip
+		// (LayoutSpans) with its text in the font LayoutSegments measured it with, the view below
+		// the last row in background, then the strips to the window (RenderRuns). The name and
+		// company rows (Title, Caption) share the header's span.
 		private static void DrawCustom (IntPtr handle) {
-			int top = KindTop (Indexer.Kind.CustomView);
-			int scroll = KindOffset (Indexer.Kind.CustomView);
-			NativeMethods.BoundsRect bounds = new NativeMethods.BoundsRect (0, top, BoardRegion.Width, top + CurrentOffset ());
-			RenderRegion (handle, ref bounds);
-			NativeGdi.SelectObject (handle, PixelHandle);
-			NativeGdi.SetTextAlign (handle, FontLayoutLoader.Kinds [14]);
-			NativeGdi.SetTextColor (handle, FontLayoutLoader.Outlines [14].Value);
-			foreach (ExtendedItem row in Indexer.Entries)
-				if (row.Kind >= ExtendedItem.CellKind.GroupText && row.Kind <= ExtendedItem.CellKind.TextLine)
-					NativeGdi.ExtTextOut (handle, FontLayoutLoader.Baselines [14], row.Rank + scroll + FontLayoutLoader.Placements [14, 1], 4u, ref bounds, row.Details, Indexer.TextLength (row.Details), IntPtr.Zero);
+			int offset = KindOffset (Indexer.Kind.CustomView);
+			int limit = CurrentOffset ();
+			int index;
+			int slotIndex;
+			int position = 0;
+			SyncBlockWindow<ExtendedItem> (Indexer.Kind.CustomView, ref Indexer.Entries, offset, out index, out slotIndex, ref position);
+			int y = position % SlotAllocator.GlobalLevel;
+			int header = y;
+			SlotAllocator slot = PendingItems [slotIndex];
+			IntPtr hdc = handleTable [slot.Slot];
+			while (position + offset < limit) {
+				ExtendedItem row = index < Indexer.ItemCount (Indexer.Entries) ? Indexer.Entries [index++] : null;
+				// A field item itself is not laid out (Rank -1), only its rows are.
+				if (row != null && row.Rank < 0)
+					continue;
+				if (row != null && (row.Kind == ExtendedItem.CellKind.Title || row.Kind == ExtendedItem.CellKind.Caption)) {
+					DrawDetailText (hdc, header, row.Details, row.Kind == ExtendedItem.CellKind.Title ? MixHandle : TintHandle, row.Kind == ExtendedItem.CellKind.Title ? 11 : 12);
+					continue;
+				}
+				int height = row != null ? row.Score - row.Rank + 1 : SpaceMetrics.Height;
+				// A strip position below the previous row's end means the row starts in the next
+				// strip; past the last strip the first one is used again.
+				if (position % SlotAllocator.GlobalLevel < y) {
+					slotIndex++;
+					if (Indexer.ItemCount (PendingItems) <= slotIndex) {
+						PendingItems.Add (new SlotAllocator (PendingItems [0].Slot));
+						RemoveSlotAt (PendingItems, 0);
+						slotIndex--;
+					}
+					slot = PendingItems [slotIndex];
+					hdc = handleTable [slot.Slot];
+				}
+				y = header = position % SlotAllocator.GlobalLevel;
+				LayoutSpans (position, y, height, slotIndex);
+				if (row != null && row.Kind >= ExtendedItem.CellKind.GroupText && row.Kind <= ExtendedItem.CellKind.TextLine)
+					DrawDetailText (hdc, y, row.Details, PixelHandle, 14);
+				if (slot.HeadIndex < 0) {
+					slot.HeadIndex = y;
+					slot.Anchor = position;
+				}
+				position += height;
+				y += height;
+				if (slot.TailIndex < y) {
+					slot.TailIndex = y;
+					slot.Cursor = position;
+				}
+			}
+			RenderRuns (Indexer.Kind.CustomView, handle);
 		}
 
-		// The detail of the selected contact: a cell for each of its numbers and mail addresses,
-		// laid out with the fonts of the handle.
-		private static void BuildDetail (Indexer locator, IntPtr handle) {
-			Indexer.Entries.Clear ();
-			if (CurrentErrorCode () < 0)
-				return;
-			PhoneStatusWindow.Contact contact = PhoneStatusWindow.Contacts [Indexer.Clauses [CurrentErrorCode ()].Priority];
-			foreach (System.Collections.Generic.KeyValuePair<int, string> field in contact.Numbers)
-				Indexer.Entries.Add (new ExtendedItem { Details = field.Value, Config = (RecentEntry.Category)field.Key });
-			foreach (string address in new string [] { contact.Email.Email1Address, contact.Email.Email2Address, contact.Email.Email3Address })
-				if (address.Length > 0)
-					Indexer.Entries.Add (new ExtendedItem { Details = address, Flags = 1 });
-			locator.LayoutSegments (handle);
+		// A text of the detail at y of a page strip, in the font and layout slot it was measured with.
+		private static void DrawDetailText (IntPtr hdc, int y, string text, IntPtr font, int slot) {
+			NativeGdi.SelectObject (hdc, font);
+			NativeGdi.SetTextAlign (hdc, FontLayoutLoader.Kinds [slot]);
+			NativeGdi.SetTextColor (hdc, FontLayoutLoader.Outlines [slot].Value);
+			NativeGdi.ExtTextOut (hdc, FontLayoutLoader.Baselines [slot], y + FontLayoutLoader.Placements [slot, 1], 4u, IntPtr.Zero, text, Indexer.TextLength (text), IntPtr.Zero);
 		}
 
 		private static void PrepareView (Indexer.Kind kind, bool redraw) {

@@ -110,8 +110,9 @@ namespace App
             SpriteHandleL = DrawTextLine(ref messageHandle, ref CursorSize, dc, ref spriteLName);
             // Menu rows take the size of a bottom cell; no code here makes their own images.
             ItemSize = SelectedItemSize = CellRegion;
-            // Detail rows take the list's row height and their ends the header's, for the same reason.
-            PadMetrics = IndentMetrics = InsetSize = OffsetSize = CharMetrics;
+            // Detail rows and the detail's header band take the list's row height and the rows'
+            // ends the header row's, for the same reason.
+            PadMetrics = IndentMetrics = InsetSize = OffsetSize = GapSize = CharMetrics;
             SpacingSize = StepSize = ItemMetrics;
             // Pop-up rows take the list's row size and its buttons a bottom cell's, for the same reason.
             GlyphSize = CharSize = SpaceSize = CharMetrics;
@@ -223,6 +224,9 @@ namespace App
             IntPtr brush = NativeGdi.CreateSolidBrush(FontLayoutLoader.Background);
             NativeMethods.BoundsRect rect = new NativeMethods.BoundsRect(0, 0, SpaceMetrics.Width, SpaceMetrics.Height);
             NativeGdi.FillRect(AltPen, ref rect, brush);
+            // The detail background tile (LayoutSpans) is the same, as no code here loads its own image.
+            penHandle = SetCanvasSize(ref hueHandle, ref clientMetrics, dc, SpaceMetrics.Width, SpaceMetrics.Height);
+            NativeGdi.FillRect(penHandle, ref rect, brush);
             NativeGdi.DeleteObject(brush);
 
             // Scale is the board width divided by 240, rounded up. For example, 240 gives 1, 241

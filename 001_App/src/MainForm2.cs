@@ -722,7 +722,7 @@ internal partial class MainForm2 : Form {
 		{
 			SelectEntry(cpp(BlockLocator, CurrentErrorCode()));
 		}
-		BuildDetail(BlockLocator, TargetHandle);
+		BlockLocator.BuildDetail(TargetHandle);
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]

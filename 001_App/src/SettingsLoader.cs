@@ -76,11 +76,12 @@ namespace App
 		public static List<SettingEntry> Entries = new List<SettingEntry>();
 
 		/// <summary>
-		/// One labelled switch; a label that matches none of the entries takes DefaultEnabled.
+		/// One labelled switch; a label that matches none of the entries takes DefaultEnabled, so a
+		/// detail field without a switch is shown.
 		/// </summary>
 		public class SettingEntry
 		{
-			public static bool DefaultEnabled;
+			public static bool DefaultEnabled = true;
 			public static string DefaultLabel = "";
 			public string Label;
 			public bool IsEnabled;
