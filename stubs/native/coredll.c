@@ -1,7 +1,11 @@
 /* Stand-in for the Windows Mobile system library coredll.dll (GDI, windows, registry, clock, heap),
    used only so the program runs on Linux. It draws no pixels: a handle table remembers each
-   bitmap's size and each DC's selected objects and state; registry values live as long as the
-   process. Strings arrive as UTF-8, the way Mono marshals them here. */
+   bitmap's size and each DC's selected objects and state; the registry is kept in a file beside
+   this library, as a device's registry persists. Strings arrive as UTF-8, the way Mono marshals
+   them here. */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <libgen.h>
 #include <pthread.h>
 #include <stddef.h>
 #include <stdint.h>
@@ -202,30 +206,46 @@ intptr_t GetProcessHeap(void) { return 1; }
 int32_t HeapFree(intptr_t heap, int32_t flags, void *mem) { return 1; }
 intptr_t LocalFree(intptr_t mem) { return 0; }
 
-/* ---- registry: keys by full path, values kept for the life of the process ---- */
+/* ---- registry: keys by full path ("80000001\sub" for HKEY_CURRENT_USER\sub), kept in the file
+   registry.txt beside this library: read at the first registry call, written after each change.
+   One "[key]" line per key, then one line per value: name=dword:N, name=sz:text (REG_SZ) or
+   name=hex(type):bytes. ---- */
 typedef struct Value { struct Value *next; char *name; uint32_t type, size; uint8_t data[]; } Value;
 typedef struct Key { struct Key *next; char *path; Value *values; } Key;
 static Key *keys;
+static char store[4096];
 
-int32_t RegCreateKeyEx(uint32_t root, const char *sub, uint32_t reserved, const char *cls, uint32_t options,
-	uint32_t sam, void *security, intptr_t *result, uint32_t *disposition)
+/* UTF-16 text to UTF-8 with its terminator, at most max bytes; returns the length used. */
+static uint32_t utf8(const uint8_t *data, uint32_t size, uint8_t *text, uint32_t max)
 {
-	char path[1024];
-	Key *k;
-	snprintf(path, sizeof path, "%x\\%s", root, sub ? sub : "");
-	for (k = keys; k && strcasecmp(k->path, path); k = k->next);
-	if (disposition) *disposition = k ? 2 : 1;   /* REG_OPENED_EXISTING_KEY : REG_CREATED_NEW_KEY */
-	if (!k) {
-		k = calloc(1, sizeof *k);
-		k->path = strdup(path);
-		k->next = keys;
-		keys = k;
+	uint32_t need = 0;
+	for (uint32_t i = 0; i + 1 < size && need + 5 < max; i += 2) {
+		uint32_t c = data[i] | data[i + 1] << 8;
+		if (!c) break;
+		if (c >= 0xD800 && c < 0xDC00 && i + 3 < size) {
+			c = 0x10000 + ((c - 0xD800) << 10) + ((data[i + 2] | data[i + 3] << 8) - 0xDC00);
+			i += 2;
+		}
+		if (c < 0x80) text[need++] = c;
+		else if (c < 0x800) { text[need++] = 0xC0 | c >> 6; text[need++] = 0x80 | (c & 63); }
+		else if (c < 0x10000) { text[need++] = 0xE0 | c >> 12; text[need++] = 0x80 | (c >> 6 & 63); text[need++] = 0x80 | (c & 63); }
+		else { text[need++] = 0xF0 | c >> 18; text[need++] = 0x80 | (c >> 12 & 63); text[need++] = 0x80 | (c >> 6 & 63); text[need++] = 0x80 | (c & 63); }
 	}
-	*result = (intptr_t)k;
-	return 0;
+	text[need++] = 0;
+	return need;
 }
 
-int32_t RegCloseKey(intptr_t key) { return 0; }
+static Key *key_at(const char *path, int *created)
+{
+	Key **k = &keys;
+	while (*k && strcasecmp((*k)->path, path)) k = &(*k)->next;
+	if (created) *created = !*k;
+	if (!*k) {
+		*k = calloc(1, sizeof **k);
+		(*k)->path = strdup(path);
+	}
+	return *k;
+}
 
 static Value **find_value(intptr_t key, const char *name)
 {
@@ -234,13 +254,109 @@ static Value **find_value(intptr_t key, const char *name)
 	return v;
 }
 
-int32_t RegSetValueEx(intptr_t key, const char *name, uint32_t reserved, uint32_t type, const uint8_t *data, uint32_t size)
+static void set_value(Key *key, const char *name, uint32_t type, const uint8_t *data, uint32_t size)
 {
-	Value **v = find_value(key, name), *n = malloc(sizeof *n + size);
+	Value **v = find_value((intptr_t)key, name), *n = malloc(sizeof *n + size);
 	*n = (Value){ *v ? (*v)->next : NULL, strdup(name ? name : ""), type, size };
 	memcpy(n->data, data, size);
 	if (*v) { free((*v)->name); free(*v); }
 	*v = n;
+}
+
+/* A REG_SZ value that reads back the same from one line: no line break, no zero before its end. */
+static int one_line(const Value *v)
+{
+	if (v->type != 1 || v->size % 2 || v->size > 1024) return 0;
+	for (uint32_t i = 0; i < v->size; i += 2) {
+		uint32_t c = v->data[i] | v->data[i + 1] << 8;
+		if (c == '\n' || c == '\r' || (!c && i + 2 < v->size)) return 0;
+	}
+	return 1;
+}
+
+static void save(void)
+{
+	FILE *f = fopen(store, "w");
+	uint8_t text[4096];
+	if (!f) return;
+	for (Key *k = keys; k; k = k->next) {
+		fprintf(f, "[%s]\n", k->path);
+		for (Value *v = k->values; v; v = v->next) {
+			if (v->type == 4 && v->size == 4)
+				fprintf(f, "%s=dword:%u\n", v->name, v->data[0] | v->data[1] << 8 | v->data[2] << 16 | (uint32_t)v->data[3] << 24);
+			else if (one_line(v) && utf8(v->data, v->size, text, sizeof text))
+				fprintf(f, "%s=sz:%s\n", v->name, text);
+			else {
+				fprintf(f, "%s=hex(%u):", v->name, v->type);
+				for (uint32_t i = 0; i < v->size; i++) fprintf(f, "%02x", v->data[i]);
+				fputc('\n', f);
+			}
+		}
+	}
+	fclose(f);
+}
+
+/* Finds the file on the first call and reads it; a missing file is an empty registry. */
+static void load(void)
+{
+	Dl_info info;
+	char line[8192], *eq, *p;
+	uint8_t data[8192];
+	uint32_t size, type, c;
+	Key *key = NULL;
+	FILE *f;
+	if (store[0] || !dladdr((void *)load, &info)) return;
+	snprintf(line, sizeof line, "%s", info.dli_fname);
+	snprintf(store, sizeof store, "%s/registry.txt", dirname(line));
+	if (!(f = fopen(store, "r"))) return;
+	while (fgets(line, sizeof line, f)) {
+		line[strcspn(line, "\r\n")] = 0;
+		if (line[0] == '[' && (p = strrchr(line, ']'))) { *p = 0; key = key_at(line + 1, NULL); continue; }
+		if (!key || !(eq = strchr(line, '='))) continue;
+		*eq++ = 0;
+		size = 0;
+		if (!strncmp(eq, "dword:", 6)) {
+			c = strtoul(eq + 6, NULL, 0);
+			type = 4;
+			for (; size < 4; size++) data[size] = c >> size * 8;
+		} else if (!strncmp(eq, "sz:", 3)) {
+			type = 1;
+			for (p = eq + 3; *p && size + 4 < sizeof data; p++) {
+				c = (uint8_t)*p;
+				if (c >= 0xF0 && p[1] && p[2] && p[3]) { c = (c & 7) << 18 | (p[1] & 63) << 12 | (p[2] & 63) << 6 | (p[3] & 63); p += 3; }
+				else if (c >= 0xE0 && p[1] && p[2]) { c = (c & 15) << 12 | (p[1] & 63) << 6 | (p[2] & 63); p += 2; }
+				else if (c >= 0xC0 && p[1]) { c = (c & 31) << 6 | (p[1] & 63); p++; }
+				if (c >= 0x10000) { c -= 0x10000; data[size++] = (0xD800 + (c >> 10)) & 255; data[size++] = (0xD800 + (c >> 10)) >> 8; c = 0xDC00 + (c & 1023); }
+				data[size++] = c & 255;
+				data[size++] = c >> 8;
+			}
+		} else if (sscanf(eq, "hex(%u):", &type) == 1 && (p = strchr(eq, ':'))) {
+			for (p++; p[0] && p[1] && size < sizeof data && sscanf(p, "%2hhx", &data[size]) == 1; p += 2) size++;
+		} else continue;
+		set_value(key, line, type, data, size);
+	}
+	fclose(f);
+}
+
+int32_t RegCreateKeyEx(uint32_t root, const char *sub, uint32_t reserved, const char *cls, uint32_t options,
+	uint32_t sam, void *security, intptr_t *result, uint32_t *disposition)
+{
+	char path[1024];
+	int created;
+	load();
+	snprintf(path, sizeof path, "%x\\%s", root, sub ? sub : "");
+	*result = (intptr_t)key_at(path, &created);
+	if (disposition) *disposition = created ? 1 : 2;   /* REG_CREATED_NEW_KEY : REG_OPENED_EXISTING_KEY */
+	if (created) save();
+	return 0;
+}
+
+int32_t RegCloseKey(intptr_t key) { return 0; }
+
+int32_t RegSetValueEx(intptr_t key, const char *name, uint32_t reserved, uint32_t type, const uint8_t *data, uint32_t size)
+{
+	set_value((Key *)key, name, type, data, size);
+	save();
 	return 0;
 }
 
@@ -251,6 +367,7 @@ int32_t RegDeleteValue(intptr_t key, const char *name)
 	*v = old->next;
 	free(old->name);
 	free(old);
+	save();
 	return 0;
 }
 
@@ -260,22 +377,10 @@ int32_t RegQueryValueEx(intptr_t key, const char *name, void *reserved, uint32_t
 {
 	Value *v = *find_value(key, name);
 	uint8_t text[4096], *from;
-	uint32_t need = 0;
+	uint32_t need;
 	if (!v) return 2;   /* ERROR_FILE_NOT_FOUND */
 	if (v->type == 1 || v->type == 2) {
-		for (uint32_t i = 0; i + 1 < v->size && need + 5 < sizeof text; i += 2) {
-			uint32_t c = v->data[i] | v->data[i + 1] << 8;
-			if (!c) break;
-			if (c >= 0xD800 && c < 0xDC00 && i + 3 < v->size) {
-				c = 0x10000 + ((c - 0xD800) << 10) + ((v->data[i + 2] | v->data[i + 3] << 8) - 0xDC00);
-				i += 2;
-			}
-			if (c < 0x80) text[need++] = c;
-			else if (c < 0x800) { text[need++] = 0xC0 | c >> 6; text[need++] = 0x80 | (c & 63); }
-			else if (c < 0x10000) { text[need++] = 0xE0 | c >> 12; text[need++] = 0x80 | (c >> 6 & 63); text[need++] = 0x80 | (c & 63); }
-			else { text[need++] = 0xF0 | c >> 18; text[need++] = 0x80 | (c >> 12 & 63); text[need++] = 0x80 | (c >> 6 & 63); text[need++] = 0x80 | (c & 63); }
-		}
-		text[need++] = 0;
+		need = utf8(v->data, v->size, text, sizeof text);
 		from = text;
 	} else {
 		need = v->size;
