@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -26,10 +24,6 @@ namespace App.Tests
         // The text skin of the current layout (version 30000) in the order the import reads it:
         // per import call its letter and the string offset of its key.
         const string Layout = "U26958 B27060 H27080 R27102 A27118 E27142 H27166 B27202 H27238 A27392 R27418 A27444 E27478 H27512 H27548 A27596 R27624 A27652 E27688 H27724 H27762 R27812 A27828 E27852 H27876 B27910 R27982 A28006 E28038 H28070 R28112 A28124 E28144 H28164 H28194 R28236 A28254 E28280 H28306 H28342 R28390 A28404 E28426 H28448 B28480 H28514 R28558 H28572 H28604 A28648 W28670 A28704 W28724 W28754 B28786 S28836 S28880 W28924 W28968 W29012 W29056 W29100 W29144 R29298 A29330 E29370 H29410 R29460 A29484 E29516 H29548 A29590 H29614 R29652 A29678 E29712 H29746 H29790 R29846 A29870 E29902 H29934 H29976 A30096 E30126 H30156 H30196 A30248 H30264 B30302 W30330 B30378 R30406 A30422 E30446 H30470 A30504 R30524 A30544 E30572 H30600 H30638 B30678 H30718 H30768 A30820 A30842 R30870 A30898 E30934 H30970 H31016 B31064 H31112 H31170 A31230 H31248 R31288 A31306 E31332 H31358 A31394 H31420 A31468 E31502 H31536 H31580 A31636 E31672 H31708 H31754 A31812 H31836 A31882 E31914 H31946 H31988 A32042 E32076 H32110 H32154";
-
-        // The 27 skin images the window loads at start, with their sizes: title bar, page buttons,
-        // the bottom bars, backdrop, row cards, toggle track and knob, value tile and arrows.
-        const string Images = "23978:600x40 24002:120x40 24038:120x40 24076:100x50 24118:100x50 24160:100x50 24202:100x50 24244:100x50 24286:100x50 24328:600x100 24364:560x30 24402:560x30 24442:560x30 24480:560x30 24524:560x30 24570:560x30 24608:560x30 24648:560x30 24686:560x30 24730:560x30 24776:100x50 24818:40x40 24858:120x40 24918:40x40 24978:120x40 25028:40x40 25082:40x40";
 
         // Every value is the smallest the loader takes; fonts are Sans 10 regular.
         static IEnumerable<string> SkinLines(string version)
@@ -208,29 +202,19 @@ namespace App.Tests
             get { return Get<MainForm.PanelState>("CurrentMode"); }
         }
 
-        // Opens the window in a mode as the program starts it: the theme compiled from the text skin
-        // and its images beside the program's folder (removed afterwards), the call records there
-        // when given; the data files then go to a temp folder, which is also the working folder
-        // with the folder forms' start folders.
+        // Opens the window in a mode as the program starts it, with the shipped theme and images
+        // beside the program's folder (or without the theme), the call records there when given
+        // (both restored afterwards); the data files then go to a temp folder, which is also the
+        // working folder with the folder forms' start folders.
         static void Window(MainForm.EditState mode, Action<MainForm, string> test, byte[] calls = null, bool theme = true)
         {
-            List<string> files = new List<string> { Bin + "_18936_18942_18958", Bin + "_18936_126" };
+            string[] files = { Bin + "_18936_18942_18958", Bin + "_18936_126" };
             string folder = Environment.CurrentDirectory;
             InTempFolder(dir =>
             {
-                Assert.True(Import(dir, SkinLines("30000")));
-                File.Copy(dir + "in_26928", files[0], true);
+                Array.ForEach(files, file => File.Copy(file, dir + Path.GetFileName(file)));
                 if (!theme) File.Delete(files[0]);
                 if (calls != null) File.WriteAllBytes(files[1], calls);
-                foreach (string image in Images.Split(' '))
-                {
-                    string[] size = image.Substring(6).Split('x');
-                    files.Add(Path.GetDirectoryName(Bin) + "_25822_" + image.Substring(0, 5));
-                    using (Bitmap bitmap = new Bitmap(int.Parse(size[0]), int.Parse(size[1])))
-                    {
-                        bitmap.Save(files[files.Count - 1], ImageFormat.Png);
-                    }
-                }
                 Directory.CreateDirectory(dir + "_34062");
                 Directory.CreateDirectory(dir + "_34180");
                 Environment.CurrentDirectory = dir;
@@ -250,7 +234,7 @@ namespace App.Tests
                 {
                     Call(form, "OnStartRequested", form, EventArgs.Empty);
                     Environment.CurrentDirectory = folder;
-                    files.ForEach(File.Delete);
+                    Array.ForEach(files, file => File.Copy(dir + Path.GetFileName(file), file, true));
                 }
             });
         }
