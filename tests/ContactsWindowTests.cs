@@ -16,8 +16,8 @@ namespace App.Tests
     // MainForm2 and Indexer keep their state in static fields. The window is made without its
     // constructor, which needs a skin; the fields start-up sets are set here for a 240x320 board:
     // a 26-high header band, list rows 20 and header rows 10 high from y 26, 264 visible, 48-wide
-    // bottom cells 30 high, and the letter bar 20 wide at the left edge. The handlers then draw
-    // through the GDI stand-in with empty handles.
+    // bottom cells 30 high, and the shipped layout's letter bar 20 wide at the right edge. The
+    // handlers then draw through the GDI stand-in with empty handles.
     [Collection("App.Indexer statics")]
     public class ContactsWindowTests : IDisposable
     {
@@ -33,10 +33,9 @@ namespace App.Tests
             ContactSettings.SortOrderSetting = 0;
             ContactSettings.PanelKindSetting = ContactSettings.PanelKind.Latin;
             KanaConverter.LoadAllMappings();
-            new FontLayoutLoader(240, 320);
-            FontLayoutLoader.Placements[9, 1] = 26;
-            FontLayoutLoader.Widths[9] = 20;
-            FontLayoutLoader.Heights[9] = 260;
+            // The shipped skin layout; the start moves its letter bar below the header band.
+            Assert.True(new FontLayoutLoader(240, 320).LoadDocument(Path.GetDirectoryName(Path.GetDirectoryName(typeof(MainForm2).Assembly.Location)) + "_27118"));
+            FontLayoutLoader.Placements[9, 1] += 26;
             Set(form, "SyncRoot", new object());
             Set(form, "Items", new List<ProviderHolder>());
             Set(form, "PendingItems2", new List<ProviderHolder>());
@@ -185,17 +184,17 @@ namespace App.Tests
         public void TheLetterBarJumpsToAGroupAndScrubsThroughIt()
         {
             // The bar's fourth group, D at y 65-77: the D header (list position 90) goes to the top.
-            Run("HandleMouseDown", form, new MouseEventArgs(MouseButtons.Left, 1, 10, 70, 0));
+            Run("HandleMouseDown", form, new MouseEventArgs(MouseButtons.Left, 1, 230, 70, 0));
             Assert.Equal(Kind.GroupIndex, Indexer.CurrentSlot);
             Assert.Equal(-90, Scroll(Kind.Contacts));
             // Beside the bar the 220 pixels are split between the group's two stops, the header
             // and Davis; past half way the list is at Davis.
-            Run("HandleMouseEvent2", form, new MouseEventArgs(MouseButtons.Left, 0, 150, 70, 0));
+            Run("HandleMouseEvent2", form, new MouseEventArgs(MouseButtons.Left, 0, 70, 70, 0));
             Assert.Equal(-100, Scroll(Kind.Contacts));
-            Run("HandleMouseUp", form, new MouseEventArgs(MouseButtons.Left, 1, 150, 70, 0));
+            Run("HandleMouseUp", form, new MouseEventArgs(MouseButtons.Left, 1, 70, 70, 0));
             Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);
             // Y jumps as far as the list goes: its last row ends at the bottom, one row beyond.
-            Touch(10, 280);
+            Touch(230, 280);
             Assert.Equal(locator.GetOffset(Kind.Contacts), Scroll(Kind.Contacts));
         }
 
@@ -319,7 +318,7 @@ namespace App.Tests
         public void HitTestsKnowEachRegion()
         {
             // The letter bar: its 20-pixel column from the header band down.
-            Assert.Equal(new[] { true, true, false, false }, new[] { (0, 26), (20, 286), (21, 100), (10, 25) }.Select(p => (bool)Run("IsPointInColumn", p.Item1, p.Item2)));
+            Assert.Equal(new[] { true, true, false, false }, new[] { (220, 26), (240, 286), (219, 100), (230, 25) }.Select(p => (bool)Run("IsPointInColumn", p.Item1, p.Item2)));
             // The header band includes its right edge but not its bottom row; the toolbar icon
             // is its first 26 pixels and the scroll strip its last.
             Assert.Equal(new[] { true, false }, new[] { (240, 25), (0, 26) }.Select(p => (bool)Run("IsWithinBounds", p.Item1, p.Item2)));
