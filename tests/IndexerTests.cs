@@ -311,6 +311,7 @@ namespace App.Tests
                 DateTime start = DateTime.Today.AddHours(9);
                 File.WriteAllText(PhoneStatusWindow.CallsFile, start.ToString("yyyy-MM-dd HH:mm:ss") + "|" + start.AddMinutes(3).ToString("yyyy-MM-dd HH:mm:ss") + "|0555|Outgoing");
                 Indexer.Process(ContactSettings.DisplayMode.Standard);
+                Indexer.Labels.Add(new Alert());
                 Indexer.Apply(true, true);
                 Assert.Equal(new RecentEntry.EntryKind[] { RecentEntry.EntryKind.Item, RecentEntry.EntryKind.Header, RecentEntry.EntryKind.Call },
                     Indexer.Slots.ConvertAll(s => s.Owner).ToArray());
@@ -322,10 +323,18 @@ namespace App.Tests
                 Assert.Equal(TimeSpan.Zero, charge.Duration);
                 Assert.Equal(DateTime.MinValue, charge.ModifiedAt);
                 Assert.True(File.Exists(SettingsManager.AppDirectory + "_254"));
+                // Calls are charged, consuming the pending alerts, while the setting reads On (0).
+                Assert.Empty(Indexer.Labels);
+                ContactSettings.ViewportHeight = 0xffff;
+                Indexer.Labels.Add(new Alert());
+                Indexer.Apply(true, true);
+                Assert.Single(Indexer.Labels);
             }
             finally
             {
                 flags.SetValue(null, 0u);
+                ContactSettings.ViewportHeight = 0;
+                Indexer.Labels.Clear();
             }
         }
 

@@ -398,7 +398,10 @@ namespace App {
             Expanded, Detail, Loading, Viewer, SlideUp, SlideUpAlt, CloseUp, CloseUpAlt, SlideDown, Expand, Static,
             Backdrop, OpenDetail, StartLoading, OpenViewer, Keypad, Edit, Back, Board,
             Name, Company, Mobile, Phone, Email, Address, Birthday, Notes, Search, CallLog, Messages, SpeedDial, Frequent,
-            auto, top, bottom, left, right, up, down, pagedown, home, end, first, last, landscape, portrait,
+            auto, top, bottom, left, right, up, end, first, last, landscape, portrait,
+            // The kinds RenderRuns draws beside the letter bar's column, as DrawTextRuns draws the
+            // contact list.
+            down = Lookups, pagedown = Lookups, home = Lookups,
             // The two lists DrawItems draws with icons: the recent list (icons from Entries2) and
             // the call log.
             データ情報通信モジュール相当 = GapList, 送信 = SlotList
@@ -555,10 +558,10 @@ namespace App {
         internal static bool TryGetCount(RecordBase record, ref int count) { return record.TryPeekValue(ref count); }
         internal static bool GetFlag(ref bool flag) { return flag; }
         internal static void SetFlag(ref bool flag, bool value) { flag = value; }
-        // The code names no setting for these two: the row details stay shown, and calls are
-        // charged whenever call plans are on.
+        // The code names no setting for the toggle, so the row details stay shown. Calls are
+        // charged while the companion's 0 = On / 0xffff = Off setting reads On (0).
         internal static ContactSettings.Toggle GetToggle() { return ContactSettings.Toggle.On; }
-        internal static int GetChargeLimit() { return 0; }
+        internal static int GetChargeLimit() { return ContactSettings.ViewportHeight; }
         internal static int GetLineHeight(int slot) { return GetKindSize(Kind.Header); }
         internal static int GetBlockHeight(int slot) { return Sizes[slot]; }
         private void InsertItem(ExtendedItem.CellKind kind, int position, int owner, int rank, int score) { Entries.Insert(position, new ExtendedItem { Index = owner, Kind = kind, Rank = rank, Score = score }); }
