@@ -131,6 +131,23 @@ namespace App.Tests
             Assert.Equal("Phone.Talk 0312345678", output.ToString().Trim());
         }
 
+        // On the call log, Call asks for the selected row's number, not the selected contact's.
+        [Fact]
+        public void CallOnTheCallLogDialsTheSelectedRow()
+        {
+            ContactSettings.SetPrimaryFlag1(Toggle.On);
+            SettingsLoader.ItemValues[9] = "_23194";
+            Run("SelectEntry", 0);
+            Indexer.Records.Clear();
+            Indexer.Records.Add(new RecentEntry { Location = "5552001" });
+            Indexer.Slots.Clear();
+            Indexer.Slots.Add(new TextItem(false) { Owner = RecentEntry.EntryKind.Call });
+            Indexer.Selections[(int)Kind.Recent] = 0;
+            Indexer.CurrentSlot = Kind.Recent;
+            Run(DialogResult.No, "CallSelected");
+            Assert.Equal(new[] { "0::5552001" }, popups);
+        }
+
         // The dial plan of the chosen prefix entry wraps the number; without one it is unchanged.
         [Fact]
         public void TheChosenDialPlanWrapsTheNumberOnce()

@@ -67,6 +67,7 @@ namespace App.Tests
             MainForm2.InsetSize = MainForm2.PadMetrics = MainForm2.IndentMetrics = MainForm2.GapSize = new NativeGdi.NativeSize(240, 20);
             Indexer.Kinds.Clear();
             Array.Clear(Indexer.Scrolls, 0, Indexer.Scrolls.Length);
+            Array.Clear(Indexer.Selections, 0, Indexer.Selections.Length);
             Indexer.CurrentSlot = Kind.Contacts;
             Run("ConfigureLocator", locator, 240, 320, 20, 10);
             Run("SetLocatorBounds", locator, 0, 26, 240, 264);
@@ -90,6 +91,8 @@ namespace App.Tests
         public void Dispose()
         {
             form.StopTimer();
+            Set(form, "ActiveIndex2", (ushort)0);
+            MainForm2.ActiveIndex3 = 0;
             Directory.Delete(dir, true);
         }
 
@@ -270,6 +273,56 @@ namespace App.Tests
             Touch(10, 10);
             Tick(40);
             Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);
+        }
+
+        // The second bottom cell opens the category list: a tap on a category lists only its
+        // members, a second tap marks it with them, so a mail to them is named after it.
+        [Fact]
+        public void TheSecondCellsCategoryListFiltersTheContactsAndMarksAGroup()
+        {
+            Touch(60, 300);
+            Tick(40);
+            Assert.Equal(Kind.NodeList, Indexer.CurrentSlot);
+            // The third row, 66-85, is Acme, the category of Adams alone.
+            Touch(100, 70);
+            Assert.Equal(new[] { 101 }, Indexer.Lookups.Where(r => r.Owner > EntryKind.Header).Select(r => Indexer.Clauses[r.Index].Revision));
+            Touch(100, 70);
+            Assert.True(Indexer.Nodes[2].IsLocked && Indexer.Clauses[0].IsEnabled);
+            Assert.Equal(1, MainForm2.PendingCount);
+            Assert.Equal("Acme", Run("LookupEntryName"));
+        }
+
+        // The third opens the dial-prefix list; the entry tapped there wraps every number dialled.
+        [Fact]
+        public void TheThirdCellsPrefixListChoosesTheDialPlan()
+        {
+            ContactSettings.SkinEntries.Clear();
+            ContactSettings.SkinEntries.Add(new ContactSettings.SkinEntry { IsDefault = ContactSettings.Toggle.On, IsHidden = ContactSettings.Toggle.Off, Title = "_1", Path = "184", Description = "" });
+            locator.Rebuild();
+            Touch(110, 300);
+            Tick(40);
+            Assert.Equal(Kind.RangeView, Indexer.CurrentSlot);
+            Touch(100, 50);
+            Assert.Equal(1, MainForm2.ActiveIndex3);
+            Assert.Equal("184_231765550", MainForm2.ComposeDisplayText(null, "5550"));
+        }
+
+        // On the call log a second tap marks a row; Message sends one message to the marked rows.
+        [Fact]
+        public void MarkedCallLogRowsGetOneMessage()
+        {
+            ContactSettings.ImageOpacity = 50;
+            Touch(10, 10);
+            Tick(40);
+            Touch(100, 40);
+            Touch(100, 40);
+            Touch(100, 70);
+            Touch(100, 70);
+            Assert.Equal(new[] { 1, 3 }, Indexer.Slots.Select((s, i) => s.IsLocked ? i : -1).Where(i => i >= 0));
+            // The menu's fourth row, 230-259, is Message.
+            Touch(20, 300);
+            Touch(50, 240);
+            Assert.Equal("sms:5551_221685550", Indexer.Entries2.Single().Arguments);
         }
 
         // The detail's text rows, in the order they are drawn.

@@ -525,15 +525,26 @@ namespace App
                 CallSelected();
         }
 
-        // Call: the selected contact's first number, through the dial plan.
+        // Call, through the dial plan: on the call log the selected row's number, filed with the
+        // contact it is linked to; otherwise the selected contact's first number, filed with its
+        // row in the list.
         private void CallSelected()
         {
+            if (CurrentKind() == Indexer.Kind.Recent)
+            {
+                int row = Indexer.Selections[Indexer.ReadKind(Indexer.Kind.Recent)];
+                if (row < 0)
+                    return;
+                RecentEntry record = Indexer.Records[Indexer.Slots[row].Index];
+                ShowStatusMessage(DefaultText, ComposeDisplayText(null, record.Location), record.Label, record.UseCount, record.Position, record.Origin);
+                return;
+            }
             if (CurrentErrorCode() < 0)
                 return;
             SortKey key = Indexer.Clauses[CurrentErrorCode()];
             foreach (System.Collections.Generic.KeyValuePair<int, string> field in PhoneStatusWindow.Contacts[key.Priority].Numbers)
             {
-                ShowStatusMessage(DefaultText, ComposeDisplayText(null, field.Value), key.SecondaryKey, key.Revision, key.Priority, (RecentEntry.Category)field.Key);
+                ShowStatusMessage(DefaultText, ComposeDisplayText(null, field.Value), key.SecondaryKey, key.Revision, CurrentErrorCode(), (RecentEntry.Category)field.Key);
                 return;
             }
         }
@@ -544,7 +555,7 @@ namespace App
         {
             int length = 0;
             if (CurrentKind() == Indexer.Kind.Recent)
-                axt(RecentEntry.EntryKind.Sms, 0, 0, DefaultText, DefaultText, DefaultText, DefaultText, SmsScheme + JoinRecentEntries(Indexer.Slots, Indexer.Entries2), DefaultText, false, false);
+                axt(RecentEntry.EntryKind.Sms, 0, 0, DefaultText, DefaultText, DefaultText, DefaultText, SmsScheme + JoinRecentEntries(Indexer.Slots, Indexer.Records), DefaultText, false, false);
             else
                 axt(RecentEntry.EntryKind.Email, 0, 0, LookupEntryName() ?? DefaultText, DefaultText, DefaultText, DefaultText, MailtoScheme + BuildReport(ref length, true), DefaultText, false, false);
         }
@@ -553,6 +564,31 @@ namespace App
         {
             key.IsEnabled = !key.IsEnabled;
             PendingCount += key.IsEnabled ? 1 : -1;
+        }
+
+        // A tap on a row of the category, dial-prefix, call-log or recent list picks it: a
+        // category becomes the contact list's filter, a prefix entry the dial plan of every call.
+        // A tap on the row already picked marks or unmarks it, a category with its members.
+        private static void PickRow(Indexer.Kind kind, int x, int y)
+        {
+            System.Collections.Generic.List<TextItem> rows = kind == Indexer.Kind.NodeList ? Indexer.Nodes : kind == Indexer.Kind.RangeView ? Indexer.Ranges : kind == Indexer.Kind.GapList ? Indexer.Gaps : Indexer.Slots;
+            int picked = Indexer.Selections[Indexer.ReadKind(kind)];
+            rows.ForEach(item => item.IsActive = false);
+            int row = BlockLocator.Locate(x, y);
+            if (row < 0)
+                return;
+            if (kind == Indexer.Kind.RangeView)
+                ActiveIndex3 = (ushort)row;
+            else if (row != picked && kind == Indexer.Kind.NodeList)
+                ActiveIndex2 = LayoutLookups((ushort)row);
+            else if (row == picked)
+            {
+                rows[row].IsLocked = !rows[row].IsLocked;
+                if (kind == Indexer.Kind.NodeList)
+                    foreach (SortKey key in Indexer.Clauses)
+                        if (key.ShortValues.Contains((ushort)row) && key.IsEnabled != rows[row].IsLocked)
+                            MarkEntry(key);
+            }
         }
 
         // Starts the program at path with the arguments, waiting for it when asked.

@@ -372,13 +372,22 @@ namespace App {
 				} else if (kind == Indexer.Kind.GroupIndex) {
 					SetKind (LastKind);
 				} else if (IsBelowLimit (e.X, e.Y)) {
-					BuildHeaderRow ();
-					SetKind (Indexer.Kind.AlphaList);
+					// The bottom cells, numbered from 1 as CanPlaceAt numbers them: the first opens
+					// the page's menu, the second the category list and the third the dial-prefix
+					// list.
+					int column = e.X / CellRegion.Width + 1;
+					if (column == 1) {
+						BuildHeaderRow ();
+						SetKind (Indexer.Kind.AlphaList);
+					} else if (column == 2 || column == 3)
+						ApplyMode (column == 2 ? Indexer.Kind.NodeList : Indexer.Kind.RangeView);
 				} else if (IsValidRow (e.X, e.Y)) {
 					// The toolbar icon turns to the next view: contacts, call log, recent list.
 					ApplyMode (kind == Indexer.Kind.Contacts ? Indexer.Kind.SlotList : kind == Indexer.Kind.SlotList ? Indexer.Kind.GapList : Indexer.Kind.Contacts);
 				} else if (CanMoveVertically (e.X, e.Y) || IsWithinBounds (e.X, e.Y)) {
 					ResetDisplay ();
+				} else if (kind == Indexer.Kind.NodeList || kind == Indexer.Kind.RangeView || kind == Indexer.Kind.GapList || kind == Indexer.Kind.SlotList) {
+					PickRow (kind, e.X, e.Y);
 				} else {
 					int row = BlockLocator.Locate (e.X, e.Y);
 					// A tap on the row already selected marks or unmarks its contact.

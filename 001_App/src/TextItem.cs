@@ -21,10 +21,12 @@ namespace App
         #endregion
 
         /// <summary>
-        /// Only items made with withCodes get a Codes list.
+        /// Only items made with withCodes get a Codes list. A row starts with an empty second line,
+        /// which DrawItems leaves out.
         /// </summary>
         public TextItem(bool withCodes)
         {
+            Caption = "";
             if (withCodes)
             {
                 Codes = new List<short>();
