@@ -325,6 +325,20 @@ namespace App.Tests
             Assert.Equal("sms:5551_221685550", Indexer.Entries2.Single().Arguments);
         }
 
+        // Back in the window on another day, the day headers are labelled again.
+        [Fact]
+        public void ActivationOnAnotherDayLabelsTheDayHeadersAgain()
+        {
+            Indexer.Slots[0].Text = "";
+            Set(form, "LabelDay", DateTime.Today);
+            form.RunLifecycle(true);
+            Assert.Equal("", Indexer.Slots[0].Text);
+            Set(form, "LabelDay", DateTime.Today.AddDays(-1));
+            form.RunLifecycle(true);
+            DateTime day = new DateTime(2026, 12, 15);
+            Assert.StartsWith(Indexer.FormatDate(ref day), Indexer.Slots[0].Text);
+        }
+
         // The detail's text rows, in the order they are drawn.
         static IEnumerable<ExtendedItem> DetailTexts()
         {

@@ -21,6 +21,13 @@ namespace App
             {
                 bool active = !IsPaused();
                 SetActive(BlockLocator, active, false);
+                // Back in the window on another day, the Today and Yesterday headers are labelled
+                // again.
+                if (active && Indexer.IsNewDay(Indexer.CurrentDate(), LabelDay))
+                {
+                    LabelDay = Indexer.CurrentDate();
+                    BlockLocator.RefreshRecent(true, false);
+                }
                 // The active flag above is set even when this returns early, so a pause is
                 // recorded whether or not loading is in progress.
                 if (IsLoading == false)

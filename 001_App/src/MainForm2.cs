@@ -647,6 +647,9 @@ internal partial class MainForm2 : Form {
 
 	private static Indexer.Kind LastKind = Indexer.Kind.Home;
 
+	// The day the Today and Yesterday headers of the recent list and the call log were labelled.
+	private static DateTime LabelDay;
+
 	private System.Windows.Forms.Timer animationTimer;
 
 	private Thread syncThread;
