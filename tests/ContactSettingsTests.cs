@@ -80,6 +80,9 @@ namespace App.Tests
             SetDword("_28760", 200);  // ImageOpacity 0..200
             SetDword("_28878", 1);    // MaxEntryCount 2..100
             SetDword("_27052", 1);    // DisplayMode 0..1
+            // A text of 300 characters (600 bytes) is read whole.
+            byte[] folder = System.Text.Encoding.Unicode.GetBytes(new string('\u3042', 300));
+            ContactSettings.RegSetValueEx(SettingsKey(), "_27148", 0, 1, folder, folder.Length);
 
             new ContactSettings("App", false);
 
@@ -88,7 +91,8 @@ namespace App.Tests
             Assert.Equal(200, ContactSettings.ImageOpacity);
             Assert.Equal(30, ContactSettings.MaxEntryCount);
             Assert.Equal(ContactSettings.DisplayMode.Extended, ContactSettings.DisplayModeSetting);
-            Clear("_27052");
+            Assert.Equal(new string('\u3042', 300), ContactSettings.StartupDirectory);
+            Clear("_27052", "_27148");
         }
 
         [Fact]

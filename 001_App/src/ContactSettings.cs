@@ -124,7 +124,7 @@ namespace App
 
         [DllImport("coredll.dll")]
         public extern static int RegQueryValueEx(IntPtr hKey,
-            string lpValueName, IntPtr lpReserved, IntPtr lpType, StringBuilder lpData, ref int lpcbData);
+            string lpValueName, IntPtr lpReserved, IntPtr lpType, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder lpData, ref int lpcbData);
 
         [DllImport("coredll.dll")]
         public extern static int RegSetValueEx(IntPtr hKey, string lpValueName,
@@ -391,7 +391,7 @@ namespace App
 
         /// <summary>
         /// The StringBuilder is reused as the receive buffer, so its Capacity limits how much is
-        /// read. An empty or missing value is replaced by strDefVal, which is also stored as REG_SZ
+        /// read; the size handed to the registry is in bytes, two for each UTF-16 character. An empty or missing value is replaced by strDefVal, which is also stored as REG_SZ
         /// (type 1) in UTF-16. The string argument is always assigned, so the caller's field is
         /// never left stale.
         /// </summary>
@@ -400,7 +400,7 @@ namespace App
             int intlngLength;
             byte[] stream;
 
-            intlngLength = stgStrBldPrdctName.Capacity;
+            intlngLength = stgStrBldPrdctName.Capacity * 2;
 
             if (RegQueryValueEx(phkResult, csStrPropertyName, IntPtr.Zero, IntPtr.Zero, stgStrBldPrdctName, ref intlngLength) == 0)
             {

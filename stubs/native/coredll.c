@@ -371,24 +371,22 @@ int32_t RegDeleteValue(intptr_t key, const char *name)
 	return 0;
 }
 
-/* A string value (REG_SZ, REG_EXPAND_SZ; stored as UTF-16) is handed back as UTF-8 with its
-   terminator, because the caller's string buffer is marshalled as UTF-8. */
+/* A string value (REG_SZ, REG_EXPAND_SZ) is handed back in UTF-16, as stored, with its
+   terminator, as the device hands it to the caller's wide string buffer. */
 int32_t RegQueryValueEx(intptr_t key, const char *name, void *reserved, uint32_t *type, uint8_t *data, uint32_t *size)
 {
 	Value *v = *find_value(key, name);
-	uint8_t text[4096], *from;
-	uint32_t need;
+	uint32_t text = 0, need;
 	if (!v) return 2;   /* ERROR_FILE_NOT_FOUND */
 	if (v->type == 1 || v->type == 2) {
-		need = utf8(v->data, v->size, text, sizeof text);
-		from = text;
+		while (text + 1 < v->size && (v->data[text] || v->data[text + 1])) text += 2;
+		need = text + 2;
 	} else {
-		need = v->size;
-		from = v->data;
+		need = text = v->size;
 	}
 	if (type) *type = v->type;
 	if (data && *size < need) { *size = need; return 234; }   /* ERROR_MORE_DATA */
-	if (data) memcpy(data, from, need);
+	if (data) { memcpy(data, v->data, text); memset(data + text, 0, need - text); }
 	*size = need;
 	return 0;
 }
