@@ -279,9 +279,7 @@ namespace App.Tests
                 today.ToString("yyyy-MM-dd HH:mm:ss") + "|" + today.AddMinutes(1).ToString("yyyy-MM-dd HH:mm:ss") + "|0555" + new string('7', 28),
                 today.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss") + "|" + today.AddHours(1).AddMinutes(5).ToString("yyyy-MM-dd HH:mm:ss") + "|+81 90 1234 5678" });
             Indexer.Process(ContactSettings.DisplayMode.Standard);
-            // New rows show their numbers; a rescan of rows already read finds the contact.
-            Indexer.Apply(true, true);
-            Assert.Equal("+81 90 1234 5678", Indexer.Slots[1].Text);
+            // New rows find their contacts.
             Indexer.Apply(true, true);
             Assert.Equal(new RecentEntry.EntryKind[] { RecentEntry.EntryKind.Header, RecentEntry.EntryKind.Call, RecentEntry.EntryKind.Call, RecentEntry.EntryKind.Header, RecentEntry.EntryKind.Call },
                 Indexer.Slots.ConvertAll(s => s.Owner).ToArray());
@@ -293,6 +291,11 @@ namespace App.Tests
             // A call that leaves the log takes its row along; the rows below follow it.
             Indexer.AdvanceSlots(2);
             Assert.Equal(new int[] { 0, 0, 1, 1 }, Indexer.Slots.ConvertAll(s => s.Index).ToArray());
+            // A call that arrives later finds its contact on the next refresh.
+            File.AppendAllText(PhoneStatusWindow.CallsFile, "\n" + today.AddHours(2).ToString("yyyy-MM-dd HH:mm:ss") + "|" + today.AddHours(2).AddMinutes(1).ToString("yyyy-MM-dd HH:mm:ss") + "|09012345678");
+            File.SetLastWriteTimeUtc(PhoneStatusWindow.CallsFile, DateTime.UtcNow.AddSeconds(5));
+            Indexer.Apply(false, false);
+            Assert.Equal("Yamada Taro", Indexer.Slots[1].Text);
         }
 
         [Fact]

@@ -87,7 +87,8 @@ namespace App
                     {
                         CopyFields(m_Key, m_Row, (int)ReadKey(Index, m_Key));
                     }
-                    else if (by && m_i >= m_Count && !HasKey(m_Seen, m_Key))
+                    // Any examined record not in the index yet is looked up once per number.
+                    else if (!HasKey(m_Seen, m_Key))
                     {
                         if (TryReadEntry(m_Key, m_Row))
                         {
