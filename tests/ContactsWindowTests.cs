@@ -223,6 +223,14 @@ namespace App.Tests
             // Y jumps as far as the list goes: its last row ends at the bottom, one row beyond.
             Touch(230, 280);
             Assert.Equal(locator.GetOffset(Kind.Contacts), Scroll(Kind.Contacts));
+            // Adams and thirty Youngs: the last group's 31 stops, its header and each Young, share
+            // the 220 pixels; 80 pixels from the bar is stop 11, Young20 at list position 266.
+            File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "201|GeneralField9=Adams" }.Concat(Enumerable.Range(0, 30).Select(i => (202 + i) + "|GeneralField9=Young" + (10 + i))));
+            PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
+            Run("RunPipeline", true, false);
+            Run("HandleMouseDown", form, new MouseEventArgs(MouseButtons.Left, 1, 230, 250, 0));
+            Run("HandleMouseEvent2", form, new MouseEventArgs(MouseButtons.Left, 0, 140, 250, 0));
+            Assert.Equal(26 - Indexer.Lookups[13].Rank, Scroll(Kind.Contacts));
         }
 
         [Fact]

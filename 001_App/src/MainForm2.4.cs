@@ -97,7 +97,7 @@ namespace App {
 							if (Indexer.Groups.Count > FocusedIndex + 1)
 								count = Indexer.Groups [FocusedIndex + 1].Index + 1;
 							else
-								count = Indexer.Lookups.Count;
+								count = Indexer.Lookups.Count + 1;
 							count -= Indexer.Groups [FocusedIndex].Index + 1;
 						}
 
@@ -124,7 +124,7 @@ namespace App {
 						else if (Indexer.Groups [FocusedIndex].Codes.Count > 0)
 							ScrollTo ((int)Indexer.Groups [FocusedIndex].Codes [position - 1]);
 						else
-							ScrollTo (Indexer.Groups [FocusedIndex].Index + ScrollOffset);
+							ScrollTo (Indexer.Groups [FocusedIndex].Index + position);
 						UpdateLayout ();
 						Redraw (true);
 						break;
