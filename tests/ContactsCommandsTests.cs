@@ -40,7 +40,7 @@ namespace App.Tests
             Set(form, "PendingItems2", new List<ProviderHolder>());
             Set(form, "StateKind", Kind.Ready);
             Set(form, "CharSize", new NativeGdi.NativeSize(200, 20));
-            MainForm2.TabSize = new NativeGdi.NativeSize(180, 30);
+            MainForm2.TabSize = MainForm2.IndentSize = new NativeGdi.NativeSize(180, 30);
             Set(form, "Label", "TouchContact");
             Set(form, "permutationTable", new byte[1]);
             Set(form, "SourceBuffer", new byte[1]);

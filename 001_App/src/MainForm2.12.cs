@@ -83,11 +83,11 @@ namespace App
 					skip = start % SlotAllocator.GlobalLevel + SlotAllocator.GlobalLevel;
 				}
 				// Clamps the run so the total never exceeds the visible height.
-				if (height + (slot.TailIndex - skip) <= visibleHeight) {
+				if (y - baseY + (slot.TailIndex - skip) <= visibleHeight) {
 					height = slot.TailIndex - skip;
 				}
 				else {
-					height = visibleHeight - height;
+					height = visibleHeight - (y - baseY);
 				}
 				if (height > 0) {
 					int sourceY = 0;

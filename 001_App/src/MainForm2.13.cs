@@ -253,7 +253,7 @@ namespace App
         {
            int left;
            int top = FontLayoutLoader.Placements[0, 1];
-           NativeMethods.BoundsRect rect = new NativeMethods.BoundsRect (FontLayoutLoader.Positions[0, 0], FontLayoutLoader.Positions[0, 1], BackdropSize.Width, BackdropSize.Height);
+           NativeMethods.BoundsRect rect = new NativeMethods.BoundsRect (offset + FontLayoutLoader.Positions[0, 0], FontLayoutLoader.Positions[0, 1], offset + BackdropSize.Width, BackdropSize.Height);
 
            NativeGdi.SelectObject (hdc, HeaderFont);
 
@@ -299,7 +299,7 @@ namespace App
                     left = BackdropSize.Width - (left + (int)extent.Width);
                     if (left < Padding)
                        left = Padding;
-                    rect.Right = FontLayoutLoader.Positions[(int)slot, 0] - Padding;
+                    rect.Right = offset + FontLayoutLoader.Positions[(int)slot, 0] - Padding;
                  }
               }
               else

@@ -52,7 +52,7 @@ namespace App
 			int textLeft = Indexer.ReadPosition(FontLayoutLoader.Placements, (int)primary, 0);
 			int captionLeft = Indexer.ReadPosition(FontLayoutLoader.Placements, (int)secondary, 0);
 			int textRight = FontLayoutLoader.Widths[(int)primary] + textLeft;
-			int captionRight = FontLayoutLoader.Widths[(int)primary] + captionLeft;
+			int captionRight = FontLayoutLoader.Widths[(int)secondary] + captionLeft;
 			NativeGdi.ColorRef textOutline = new NativeGdi.ColorRef(FontLayoutLoader.Outlines[(int)primary].Value);
 			NativeGdi.ColorRef textFill = new NativeGdi.ColorRef(FontLayoutLoader.Fills[(int)primary].Value);
 			NativeGdi.ColorRef captionOutline = new NativeGdi.ColorRef(FontLayoutLoader.Outlines[(int)secondary].Value);

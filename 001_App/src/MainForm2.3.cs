@@ -152,7 +152,7 @@ namespace App
                         Canvas.DrawBitmap(TargetHandle, selLeft + BoardRegion.Width, selTop, IndentSize.Width, IndentSize.Height, TertiaryDc, 0, 0, SourceCopy);
                         // sel* and view* are the touch rectangles handed to the form. They stay
                         // zero when a mode does not use them.
-                        selRight = selLeft + TabSize.Width;
+                        selRight = selLeft + IndentSize.Width;
                         selBottom = selTop + IndentSize.Height;
                         viewLeft = left + Indexer.ReadPosition(FontLayoutLoader.Positions, 17, 0);
                         viewTop = footerTop + Indexer.ReadPosition(FontLayoutLoader.Positions, 17, 1);
