@@ -299,6 +299,23 @@ namespace App.Tests
             Assert.Equal("Acme", Run("LookupEntryName"));
         }
 
+        // While the chosen category hides the selected contact, a new contact and a change that
+        // the list cannot place leave the selection on its contact.
+        [Fact]
+        public void StoreChangesKeepASelectionThatTheChosenCategoryHides()
+        {
+            Touch(100, 70);
+            Touch(60, 300);
+            Tick(40);
+            Touch(100, 70);
+            File.AppendAllLines(PhoneStatusWindow.ContactsFile, new[] { "121|GeneralField9=Zoe", "122|GeneralField9=Zack" });
+            PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
+            Run("ApplyOperation", PhoneStatusWindow.NotificationEvent.ItemCreatedLocal, 121);
+            Run("ApplyOperation", PhoneStatusWindow.NotificationEvent.ItemChangedLocal, 122);
+            Assert.Equal(102, Selected());
+            Assert.Equal(21, Indexer.Clauses.Count);
+        }
+
         // The third opens the dial-prefix list; the entry tapped there wraps every number dialled.
         [Fact]
         public void TheThirdCellsPrefixListChoosesTheDialPlan()

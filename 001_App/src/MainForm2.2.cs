@@ -63,7 +63,7 @@ namespace App
 				if (selectedIndex != 0)
 				{
 					ActiveIndex = BlockLocator.IndexOfLink(selectedIndex);
-					SelectEntry(Indexer.Lookups[ActiveIndex].Index);
+					SelectEntry(ActiveIndex >= 0 ? Indexer.Lookups[ActiveIndex].Index : MapIndex(selectedIndex));
 				}
 
 				return;
@@ -118,16 +118,22 @@ namespace App
 				if (selectedIndex != 0)
 				{
 					ActiveIndex = BlockLocator.IndexOfLink(selectedIndex);
-					SelectEntry(Indexer.Lookups[ActiveIndex].Index);
+					SelectEntry(ActiveIndex >= 0 ? Indexer.Lookups[ActiveIndex].Index : MapIndex(selectedIndex));
 				}
 
 				return;
 
 			case PhoneStatusWindow.NotificationEvent.ItemChangedLocal:
 			case PhoneStatusWindow.NotificationEvent.ItemChangedRemote:
-				// A selected item uses the current index; any other is mapped from its id. The
-				// mapped index is used without a range check.
+				// A selected item uses the current index; any other is mapped from its id, and one
+				// that the list cannot place is dropped.
 				clauseIndex = wasSelected ? CurrentErrorCode() : MapIndex(itemId);
+
+				if (clauseIndex < 0)
+				{
+					return;
+				}
+
 				clause = Indexer.Clauses[clauseIndex];
 
 				if (clause.IsEnabled)
