@@ -356,12 +356,14 @@ namespace App
 			{
 				return;
 			}
+			DateTime day = Records[found].LastUsed;
 			RemoveRecordAt(Records, found);
 			int removedLocked = 0;
 			// Walks from the removed record's position onward, assuming a marker never sits before
-			// its record. Markers of the removed record are dropped, k-- makes the next marker be
-			// read at the same slot, and later markers shift their Index down by one to follow the
-			// record list.
+			// its record. Markers of the removed record are dropped, but its day header stays while
+			// the next call, now at found, is of the same day. k-- makes the next marker be read at
+			// the same slot, and later markers shift their Index down by one to follow the record
+			// list.
 			for (int k = found; k < CountMarkers(Slots); k++)
 			{
 				TextItem item = Slots[k];
@@ -372,6 +374,10 @@ namespace App
 				if (item.Index > found)
 				{
 					item.Index--;
+					continue;
+				}
+				if (item.Owner <= EntryKind.Header && found < CountOf(Records) && !DatesDiffer(Records[found].LastUsed, day))
+				{
 					continue;
 				}
 				// Only item rows (Owner above Header) that are locked count toward the scroll
