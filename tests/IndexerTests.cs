@@ -256,6 +256,23 @@ namespace App.Tests
             Assert.Equal(0, Indexer.Index["+819012345678"]);
         }
 
+        // Two cached numbers of Yamada that read the same; the number moves to a new contact, Aoki,
+        // and both cache entries follow it to Aoki's row.
+        [Fact]
+        public void CachedNumbersFollowTheirNumberToAnotherContact()
+        {
+            Contacts();
+            Assert.True(Indexer.TryReadEntry("+819012345678", new RecentEntry()));
+            Assert.True(Indexer.TryReadEntry("09012345678", new RecentEntry()));
+            File.WriteAllText(PhoneStatusWindow.ContactsFile, "101|GeneralField6=Taro\n102|Number2=03-1234-5678\n103|Number0=09012345678\n");
+            PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
+            Indexer.Clauses.Insert(0, Key("Aoki", 103));
+            for (int i = 0; i < 3; i++)
+                Indexer.Clauses[i].Priority = new[] { 2, 0, 1 }[i];
+            Run(new Indexer(), "ShiftEntryIndex", 0, 0, true);
+            Assert.Equal(new[] { "103 0", "103 0" }, Indexer.Archive.ConvertAll(e => e.UseCount + " " + e.Position).ToArray());
+        }
+
         [Fact]
         public void StoredNumberMustAppearInTheDialledNumber()
         {
