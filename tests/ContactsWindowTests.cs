@@ -223,6 +223,14 @@ namespace App.Tests
             // Y jumps as far as the list goes: its last row ends at the bottom, one row beyond.
             Touch(230, 280);
             Assert.Equal(locator.GetOffset(Kind.Contacts), Scroll(Kind.Contacts));
+            // Adams and thirty Youngs: the last group's 31 stops, its header and each Young, share
+            // the 220 pixels; 80 pixels from the bar is stop 11, Young20 at list position 266.
+            File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "201|GeneralField9=Adams" }.Concat(Enumerable.Range(0, 30).Select(i => (202 + i) + "|GeneralField9=Young" + (10 + i))));
+            PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
+            Run("RunPipeline", true, false);
+            Run("HandleMouseDown", form, new MouseEventArgs(MouseButtons.Left, 1, 230, 250, 0));
+            Run("HandleMouseEvent2", form, new MouseEventArgs(MouseButtons.Left, 0, 140, 250, 0));
+            Assert.Equal(26 - Indexer.Lookups[13].Rank, Scroll(Kind.Contacts));
         }
 
         [Fact]
@@ -289,6 +297,23 @@ namespace App.Tests
             Assert.True(Indexer.Nodes[2].IsLocked && Indexer.Clauses[0].IsEnabled);
             Assert.Equal(1, MainForm2.PendingCount);
             Assert.Equal("Acme", Run("LookupEntryName"));
+        }
+
+        // While the chosen category hides the selected contact, a new contact and a change that
+        // the list cannot place leave the selection on its contact.
+        [Fact]
+        public void StoreChangesKeepASelectionThatTheChosenCategoryHides()
+        {
+            Touch(100, 70);
+            Touch(60, 300);
+            Tick(40);
+            Touch(100, 70);
+            File.AppendAllLines(PhoneStatusWindow.ContactsFile, new[] { "121|GeneralField9=Zoe", "122|GeneralField9=Zack" });
+            PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
+            Run("ApplyOperation", PhoneStatusWindow.NotificationEvent.ItemCreatedLocal, 121);
+            Run("ApplyOperation", PhoneStatusWindow.NotificationEvent.ItemChangedLocal, 122);
+            Assert.Equal(102, Selected());
+            Assert.Equal(21, Indexer.Clauses.Count);
         }
 
         // The third opens the dial-prefix list; the entry tapped there wraps every number dialled.
