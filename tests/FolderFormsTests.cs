@@ -91,6 +91,12 @@ namespace App.Tests
                 form.SelectedIndex = 2;
                 Assert.Equal(new[] { "a.txt", "b.txt", "c.log", "x.bin" }, Rows(form));
                 Assert.Throws<ArgumentOutOfRangeException>(() => form.SelectedIndex = 3);
+                // A new list without the current group goes back to the first; no groups list nothing.
+                form.RawPages = "Log|*.log";
+                Assert.Equal(1, form.SelectedIndex);
+                Assert.Equal(new[] { "c.log" }, Rows(form));
+                form.RawPages = "";
+                Assert.Empty(Rows(form));
             }
         }
 

@@ -134,8 +134,12 @@ namespace App.Folders
                     pages.Add(str[i]);
                 }
                 this.lViewData = (string[])pages.ToArray(typeof(string));
-                // The current group number is kept, so if the new list has fewer pairs than the
-                // selected group, the lookup in LoadFiles goes past the end.
+                // The current group number is kept while the new list has that group; otherwise
+                // the first group is selected.
+                if (this.blackList > this.lViewData.Length / 2)
+                {
+                    this.blackList = 1;
+                }
                 this.LoadFiles();
             }
         }
@@ -190,12 +194,13 @@ namespace App.Folders
 
             // Pattern groups are stored as name,patterns pairs, so group N (counted from 1) has
             // its patterns at index N*2-1. Example: with four entries, group 2 reads index 3. An
-            // odd-length list leaves the last name without patterns.
-            string patterns = lViewData[blackList * 2 - 1];
+            // odd-length list leaves the last name without patterns, and a list without a pair
+            // lists nothing.
+            string patterns = blackList * 2 - 1 < lViewData.Length ? lViewData[blackList * 2 - 1] : "";
             // Each ';' separated pattern is searched and sorted on its own, so the list is grouped
             // by pattern rather than sorted as a whole, and a file matching two patterns is listed
             // twice.
-            string[] patternList = patterns.Split(';');
+            string[] patternList = patterns.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < patternList.Length; i++)
             {
                 string[] str = Directory.GetFiles(this.folderPath, patternList[i]);
