@@ -242,9 +242,9 @@ namespace App.Folders
         /// <param name="e"></param>
         private void SelectionMenu_Resized(object sender, System.EventArgs e)
         {
-            // The list is stretched to cover the whole form, replacing the fixed designer position
-            // and size.
-            this.listView1.Bounds = new System.Drawing.Rectangle(0, 0, this.Width, this.Height);
+            // The list is stretched to cover the form's client area, replacing the fixed designer
+            // position and size.
+            this.listView1.Bounds = new System.Drawing.Rectangle(0, 0, this.ClientSize.Width, this.ClientSize.Height);
         }
 
         /// <summary>
