@@ -136,6 +136,17 @@ namespace App.Tests
         }
 
         [Fact]
+        public void AMapOpenElsewhereForReadingStillLoads()
+        {
+            string path = CurrentTheme();
+            using (File.OpenRead(path))
+            {
+                Assert.True(Load(new MapLoader(240, 320), path));
+            }
+            Assert.Empty(captions);
+        }
+
+        [Fact]
         public void MissingFileAndBadDataShowTheirMessageAndFail()
         {
             MapLoader loader = new MapLoader(240, 320);

@@ -461,7 +461,7 @@ namespace Dialogs
 
             try
             {
-                using (BinaryReader finStream = new BinaryReader(File.Open(fileName, FileMode.Open)))
+                using (BinaryReader finStream = new BinaryReader(File.OpenRead(fileName)))
                 {
                     TileId tile;
                     SlotId slot;
