@@ -110,6 +110,11 @@ namespace Dialogs
 
             FileVersion = 0;
             TileOffsets = new short[25, 2];
+            // Fonts of an earlier loader are disposed before their list is replaced.
+            if (null != Fonts)
+            {
+                this.DisposeFonts();
+            }
             Fonts = new List<Font>();
             TileCoords = new short[25, 2];
             TileKinds = new byte[25];
