@@ -365,6 +365,18 @@ namespace App.Tests
         }
 
         [Fact]
+        public void GroupVisibilityHidesOptionRowsUpToTheEndOfTheList()
+        {
+            Board.Items.Clear();
+            foreach (SortableRecord.RecordStatus status in new[] { SortableRecord.RecordStatus.Title, SortableRecord.RecordStatus.Option, SortableRecord.RecordStatus.Text })
+            {
+                Board.Items.Add(new SortableRecord { SortKey = Board.Items.Count == 0 ? 0u : 1u, Status = status, IsHidden = status == SortableRecord.RecordStatus.Text });
+            }
+            Call(FormatterServices.GetUninitializedObject(typeof(MainForm)), "UpdateGroupVisibility", 1);
+            Assert.Equal(new[] { false, true, false }, Board.Items.Select(row => row.IsHidden));
+        }
+
+        [Fact]
         public void TextFileAndFolderRowsOpenTheirDialogsAndKeepTheAnswer()
         {
             Window(MainForm.EditState.Caption, (form, dir) =>

@@ -170,9 +170,9 @@ namespace Dialogs
         private void UpdateGroupVisibility(int index)
         {
             int i = index;
-            // The loop stops at the first row whose SortKey is not index, so the group has to be
-            // contiguous and start at index.
-            while (Board.Items[i].SortKey == index)
+            // The loop stops at the first row whose SortKey is not index, or at the end of the
+            // list, so the group has to be contiguous and start at index.
+            while (i < Board.Items.Count && Board.Items[i].SortKey == index)
             {
                 switch (Board.Items[i].Status)
                 {
