@@ -476,9 +476,10 @@ namespace Dialogs
 			catch
 			{
 				ShowMessage(Resources2.StringTable.Text2(32988), Resources2.StringTable.Text2(33012), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
+				failed = true;
 			}
-			// Errors while passing on the temporary file are ignored. Reaching this point still
-			// returns true.
+			// Errors while passing on the temporary file are ignored; the result is whether the
+			// install succeeded.
 			try
 			{
 				bby(outputPath);
@@ -486,7 +487,7 @@ namespace Dialogs
 			catch
 			{
 			}
-			return true;
+			return !failed;
 		}
 
 		private static Encoding ayf()
