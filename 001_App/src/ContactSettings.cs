@@ -391,7 +391,8 @@ namespace App
 
         /// <summary>
         /// The StringBuilder is reused as the receive buffer, so its Capacity limits how much is
-        /// read; the size handed to the registry is in bytes, two for each UTF-16 character. An empty or missing value is replaced by strDefVal, which is also stored as REG_SZ
+        /// read; the size handed to the registry is in bytes, two for each UTF-16 character.
+        /// An empty or missing value is replaced by strDefVal, which is also stored as REG_SZ
         /// (type 1) in UTF-16. The string argument is always assigned, so the caller's field is
         /// never left stale.
         /// </summary>
