@@ -86,16 +86,16 @@ namespace App.Tests
             using (FolderBrowserForm form = new FolderBrowserForm())
             {
                 form.FolderPath = files;
-                form.RawPages = "Text|*.txt;*.log;a.*|All|*";
+                form.Filter = "Text|*.txt;*.log;a.*|All|*";
                 Assert.Equal(new[] { "a.txt", "b.txt", "c.log", "a.txt" }, Rows(form));
                 form.SelectedIndex = 2;
                 Assert.Equal(new[] { "a.txt", "b.txt", "c.log", "x.bin" }, Rows(form));
                 Assert.Throws<ArgumentOutOfRangeException>(() => form.SelectedIndex = 3);
                 // A new list without the current group goes back to the first; no groups list nothing.
-                form.RawPages = "Log|*.log";
+                form.Filter = "Log|*.log";
                 Assert.Equal(1, form.SelectedIndex);
                 Assert.Equal(new[] { "c.log" }, Rows(form));
-                form.RawPages = "";
+                form.Filter = "";
                 Assert.Empty(Rows(form));
             }
         }

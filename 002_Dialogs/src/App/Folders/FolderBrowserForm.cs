@@ -14,11 +14,11 @@ namespace App.Folders
         private System.Windows.Forms.MenuItem menuItem1;
         private System.Windows.Forms.MenuItem menuItem2;
         private System.Windows.Forms.ListView listView1;
-        private string emojiList;
+        private string filter;
 
-        private string[] lViewData;
+        private string[] filterParts;
 
-        private int blackList;
+        private int filterIndex;
 
         private string folderPath;
         private string filePath;
@@ -32,10 +32,10 @@ namespace App.Folders
         public FolderBrowserForm()
         {
             AppConfig.Reset();
-            emojiList = StringTable.Text2(33782);
-            lViewData = new string[] { StringTable.Text2(33812), StringTable.Text2(33834) };
+            filter = StringTable.Text2(33782);
+            filterParts = new string[] { StringTable.Text2(33812), StringTable.Text2(33834) };
             // Group numbers count from 1, so this starts on the first name,patterns pair.
-            blackList = 1;
+            filterIndex = 1;
             folderPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             filePath = "";
             // PrepareForm runs before the designer code, on the form before its controls are
@@ -119,26 +119,26 @@ namespace App.Folders
         /// <summary>
         /// The pattern groups, separated by '|', as pairs of name and patterns.
         /// </summary>
-        public string RawPages
+        public string Filter
         {
-            get { return this.emojiList; }
+            get { return this.filter; }
             set
             {
-                this.emojiList = value;
-                ArrayList pages = new ArrayList();
+                this.filter = value;
+                ArrayList entries = new ArrayList();
                 // Each '|' separated piece becomes one entry, names and patterns alternating. An
                 // empty string still yields one entry, which makes zero groups.
-                string[] str = this.emojiList.Split('|');
-                for (int i = 0; i < str.Length; i++)
+                string[] parts = this.filter.Split('|');
+                for (int i = 0; i < parts.Length; i++)
                 {
-                    pages.Add(str[i]);
+                    entries.Add(parts[i]);
                 }
-                this.lViewData = (string[])pages.ToArray(typeof(string));
+                this.filterParts = (string[])entries.ToArray(typeof(string));
                 // The current group number is kept while the new list has that group; otherwise
                 // the first group is selected.
-                if (this.blackList > this.lViewData.Length / 2)
+                if (this.filterIndex > this.filterParts.Length / 2)
                 {
-                    this.blackList = 1;
+                    this.filterIndex = 1;
                 }
                 this.LoadFiles();
             }
@@ -149,16 +149,16 @@ namespace App.Folders
         /// </summary>
         public int SelectedIndex
         {
-            get { return this.blackList; }
+            get { return this.filterIndex; }
             set
             {
                 // Only as many groups as there are complete pairs are valid; with five entries
                 // Length/2 is 2, so only 1 and 2 are accepted.
-                if (!(value <= lViewData.Length / 2 & value > 0))
+                if (!(value <= filterParts.Length / 2 & value > 0))
                 {
                     throw new System.ArgumentOutOfRangeException(StringTable.Text2(33954));
                 }
-                this.blackList = value;
+                this.filterIndex = value;
                 this.LoadFiles();
             }
         }
@@ -196,19 +196,19 @@ namespace App.Folders
             // its patterns at index N*2-1. Example: with four entries, group 2 reads index 3. An
             // odd-length list leaves the last name without patterns, and a list without a pair
             // lists nothing.
-            string patterns = blackList * 2 - 1 < lViewData.Length ? lViewData[blackList * 2 - 1] : "";
+            string patterns = filterIndex * 2 - 1 < filterParts.Length ? filterParts[filterIndex * 2 - 1] : "";
             // Each ';' separated pattern is searched and sorted on its own, so the list is grouped
             // by pattern rather than sorted as a whole, and a file matching two patterns is listed
             // twice.
             string[] patternList = patterns.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < patternList.Length; i++)
             {
-                string[] str = Directory.GetFiles(this.folderPath, patternList[i]);
-                Array.Sort<string>(str);
+                string[] files = Directory.GetFiles(this.folderPath, patternList[i]);
+                Array.Sort<string>(files);
 
-                for (int j = 0; j < str.Length; j++)
+                for (int j = 0; j < files.Length; j++)
                 {
-                    FileInfo info = new FileInfo(str[j]);
+                    FileInfo info = new FileInfo(files[j]);
                     // make sure this is not a hidden file
                     if ((info.Attributes & FileAttributes.Hidden) == FileAttributes.Hidden)
                     {
