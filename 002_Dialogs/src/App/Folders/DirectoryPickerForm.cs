@@ -89,7 +89,7 @@ namespace App.Folders
             // The path is stored as given even if the tree walk below stops short of the last
             // segment.
             this.selectedPath = fpPath;
-            string[] array = fpPath.Split(new char[]
+            string[] segments = fpPath.Split(new char[]
             {
                 '\\'
             });
@@ -97,14 +97,13 @@ namespace App.Folders
             // segment is matched among that level's children. A segment with no match leaves the
             // walk at the deepest node found so far, and that node is selected.
             TreeNode node = this.treeView.Nodes[0];
-            string[] array2 = array;
-            for (int i = 0; i < array2.Length; i++)
+            for (int i = 0; i < segments.Length; i++)
             {
-                string text2 = array2[i];
+                string segment = segments[i];
                 // Empty segments come from a leading, trailing or doubled backslash, e.g.
                 // "\Storage Card\Docs" splits to "", "Storage Card", "Docs"; skipping them keeps
                 // the walk on real folder names.
-                if (text2 != "")
+                if (segment != "")
                 {
                     // Children are reloaded before each match because levels are only filled when
                     // first visited.
@@ -113,7 +112,7 @@ namespace App.Folders
                     {
                         // Folder names are compared case-insensitively, so a path typed in a
                         // different case still finds its node.
-                        if (treeNode.Text.ToLower() == text2.ToLower())
+                        if (treeNode.Text.ToLower() == segment.ToLower())
                         {
                             node = treeNode;
                             break;
@@ -147,31 +146,30 @@ namespace App.Folders
             this.treeView.EndUpdate();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void LoadChildNodes(TreeNode tn)
+        private void LoadChildNodes(TreeNode parent)
         {
             this.treeView.BeginUpdate();
             string fullPath;
             // The root node has empty text, so its FullPath is "" and a fixed string from the
             // table stands in for it when listing folders.
-            if (tn.FullPath == "")
+            if (parent.FullPath == "")
             {
                 fullPath = StringTable.Text2(34180);
             }
             else
             {
-                fullPath = tn.FullPath;
+                fullPath = parent.FullPath;
             }
             // Clearing first lets a level be reloaded without duplicate nodes.
-            tn.Nodes.Clear();
+            parent.Nodes.Clear();
             string[] directories = Directory.GetDirectories(fullPath);
             Array.Sort<string>(directories);
-            string[] array = directories;
-            for (int j = 0; j < array.Length; j++)
+            for (int j = 0; j < directories.Length; j++)
             {
-                string text2 = array[j];
+                string directory = directories[j];
                 TreeNode childNode = new TreeNode();
-                childNode.Text = text2.Substring(text2.LastIndexOf(StringTable.Text2(34186)) + 1, text2.Length - text2.LastIndexOf(StringTable.Text2(34192)) - 1);
-                DirectoryInfo directoryInfo = new DirectoryInfo(text2);
+                childNode.Text = directory.Substring(directory.LastIndexOf(StringTable.Text2(34186)) + 1, directory.Length - directory.LastIndexOf(StringTable.Text2(34192)) - 1);
+                DirectoryInfo directoryInfo = new DirectoryInfo(directory);
                 // Folders with the Temporary attribute get image 2, the storage card icon; all
                 // others keep the tree's default image 0.
                 if ((directoryInfo.Attributes & FileAttributes.Temporary) == FileAttributes.Temporary)
@@ -179,7 +177,7 @@ namespace App.Folders
                     childNode.ImageIndex = 2;
                     childNode.SelectedImageIndex = 2;
                 }
-                tn.Nodes.Add(childNode);
+                parent.Nodes.Add(childNode);
             }
             this.treeView.EndUpdate();
         }
