@@ -61,7 +61,7 @@ namespace Dialogs {
 			// to its rate. An entry whose Source byte is 0 is skipped.
 			foreach (Record entry in MainForm.CurrentPattern.Entries)
 			{
-				if ((byte)entry.Source == 0)
+				if (entry.Source == SettingsManager.ItemState.Disabled)
 				{
 					continue;
 				}
@@ -121,18 +121,18 @@ namespace Dialogs {
 			Record record = (Record)source;
 			switch (state)
 			{
-				case (Sample.SampleState)1:
+				case Sample.SampleState.Session:
 					if (!strict || record.Session == null || record.Session.CurrentSample == null)
 					{
 						usesPeak = true;
 					}
 					return true;
-				case (Sample.SampleState)2:
+				case Sample.SampleState.Extended:
 					if (strict && record.Extended != null && record.Extended.CurrentSample != null)
 					{
-						if (record.Extended.CurrentSample.State == (Sample.SampleState)2)
+						if (record.Extended.CurrentSample.State == Sample.SampleState.Extended)
 						{
-							record.Extended.CurrentSample.State = (Sample.SampleState)0;
+							record.Extended.CurrentSample.State = Sample.SampleState.None;
 						}
 					}
 					else
@@ -140,12 +140,12 @@ namespace Dialogs {
 						usesOffPeak = true;
 					}
 					return true;
-				case (Sample.SampleState)3:
+				case Sample.SampleState.Windowed:
 					if (strict && record.Window != null && record.Window.CurrentSample != null)
 					{
-						if (record.Window.CurrentSample.State == (Sample.SampleState)3)
+						if (record.Window.CurrentSample.State == Sample.SampleState.Windowed)
 						{
-							record.Window.CurrentSample.State = (Sample.SampleState)0;
+							record.Window.CurrentSample.State = Sample.SampleState.None;
 						}
 					}
 					else
