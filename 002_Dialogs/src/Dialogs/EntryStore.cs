@@ -24,7 +24,7 @@ namespace Dialogs
 			{
 				// Creates one record per PriorityLevel value 0..16, so an entry's position equals
 				// its level until the two removals and the sort below reorder the list.
-				Record record = new Record((Record.PriorityLevel)(byte)i);
+				Record record = new Record((Record.PriorityLevel)i);
 				this.Entries.Add(record);
 			}
 			// Index 12 is the record whose level is 12; it starts enabled while the others keep
@@ -54,7 +54,7 @@ namespace Dialogs
 						byte fileVersion = ReadByteValue(binaryReader);
 						// A file with a newer format version is skipped without error, and the
 						// defaults from the constructor stay in place.
-						if (fileVersion <= 1)
+						if (fileVersion <= FormatVersion)
 						{
 							store.Version = ReadByteValue(binaryReader);
 							int count = ReadUShortValue(binaryReader);
@@ -71,8 +71,8 @@ namespace Dialogs
 								// Each stored record carries its own level byte, which selects the
 								// matching preallocated record by position; this works only
 								// because the list has not yet been trimmed or sorted.
-								Record record = store.Entries[(int)ReadByteValue(binaryReader)];
-								ReadRecordFields(binaryReader, record, (int)fileVersion);
+								Record record = store.Entries[ReadByteValue(binaryReader)];
+								ReadRecordFields(binaryReader, record, fileVersion);
 							}
 						}
 						CloseReader(binaryReader);
@@ -258,7 +258,7 @@ namespace Dialogs
 				BinaryWriter binaryWriter = new BinaryWriter((Stream)OpenFile(tempPath, FileMode.Create));
 				try
 				{
-					WriteByteValue(binaryWriter, (byte)1);
+					WriteByteValue(binaryWriter, FormatVersion);
 					WriteByteValue(binaryWriter, store.Version);
 					WriteUShortValue(binaryWriter, (ushort)GetEntryCount(store.Entries));
 					Record pending = null;
@@ -420,10 +420,10 @@ namespace Dialogs
 					try
 					{
 						byte fileVersion = ReadByteValue(binaryReader);
-						if (fileVersion <= 1)
+						if (fileVersion <= FormatVersion)
 						{
 							record.Level = (Record.PriorityLevel)ReadByteValue(binaryReader);
-							ReadRecordFields(binaryReader, record, (int)fileVersion);
+							ReadRecordFields(binaryReader, record, fileVersion);
 						}
 						CloseReader(binaryReader);
 					}
@@ -480,7 +480,7 @@ namespace Dialogs
 				BinaryWriter binaryWriter = new BinaryWriter((Stream)OpenFile(tempPath, FileMode.Create));
 				try
 				{
-					WriteByteValue(binaryWriter, (byte)1);
+					WriteByteValue(binaryWriter, FormatVersion);
 					WriteEntry(binaryWriter, entry);
 					CloseWriter(binaryWriter);
 				}
