@@ -197,12 +197,12 @@ namespace Dialogs
             int value = (int)Registry.GetValue(registryKey, name, -1);
             if (value >= 0 && value < 2)
             {
-                ItemStates[index] = (ItemState)(byte)value;
+                ItemStates[index] = (ItemState)value;
                 return;
             }
             ItemStates[index] = defaultState;
             if (!skipWrite)
-                Registry.SetValue(registryKey, name, (int)(byte)ItemStates[index], RegistryValueKind.DWord);
+                Registry.SetValue(registryKey, name, (int)ItemStates[index], RegistryValueKind.DWord);
         }
 
         /// <summary>
