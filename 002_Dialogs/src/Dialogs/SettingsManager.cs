@@ -96,19 +96,19 @@ namespace Dialogs
         /// path fields are static, so creating a second instance overwrites them for every user of
         /// the class.
         /// </summary>
-        public SettingsManager(string ByArgs, bool cTVArgs)
+        public SettingsManager(string appName, bool checkSkinFile)
         {
-            registryKey = StringTable.Text2(18840) + ByArgs;
+            registryKey = StringTable.Text2(18840) + appName;
             AppDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + StringTable.Text2(18936);
             UserDirectory = AppDirectory + StringTable.Text2(18942);
             SkinFilePath = UserDirectory + StringTable.Text2(18958);
-            // ImageDirectory is AppDirectory with one segment that includes ByArgs removed, so it
+            // ImageDirectory is AppDirectory with one segment that includes appName removed, so it
             // sits outside the per-argument folder.
-            ImageDirectory = AppDirectory.Replace(StringTable.Text2(18986) + ByArgs, "") + StringTable.Text2(18992);
+            ImageDirectory = AppDirectory.Replace(StringTable.Text2(18986) + appName, "") + StringTable.Text2(18992);
             LoadSettings();
-            // When cTVArgs is set, a missing skin file shows a message and asks the application to
+            // With checkSkinFile, a missing skin file shows a message and asks the application to
             // exit. Without the flag, a missing file is tolerated here.
-            if (cTVArgs)
+            if (checkSkinFile)
             {
                 if (!File.Exists(SkinFilePath))
                 {
@@ -120,10 +120,10 @@ namespace Dialogs
 
         #region settings
         //retrieves the current settings
-        public void ApplySkin(bool _manual)
+        public void ApplySkin(bool checkSkinFile)
         {
             LoadSettings();
-            if (_manual)
+            if (checkSkinFile)
             {
                 if (!File.Exists(SkinFilePath))
                 {
