@@ -125,7 +125,7 @@ namespace App.Tests
         {
             Directory.CreateDirectory(Path.Combine("_34180", "B"));
             Directory.CreateDirectory(Path.Combine("_34180", "A"));
-            using (FileSaveHelper helper = new FileSaveHelper())
+            using (FolderDialog helper = new FolderDialog())
             {
                 helper.ShowNewFolderButton = true;
                 TreeView tree = null;
@@ -158,7 +158,7 @@ namespace App.Tests
         [Fact]
         public void PickerOnAnEmptyRootCancelsTheInputBoxAndTheDialog()
         {
-            using (FileSaveHelper helper = new FileSaveHelper())
+            using (FolderDialog helper = new FolderDialog())
             {
                 helper.ShowNewFolderButton = true;
                 int folders = -1;

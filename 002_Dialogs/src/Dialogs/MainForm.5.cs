@@ -290,7 +290,7 @@ namespace Dialogs
                                             }
                                             break;
                                         case SettingsManager.SettingKey.pdsIndex:
-                                            using (FileSaveHelper folderDialog = new FileSaveHelper())
+                                            using (FolderDialog folderDialog = new FolderDialog())
                                             {
                                                 folderDialog.Description = SettingsLoader.ContactPhone;
                                                 folderDialog.SelectedPath = SettingsManager.ItemValues[31];

@@ -27,7 +27,7 @@ namespace App.Folders
 
         private System.Windows.Forms.MenuItem menuItem3;
         private System.Windows.Forms.MenuItem menuItem4;
-        private FileSaveHelper saveHelper;
+        private FolderDialog folderDialog;
 
         public FolderBrowserForm()
         {
@@ -42,7 +42,7 @@ namespace App.Folders
             // created.
             PrepareForm(this);
             InitializeComponent();
-            saveHelper = new FileSaveHelper();
+            folderDialog = new FolderDialog();
         }
 
         internal static void PrepareForm(FolderBrowserForm form)
@@ -57,7 +57,7 @@ namespace App.Folders
         {
             // The helper is released before the base dispose, and regardless of the disposing
             // flag.
-            saveHelper.Release();
+            folderDialog.Release();
             base.Dispose(disposing);
         }
 
@@ -281,14 +281,14 @@ namespace App.Folders
         /// <returns></returns>
         public DialogResult ConfirmSelection()
         {
-            saveHelper.SetFolder(this.FolderPath);
-            saveHelper.SetTitle(this.Text);
+            folderDialog.SetFolder(this.FolderPath);
+            folderDialog.SetTitle(this.Text);
 
-            if (saveHelper.ShowDialog() == DialogResult.OK)
+            if (folderDialog.ShowDialog() == DialogResult.OK)
             {
                 // Setting FolderPath already reloads the list, so the next call lists the same
                 // folder a second time.
-                this.FolderPath = saveHelper.GetFolder();
+                this.FolderPath = folderDialog.GetFolder();
                 this.LoadFiles();
                 return DialogResult.OK;
             }

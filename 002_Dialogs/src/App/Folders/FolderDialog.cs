@@ -6,7 +6,7 @@ namespace App.Folders
     /// <summary>
     /// A folder chooser in the shape of FolderBrowserDialog, shown with DirectoryPickerForm.
     /// </summary>
-    internal class FileSaveHelper : IDisposable
+    internal class FolderDialog : IDisposable
     {
         private DirectoryPickerForm picker = new DirectoryPickerForm();
 
