@@ -307,7 +307,7 @@ namespace Dialogs
             String fontName = null;
             byte fontSize = 0;
             FontVariant fontSte;
-            Font fn = null, fnItalic = null, fnBold = null, fnStrikethrough = null, fnUnderline = null;
+            Font fnRegular = null, fnItalic = null, fnBold = null, fnStrikethrough = null, fnUnderline = null;
 
             fontName = (String)reader.ReadString();
             fontSize = reader.ReadByte();
@@ -325,8 +325,8 @@ namespace Dialogs
             }
             else if (fontSte == FontVariant.Regular)
             {
-                fn = new Font(fontName, fontSize, FontStyle.Regular);
-                flist.Add(fn);
+                fnRegular = new Font(fontName, fontSize, FontStyle.Regular);
+                flist.Add(fnRegular);
             }
             else if (fontSte == FontVariant.Strikeout)
             {
@@ -352,7 +352,7 @@ namespace Dialogs
             return true;
         }
 
-        private bool readMask(BinaryReader reader, TileId tile)
+        private bool readAlignmentAndFlag(BinaryReader reader, TileId tile)
         {
             int flag;
 
@@ -424,7 +424,7 @@ namespace Dialogs
             TileCoords[(int)tile, 0] = (short)(reader.ReadInt16() * factor);
             TileCoords[(int)tile, 1] = (short)(reader.ReadInt16() * factor);
 
-            if (!this.readMask(reader, tile))
+            if (!this.readAlignmentAndFlag(reader, tile))
             {
                 throw new ApplicationException();
             }
