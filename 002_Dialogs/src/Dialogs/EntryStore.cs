@@ -116,8 +116,7 @@ namespace Dialogs
 			Sample.SampleState sessionState = Sample.SampleState.Session;
 			Sample.SampleState windowState = Sample.SampleState.Windowed;
 			Sample.SampleState extendedState = Sample.SampleState.Extended;
-			Record.PriorityLevel level = record.Level;
-			switch (level)
+			switch (record.Level)
 			{
 				case Record.PriorityLevel.Default:
 					// For the Default level, all three sections fall back to Session when
@@ -328,8 +327,7 @@ namespace Dialogs
 			// reads the other fields.
 			WriteByteValue(writer, (byte)record.Level);
 			WriteByteValue(writer, (byte)record.Source);
-			Record.PriorityLevel level = record.Level;
-			switch (level)
+			switch (record.Level)
 			{
 				case Record.PriorityLevel.CustomA:
 				case Record.PriorityLevel.CustomB:
