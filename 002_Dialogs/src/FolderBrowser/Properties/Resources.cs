@@ -27,7 +27,7 @@ namespace FolderBrowser.Properties
         internal Resources()
         {
             Warmup();
-            Warmup((object) this);
+            Warmup(this);
         }
 
         [EditorBrowsable(EditorBrowsableState.Advanced)]
