@@ -198,15 +198,15 @@ namespace Dialogs {
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static void LoadRecords(List<CallRecord> Summary)
+		public static void LoadRecords(List<CallRecord> records)
 		{
-			Summary.Clear();
-			Summary.TrimExcess();
+			records.Clear();
+			records.TrimExcess();
 			string path = SettingsManager.AppDirectory + Resources2.StringTable.Text2(126);
 			// A missing file is not an error. The list starts with one empty record.
 			if (!File.Exists(path))
 			{
-				Summary.Add(new CallRecord());
+				records.Add(new CallRecord());
 				return;
 			}
 			try
@@ -240,15 +240,15 @@ namespace Dialogs {
 						// The loaded sets are then fitted to the current pattern, so a set that is
 						// present in the file can still be dropped.
 						CallRecord.AllocateSlots(record);
-						Summary.Add(record);
+						records.Add(record);
 					}
 					binaryReader.Close();
 				}
 			}
 			catch
 			{
-				Summary.Clear();
-				Summary.Add(new CallRecord());
+				records.Clear();
+				records.Add(new CallRecord());
 				MessageBox.Show(Resources2.StringTable.Text2(162), Resources2.StringTable.Text2(196));
 			}
 		}
@@ -280,7 +280,7 @@ namespace Dialogs {
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static void SaveRecords(List<CallRecord> Summary)
+		public static void SaveRecords(List<CallRecord> records)
 		{
 			try
 			{
@@ -289,8 +289,8 @@ namespace Dialogs {
 				{
 					// The record count is stored in 16 bits, to match the UInt16 read in
 					// LoadRecords.
-					binaryWriter.Write((ushort)Summary.Count);
-					foreach (CallRecord record in Summary)
+					binaryWriter.Write((ushort)records.Count);
+					foreach (CallRecord record in records)
 					{
 						binaryWriter.Write(record.StartedAt.Ticks);
 						binaryWriter.Write(record.EndedAt.Ticks);
