@@ -306,34 +306,34 @@ namespace Dialogs
         {
             String fontName = null;
             byte fontSize = 0;
-            FontVariant fontSte;
+            FontVariant fontVariant;
             Font fnRegular = null, fnItalic = null, fnBold = null, fnStrikethrough = null, fnUnderline = null;
 
             fontName = (String)reader.ReadString();
             fontSize = reader.ReadByte();
-            fontSte = (FontVariant)reader.ReadByte();
+            fontVariant = (FontVariant)reader.ReadByte();
 
-            if (fontSte == FontVariant.Bold)
+            if (fontVariant == FontVariant.Bold)
             {
                 fnBold = new Font(fontName, fontSize, FontStyle.Bold);
                 flist.Add(fnBold);
             }
-            else if (fontSte == FontVariant.Italic)
+            else if (fontVariant == FontVariant.Italic)
             {
                 fnItalic = new Font(fontName, fontSize, FontStyle.Italic);
                 flist.Add(fnItalic);
             }
-            else if (fontSte == FontVariant.Regular)
+            else if (fontVariant == FontVariant.Regular)
             {
                 fnRegular = new Font(fontName, fontSize, FontStyle.Regular);
                 flist.Add(fnRegular);
             }
-            else if (fontSte == FontVariant.Strikeout)
+            else if (fontVariant == FontVariant.Strikeout)
             {
                 fnStrikethrough = new Font(fontName, fontSize, FontStyle.Strikeout);
                 flist.Add(fnStrikethrough);
             }
-            else if (fontSte == FontVariant.Underline)
+            else if (fontVariant == FontVariant.Underline)
             {
                 fnUnderline = new Font(fontName, fontSize, FontStyle.Underline);
                 flist.Add(fnUnderline);
@@ -341,7 +341,7 @@ namespace Dialogs
             else
             {
                 MessageBox.Show(
-                    "Font style violated - " + fontSte,
+                    "Font style violated - " + fontVariant,
                     "Kernel Panic!",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information,
