@@ -80,16 +80,16 @@ namespace App.Folders
         }
         [SpecialName]
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetSelectedPath(string fpPath)
+        public void SetSelectedPath(string path)
         {
-            if (!Directory.Exists(fpPath))
+            if (!Directory.Exists(path))
             {
                 return;
             }
             // The path is stored as given even if the tree walk below stops short of the last
             // segment.
-            this.selectedPath = fpPath;
-            string[] segments = fpPath.Split(new char[]
+            this.selectedPath = path;
+            string[] segments = path.Split(new char[]
             {
                 '\\'
             });
