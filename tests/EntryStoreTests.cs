@@ -38,7 +38,7 @@ namespace App.Tests
         private static EntryStore DefaultPattern()
         {
             EntryStore store = null;
-            EntryStore.EnsureLoaded(ref store);
+            EntryStore.ResetToDefaults(ref store);
             return store;
         }
 
@@ -173,7 +173,7 @@ namespace App.Tests
             Record entry = new Record(Record.PriorityLevel.Base) { Source = SettingsManager.ItemState.Enabled, TimeoutSeconds = 60 };
             entry.Window = new TimeWindow { StartTime = TimeSpan.FromHours(18) };
 
-            EntryStore.ExportChunk(store, entry, 3);
+            EntryStore.SaveRecord(store, entry, 3);
 
             Assert.False(File.Exists(At("_1270_1282")));
             Assert.Same(entry.Session, baseRecord.Session);
@@ -217,7 +217,7 @@ namespace App.Tests
             EntryStore store = DefaultPattern();
             Record baseRecord = EntryStore.FindByKind(store, Record.PriorityLevel.Base);
             SettingsManager.Entries.Add(new SettingsManager.SkinEntry());
-            EntryStore.ExportChunk(store, new Record(Record.PriorityLevel.Base) { Source = SettingsManager.ItemState.Enabled }, 1);
+            EntryStore.SaveRecord(store, new Record(Record.PriorityLevel.Base) { Source = SettingsManager.ItemState.Enabled }, 1);
             File.Move(At("_1202_1222"), At("_1096_1116"));
 
             // The only entry is not visible.

@@ -31,7 +31,7 @@ namespace Dialogs
 			// their constructor default.
 			this.Entries[12].Source = SettingsManager.ItemState.Enabled;
 		}
-		public static void EnsureLoaded(ref EntryStore store)
+		public static void ResetToDefaults(ref EntryStore store)
 		{
 			store = new EntryStore();
 			// Two removals at the same index drop the records that held positions 5 and 6, leaving
@@ -93,7 +93,7 @@ namespace Dialogs
 					ShowError(Resources2.StringTable.Text2(930), Resources2.StringTable.Text2(954));
 				}
 			}
-			// The same trim and sort as in EnsureLoaded run whether the file was read, missing or
+			// The same trim and sort as in ResetToDefaults run whether the file was read, missing or
 			// broken, so every caller gets the same list shape.
 			RemoveEntryAt(store.Entries, 5);
 			RemoveEntryAt(store.Entries, 5);
@@ -465,7 +465,7 @@ namespace Dialogs
 			}
 			return found;
 		}
-		public static void ExportChunk(object store, object entry, int index)
+		public static void SaveRecord(object store, object entry, int index)
 		{
 			try
 			{
@@ -557,7 +557,7 @@ namespace Dialogs
 		internal static void RegisterStore(object store)
 		{
 		}
-		// LoadRecord (false, true) fills a section the record lacks from Base; ExportChunk (true, false)
+		// LoadRecord (false, true) fills a section the record lacks from Base; SaveRecord (true, false)
 		// hands the entry's section to Base.
 		internal static void MergeSession<T>(ref T target, T source, bool replace, bool fillMissing)
 		{

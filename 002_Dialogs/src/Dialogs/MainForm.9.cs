@@ -144,7 +144,7 @@ namespace Dialogs {
                         Pause(200);
                         break;
                     case PanelState.Record:
-                        EntryStore.ExportChunk(CurrentPattern, currentRecord, batchSize);
+                        EntryStore.SaveRecord(CurrentPattern, currentRecord, batchSize);
                         ClosePlan(configuration);
                         EntryStore.SaveAll(CurrentPattern);
                         HandleEntry(currentRecord);
@@ -162,7 +162,7 @@ namespace Dialogs {
                     break;
                 case EditState.Patterns:
                     if (CurrentMode == PanelState.Pattern) {
-                        EntryStore.ExportChunk(CurrentPattern, currentRecord, fallbackValue);
+                        EntryStore.SaveRecord(CurrentPattern, currentRecord, fallbackValue);
                     }
                     Config.SaveEntries();
                     EntryStore.Reconcile(CurrentPattern);
@@ -241,7 +241,7 @@ namespace Dialogs {
                         break;
                     }
                     case PanelState.Pattern:
-                        EntryStore.EnsureLoaded(ref CurrentPattern);
+                        EntryStore.ResetToDefaults(ref CurrentPattern);
                         ProcessItems();
                         break;
                     case PanelState.Record:
@@ -474,7 +474,7 @@ namespace Dialogs {
                     // A record not yet saved is Base; only the custom levels store a label.
                     if (record.Level == Record.PriorityLevel.Base) record.Level = Record.PriorityLevel.CustomA;
                     record.Label = entries[i];
-                    EntryStore.ExportChunk(CurrentPattern, record, i + 1);
+                    EntryStore.SaveRecord(CurrentPattern, record, i + 1);
                 }
             }
         }
