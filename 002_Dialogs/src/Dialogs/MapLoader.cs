@@ -249,7 +249,7 @@ namespace Dialogs
         /// Each channel is stored as 16 bits but must fit in a byte. The first channel out of range
         /// stops the read, leaving the remaining channel bytes unread.
         /// </summary>
-        private bool readArtValue(BinaryReader reader, ref NativeGdi.ColorRef clr)
+        private bool readRgb(BinaryReader reader, ref NativeGdi.ColorRef color)
         {
             int[] clrValues = new int[3];
 
@@ -290,7 +290,7 @@ namespace Dialogs
                 return false;
             }
 
-            clr.Set(
+            color.Set(
                 (byte)clrValues[0],
                 (byte)clrValues[1],
                 (byte)clrValues[2]);
@@ -399,14 +399,14 @@ namespace Dialogs
         /// </summary>
         private void readColor(BinaryReader reader, ref NativeGdi.ColorRef target)
         {
-            NativeGdi.ColorRef colorDefault = new NativeGdi.ColorRef();
+            NativeGdi.ColorRef color = new NativeGdi.ColorRef();
 
-            if (!this.readArtValue(reader, ref colorDefault))
+            if (!this.readRgb(reader, ref color))
             {
                 throw new ApplicationException();
             }
 
-            target.Set(colorDefault);
+            target.Set(color);
         }
 
         private void readOffset(BinaryReader reader, TileId tile, float factor)
