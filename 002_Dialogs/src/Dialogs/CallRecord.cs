@@ -61,7 +61,7 @@ namespace Dialogs {
 			// to its rate. An entry whose Source byte is 0 is skipped.
 			foreach (Record entry in MainForm.CurrentPattern.Entries)
 			{
-				if ((byte)entry.Source == 0)
+				if (entry.Source == SettingsManager.ItemState.Disabled)
 				{
 					continue;
 				}
@@ -121,18 +121,18 @@ namespace Dialogs {
 			Record record = (Record)source;
 			switch (state)
 			{
-				case (Sample.SampleState)1:
+				case Sample.SampleState.Session:
 					if (!strict || record.Session == null || record.Session.CurrentSample == null)
 					{
 						usesPeak = true;
 					}
 					return true;
-				case (Sample.SampleState)2:
+				case Sample.SampleState.Extended:
 					if (strict && record.Extended != null && record.Extended.CurrentSample != null)
 					{
-						if (record.Extended.CurrentSample.State == (Sample.SampleState)2)
+						if (record.Extended.CurrentSample.State == Sample.SampleState.Extended)
 						{
-							record.Extended.CurrentSample.State = (Sample.SampleState)0;
+							record.Extended.CurrentSample.State = Sample.SampleState.None;
 						}
 					}
 					else
@@ -140,12 +140,12 @@ namespace Dialogs {
 						usesOffPeak = true;
 					}
 					return true;
-				case (Sample.SampleState)3:
+				case Sample.SampleState.Windowed:
 					if (strict && record.Window != null && record.Window.CurrentSample != null)
 					{
-						if (record.Window.CurrentSample.State == (Sample.SampleState)3)
+						if (record.Window.CurrentSample.State == Sample.SampleState.Windowed)
 						{
-							record.Window.CurrentSample.State = (Sample.SampleState)0;
+							record.Window.CurrentSample.State = Sample.SampleState.None;
 						}
 					}
 					else
@@ -198,15 +198,15 @@ namespace Dialogs {
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static void LoadRecords(List<CallRecord> Summary)
+		public static void LoadRecords(List<CallRecord> records)
 		{
-			Summary.Clear();
-			Summary.TrimExcess();
+			records.Clear();
+			records.TrimExcess();
 			string path = SettingsManager.AppDirectory + Resources2.StringTable.Text2(126);
 			// A missing file is not an error. The list starts with one empty record.
 			if (!File.Exists(path))
 			{
-				Summary.Add(new CallRecord());
+				records.Add(new CallRecord());
 				return;
 			}
 			try
@@ -240,15 +240,15 @@ namespace Dialogs {
 						// The loaded sets are then fitted to the current pattern, so a set that is
 						// present in the file can still be dropped.
 						CallRecord.AllocateSlots(record);
-						Summary.Add(record);
+						records.Add(record);
 					}
 					binaryReader.Close();
 				}
 			}
 			catch
 			{
-				Summary.Clear();
-				Summary.Add(new CallRecord());
+				records.Clear();
+				records.Add(new CallRecord());
 				MessageBox.Show(Resources2.StringTable.Text2(162), Resources2.StringTable.Text2(196));
 			}
 		}
@@ -280,7 +280,7 @@ namespace Dialogs {
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static void SaveRecords(List<CallRecord> Summary)
+		public static void SaveRecords(List<CallRecord> records)
 		{
 			try
 			{
@@ -289,8 +289,8 @@ namespace Dialogs {
 				{
 					// The record count is stored in 16 bits, to match the UInt16 read in
 					// LoadRecords.
-					binaryWriter.Write((ushort)Summary.Count);
-					foreach (CallRecord record in Summary)
+					binaryWriter.Write((ushort)records.Count);
+					foreach (CallRecord record in records)
 					{
 						binaryWriter.Write(record.StartedAt.Ticks);
 						binaryWriter.Write(record.EndedAt.Ticks);

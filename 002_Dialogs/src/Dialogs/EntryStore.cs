@@ -24,14 +24,14 @@ namespace Dialogs
 			{
 				// Creates one record per PriorityLevel value 0..16, so an entry's position equals
 				// its level until the two removals and the sort below reorder the list.
-				Record record = new Record((Record.PriorityLevel)(byte)i);
+				Record record = new Record((Record.PriorityLevel)i);
 				this.Entries.Add(record);
 			}
 			// Index 12 is the record whose level is 12; it starts enabled while the others keep
 			// their constructor default.
 			this.Entries[12].Source = SettingsManager.ItemState.Enabled;
 		}
-		public static void EnsureLoaded(ref EntryStore store)
+		public static void ResetToDefaults(ref EntryStore store)
 		{
 			store = new EntryStore();
 			// Two removals at the same index drop the records that held positions 5 and 6, leaving
@@ -54,7 +54,7 @@ namespace Dialogs
 						byte fileVersion = ReadByteValue(binaryReader);
 						// A file with a newer format version is skipped without error, and the
 						// defaults from the constructor stay in place.
-						if (fileVersion <= 1)
+						if (fileVersion <= FormatVersion)
 						{
 							store.Version = ReadByteValue(binaryReader);
 							int count = ReadUShortValue(binaryReader);
@@ -71,8 +71,8 @@ namespace Dialogs
 								// Each stored record carries its own level byte, which selects the
 								// matching preallocated record by position; this works only
 								// because the list has not yet been trimmed or sorted.
-								Record record = store.Entries[(int)ReadByteValue(binaryReader)];
-								ReadRecordFields(binaryReader, record, (int)fileVersion);
+								Record record = store.Entries[ReadByteValue(binaryReader)];
+								ReadRecordFields(binaryReader, record, fileVersion);
 							}
 						}
 						CloseReader(binaryReader);
@@ -93,7 +93,7 @@ namespace Dialogs
 					ShowError(Resources2.StringTable.Text2(930), Resources2.StringTable.Text2(954));
 				}
 			}
-			// The same trim and sort as in EnsureLoaded run whether the file was read, missing or
+			// The same trim and sort as in ResetToDefaults run whether the file was read, missing or
 			// broken, so every caller gets the same list shape.
 			RemoveEntryAt(store.Entries, 5);
 			RemoveEntryAt(store.Entries, 5);
@@ -116,8 +116,7 @@ namespace Dialogs
 			Sample.SampleState sessionState = Sample.SampleState.Session;
 			Sample.SampleState windowState = Sample.SampleState.Windowed;
 			Sample.SampleState extendedState = Sample.SampleState.Extended;
-			Record.PriorityLevel level = record.Level;
-			switch (level)
+			switch (record.Level)
 			{
 				case Record.PriorityLevel.Default:
 					// For the Default level, all three sections fall back to Session when
@@ -258,7 +257,7 @@ namespace Dialogs
 				BinaryWriter binaryWriter = new BinaryWriter((Stream)OpenFile(tempPath, FileMode.Create));
 				try
 				{
-					WriteByteValue(binaryWriter, (byte)1);
+					WriteByteValue(binaryWriter, FormatVersion);
 					WriteByteValue(binaryWriter, store.Version);
 					WriteUShortValue(binaryWriter, (ushort)GetEntryCount(store.Entries));
 					Record pending = null;
@@ -328,8 +327,7 @@ namespace Dialogs
 			// reads the other fields.
 			WriteByteValue(writer, (byte)record.Level);
 			WriteByteValue(writer, (byte)record.Source);
-			Record.PriorityLevel level = record.Level;
-			switch (level)
+			switch (record.Level)
 			{
 				case Record.PriorityLevel.CustomA:
 				case Record.PriorityLevel.CustomB:
@@ -420,10 +418,10 @@ namespace Dialogs
 					try
 					{
 						byte fileVersion = ReadByteValue(binaryReader);
-						if (fileVersion <= 1)
+						if (fileVersion <= FormatVersion)
 						{
 							record.Level = (Record.PriorityLevel)ReadByteValue(binaryReader);
-							ReadRecordFields(binaryReader, record, (int)fileVersion);
+							ReadRecordFields(binaryReader, record, fileVersion);
 						}
 						CloseReader(binaryReader);
 					}
@@ -467,7 +465,7 @@ namespace Dialogs
 			}
 			return found;
 		}
-		public static void ExportChunk(object store, object entry, int index)
+		public static void SaveRecord(object store, object entry, int index)
 		{
 			try
 			{
@@ -480,7 +478,7 @@ namespace Dialogs
 				BinaryWriter binaryWriter = new BinaryWriter((Stream)OpenFile(tempPath, FileMode.Create));
 				try
 				{
-					WriteByteValue(binaryWriter, (byte)1);
+					WriteByteValue(binaryWriter, FormatVersion);
 					WriteEntry(binaryWriter, entry);
 					CloseWriter(binaryWriter);
 				}
@@ -559,7 +557,7 @@ namespace Dialogs
 		internal static void RegisterStore(object store)
 		{
 		}
-		// LoadRecord (false, true) fills a section the record lacks from Base; ExportChunk (true, false)
+		// LoadRecord (false, true) fills a section the record lacks from Base; SaveRecord (true, false)
 		// hands the entry's section to Base.
 		internal static void MergeSession<T>(ref T target, T source, bool replace, bool fillMissing)
 		{

@@ -249,7 +249,7 @@ namespace Dialogs
         /// Each channel is stored as 16 bits but must fit in a byte. The first channel out of range
         /// stops the read, leaving the remaining channel bytes unread.
         /// </summary>
-        private bool readArtValue(BinaryReader reader, ref NativeGdi.ColorRef clr)
+        private bool readRgb(BinaryReader reader, ref NativeGdi.ColorRef color)
         {
             int[] clrValues = new int[3];
 
@@ -290,7 +290,7 @@ namespace Dialogs
                 return false;
             }
 
-            clr.Set(
+            color.Set(
                 (byte)clrValues[0],
                 (byte)clrValues[1],
                 (byte)clrValues[2]);
@@ -306,34 +306,34 @@ namespace Dialogs
         {
             String fontName = null;
             byte fontSize = 0;
-            FontVariant fontSte;
-            Font fn = null, fnItalic = null, fnBold = null, fnStrikethrough = null, fnUnderline = null;
+            FontVariant fontVariant;
+            Font fnRegular = null, fnItalic = null, fnBold = null, fnStrikethrough = null, fnUnderline = null;
 
             fontName = (String)reader.ReadString();
             fontSize = reader.ReadByte();
-            fontSte = (FontVariant)reader.ReadByte();
+            fontVariant = (FontVariant)reader.ReadByte();
 
-            if (fontSte == FontVariant.Bold)
+            if (fontVariant == FontVariant.Bold)
             {
                 fnBold = new Font(fontName, fontSize, FontStyle.Bold);
                 flist.Add(fnBold);
             }
-            else if (fontSte == FontVariant.Italic)
+            else if (fontVariant == FontVariant.Italic)
             {
                 fnItalic = new Font(fontName, fontSize, FontStyle.Italic);
                 flist.Add(fnItalic);
             }
-            else if (fontSte == FontVariant.Regular)
+            else if (fontVariant == FontVariant.Regular)
             {
-                fn = new Font(fontName, fontSize, FontStyle.Regular);
-                flist.Add(fn);
+                fnRegular = new Font(fontName, fontSize, FontStyle.Regular);
+                flist.Add(fnRegular);
             }
-            else if (fontSte == FontVariant.Strikeout)
+            else if (fontVariant == FontVariant.Strikeout)
             {
                 fnStrikethrough = new Font(fontName, fontSize, FontStyle.Strikeout);
                 flist.Add(fnStrikethrough);
             }
-            else if (fontSte == FontVariant.Underline)
+            else if (fontVariant == FontVariant.Underline)
             {
                 fnUnderline = new Font(fontName, fontSize, FontStyle.Underline);
                 flist.Add(fnUnderline);
@@ -341,7 +341,7 @@ namespace Dialogs
             else
             {
                 MessageBox.Show(
-                    "Font style violated - " + fontSte,
+                    "Font style violated - " + fontVariant,
                     "Kernel Panic!",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information,
@@ -352,7 +352,7 @@ namespace Dialogs
             return true;
         }
 
-        private bool readMask(BinaryReader reader, TileId tile)
+        private bool readAlignmentAndFlag(BinaryReader reader, TileId tile)
         {
             int flag;
 
@@ -399,14 +399,14 @@ namespace Dialogs
         /// </summary>
         private void readColor(BinaryReader reader, ref NativeGdi.ColorRef target)
         {
-            NativeGdi.ColorRef colorDefault = new NativeGdi.ColorRef();
+            NativeGdi.ColorRef color = new NativeGdi.ColorRef();
 
-            if (!this.readArtValue(reader, ref colorDefault))
+            if (!this.readRgb(reader, ref color))
             {
                 throw new ApplicationException();
             }
 
-            target.Set(colorDefault);
+            target.Set(color);
         }
 
         private void readOffset(BinaryReader reader, TileId tile, float factor)
@@ -424,7 +424,7 @@ namespace Dialogs
             TileCoords[(int)tile, 0] = (short)(reader.ReadInt16() * factor);
             TileCoords[(int)tile, 1] = (short)(reader.ReadInt16() * factor);
 
-            if (!this.readMask(reader, tile))
+            if (!this.readAlignmentAndFlag(reader, tile))
             {
                 throw new ApplicationException();
             }
