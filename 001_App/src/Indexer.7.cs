@@ -409,25 +409,25 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int ReadKind(Kind kind)
 		{
-			return bel(kind);
+			return (int)kind;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static Kind NewKind()
 		{
-			return ben();
+			return CurrentSlot;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static SegmentCursor GetCursor(Kind kind)
 		{
-			return bek(kind);
+			return SegmentCursor.Forward;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static Kind KindFromIndex(int index)
 		{
-			return ben(index);
+			return (Kind)index;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -439,7 +439,7 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static Kind CloneKind(Kind kind)
 		{
-			return beo(kind);
+			return kind;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -451,19 +451,19 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void SetKindFlag(Kind kind, bool value)
 		{
-			bep(kind, value);
+			Flags[ReadKind(kind)] = value ? 1 : 0;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static Kind GetKindCopy(Kind kind)
 		{
-			return beq(kind);
+			return kind;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static Kind GetKindSlot(Kind kind)
 		{
-			return ben(kind);
+			return kind;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -489,13 +489,13 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int GetDepth(int value)
 		{
-			return beg(value);
+			return value * GetKindSize(Kind.Lookups);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static int ReadCursor(SegmentCursor cursor)
 		{
-			return beh(cursor);
+			return (int)cursor * GetKindSize(Kind.Header);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -507,31 +507,31 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int ReadCounter()
 		{
-			return bfq();
+			return Tops[ReadKind(CurrentSlot)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void ResetCounters()
 		{
-			bfh();
+			Array.Clear(Scrolls, 0, Scrolls.Length);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void SetCounter(int value)
 		{
-			bfj(value);
+			Scrolls[ReadKind(CurrentSlot)] += value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static int GetCursorPosition(SegmentCursor cursor)
 		{
-			return beg(cursor);
+			return (int)cursor * GetKindSize(Kind.Lookups);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int ReadPosition()
 		{
-			return bff();
+			return Scrolls[ReadKind(CurrentSlot)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -543,7 +543,7 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int GetKindWidth(Kind kind)
 		{
-			return bfe(kind);
+			return Scrolls[ReadKind(kind)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -567,37 +567,37 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int ReadLimit()
 		{
-			return bfs();
+			return Visible;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int ReadKindValue(Kind kind)
 		{
-			return bfq(kind);
+			return Tops[ReadKind(kind)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int GetKindSize(Kind kind)
 		{
-			return bei(kind);
+			return Sizes[ReadKind(kind)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static bool IsRangeValid(int value)
 		{
-			return bfu(value);
+			return value > 0;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int ReadIndex()
 		{
-			return bfe();
+			return Scrolls[ReadKind(CurrentSlot)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static bool IsIndexValid(int value)
 		{
-			return bft(value);
+			return value < 0;
 		}
 	}
 }

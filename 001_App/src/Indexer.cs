@@ -465,29 +465,6 @@ namespace App {
         private bool CheckPending() { return GetMode() == Mode.Idle; }
         private void ApplyPending() { ApplyRatio(ComputeRecentAverage()); }
         internal static int ReadPosition(short[,] table, int row, int column) { return table[row, column]; }
-        internal static int bel(Kind kind) { return (int)kind; }
-        internal static Kind ben() { return CurrentSlot; }
-        internal static Kind ben(int index) { return (Kind)index; }
-        internal static Kind ben(Kind kind) { return kind; }
-        internal static Kind beo(Kind kind) { return kind; }
-        internal static Kind beq(Kind kind) { return kind; }
-        internal static void bep(Kind kind, bool value) { Flags[ReadKind(kind)] = value ? 1 : 0; }
-        internal static SegmentCursor bek(Kind kind) { return SegmentCursor.Forward; }
-        // Header rows step by the Header size, contact rows by the Lookups size.
-        internal static int beh(SegmentCursor cursor) { return (int)cursor * bei(Kind.Header); }
-        internal static int beg(SegmentCursor cursor) { return (int)cursor * bei(Kind.Lookups); }
-        internal static int beg(int rows) { return rows * bei(Kind.Lookups); }
-        internal static int bei(Kind kind) { return Sizes[ReadKind(kind)]; }
-        internal static int bfe() { return Scrolls[ReadKind(CurrentSlot)]; }
-        internal static int bfe(Kind kind) { return Scrolls[ReadKind(kind)]; }
-        internal static int bff() { return bfe(); }
-        internal static void bfh() { Array.Clear(Scrolls, 0, Scrolls.Length); }
-        internal static void bfj(int delta) { Scrolls[ReadKind(CurrentSlot)] += delta; }
-        internal static int bfq() { return Tops[ReadKind(CurrentSlot)]; }
-        internal static int bfq(Kind kind) { return Tops[ReadKind(kind)]; }
-        internal static int bfs() { return Visible; }
-        internal static bool bft(int value) { return value < 0; }
-        internal static bool bfu(int value) { return value > 0; }
         internal static int ItemCount<T>(List<T> list) { return list.Count; }
         internal static int CountOf<T>(List<T> list) { return list.Count; }
         internal static int CountEntries(List<RecentEntry> list) { return list.Count; }
