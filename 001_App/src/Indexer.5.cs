@@ -18,8 +18,8 @@ namespace App
                 return;
             }
 
-            string lastPart = (string)bjn(info.GeneralField4);
-            string firstPart = (string)bjn(info.GeneralField3);
+            string lastPart = info.GeneralField4 ?? "";
+            string firstPart = info.GeneralField3 ?? "";
             // A part is run through its template only when it is non-empty, so an absent part adds
             // nothing to the composed name.
             if (TextLength(lastPart) > 0)
@@ -36,7 +36,7 @@ namespace App
             object composed = ReplaceText(ReplaceText(ReplaceText(SettingsLoader.xm, AppStrings.Resources2.byz(24690), firstPart), AppStrings.Resources2.byz(24702), ""), AppStrings.Resources2.byz(24714), lastPart);
             char[] separators = new char[1];
             separators[0] = ' ';
-            name = (string)cws(composed, separators);
+            name = ((string)composed).Trim(separators);
         }
 
         /// <summary>
@@ -84,9 +84,9 @@ namespace App
         private SortKey BuildSortKey(ref PhoneStatusWindow.ContactGeneralInfo info, bool keepRaw, bool truncate, bool bracketAsPrimary, out string tertiaryValue)
         {
             SortKey key = new SortKey();
-            string preferredName = (string)bjn(info.GeneralField15);
-            string alternateName = (string)bjn(info.GeneralField16);
-            tertiaryValue = (string)TrimText(bjn(info.GeneralField11));
+            string preferredName = info.GeneralField15 ?? "";
+            string alternateName = info.GeneralField16 ?? "";
+            tertiaryValue = (string)TrimText(info.GeneralField11 ?? "");
 
             // When either stored name field is present, it is used as is and no template
             // composition is done.
@@ -112,9 +112,9 @@ namespace App
                 // When set, the tertiary value stood in for the name, and it must not also be
                 // stored as the tertiary key.
                 bool useTertiaryAsName = false;
-                string part8 = (string)bjn(info.GeneralField8);
-                string part6 = (string)bjn(info.GeneralField6);
-                string bracketSource = (string)bjn(info.GeneralField9);
+                string part8 = info.GeneralField8 ?? "";
+                string part6 = info.GeneralField6 ?? "";
+                string bracketSource = info.GeneralField9 ?? "";
                 string part7 = "";
                 string part1 = "";
                 string part2 = "";
@@ -131,7 +131,7 @@ namespace App
                 // template hides that field entirely.
                 if (TextLength(SettingsLoader.xj) > 0)
                 {
-                    part7 = (string)bjn(info.GeneralField7);
+                    part7 = info.GeneralField7 ?? "";
                     if (TextLength(part7) > 0)
                     {
                         part7 = (string)ReplaceText(SettingsLoader.xj, AppStrings.Resources2.byz(24742), part7);
@@ -139,7 +139,7 @@ namespace App
                 }
                 if (TextLength(SettingsLoader.xh) > 0)
                 {
-                    part1 = (string)bjn(info.GeneralField1);
+                    part1 = info.GeneralField1 ?? "";
                     if (TextLength(part1) > 0)
                     {
                         part1 = (string)ReplaceText(SettingsLoader.xh, AppStrings.Resources2.byz(24750), part1);
@@ -147,7 +147,7 @@ namespace App
                 }
                 if (TextLength(SettingsLoader.xl) > 0)
                 {
-                    part2 = (string)bjn(info.GeneralField2);
+                    part2 = info.GeneralField2 ?? "";
                     if (TextLength(part2) > 0)
                     {
                         part2 = (string)ReplaceText(SettingsLoader.xl, AppStrings.Resources2.byz(24758), part2);
@@ -157,7 +157,7 @@ namespace App
                 object composed = ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(SettingsLoader.xm, AppStrings.Resources2.byz(24766), part6), AppStrings.Resources2.byz(24778), part7), AppStrings.Resources2.byz(24790), part8), AppStrings.Resources2.byz(24802), part1), AppStrings.Resources2.byz(24814), part2);
                 char[] separators = new char[1];
                 separators[0] = ' ';
-                key.SecondaryKey = (string)cws(composed, separators);
+                key.SecondaryKey = ((string)composed).Trim(separators);
 
                 // With no bracket source, the key comes only from the composed parts. If these and
                 // the display name are both empty, the tertiary value is used as the name.
@@ -174,7 +174,7 @@ namespace App
                         }
                         else
                         {
-                            key.PrimaryKey = (string)bjn(info.GeneralField5);
+                            key.PrimaryKey = info.GeneralField5 ?? "";
                         }
                     }
                 }
@@ -202,8 +202,8 @@ namespace App
                         // characters long here, so both removals are in range.
                         if (bracketAsPrimary)
                         {
-                            key.PrimaryKey = (string)cwb(bracket, 0, 1);
-                            key.PrimaryKey = (string)cwb(key.PrimaryKey, TextLength(key.PrimaryKey) - 1, 1);
+                            key.PrimaryKey = bracket.Remove(0, 1);
+                            key.PrimaryKey = key.PrimaryKey.Remove(TextLength(key.PrimaryKey) - 1, 1);
                         }
                         else
                         {
@@ -233,9 +233,9 @@ namespace App
                 }
             }
 
-            key.Description = (string)TrimText(bjn(info.GeneralField12));
-            key.Owner = (string)TrimText(bjn(info.GeneralField13));
-            key.Tag = (string)TrimText(bjn(info.GeneralField14));
+            key.Description = (string)TrimText(info.GeneralField12 ?? "");
+            key.Owner = (string)TrimText(info.GeneralField13 ?? "");
+            key.Tag = (string)TrimText(info.GeneralField14 ?? "");
 
             // Each value keeps its first limit characters. The primary key is cut with no suffix,
             // while the others get SettingsLoader.wx appended. With a limit of 10, a 15-character
@@ -245,27 +245,27 @@ namespace App
                 int limit = ContactSettings.RetryCount;
                 if (TextLength(key.PrimaryKey) > limit)
                 {
-                    key.PrimaryKey = (string)cwb(key.PrimaryKey, limit, TextLength(key.PrimaryKey) - limit);
+                    key.PrimaryKey = key.PrimaryKey.Remove(limit, TextLength(key.PrimaryKey) - limit);
                 }
                 if (TextLength(key.SecondaryKey) > limit)
                 {
-                    key.SecondaryKey = (string)Concat(cwb(key.SecondaryKey, limit, TextLength(key.SecondaryKey) - limit), SettingsLoader.wx);
+                    key.SecondaryKey = (string)Concat(key.SecondaryKey.Remove(limit, TextLength(key.SecondaryKey) - limit), SettingsLoader.wx);
                 }
                 if (TextLength(key.TertiaryKey) > limit)
                 {
-                    key.TertiaryKey = (string)Concat(cwb(key.TertiaryKey, limit, TextLength(key.TertiaryKey) - limit), SettingsLoader.wx);
+                    key.TertiaryKey = (string)Concat(key.TertiaryKey.Remove(limit, TextLength(key.TertiaryKey) - limit), SettingsLoader.wx);
                 }
                 if (TextLength(key.Description) > limit)
                 {
-                    key.Description = (string)Concat(cwb(key.Description, limit, TextLength(key.Description) - limit), SettingsLoader.wx);
+                    key.Description = (string)Concat(key.Description.Remove(limit, TextLength(key.Description) - limit), SettingsLoader.wx);
                 }
                 if (TextLength(key.Owner) > limit)
                 {
-                    key.Owner = (string)Concat(cwb(key.Owner, limit, TextLength(key.Owner) - limit), SettingsLoader.wx);
+                    key.Owner = (string)Concat(key.Owner.Remove(limit, TextLength(key.Owner) - limit), SettingsLoader.wx);
                 }
                 if (TextLength(key.Tag) > limit)
                 {
-                    key.Tag = (string)Concat(cwb(key.Tag, limit, TextLength(key.Tag) - limit), SettingsLoader.wx);
+                    key.Tag = (string)Concat(key.Tag.Remove(limit, TextLength(key.Tag) - limit), SettingsLoader.wx);
                 }
             }
 

@@ -67,7 +67,7 @@ namespace App
 			foreach (PhoneStatusWindow.AddressInfo address in contact.Addresses)
 			{
 				int count;
-				ExtendedItem cell = ParseArguments(out count, (string)bjn(address.Country), (string)bjn(address.PostalCode), (string)bjn(address.State), (string)bjn(address.City), (string)bjn(address.Street));
+				ExtendedItem cell = ParseArguments(out count, address.Country ?? "", address.PostalCode ?? "", address.State ?? "", address.City ?? "", address.Street ?? "");
 				if (count > 0)
 				{
 					int at = cells.FindIndex(other => CellWeight(other.Kind) < CellWeight(cell.Kind));

@@ -511,9 +511,6 @@ namespace App {
         internal static bool Matches(object first, object second) { return (string)first == (string)second; }
         // A title (the country line) reverses the address into Western order.
         internal static bool TestText(object text) { return TextLength(text) > 0; }
-        internal static object bjn(object value) { return Convert.ToString(value); }
-        internal static object cwb(object text, int start, int count) { return ((string)text).Remove(start, count); }
-        internal static object cws(object text, char[] chars) { return ((string)text).Trim(chars); }
         internal static DateTime CurrentDate() { return DateTime.Today; }
         internal static DateTime GetNow() { return DateTime.Now; }
         internal static DateTime GetToday() { return DateTime.Today; }
