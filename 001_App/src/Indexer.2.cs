@@ -65,7 +65,7 @@ namespace App
             {
                 offset = limit - index;
             }
-            SetCounter((int) offset);
+            ScrollBy((int) offset);
             // A zero move or reaching either end ends the scroll and resets the decay state.
             if ((offset == 0f) || ((index + offset) == span) || ((index + offset) == limit))
             {
@@ -150,7 +150,7 @@ namespace App
             }
             if (Ratio != 0f)
             {
-                SetCounter((int) Ratio);
+                ScrollBy((int) Ratio);
             }
         }
 

@@ -388,7 +388,7 @@ namespace App
 				}
 				RemoveItem(Slots, k--);
 			}
-			ScrollTo(Kind.Queue, removedLocked);
+			ScrollByRows(Kind.Queue, removedLocked);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -437,7 +437,7 @@ namespace App
 					RemoveItem(Slots, c--);
 				}
 			}
-			ScrollTo(Kind.Queue, removedLocked);
+			ScrollByRows(Kind.Queue, removedLocked);
 		}
 	}
 }

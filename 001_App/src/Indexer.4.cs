@@ -390,7 +390,7 @@ namespace App
             // Each item gets its top position in Rank and its last pixel in Score (exclusive end
             // minus one); for example, starting at 0 with a line height of 20, the first header
             // spans 0..19 and the next item starts at 20.
-            int m_MaxCisMillis = ReadCounter();
+            int m_MaxCisMillis = ReadTop();
             for (int @in = 0; @in < List2.Count; @in++)
             {
                 @do = List2[@in];

@@ -17,7 +17,7 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private ushort DecodeCore(ushort filter, ref bool refresh)
 		{
-			ResetCounters();
+			ResetScrolls();
 			ClearSpans(Lookups);
 			ClearMarkers(Groups);
 			// A filter at or beyond the marker count of Nodes is treated as 0, which disables
@@ -26,7 +26,7 @@ namespace App
 			{
 				filter = 0;
 			}
-			int position = ReadCounter();
+			int position = ReadTop();
 			char lastHeader = ' ';
 			char lastGroup = ' ';
 			int marker = 0;
@@ -69,7 +69,7 @@ namespace App
 					// 10 and a step of 2, the header gets Rank 10 and Score 11, and the next entry
 					// starts at 12.
 					header.Rank = position;
-					position += ReadCursor(SegmentCursor.Forward);
+					position += HeaderHeight(SegmentCursor.Forward);
 					header.Score = position - 1;
 					Lookups.Add(header);
 					// From here the letter holds its mapped form, used only for grouping. The
@@ -98,7 +98,7 @@ namespace App
 				RankedItem item = new RankedItem();
 				item.Index = index;
 				item.Rank = position;
-				position += GetCursorPosition(SegmentCursor.Forward);
+				position += RowHeight(SegmentCursor.Forward);
 				item.Score = position - 1;
 				Lookups.Add(item);
 				marker++;

@@ -117,7 +117,7 @@ namespace App
 			// Each row gets Rank as its top edge and Score as its bottom edge, inclusive, both
 			// shifted by baseOffset. For example, baseOffset 100, offset 0 and groupSpacing 8 give
 			// Rank 100 and Score 107, and offset becomes 8.
-			int baseOffset = ReadKindValue(Kind.Layout);
+			int baseOffset = GetKindTop(Kind.Layout);
 			int groupSpacing = ReadPosition(FontLayoutLoader.Positions, 14, 1);
 			bool isFirst = true;
 			int offset = 0;
@@ -493,7 +493,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private static int ReadCursor(SegmentCursor cursor)
+		private static int HeaderHeight(SegmentCursor cursor)
 		{
 			return (int)cursor * GetKindSize(Kind.Header);
 		}
@@ -505,25 +505,25 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int ReadCounter()
+		internal static int ReadTop()
 		{
 			return Tops[ReadKind(CurrentSlot)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void ResetCounters()
+		internal static void ResetScrolls()
 		{
 			Array.Clear(Scrolls, 0, Scrolls.Length);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetCounter(int value)
+		internal static void ScrollBy(int delta)
 		{
-			Scrolls[ReadKind(CurrentSlot)] += value;
+			Scrolls[ReadKind(CurrentSlot)] += delta;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private static int GetCursorPosition(SegmentCursor cursor)
+		private static int RowHeight(SegmentCursor cursor)
 		{
 			return (int)cursor * GetKindSize(Kind.Lookups);
 		}
@@ -541,7 +541,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int GetKindWidth(Kind kind)
+		internal static int GetKindScroll(Kind kind)
 		{
 			return Scrolls[ReadKind(kind)];
 		}
@@ -565,13 +565,13 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int ReadLimit()
+		internal static int ReadVisible()
 		{
 			return Visible;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int ReadKindValue(Kind kind)
+		internal static int GetKindTop(Kind kind)
 		{
 			return Tops[ReadKind(kind)];
 		}
@@ -583,7 +583,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool IsRangeValid(int value)
+		internal static bool IsPositive(int value)
 		{
 			return value > 0;
 		}
@@ -595,7 +595,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool IsIndexValid(int value)
+		internal static bool IsNegative(int value)
 		{
 			return value < 0;
 		}

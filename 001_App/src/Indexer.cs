@@ -13,20 +13,20 @@ namespace App {
         
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int FindIndex(Kind kind, int x, int y) {
-            int width = GetKindWidth(kind);
+            int scroll = GetKindScroll(kind);
             switch (kind) {
                 case Kind.Nodes:
                     // Text-based lists are hit-tested on both x and y; the ranked lists below use
                     // only y.
-                    return FindTextItem(ref Nodes, x, y, width);
+                    return FindTextItem(ref Nodes, x, y, scroll);
                 case Kind.Lookups:
-                    return FindRankedItem(ref Lookups, y, width);
+                    return FindRankedItem(ref Lookups, y, scroll);
                 case Kind.Entries:
                     for (int i = 0; i < CountSegments(Entries); i++) {
-                        // A row is hit when y lies within [Rank + width, Score + width], inclusive
+                        // A row is hit when y lies within [Rank + scroll, Score + scroll], inclusive
                         // at both ends. A negative Rank marks a row that is not laid out and is
                         // never hit.
-                        if (Entries[i].Rank < 0 || y < Entries[i].Rank + width || y > Entries[i].Score + width) {
+                        if (Entries[i].Rank < 0 || y < Entries[i].Rank + scroll || y > Entries[i].Score + scroll) {
                             continue;
                         }
                         return i;
@@ -41,11 +41,11 @@ namespace App {
                 case Kind.Columns:
                     return FindRankedItem(ref Columns, y, 0);
                 case Kind.Ranges:
-                    return FindTextItem(ref Ranges, x, y, width);
+                    return FindTextItem(ref Ranges, x, y, scroll);
                 case Kind.Gaps:
-                    return FindTextItem(ref Gaps, x, y, width);
+                    return FindTextItem(ref Gaps, x, y, scroll);
                 case Kind.Slots:
-                    return FindTextItem(ref Slots, x, y, width);
+                    return FindTextItem(ref Slots, x, y, scroll);
                 default:
                     return -1;
             }
@@ -117,7 +117,7 @@ namespace App {
                     break;
                 case Kind.Entries:
                     index = -1;
-                    int width = GetKindWidth(CurrentSlot);
+                    int scroll = GetKindScroll(CurrentSlot);
                     for (int i = 0; i < CountSegments(Entries); i++) {
                         ExtendedItem entry = Entries[i];
                         // Every row that is skipped gets IsActive cleared, so an earlier highlight
@@ -139,7 +139,7 @@ namespace App {
                                 entry.IsActive = false;
                                 continue;
                         }
-                        if (y < entry.Rank + width || y > entry.Score + width) {
+                        if (y < entry.Rank + scroll || y > entry.Score + scroll) {
                             entry.IsActive = false;
                             continue;
                         }
@@ -234,13 +234,13 @@ namespace App {
                     // both are negative: the offset allows one size of overshoot and the limit
                     // allows two. For example, depth 500, visible 300, size 20 gives an offset of
                     // -220 and a limit of -240.
-                    if (GetKindDepth(kind) < ReadLimit() + ReadKindValue(kind)) {
+                    if (GetKindDepth(kind) < ReadVisible() + GetKindTop(kind)) {
                         Limits[ReadKind(kind)] = -1 * GetKindSize(kind);
                         Offsets[ReadKind(kind)] = 0;
                     }
                     else {
-                        Limits[ReadKind(kind)] = -1 * (GetKindDepth(kind) - (ReadLimit() + ReadKindValue(kind) - GetKindSize(kind) * 2));
-                        Offsets[ReadKind(kind)] = -1 * (GetKindDepth(kind) - (ReadLimit() + ReadKindValue(kind) - GetKindSize(kind)));
+                        Limits[ReadKind(kind)] = -1 * (GetKindDepth(kind) - (ReadVisible() + GetKindTop(kind) - GetKindSize(kind) * 2));
+                        Offsets[ReadKind(kind)] = -1 * (GetKindDepth(kind) - (ReadVisible() + GetKindTop(kind) - GetKindSize(kind)));
                     }
                     Spans[ReadKind(kind)] = GetKindSize(kind);
                     Flags[ReadKind(kind)] = 0;
@@ -248,12 +248,12 @@ namespace App {
                 case Kind.Entries:
                     // Entries bound the scroll by Threshold instead of depth, with 5 extra units
                     // of slack.
-                    Limits[ReadKind(kind)] = -1 * (Threshold - ReadKindValue(kind) - 5);
-                    Spans[ReadKind(kind)] = ReadLimit();
+                    Limits[ReadKind(kind)] = -1 * (Threshold - GetKindTop(kind) - 5);
+                    Spans[ReadKind(kind)] = ReadVisible();
                     // The offset goes negative only when the visible area is smaller than
                     // Threshold. For example, 300 against 400 gives -100.
-                    if (ReadLimit() + ReadKindValue(kind) < Threshold) {
-                        Offsets[ReadKind(kind)] = ReadLimit() + ReadKindValue(kind) - Threshold;
+                    if (ReadVisible() + GetKindTop(kind) < Threshold) {
+                        Offsets[ReadKind(kind)] = ReadVisible() + GetKindTop(kind) - Threshold;
                     }
                     else {
                         Offsets[ReadKind(kind)] = 0;
@@ -316,13 +316,13 @@ namespace App {
             // would carry the index past the span, or below the limit, it is shortened so the
             // index lands exactly on that bound.
             Offset = y - RunEnd;
-            if (IsRangeValid(Offset) && ReadIndex() + Offset > GetSpan()) {
+            if (IsPositive(Offset) && ReadIndex() + Offset > GetSpan()) {
                 Offset = GetSpan() - ReadIndex();
             }
-            else if (IsIndexValid(Offset) && ReadIndex() + Offset < GetLimit()) {
+            else if (IsNegative(Offset) && ReadIndex() + Offset < GetLimit()) {
                 Offset = GetLimit() - ReadIndex();
             }
-            SetCounter(Offset);
+            ScrollBy(Offset);
             RunStart = x;
             RunEnd = y;
             return Offset;
@@ -449,8 +449,8 @@ namespace App {
         private Mode mode;
         private bool highlight;
         
-        private static int FindRankedItem(ref List<RankedItem> list, int y, int width) { return list.FindIndex(item => y >= item.Rank + width && y <= item.Score + width); }
-        private static int FindTextItem(ref List<TextItem> list, int x, int y, int width) { return list.FindIndex(item => y >= item.Rank + width && y <= item.Score + width); }
+        private static int FindRankedItem(ref List<RankedItem> list, int y, int scroll) { return list.FindIndex(item => y >= item.Rank + scroll && y <= item.Score + scroll); }
+        private static int FindTextItem(ref List<TextItem> list, int x, int y, int scroll) { return list.FindIndex(item => y >= item.Rank + scroll && y <= item.Score + scroll); }
         private void SelectIndex(Kind kind, int index) { Selections[ReadKind(kind)] = index; }
         private void SetHighlight(bool value) { highlight = value; }
         private Mode GetMode() { return mode; }
@@ -525,7 +525,7 @@ namespace App {
         internal static void Probe(object path) { System.IO.File.Delete((string)path); }
         internal static void ResetKind(Kind kind) { Scrolls[ReadKind(kind)] = 0; }
         // Removed rows above the view move the scroll position back by their height.
-        internal static void ScrollTo(Kind kind, int rows) { Scrolls[ReadKind(kind)] += rows * GetKindSize(kind); }
+        internal static void ScrollByRows(Kind kind, int rows) { Scrolls[ReadKind(kind)] += rows * GetKindSize(kind); }
         internal static void SetRefreshing(bool value) { Flag = value; }
         internal static void SetReady(bool value) { IsReady = value; }
         internal static void ClearView() { ClearMarkers(Slots); }
