@@ -281,10 +281,10 @@ namespace App
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		public static bool TryProbe(object value)
+		public static bool TryDeleteFile(object value)
 		{
-			// Null, empty, or values that need no probe count as valid; only an exception from
-			// Probe gives false.
+			// Null, empty, or a path with no file count as done; only an exception from
+			// DeleteFile gives false.
 			if (value == null)
 			{
 				return true;
@@ -293,13 +293,13 @@ namespace App
 			{
 				return true;
 			}
-			if (!NeedsProbe(value))
+			if (!FileExists(value))
 			{
 				return true;
 			}
 			try
 			{
-				Probe(value);
+				DeleteFile(value);
 				return true;
 			}
 			catch
@@ -313,9 +313,9 @@ namespace App
 		{
 			for (int i = 0; i < CountOf(Records); i++)
 			{
-				// Unresolved records that no longer need a probe are promoted to Resolved before
+				// Unresolved records whose file no longer exists are promoted to Resolved before
 				// the state is saved and committed.
-				if (Records[i].Kind == RecentEntry.EntryKind.Unresolved && !NeedsProbe(Records[i].Arguments))
+				if (Records[i].Kind == RecentEntry.EntryKind.Unresolved && !FileExists(Records[i].Arguments))
 				{
 					Records[i].Kind = RecentEntry.EntryKind.Resolved;
 				}

@@ -521,8 +521,8 @@ namespace App {
         internal static bool IsBlankSpan(DateTime end, DateTime start) { return end == start; }
         internal static bool IsShortSpan(DateTime end, DateTime start) { return end.Subtract(start).TotalSeconds < 1d; }
         internal static int MapIndex(int index) { return Clauses.FindIndex(key => key.Priority == index); }
-        internal static bool NeedsProbe(object path) { return System.IO.File.Exists((string)path); }
-        internal static void Probe(object path) { System.IO.File.Delete((string)path); }
+        internal static bool FileExists(object path) { return System.IO.File.Exists((string)path); }
+        internal static void DeleteFile(object path) { System.IO.File.Delete((string)path); }
         internal static void ResetKind(Kind kind) { Scrolls[ReadKind(kind)] = 0; }
         // Removed rows above the view move the scroll position back by their height.
         internal static void ScrollByRows(Kind kind, int rows) { Scrolls[ReadKind(kind)] += rows * GetKindSize(kind); }

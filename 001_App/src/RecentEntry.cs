@@ -161,7 +161,7 @@ namespace App
                 WriteEntries("recent_cache.dat", CacheEntry,
                     65535, true);
 
-                Indexer.TryProbe(ContactSettings.AppDirectory + "recent_apps.dat");
+                Indexer.TryDeleteFile(ContactSettings.AppDirectory + "recent_apps.dat");
             }
 
             PruneStaleEntries();
@@ -422,7 +422,7 @@ namespace App
                     writer.Close();
                 }
                 System.IO.File.Copy(tempPath, ContactSettings.AppDirectory + (String)fileName, true);
-                Indexer.TryProbe(tempPath);
+                Indexer.TryDeleteFile(tempPath);
             }
             catch
             {
