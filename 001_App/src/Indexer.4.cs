@@ -9,10 +9,9 @@ namespace App
     partial class Indexer
     {
 
-        public static void Process(ContactSettings.DisplayMode @as)
+        public static void Process(ContactSettings.DisplayMode mode)
         {
-            ContactSettings.DisplayMode by = @as;
-            switch (by)
+            switch (mode)
             {
                 case ContactSettings.DisplayMode.CallLog:
                     Process(RecordBase.Mode2.CallLog);
@@ -26,18 +25,17 @@ namespace App
             }
         }
 
-        public static void Process(RecordBase.Mode2 @as)
+        public static void Process(RecordBase.Mode2 mode)
         {
-            RecordBase.Mode2 m_Task = @as;
             if (Current != null)
             {
-                if (Current.Mode == m_Task)
+                if (Current.Mode == mode)
                 {
                     return;
                 }
                 ResetResource(Current);
             }
-            switch (m_Task)
+            switch (mode)
             {
                 case RecordBase.Mode2.CallLog:
                     Current = new CallLogReader(PhoneStatusWindow.contactTypeHandle);
@@ -51,7 +49,7 @@ namespace App
             }
         }
 
-        public static void Apply(bool @as, bool by)
+        public static void Apply(bool rebuild, bool rescan)
         {
             int m_Count;
             bool m_Found;
@@ -62,7 +60,7 @@ namespace App
             string m_Detail;
             bool m_Exact;
 
-            if (@as)
+            if (rebuild)
             {
                 SetRefreshing(false);
                 ClearView();
@@ -77,7 +75,7 @@ namespace App
                 {
                     // Without a full rescan only the first m_Count records, the newly arrived
                     // ones, are examined; a full rescan walks every record.
-                    if (!by && m_i >= m_Count)
+                    if (!rescan && m_i >= m_Count)
                     {
                         break;
                     }
@@ -112,7 +110,7 @@ namespace App
                 }
                 ClearLookup(m_Seen);
 
-                if (@as)
+                if (rebuild)
                 {
                     // On a full rebuild the view was cleared, so every record is regenerated as if
                     // new, not just the newly arrived ones.
@@ -142,12 +140,12 @@ namespace App
                     {
                         TextItem m_Slot = Slots[m_j];
                         m_Slot.Index += m_Count;
-                        if (m_Slot.Owner > EntryKind.Header && (@as || by))
+                        if (m_Slot.Owner > EntryKind.Header && (rebuild || rescan))
                         {
                             RecentEntry m_SlotRow = Records[m_Slot.Index];
                             FormatEntry(m_SlotRow, out m_Text, out m_Detail, Kind.Calls);
                             m_Slot.Text = m_Text;
-                            m_Slot.Caption = (string)FormatDuration(m_SlotRow, m_Detail);
+                            m_Slot.Caption = FormatDuration(m_SlotRow, m_Detail);
                         }
                     }
 
@@ -217,7 +215,7 @@ namespace App
                                 // period just finished before switching to the next charge.
                                 if (m_Charge != m_NextCharge)
                                 {
-                                    Format(0, m_r + 1, m_Charge);
+                                    InsertChargeSummary(0, m_r + 1, m_Charge);
                                     m_Charge = m_NextCharge;
                                     m_Billed = m_Charge.ModifiedAt.ToUniversalTime();
                                 }
@@ -236,7 +234,7 @@ namespace App
                                 // Pending alerts are consumed one per applied call, oldest first.
                                 RemoveAlertAt(Labels, 0);
                             }
-                            PlanStore.ExportToCalendar(m_Charge, Clock, m_Row, @as, m_Alert);
+                            PlanStore.ExportToCalendar(m_Charge, Clock, m_Row, rebuild, m_Alert);
                             m_Billed = m_Charge.ModifiedAt.ToUniversalTime();
                             m_ChargesChanged = true;
                         }
@@ -246,7 +244,7 @@ namespace App
                         m_RowItem.Owner = EntryKind.Call;
                         m_RowItem.Index = m_r;
                         m_RowItem.Text = m_Text;
-                        m_RowItem.Caption = (string)FormatDuration(m_Row, m_Detail);
+                        m_RowItem.Caption = FormatDuration(m_Row, m_Detail);
                         Slots.Insert(0, m_RowItem);
                     }
 
@@ -264,7 +262,7 @@ namespace App
                     m_FirstItem.Index = 0;
                     m_FirstItem.Text = m_FirstText;
                     Slots.Insert(0, m_FirstItem);
-                    Format(0, 0, m_Charge);
+                    InsertChargeSummary(0, 0, m_Charge);
 
                     if (Stamps != null && CountCharges(Stamps) > 0)
                     {
@@ -295,7 +293,7 @@ namespace App
                         CallRecord.SaveRecords(Stamps);
                     }
                 }
-                else if (@as || by)
+                else if (rebuild || rescan)
                 {
                     for (int m_n = 0; m_n < CountMarkers(Slots); m_n++)
                     {
@@ -305,7 +303,7 @@ namespace App
                             RecentEntry m_RefreshRow = Records[m_Refresh.Index];
                             FormatEntry(m_RefreshRow, out m_Text, out m_Detail, Kind.Calls);
                             m_Refresh.Text = m_Text;
-                            m_Refresh.Caption = (string)FormatDuration(m_RefreshRow, m_Detail);
+                            m_Refresh.Caption = FormatDuration(m_RefreshRow, m_Detail);
                         }
                     }
                 }
@@ -319,103 +317,103 @@ namespace App
             Layout(Kind.Calls, Slots);
         }
 
-        private static void Format(int @as, int by, object @do)
+        private static void InsertChargeSummary(int position, int index, CallRecord charge)
         {
-            StringBuilder @if;
-            TextItem @in;
+            StringBuilder text;
+            TextItem row;
             if (RoamPlanCatalog.GetStatus() == ContactSettings.Toggle.Off)
             {
                 return;
             }
-            if (@do == null)
+            if (charge == null)
             {
                 return;
             }
-            @if = new StringBuilder();
-            @if.Append(((CallRecord)@do).Charge.ToString(AppStrings.Resources2.GetString(24626)));
-            @if.Append(AppStrings.Resources2.GetString(24632));
+            text = new StringBuilder();
+            text.Append(charge.Charge.ToString(AppStrings.Resources2.GetString(24626)));
+            text.Append(AppStrings.Resources2.GetString(24632));
             // Hours are whole total hours, so a duration of 1 day 2 h 5 min shows as 26 hours,
             // while minutes and seconds are the components within the hour.
-            @if.Append(((int)((CallRecord)@do).Duration.TotalHours).ToString());
-            @if.Append(AppStrings.Resources2.GetString(24640));
-            @if.Append(((CallRecord)@do).Duration.Minutes.ToString(AppStrings.Resources2.GetString(24646)));
-            @if.Append(AppStrings.Resources2.GetString(24654));
-            @if.Append(((CallRecord)@do).Duration.Seconds.ToString(AppStrings.Resources2.GetString(24660)));
-            @if.Append(AppStrings.Resources2.GetString(24668));
+            text.Append(((int)charge.Duration.TotalHours).ToString());
+            text.Append(AppStrings.Resources2.GetString(24640));
+            text.Append(charge.Duration.Minutes.ToString(AppStrings.Resources2.GetString(24646)));
+            text.Append(AppStrings.Resources2.GetString(24654));
+            text.Append(charge.Duration.Seconds.ToString(AppStrings.Resources2.GetString(24660)));
+            text.Append(AppStrings.Resources2.GetString(24668));
             // An existing summary already at that slot is replaced, so repeated calls for the same
             // period never stack rows.
-            if (CountMarkers(Slots) > @as && Slots[@as].Owner == EntryKind.Item)
+            if (CountMarkers(Slots) > position && Slots[position].Owner == EntryKind.Item)
             {
-                RemoveSlotAt(Slots, @as);
+                RemoveSlotAt(Slots, position);
             }
-            @in = new TextItem(false);
-            @in.Owner = EntryKind.Item;
-            @in.Index = by;
-            @in.Text = @if.ToString();
-            Slots.Insert(@as, @in);
+            row = new TextItem(false);
+            row.Owner = EntryKind.Item;
+            row.Index = index;
+            row.Text = text.ToString();
+            Slots.Insert(position, row);
         }
 
         public void Rebuild()
         {
-            ContactSettings.SkinEntry @as;
-            TextItem @do;
-            TextItem @if;
+            ContactSettings.SkinEntry skin;
+            TextItem item;
+            TextItem defaultItem;
 
             ClearMarkers(Ranges);
-            for (int by = 0; by < CountSkins(ContactSettings.SkinEntries); by++)
+            for (int index = 0; index < CountSkins(ContactSettings.SkinEntries); index++)
             {
-                @as = ContactSettings.SkinEntries[by];
-                if (@as.IsDefault == ContactSettings.Toggle.On && TextLength(@as.Title) > 0)
+                skin = ContactSettings.SkinEntries[index];
+                if (skin.IsDefault == ContactSettings.Toggle.On && TextLength(skin.Title) > 0)
                 {
-                    @do = new TextItem(false);
-                    @do.Index = by;
-                    @do.Text = @as.Title;
-                    Ranges.Add(@do);
+                    item = new TextItem(false);
+                    item.Index = index;
+                    item.Text = skin.Title;
+                    Ranges.Add(item);
                 }
             }
             PrepareRanges(Ranges);
-            @if = new TextItem(false);
+            defaultItem = new TextItem(false);
             // The default entry has index -1 and is placed first, after the ordering so it always
             // stays at the top.
-            @if.Index = -1;
-            @if.Text = SettingsLoader.DefaultLabel;
-            Ranges.Insert(0, @if);
+            defaultItem.Index = -1;
+            defaultItem.Text = SettingsLoader.DefaultLabel;
+            Ranges.Insert(0, defaultItem);
             Layout(Kind.Skins, Ranges);
         }
 
-        public static void Layout(Indexer.Kind @as, List<TextItem> List2)
+        public static void Layout(Indexer.Kind kind, List<TextItem> list)
         {
-            TextItem @do;
-            int @if;
+            TextItem item;
+            int slot;
             // Each item gets its top position in Rank and its last pixel in Score (exclusive end
             // minus one); for example, starting at 0 with a line height of 20, the first header
             // spans 0..19 and the next item starts at 20.
-            int m_MaxCisMillis = ReadTop();
-            for (int @in = 0; @in < List2.Count; @in++)
+            int top = ReadTop();
+            for (int i = 0; i < list.Count; i++)
             {
-                @do = List2[@in];
-                @do.Rank = m_MaxCisMillis;
-                @if = ReadKind(@as);
+                item = list[i];
+                item.Rank = top;
+                slot = ReadKind(kind);
                 // Headers, and any kind ranked at or below them, use the single-line height; call
                 // and charge rows use the taller block height.
-                if (@do.Owner <= EntryKind.Header)
+                if (item.Owner <= EntryKind.Header)
                 {
-                    m_MaxCisMillis = m_MaxCisMillis + GetLineHeight(@if);
+                    top = top + GetLineHeight(slot);
                 }
                 else
                 {
-                    m_MaxCisMillis = m_MaxCisMillis + GetBlockHeight(@if);
+                    top = top + GetBlockHeight(slot);
                 }
-                @do.Score = m_MaxCisMillis - 1;
+                item.Score = top - 1;
             }
             // The final running offset is the total content height used for scrolling.
-            SetValue(@as, m_MaxCisMillis);
-            UpdateState(@as);
+            SetValue(kind, top);
+            UpdateState(kind);
         }
 
-        public int GetGroupId(int @as)
+        public int GetGroupId(int row)
         {
-            return Clauses[Lookups[@as].Index].Priority;
+            return Clauses[Lookups[row].Index].Priority;
         }
 
     };
