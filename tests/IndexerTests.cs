@@ -324,7 +324,7 @@ namespace App.Tests
             {
                 // Loaded as MainForm2 loads them; the charge periods live in the companion's folder.
                 SettingsManager.AppDirectory = ContactSettings.AppDirectory;
-                Assert.True(PlanStore.TryLoad(ref Indexer.Clock, true));
+                Assert.True(PlanStore.TryLoad(ref Indexer.CallPlans, true));
                 Dialogs.MainForm.CurrentPattern = EntryStore.LoadStore();
                 Indexer.Stamps = new List<CallRecord>();
                 CallRecord.LoadRecords(Indexer.Stamps);

@@ -153,7 +153,7 @@ namespace App
                     m_RowDay = Records[m_r].LastUsed.Date;
                     if (RoamPlanCatalog.GetStatus() == ContactSettings.Toggle.On)
                     {
-                        m_Charge = CallRecord.FindCharge(Clock, ref m_RowDay, out m_Exact);
+                        m_Charge = CallRecord.FindCharge(CallPlans, ref m_RowDay, out m_Exact);
                     }
                     // Leading header and charge slots of the old list are dropped so the day
                     // boundary can be rebuilt against the new rows; removal stops at the first
@@ -171,7 +171,7 @@ namespace App
                             // billing periods, the old headers are kept and the day to compare
                             // against is reset to the new rows' day so a charge row gets inserted
                             // between them.
-                            if (DatesDiffer(m_RowDay, m_Day) && m_Charge != null && m_Charge != CallRecord.FindCharge(Clock, ref m_Day, out m_Exact))
+                            if (DatesDiffer(m_RowDay, m_Day) && m_Charge != null && m_Charge != CallRecord.FindCharge(CallPlans, ref m_Day, out m_Exact))
                             {
                                 m_Day = m_RowDay;
                                 break;
@@ -210,7 +210,7 @@ namespace App
                             m_Day = m_RowDay;
                             if (m_Charge != null)
                             {
-                                CallRecord m_NextCharge = CallRecord.FindCharge(Clock, ref m_RowDay, out m_Exact);
+                                CallRecord m_NextCharge = CallRecord.FindCharge(CallPlans, ref m_RowDay, out m_Exact);
                                 // Crossing into another billing period emits the summary for the
                                 // period just finished before switching to the next charge.
                                 if (m_Charge != m_NextCharge)
@@ -234,7 +234,7 @@ namespace App
                                 // Pending alerts are consumed one per applied call, oldest first.
                                 RemoveAlertAt(Labels, 0);
                             }
-                            PlanStore.ExportToCalendar(m_Charge, Clock, m_Row, rebuild, m_Alert);
+                            PlanStore.ExportToCalendar(m_Charge, CallPlans, m_Row, rebuild, m_Alert);
                             m_Billed = m_Charge.ModifiedAt.ToUniversalTime();
                             m_ChargesChanged = true;
                         }

@@ -434,8 +434,8 @@ namespace App {
         public static List<int> StartIndices, EndIndices;
         public static bool Flag, IsReady;
         public static RecordBase Current;
-        public static PlanStore Clock;
-        public static RoamPlanCatalog bdp;
+        public static PlanStore CallPlans;
+        public static RoamPlanCatalog RoamPlans;
         // Per-kind scroll state, indexed by ReadKind: content depth, bounds, top, row size, scroll
         // position and selected row; Visible is the height of the list area.
         public static int[] Values = new int[128], Limits = new int[128], Offsets = new int[128], Spans = new int[128], Flags = new int[128];

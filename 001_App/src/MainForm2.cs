@@ -1011,8 +1011,8 @@ internal partial class MainForm2 : Form {
 		// The call plans and the charge periods of the call log, loaded the way the companion
 		// window loads them for its records, from the companion's folder.
 		SettingsManager.AppDirectory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + Resources2.StringTable.Text2(18936);
-		PlanStore.TryLoad(ref Indexer.Clock, true);
-		RoamPlanCatalog.TryLoadPlans(Indexer.Clock, ref Indexer.bdp, true);
+		PlanStore.TryLoad(ref Indexer.CallPlans, true);
+		RoamPlanCatalog.TryLoadPlans(Indexer.CallPlans, ref Indexer.RoamPlans, true);
 		Dialogs.MainForm.CurrentPattern = EntryStore.LoadStore();
 		Indexer.Stamps = new List<CallRecord>();
 		CallRecord.LoadRecords(Indexer.Stamps);

@@ -344,7 +344,7 @@ namespace App
                             // A pinned entry may be billed by a roaming plan matched from the
                             // alert message, if one is found. Otherwise the pinned plan itself is
                             // used.
-                            Job match = (Job)RoamPlanCatalog.FindPlan(store, Indexer.bdp, ((Alert)alert).Message);
+                            Job match = (Job)RoamPlanCatalog.FindPlan(store, Indexer.RoamPlans, ((Alert)alert).Message);
 
                             if (match != null)
                                 plan = match;
