@@ -246,7 +246,7 @@ namespace App
 							break;
 					}
 					// mode is cleared so that only the first row uses the group or label style and
-					// its height. Later rows use amy.Height.
+					// its height. Later rows use InsetSize.Height.
 					mode = 0;
 					row.Details = (string)ReplaceText(ReplaceText(Slice(item.Details, (int)item.ShortItems[segment], length), AppStrings.Resources2.byz(25776), ""), AppStrings.Resources2.byz(25782), "");
 					row.Rank = top;

@@ -532,7 +532,7 @@ namespace App {
         internal static bool TryGetCount(RecordBase record, ref int count) { return record.TryPeekValue(ref count); }
         internal static bool GetFlag(ref bool flag) { return flag; }
         internal static void SetFlag(ref bool flag, bool value) { flag = value; }
-        // The code names no setting for the toggle, so the row details stay shown. Calls are
+        // No setting chooses the toggle, so the row details always show. Calls are
         // charged while the companion's 0 = On / 0xffff = Off setting reads On (0).
         internal static ContactSettings.Toggle GetToggle() { return ContactSettings.Toggle.On; }
         internal static int GetChargeLimit() { return ContactSettings.ViewportHeight; }
