@@ -88,7 +88,7 @@ namespace App.Tests
             Letters(ContactSettings.PanelKind.Latin);
             Indexer indexer = new Indexer();
             indexer.LoadContacts();
-            indexer.Decode(0);
+            indexer.BuildLookups(0);
             Assert.Equal("[A] abe [B] brown [Y] Yamada Taro", Labels());
             Assert.Equal(new string[] { "abe", "Smith John", "Yamada Taro" }, Indexer.Clauses.ConvertAll(k => k.SecondaryKey).ToArray());
             Assert.Equal("Acme", Indexer.Clauses[2].TertiaryKey);
@@ -113,7 +113,7 @@ namespace App.Tests
         public void DecodeGroupsContactsUnderLetterHeaders()
         {
             Letters(ContactSettings.PanelKind.Latin, "Abe", "adams", "Baker", "Ito");
-            Assert.Equal(0, new Indexer().Decode(0));
+            Assert.Equal(0, new Indexer().BuildLookups(0));
             Assert.Equal("[A] Abe adams [B] Baker [I] Ito", Labels());
             Assert.Equal(new int[] { 0, 3, 5 }, Indexer.Groups.ConvertAll(g => g.Index).ToArray());
             Assert.Equal(3 * 10 + 4 * 20, Indexer.Values[(int)Kind.Lookups]);
@@ -128,16 +128,16 @@ namespace App.Tests
             Run(indexer, "AddClauseText", 0, "Work");
             Run(indexer, "AddClauseText", 2, "Work");
             Assert.Equal(2, Indexer.Nodes[2].Codes[0]);
-            Assert.Equal(2, indexer.Decode(2));
+            Assert.Equal(2, indexer.BuildLookups(2));
             Assert.Equal("[A] Abe [B] Baker", Labels());
-            Assert.Equal(0, indexer.Decode(3));
+            Assert.Equal(0, indexer.BuildLookups(3));
         }
 
         [Fact]
         public void KanaHeadersFoldVoicedKanaAndGroupsFollowTheRow()
         {
             Letters(ContactSettings.PanelKind.Kana, "あべ", "いとう", "かとう", "がもう");
-            new Indexer().Decode(0);
+            new Indexer().BuildLookups(0);
             Assert.Equal("[あ] あべ [い] いとう [か] かとう がもう", Labels());
             Assert.Equal(2, Indexer.Groups.Count);
             Assert.Equal(new short[] { 2 }, Indexer.Groups[0].Codes.ToArray());
@@ -148,7 +148,7 @@ namespace App.Tests
         public void LatinKeysOutsideTheAlphabetGoUnderTheSeparator()
         {
             Letters(ContactSettings.PanelKind.Latin, "1st", "Abe");
-            new Indexer().Decode(0);
+            new Indexer().BuildLookups(0);
             Assert.Equal("[#] 1st [A] Abe", Labels());
         }
 
@@ -170,7 +170,7 @@ namespace App.Tests
         {
             Letters(ContactSettings.PanelKind.Latin, "Abe", "adams", "Baker");
             Indexer indexer = new Indexer();
-            indexer.Decode(0);
+            indexer.BuildLookups(0);
             Assert.Equal(4, indexer.IndexOfLink(102));
             Assert.Equal(-1, indexer.IndexOfLink(7));
             Assert.Equal(4, indexer.Locate(0, 65));
@@ -185,7 +185,7 @@ namespace App.Tests
         {
             Letters(ContactSettings.PanelKind.Latin, "Abe", "adams", "Baker", "Ito");
             Indexer indexer = new Indexer();
-            indexer.Decode(0);
+            indexer.BuildLookups(0);
             indexer.elapsed = 200000000L;
             indexer.Record(0, 100);
             Assert.Equal(-20, indexer.Advance(0, 80));
@@ -416,11 +416,11 @@ namespace App.Tests
         {
             ContactSettings.StatusText = "_25260";
             object[] args = { 0, "", "1234567", "Taro", "Yamada", "" };
-            ExtendedItem item = (ExtendedItem)Run(new Indexer(), "ParseArguments", args);
+            ExtendedItem item = (ExtendedItem)Run(new Indexer(), "BuildAddressCell", args);
             Assert.Equal(ExtendedItem.CellKind.Postal, item.Kind);
             Assert.Equal("〒123_253804567_25386Taro_25392Yamada_25398", item.Details);
             Assert.Equal(1, args[0]);
-            item = (ExtendedItem)Run(new Indexer(), "ParseArguments", 0, "USA", "1 Main St", "John", "Smith", "");
+            item = (ExtendedItem)Run(new Indexer(), "BuildAddressCell", 0, "USA", "1 Main St", "John", "Smith", "");
             Assert.Equal(ExtendedItem.CellKind.Foreign, item.Kind);
             Assert.Equal("Smith_25416_25410John_254041 Main St", item.Details);
             Assert.Equal("〒_25188_25218", Run(new Indexer(), "ExpandTemplate", "〒１６"));
@@ -466,7 +466,7 @@ namespace App.Tests
         [Fact]
         public void ExportWrapsTheBody()
         {
-            Assert.Equal("_25434body_25536tail_25544", Indexer.Render2("body", "tail"));
+            Assert.Equal("_25434body_25536tail_25544", Indexer.FormatRecipient("body", "tail"));
         }
     }
 }

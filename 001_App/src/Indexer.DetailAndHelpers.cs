@@ -67,7 +67,7 @@ namespace App
 			foreach (PhoneStatusWindow.AddressInfo address in contact.Addresses)
 			{
 				int count;
-				ExtendedItem cell = ParseArguments(out count, address.Country ?? "", address.PostalCode ?? "", address.State ?? "", address.City ?? "", address.Street ?? "");
+				ExtendedItem cell = BuildAddressCell(out count, address.Country ?? "", address.PostalCode ?? "", address.State ?? "", address.City ?? "", address.Street ?? "");
 				if (count > 0)
 				{
 					int at = cells.FindIndex(other => CellWeight(other.Kind) < CellWeight(cell.Kind));
@@ -467,16 +467,14 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ushort ReadUShort()
+		internal static ushort ReadThumbnailWidth()
 		{
 			return ContactSettings.GetThumbnailWidth();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int Combine(int value, int divisor)
+		internal static int CeilingDivide(int value, int divisor)
 		{
-			// The name does not match the call: this returns the rounded-up quotient of value over
-			// divisor, as the called method's name says.
 			return NativeMethods.CeilingDivide(value, divisor);
 		}
 

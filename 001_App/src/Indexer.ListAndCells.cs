@@ -8,14 +8,14 @@ namespace App
 	internal partial class Indexer
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public ushort Decode(ushort filter)
+		public ushort BuildLookups(ushort filter)
 		{
 			bool refresh = true;
-			return this.DecodeCore(filter, ref refresh);
+			return this.BuildLookupsCore(filter, ref refresh);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private ushort DecodeCore(ushort filter, ref bool refresh)
+		private ushort BuildLookupsCore(ushort filter, ref bool refresh)
 		{
 			ResetScrolls();
 			ClearSpans(Lookups);
@@ -130,7 +130,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static void RunSafely(IntPtr handle, ref NativeGdi.NativeSize dimensions, IntPtr context)
+		public static void DrawLayout(IntPtr handle, ref NativeGdi.NativeSize dimensions, IntPtr context)
 		{
 			// A zero alignment means no layout is loaded, so nothing is drawn.
 			if ((int)FontLayoutLoader.Alignment == 0)
@@ -229,7 +229,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private ExtendedItem ParseArguments(out int count, string title, string address, string primary, string secondary, string note)
+		private ExtendedItem BuildAddressCell(out int count, string title, string address, string primary, string secondary, string note)
 		{
 			char postalMark = '〒';
 			title = (string)NormalizeText(title, true);
@@ -405,15 +405,15 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static string Render2(object source, object body)
+		public static string FormatRecipient(object source, object body)
 		{
 			StringBuilder builder = new StringBuilder();
-			RenderTo(builder, source, body);
+			AppendRecipient(builder, source, body);
 			return builder.ToString();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static void RenderTo(object target, object body, object tail)
+		public static void AppendRecipient(object target, object body, object tail)
 		{
 			Append(target, AppStrings.Resources2.GetString(25434));
 			Append(target, ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(body, AppStrings.Resources2.GetString(25440), AppStrings.Resources2.GetString(25446)), AppStrings.Resources2.GetString(25452), AppStrings.Resources2.GetString(25458)), AppStrings.Resources2.GetString(25464), AppStrings.Resources2.GetString(25470)), AppStrings.Resources2.GetString(25476), AppStrings.Resources2.GetString(25482)), AppStrings.Resources2.GetString(25488), AppStrings.Resources2.GetString(25494)), AppStrings.Resources2.GetString(25500), ""), AppStrings.Resources2.GetString(25506), ""), AppStrings.Resources2.GetString(25512), ""), AppStrings.Resources2.GetString(25518), ""), AppStrings.Resources2.GetString(25524), ""), AppStrings.Resources2.GetString(25530), ""));
@@ -442,7 +442,7 @@ namespace App
 				{
 					Append(report, AppStrings.Resources2.byz(22168));
 				}
-				RenderTo(report, key.SecondaryKey, address);
+				AppendRecipient(report, key.SecondaryKey, address);
 				length++;
 			}
 		}

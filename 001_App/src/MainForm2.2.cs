@@ -544,7 +544,7 @@ namespace App
 
 		/// <summary>
 		/// Brings one clause in line with the store after a change (Indexer.UpdateClause) and lays
-		/// out the rows again; the node index comes back as Decode leaves it.
+		/// out the rows again; the node index comes back as BuildLookups leaves it.
 		/// </summary>
 		private static ushort UpdateCursor(ushort node, int clauseIndex, int storeIndex, int itemId, Indexer.Cursor2 change)
 		{

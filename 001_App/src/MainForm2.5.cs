@@ -376,13 +376,13 @@ namespace App
         }
 
         /// <summary>
-        /// The rows of the chosen category under their letter and kana headers (Indexer.Decode);
+        /// The rows of the chosen category under their letter and kana headers (Indexer.BuildLookups);
         /// the letter bar is then split evenly between the groups, and the categories are laid
-        /// out as the rows of their list. Gives the category as Decode leaves it.
+        /// out as the rows of their list. Gives the category as BuildLookups leaves it.
         /// </summary>
         private static ushort LayoutLookups(ushort filter)
         {
-            filter = BlockLocator.Decode(filter);
+            filter = BlockLocator.BuildLookups(filter);
             Indexer.Layout(Indexer.Kind.NodeList, Indexer.Nodes);
             int barTop = FontLayoutLoader.Placements[9, 1];
             int barHeight = Math.Max(FontLayoutLoader.Heights[9], Indexer.Visible);
