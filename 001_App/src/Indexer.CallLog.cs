@@ -80,7 +80,7 @@ namespace App
                         break;
                     }
                     RecentEntry m_Row = Records[m_i];
-                    string m_Key = (string)RecentEntry.NormalizePath(m_Row.Location);
+                    string m_Key = RecentEntry.NormalizePath(m_Row.Location);
                     if (HasKey(Index, m_Key))
                     {
                         CopyFields(m_Key, m_Row, (int)ReadKey(Index, m_Key));

@@ -62,7 +62,7 @@ namespace App {
             if (index >= 0) {
                 // Items whose Owner is at most 1 can be located but not picked, so they count as a
                 // miss.
-                if ((int)list[index].Owner <= 1) {
+                if (list[index].Owner <= EntryKind.Header) {
                     index = -1;
                 }
                 else {
