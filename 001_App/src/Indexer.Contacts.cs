@@ -393,9 +393,9 @@ namespace App
         /// contact move with the store, and the old category of the clause is counted out.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void UpdateClause(int clauseIndex, int storeIndex, Cursor2 change)
+        public void UpdateClause(int clauseIndex, int storeIndex, ContactChange change)
         {
-            if (change != Cursor2.Added)
+            if (change != ContactChange.Added)
             {
                 foreach (ushort node in Clauses[clauseIndex].ShortValues)
                 {
@@ -404,16 +404,16 @@ namespace App
             }
             for (int index = 0; index < ItemCount(Clauses); index++)
             {
-                if (change == Cursor2.Removed && Clauses[index].Priority > storeIndex)
+                if (change == ContactChange.Removed && Clauses[index].Priority > storeIndex)
                 {
                     Clauses[index].Priority--;
                 }
-                else if (change == Cursor2.Added && index != clauseIndex && Clauses[index].Priority >= storeIndex)
+                else if (change == ContactChange.Added && index != clauseIndex && Clauses[index].Priority >= storeIndex)
                 {
                     Clauses[index].Priority++;
                 }
             }
-            if (change == Cursor2.Removed)
+            if (change == ContactChange.Removed)
             {
                 Clauses.RemoveAt(clauseIndex);
                 RemoveEntry(clauseIndex);

@@ -418,7 +418,7 @@ namespace App {
             Forward = 1
         }
         
-        public enum Cursor2 {
+        public enum ContactChange {
             Added, Removed, Changed
         }
         

@@ -58,7 +58,7 @@ namespace App
 				// The new clause was just appended, so its position is the last index, count minus
 				// one.
 				clauseIndex = Indexer.ItemCount(Indexer.Clauses) - 1;
-				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Added);
+				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.ContactChange.Added);
 
 				if (selectedIndex != 0)
 				{
@@ -105,7 +105,7 @@ namespace App
 					}
 				}
 
-				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Removed);
+				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.ContactChange.Removed);
 
 				// When the removed item was selected, selection moves to the next item instead of
 				// being restored to selectedIndex.
@@ -147,7 +147,7 @@ namespace App
 					}
 				}
 
-				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Changed);
+				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.ContactChange.Changed);
 
 				if (selectedIndex != 0)
 				{
@@ -546,7 +546,7 @@ namespace App
 		/// Brings one clause in line with the store after a change (Indexer.UpdateClause) and lays
 		/// out the rows again; the node index comes back as BuildLookups leaves it.
 		/// </summary>
-		private static ushort UpdateCursor(ushort node, int clauseIndex, int storeIndex, int itemId, Indexer.Cursor2 change)
+		private static ushort UpdateCursor(ushort node, int clauseIndex, int storeIndex, int itemId, Indexer.ContactChange change)
 		{
 			BlockLocator.UpdateClause(clauseIndex, storeIndex, change);
 			return LayoutLookups(node);
