@@ -112,29 +112,29 @@ namespace App
                 // When set, the tertiary value stood in for the name, and it must not also be
                 // stored as the tertiary key.
                 bool useTertiaryAsName = false;
-                string part8 = info.GeneralField8 ?? "";
-                string part6 = info.GeneralField6 ?? "";
+                string lastName = info.GeneralField8 ?? "";
+                string firstName = info.GeneralField6 ?? "";
                 string bracketSource = info.GeneralField9 ?? "";
-                string part7 = "";
+                string middleName = "";
                 string part1 = "";
                 string part2 = "";
 
-                if (TextLength(part8) > 0)
+                if (TextLength(lastName) > 0)
                 {
-                    part8 = (string)ReplaceText(SettingsLoader.xk, AppStrings.Resources2.byz(24726), part8);
+                    lastName = (string)ReplaceText(SettingsLoader.xk, AppStrings.Resources2.byz(24726), lastName);
                 }
-                if (TextLength(part6) > 0)
+                if (TextLength(firstName) > 0)
                 {
-                    part6 = (string)ReplaceText(SettingsLoader.xi, AppStrings.Resources2.byz(24734), part6);
+                    firstName = (string)ReplaceText(SettingsLoader.xi, AppStrings.Resources2.byz(24734), firstName);
                 }
                 // Optional parts are read only when their template is configured, so an empty
                 // template hides that field entirely.
                 if (TextLength(SettingsLoader.xj) > 0)
                 {
-                    part7 = info.GeneralField7 ?? "";
-                    if (TextLength(part7) > 0)
+                    middleName = info.GeneralField7 ?? "";
+                    if (TextLength(middleName) > 0)
                     {
-                        part7 = (string)ReplaceText(SettingsLoader.xj, AppStrings.Resources2.byz(24742), part7);
+                        middleName = (string)ReplaceText(SettingsLoader.xj, AppStrings.Resources2.byz(24742), middleName);
                     }
                 }
                 if (TextLength(SettingsLoader.xh) > 0)
@@ -154,7 +154,7 @@ namespace App
                     }
                 }
 
-                object composed = ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(SettingsLoader.xm, AppStrings.Resources2.byz(24766), part6), AppStrings.Resources2.byz(24778), part7), AppStrings.Resources2.byz(24790), part8), AppStrings.Resources2.byz(24802), part1), AppStrings.Resources2.byz(24814), part2);
+                object composed = ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(SettingsLoader.xm, AppStrings.Resources2.byz(24766), firstName), AppStrings.Resources2.byz(24778), middleName), AppStrings.Resources2.byz(24790), lastName), AppStrings.Resources2.byz(24802), part1), AppStrings.Resources2.byz(24814), part2);
                 char[] separators = new char[1];
                 separators[0] = ' ';
                 key.SecondaryKey = ((string)composed).Trim(separators);
