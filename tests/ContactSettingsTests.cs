@@ -191,7 +191,7 @@ namespace App.Tests
         {
             ContactSettings.ImageOpacity = cap;
             ContactSettings.RetryCount = 30;
-            Indexer.Entries2.Clear();
+            Indexer.HistoryEntries.Clear();
             Indexer.Archive.Clear();
         }
 
@@ -208,8 +208,8 @@ namespace App.Tests
                     WriteOldEntry(writer, RecentEntry.EntryKind.Call, "Anna", "M, 555 1234", 7);
                 }
 
-                RecentEntry.LoadEntries(Indexer.Entries2, Indexer.Archive);
-                Assert.Equal(RecentEntry.EntryKind.Program, Assert.Single(Indexer.Entries2).Kind);
+                RecentEntry.LoadEntries(Indexer.HistoryEntries, Indexer.Archive);
+                Assert.Equal(RecentEntry.EntryKind.Program, Assert.Single(Indexer.HistoryEntries).Kind);
                 RecentEntry cached = Assert.Single(Indexer.Archive);
                 Assert.Equal(new[] { "5551234", "M", "555 1234" }, new[] { cached.Location, cached.Label, cached.DisplayName });
                 Assert.Equal(0, Indexer.Index["5551234"]);
@@ -218,8 +218,8 @@ namespace App.Tests
                 RecentEntry.AddCacheEntry(9, 2, "", "Carl", "", "555 4321", "", "Carl C", RecentEntry.Category.Custom);
 
                 ResetLists(50);
-                RecentEntry.LoadEntries(Indexer.Entries2, Indexer.Archive);
-                Assert.Equal(new[] { "Sms 5559876 M", "Program \\Windows\\notes.exe " }, Indexer.Entries2.ConvertAll(e => e.Kind + " " + e.Location + " " + e.Label).ToArray());
+                RecentEntry.LoadEntries(Indexer.HistoryEntries, Indexer.Archive);
+                Assert.Equal(new[] { "Sms 5559876 M", "Program \\Windows\\notes.exe " }, Indexer.HistoryEntries.ConvertAll(e => e.Kind + " " + e.Location + " " + e.Label).ToArray());
                 Assert.Equal(new[] { "5554321", "5551234" }, Indexer.Archive.ConvertAll(e => e.Location).ToArray());
                 Assert.Equal(RecentEntry.Category.Custom, Indexer.Archive[0].Origin);
             });
@@ -235,9 +235,9 @@ namespace App.Tests
                 RecentEntry.AddAppEntry(RecentEntry.EntryKind.Program, 0, -1, "", "first", "", "", "a", "A");
                 RecentEntry.AddAppEntry(RecentEntry.EntryKind.Program, 0, -1, "", "second", "", "", "b", "B");
                 RecentEntry.AddAppEntry(RecentEntry.EntryKind.Program, 0, -1, "", "again", "", "", "a", "A");
-                Assert.Equal(new[] { "again", "secon" }, Indexer.Entries2.ConvertAll(e => e.Target).ToArray());
+                Assert.Equal(new[] { "again", "secon" }, Indexer.HistoryEntries.ConvertAll(e => e.Target).ToArray());
                 RecentEntry.AddAppEntry(RecentEntry.EntryKind.Folder, 0, -1, "", "third", "", "", "c", "C");
-                Assert.Equal(new[] { "third", "again" }, Indexer.Entries2.ConvertAll(e => e.Target).ToArray());
+                Assert.Equal(new[] { "third", "again" }, Indexer.HistoryEntries.ConvertAll(e => e.Target).ToArray());
 
                 // Cacheable kinds are unique by their normalised location.
                 RecentEntry.AddCacheEntry(1, 0, "", "x", "", "555 1", "", "", RecentEntry.Category.Custom);
@@ -247,7 +247,7 @@ namespace App.Tests
                 // A zero limit disables the list: nothing is added, and saving empties it.
                 ContactSettings.ImageOpacity = 0;
                 RecentEntry.AddAppEntry(RecentEntry.EntryKind.Program, 0, -1, "", "none", "", "", "d", "D");
-                Assert.Empty(Indexer.Entries2);
+                Assert.Empty(Indexer.HistoryEntries);
             });
         }
 
@@ -264,7 +264,7 @@ namespace App.Tests
                 RecentEntry.SaveApps();
 
                 ResetLists(50);
-                Assert.Null(Answer(() => RecentEntry.LoadEntries(Indexer.Entries2, Indexer.Archive)));
+                Assert.Null(Answer(() => RecentEntry.LoadEntries(Indexer.HistoryEntries, Indexer.Archive)));
                 Assert.Equal("111", Assert.Single(Indexer.Archive).Location);
             });
         }

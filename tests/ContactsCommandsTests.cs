@@ -49,7 +49,7 @@ namespace App.Tests
             MainForm2.PendingCount = 0;
             ContactSettings.IsRunning = false;
             ContactSettings.AppDirectory = dir;
-            Indexer.Clauses.Clear(); Indexer.Lookups.Clear(); Indexer.Kinds.Clear(); Indexer.Entries2.Clear(); Indexer.Archive.Clear(); Indexer.Nodes.Clear();
+            Indexer.Clauses.Clear(); Indexer.Lookups.Clear(); Indexer.Kinds.Clear(); Indexer.HistoryEntries.Clear(); Indexer.Archive.Clear(); Indexer.Nodes.Clear();
             Indexer.CurrentSlot = Kind.Contacts;
             File.WriteAllLines(PhoneStatusWindow.ContactsFile = dir + "contacts.txt", new[] {
                 "101|GeneralField9=Taro|Number2=0312345678|Email1Address=taro@example.com",
@@ -180,11 +180,11 @@ namespace App.Tests
         {
             Assert.Equal(false, Run("StartAndWatchProcess", RecentEntry.EntryKind.Program, 0, 0, "", "", "", "", "\\no\\such.exe", "", false));
             Assert.Equal(new[] { "1::\\no\\such.exe" }, popups);
-            Assert.Empty(Indexer.Entries2);
+            Assert.Empty(Indexer.HistoryEntries);
 
             Assert.Equal(true, Run("StartAndWatchProcess", RecentEntry.EntryKind.Email, 0, 0, "Taro", "", "", "", "mailto:taro@example.com", "", false));
-            Assert.Equal(RecentEntry.EntryKind.Email, Indexer.Entries2.Single().Kind);
-            Assert.Equal("mailto:taro@example.com", Indexer.Entries2[0].Arguments);
+            Assert.Equal(RecentEntry.EntryKind.Email, Indexer.HistoryEntries.Single().Kind);
+            Assert.Equal("mailto:taro@example.com", Indexer.HistoryEntries[0].Arguments);
             Assert.True(File.Exists(dir + "recent.dat"));
         }
 
@@ -257,7 +257,7 @@ namespace App.Tests
                 typeof(Action<Event, PhoneStatusWindow.NotificationFlags, int, int, int>), form, typeof(MainForm2).GetMethod("HandleCommand", BindingFlags.NonPublic | BindingFlags.Instance)));
             Set(form, "Document", store);
             RecentEntry recent = new RecentEntry { UseCount = 102, Position = 0 };
-            Indexer.Entries2.Add(recent);
+            Indexer.HistoryEntries.Add(recent);
 
             File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "101|GeneralField9=Aki", "102|GeneralField9=Hanako|Number0=5551234", "103|GeneralField9=Zed" });
             Assert.True(Within(5000, () => Names() == "Aki,Hanako,Zed"));
@@ -314,7 +314,7 @@ namespace App.Tests
             KanaConverter.LoadAllMappings();
             RecentEntry.AddAppEntry(RecentEntry.EntryKind.Email, 101, 0, "", "Taro", "", "mailto:taro@example.com", "", "Taro");
             Run("RunPipeline", true, false);
-            Assert.Equal(1, Indexer.Entries2.Single().Position);
+            Assert.Equal(1, Indexer.HistoryEntries.Single().Position);
         }
 
         // The queue: a repeat of one contact's notification is dropped, remote and local alike;
@@ -374,7 +374,7 @@ namespace App.Tests
             Assert.Equal("", Run("BuildReport", 5000 - report.Length, true));
 
             Run("SendMessage");
-            Assert.Equal("mailto:" + report, Indexer.Entries2.Single().Arguments);
+            Assert.Equal("mailto:" + report, Indexer.HistoryEntries.Single().Arguments);
         }
 
         // A group names the marked contacts only when they are exactly its members; locked

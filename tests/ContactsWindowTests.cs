@@ -346,7 +346,7 @@ namespace App.Tests
             // The menu's fourth row, 230-259, is Message.
             Touch(20, 300);
             Touch(50, 240);
-            Assert.Equal("sms:5551_221685550", Indexer.Entries2.Single().Arguments);
+            Assert.Equal("sms:5551_221685550", Indexer.HistoryEntries.Single().Arguments);
         }
 
         // Back in the window on another day, the day headers are labelled again.

@@ -29,7 +29,7 @@ namespace App.Tests
             SettingsLoader.AltSeparatorChar = '?';
             Indexer.Clauses.Clear(); Indexer.Lookups.Clear(); Indexer.Groups.Clear(); Indexer.Nodes.Clear();
             Indexer.Ranges.Clear(); Indexer.Gaps.Clear(); Indexer.Slots.Clear(); Indexer.Entries.Clear();
-            Indexer.Entries2.Clear(); Indexer.Records.Clear(); Indexer.Archive.Clear(); Indexer.Index.Clear();
+            Indexer.HistoryEntries.Clear(); Indexer.Records.Clear(); Indexer.Archive.Clear(); Indexer.Index.Clear();
             Indexer.Current = null;
             Indexer.Stamps = null;
             foreach (int[] values in new int[][] { Indexer.Values, Indexer.Limits, Indexer.Offsets, Indexer.Spans, Indexer.Flags, Indexer.Tops, Indexer.Scrolls })
@@ -386,7 +386,7 @@ namespace App.Tests
             File.WriteAllText(PhoneStatusWindow.ContactsFile, "101|Number0=111\n102|Number2=0222\n");
             PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
             Indexer.Clauses.Add(Key("Abe", 101)); Indexer.Clauses.Add(Key("Ito", 102));
-            RecentEntry recentAbe = Link(Indexer.Entries2, 101, 0, ""), recentIto = Link(Indexer.Entries2, 102, 1, "");
+            RecentEntry recentAbe = Link(Indexer.HistoryEntries, 101, 0, ""), recentIto = Link(Indexer.HistoryEntries, 102, 1, "");
             RecentEntry cachedAbe = Link(Indexer.Archive, 101, 0, "111"), cachedIto = Link(Indexer.Archive, 102, 1, "0222");
             Indexer indexer = new Indexer();
             // Added in front: every link moves down one row.

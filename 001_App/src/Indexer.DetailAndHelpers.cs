@@ -310,7 +310,7 @@ namespace App
 			Ranges = new List<TextItem>();
 			Gaps = new List<TextItem>();
 			Slots = new List<TextItem>();
-			Entries2 = new List<RecentEntry>();
+			HistoryEntries = new List<RecentEntry>();
 			Records = new List<RecentEntry>();
 			Archive = new List<RecentEntry>();
 			Labels = new List<Alert>();

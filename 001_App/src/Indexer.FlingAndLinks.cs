@@ -239,7 +239,7 @@ namespace App
             // Both dates come from CurrentDate; yesterday is exactly one day before now.
             DateTime now = CurrentDate();
             DateTime yesterday = now.Subtract(new TimeSpan(1, 0, 0, 0));
-            this.ApplyDateStatus<TextItem, RecentEntry>(Gaps, Entries2, ref today, ref yesterday, all);
+            this.ApplyDateStatus<TextItem, RecentEntry>(Gaps, HistoryEntries, ref today, ref yesterday, all);
             if (includeSlots)
             {
                 this.ApplyDateStatus<TextItem, RecentEntry>(Slots, Records, ref today, ref yesterday, all);
@@ -475,7 +475,7 @@ namespace App
             // is always re-verified against the address book.
             if (newPosition != oldPosition)
             {
-                this.RemapEntries(Entries2, newPosition, oldPosition, false, false);
+                this.RemapEntries(HistoryEntries, newPosition, oldPosition, false, false);
             }
             if (this.RemapEntries(Archive, newPosition, oldPosition, true, lookup))
             {
@@ -533,7 +533,7 @@ namespace App
         {
             // Recent entries are cleared first and archived ones are flagged after; only the
             // archive also needs RefreshArchive.
-            if (this.ClearEntryRefs<RecentEntry>(Entries2, position, false))
+            if (this.ClearEntryRefs<RecentEntry>(HistoryEntries, position, false))
             {
                 RecentEntry.SaveApps();
             }
@@ -557,7 +557,7 @@ namespace App
                     AddKey(hashtable, key.Revision, num);
                 }
             }
-            if (RefreshEntries(Entries2, hashtable, false))
+            if (RefreshEntries(HistoryEntries, hashtable, false))
             {
                 RecentEntry.SaveApps();
             }

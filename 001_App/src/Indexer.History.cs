@@ -156,11 +156,11 @@ namespace App
 			DateTime yesterday = now.Subtract(new TimeSpan(1, 0, 0, 0));
 			DateTime lastDate = default(DateTime);
 			bool first = true;
-			for (int i = 0; i < CountOf(Entries2); i++)
+			for (int i = 0; i < CountOf(HistoryEntries); i++)
 			{
-				RecentEntry entry = Entries2[i];
+				RecentEntry entry = HistoryEntries[i];
 				DateTime date = entry.LastUsed.Date;
-				// Assumes Entries2 is ordered so that a date change starts a new group. The header
+				// Assumes HistoryEntries is ordered so that a date change starts a new group. The header
 				// takes the index of the first entry in its group.
 				if (IsNewDay(date, lastDate))
 				{

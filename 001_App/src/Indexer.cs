@@ -402,7 +402,7 @@ namespace App {
             // The kinds RenderRuns draws beside the letter bar's column, as DrawTextRuns draws the
             // contact list.
             down = Lookups, pagedown = Lookups, home = Lookups,
-            // The two lists DrawItems draws with icons: the recent list (icons from Entries2) and
+            // The two lists DrawItems draws with icons: the recent list (icons from HistoryEntries) and
             // the call log.
             データ情報通信モジュール相当 = GapList, 送信 = SlotList
         }
@@ -426,7 +426,7 @@ namespace App {
         public static List<RankedItem> Lookups, AlphaItems, BetaItems, GammaItems, Columns;
         public static List<ExtendedItem> Entries;
         public static List<TextItem> Groups, Nodes, Ranges, Gaps, Slots;
-        public static List<RecentEntry> Entries2, Records, Archive;
+        public static List<RecentEntry> HistoryEntries, Records, Archive;
         public static List<Alert> Labels;
         public static System.Collections.Hashtable Index;
         public static List<Kind> Kinds;

@@ -141,7 +141,7 @@ namespace App
 							}
 							else
 							{
-								icon = ResolveSprite(Indexer.Entries2[item.Index].Kind);
+								icon = ResolveSprite(Indexer.HistoryEntries[item.Index].Kind);
 							}
 							NativeGdi.BitBlt(hdc, iconX, y + iconY, TitleRegion.Width, TitleRegion.Height, ShadowBitmap, 0, 0, NativeGdi.RasterOp.SourceAnd);
 							NativeGdi.BitBlt(hdc, iconX, y + iconY, TitleRegion.Width, TitleRegion.Height, icon, 0, 0, NativeGdi.RasterOp.SourcePaint);

@@ -360,7 +360,7 @@ namespace App
                     ResetStyles();
                     // The recent list and the call log are the other two views. Recent entries
                     // come back from their files without a row, and are linked by contact id.
-                    RecentEntry.LoadEntries(Indexer.Entries2, Indexer.Archive);
+                    RecentEntry.LoadEntries(Indexer.HistoryEntries, Indexer.Archive);
                     BlockLocator.RebuildIndex();
                     Indexer.BuildSchedule();
                     Indexer.Apply(true, true);

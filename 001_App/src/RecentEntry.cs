@@ -270,8 +270,8 @@ namespace App
         public static void AddAppEntry(EntryKind kind, int useCount, int position, object note, object target,
             object labelText, object location, object arguments, object displayName)
         {
-            InsertEntry<RecentEntry>(Indexer.Entries2, ContactSettings.ImageOpacity, kind, useCount, position, note, target, labelText, location, arguments, displayName, Category.Custom);
-            WriteEntries("recent.dat", Indexer.Entries2, ContactSettings.ImageOpacity, false);
+            InsertEntry<RecentEntry>(Indexer.HistoryEntries, ContactSettings.ImageOpacity, kind, useCount, position, note, target, labelText, location, arguments, displayName, Category.Custom);
+            WriteEntries("recent.dat", Indexer.HistoryEntries, ContactSettings.ImageOpacity, false);
         }
 
         public static void AddCacheEntry(int useCount, int position, object note, object target,
@@ -359,7 +359,7 @@ namespace App
 
         public static void SaveApps()
         {
-            WriteEntries("recent.dat", Indexer.Entries2, ContactSettings.ImageOpacity, false);
+            WriteEntries("recent.dat", Indexer.HistoryEntries, ContactSettings.ImageOpacity, false);
         }
 
         public static void SaveCache()
