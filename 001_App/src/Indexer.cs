@@ -402,7 +402,7 @@ namespace App {
             // The kinds RenderRuns draws beside the letter bar's column, as DrawTextRuns draws the
             // contact list.
             down = Lookups, pagedown = Lookups, home = Lookups,
-            // The two lists DrawItems draws with icons: the recent list (icons from HistoryEntries) and
+            // The two lists DrawItems draws with icons: the history list (icons from HistoryEntries) and
             // the call log.
             データ情報通信モジュール相当 = GapList, 送信 = SlotList
         }
