@@ -51,20 +51,20 @@ namespace App
         /// <summary>
         /// 构造函数
         /// </summary>
-        /// <param name="nameValue"></param>
+        /// <param name="source"></param>
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
-        public RankedItem(RankedItem nameValue)
+        public RankedItem(RankedItem source)
         {
             // Copies every field. Label is a string, so the copy shares the same text.
-            Label = nameValue.Label;
+            Label = source.Label;
             
-            Rank = nameValue.Rank;
-            Score = nameValue.Score;
-            Index = nameValue.Index;
-            IsActive = nameValue.IsActive;
-            Owner = nameValue.Owner;
-            IsVisible = nameValue.IsVisible;
-            IsLocked = nameValue.IsLocked;
+            Rank = source.Rank;
+            Score = source.Score;
+            Index = source.Index;
+            IsActive = source.IsActive;
+            Owner = source.Owner;
+            IsVisible = source.IsVisible;
+            IsLocked = source.IsLocked;
         }
 
         #endregion
