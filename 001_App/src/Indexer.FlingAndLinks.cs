@@ -548,13 +548,13 @@ namespace App
         public void RebuildIndex()
         {
             Hashtable hashtable = new Hashtable(CountOf(Clauses));
-            for (int num = 0; num < CountOf(Clauses); num++)
+            for (int index = 0; index < CountOf(Clauses); index++)
             {
-                SortKey key = Clauses[num];
+                SortKey key = Clauses[index];
                 // When several clauses share a revision, only the first index is kept.
                 if (!HasKey(hashtable, key.Revision))
                 {
-                    AddKey(hashtable, key.Revision, num);
+                    AddKey(hashtable, key.Revision, index);
                 }
             }
             if (RefreshEntries(HistoryEntries, hashtable, false))
