@@ -371,7 +371,7 @@ namespace App
                     Ranges.Add(item);
                 }
             }
-            PrepareRanges(Ranges);
+            SortItems(Ranges);
             defaultItem = new TextItem(false);
             // The default entry has index -1 and is placed first, after the ordering so it always
             // stays at the top.

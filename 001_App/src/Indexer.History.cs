@@ -328,7 +328,7 @@ namespace App
 		public static void Flush(bool clearRecords)
 		{
 			ClearMarkers(Slots);
-			ResetKind(Kind.Queue);
+			ResetScroll(Kind.Queue);
 			if (clearRecords)
 			{
 				ClearPointers(Records);

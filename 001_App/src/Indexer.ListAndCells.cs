@@ -241,7 +241,7 @@ namespace App
 			ExtendedItem item = new ExtendedItem();
 			item.Kind = ExtendedItem.CellKind.Plain;
 			bool showPostalMark = AreEqual(ContactSettings.StatusText, AppStrings.Resources2.GetString(25260));
-			bool reversed = TestText(title);
+			bool reversed = HasText(title);
 			StringBuilder builder = new StringBuilder();
 			bool addressDone = false;
 			if (LengthOf(title) > 0 && TextMatches(title, SettingsLoader.SettingEntry.DefaultLabel))

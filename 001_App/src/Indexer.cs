@@ -482,7 +482,7 @@ namespace App {
         internal static void WriteKey(System.Collections.Hashtable table, object key, object value) { table[key] = value; }
         internal static void SetItem(System.Collections.Hashtable table, object key, object value) { table[key] = value; }
         internal static object ReadKey(System.Collections.Hashtable table, object key) { return table[key]; }
-        internal static void PrepareRanges(List<TextItem> list) { list.Sort(); }
+        internal static void SortItems(List<TextItem> list) { list.Sort(); }
         internal static int TextLength(object text) { return ((string)text).Length; }
         internal static int LengthOf(object text) { return ((string)text).Length; }
         internal static object Concat(object first, object second) { return string.Concat(first, second); }
@@ -510,7 +510,7 @@ namespace App {
         internal static bool TextMatches(object first, object second) { return (string)first == (string)second; }
         internal static bool Matches(object first, object second) { return (string)first == (string)second; }
         // A title (the country line) reverses the address into Western order.
-        internal static bool TestText(object text) { return TextLength(text) > 0; }
+        internal static bool HasText(object text) { return TextLength(text) > 0; }
         internal static DateTime CurrentDate() { return DateTime.Today; }
         internal static DateTime GetNow() { return DateTime.Now; }
         internal static DateTime GetToday() { return DateTime.Today; }
@@ -523,7 +523,7 @@ namespace App {
         internal static int MapIndex(int index) { return Clauses.FindIndex(key => key.Priority == index); }
         internal static bool FileExists(object path) { return System.IO.File.Exists((string)path); }
         internal static void DeleteFile(object path) { System.IO.File.Delete((string)path); }
-        internal static void ResetKind(Kind kind) { Scrolls[ReadKind(kind)] = 0; }
+        internal static void ResetScroll(Kind kind) { Scrolls[ReadKind(kind)] = 0; }
         // Removed rows above the view move the scroll position back by their height.
         internal static void ScrollByRows(Kind kind, int rows) { Scrolls[ReadKind(kind)] += rows * GetKindSize(kind); }
         internal static void SetRefreshing(bool value) { Flag = value; }

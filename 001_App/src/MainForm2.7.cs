@@ -194,7 +194,7 @@ namespace App
                     }
                     // Unlike SlideUp, closing also resets the kind and clears the selection before
                     // the queued kind is applied.
-                    Indexer.ResetKind(Indexer.Kind.Reset);
+                    Indexer.ResetScroll(Indexer.Kind.Reset);
                     ClearSelection();
                     next = NextKind(Indexer.Kind.Queued);
                     if (next == Indexer.Kind.Viewer)
@@ -530,7 +530,7 @@ namespace App
         private static void SelectKind(Indexer.Kind kind, bool slide)
         {
             QueuedKind = kind;
-            Indexer.ResetKind(Indexer.Kind.SlideUp);
+            Indexer.ResetScroll(Indexer.Kind.SlideUp);
             SetKind(slide ? Indexer.Kind.SlideUp : kind);
         }
 
