@@ -413,7 +413,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static Kind NewKind()
+		internal static Kind ReadCurrentKind()
 		{
 			return CurrentSlot;
 		}
@@ -485,9 +485,9 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int GetDepth(int value)
+		internal static int RowsHeight(int rows)
 		{
-			return value * GetKindSize(Kind.Lookups);
+			return rows * GetKindSize(Kind.Lookups);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
