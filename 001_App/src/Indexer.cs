@@ -13,20 +13,20 @@ namespace App {
         
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int FindIndex(Kind kind, int x, int y) {
-            int width = GetKindWidth(kind);
+            int scroll = GetKindScroll(kind);
             switch (kind) {
                 case Kind.Nodes:
                     // Text-based lists are hit-tested on both x and y; the ranked lists below use
                     // only y.
-                    return FindTextItem(ref Nodes, x, y, width);
+                    return FindTextItem(ref Nodes, x, y, scroll);
                 case Kind.Lookups:
-                    return FindRankedItem(ref Lookups, y, width);
+                    return FindRankedItem(ref Lookups, y, scroll);
                 case Kind.Entries:
                     for (int i = 0; i < CountSegments(Entries); i++) {
-                        // A row is hit when y lies within [Rank + width, Score + width], inclusive
+                        // A row is hit when y lies within [Rank + scroll, Score + scroll], inclusive
                         // at both ends. A negative Rank marks a row that is not laid out and is
                         // never hit.
-                        if (Entries[i].Rank < 0 || y < Entries[i].Rank + width || y > Entries[i].Score + width) {
+                        if (Entries[i].Rank < 0 || y < Entries[i].Rank + scroll || y > Entries[i].Score + scroll) {
                             continue;
                         }
                         return i;
@@ -41,11 +41,11 @@ namespace App {
                 case Kind.Columns:
                     return FindRankedItem(ref Columns, y, 0);
                 case Kind.Ranges:
-                    return FindTextItem(ref Ranges, x, y, width);
+                    return FindTextItem(ref Ranges, x, y, scroll);
                 case Kind.Gaps:
-                    return FindTextItem(ref Gaps, x, y, width);
+                    return FindTextItem(ref Gaps, x, y, scroll);
                 case Kind.Slots:
-                    return FindTextItem(ref Slots, x, y, width);
+                    return FindTextItem(ref Slots, x, y, scroll);
                 default:
                     return -1;
             }
@@ -62,7 +62,7 @@ namespace App {
             if (index >= 0) {
                 // Items whose Owner is at most 1 can be located but not picked, so they count as a
                 // miss.
-                if ((int)list[index].Owner <= 1) {
+                if (list[index].Owner <= EntryKind.Header) {
                     index = -1;
                 }
                 else {
@@ -117,7 +117,7 @@ namespace App {
                     break;
                 case Kind.Entries:
                     index = -1;
-                    int width = GetKindWidth(CurrentSlot);
+                    int scroll = GetKindScroll(CurrentSlot);
                     for (int i = 0; i < CountSegments(Entries); i++) {
                         ExtendedItem entry = Entries[i];
                         // Every row that is skipped gets IsActive cleared, so an earlier highlight
@@ -139,7 +139,7 @@ namespace App {
                                 entry.IsActive = false;
                                 continue;
                         }
-                        if (y < entry.Rank + width || y > entry.Score + width) {
+                        if (y < entry.Rank + scroll || y > entry.Score + scroll) {
                             entry.IsActive = false;
                             continue;
                         }
@@ -234,13 +234,13 @@ namespace App {
                     // both are negative: the offset allows one size of overshoot and the limit
                     // allows two. For example, depth 500, visible 300, size 20 gives an offset of
                     // -220 and a limit of -240.
-                    if (GetKindDepth(kind) < ReadLimit() + ReadKindValue(kind)) {
+                    if (GetKindDepth(kind) < ReadVisible() + GetKindTop(kind)) {
                         Limits[ReadKind(kind)] = -1 * GetKindSize(kind);
                         Offsets[ReadKind(kind)] = 0;
                     }
                     else {
-                        Limits[ReadKind(kind)] = -1 * (GetKindDepth(kind) - (ReadLimit() + ReadKindValue(kind) - GetKindSize(kind) * 2));
-                        Offsets[ReadKind(kind)] = -1 * (GetKindDepth(kind) - (ReadLimit() + ReadKindValue(kind) - GetKindSize(kind)));
+                        Limits[ReadKind(kind)] = -1 * (GetKindDepth(kind) - (ReadVisible() + GetKindTop(kind) - GetKindSize(kind) * 2));
+                        Offsets[ReadKind(kind)] = -1 * (GetKindDepth(kind) - (ReadVisible() + GetKindTop(kind) - GetKindSize(kind)));
                     }
                     Spans[ReadKind(kind)] = GetKindSize(kind);
                     Flags[ReadKind(kind)] = 0;
@@ -248,12 +248,12 @@ namespace App {
                 case Kind.Entries:
                     // Entries bound the scroll by Threshold instead of depth, with 5 extra units
                     // of slack.
-                    Limits[ReadKind(kind)] = -1 * (Threshold - ReadKindValue(kind) - 5);
-                    Spans[ReadKind(kind)] = ReadLimit();
+                    Limits[ReadKind(kind)] = -1 * (Threshold - GetKindTop(kind) - 5);
+                    Spans[ReadKind(kind)] = ReadVisible();
                     // The offset goes negative only when the visible area is smaller than
                     // Threshold. For example, 300 against 400 gives -100.
-                    if (ReadLimit() + ReadKindValue(kind) < Threshold) {
-                        Offsets[ReadKind(kind)] = ReadLimit() + ReadKindValue(kind) - Threshold;
+                    if (ReadVisible() + GetKindTop(kind) < Threshold) {
+                        Offsets[ReadKind(kind)] = ReadVisible() + GetKindTop(kind) - Threshold;
                     }
                     else {
                         Offsets[ReadKind(kind)] = 0;
@@ -316,13 +316,13 @@ namespace App {
             // would carry the index past the span, or below the limit, it is shortened so the
             // index lands exactly on that bound.
             Offset = y - RunEnd;
-            if (IsRangeValid(Offset) && ReadIndex() + Offset > GetSpan()) {
+            if (IsPositive(Offset) && ReadIndex() + Offset > GetSpan()) {
                 Offset = GetSpan() - ReadIndex();
             }
-            else if (IsIndexValid(Offset) && ReadIndex() + Offset < GetLimit()) {
+            else if (IsNegative(Offset) && ReadIndex() + Offset < GetLimit()) {
                 Offset = GetLimit() - ReadIndex();
             }
-            SetCounter(Offset);
+            ScrollBy(Offset);
             RunStart = x;
             RunEnd = y;
             return Offset;
@@ -402,7 +402,7 @@ namespace App {
             // The kinds RenderRuns draws beside the letter bar's column, as DrawTextRuns draws the
             // contact list.
             down = Lookups, pagedown = Lookups, home = Lookups,
-            // The two lists DrawItems draws with icons: the recent list (icons from Entries2) and
+            // The two lists DrawItems draws with icons: the history list (icons from HistoryEntries) and
             // the call log.
             データ情報通信モジュール相当 = GapList, 送信 = SlotList
         }
@@ -418,7 +418,7 @@ namespace App {
             Forward = 1
         }
         
-        public enum Cursor2 {
+        public enum ContactChange {
             Added, Removed, Changed
         }
         
@@ -426,7 +426,7 @@ namespace App {
         public static List<RankedItem> Lookups, AlphaItems, BetaItems, GammaItems, Columns;
         public static List<ExtendedItem> Entries;
         public static List<TextItem> Groups, Nodes, Ranges, Gaps, Slots;
-        public static List<RecentEntry> Entries2, Records, Archive;
+        public static List<RecentEntry> HistoryEntries, Records, Archive;
         public static List<Alert> Labels;
         public static System.Collections.Hashtable Index;
         public static List<Kind> Kinds;
@@ -434,8 +434,8 @@ namespace App {
         public static List<int> StartIndices, EndIndices;
         public static bool Flag, IsReady;
         public static RecordBase Current;
-        public static PlanStore Clock;
-        public static RoamPlanCatalog bdp;
+        public static PlanStore CallPlans;
+        public static RoamPlanCatalog RoamPlans;
         // Per-kind scroll state, indexed by ReadKind: content depth, bounds, top, row size, scroll
         // position and selected row; Visible is the height of the list area.
         public static int[] Values = new int[128], Limits = new int[128], Offsets = new int[128], Spans = new int[128], Flags = new int[128];
@@ -449,8 +449,8 @@ namespace App {
         private Mode mode;
         private bool highlight;
         
-        private static int FindRankedItem(ref List<RankedItem> list, int y, int width) { return list.FindIndex(item => y >= item.Rank + width && y <= item.Score + width); }
-        private static int FindTextItem(ref List<TextItem> list, int x, int y, int width) { return list.FindIndex(item => y >= item.Rank + width && y <= item.Score + width); }
+        private static int FindRankedItem(ref List<RankedItem> list, int y, int scroll) { return list.FindIndex(item => y >= item.Rank + scroll && y <= item.Score + scroll); }
+        private static int FindTextItem(ref List<TextItem> list, int x, int y, int scroll) { return list.FindIndex(item => y >= item.Rank + scroll && y <= item.Score + scroll); }
         private void SelectIndex(Kind kind, int index) { Selections[ReadKind(kind)] = index; }
         private void SetHighlight(bool value) { highlight = value; }
         private Mode GetMode() { return mode; }
@@ -465,29 +465,6 @@ namespace App {
         private bool CheckPending() { return GetMode() == Mode.Idle; }
         private void ApplyPending() { ApplyRatio(ComputeRecentAverage()); }
         internal static int ReadPosition(short[,] table, int row, int column) { return table[row, column]; }
-        internal static int bel(Kind kind) { return (int)kind; }
-        internal static Kind ben() { return CurrentSlot; }
-        internal static Kind ben(int index) { return (Kind)index; }
-        internal static Kind ben(Kind kind) { return kind; }
-        internal static Kind beo(Kind kind) { return kind; }
-        internal static Kind beq(Kind kind) { return kind; }
-        internal static void bep(Kind kind, bool value) { Flags[ReadKind(kind)] = value ? 1 : 0; }
-        internal static SegmentCursor bek(Kind kind) { return SegmentCursor.Forward; }
-        // Header rows step by the Header size, contact rows by the Lookups size.
-        internal static int beh(SegmentCursor cursor) { return (int)cursor * bei(Kind.Header); }
-        internal static int beg(SegmentCursor cursor) { return (int)cursor * bei(Kind.Lookups); }
-        internal static int beg(int rows) { return rows * bei(Kind.Lookups); }
-        internal static int bei(Kind kind) { return Sizes[ReadKind(kind)]; }
-        internal static int bfe() { return Scrolls[ReadKind(CurrentSlot)]; }
-        internal static int bfe(Kind kind) { return Scrolls[ReadKind(kind)]; }
-        internal static int bff() { return bfe(); }
-        internal static void bfh() { Array.Clear(Scrolls, 0, Scrolls.Length); }
-        internal static void bfj(int delta) { Scrolls[ReadKind(CurrentSlot)] += delta; }
-        internal static int bfq() { return Tops[ReadKind(CurrentSlot)]; }
-        internal static int bfq(Kind kind) { return Tops[ReadKind(kind)]; }
-        internal static int bfs() { return Visible; }
-        internal static bool bft(int value) { return value < 0; }
-        internal static bool bfu(int value) { return value > 0; }
         internal static int ItemCount<T>(List<T> list) { return list.Count; }
         internal static int CountOf<T>(List<T> list) { return list.Count; }
         internal static int CountEntries(List<RecentEntry> list) { return list.Count; }
@@ -505,7 +482,7 @@ namespace App {
         internal static void WriteKey(System.Collections.Hashtable table, object key, object value) { table[key] = value; }
         internal static void SetItem(System.Collections.Hashtable table, object key, object value) { table[key] = value; }
         internal static object ReadKey(System.Collections.Hashtable table, object key) { return table[key]; }
-        internal static void PrepareRanges(List<TextItem> list) { list.Sort(); }
+        internal static void SortItems(List<TextItem> list) { list.Sort(); }
         internal static int TextLength(object text) { return ((string)text).Length; }
         internal static int LengthOf(object text) { return ((string)text).Length; }
         internal static object Concat(object first, object second) { return string.Concat(first, second); }
@@ -533,10 +510,7 @@ namespace App {
         internal static bool TextMatches(object first, object second) { return (string)first == (string)second; }
         internal static bool Matches(object first, object second) { return (string)first == (string)second; }
         // A title (the country line) reverses the address into Western order.
-        internal static bool TestText(object text) { return TextLength(text) > 0; }
-        internal static object bjn(object value) { return Convert.ToString(value); }
-        internal static object cwb(object text, int start, int count) { return ((string)text).Remove(start, count); }
-        internal static object cws(object text, char[] chars) { return ((string)text).Trim(chars); }
+        internal static bool HasText(object text) { return TextLength(text) > 0; }
         internal static DateTime CurrentDate() { return DateTime.Today; }
         internal static DateTime GetNow() { return DateTime.Now; }
         internal static DateTime GetToday() { return DateTime.Today; }
@@ -547,18 +521,18 @@ namespace App {
         internal static bool IsBlankSpan(DateTime end, DateTime start) { return end == start; }
         internal static bool IsShortSpan(DateTime end, DateTime start) { return end.Subtract(start).TotalSeconds < 1d; }
         internal static int MapIndex(int index) { return Clauses.FindIndex(key => key.Priority == index); }
-        internal static bool NeedsProbe(object path) { return System.IO.File.Exists((string)path); }
-        internal static void Probe(object path) { System.IO.File.Delete((string)path); }
-        internal static void ResetKind(Kind kind) { Scrolls[ReadKind(kind)] = 0; }
+        internal static bool FileExists(object path) { return System.IO.File.Exists((string)path); }
+        internal static void DeleteFile(object path) { System.IO.File.Delete((string)path); }
+        internal static void ResetScroll(Kind kind) { Scrolls[ReadKind(kind)] = 0; }
         // Removed rows above the view move the scroll position back by their height.
-        internal static void ScrollTo(Kind kind, int rows) { Scrolls[ReadKind(kind)] += rows * GetKindSize(kind); }
+        internal static void ScrollByRows(Kind kind, int rows) { Scrolls[ReadKind(kind)] += rows * GetKindSize(kind); }
         internal static void SetRefreshing(bool value) { Flag = value; }
         internal static void SetReady(bool value) { IsReady = value; }
         internal static void ClearView() { ClearMarkers(Slots); }
         internal static bool TryGetCount(RecordBase record, ref int count) { return record.TryPeekValue(ref count); }
         internal static bool GetFlag(ref bool flag) { return flag; }
         internal static void SetFlag(ref bool flag, bool value) { flag = value; }
-        // The code names no setting for the toggle, so the row details stay shown. Calls are
+        // No setting chooses the toggle, so the row details always show. Calls are
         // charged while the companion's 0 = On / 0xffff = Off setting reads On (0).
         internal static ContactSettings.Toggle GetToggle() { return ContactSettings.Toggle.On; }
         internal static int GetChargeLimit() { return ContactSettings.ViewportHeight; }

@@ -67,7 +67,7 @@ namespace App
 			foreach (PhoneStatusWindow.AddressInfo address in contact.Addresses)
 			{
 				int count;
-				ExtendedItem cell = ParseArguments(out count, (string)bjn(address.Country), (string)bjn(address.PostalCode), (string)bjn(address.State), (string)bjn(address.City), (string)bjn(address.Street));
+				ExtendedItem cell = BuildAddressCell(out count, address.Country ?? "", address.PostalCode ?? "", address.State ?? "", address.City ?? "", address.Street ?? "");
 				if (count > 0)
 				{
 					int at = cells.FindIndex(other => CellWeight(other.Kind) < CellWeight(cell.Kind));
@@ -117,7 +117,7 @@ namespace App
 			// Each row gets Rank as its top edge and Score as its bottom edge, inclusive, both
 			// shifted by baseOffset. For example, baseOffset 100, offset 0 and groupSpacing 8 give
 			// Rank 100 and Score 107, and offset becomes 8.
-			int baseOffset = ReadKindValue(Kind.Layout);
+			int baseOffset = GetKindTop(Kind.Layout);
 			int groupSpacing = ReadPosition(FontLayoutLoader.Positions, 14, 1);
 			bool isFirst = true;
 			int offset = 0;
@@ -246,7 +246,7 @@ namespace App
 							break;
 					}
 					// mode is cleared so that only the first row uses the group or label style and
-					// its height. Later rows use amy.Height.
+					// its height. Later rows use InsetSize.Height.
 					mode = 0;
 					row.Details = (string)ReplaceText(ReplaceText(Slice(item.Details, (int)item.ShortItems[segment], length), AppStrings.Resources2.byz(25776), ""), AppStrings.Resources2.byz(25782), "");
 					row.Rank = top;
@@ -310,7 +310,7 @@ namespace App
 			Ranges = new List<TextItem>();
 			Gaps = new List<TextItem>();
 			Slots = new List<TextItem>();
-			Entries2 = new List<RecentEntry>();
+			HistoryEntries = new List<RecentEntry>();
 			Records = new List<RecentEntry>();
 			Archive = new List<RecentEntry>();
 			Labels = new List<Alert>();
@@ -409,25 +409,25 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int ReadKind(Kind kind)
 		{
-			return bel(kind);
+			return (int)kind;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static Kind NewKind()
+		internal static Kind ReadCurrentKind()
 		{
-			return ben();
+			return CurrentSlot;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static SegmentCursor GetCursor(Kind kind)
 		{
-			return bek(kind);
+			return SegmentCursor.Forward;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static Kind KindFromIndex(int index)
 		{
-			return ben(index);
+			return (Kind)index;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -439,7 +439,7 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static Kind CloneKind(Kind kind)
 		{
-			return beo(kind);
+			return kind;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -451,32 +451,30 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void SetKindFlag(Kind kind, bool value)
 		{
-			bep(kind, value);
+			Flags[ReadKind(kind)] = value ? 1 : 0;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static Kind GetKindCopy(Kind kind)
 		{
-			return beq(kind);
+			return kind;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static Kind GetKindSlot(Kind kind)
 		{
-			return ben(kind);
+			return kind;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ushort ReadUShort()
+		internal static ushort ReadThumbnailWidth()
 		{
 			return ContactSettings.GetThumbnailWidth();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int Combine(int value, int divisor)
+		internal static int CeilingDivide(int value, int divisor)
 		{
-			// The name does not match the call: this returns the rounded-up quotient of value over
-			// divisor, as the called method's name says.
 			return NativeMethods.CeilingDivide(value, divisor);
 		}
 
@@ -487,15 +485,15 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int GetDepth(int value)
+		internal static int RowsHeight(int rows)
 		{
-			return beg(value);
+			return rows * GetKindSize(Kind.Lookups);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private static int ReadCursor(SegmentCursor cursor)
+		private static int HeaderHeight(SegmentCursor cursor)
 		{
-			return beh(cursor);
+			return (int)cursor * GetKindSize(Kind.Header);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -505,33 +503,33 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int ReadCounter()
+		internal static int ReadTop()
 		{
-			return bfq();
+			return Tops[ReadKind(CurrentSlot)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void ResetCounters()
+		internal static void ResetScrolls()
 		{
-			bfh();
+			Array.Clear(Scrolls, 0, Scrolls.Length);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetCounter(int value)
+		internal static void ScrollBy(int delta)
 		{
-			bfj(value);
+			Scrolls[ReadKind(CurrentSlot)] += delta;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private static int GetCursorPosition(SegmentCursor cursor)
+		private static int RowHeight(SegmentCursor cursor)
 		{
-			return beg(cursor);
+			return (int)cursor * GetKindSize(Kind.Lookups);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int ReadPosition()
 		{
-			return bff();
+			return Scrolls[ReadKind(CurrentSlot)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -541,9 +539,9 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int GetKindWidth(Kind kind)
+		internal static int GetKindScroll(Kind kind)
 		{
-			return bfe(kind);
+			return Scrolls[ReadKind(kind)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -565,39 +563,39 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int ReadLimit()
+		internal static int ReadVisible()
 		{
-			return bfs();
+			return Visible;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int ReadKindValue(Kind kind)
+		internal static int GetKindTop(Kind kind)
 		{
-			return bfq(kind);
+			return Tops[ReadKind(kind)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int GetKindSize(Kind kind)
 		{
-			return bei(kind);
+			return Sizes[ReadKind(kind)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool IsRangeValid(int value)
+		internal static bool IsPositive(int value)
 		{
-			return bfu(value);
+			return value > 0;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int ReadIndex()
 		{
-			return bfe();
+			return Scrolls[ReadKind(CurrentSlot)];
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool IsIndexValid(int value)
+		internal static bool IsNegative(int value)
 		{
-			return bft(value);
+			return value < 0;
 		}
 	}
 }

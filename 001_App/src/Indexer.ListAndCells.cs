@@ -8,16 +8,16 @@ namespace App
 	internal partial class Indexer
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public ushort Decode(ushort filter)
+		public ushort BuildLookups(ushort filter)
 		{
 			bool refresh = true;
-			return this.DecodeCore(filter, ref refresh);
+			return this.BuildLookupsCore(filter, ref refresh);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private ushort DecodeCore(ushort filter, ref bool refresh)
+		private ushort BuildLookupsCore(ushort filter, ref bool refresh)
 		{
-			ResetCounters();
+			ResetScrolls();
 			ClearSpans(Lookups);
 			ClearMarkers(Groups);
 			// A filter at or beyond the marker count of Nodes is treated as 0, which disables
@@ -26,7 +26,7 @@ namespace App
 			{
 				filter = 0;
 			}
-			int position = ReadCounter();
+			int position = ReadTop();
 			char lastHeader = ' ';
 			char lastGroup = ' ';
 			int marker = 0;
@@ -69,7 +69,7 @@ namespace App
 					// 10 and a step of 2, the header gets Rank 10 and Score 11, and the next entry
 					// starts at 12.
 					header.Rank = position;
-					position += ReadCursor(SegmentCursor.Forward);
+					position += HeaderHeight(SegmentCursor.Forward);
 					header.Score = position - 1;
 					Lookups.Add(header);
 					// From here the letter holds its mapped form, used only for grouping. The
@@ -98,7 +98,7 @@ namespace App
 				RankedItem item = new RankedItem();
 				item.Index = index;
 				item.Rank = position;
-				position += GetCursorPosition(SegmentCursor.Forward);
+				position += RowHeight(SegmentCursor.Forward);
 				item.Score = position - 1;
 				Lookups.Add(item);
 				marker++;
@@ -130,7 +130,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static void RunSafely(IntPtr handle, ref NativeGdi.NativeSize dimensions, IntPtr context)
+		public static void DrawLayout(IntPtr handle, ref NativeGdi.NativeSize dimensions, IntPtr context)
 		{
 			// A zero alignment means no layout is loaded, so nothing is drawn.
 			if ((int)FontLayoutLoader.Alignment == 0)
@@ -229,7 +229,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private ExtendedItem ParseArguments(out int count, string title, string address, string primary, string secondary, string note)
+		private ExtendedItem BuildAddressCell(out int count, string title, string address, string primary, string secondary, string note)
 		{
 			char postalMark = '〒';
 			title = (string)NormalizeText(title, true);
@@ -241,7 +241,7 @@ namespace App
 			ExtendedItem item = new ExtendedItem();
 			item.Kind = ExtendedItem.CellKind.Plain;
 			bool showPostalMark = AreEqual(ContactSettings.StatusText, AppStrings.Resources2.GetString(25260));
-			bool reversed = TestText(title);
+			bool reversed = HasText(title);
 			StringBuilder builder = new StringBuilder();
 			bool addressDone = false;
 			if (LengthOf(title) > 0 && TextMatches(title, SettingsLoader.SettingEntry.DefaultLabel))
@@ -405,15 +405,15 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static string Render2(object source, object body)
+		public static string FormatRecipient(object source, object body)
 		{
 			StringBuilder builder = new StringBuilder();
-			RenderTo(builder, source, body);
+			AppendRecipient(builder, source, body);
 			return builder.ToString();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static void RenderTo(object target, object body, object tail)
+		public static void AppendRecipient(object target, object body, object tail)
 		{
 			Append(target, AppStrings.Resources2.GetString(25434));
 			Append(target, ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(body, AppStrings.Resources2.GetString(25440), AppStrings.Resources2.GetString(25446)), AppStrings.Resources2.GetString(25452), AppStrings.Resources2.GetString(25458)), AppStrings.Resources2.GetString(25464), AppStrings.Resources2.GetString(25470)), AppStrings.Resources2.GetString(25476), AppStrings.Resources2.GetString(25482)), AppStrings.Resources2.GetString(25488), AppStrings.Resources2.GetString(25494)), AppStrings.Resources2.GetString(25500), ""), AppStrings.Resources2.GetString(25506), ""), AppStrings.Resources2.GetString(25512), ""), AppStrings.Resources2.GetString(25518), ""), AppStrings.Resources2.GetString(25524), ""), AppStrings.Resources2.GetString(25530), ""));
@@ -442,7 +442,7 @@ namespace App
 				{
 					Append(report, AppStrings.Resources2.byz(22168));
 				}
-				RenderTo(report, key.SecondaryKey, address);
+				AppendRecipient(report, key.SecondaryKey, address);
 				length++;
 			}
 		}

@@ -156,11 +156,11 @@ namespace App
 			DateTime yesterday = now.Subtract(new TimeSpan(1, 0, 0, 0));
 			DateTime lastDate = default(DateTime);
 			bool first = true;
-			for (int i = 0; i < CountOf(Entries2); i++)
+			for (int i = 0; i < CountOf(HistoryEntries); i++)
 			{
-				RecentEntry entry = Entries2[i];
+				RecentEntry entry = HistoryEntries[i];
 				DateTime date = entry.LastUsed.Date;
-				// Assumes Entries2 is ordered so that a date change starts a new group. The header
+				// Assumes HistoryEntries is ordered so that a date change starts a new group. The header
 				// takes the index of the first entry in its group.
 				if (IsNewDay(date, lastDate))
 				{
@@ -281,10 +281,10 @@ namespace App
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		public static bool TryProbe(object value)
+		public static bool TryDeleteFile(object value)
 		{
-			// Null, empty, or values that need no probe count as valid; only an exception from
-			// Probe gives false.
+			// Null, empty, or a path with no file count as done; only an exception from
+			// DeleteFile gives false.
 			if (value == null)
 			{
 				return true;
@@ -293,13 +293,13 @@ namespace App
 			{
 				return true;
 			}
-			if (!NeedsProbe(value))
+			if (!FileExists(value))
 			{
 				return true;
 			}
 			try
 			{
-				Probe(value);
+				DeleteFile(value);
 				return true;
 			}
 			catch
@@ -313,9 +313,9 @@ namespace App
 		{
 			for (int i = 0; i < CountOf(Records); i++)
 			{
-				// Unresolved records that no longer need a probe are promoted to Resolved before
+				// Unresolved records whose file no longer exists are promoted to Resolved before
 				// the state is saved and committed.
-				if (Records[i].Kind == RecentEntry.EntryKind.Unresolved && !NeedsProbe(Records[i].Arguments))
+				if (Records[i].Kind == RecentEntry.EntryKind.Unresolved && !FileExists(Records[i].Arguments))
 				{
 					Records[i].Kind = RecentEntry.EntryKind.Resolved;
 				}
@@ -328,7 +328,7 @@ namespace App
 		public static void Flush(bool clearRecords)
 		{
 			ClearMarkers(Slots);
-			ResetKind(Kind.Queue);
+			ResetScroll(Kind.Queue);
 			if (clearRecords)
 			{
 				ClearPointers(Records);
@@ -388,7 +388,7 @@ namespace App
 				}
 				RemoveItem(Slots, k--);
 			}
-			ScrollTo(Kind.Queue, removedLocked);
+			ScrollByRows(Kind.Queue, removedLocked);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -437,7 +437,7 @@ namespace App
 					RemoveItem(Slots, c--);
 				}
 			}
-			ScrollTo(Kind.Queue, removedLocked);
+			ScrollByRows(Kind.Queue, removedLocked);
 		}
 	}
 }
