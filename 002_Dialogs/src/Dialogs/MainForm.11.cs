@@ -10,7 +10,7 @@ namespace Dialogs
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private bool RunImport()
 		{
-			string outputPath = (string)ConcatText(SettingsManager.AppDirectory, Resources2.StringTable.Text2(26856));
+			string outputPath = ConcatText(SettingsManager.AppDirectory, Resources2.StringTable.Text2(26856));
 			// Layout and all four corners start at zero. A corner whose line is never reached
 			// keeps 0,0. This only matters when the layout check below runs, and that happens
 			// after a full parse.
@@ -29,7 +29,7 @@ namespace Dialogs
 			}
 			// The install target is derived from the input file's path rather than from the
 			// application directory that holds outputPath.
-			string targetPath = (string)ConcatText(GetFolder(SettingsManager.ItemValues[30]), Resources2.StringTable.Text2(26928));
+			string targetPath = ConcatText(GetFolder(SettingsManager.ItemValues[30]), Resources2.StringTable.Text2(26928));
 			// Both flags start pessimistic. failed is cleared only when every line parsed, and
 			// reportLine only when the first line is rejected.
 			bool reportLine = true;
@@ -37,11 +37,11 @@ namespace Dialogs
 			int lineNumber = 0;
 			try
 			{
-				using (BinaryWriter writer = new BinaryWriter((Stream)bbu(outputPath)))
+				using (BinaryWriter writer = new BinaryWriter(File.Create(outputPath)))
 				{
 					using (FileStream stream = new FileStream(inputPath, FileMode.Open, FileAccess.Read, FileShare.Read))
 					{
-						using (TextReader reader = new StreamReader(stream, (Encoding)ayf()))
+						using (TextReader reader = new StreamReader(stream, Encoding.Default))
 						{
 							bool parsed = false;
 							// The first line must be an unsigned value from 1 to 30000. When it
@@ -365,23 +365,23 @@ namespace Dialogs
 									}
 								}
 							}
-							// The reader, stream and writer are handed on only after a complete
+							// The reader, stream and writer are closed here only after a complete
 							// parse. On failure they are just disposed by the using blocks.
 							if (parsed)
 							{
 								failed = false;
-								bbv(reader);
-								bbw(stream);
-								bbx(writer);
+								reader.Close();
+								stream.Close();
+								writer.Close();
 							}
 						}
 					}
 				}
 				// This runs after all three using blocks have closed, so the output file is no
-				// longer held open when it is passed on after a failed parse.
+				// longer held open when it is deleted after a failed parse.
 				if (failed)
 				{
-					bby(outputPath);
+					File.Delete(outputPath);
 					if (reportLine)
 					{
 						// The message is built from the input path, lineNumber and two text
@@ -399,7 +399,7 @@ namespace Dialogs
 			catch
 			{
 				// Any exception from opening, reading or writing lands here, reported with the
-				// line number reached so far. The output file is not passed on from this path.
+				// line number reached so far. The output file is not deleted on this path.
 				ShowMessage(ConcatText(SettingsManager.ItemValues[30], Resources2.StringTable.Text2(32572), lineNumber), Resources2.StringTable.Text2(32588), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 				return false;
 			}
@@ -471,58 +471,23 @@ namespace Dialogs
 			// Install happens only after parsing and corner validation have both succeeded.
 			try
 			{
-				beb(outputPath, targetPath, true);
+				File.Copy(outputPath, targetPath, true);
 			}
 			catch
 			{
 				ShowMessage(Resources2.StringTable.Text2(32988), Resources2.StringTable.Text2(33012), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 				failed = true;
 			}
-			// Errors while passing on the temporary file are ignored; the result is whether the
+			// Errors while deleting the temporary file are ignored; the result is whether the
 			// install succeeded.
 			try
 			{
-				bby(outputPath);
+				File.Delete(outputPath);
 			}
 			catch
 			{
 			}
 			return !failed;
-		}
-
-		private static Encoding ayf()
-		{
-			return Encoding.Default;
-		}
-
-		private static Stream bbu(string path)
-		{
-			return File.Create(path);
-		}
-
-		private static void bbv(TextReader reader)
-		{
-			reader.Close();
-		}
-
-		private static void bbw(FileStream stream)
-		{
-			stream.Close();
-		}
-
-		private static void bbx(BinaryWriter writer)
-		{
-			writer.Close();
-		}
-
-		private static void bby(string path)
-		{
-			File.Delete(path);
-		}
-
-		private static void beb(string source, string target, bool overwrite)
-		{
-			File.Copy(source, target, overwrite);
 		}
 	}
 }
