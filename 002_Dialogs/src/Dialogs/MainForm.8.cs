@@ -73,10 +73,10 @@ namespace Dialogs
             if (ItemList != null)
             {
                 ClearList(ItemList);
-                bba(ItemList);
+                ItemList.TrimExcess();
             }
-            aei(Canvas, ContextHandle, ActiveHandle);
-            // Cleared right after aei, so ActiveHandle no longer holds the value that was passed
+            NativeGdi.ReleaseDC(ContextHandle, ActiveHandle);
+            // Cleared right after, so ActiveHandle no longer holds the value that was passed
             // to it.
             ActiveHandle = IntPtr.Zero;
             ReleaseContext(Canvas);
@@ -125,19 +125,9 @@ namespace Dialogs
             while (drawn < height);
         }
 
-        private static void aei(RenderContext canvas, IntPtr window, IntPtr hdc)
-        {
-            NativeGdi.ReleaseDC(window, hdc);
-        }
-
-        private static void bba(System.Collections.Generic.List<SlotAllocator> list)
-        {
-            list.TrimExcess();
-        }
-
         private static void RenderFrame(ref IntPtr hdc)
         {
-            aei(Canvas, ContextHandle, hdc);
+            NativeGdi.ReleaseDC(ContextHandle, hdc);
             hdc = IntPtr.Zero;
         }
     }
