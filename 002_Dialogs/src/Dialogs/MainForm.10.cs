@@ -13,16 +13,16 @@ namespace Dialogs
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool ReadRecord(TextReader reader, BinaryWriter writer, string prefix, ref int lineNumber)
 		{
-			if (!this.ParseKeyValueLine(reader, ref lineNumber, (string)ConcatText(prefix, Resources2.StringTable.Text2(26794)), ParseMode.Flag, writer, 0, 0))
+			if (!this.ParseKeyValueLine(reader, ref lineNumber, ConcatText(prefix, Resources2.StringTable.Text2(26794)), ParseMode.Flag, writer, 0, 0))
 			{
 				return false;
 			}
-			if (!this.ParseKeyValueLine(reader, ref lineNumber, (string)ConcatText(prefix, Resources2.StringTable.Text2(26814)), ParseMode.Byte, writer, 0, MainForm.DefaultLimit))
+			if (!this.ParseKeyValueLine(reader, ref lineNumber, ConcatText(prefix, Resources2.StringTable.Text2(26814)), ParseMode.Byte, writer, 0, MainForm.DefaultLimit))
 			{
 				return false;
 			}
 			// Third field is read as a byte with limits 0 and 4.
-			return this.ParseKeyValueLine(reader, ref lineNumber, (string)ConcatText(prefix, Resources2.StringTable.Text2(26834)), ParseMode.Byte, writer, 0, 4);
+			return this.ParseKeyValueLine(reader, ref lineNumber, ConcatText(prefix, Resources2.StringTable.Text2(26834)), ParseMode.Byte, writer, 0, 4);
 		}
 	}
 }

@@ -16,12 +16,12 @@ namespace Dialogs
 			}
 
 			int fontSize = 12;
-			QuaternaryHandle = CreateFontHandle((string)GetFontName(MapLoader.Fonts[14]), fontSize, FontStyle.Regular);
+			QuaternaryHandle = CreateFontHandle(GetFontName(MapLoader.Fonts[14]), fontSize, FontStyle.Regular);
 			DefaultFont = GetFontHandle(MapLoader.Fonts[0]);
 			SecondaryHandle = GetFontHandle(MapLoader.Fonts[1]);
 			LargeFont = GetFontHandle(MapLoader.Fonts[2]);
 			HostWindowHandle = GetFontHandle(MapLoader.Fonts[14]);
-			GutterHandle = CreateFontHandle((string)GetFontName(MapLoader.Fonts[13]), (int)GetFontSize(MapLoader.Fonts[13]), GetFontStyle(MapLoader.Fonts[13]));
+			GutterHandle = CreateFontHandle(GetFontName(MapLoader.Fonts[13]), (int)GetFontSize(MapLoader.Fonts[13]), GetFontStyle(MapLoader.Fonts[13]));
 			MarginHandle = GetFontHandle(MapLoader.Fonts[3]);
 
 			if (HasError)
@@ -237,7 +237,7 @@ namespace Dialogs
 				return false;
 			}
 
-			Graphics graphics = (Graphics)CreateCanvas(this);
+			Graphics graphics = CreateCanvas(this);
 			Position.LayoutTile(ref graphics, MapLoader.TileId.Client, ClientSize2);
 			Position.LayoutTile(ref graphics, MapLoader.TileId.Toolbar, ToolbarSize);
 			Position.LayoutTile(ref graphics, MapLoader.TileId.Footer, FooterSize);

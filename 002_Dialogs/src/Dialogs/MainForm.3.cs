@@ -107,7 +107,7 @@ namespace Dialogs
             string label_l;
 
             // The same combined label goes to all three rows of the group.
-            label_l = ( string ) CombineText( SettingsLoader.SortOrder, Resources2.StringTable.Text2( 25162 ), text );
+            label_l = CombineText( SettingsLoader.SortOrder, Resources2.StringTable.Text2( 25162 ), text );
 
             AddRecordOfKind( key, ref index, label_l, row );
             // This relies on the two keys directly after the given key being its choice and text

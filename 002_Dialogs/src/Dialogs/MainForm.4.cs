@@ -289,7 +289,7 @@ namespace Dialogs
 
 		private string GetLocalizedText(string name)
 		{
-			return (string)CombineText(SettingsLoader.SortOrder, Resources2.StringTable.Text2(25292), name);
+			return CombineText(SettingsLoader.SortOrder, Resources2.StringTable.Text2(25292), name);
 		}
 
 		// Timer units (microseconds) between two redraws while the pointer is down, in hundreds.

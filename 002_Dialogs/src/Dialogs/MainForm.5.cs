@@ -821,7 +821,7 @@ namespace Dialogs
                 SetControlText(dialog.InputBox, value);
                 if (ShowDialogFor(dialog) == DialogResult.OK)
                 {
-                    return (string)GetControlText(dialog.InputBox);
+                    return GetControlText(dialog.InputBox);
                 }
                 return null;
             }

@@ -76,7 +76,7 @@ namespace Dialogs
                             {
                                 // The value is stored, and the row text is changed to match, only
                                 // when the dialog ends with OK; on cancel both stay as they were.
-                                SettingsManager.Entries[entry].EnvironmentValue = (string)GetControlText(dialog.InputBox);
+                                SettingsManager.Entries[entry].EnvironmentValue = GetControlText(dialog.InputBox);
                                 Board.Items[index].Names[0] = SettingsManager.Entries[entry].EnvironmentValue;
                             }
                             // The dialog is closed inside the try block and disposed in finally,
@@ -106,7 +106,7 @@ namespace Dialogs
                             dialog.ConversionMode = SettingsDialog.ImeConversionMode.Alphanumeric;
                             if (ShowDialogFor(dialog) == DialogResult.OK)
                             {
-                                SettingsManager.Entries[entry].RegionValue = (string)GetControlText(dialog.InputBox);
+                                SettingsManager.Entries[entry].RegionValue = GetControlText(dialog.InputBox);
                                 Board.Items[index].Names[0] = SettingsManager.Entries[entry].RegionValue;
                             }
                             CloseForm(dialog);
@@ -131,7 +131,7 @@ namespace Dialogs
                             dialog.ConversionMode = SettingsDialog.ImeConversionMode.Alphanumeric;
                             if (ShowDialogFor(dialog) == DialogResult.OK)
                             {
-                                SettingsManager.Entries[entry].CountryValue = (string)GetControlText(dialog.InputBox);
+                                SettingsManager.Entries[entry].CountryValue = GetControlText(dialog.InputBox);
                                 Board.Items[index].Names[0] = SettingsManager.Entries[entry].CountryValue;
                             }
                             CloseForm(dialog);

@@ -80,7 +80,7 @@ namespace Dialogs
 				RedrawBoard();
 				// The worker is restarted only when the board state is zero and no stop is
 				// requested.
-				if (IsStopRequested || (int)GetBoardState(CurrentSession) != 0)
+				if (IsStopRequested || GetBoardState(CurrentSession) != 0)
 				{
 					return;
 				}
@@ -179,7 +179,7 @@ namespace Dialogs
 					return IntPtr.Zero;
 				}
 				Bitmap bitmap = null;
-				string path = (string)ConcatText(GetFolder(SettingsManager.SkinFilePath), Resources2.StringTable.Text2(25822), fileName);
+				string path = ConcatText(GetFolder(SettingsManager.SkinFilePath), Resources2.StringTable.Text2(25822), fileName);
 				NativeGdi.NativeSize imageSize = default(NativeGdi.NativeSize);
 				nint bitmapHandle;
 				if (!FileExists(path))
@@ -192,31 +192,31 @@ namespace Dialogs
 						matched = true;
 						if (imageName == Resources2.StringTable.Text2(25828))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage0();
+							bitmap = GetEmbeddedImage0();
 						}
 						else if (imageName == Resources2.StringTable.Text2(25856))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage1();
+							bitmap = GetEmbeddedImage1();
 						}
 						else if (imageName == Resources2.StringTable.Text2(25898))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage2();
+							bitmap = GetEmbeddedImage2();
 						}
 						else if (imageName == Resources2.StringTable.Text2(25944))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage3();
+							bitmap = GetEmbeddedImage3();
 						}
 						else if (imageName == Resources2.StringTable.Text2(25992))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage4();
+							bitmap = GetEmbeddedImage4();
 						}
 						else if (imageName == Resources2.StringTable.Text2(26024))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage5();
+							bitmap = GetEmbeddedImage5();
 						}
 						else if (imageName == Resources2.StringTable.Text2(26076))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage6();
+							bitmap = GetEmbeddedImage6();
 						}
 						else
 						{

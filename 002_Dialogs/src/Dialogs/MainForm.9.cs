@@ -254,7 +254,7 @@ namespace Dialogs {
                         // Entries are saved before the plan is trimmed to
                         // SettingsManager.IndexLimit.
                         SaveEntries(configuration.Entries);
-                        TrimPlan(configuration, (int)SettingsManager.IndexLimit);
+                        TrimPlan(configuration, SettingsManager.IndexLimit);
                         ProcessStrings();
                         break;
                     }

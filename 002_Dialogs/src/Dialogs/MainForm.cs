@@ -360,7 +360,7 @@ namespace Dialogs
                         // After one successful check, Auto is pinned to Hardware, so later calls
                         // skip the measurement.
                         SettingsManager.TransparencyLevel = SettingsManager.TransparencyLevel2.Hardware;
-                        ApplyScale((UInt16)168);
+                        ApplyScale(168);
                     }
                 }
                 else if (Canvas == null || Canvas.State != RenderContext.ConnectionState.Detached)
