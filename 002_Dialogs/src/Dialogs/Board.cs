@@ -9,7 +9,7 @@ namespace Dialogs
     /// </summary>
     internal class Board
     {
-        // MainForm.5 names the same modes in lower case. A finished gesture is Idle again.
+        // Lower-case names are further names for the same modes. A finished gesture is Idle again.
         public enum BoardMode
         {
             Idle = 0, Normal = Idle, none = Idle, released = Idle,

@@ -453,7 +453,7 @@ namespace Dialogs
             x += TileSize.Width;
             DrawItemText(hdc, itemIndex, item.Depth, x, y, item.Status);
             ScrollPosition = 0;
-            // The old value codes are released first, because DrawValue fills item.Codes again by
+            // The old value codes are released first, because RenderLabel fills item.Codes again by
             // reference.
             ClearList(item.Codes);
             Board.RenderLabel(hdc, ref item.Codes, text, HostWindowHandle, MapLoader.TileWidths[14], ref item.Width, false);

@@ -29,7 +29,7 @@ namespace Dialogs
             Settings = 1,
             Import = 2,
             Records = 3,
-            // The other files' names for the same modes: the settings editor, the entry list and
+            // Further names for the same modes: the settings editor, the entry list and
             // the call records.
             InputType = Caption,
             None = Caption,
@@ -48,7 +48,7 @@ namespace Dialogs
             Bottom = 2,
             Left = 3,
             Right = 4,
-            // The four screens; the names after the first of each line are the other files' names.
+            // The four screens; the names after the first of each line are further names for it.
             Overview = 5, Options = Overview, ListEditor = Overview,
             Items = 6, Pattern = Items, ToggleEditor = Items,
             Plan = 7, PattenEditor = Plan,
@@ -341,7 +341,7 @@ namespace Dialogs
                             flags |= 128;
                         }
                         int result = DirectXRenderer.Initialize(ContextHandle, ClientSize.Width, ClientSize.Height, VerticalOffset, DirectXRenderer.DisplayMode.Default, flags);
-                        // A non-zero result from CreateDevice is turned into an exception so the
+                        // A non-zero result from Initialize is turned into an exception so the
                         // catch below handles the fallback.
                         if (result != 0)
                         {

@@ -197,9 +197,8 @@ namespace Dialogs
 
 		/// <summary>
 		/// Draws the contacts window's framed label: the corners top-left, top-right, bottom-right
-		/// and bottom-left, and the label size (FontLayoutLoader). It was the program's own helper,
-		/// not a GDI call, and no stand-in has it; the GDI stand-in draws no pixels, so this does
-		/// nothing.
+		/// and bottom-left, and the label size (FontLayoutLoader). It is the program's own helper,
+		/// not a GDI call; like the GDI stand-in it draws no pixels, so it does nothing.
 		/// </summary>
 		public static void DrawLayout(IntPtr hdc, ref NativeGdi.NativeSize size, NativeGdi.UShortPair topLeft, NativeGdi.UShortPair topRight, NativeGdi.UShortPair bottomRight, NativeGdi.UShortPair bottomLeft, ushort width, ushort height, IntPtr context)
 		{
