@@ -93,9 +93,9 @@ internal partial class DirectXRenderer
     {
         // Only the destination is shifted down by ScreenOffset, while the source stays unshifted;
         // for ScreenOffset 26, a back-buffer row at y 0 lands at y 26 on the front surface.
-        Drawing2.Rect br = new(src_x, src_y + ScreenOffset, src_x + w, src_y + h + ScreenOffset);
-        Drawing2.Rect br2 = new(src_x, src_y, src_x + w, src_y + h);
-        return NativeFlip(FrontSurface, ref br, BackSurface, ref br2, FlipFlags);
+        Drawing2.Rect dstRect = new(src_x, src_y + ScreenOffset, src_x + w, src_y + h + ScreenOffset);
+        Drawing2.Rect srcRect = new(src_x, src_y, src_x + w, src_y + h);
+        return NativeFlip(FrontSurface, ref dstRect, BackSurface, ref srcRect, FlipFlags);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -184,10 +184,9 @@ namespace Dialogs
 				nint bitmapHandle;
 				if (!FileExists(path))
 				{
-					object key = GetImageKey(fileName);
-					string imageName = (string)key;
+					string imageName = GetImageKey(fileName);
 					bool matched = false;
-					if (key != null)
+					if (imageName != null)
 					{
 						matched = true;
 						if (imageName == Resources2.StringTable.Text2(25828))
