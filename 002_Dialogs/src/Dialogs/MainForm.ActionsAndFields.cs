@@ -124,7 +124,7 @@ namespace Dialogs {
                         settingsLoader.LoadSettings();
                         RunImport();
                         ResetItems(false);
-                        RunMainSequence();
+                        ShowSettings();
                         RedrawBoard();
                         UpdateScreen();
                         if (LaunchTitle != null && CheckTitle(LaunchTitle, SettingsManager.ItemValues[31])) {
@@ -139,7 +139,7 @@ namespace Dialogs {
                     }
                     case PanelState.Pattern:
                         EntryStore.SaveAll(CurrentPattern);
-                        ProcessItems();
+                        ShowPattern();
                         UpdateScreen();
                         Pause(200);
                         break;
@@ -147,14 +147,14 @@ namespace Dialogs {
                         EntryStore.ExportChunk(CurrentPattern, currentRecord, batchSize);
                         ClosePlan(configuration);
                         EntryStore.SaveAll(CurrentPattern);
-                        HandleEntry(currentRecord);
+                        ShowRecord(currentRecord);
                         UpdateScreen();
                         Pause(200);
                         break;
                     case PanelState.Plan:
                         ClosePlan(configuration);
                         EntryStore.SaveAll(CurrentPattern);
-                        ProcessStrings();
+                        ShowPlan();
                         UpdateScreen();
                         Pause(200);
                         break;
@@ -189,12 +189,12 @@ namespace Dialogs {
                     if (CurrentMode == PanelState.Record) {
                         anchorCell = null;
                         currentRecord = null;
-                        ProcessStrings();
+                        ShowPlan();
                         ScrollBoard(CurrentSession, columnWidths[1]);
                     } else {
                         SaveEntries(configuration.Entries);
                         configuration = null;
-                        ProcessItems();
+                        ShowPattern();
                         ScrollBoard(CurrentSession, columnWidths[0]);
                     }
                     RedrawBoard();
@@ -204,14 +204,14 @@ namespace Dialogs {
                 case PanelState.Pattern:
                     PaintStatusBar(ActionKind.Back);
                     Pause(200);
-                    // In Patterns mode this reports status and drops the edited record. Otherwise
-                    // the main sequence is rerun before the board is redrawn.
+                    // In Patterns mode this shows the skin entries and drops the edited record;
+                    // otherwise the settings are shown again before the board is redrawn.
                     if (ActiveMode == EditState.Patterns) {
-                        ReportFinalStatus();
+                        ShowSkinEntries();
                         anchorCell = null;
                         currentRecord = null;
                     } else {
-                        RunMainSequence();
+                        ShowSettings();
                     }
                     RefreshBoard(CurrentSession);
                     ScrollBoard(CurrentSession, recordCount);
@@ -237,25 +237,25 @@ namespace Dialogs {
                         SettingsLoader defaultsLoader = new SettingsLoader();
                         defaultsLoader.LoadSettings();
                         ResetItems(true);
-                        RunMainSequence();
+                        ShowSettings();
                         break;
                     }
                     case PanelState.Pattern:
                         EntryStore.EnsureLoaded(ref CurrentPattern);
-                        ProcessItems();
+                        ShowPattern();
                         break;
                     case PanelState.Record:
                         // Reset rebuilds the record from the current pattern instead of reloading
                         // a saved one.
                         currentRecord = EntryStore.LoadRecord(CurrentPattern, 9999, true);
-                        HandleEntry(currentRecord);
+                        ShowRecord(currentRecord);
                         break;
                     case PanelState.Plan:
                         // Entries are saved before the plan is trimmed to
                         // SettingsManager.IndexLimit.
                         SaveEntries(configuration.Entries);
                         TrimPlan(configuration, SettingsManager.IndexLimit);
-                        ProcessStrings();
+                        ShowPlan();
                         break;
                     }
                     RefreshBoard(CurrentSession);
@@ -264,11 +264,11 @@ namespace Dialogs {
                     switch (CurrentMode) {
                     case PanelState.Pattern:
                         currentRecord = EntryStore.LoadRecord(CurrentPattern, 999, true);
-                        ApplyCount(currentRecord, fallbackValue);
+                        ShowEntryRecord(currentRecord, fallbackValue);
                         break;
                     case PanelState.Options:
                         Config.BuildEntries(false);
-                        ReportFinalStatus();
+                        ShowSkinEntries();
                         break;
                     }
                     RefreshBoard(CurrentSession);

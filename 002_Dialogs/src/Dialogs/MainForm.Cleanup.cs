@@ -91,7 +91,7 @@ namespace Dialogs
         
         private void ResetState()
         {
-            RunMainSequence();
+            ShowSettings();
         }
         
         private static void ReleaseHandle()

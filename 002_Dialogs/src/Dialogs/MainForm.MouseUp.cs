@@ -215,11 +215,11 @@ namespace Dialogs
                                 case SettingsManager.SettingKey.expCompOptVal:
                                     ApplyItemState(keyIndex, state);
                                     // Both compare options edit the record, but only the display
-                                    // one also refreshes the display options and reports the
-                                    // status.
+                                    // one also reconciles the pattern and shows the skin
+                                    // entries again.
                                     if (item.Category == SettingsManager.SettingKey.dispCompOptVal)
                                     {
-                                        EntryStore.Reconcile(CurrentPattern); ReportFinalStatus();
+                                        EntryStore.Reconcile(CurrentPattern); ShowSkinEntries();
                                     }
                                     break;
                                 case SettingsManager.SettingKey.rawDeveloping:
@@ -425,7 +425,7 @@ namespace Dialogs
                                                 entryText = configuration.Entries[entryIndex];
                                                 SetStringValue(record, item, ref entryText);
                                             }
-                                            configuration.Entries[entryIndex] = entryText; ProcessStrings();
+                                            configuration.Entries[entryIndex] = entryText; ShowPlan();
                                             break;
                                         case SettingsManager.SettingKey.settingName:
                                             SetStringValue(record, item, ref record.Label);
@@ -445,13 +445,13 @@ namespace Dialogs
                                                         recordCount = CurrentSession.ScrollPosition;
                                                         CurrentSession.Reset();
                                                         CurrentPattern = EntryStore.LoadStore();
-                                                        ProcessItems();
+                                                        ShowPattern();
                                                         break;
                                                     case PanelState.ToggleEditor:
                                                         columnWidths[0] = CurrentSession.ScrollPosition;
                                                         CurrentSession.Reset();
                                                         configuration = LoadConfiguration();
-                                                        ProcessStrings();
+                                                        ShowPlan();
                                                         break;
                                                     case PanelState.PattenEditor:
                                                         columnWidths[1] = CurrentSession.ScrollPosition;
@@ -462,7 +462,7 @@ namespace Dialogs
                                                         batchSize = (int)item.Timestamp;
                                                         currentRecord = EntryStore.LoadRecord(CurrentPattern, batchSize, true);
                                                         anchorCell = EntryStore.FindByKind(CurrentPattern, Record.PriorityLevel.Summary);
-                                                        HandleEntry(currentRecord);
+                                                        ShowRecord(currentRecord);
                                                         break;
                                                 }
                                                 PaintStatusBar(ActionKind.Refresh);
@@ -569,15 +569,15 @@ namespace Dialogs
                 case EditState.InputType:
                     if (CurrentMode == PanelState.ConfigEditor)
                     {
-                        HandleEntry(record);
+                        ShowRecord(record);
                     }
                     else
                     {
-                        ProcessItems();
+                        ShowPattern();
                     }
                     break;
                 default:
-                    ApplyCount(record, fallbackValue);
+                    ShowEntryRecord(record, fallbackValue);
                     break;
             }
         }
@@ -653,15 +653,15 @@ namespace Dialogs
                 case EditState.InputType:
                     if (CurrentMode == PanelState.ConfigEditor)
                     {
-                        HandleEntry(currentRecord);
+                        ShowRecord(currentRecord);
                     }
                     else
                     {
-                        ProcessItems();
+                        ShowPattern();
                     }
                     break;
                 default:
-                    ApplyCount(currentRecord, fallbackValue);
+                    ShowEntryRecord(currentRecord, fallbackValue);
                     break;
             }
         }

@@ -121,7 +121,7 @@ namespace Dialogs
         /// <summary>
         /// Fill the board with all configuration rows and show it.
         /// </summary>
-        private void RunMainSequence() {
+        private void ShowSettings() {
             uint index_l;
             uint row_l;
 
@@ -246,7 +246,7 @@ namespace Dialogs
         /// <summary>
         /// Fill the board with one group of rows per skin entry and show it.
         /// </summary>
-        private void ReportFinalStatus() {
+        private void ShowSkinEntries() {
             uint index_l;
             uint row_l;
             int i;
@@ -287,7 +287,7 @@ namespace Dialogs
         /// <summary>
         /// Fill the board with the items of the current pattern and show it.
         /// </summary>
-        private static void ProcessItems() {
+        private static void ShowPattern() {
             uint index_l;
             uint row_l;
 
@@ -318,7 +318,7 @@ namespace Dialogs
         /// <summary>
         /// Show a single entry with the given count; nothing is shown for a count below one.
         /// </summary>
-        private static void ApplyCount(object item, int count) {
+        private static void ShowEntryRecord(object item, int count) {
             uint index_l;
             uint row_l;
 
@@ -345,7 +345,7 @@ namespace Dialogs
         /// <summary>
         /// Fill the board with the texts of the plan and show it.
         /// </summary>
-        private static void ProcessStrings() {
+        private static void ShowPlan() {
             uint index_l;
             uint row_l;
             int number_l;
@@ -374,7 +374,7 @@ namespace Dialogs
         /// <summary>
         /// Show a single entry.
         /// </summary>
-        private static void HandleEntry(object item) {
+        private static void ShowRecord(object item) {
             uint index_l;
             uint row_l;
 
@@ -383,7 +383,7 @@ namespace Dialogs
             CaptionText = SettingsLoader.TraceFile;
             index_l = 0;
             row_l = 1;
-            // The single entry is written with batchSize, unlike ApplyCount, which passes the
+            // The single entry is written with batchSize, unlike ShowEntryRecord, which passes the
             // given count.
             WriteEntryFields( item, ref index_l, row_l, batchSize );
 

@@ -155,7 +155,7 @@ namespace Dialogs
                     // entry; ApplySetting later uses both as target and owner of linked samples.
                     currentRecord = EntryStore.LoadRecord(CurrentPattern, entry, true);
                     anchorCell = EntryStore.FindByKind(CurrentPattern, Record.PriorityLevel.Summary);
-                    ApplyCount(currentRecord, entry);
+                    ShowEntryRecord(currentRecord, entry);
                     PaintStatusBar(ActionKind.Refresh);
                     UpdateLayout();
                     break;

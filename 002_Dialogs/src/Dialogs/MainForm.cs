@@ -291,7 +291,7 @@ namespace Dialogs
                     break;
                 case EditState.Settings:
                     Config.BuildEntries(true);
-                    ReportFinalStatus();
+                    ShowSkinEntries();
                     CurrentPattern = EntryStore.LoadStore();
                     break;
                 case EditState.Import:
@@ -506,7 +506,7 @@ namespace Dialogs
         {
             if (ActiveMode == EditState.Caption)
             {
-                RunMainSequence();
+                ShowSettings();
             }
             PaintStatusBar(ActionKind.None);
         }
