@@ -232,7 +232,7 @@ namespace App.Tests
                 }
                 finally
                 {
-                    Call(form, "OnStartRequested", form, EventArgs.Empty);
+                    Call(form, "HandleDeactivate", form, EventArgs.Empty);
                     Environment.CurrentDirectory = folder;
                     Array.ForEach(files, file => File.Copy(dir + Path.GetFileName(file), file, true));
                 }

@@ -6,7 +6,7 @@ namespace Dialogs
 {
     internal partial class MainForm : Form
     {
-        private void DrawTiles()
+        private void ReleaseSkinHandles()
         {
             // Every bitmap and handle pair is released against the same DeviceHandle. The single
             // handles that follow, including the fonts, are released on their own after all the
@@ -63,7 +63,7 @@ namespace Dialogs
         {
             // The shared tile and bitmap handles go first, then the per-slot buffers for every
             // slot below SlotAllocator.Modulus.
-            DrawTiles();
+            ReleaseSkinHandles();
             ReleaseHandles(ref windowHandle, ref ClipHandle, ref CanvasHandle);
             for (int i = 0; i < SlotAllocator.Modulus; i++)
             {
@@ -94,9 +94,9 @@ namespace Dialogs
             ShowSettings();
         }
         
-        private static void ReleaseHandle()
+        private static void ReleaseActiveDC()
         {
-            RenderFrame(ref ActiveHandle);
+            ReleaseWindowDC(ref ActiveHandle);
         }
 
         private static void DrawTileRow(int offset, int top, int height, int index)
@@ -125,7 +125,7 @@ namespace Dialogs
             while (drawn < height);
         }
 
-        private static void RenderFrame(ref IntPtr hdc)
+        private static void ReleaseWindowDC(ref IntPtr hdc)
         {
             NativeGdi.ReleaseDC(ContextHandle, hdc);
             hdc = IntPtr.Zero;

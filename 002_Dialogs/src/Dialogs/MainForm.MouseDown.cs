@@ -107,23 +107,23 @@ namespace Dialogs
 			}
 		}
 
-		private void OnStopRequested(object sender, EventArgs e)
+		private void HandleActivated(object sender, EventArgs e)
 		{
 			lock (syncRoot)
 			{
-				RedrawNonClient();
+				HideInputPanelButton();
 			}
-			// Restarts the worker only if it was running when the start request stopped it.
-			if (initialized)
+			// Restarts the worker only if it was running when deactivation stopped it.
+			if (resumeWorker)
 			{
-				initialized = false;
+				resumeWorker = false;
 				StartWorker2(true);
 			}
 		}
 
-		private void OnStartRequested(object sender, EventArgs e)
+		private void HandleDeactivate(object sender, EventArgs e)
 		{
-			initialized = StartWorker2(false);
+			resumeWorker = StartWorker2(false);
 			StartWorker(false);
 		}
 

@@ -211,10 +211,9 @@ namespace Dialogs
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RedrawNonClient()
+        public void HideInputPanelButton()
         {
-            // Sends flag 8u through SHFullScreen on the context window so the shell updates the
-            // non-client area.
+            // Flag 8u of SHFullScreen (SHFS_HIDESIPBUTTON) hides the input panel button.
             NativeGdi.SHFullScreen(ContextHandle, 8u);
         }
 

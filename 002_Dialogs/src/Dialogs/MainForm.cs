@@ -211,7 +211,7 @@ namespace Dialogs
         private static PlanStore configuration;
         private static Int32 CurrentEntryIndex;
         public static Int64 elapsedTicks;
-        private static Boolean initialized;
+        private static Boolean resumeWorker;
         private static UInt16 FrameCounter;
         private Byte byteField;
         private UInt16 ushortField;
@@ -480,8 +480,8 @@ namespace Dialogs
             // activated, so after a tap, which may have shown a dialog, the window takes them.
             form.MouseUp += delegate { form.Focus(); };
             form.KeyDown += new KeyEventHandler(form.HandleKeyDown);
-            form.Activated += new EventHandler(form.OnStopRequested);
-            form.Deactivate += new EventHandler(form.OnStartRequested);
+            form.Activated += new EventHandler(form.HandleActivated);
+            form.Deactivate += new EventHandler(form.HandleDeactivate);
             form.Paint += delegate
             {
                 lock (syncRoot)
