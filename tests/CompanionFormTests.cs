@@ -579,7 +579,7 @@ namespace App.Tests
                 Assert.Equal(new[] { 500, 500 }, new[] { 20, 1 }.Select(repeat => step("AdvanceItemValue", repeat)).ToArray());
                 Assert.Equal((500 / 10.0).ToString(), item.Names[0]);
                 item.Depth = 95;
-                Assert.Equal(new[] { 85, 80, 80 }, new[] { 10, 20, 1 }.Select(repeat => step("PaintPage", repeat)).ToArray());
+                Assert.Equal(new[] { 85, 80, 80 }, new[] { 10, 20, 1 }.Select(repeat => step("LowerItemValue", repeat)).ToArray());
                 // A tap on an arrow at its end leaves the value.
                 Tap(form, Back, Row(row));
                 Settle();

@@ -11,7 +11,7 @@ namespace Dialogs {
         /// 0..Columns.Count-1, and the method returns false when no step was taken.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool ValidateMove(int x, int y) {
+        private bool TryStepRecord(int x, int y) {
             if (ActiveMode != EditState.Records) {
                 return false;
             }
@@ -40,8 +40,8 @@ namespace Dialogs {
         /// is not used.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool IsBeyondLimit(int x, int y) {
-            if (y > GetTop(CurrentSession) + ClientSize2.Height) {
+        private bool IsOnBottomBar(int x, int y) {
+            if (y > GetListHeight(CurrentSession) + ClientSize2.Height) {
                 return true;
             }
             return false;
@@ -51,7 +51,7 @@ namespace Dialogs {
         /// right edge, onward.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool IsInRange(int x, int y) {
+        private bool IsOnToggleTrack(int x, int y) {
             int left = GetOffset(MapLoader.TileOffsets, 14, 0);
             int limit = left + (Clock.Width - currentPosition.Width - Padding);
             if (x < limit) {
@@ -82,7 +82,7 @@ namespace Dialogs {
             return DragPhase.OnTile;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void RunStateMachine(int x, int y) {
+        private void HandleBottomBarTap(int x, int y) {
             ActionKind action = ActionKind.Back;
             int zone = 1;
             while (zone <= 5) {
@@ -291,7 +291,7 @@ namespace Dialogs {
                 PaintStatusBar(ActionKind.None);
                 break;
             // Next and Previous do nothing here and leave IsStopRequested unchanged. Stepping is
-            // handled by ValidateMove.
+            // handled by TryStepRecord.
             case ActionKind.Next:
             case ActionKind.Previous:
                 break;
@@ -491,7 +491,7 @@ namespace Dialogs {
             board.ScrollPosition = position;
         }
         // The height of the list; a tap below it and the title bar is on the bottom bar.
-        private static int GetTop(Board board) {
+        private static int GetListHeight(Board board) {
             return board.Height;
         }
         private static byte ParseByte(string text) {

@@ -9,7 +9,7 @@ namespace Dialogs
 	internal partial class MainForm : Form
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void PaintPage(nint hdc, ushort step)
+		private void LowerItemValue(nint hdc, ushort step)
 		{
 			int recordIndex = (int)Board.Items[selectedIndex].SortKey;
 			SortableRecord record = Board.Items[recordIndex];
@@ -143,7 +143,7 @@ namespace Dialogs
 					if (IsStopRequested)
 					{
 						FrameCounter++;
-						PaintPage(windowHandle, FrameCounter);
+						LowerItemValue(windowHandle, FrameCounter);
 					}
 					else
 					{

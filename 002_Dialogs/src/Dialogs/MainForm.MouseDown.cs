@@ -142,7 +142,7 @@ namespace Dialogs
 				}
 				IsStopRequested = true;
 				SetScroll(CurrentSession, 0);
-				if (ValidateMove(e.X, e.Y))
+				if (TryStepRecord(e.X, e.Y))
 				{
 					StartWorker2(false);
 					PaintStatusBar(ActionKind.Commit);
@@ -152,7 +152,7 @@ namespace Dialogs
 					SetMode(CurrentSession, Board.BoardMode.Ready);
 					return;
 				}
-				if (IsPointInBounds(e.X, e.Y))
+				if (IsOnTitleBar(e.X, e.Y))
 				{
 					StartWorker2(false);
 					InvalidateBoard(CurrentSession);
@@ -161,9 +161,9 @@ namespace Dialogs
 					SetMode(CurrentSession, Board.BoardMode.Ready);
 					return;
 				}
-				if (IsBeyondLimit(e.X, e.Y))
+				if (IsOnBottomBar(e.X, e.Y))
 				{
-					RunStateMachine(e.X, e.Y);
+					HandleBottomBarTap(e.X, e.Y);
 					return;
 				}
 				if (command != Board.BoardCommand.None)
@@ -184,7 +184,7 @@ namespace Dialogs
 				switch (record.Status)
 				{
 				case SortableRecord.RecordStatus.Draggable:
-					if (IsInRange(e.X, e.Y))
+					if (IsOnToggleTrack(e.X, e.Y))
 					{
 						dragDelta = 0;
 						dragOrigin = e.X;
@@ -194,7 +194,7 @@ namespace Dialogs
 					{
 						selectedIndex = -1;
 					}
-					ApplyMode(CurrentSession, Board.BoardMode.Idle);
+					CancelTapInMode(CurrentSession, Board.BoardMode.Idle);
 					MarkMatchingRecords(key);
 					StartWorker(true);
 					return;
@@ -272,7 +272,7 @@ namespace Dialogs
 				StartWorker2(true);
 				break;
 			}
-			ApplyMode(CurrentSession, Board.BoardMode.Idle);
+			CancelTapInMode(CurrentSession, Board.BoardMode.Idle);
 		}
 
 		private static string GetRecordLabel(SortableRecord record)
@@ -347,7 +347,7 @@ namespace Dialogs
 
 		// A press that left the board in the given mode was taken by the row's control, so its
 		// release is no tap.
-		private static void ApplyMode(Board board, Board.BoardMode mode)
+		private static void CancelTapInMode(Board board, Board.BoardMode mode)
 		{
 			if (board.Mode == mode)
 			{
@@ -375,7 +375,7 @@ namespace Dialogs
 			board.Reset();
 		}
 
-		private static bool IsPointInBounds(int x, int y)
+		private static bool IsOnTitleBar(int x, int y)
 		{
 			return y < ClientSize2.Height;
 		}

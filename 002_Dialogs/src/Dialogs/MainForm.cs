@@ -55,7 +55,7 @@ namespace Dialogs
             Entry = 8, Record = Entry, ConfigEditor = Entry, Linked = Entry,
         };
 
-        // Zones 1 to 5 of the bottom bar, in the order RunStateMachine handles them, then the
+        // Zones 1 to 5 of the bottom bar, in the order HandleBottomBarTap handles them, then the
         // other looks of the bar.
         public enum ActionKind
         {
