@@ -94,7 +94,7 @@ namespace Dialogs {
             }
             // This runs before every action, including Next/Previous and taps that fall to the
             // default.
-            StartWorker2(false);
+            RunAnimationWorker(false);
             switch (action) {
             case ActionKind.Save:
                 PaintStatusBar(ActionKind.Save);

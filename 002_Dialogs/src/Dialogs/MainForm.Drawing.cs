@@ -78,13 +78,12 @@ namespace Dialogs
 			if (mode == Board.BoardMode.Idle)
 			{
 				RedrawBoard();
-				// The worker is restarted only when the board state is zero and no stop is
-				// requested.
+				// The worker stops only once the list is still and IsStopRequested is clear.
 				if (IsStopRequested || GetBoardState(CurrentSession) != 0)
 				{
 					return;
 				}
-				StartWorker2(false);
+				RunAnimationWorker(false);
 				EnterIdle();
 				return;
 			}
@@ -96,7 +95,7 @@ namespace Dialogs
 				// Idle.
 				if (selectedIndex < 0)
 				{
-					StartWorker2(false);
+					RunAnimationWorker(false);
 					SetMode(CurrentSession, Board.BoardMode.Idle);
 					RedrawBoard();
 					return;
@@ -118,7 +117,7 @@ namespace Dialogs
 						// The repeat count is reset so the next press starts again at single
 						// steps.
 						FrameCounter = 0;
-						StartWorker2(false);
+						RunAnimationWorker(false);
 						SetMode(CurrentSession, Board.BoardMode.Idle);
 						ApplySetting(recordKey, true);
 					}
@@ -131,7 +130,7 @@ namespace Dialogs
 			{
 				if (selectedIndex < 0)
 				{
-					StartWorker2(false);
+					RunAnimationWorker(false);
 					SetMode(CurrentSession, Board.BoardMode.Idle);
 					RedrawBoard();
 					return;
@@ -148,7 +147,7 @@ namespace Dialogs
 					else
 					{
 						FrameCounter = 0;
-						StartWorker2(false);
+						RunAnimationWorker(false);
 						SetMode(CurrentSession, Board.BoardMode.Idle);
 						ApplySetting(recordKey, true);
 					}

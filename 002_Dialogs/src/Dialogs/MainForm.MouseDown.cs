@@ -56,7 +56,7 @@ namespace Dialogs
 		/// With false, stops the worker and reports whether it was running; with true, starts one
 		/// worker thread unless already running.
 		/// </summary>
-		private bool StartWorker2(bool restart)
+		private bool RunAnimationWorker(bool restart)
 		{
 			if (!restart)
 			{
@@ -70,7 +70,7 @@ namespace Dialogs
 			}
 			// The other worker is stopped before this one starts, so only one of the two drives
 			// the screen.
-			StartWorker(false);
+			RunRedrawWorker(false);
 			workerRunning = true;
 			Thread thread = new Thread(new ThreadStart(WorkerLoop));
 			thread.Priority = ThreadPriority.Highest;
@@ -117,14 +117,14 @@ namespace Dialogs
 			if (resumeWorker)
 			{
 				resumeWorker = false;
-				StartWorker2(true);
+				RunAnimationWorker(true);
 			}
 		}
 
 		private void HandleDeactivate(object sender, EventArgs e)
 		{
-			resumeWorker = StartWorker2(false);
-			StartWorker(false);
+			resumeWorker = RunAnimationWorker(false);
+			RunRedrawWorker(false);
 		}
 
 		private void OnMouseDown(object sender, MouseEventArgs e)
@@ -144,7 +144,7 @@ namespace Dialogs
 				SetScroll(CurrentSession, 0);
 				if (TryStepRecord(e.X, e.Y))
 				{
-					StartWorker2(false);
+					RunAnimationWorker(false);
 					PaintStatusBar(ActionKind.Commit);
 					UpdateLayout();
 					InvalidateBoard(CurrentSession);
@@ -154,7 +154,7 @@ namespace Dialogs
 				}
 				if (IsOnTitleBar(e.X, e.Y))
 				{
-					StartWorker2(false);
+					RunAnimationWorker(false);
 					InvalidateBoard(CurrentSession);
 					RedrawBoard();
 					RedrawBoard();
@@ -168,13 +168,13 @@ namespace Dialogs
 				}
 				if (command != Board.BoardCommand.None)
 				{
-					StartWorker(true);
+					RunRedrawWorker(true);
 					return;
 				}
 				selectedIndex = HitTest(CurrentSession, e.X, e.Y);
 				if (selectedIndex < 0)
 				{
-					StartWorker(true);
+					RunRedrawWorker(true);
 					return;
 				}
 				// The hit row maps through its SortKey to the record it displays, so key may
@@ -196,7 +196,7 @@ namespace Dialogs
 					}
 					CancelTapInMode(CurrentSession, Board.BoardMode.Idle);
 					MarkMatchingRecords(key);
-					StartWorker(true);
+					RunRedrawWorker(true);
 					return;
 				case SortableRecord.RecordStatus.Choice:
 				case SortableRecord.RecordStatus.Slider:
@@ -204,7 +204,7 @@ namespace Dialogs
 					return;
 				default:
 					RedrawBoard();
-					StartWorker(true);
+					RunRedrawWorker(true);
 					return;
 				}
 			}
@@ -220,7 +220,7 @@ namespace Dialogs
 			case DragPhase.None:
 			case DragPhase.Tap:
 				selectedIndex = -1;
-				StartWorker(true);
+				RunRedrawWorker(true);
 				break;
 			case DragPhase.Forward:
 			case DragPhase.Backward:
@@ -234,7 +234,7 @@ namespace Dialogs
 					// Offset..Scale.
 					if (record.Depth >= record.Scale)
 					{
-						StartWorker(true);
+						RunRedrawWorker(true);
 						break;
 					}
 					// The old value is drawn in the first tile and the new one in the second;
@@ -252,7 +252,7 @@ namespace Dialogs
 				{
 					if (record.Depth <= record.Offset)
 					{
-						StartWorker(true);
+						RunRedrawWorker(true);
 						break;
 					}
 					// Backward mirrors this: old value in the second tile, new in the first,
@@ -269,7 +269,7 @@ namespace Dialogs
 				ClearList(record.Codes);
 				Board.RenderLabel(windowHandle, ref record.Codes, label, HostWindowHandle, MapLoader.TileWidths[14], ref record.Width, false);
 				ApplySetting(key, false);
-				StartWorker2(true);
+				RunAnimationWorker(true);
 				break;
 			}
 			CancelTapInMode(CurrentSession, Board.BoardMode.Idle);
@@ -310,7 +310,7 @@ namespace Dialogs
 		/// With true starts the redraw worker unless it runs; with false it ends after its current
 		/// tick.
 		/// </summary>
-		private void StartWorker(bool run)
+		private void RunRedrawWorker(bool run)
 		{
 			if (run && !IsActive)
 			{

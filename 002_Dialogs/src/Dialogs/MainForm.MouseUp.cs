@@ -19,7 +19,7 @@ namespace Dialogs
             {
                 // The worker is stopped and the item index reset before anything else, so a
                 // release never runs alongside a scroll that is still moving.
-                StartWorker(false);
+                RunRedrawWorker(false);
                 ItemIndex = 0;
                 // A release is handled only once per gesture: the flag is cleared here, so a
                 // second mouse-up with no new press returns at once.
@@ -93,10 +93,10 @@ namespace Dialogs
                 }
                 switch (mode)
                 {
-                    // A horizontal drag ends by stopping the second worker and marking the session
+                    // A horizontal drag ends by stopping the animation worker and marking the session
                     // released; the tick count is reset so timing starts again from this release.
                     case BoardMode.xDragging:
-                        StartWorker2(false);
+                        RunAnimationWorker(false);
                         CurrentSession.Mode = BoardMode.released;
                         elapsedTicks = 0;
                         RedrawBoard();
@@ -531,7 +531,7 @@ namespace Dialogs
                             else if (absY > 0)
                             {
                                 CurrentSession.DeltaY = deltaY;
-                                StartWorker2(true);
+                                RunAnimationWorker(true);
                             }
                             else
                             {
@@ -541,7 +541,7 @@ namespace Dialogs
                                 CurrentSession.Settle();
                                 if (CurrentSession.Momentum != 0)
                                 {
-                                    StartWorker2(true);
+                                    RunAnimationWorker(true);
                                 }
                             }
                         }
