@@ -98,7 +98,7 @@ namespace Dialogs {
             switch (action) {
             case ActionKind.Save:
                 PaintStatusBar(ActionKind.Save);
-                IsStopRequested = true;
+                IsPressed = true;
                 switch (ActiveMode) {
                 case EditState.Caption:
                     switch (CurrentMode) {
@@ -176,7 +176,7 @@ namespace Dialogs {
                 PaintStatusBar(ActionKind.None);
                 break;
             case ActionKind.Back:
-                IsStopRequested = true;
+                IsPressed = true;
                 switch (CurrentMode) {
                 case PanelState.Record:
                 case PanelState.Plan:
@@ -228,7 +228,7 @@ namespace Dialogs {
                 break;
             case ActionKind.Reset:
                 PaintStatusBar(ActionKind.Reset);
-                IsStopRequested = true;
+                IsPressed = true;
                 switch (ActiveMode) {
                 case EditState.Caption:
                     switch (CurrentMode) {
@@ -290,13 +290,13 @@ namespace Dialogs {
                 Pause(200);
                 PaintStatusBar(ActionKind.None);
                 break;
-            // Next and Previous do nothing here and leave IsStopRequested unchanged. Stepping is
+            // Next and Previous do nothing here and leave IsPressed unchanged. Stepping is
             // handled by TryStepRecord.
             case ActionKind.Next:
             case ActionKind.Previous:
                 break;
             default:
-                IsStopRequested = true;
+                IsPressed = true;
                 break;
             }
         }

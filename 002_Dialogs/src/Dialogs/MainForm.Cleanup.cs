@@ -47,7 +47,7 @@ namespace Dialogs
             ReleaseHandle(ref SecondaryHandle);
             ReleaseHandle(ref LargeFont);
             ReleaseHandle(ref QuaternaryHandle);
-            ReleaseHandle(ref HostWindowHandle);
+            ReleaseHandle(ref ValueFont);
             ReleaseHandle(ref GutterHandle);
             ReleaseHandle(ref MarginHandle);
         }

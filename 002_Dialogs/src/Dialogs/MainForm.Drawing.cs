@@ -67,7 +67,7 @@ namespace Dialogs
 			// The previous label handle is released before RenderLabel creates a new one into
 			// record.Codes.
 			ClearList(record.Codes);
-			Board.RenderLabel(hdc, ref record.Codes, text, HostWindowHandle, MapLoader.TileWidths[14], ref record.Width, false);
+			Board.RenderLabel(hdc, ref record.Codes, text, ValueFont, MapLoader.TileWidths[14], ref record.Width, false);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -78,8 +78,8 @@ namespace Dialogs
 			if (mode == Board.BoardMode.Idle)
 			{
 				RedrawBoard();
-				// The worker stops only once the list is still and IsStopRequested is clear.
-				if (IsStopRequested || GetBoardState(CurrentSession) != 0)
+				// The worker stops only once the list is still and IsPressed is clear.
+				if (IsPressed || GetBoardState(CurrentSession) != 0)
 				{
 					return;
 				}
@@ -107,7 +107,7 @@ namespace Dialogs
 				ScrollPosition += ScrollStep;
 				if (ScrollPosition > TileSize.Width)
 				{
-					if (IsStopRequested)
+					if (IsPressed)
 					{
 						FrameCounter++;
 						AdvanceItemValue(windowHandle, FrameCounter);
@@ -139,7 +139,7 @@ namespace Dialogs
 				ScrollPosition -= ScrollStep;
 				if (ScrollPosition < 0)
 				{
-					if (IsStopRequested)
+					if (IsPressed)
 					{
 						FrameCounter++;
 						LowerItemValue(windowHandle, FrameCounter);
@@ -620,7 +620,7 @@ namespace Dialogs
 		private static void DrawValueText(nint hdc, SortableRecord item, int x, int y, int shift)
 		{
 			string text = GetValueText(item);
-			DrawText(hdc, HostWindowHandle, activeStyle, 6, x + shift, y, text, Math.Min(item.Codes[0], text.Length));
+			DrawText(hdc, ValueFont, activeStyle, 6, x + shift, y, text, Math.Min(item.Codes[0], text.Length));
 		}
 
 		private static void DrawText(nint hdc, nint font, NativeGdi.ColorRef color, int align, int x, int y, string text, int count)

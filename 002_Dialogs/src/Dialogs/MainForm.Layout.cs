@@ -20,7 +20,7 @@ namespace Dialogs
 			DefaultFont = GetFontHandle(MapLoader.Fonts[0]);
 			SecondaryHandle = GetFontHandle(MapLoader.Fonts[1]);
 			LargeFont = GetFontHandle(MapLoader.Fonts[2]);
-			HostWindowHandle = GetFontHandle(MapLoader.Fonts[14]);
+			ValueFont = GetFontHandle(MapLoader.Fonts[14]);
 			GutterHandle = CreateFontHandle(GetFontName(MapLoader.Fonts[13]), (int)GetFontSize(MapLoader.Fonts[13]), GetFontStyle(MapLoader.Fonts[13]));
 			MarginHandle = GetFontHandle(MapLoader.Fonts[3]);
 

@@ -140,7 +140,7 @@ namespace Dialogs
 				{
 					return;
 				}
-				IsStopRequested = true;
+				IsPressed = true;
 				SetScroll(CurrentSession, 0);
 				if (TryStepRecord(e.X, e.Y))
 				{
@@ -267,7 +267,7 @@ namespace Dialogs
 					ScrollPosition = TileSize.Width;
 				}
 				ClearList(record.Codes);
-				Board.RenderLabel(windowHandle, ref record.Codes, label, HostWindowHandle, MapLoader.TileWidths[14], ref record.Width, false);
+				Board.RenderLabel(windowHandle, ref record.Codes, label, ValueFont, MapLoader.TileWidths[14], ref record.Width, false);
 				ApplySetting(key, false);
 				RunAnimationWorker(true);
 				break;

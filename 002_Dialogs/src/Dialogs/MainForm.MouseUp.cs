@@ -23,13 +23,13 @@ namespace Dialogs
                 ItemIndex = 0;
                 // A release is handled only once per gesture: the flag is cleared here, so a
                 // second mouse-up with no new press returns at once.
-                if (!IsStopRequested)
+                if (!IsPressed)
                 {
                     return;
                 }
                 else
                 {
-                    IsStopRequested = false;
+                    IsPressed = false;
                 }
                 // A selection past the end of the list, for example after the list shrank, ends
                 // the release with nothing done.
@@ -597,7 +597,7 @@ namespace Dialogs
             {
                 // Moves are ignored unless the release flag is set, which matches the check in the
                 // mouse-up handler.
-                if (!IsStopRequested)
+                if (!IsPressed)
                 {
                     return;
                 }

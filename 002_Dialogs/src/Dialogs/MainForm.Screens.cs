@@ -421,7 +421,7 @@ namespace Dialogs
                     top_l += GetRowHeight( );
                 };
                 ClearList( record_l.Codes );
-                Board.RenderLabel( hdc, ref record_l.Codes, GetValueText( record_l ), HostWindowHandle, MapLoader.TileWidths[14], ref record_l.Width, false );
+                Board.RenderLabel( hdc, ref record_l.Codes, GetValueText( record_l ), ValueFont, MapLoader.TileWidths[14], ref record_l.Width, false );
             };
             board.MinScroll = Math.Min( 0, board.Height - top_l );
             UpdateScreen( );

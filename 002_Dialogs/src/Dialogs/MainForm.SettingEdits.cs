@@ -202,7 +202,7 @@ namespace Dialogs
             {
                 text = Board.Items[index].Names[Board.Items[index].Depth];
             }
-            NativeGdi.SelectObject(hdc, HostWindowHandle);
+            NativeGdi.SelectObject(hdc, ValueFont);
             // Sets the text alignment flags before drawing; 4u in ExtTextOut asks GDI to clip to a
             // rectangle, and a null rectangle is given.
             NativeGdi.SetTextAlign(hdc, 6);
@@ -455,7 +455,7 @@ namespace Dialogs
             // The old value codes are released first, because RenderLabel fills item.Codes again by
             // reference.
             ClearList(item.Codes);
-            Board.RenderLabel(hdc, ref item.Codes, text, HostWindowHandle, MapLoader.TileWidths[14], ref item.Width, false);
+            Board.RenderLabel(hdc, ref item.Codes, text, ValueFont, MapLoader.TileWidths[14], ref item.Width, false);
         }
 
         private static void SetControlText(Control control, string text)

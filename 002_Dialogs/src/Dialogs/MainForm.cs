@@ -176,13 +176,13 @@ namespace Dialogs
         private static IntPtr SecondaryHandle;
         private static IntPtr LargeFont;
         private static IntPtr QuaternaryHandle;
-        public static IntPtr HostWindowHandle;
+        public static IntPtr ValueFont;
         private static IntPtr GutterHandle;
         private static IntPtr MarginHandle;
         private static IntPtr CanvasHandle;
         private static IntPtr[] TileOffsets;
         private static NativeGdi.ColorRef activeStyle;
-        private static bool IsStopRequested;
+        private static bool IsPressed;
         private static bool HasError;
         private static Board CurrentSession;
         private static SettingsManager Config;
