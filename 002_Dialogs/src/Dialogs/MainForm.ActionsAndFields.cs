@@ -437,18 +437,18 @@ namespace Dialogs {
             return true;
         }
         /// <summary>
-        /// Three ushorts, each limited to maxFieldCount, are expected in this order under the given
+        /// Three ushorts, each limited to maxColorChannel, are expected in this order under the given
         /// prefix.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private bool ReadHeaderEntry(System.IO.TextReader reader, System.IO.BinaryWriter writer, string prefix, ref int lineNumber) {
-            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26776), ParseMode.UShort, writer, 0, maxFieldCount)) {
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26776), ParseMode.UShort, writer, 0, maxColorChannel)) {
                 return false;
             }
-            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26782), ParseMode.UShort, writer, 0, maxFieldCount)) {
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26782), ParseMode.UShort, writer, 0, maxColorChannel)) {
                 return false;
             }
-            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26788), ParseMode.UShort, writer, 0, maxFieldCount)) {
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26788), ParseMode.UShort, writer, 0, maxColorChannel)) {
                 return false;
             }
             return true;

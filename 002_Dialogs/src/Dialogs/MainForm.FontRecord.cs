@@ -17,7 +17,7 @@ namespace Dialogs
 			{
 				return false;
 			}
-			if (!this.ParseKeyValueLine(reader, ref lineNumber, ConcatText(prefix, Resources2.StringTable.Text2(26814)), ParseMode.Byte, writer, 0, MainForm.DefaultLimit))
+			if (!this.ParseKeyValueLine(reader, ref lineNumber, ConcatText(prefix, Resources2.StringTable.Text2(26814)), ParseMode.Byte, writer, 0, MainForm.MaxFontSize))
 			{
 				return false;
 			}

@@ -54,10 +54,10 @@ namespace Dialogs
 							}
 							else
 							{
-								// counterValue is copied right after the first line is read and before later
+								// skinVersion is copied right after the first line is read and before later
 								// reads can overwrite uintField. Every branch below tests this
 								// copy.
-								counterValue = uintField;
+								skinVersion = uintField;
 								// The && chains stop at the first failing read. This leaves
 								// lineNumber on the offending line, and that number is later shown
 								// to the user.
@@ -72,7 +72,7 @@ namespace Dialogs
 									// share long common runs. Every call consumes exactly one or
 									// more lines in fixed order, so inserting, removing or
 									// reordering a call shifts every later field.
-									if (counterValue < 30000u)
+									if (skinVersion < 30000u)
 									{
 										parsed = ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(27284), ParseMode.Byte, writer, 0, 1);
 									}
@@ -83,7 +83,7 @@ namespace Dialogs
 											&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27238), ref lineNumber);
 									}
 								}
-								if (parsed && counterValue < 30000u)
+								if (parsed && skinVersion < 30000u)
 								{
 									parsed = ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27320), ref lineNumber)
 										&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27356), ref lineNumber);
@@ -95,7 +95,7 @@ namespace Dialogs
 									&& ReadEntryBlock(reader, writer, Resources2.StringTable.Text2(27478), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27512), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27548), ref lineNumber);
-								if (parsed && counterValue >= 30000u)
+								if (parsed && skinVersion >= 30000u)
 								{
 									parsed = ReadPairedEntry(reader, writer, Resources2.StringTable.Text2(27596), ref lineNumber)
 										&& ReadRecord(reader, writer, Resources2.StringTable.Text2(27624), ref lineNumber)
@@ -111,7 +111,7 @@ namespace Dialogs
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27876), ref lineNumber);
 								if (parsed)
 								{
-									if (counterValue < 30000u)
+									if (skinVersion < 30000u)
 									{
 										parsed = ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(27944), ParseMode.Byte, writer, 0, 1);
 									}
@@ -139,7 +139,7 @@ namespace Dialogs
 									&& ReadPairedEntry(reader, writer, Resources2.StringTable.Text2(28404), ref lineNumber)
 									&& ReadEntryBlock(reader, writer, Resources2.StringTable.Text2(28426), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(28448), ref lineNumber);
-								if (parsed && counterValue >= 30000u)
+								if (parsed && skinVersion >= 30000u)
 								{
 									parsed = ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(28480), ParseMode.Byte, writer, 0, 2)
 										&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(28514), ref lineNumber);
@@ -159,7 +159,7 @@ namespace Dialogs
 									// in the file. For values below 30000, topLeft is read here,
 									// and layout and the other three corners are read near the
 									// end. At 30000 and above, all of them are read together here.
-									if (counterValue < 30000u)
+									if (skinVersion < 30000u)
 									{
 										// Corner values are limited to the range
 										// minFieldCount..maxLineLength (signed) or
@@ -253,7 +253,7 @@ namespace Dialogs
 									&& ReadEntryBlock(reader, writer, Resources2.StringTable.Text2(29902), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(29934), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(29976), ref lineNumber);
-								if (parsed && counterValue < 30000u)
+								if (parsed && skinVersion < 30000u)
 								{
 									parsed = ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(30030), ParseMode.None, writer, 0, 0)
 										&& ReadRecord(reader, writer, Resources2.StringTable.Text2(30074), ref lineNumber);
@@ -265,7 +265,7 @@ namespace Dialogs
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(30196), ref lineNumber);
 								if (parsed)
 								{
-									if (counterValue < 30000u)
+									if (skinVersion < 30000u)
 									{
 										// This late position holds the layout and the three
 										// remaining corners when the value is below 30000. If

@@ -13,15 +13,15 @@ namespace Dialogs
         private const string EmptyText = "";
         private const string SkinsFilter = " |skins.txt";
         private const string ExeFilter = " |*.exe";
-        private static UInt32 counterValue;
+        private static UInt32 skinVersion;
         public static Boolean IsRunning;
         private static Object syncRoot;
         public static IntPtr DeviceHandle;
         private static String CaptionText;
         private static Int32 maxLineLength;
         private static Int32 minFieldCount;
-        private static Int32 maxFieldCount;
-        private static Int32 DefaultLimit;
+        private static Int32 maxColorChannel;
+        private static Int32 MaxFontSize;
 
         public enum EditState
         {
@@ -462,8 +462,8 @@ namespace Dialogs
             // Coordinates are 16-bit, colour channels and font sizes one byte.
             maxLineLength = Int16.MaxValue;
             minFieldCount = Int16.MinValue;
-            maxFieldCount = Byte.MaxValue;
-            DefaultLimit = Byte.MaxValue;
+            maxColorChannel = Byte.MaxValue;
+            MaxFontSize = Byte.MaxValue;
         }
 
         /// <summary>
