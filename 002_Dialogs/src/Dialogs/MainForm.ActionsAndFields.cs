@@ -183,19 +183,19 @@ namespace Dialogs {
                     PaintStatusBar(ActionKind.Back);
                     Pause(200);
                     RefreshBoard(CurrentSession);
-                    // Record goes back to the scroll position in columnWidths[1] and Plan to
-                    // columnWidths[0]. Plan entries are saved before configuration is dropped,
+                    // Record goes back to the scroll position in scrollPositions[1] and Plan to
+                    // scrollPositions[0]. Plan entries are saved before configuration is dropped,
                     // because it is read here and nowhere after.
                     if (CurrentMode == PanelState.Record) {
                         anchorCell = null;
                         currentRecord = null;
                         ShowPlan();
-                        ScrollBoard(CurrentSession, columnWidths[1]);
+                        ScrollBoard(CurrentSession, scrollPositions[1]);
                     } else {
                         SaveEntries(configuration.Entries);
                         configuration = null;
                         ShowPattern();
-                        ScrollBoard(CurrentSession, columnWidths[0]);
+                        ScrollBoard(CurrentSession, scrollPositions[0]);
                     }
                     RedrawBoard();
                     PaintStatusBar(ActionKind.Done);
@@ -214,7 +214,7 @@ namespace Dialogs {
                         ShowSettings();
                     }
                     RefreshBoard(CurrentSession);
-                    ScrollBoard(CurrentSession, recordCount);
+                    ScrollBoard(CurrentSession, mainScrollPosition);
                     RedrawBoard();
                     PaintStatusBar(ActionKind.Done);
                     UpdateScreen();

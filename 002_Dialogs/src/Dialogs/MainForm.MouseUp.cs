@@ -442,19 +442,19 @@ namespace Dialogs
                                                 switch (CurrentMode)
                                                 {
                                                     case PanelState.ListEditor:
-                                                        recordCount = CurrentSession.ScrollPosition;
+                                                        mainScrollPosition = CurrentSession.ScrollPosition;
                                                         CurrentSession.Reset();
                                                         CurrentPattern = EntryStore.LoadStore();
                                                         ShowPattern();
                                                         break;
                                                     case PanelState.ToggleEditor:
-                                                        columnWidths[0] = CurrentSession.ScrollPosition;
+                                                        scrollPositions[0] = CurrentSession.ScrollPosition;
                                                         CurrentSession.Reset();
                                                         configuration = LoadConfiguration();
                                                         ShowPlan();
                                                         break;
                                                     case PanelState.PattenEditor:
-                                                        columnWidths[1] = CurrentSession.ScrollPosition;
+                                                        scrollPositions[1] = CurrentSession.ScrollPosition;
                                                         CurrentSession.Reset();
                                                         // The chosen row's Timestamp becomes the batch size
                                                         // and picks the pattern entry to show; the

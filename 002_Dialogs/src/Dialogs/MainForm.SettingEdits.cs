@@ -149,7 +149,7 @@ namespace Dialogs
                     // Entries seem to count from 1 here, while Entries above is indexed from 0, so
                     // the index goes up by one before the pattern is looked up.
                     entry++;
-                    recordCount = CurrentSession.ScrollPosition;
+                    mainScrollPosition = CurrentSession.ScrollPosition;
                     CurrentSession.Reset();
                     // currentRecord becomes the chosen entry and anchorCell the pattern's Summary
                     // entry; ApplySetting later uses both as target and owner of linked samples.

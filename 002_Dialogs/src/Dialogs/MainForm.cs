@@ -199,8 +199,8 @@ namespace Dialogs
         private static Int32 ItemIndex;
         private static UInt32 nextIndex;
         private static String LaunchTitle;
-        private static Int32 recordCount;
-        private static Int32[] columnWidths;
+        private static Int32 mainScrollPosition;
+        private static Int32[] scrollPositions;
         public static EntryStore CurrentPattern;
         private static List<CallRecord> Columns;
         private SettingsManager.ItemState activeFilter;
@@ -457,7 +457,7 @@ namespace Dialogs
             TileOffsets = new IntPtr[SlotAllocator.Modulus];
             tileSizes = new NativeGdi.NativeSize[SlotAllocator.Modulus];
             // Scroll positions kept while the plan (0) or a record (1) is open.
-            columnWidths = new Int32[2];
+            scrollPositions = new Int32[2];
             pendingRefresh = true;
             // Coordinates are 16-bit, colour channels and font sizes one byte.
             maxLineLength = Int16.MaxValue;
