@@ -122,7 +122,7 @@ namespace Dialogs
 						ApplySetting(recordKey, true);
 					}
 				}
-				MarkMatchingRecords(recordKey);
+				DrawGroup(recordKey);
 				RedrawBoard();
 				break;
 			}
@@ -152,7 +152,7 @@ namespace Dialogs
 						ApplySetting(recordKey, true);
 					}
 				}
-				MarkMatchingRecords(recordKey);
+				DrawGroup(recordKey);
 				RedrawBoard();
 				break;
 			}

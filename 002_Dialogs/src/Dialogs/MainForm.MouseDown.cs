@@ -195,7 +195,7 @@ namespace Dialogs
 						selectedIndex = -1;
 					}
 					CancelTapInMode(CurrentSession, Board.BoardMode.Idle);
-					MarkMatchingRecords(key);
+					DrawGroup(key);
 					RunRedrawWorker(true);
 					return;
 				case SortableRecord.RecordStatus.Choice:
@@ -398,7 +398,7 @@ namespace Dialogs
 			return -1;
 		}
 
-		private static void MarkMatchingRecords(int key)
+		private static void DrawGroup(int key)
 		{
 			DrawRows(key);
 		}

@@ -112,14 +112,14 @@ namespace Dialogs
                                 // depth 0 turns on above 40; shorter drags keep the old state.
                                 if (dragDelta < -(span / 2))
                                 {
-                                    item.Depth = 0; MarkMatchingRecords(keyIndex);
+                                    item.Depth = 0; DrawGroup(keyIndex);
                                 }
                             }
                             else
                             {
                                 if (dragDelta > span / 2)
                                 {
-                                    item.Depth = 1; MarkMatchingRecords(keyIndex);
+                                    item.Depth = 1; DrawGroup(keyIndex);
                                 }
                             }
                             // Depth 0 or 1 is cast straight to the item state, so the enum values
@@ -637,8 +637,8 @@ namespace Dialogs
                                 dragDelta = 0;
                             }
                         }
-                        // Matching records are marked on every move so the row follows the finger.
-                        MarkMatchingRecords(keyIndex);
+                        // The group is drawn again on every move so the row follows the finger.
+                        DrawGroup(keyIndex);
                         break;
                 }
             }
