@@ -127,13 +127,13 @@ namespace Dialogs {
                         ShowSettings();
                         RedrawBoard();
                         UpdateScreen();
-                        if (LaunchTitle != null && CheckTitle(LaunchTitle, SettingsManager.ItemValues[31])) {
+                        if (savedDataFolder != null && savedDataFolder != SettingsManager.ItemValues[31]) {
                             if (MessageBox.Show(SettingsLoader.PreferenceName, Resources2.StringTable.Text2(26688), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes) {
-                                CopyFilesBetweenFolders(LaunchTitle, SettingsManager.ItemValues[31]);
+                                CopyFilesBetweenFolders(savedDataFolder, SettingsManager.ItemValues[31]);
                             }
-                            // This is recorded whatever the user answered, so the same title value
+                            // This is recorded whatever the user answered, so the same folder
                             // is not offered again on the next save.
-                            LaunchTitle = SettingsManager.ItemValues[31];
+                            savedDataFolder = SettingsManager.ItemValues[31];
                         }
                         break;
                     }
@@ -456,9 +456,6 @@ namespace Dialogs {
 
         private static void Pause(int milliseconds) {
             System.Threading.Thread.Sleep(milliseconds);
-        }
-        private static bool CheckTitle(string previous, string current) {
-            return previous != current;
         }
         private static void ClosePlan(PlanStore store) {
             SaveEntries(store.Entries);

@@ -468,7 +468,7 @@ namespace Dialogs
                                                 PaintStatusBar(ActionKind.Refresh);
                                                 RedrawBoard();
                                             }
-                                            else if (item.Timestamp >= nextIndex)
+                                            else if (item.Timestamp >= firstEntryRow)
                                             {
                                                 ApplyItemState(keyIndex, SettingsManager.ItemState.Off);
                                             }

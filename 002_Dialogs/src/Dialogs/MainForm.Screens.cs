@@ -260,7 +260,7 @@ namespace Dialogs
             row_l = 0;
             row_l++;
             AddEntry( ref index_l, row_l, SettingsLoader.CopyrightText );
-            nextIndex = row_l + 1;
+            firstEntryRow = row_l + 1;
 
             for( i = 0 ; i < CountList( SettingsManager.Entries ) ; i++ ) {
                 entry_l = SettingsManager.Entries[i];

@@ -50,9 +50,9 @@ namespace Dialogs
                 }
             }
 
-            // Timestamp minus nextIndex gives the index into SettingsManager.Entries; for example
-            // Timestamp 12 with nextIndex 10 selects entry 2.
-            int entry = (int)(Board.Items[index].Timestamp - nextIndex);
+            // Timestamp minus firstEntryRow gives the index into SettingsManager.Entries; for example
+            // Timestamp 12 with firstEntryRow 10 selects entry 2.
+            int entry = (int)(Board.Items[index].Timestamp - firstEntryRow);
             // Positions above 5 match no case and change nothing.
             switch (position)
             {

@@ -197,8 +197,8 @@ namespace Dialogs
         private static Int32 BaseOffset;
         private static Int32 Padding;
         private static Int32 ItemIndex;
-        private static UInt32 nextIndex;
-        private static String LaunchTitle;
+        private static UInt32 firstEntryRow;
+        private static String savedDataFolder;
         private static Int32 mainScrollPosition;
         private static Int32[] scrollPositions;
         public static EntryStore CurrentPattern;
@@ -279,7 +279,7 @@ namespace Dialogs
 
             Stopwatch = new HighResolutionTimer();
             SetMode(CurrentSession, Board.BoardMode.Normal);
-            LaunchTitle = SettingsManager.ItemValues[31];
+            savedDataFolder = SettingsManager.ItemValues[31];
 
             // The mode switch runs only after the layout check passed. Import runs its work and
             // closes the form straight away, so it never reaches the normal startup completion
