@@ -144,7 +144,7 @@ namespace Dialogs {
                         Pause(200);
                         break;
                     case PanelState.Record:
-                        EntryStore.ExportChunk(CurrentPattern, currentRecord, batchSize);
+                        EntryStore.ExportChunk(CurrentPattern, currentRecord, planRecordNumber);
                         ClosePlan(configuration);
                         EntryStore.SaveAll(CurrentPattern);
                         ShowRecord(currentRecord);
@@ -162,7 +162,7 @@ namespace Dialogs {
                     break;
                 case EditState.Patterns:
                     if (CurrentMode == PanelState.Pattern) {
-                        EntryStore.ExportChunk(CurrentPattern, currentRecord, fallbackValue);
+                        EntryStore.ExportChunk(CurrentPattern, currentRecord, entryRecordNumber);
                     }
                     Config.SaveEntries();
                     EntryStore.Reconcile(CurrentPattern);
@@ -264,7 +264,7 @@ namespace Dialogs {
                     switch (CurrentMode) {
                     case PanelState.Pattern:
                         currentRecord = EntryStore.LoadRecord(CurrentPattern, 999, true);
-                        ShowEntryRecord(currentRecord, fallbackValue);
+                        ShowEntryRecord(currentRecord, entryRecordNumber);
                         break;
                     case PanelState.Options:
                         Config.BuildEntries(false);

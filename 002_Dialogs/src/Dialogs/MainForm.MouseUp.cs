@@ -456,11 +456,11 @@ namespace Dialogs
                                                     case PanelState.PattenEditor:
                                                         scrollPositions[1] = CurrentSession.ScrollPosition;
                                                         CurrentSession.Reset();
-                                                        // The chosen row's Timestamp becomes the batch size
+                                                        // The chosen row's Timestamp becomes the record number
                                                         // and picks the pattern entry to show; the
                                                         // summary-level entry becomes the new anchor.
-                                                        batchSize = (int)item.Timestamp;
-                                                        currentRecord = EntryStore.LoadRecord(CurrentPattern, batchSize, true);
+                                                        planRecordNumber = (int)item.Timestamp;
+                                                        currentRecord = EntryStore.LoadRecord(CurrentPattern, planRecordNumber, true);
                                                         anchorCell = EntryStore.FindByKind(CurrentPattern, Record.PriorityLevel.Summary);
                                                         ShowRecord(currentRecord);
                                                         break;
@@ -563,7 +563,7 @@ namespace Dialogs
             SaveUndoState();
             record.Source = state;
             // Input mode redraws the record in the config editor and the whole pattern anywhere
-            // else; other modes apply the record with the fallback value.
+            // else; other modes show the record under entryRecordNumber.
             switch (ActiveMode)
             {
                 case EditState.InputType:
@@ -577,7 +577,7 @@ namespace Dialogs
                     }
                     break;
                 default:
-                    ShowEntryRecord(record, fallbackValue);
+                    ShowEntryRecord(record, entryRecordNumber);
                     break;
             }
         }
@@ -661,7 +661,7 @@ namespace Dialogs
                     }
                     break;
                 default:
-                    ShowEntryRecord(currentRecord, fallbackValue);
+                    ShowEntryRecord(currentRecord, entryRecordNumber);
                     break;
             }
         }

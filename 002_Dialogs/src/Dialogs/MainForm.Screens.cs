@@ -324,19 +324,19 @@ namespace Dialogs
 
             ClearList( Board.Items );
             // A count of zero or less returns after clearing, so the board is left empty and the
-            // mode, caption and fallbackValue stay as they were.
+            // mode, caption and entryRecordNumber stay as they were.
             if( count <= 0 ) {
                 return;
             };
 
             CurrentMode = PanelState.Items;
-            // The count is kept in fallbackValue before use so later reads see the same value that
+            // The count is kept in entryRecordNumber so later reads see the same value that
             // was passed to WriteEntryFields.
-            fallbackValue = count;
+            entryRecordNumber = count;
             CaptionText = SettingsLoader.TraceFile;
             index_l = 0;
             row_l = 1;
-            WriteEntryFields( item, ref index_l, row_l, fallbackValue );
+            WriteEntryFields( item, ref index_l, row_l, entryRecordNumber );
 
             ShowSession( CurrentSession, windowHandle );
             RedrawBoard( );
@@ -383,9 +383,9 @@ namespace Dialogs
             CaptionText = SettingsLoader.TraceFile;
             index_l = 0;
             row_l = 1;
-            // The single entry is written with batchSize, unlike ShowEntryRecord, which passes the
+            // The single entry is written with planRecordNumber, unlike ShowEntryRecord, which passes the
             // given count.
-            WriteEntryFields( item, ref index_l, row_l, batchSize );
+            WriteEntryFields( item, ref index_l, row_l, planRecordNumber );
 
             ShowSession( CurrentSession, windowHandle );
             RedrawBoard( );

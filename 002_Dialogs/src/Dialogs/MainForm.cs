@@ -206,8 +206,8 @@ namespace Dialogs
         private SettingsManager.ItemState activeFilter;
         private static Record currentRecord;
         private static Record anchorCell;
-        private static Int32 fallbackValue;
-        private static Int32 batchSize;
+        private static Int32 entryRecordNumber;
+        private static Int32 planRecordNumber;
         private static PlanStore configuration;
         private static Int32 CurrentEntryIndex;
         public static Int64 elapsedTicks;
