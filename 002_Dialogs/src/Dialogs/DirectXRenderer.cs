@@ -112,10 +112,9 @@ internal partial class DirectXRenderer
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static IntPtr LockSurface(IntPtr hwnd)
+    public static IntPtr LockSurface(IntPtr surface)
     {
-        // The argument is passed straight through as the surface to lock, whatever its name says.
-        return NativeLock(hwnd);
+        return NativeLock(surface);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
