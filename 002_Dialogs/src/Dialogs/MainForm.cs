@@ -13,15 +13,15 @@ namespace Dialogs
         private const string EmptyText = "";
         private const string SkinsFilter = " |skins.txt";
         private const string ExeFilter = " |*.exe";
-        private static UInt32 counterValue;
+        private static UInt32 skinVersion;
         public static Boolean IsRunning;
         private static Object syncRoot;
         public static IntPtr DeviceHandle;
         private static String CaptionText;
         private static Int32 maxLineLength;
         private static Int32 minFieldCount;
-        private static Int32 maxFieldCount;
-        private static Int32 DefaultLimit;
+        private static Int32 maxColorChannel;
+        private static Int32 MaxFontSize;
 
         public enum EditState
         {
@@ -29,7 +29,7 @@ namespace Dialogs
             Settings = 1,
             Import = 2,
             Records = 3,
-            // The other files' names for the same modes: the settings editor, the entry list and
+            // Further names for the same modes: the settings editor, the entry list and
             // the call records.
             InputType = Caption,
             None = Caption,
@@ -48,14 +48,14 @@ namespace Dialogs
             Bottom = 2,
             Left = 3,
             Right = 4,
-            // The four screens; the names after the first of each line are the other files' names.
+            // The four screens; the names after the first of each line are further names for it.
             Overview = 5, Options = Overview, ListEditor = Overview,
             Items = 6, Pattern = Items, ToggleEditor = Items,
             Plan = 7, PattenEditor = Plan,
             Entry = 8, Record = Entry, ConfigEditor = Entry, Linked = Entry,
         };
 
-        // Zones 1 to 5 of the bottom bar, in the order RunStateMachine handles them, then the
+        // Zones 1 to 5 of the bottom bar, in the order HandleBottomBarTap handles them, then the
         // other looks of the bar.
         public enum ActionKind
         {
@@ -176,13 +176,13 @@ namespace Dialogs
         private static IntPtr SecondaryHandle;
         private static IntPtr LargeFont;
         private static IntPtr QuaternaryHandle;
-        public static IntPtr HostWindowHandle;
+        public static IntPtr ValueFont;
         private static IntPtr GutterHandle;
         private static IntPtr MarginHandle;
         private static IntPtr CanvasHandle;
         private static IntPtr[] TileOffsets;
         private static NativeGdi.ColorRef activeStyle;
-        private static bool IsStopRequested;
+        private static bool IsPressed;
         private static bool HasError;
         private static Board CurrentSession;
         private static SettingsManager Config;
@@ -197,21 +197,21 @@ namespace Dialogs
         private static Int32 BaseOffset;
         private static Int32 Padding;
         private static Int32 ItemIndex;
-        private static UInt32 nextIndex;
-        private static String LaunchTitle;
-        private static Int32 recordCount;
-        private static Int32[] columnWidths;
+        private static UInt32 firstEntryRow;
+        private static String savedDataFolder;
+        private static Int32 mainScrollPosition;
+        private static Int32[] scrollPositions;
         public static EntryStore CurrentPattern;
         private static List<CallRecord> Columns;
         private SettingsManager.ItemState activeFilter;
         private static Record currentRecord;
         private static Record anchorCell;
-        private static Int32 fallbackValue;
-        private static Int32 batchSize;
+        private static Int32 entryRecordNumber;
+        private static Int32 planRecordNumber;
         private static PlanStore configuration;
         private static Int32 CurrentEntryIndex;
         public static Int64 elapsedTicks;
-        private static Boolean initialized;
+        private static Boolean resumeWorker;
         private static UInt16 FrameCounter;
         private Byte byteField;
         private UInt16 ushortField;
@@ -279,7 +279,7 @@ namespace Dialogs
 
             Stopwatch = new HighResolutionTimer();
             SetMode(CurrentSession, Board.BoardMode.Normal);
-            LaunchTitle = SettingsManager.ItemValues[31];
+            savedDataFolder = SettingsManager.ItemValues[31];
 
             // The mode switch runs only after the layout check passed. Import runs its work and
             // closes the form straight away, so it never reaches the normal startup completion
@@ -291,7 +291,7 @@ namespace Dialogs
                     break;
                 case EditState.Settings:
                     Config.BuildEntries(true);
-                    ReportFinalStatus();
+                    ShowSkinEntries();
                     CurrentPattern = EntryStore.LoadStore();
                     break;
                 case EditState.Import:
@@ -341,7 +341,7 @@ namespace Dialogs
                             flags |= 128;
                         }
                         int result = DirectXRenderer.Initialize(ContextHandle, ClientSize.Width, ClientSize.Height, VerticalOffset, DirectXRenderer.DisplayMode.Default, flags);
-                        // A non-zero result from CreateDevice is turned into an exception so the
+                        // A non-zero result from Initialize is turned into an exception so the
                         // catch below handles the fallback.
                         if (result != 0)
                         {
@@ -360,7 +360,7 @@ namespace Dialogs
                         // After one successful check, Auto is pinned to Hardware, so later calls
                         // skip the measurement.
                         SettingsManager.TransparencyLevel = SettingsManager.TransparencyLevel2.Hardware;
-                        ApplyScale((UInt16)168);
+                        ApplyScale(168);
                     }
                 }
                 else if (Canvas == null || Canvas.State != RenderContext.ConnectionState.Detached)
@@ -457,13 +457,13 @@ namespace Dialogs
             TileOffsets = new IntPtr[SlotAllocator.Modulus];
             tileSizes = new NativeGdi.NativeSize[SlotAllocator.Modulus];
             // Scroll positions kept while the plan (0) or a record (1) is open.
-            columnWidths = new Int32[2];
+            scrollPositions = new Int32[2];
             pendingRefresh = true;
             // Coordinates are 16-bit, colour channels and font sizes one byte.
             maxLineLength = Int16.MaxValue;
             minFieldCount = Int16.MinValue;
-            maxFieldCount = Byte.MaxValue;
-            DefaultLimit = Byte.MaxValue;
+            maxColorChannel = Byte.MaxValue;
+            MaxFontSize = Byte.MaxValue;
         }
 
         /// <summary>
@@ -480,8 +480,8 @@ namespace Dialogs
             // activated, so after a tap, which may have shown a dialog, the window takes them.
             form.MouseUp += delegate { form.Focus(); };
             form.KeyDown += new KeyEventHandler(form.HandleKeyDown);
-            form.Activated += new EventHandler(form.OnStopRequested);
-            form.Deactivate += new EventHandler(form.OnStartRequested);
+            form.Activated += new EventHandler(form.HandleActivated);
+            form.Deactivate += new EventHandler(form.HandleDeactivate);
             form.Paint += delegate
             {
                 lock (syncRoot)
@@ -506,7 +506,7 @@ namespace Dialogs
         {
             if (ActiveMode == EditState.Caption)
             {
-                RunMainSequence();
+                ShowSettings();
             }
             PaintStatusBar(ActionKind.None);
         }

@@ -56,7 +56,7 @@ namespace Dialogs
 		/// With false, stops the worker and reports whether it was running; with true, starts one
 		/// worker thread unless already running.
 		/// </summary>
-		private bool StartWorker2(bool restart)
+		private bool RunAnimationWorker(bool restart)
 		{
 			if (!restart)
 			{
@@ -70,7 +70,7 @@ namespace Dialogs
 			}
 			// The other worker is stopped before this one starts, so only one of the two drives
 			// the screen.
-			StartWorker(false);
+			RunRedrawWorker(false);
 			workerRunning = true;
 			Thread thread = new Thread(new ThreadStart(WorkerLoop));
 			thread.Priority = ThreadPriority.Highest;
@@ -107,24 +107,24 @@ namespace Dialogs
 			}
 		}
 
-		private void OnStopRequested(object sender, EventArgs e)
+		private void HandleActivated(object sender, EventArgs e)
 		{
 			lock (syncRoot)
 			{
-				RedrawNonClient();
+				HideInputPanelButton();
 			}
-			// Restarts the worker only if it was running when the start request stopped it.
-			if (initialized)
+			// Restarts the worker only if it was running when deactivation stopped it.
+			if (resumeWorker)
 			{
-				initialized = false;
-				StartWorker2(true);
+				resumeWorker = false;
+				RunAnimationWorker(true);
 			}
 		}
 
-		private void OnStartRequested(object sender, EventArgs e)
+		private void HandleDeactivate(object sender, EventArgs e)
 		{
-			initialized = StartWorker2(false);
-			StartWorker(false);
+			resumeWorker = RunAnimationWorker(false);
+			RunRedrawWorker(false);
 		}
 
 		private void OnMouseDown(object sender, MouseEventArgs e)
@@ -140,11 +140,11 @@ namespace Dialogs
 				{
 					return;
 				}
-				IsStopRequested = true;
+				IsPressed = true;
 				SetScroll(CurrentSession, 0);
-				if (ValidateMove(e.X, e.Y))
+				if (TryStepRecord(e.X, e.Y))
 				{
-					StartWorker2(false);
+					RunAnimationWorker(false);
 					PaintStatusBar(ActionKind.Commit);
 					UpdateLayout();
 					InvalidateBoard(CurrentSession);
@@ -152,29 +152,29 @@ namespace Dialogs
 					SetMode(CurrentSession, Board.BoardMode.Ready);
 					return;
 				}
-				if (IsPointInBounds(e.X, e.Y))
+				if (IsOnTitleBar(e.X, e.Y))
 				{
-					StartWorker2(false);
+					RunAnimationWorker(false);
 					InvalidateBoard(CurrentSession);
 					RedrawBoard();
 					RedrawBoard();
 					SetMode(CurrentSession, Board.BoardMode.Ready);
 					return;
 				}
-				if (IsBeyondLimit(e.X, e.Y))
+				if (IsOnBottomBar(e.X, e.Y))
 				{
-					RunStateMachine(e.X, e.Y);
+					HandleBottomBarTap(e.X, e.Y);
 					return;
 				}
 				if (command != Board.BoardCommand.None)
 				{
-					StartWorker(true);
+					RunRedrawWorker(true);
 					return;
 				}
 				selectedIndex = HitTest(CurrentSession, e.X, e.Y);
 				if (selectedIndex < 0)
 				{
-					StartWorker(true);
+					RunRedrawWorker(true);
 					return;
 				}
 				// The hit row maps through its SortKey to the record it displays, so key may
@@ -184,7 +184,7 @@ namespace Dialogs
 				switch (record.Status)
 				{
 				case SortableRecord.RecordStatus.Draggable:
-					if (IsInRange(e.X, e.Y))
+					if (IsOnToggleTrack(e.X, e.Y))
 					{
 						dragDelta = 0;
 						dragOrigin = e.X;
@@ -194,9 +194,9 @@ namespace Dialogs
 					{
 						selectedIndex = -1;
 					}
-					ApplyMode(CurrentSession, Board.BoardMode.Idle);
-					MarkMatchingRecords(key);
-					StartWorker(true);
+					CancelTapInMode(CurrentSession, Board.BoardMode.Idle);
+					DrawGroup(key);
+					RunRedrawWorker(true);
 					return;
 				case SortableRecord.RecordStatus.Choice:
 				case SortableRecord.RecordStatus.Slider:
@@ -204,7 +204,7 @@ namespace Dialogs
 					return;
 				default:
 					RedrawBoard();
-					StartWorker(true);
+					RunRedrawWorker(true);
 					return;
 				}
 			}
@@ -220,7 +220,7 @@ namespace Dialogs
 			case DragPhase.None:
 			case DragPhase.Tap:
 				selectedIndex = -1;
-				StartWorker(true);
+				RunRedrawWorker(true);
 				break;
 			case DragPhase.Forward:
 			case DragPhase.Backward:
@@ -234,7 +234,7 @@ namespace Dialogs
 					// Offset..Scale.
 					if (record.Depth >= record.Scale)
 					{
-						StartWorker(true);
+						RunRedrawWorker(true);
 						break;
 					}
 					// The old value is drawn in the first tile and the new one in the second;
@@ -252,7 +252,7 @@ namespace Dialogs
 				{
 					if (record.Depth <= record.Offset)
 					{
-						StartWorker(true);
+						RunRedrawWorker(true);
 						break;
 					}
 					// Backward mirrors this: old value in the second tile, new in the first,
@@ -267,12 +267,12 @@ namespace Dialogs
 					ScrollPosition = TileSize.Width;
 				}
 				ClearList(record.Codes);
-				Board.RenderLabel(windowHandle, ref record.Codes, label, HostWindowHandle, MapLoader.TileWidths[14], ref record.Width, false);
+				Board.RenderLabel(windowHandle, ref record.Codes, label, ValueFont, MapLoader.TileWidths[14], ref record.Width, false);
 				ApplySetting(key, false);
-				StartWorker2(true);
+				RunAnimationWorker(true);
 				break;
 			}
-			ApplyMode(CurrentSession, Board.BoardMode.Idle);
+			CancelTapInMode(CurrentSession, Board.BoardMode.Idle);
 		}
 
 		private static string GetRecordLabel(SortableRecord record)
@@ -289,7 +289,7 @@ namespace Dialogs
 
 		private string GetLocalizedText(string name)
 		{
-			return (string)CombineText(SettingsLoader.SortOrder, Resources2.StringTable.Text2(25292), name);
+			return CombineText(SettingsLoader.SortOrder, Resources2.StringTable.Text2(25292), name);
 		}
 
 		// Timer units (microseconds) between two redraws while the pointer is down, in hundreds.
@@ -310,7 +310,7 @@ namespace Dialogs
 		/// With true starts the redraw worker unless it runs; with false it ends after its current
 		/// tick.
 		/// </summary>
-		private void StartWorker(bool run)
+		private void RunRedrawWorker(bool run)
 		{
 			if (run && !IsActive)
 			{
@@ -347,7 +347,7 @@ namespace Dialogs
 
 		// A press that left the board in the given mode was taken by the row's control, so its
 		// release is no tap.
-		private static void ApplyMode(Board board, Board.BoardMode mode)
+		private static void CancelTapInMode(Board board, Board.BoardMode mode)
 		{
 			if (board.Mode == mode)
 			{
@@ -375,7 +375,7 @@ namespace Dialogs
 			board.Reset();
 		}
 
-		private static bool IsPointInBounds(int x, int y)
+		private static bool IsOnTitleBar(int x, int y)
 		{
 			return y < ClientSize2.Height;
 		}
@@ -398,7 +398,7 @@ namespace Dialogs
 			return -1;
 		}
 
-		private static void MarkMatchingRecords(int key)
+		private static void DrawGroup(int key)
 		{
 			DrawRows(key);
 		}

@@ -9,7 +9,7 @@ namespace Dialogs
 	internal partial class MainForm : Form
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void PaintPage(nint hdc, ushort step)
+		private void LowerItemValue(nint hdc, ushort step)
 		{
 			int recordIndex = (int)Board.Items[selectedIndex].SortKey;
 			SortableRecord record = Board.Items[recordIndex];
@@ -67,7 +67,7 @@ namespace Dialogs
 			// The previous label handle is released before RenderLabel creates a new one into
 			// record.Codes.
 			ClearList(record.Codes);
-			Board.RenderLabel(hdc, ref record.Codes, text, HostWindowHandle, MapLoader.TileWidths[14], ref record.Width, false);
+			Board.RenderLabel(hdc, ref record.Codes, text, ValueFont, MapLoader.TileWidths[14], ref record.Width, false);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -78,13 +78,12 @@ namespace Dialogs
 			if (mode == Board.BoardMode.Idle)
 			{
 				RedrawBoard();
-				// The worker is restarted only when the board state is zero and no stop is
-				// requested.
-				if (IsStopRequested || (int)GetBoardState(CurrentSession) != 0)
+				// The worker stops only once the list is still and IsPressed is clear.
+				if (IsPressed || GetBoardState(CurrentSession) != 0)
 				{
 					return;
 				}
-				StartWorker2(false);
+				RunAnimationWorker(false);
 				EnterIdle();
 				return;
 			}
@@ -96,7 +95,7 @@ namespace Dialogs
 				// Idle.
 				if (selectedIndex < 0)
 				{
-					StartWorker2(false);
+					RunAnimationWorker(false);
 					SetMode(CurrentSession, Board.BoardMode.Idle);
 					RedrawBoard();
 					return;
@@ -108,7 +107,7 @@ namespace Dialogs
 				ScrollPosition += ScrollStep;
 				if (ScrollPosition > TileSize.Width)
 				{
-					if (IsStopRequested)
+					if (IsPressed)
 					{
 						FrameCounter++;
 						AdvanceItemValue(windowHandle, FrameCounter);
@@ -118,12 +117,12 @@ namespace Dialogs
 						// The repeat count is reset so the next press starts again at single
 						// steps.
 						FrameCounter = 0;
-						StartWorker2(false);
+						RunAnimationWorker(false);
 						SetMode(CurrentSession, Board.BoardMode.Idle);
 						ApplySetting(recordKey, true);
 					}
 				}
-				MarkMatchingRecords(recordKey);
+				DrawGroup(recordKey);
 				RedrawBoard();
 				break;
 			}
@@ -131,7 +130,7 @@ namespace Dialogs
 			{
 				if (selectedIndex < 0)
 				{
-					StartWorker2(false);
+					RunAnimationWorker(false);
 					SetMode(CurrentSession, Board.BoardMode.Idle);
 					RedrawBoard();
 					return;
@@ -140,20 +139,20 @@ namespace Dialogs
 				ScrollPosition -= ScrollStep;
 				if (ScrollPosition < 0)
 				{
-					if (IsStopRequested)
+					if (IsPressed)
 					{
 						FrameCounter++;
-						PaintPage(windowHandle, FrameCounter);
+						LowerItemValue(windowHandle, FrameCounter);
 					}
 					else
 					{
 						FrameCounter = 0;
-						StartWorker2(false);
+						RunAnimationWorker(false);
 						SetMode(CurrentSession, Board.BoardMode.Idle);
 						ApplySetting(recordKey, true);
 					}
 				}
-				MarkMatchingRecords(recordKey);
+				DrawGroup(recordKey);
 				RedrawBoard();
 				break;
 			}
@@ -179,44 +178,43 @@ namespace Dialogs
 					return IntPtr.Zero;
 				}
 				Bitmap bitmap = null;
-				string path = (string)ConcatText(GetFolder(SettingsManager.SkinFilePath), Resources2.StringTable.Text2(25822), fileName);
+				string path = ConcatText(GetFolder(SettingsManager.SkinFilePath), Resources2.StringTable.Text2(25822), fileName);
 				NativeGdi.NativeSize imageSize = default(NativeGdi.NativeSize);
 				nint bitmapHandle;
 				if (!FileExists(path))
 				{
-					object key = GetImageKey(fileName);
-					string imageName = (string)key;
+					string imageName = GetImageKey(fileName);
 					bool matched = false;
-					if (key != null)
+					if (imageName != null)
 					{
 						matched = true;
 						if (imageName == Resources2.StringTable.Text2(25828))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage0();
+							bitmap = GetEmbeddedImage0();
 						}
 						else if (imageName == Resources2.StringTable.Text2(25856))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage1();
+							bitmap = GetEmbeddedImage1();
 						}
 						else if (imageName == Resources2.StringTable.Text2(25898))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage2();
+							bitmap = GetEmbeddedImage2();
 						}
 						else if (imageName == Resources2.StringTable.Text2(25944))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage3();
+							bitmap = GetEmbeddedImage3();
 						}
 						else if (imageName == Resources2.StringTable.Text2(25992))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage4();
+							bitmap = GetEmbeddedImage4();
 						}
 						else if (imageName == Resources2.StringTable.Text2(26024))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage5();
+							bitmap = GetEmbeddedImage5();
 						}
 						else if (imageName == Resources2.StringTable.Text2(26076))
 						{
-							bitmap = (Bitmap)GetEmbeddedImage6();
+							bitmap = GetEmbeddedImage6();
 						}
 						else
 						{
@@ -622,7 +620,7 @@ namespace Dialogs
 		private static void DrawValueText(nint hdc, SortableRecord item, int x, int y, int shift)
 		{
 			string text = GetValueText(item);
-			DrawText(hdc, HostWindowHandle, activeStyle, 6, x + shift, y, text, Math.Min(item.Codes[0], text.Length));
+			DrawText(hdc, ValueFont, activeStyle, 6, x + shift, y, text, Math.Min(item.Codes[0], text.Length));
 		}
 
 		private static void DrawText(nint hdc, nint font, NativeGdi.ColorRef color, int align, int x, int y, string text, int count)

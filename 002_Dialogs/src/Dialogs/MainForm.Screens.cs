@@ -107,7 +107,7 @@ namespace Dialogs
             string label_l;
 
             // The same combined label goes to all three rows of the group.
-            label_l = ( string ) CombineText( SettingsLoader.SortOrder, Resources2.StringTable.Text2( 25162 ), text );
+            label_l = CombineText( SettingsLoader.SortOrder, Resources2.StringTable.Text2( 25162 ), text );
 
             AddRecordOfKind( key, ref index, label_l, row );
             // This relies on the two keys directly after the given key being its choice and text
@@ -121,7 +121,7 @@ namespace Dialogs
         /// <summary>
         /// Fill the board with all configuration rows and show it.
         /// </summary>
-        private void RunMainSequence() {
+        private void ShowSettings() {
             uint index_l;
             uint row_l;
 
@@ -246,7 +246,7 @@ namespace Dialogs
         /// <summary>
         /// Fill the board with one group of rows per skin entry and show it.
         /// </summary>
-        private void ReportFinalStatus() {
+        private void ShowSkinEntries() {
             uint index_l;
             uint row_l;
             int i;
@@ -260,7 +260,7 @@ namespace Dialogs
             row_l = 0;
             row_l++;
             AddEntry( ref index_l, row_l, SettingsLoader.CopyrightText );
-            nextIndex = row_l + 1;
+            firstEntryRow = row_l + 1;
 
             for( i = 0 ; i < CountList( SettingsManager.Entries ) ; i++ ) {
                 entry_l = SettingsManager.Entries[i];
@@ -287,7 +287,7 @@ namespace Dialogs
         /// <summary>
         /// Fill the board with the items of the current pattern and show it.
         /// </summary>
-        private static void ProcessItems() {
+        private static void ShowPattern() {
             uint index_l;
             uint row_l;
 
@@ -318,25 +318,25 @@ namespace Dialogs
         /// <summary>
         /// Show a single entry with the given count; nothing is shown for a count below one.
         /// </summary>
-        private static void ApplyCount(object item, int count) {
+        private static void ShowEntryRecord(object item, int count) {
             uint index_l;
             uint row_l;
 
             ClearList( Board.Items );
             // A count of zero or less returns after clearing, so the board is left empty and the
-            // mode, caption and fallbackValue stay as they were.
+            // mode, caption and entryRecordNumber stay as they were.
             if( count <= 0 ) {
                 return;
             };
 
             CurrentMode = PanelState.Items;
-            // The count is kept in fallbackValue before use so later reads see the same value that
+            // The count is kept in entryRecordNumber so later reads see the same value that
             // was passed to WriteEntryFields.
-            fallbackValue = count;
+            entryRecordNumber = count;
             CaptionText = SettingsLoader.TraceFile;
             index_l = 0;
             row_l = 1;
-            WriteEntryFields( item, ref index_l, row_l, fallbackValue );
+            WriteEntryFields( item, ref index_l, row_l, entryRecordNumber );
 
             ShowSession( CurrentSession, windowHandle );
             RedrawBoard( );
@@ -345,7 +345,7 @@ namespace Dialogs
         /// <summary>
         /// Fill the board with the texts of the plan and show it.
         /// </summary>
-        private static void ProcessStrings() {
+        private static void ShowPlan() {
             uint index_l;
             uint row_l;
             int number_l;
@@ -374,7 +374,7 @@ namespace Dialogs
         /// <summary>
         /// Show a single entry.
         /// </summary>
-        private static void HandleEntry(object item) {
+        private static void ShowRecord(object item) {
             uint index_l;
             uint row_l;
 
@@ -383,9 +383,9 @@ namespace Dialogs
             CaptionText = SettingsLoader.TraceFile;
             index_l = 0;
             row_l = 1;
-            // The single entry is written with batchSize, unlike ApplyCount, which passes the
+            // The single entry is written with planRecordNumber, unlike ShowEntryRecord, which passes the
             // given count.
-            WriteEntryFields( item, ref index_l, row_l, batchSize );
+            WriteEntryFields( item, ref index_l, row_l, planRecordNumber );
 
             ShowSession( CurrentSession, windowHandle );
             RedrawBoard( );
@@ -421,7 +421,7 @@ namespace Dialogs
                     top_l += GetRowHeight( );
                 };
                 ClearList( record_l.Codes );
-                Board.RenderLabel( hdc, ref record_l.Codes, GetValueText( record_l ), HostWindowHandle, MapLoader.TileWidths[14], ref record_l.Width, false );
+                Board.RenderLabel( hdc, ref record_l.Codes, GetValueText( record_l ), ValueFont, MapLoader.TileWidths[14], ref record_l.Width, false );
             };
             board.MinScroll = Math.Min( 0, board.Height - top_l );
             UpdateScreen( );

@@ -19,17 +19,17 @@ namespace Dialogs
             {
                 // The worker is stopped and the item index reset before anything else, so a
                 // release never runs alongside a scroll that is still moving.
-                StartWorker(false);
+                RunRedrawWorker(false);
                 ItemIndex = 0;
                 // A release is handled only once per gesture: the flag is cleared here, so a
                 // second mouse-up with no new press returns at once.
-                if (!IsStopRequested)
+                if (!IsPressed)
                 {
                     return;
                 }
                 else
                 {
-                    IsStopRequested = false;
+                    IsPressed = false;
                 }
                 // A selection past the end of the list, for example after the list shrank, ends
                 // the release with nothing done.
@@ -93,10 +93,10 @@ namespace Dialogs
                 }
                 switch (mode)
                 {
-                    // A horizontal drag ends by stopping the second worker and marking the session
+                    // A horizontal drag ends by stopping the animation worker and marking the session
                     // released; the tick count is reset so timing starts again from this release.
                     case BoardMode.xDragging:
-                        StartWorker2(false);
+                        RunAnimationWorker(false);
                         CurrentSession.Mode = BoardMode.released;
                         elapsedTicks = 0;
                         RedrawBoard();
@@ -112,14 +112,14 @@ namespace Dialogs
                                 // depth 0 turns on above 40; shorter drags keep the old state.
                                 if (dragDelta < -(span / 2))
                                 {
-                                    item.Depth = 0; MarkMatchingRecords(keyIndex);
+                                    item.Depth = 0; DrawGroup(keyIndex);
                                 }
                             }
                             else
                             {
                                 if (dragDelta > span / 2)
                                 {
-                                    item.Depth = 1; MarkMatchingRecords(keyIndex);
+                                    item.Depth = 1; DrawGroup(keyIndex);
                                 }
                             }
                             // Depth 0 or 1 is cast straight to the item state, so the enum values
@@ -215,11 +215,11 @@ namespace Dialogs
                                 case SettingsManager.SettingKey.expCompOptVal:
                                     ApplyItemState(keyIndex, state);
                                     // Both compare options edit the record, but only the display
-                                    // one also refreshes the display options and reports the
-                                    // status.
+                                    // one also reconciles the pattern and shows the skin
+                                    // entries again.
                                     if (item.Category == SettingsManager.SettingKey.dispCompOptVal)
                                     {
-                                        EntryStore.Reconcile(CurrentPattern); ReportFinalStatus();
+                                        EntryStore.Reconcile(CurrentPattern); ShowSkinEntries();
                                     }
                                     break;
                                 case SettingsManager.SettingKey.rawDeveloping:
@@ -425,7 +425,7 @@ namespace Dialogs
                                                 entryText = configuration.Entries[entryIndex];
                                                 SetStringValue(record, item, ref entryText);
                                             }
-                                            configuration.Entries[entryIndex] = entryText; ProcessStrings();
+                                            configuration.Entries[entryIndex] = entryText; ShowPlan();
                                             break;
                                         case SettingsManager.SettingKey.settingName:
                                             SetStringValue(record, item, ref record.Label);
@@ -442,33 +442,33 @@ namespace Dialogs
                                                 switch (CurrentMode)
                                                 {
                                                     case PanelState.ListEditor:
-                                                        recordCount = CurrentSession.ScrollPosition;
+                                                        mainScrollPosition = CurrentSession.ScrollPosition;
                                                         CurrentSession.Reset();
                                                         CurrentPattern = EntryStore.LoadStore();
-                                                        ProcessItems();
+                                                        ShowPattern();
                                                         break;
                                                     case PanelState.ToggleEditor:
-                                                        columnWidths[0] = CurrentSession.ScrollPosition;
+                                                        scrollPositions[0] = CurrentSession.ScrollPosition;
                                                         CurrentSession.Reset();
                                                         configuration = LoadConfiguration();
-                                                        ProcessStrings();
+                                                        ShowPlan();
                                                         break;
                                                     case PanelState.PattenEditor:
-                                                        columnWidths[1] = CurrentSession.ScrollPosition;
+                                                        scrollPositions[1] = CurrentSession.ScrollPosition;
                                                         CurrentSession.Reset();
-                                                        // The chosen row's Timestamp becomes the batch size
+                                                        // The chosen row's Timestamp becomes the record number
                                                         // and picks the pattern entry to show; the
                                                         // summary-level entry becomes the new anchor.
-                                                        batchSize = (int)item.Timestamp;
-                                                        currentRecord = EntryStore.LoadRecord(CurrentPattern, batchSize, true);
+                                                        planRecordNumber = (int)item.Timestamp;
+                                                        currentRecord = EntryStore.LoadRecord(CurrentPattern, planRecordNumber, true);
                                                         anchorCell = EntryStore.FindByKind(CurrentPattern, Record.PriorityLevel.Summary);
-                                                        HandleEntry(currentRecord);
+                                                        ShowRecord(currentRecord);
                                                         break;
                                                 }
                                                 PaintStatusBar(ActionKind.Refresh);
                                                 RedrawBoard();
                                             }
-                                            else if (item.Timestamp >= nextIndex)
+                                            else if (item.Timestamp >= firstEntryRow)
                                             {
                                                 ApplyItemState(keyIndex, SettingsManager.ItemState.Off);
                                             }
@@ -531,7 +531,7 @@ namespace Dialogs
                             else if (absY > 0)
                             {
                                 CurrentSession.DeltaY = deltaY;
-                                StartWorker2(true);
+                                RunAnimationWorker(true);
                             }
                             else
                             {
@@ -541,7 +541,7 @@ namespace Dialogs
                                 CurrentSession.Settle();
                                 if (CurrentSession.Momentum != 0)
                                 {
-                                    StartWorker2(true);
+                                    RunAnimationWorker(true);
                                 }
                             }
                         }
@@ -563,21 +563,21 @@ namespace Dialogs
             SaveUndoState();
             record.Source = state;
             // Input mode redraws the record in the config editor and the whole pattern anywhere
-            // else; other modes apply the record with the fallback value.
+            // else; other modes show the record under entryRecordNumber.
             switch (ActiveMode)
             {
                 case EditState.InputType:
                     if (CurrentMode == PanelState.ConfigEditor)
                     {
-                        HandleEntry(record);
+                        ShowRecord(record);
                     }
                     else
                     {
-                        ProcessItems();
+                        ShowPattern();
                     }
                     break;
                 default:
-                    ApplyCount(record, fallbackValue);
+                    ShowEntryRecord(record, entryRecordNumber);
                     break;
             }
         }
@@ -597,7 +597,7 @@ namespace Dialogs
             {
                 // Moves are ignored unless the release flag is set, which matches the check in the
                 // mouse-up handler.
-                if (!IsStopRequested)
+                if (!IsPressed)
                 {
                     return;
                 }
@@ -637,8 +637,8 @@ namespace Dialogs
                                 dragDelta = 0;
                             }
                         }
-                        // Matching records are marked on every move so the row follows the finger.
-                        MarkMatchingRecords(keyIndex);
+                        // The group is drawn again on every move so the row follows the finger.
+                        DrawGroup(keyIndex);
                         break;
                 }
             }
@@ -653,15 +653,15 @@ namespace Dialogs
                 case EditState.InputType:
                     if (CurrentMode == PanelState.ConfigEditor)
                     {
-                        HandleEntry(currentRecord);
+                        ShowRecord(currentRecord);
                     }
                     else
                     {
-                        ProcessItems();
+                        ShowPattern();
                     }
                     break;
                 default:
-                    ApplyCount(currentRecord, fallbackValue);
+                    ShowEntryRecord(currentRecord, entryRecordNumber);
                     break;
             }
         }
@@ -821,7 +821,7 @@ namespace Dialogs
                 SetControlText(dialog.InputBox, value);
                 if (ShowDialogFor(dialog) == DialogResult.OK)
                 {
-                    return (string)GetControlText(dialog.InputBox);
+                    return GetControlText(dialog.InputBox);
                 }
                 return null;
             }

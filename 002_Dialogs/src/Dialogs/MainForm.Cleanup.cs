@@ -6,7 +6,7 @@ namespace Dialogs
 {
     internal partial class MainForm : Form
     {
-        private void DrawTiles()
+        private void ReleaseSkinHandles()
         {
             // Every bitmap and handle pair is released against the same DeviceHandle. The single
             // handles that follow, including the fonts, are released on their own after all the
@@ -47,7 +47,7 @@ namespace Dialogs
             ReleaseHandle(ref SecondaryHandle);
             ReleaseHandle(ref LargeFont);
             ReleaseHandle(ref QuaternaryHandle);
-            ReleaseHandle(ref HostWindowHandle);
+            ReleaseHandle(ref ValueFont);
             ReleaseHandle(ref GutterHandle);
             ReleaseHandle(ref MarginHandle);
         }
@@ -63,7 +63,7 @@ namespace Dialogs
         {
             // The shared tile and bitmap handles go first, then the per-slot buffers for every
             // slot below SlotAllocator.Modulus.
-            DrawTiles();
+            ReleaseSkinHandles();
             ReleaseHandles(ref windowHandle, ref ClipHandle, ref CanvasHandle);
             for (int i = 0; i < SlotAllocator.Modulus; i++)
             {
@@ -73,10 +73,10 @@ namespace Dialogs
             if (ItemList != null)
             {
                 ClearList(ItemList);
-                bba(ItemList);
+                ItemList.TrimExcess();
             }
-            aei(Canvas, ContextHandle, ActiveHandle);
-            // Cleared right after aei, so ActiveHandle no longer holds the value that was passed
+            NativeGdi.ReleaseDC(ContextHandle, ActiveHandle);
+            // Cleared right after, so ActiveHandle no longer holds the value that was passed
             // to it.
             ActiveHandle = IntPtr.Zero;
             ReleaseContext(Canvas);
@@ -91,12 +91,12 @@ namespace Dialogs
         
         private void ResetState()
         {
-            RunMainSequence();
+            ShowSettings();
         }
         
-        private static void ReleaseHandle()
+        private static void ReleaseActiveDC()
         {
-            RenderFrame(ref ActiveHandle);
+            ReleaseWindowDC(ref ActiveHandle);
         }
 
         private static void DrawTileRow(int offset, int top, int height, int index)
@@ -125,19 +125,9 @@ namespace Dialogs
             while (drawn < height);
         }
 
-        private static void aei(RenderContext canvas, IntPtr window, IntPtr hdc)
+        private static void ReleaseWindowDC(ref IntPtr hdc)
         {
-            NativeGdi.ReleaseDC(window, hdc);
-        }
-
-        private static void bba(System.Collections.Generic.List<SlotAllocator> list)
-        {
-            list.TrimExcess();
-        }
-
-        private static void RenderFrame(ref IntPtr hdc)
-        {
-            aei(Canvas, ContextHandle, hdc);
+            NativeGdi.ReleaseDC(ContextHandle, hdc);
             hdc = IntPtr.Zero;
         }
     }

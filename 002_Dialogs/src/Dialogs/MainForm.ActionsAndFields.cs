@@ -11,7 +11,7 @@ namespace Dialogs {
         /// 0..Columns.Count-1, and the method returns false when no step was taken.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool ValidateMove(int x, int y) {
+        private bool TryStepRecord(int x, int y) {
             if (ActiveMode != EditState.Records) {
                 return false;
             }
@@ -40,8 +40,8 @@ namespace Dialogs {
         /// is not used.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool IsBeyondLimit(int x, int y) {
-            if (y > GetTop(CurrentSession) + ClientSize2.Height) {
+        private bool IsOnBottomBar(int x, int y) {
+            if (y > GetListHeight(CurrentSession) + ClientSize2.Height) {
                 return true;
             }
             return false;
@@ -51,7 +51,7 @@ namespace Dialogs {
         /// right edge, onward.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool IsInRange(int x, int y) {
+        private bool IsOnToggleTrack(int x, int y) {
             int left = GetOffset(MapLoader.TileOffsets, 14, 0);
             int limit = left + (Clock.Width - currentPosition.Width - Padding);
             if (x < limit) {
@@ -82,7 +82,7 @@ namespace Dialogs {
             return DragPhase.OnTile;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void RunStateMachine(int x, int y) {
+        private void HandleBottomBarTap(int x, int y) {
             ActionKind action = ActionKind.Back;
             int zone = 1;
             while (zone <= 5) {
@@ -94,11 +94,11 @@ namespace Dialogs {
             }
             // This runs before every action, including Next/Previous and taps that fall to the
             // default.
-            StartWorker2(false);
+            RunAnimationWorker(false);
             switch (action) {
             case ActionKind.Save:
                 PaintStatusBar(ActionKind.Save);
-                IsStopRequested = true;
+                IsPressed = true;
                 switch (ActiveMode) {
                 case EditState.Caption:
                     switch (CurrentMode) {
@@ -124,37 +124,37 @@ namespace Dialogs {
                         settingsLoader.LoadSettings();
                         RunImport();
                         ResetItems(false);
-                        RunMainSequence();
+                        ShowSettings();
                         RedrawBoard();
                         UpdateScreen();
-                        if (LaunchTitle != null && CheckTitle(LaunchTitle, SettingsManager.ItemValues[31])) {
+                        if (savedDataFolder != null && savedDataFolder != SettingsManager.ItemValues[31]) {
                             if (MessageBox.Show(SettingsLoader.PreferenceName, Resources2.StringTable.Text2(26688), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes) {
-                                CopyFilesBetweenFolders(LaunchTitle, SettingsManager.ItemValues[31]);
+                                CopyFilesBetweenFolders(savedDataFolder, SettingsManager.ItemValues[31]);
                             }
-                            // This is recorded whatever the user answered, so the same title value
+                            // This is recorded whatever the user answered, so the same folder
                             // is not offered again on the next save.
-                            LaunchTitle = SettingsManager.ItemValues[31];
+                            savedDataFolder = SettingsManager.ItemValues[31];
                         }
                         break;
                     }
                     case PanelState.Pattern:
                         EntryStore.SaveAll(CurrentPattern);
-                        ProcessItems();
+                        ShowPattern();
                         UpdateScreen();
                         Pause(200);
                         break;
                     case PanelState.Record:
-                        EntryStore.SaveRecord(CurrentPattern, currentRecord, batchSize);
+                        EntryStore.SaveRecord(CurrentPattern, currentRecord, planRecordNumber);
                         ClosePlan(configuration);
                         EntryStore.SaveAll(CurrentPattern);
-                        HandleEntry(currentRecord);
+                        ShowRecord(currentRecord);
                         UpdateScreen();
                         Pause(200);
                         break;
                     case PanelState.Plan:
                         ClosePlan(configuration);
                         EntryStore.SaveAll(CurrentPattern);
-                        ProcessStrings();
+                        ShowPlan();
                         UpdateScreen();
                         Pause(200);
                         break;
@@ -162,7 +162,7 @@ namespace Dialogs {
                     break;
                 case EditState.Patterns:
                     if (CurrentMode == PanelState.Pattern) {
-                        EntryStore.SaveRecord(CurrentPattern, currentRecord, fallbackValue);
+                        EntryStore.SaveRecord(CurrentPattern, currentRecord, entryRecordNumber);
                     }
                     Config.SaveEntries();
                     EntryStore.Reconcile(CurrentPattern);
@@ -176,26 +176,26 @@ namespace Dialogs {
                 PaintStatusBar(ActionKind.None);
                 break;
             case ActionKind.Back:
-                IsStopRequested = true;
+                IsPressed = true;
                 switch (CurrentMode) {
                 case PanelState.Record:
                 case PanelState.Plan:
                     PaintStatusBar(ActionKind.Back);
                     Pause(200);
                     RefreshBoard(CurrentSession);
-                    // Record goes back to the scroll position in columnWidths[1] and Plan to
-                    // columnWidths[0]. Plan entries are saved before configuration is dropped,
+                    // Record goes back to the scroll position in scrollPositions[1] and Plan to
+                    // scrollPositions[0]. Plan entries are saved before configuration is dropped,
                     // because it is read here and nowhere after.
                     if (CurrentMode == PanelState.Record) {
                         anchorCell = null;
                         currentRecord = null;
-                        ProcessStrings();
-                        ScrollBoard(CurrentSession, columnWidths[1]);
+                        ShowPlan();
+                        ScrollBoard(CurrentSession, scrollPositions[1]);
                     } else {
                         SaveEntries(configuration.Entries);
                         configuration = null;
-                        ProcessItems();
-                        ScrollBoard(CurrentSession, columnWidths[0]);
+                        ShowPattern();
+                        ScrollBoard(CurrentSession, scrollPositions[0]);
                     }
                     RedrawBoard();
                     PaintStatusBar(ActionKind.Done);
@@ -204,17 +204,17 @@ namespace Dialogs {
                 case PanelState.Pattern:
                     PaintStatusBar(ActionKind.Back);
                     Pause(200);
-                    // In Patterns mode this reports status and drops the edited record. Otherwise
-                    // the main sequence is rerun before the board is redrawn.
+                    // In Patterns mode this shows the skin entries and drops the edited record;
+                    // otherwise the settings are shown again before the board is redrawn.
                     if (ActiveMode == EditState.Patterns) {
-                        ReportFinalStatus();
+                        ShowSkinEntries();
                         anchorCell = null;
                         currentRecord = null;
                     } else {
-                        RunMainSequence();
+                        ShowSettings();
                     }
                     RefreshBoard(CurrentSession);
-                    ScrollBoard(CurrentSession, recordCount);
+                    ScrollBoard(CurrentSession, mainScrollPosition);
                     RedrawBoard();
                     PaintStatusBar(ActionKind.Done);
                     UpdateScreen();
@@ -228,7 +228,7 @@ namespace Dialogs {
                 break;
             case ActionKind.Reset:
                 PaintStatusBar(ActionKind.Reset);
-                IsStopRequested = true;
+                IsPressed = true;
                 switch (ActiveMode) {
                 case EditState.Caption:
                     switch (CurrentMode) {
@@ -237,25 +237,25 @@ namespace Dialogs {
                         SettingsLoader defaultsLoader = new SettingsLoader();
                         defaultsLoader.LoadSettings();
                         ResetItems(true);
-                        RunMainSequence();
+                        ShowSettings();
                         break;
                     }
                     case PanelState.Pattern:
                         EntryStore.ResetToDefaults(ref CurrentPattern);
-                        ProcessItems();
+                        ShowPattern();
                         break;
                     case PanelState.Record:
                         // Reset rebuilds the record from the current pattern instead of reloading
                         // a saved one.
                         currentRecord = EntryStore.LoadRecord(CurrentPattern, 9999, true);
-                        HandleEntry(currentRecord);
+                        ShowRecord(currentRecord);
                         break;
                     case PanelState.Plan:
                         // Entries are saved before the plan is trimmed to
                         // SettingsManager.IndexLimit.
                         SaveEntries(configuration.Entries);
-                        TrimPlan(configuration, (int)SettingsManager.IndexLimit);
-                        ProcessStrings();
+                        TrimPlan(configuration, SettingsManager.IndexLimit);
+                        ShowPlan();
                         break;
                     }
                     RefreshBoard(CurrentSession);
@@ -264,11 +264,11 @@ namespace Dialogs {
                     switch (CurrentMode) {
                     case PanelState.Pattern:
                         currentRecord = EntryStore.LoadRecord(CurrentPattern, 999, true);
-                        ApplyCount(currentRecord, fallbackValue);
+                        ShowEntryRecord(currentRecord, entryRecordNumber);
                         break;
                     case PanelState.Options:
                         Config.BuildEntries(false);
-                        ReportFinalStatus();
+                        ShowSkinEntries();
                         break;
                     }
                     RefreshBoard(CurrentSession);
@@ -290,13 +290,13 @@ namespace Dialogs {
                 Pause(200);
                 PaintStatusBar(ActionKind.None);
                 break;
-            // Next and Previous do nothing here and leave IsStopRequested unchanged. Stepping is
-            // handled by ValidateMove.
+            // Next and Previous do nothing here and leave IsPressed unchanged. Stepping is
+            // handled by TryStepRecord.
             case ActionKind.Next:
             case ActionKind.Previous:
                 break;
             default:
-                IsStopRequested = true;
+                IsPressed = true;
                 break;
             }
         }
@@ -437,18 +437,18 @@ namespace Dialogs {
             return true;
         }
         /// <summary>
-        /// Three ushorts, each limited to maxFieldCount, are expected in this order under the given
+        /// Three ushorts, each limited to maxColorChannel, are expected in this order under the given
         /// prefix.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private bool ReadHeaderEntry(System.IO.TextReader reader, System.IO.BinaryWriter writer, string prefix, ref int lineNumber) {
-            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26776), ParseMode.UShort, writer, 0, maxFieldCount)) {
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26776), ParseMode.UShort, writer, 0, maxColorChannel)) {
                 return false;
             }
-            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26782), ParseMode.UShort, writer, 0, maxFieldCount)) {
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26782), ParseMode.UShort, writer, 0, maxColorChannel)) {
                 return false;
             }
-            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26788), ParseMode.UShort, writer, 0, maxFieldCount)) {
+            if (!ParseKeyValueLine(reader, ref lineNumber, prefix + Resources2.StringTable.Text2(26788), ParseMode.UShort, writer, 0, maxColorChannel)) {
                 return false;
             }
             return true;
@@ -456,9 +456,6 @@ namespace Dialogs {
 
         private static void Pause(int milliseconds) {
             System.Threading.Thread.Sleep(milliseconds);
-        }
-        private static bool CheckTitle(string previous, string current) {
-            return previous != current;
         }
         private static void ClosePlan(PlanStore store) {
             SaveEntries(store.Entries);
@@ -491,7 +488,7 @@ namespace Dialogs {
             board.ScrollPosition = position;
         }
         // The height of the list; a tap below it and the title bar is on the bottom bar.
-        private static int GetTop(Board board) {
+        private static int GetListHeight(Board board) {
             return board.Height;
         }
         private static byte ParseByte(string text) {

@@ -50,9 +50,9 @@ namespace Dialogs
                 }
             }
 
-            // Timestamp minus nextIndex gives the index into SettingsManager.Entries; for example
-            // Timestamp 12 with nextIndex 10 selects entry 2.
-            int entry = (int)(Board.Items[index].Timestamp - nextIndex);
+            // Timestamp minus firstEntryRow gives the index into SettingsManager.Entries; for example
+            // Timestamp 12 with firstEntryRow 10 selects entry 2.
+            int entry = (int)(Board.Items[index].Timestamp - firstEntryRow);
             // Positions above 5 match no case and change nothing.
             switch (position)
             {
@@ -76,7 +76,7 @@ namespace Dialogs
                             {
                                 // The value is stored, and the row text is changed to match, only
                                 // when the dialog ends with OK; on cancel both stay as they were.
-                                SettingsManager.Entries[entry].EnvironmentValue = (string)GetControlText(dialog.InputBox);
+                                SettingsManager.Entries[entry].EnvironmentValue = GetControlText(dialog.InputBox);
                                 Board.Items[index].Names[0] = SettingsManager.Entries[entry].EnvironmentValue;
                             }
                             // The dialog is closed inside the try block and disposed in finally,
@@ -106,7 +106,7 @@ namespace Dialogs
                             dialog.ConversionMode = SettingsDialog.ImeConversionMode.Alphanumeric;
                             if (ShowDialogFor(dialog) == DialogResult.OK)
                             {
-                                SettingsManager.Entries[entry].RegionValue = (string)GetControlText(dialog.InputBox);
+                                SettingsManager.Entries[entry].RegionValue = GetControlText(dialog.InputBox);
                                 Board.Items[index].Names[0] = SettingsManager.Entries[entry].RegionValue;
                             }
                             CloseForm(dialog);
@@ -131,7 +131,7 @@ namespace Dialogs
                             dialog.ConversionMode = SettingsDialog.ImeConversionMode.Alphanumeric;
                             if (ShowDialogFor(dialog) == DialogResult.OK)
                             {
-                                SettingsManager.Entries[entry].CountryValue = (string)GetControlText(dialog.InputBox);
+                                SettingsManager.Entries[entry].CountryValue = GetControlText(dialog.InputBox);
                                 Board.Items[index].Names[0] = SettingsManager.Entries[entry].CountryValue;
                             }
                             CloseForm(dialog);
@@ -149,13 +149,13 @@ namespace Dialogs
                     // Entries seem to count from 1 here, while Entries above is indexed from 0, so
                     // the index goes up by one before the pattern is looked up.
                     entry++;
-                    recordCount = CurrentSession.ScrollPosition;
+                    mainScrollPosition = CurrentSession.ScrollPosition;
                     CurrentSession.Reset();
                     // currentRecord becomes the chosen entry and anchorCell the pattern's Summary
                     // entry; ApplySetting later uses both as target and owner of linked samples.
                     currentRecord = EntryStore.LoadRecord(CurrentPattern, entry, true);
                     anchorCell = EntryStore.FindByKind(CurrentPattern, Record.PriorityLevel.Summary);
-                    ApplyCount(currentRecord, entry);
+                    ShowEntryRecord(currentRecord, entry);
                     PaintStatusBar(ActionKind.Refresh);
                     UpdateLayout();
                     break;
@@ -202,7 +202,7 @@ namespace Dialogs
             {
                 text = Board.Items[index].Names[Board.Items[index].Depth];
             }
-            NativeGdi.SelectObject(hdc, HostWindowHandle);
+            NativeGdi.SelectObject(hdc, ValueFont);
             // Sets the text alignment flags before drawing; 4u in ExtTextOut asks GDI to clip to a
             // rectangle, and a null rectangle is given.
             NativeGdi.SetTextAlign(hdc, 6);
@@ -211,10 +211,9 @@ namespace Dialogs
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RedrawNonClient()
+        public void HideInputPanelButton()
         {
-            // Sends flag 8u through SHFullScreen on the context window so the shell updates the
-            // non-client area.
+            // Flag 8u of SHFullScreen (SHFS_HIDESIPBUTTON) hides the input panel button.
             NativeGdi.SHFullScreen(ContextHandle, 8u);
         }
 
@@ -453,10 +452,10 @@ namespace Dialogs
             x += TileSize.Width;
             DrawItemText(hdc, itemIndex, item.Depth, x, y, item.Status);
             ScrollPosition = 0;
-            // The old value codes are released first, because DrawValue fills item.Codes again by
+            // The old value codes are released first, because RenderLabel fills item.Codes again by
             // reference.
             ClearList(item.Codes);
-            Board.RenderLabel(hdc, ref item.Codes, text, HostWindowHandle, MapLoader.TileWidths[14], ref item.Width, false);
+            Board.RenderLabel(hdc, ref item.Codes, text, ValueFont, MapLoader.TileWidths[14], ref item.Width, false);
         }
 
         private static void SetControlText(Control control, string text)

@@ -10,7 +10,7 @@ namespace Dialogs
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private bool RunImport()
 		{
-			string outputPath = (string)ConcatText(SettingsManager.AppDirectory, Resources2.StringTable.Text2(26856));
+			string outputPath = ConcatText(SettingsManager.AppDirectory, Resources2.StringTable.Text2(26856));
 			// Layout and all four corners start at zero. A corner whose line is never reached
 			// keeps 0,0. This only matters when the layout check below runs, and that happens
 			// after a full parse.
@@ -29,7 +29,7 @@ namespace Dialogs
 			}
 			// The install target is derived from the input file's path rather than from the
 			// application directory that holds outputPath.
-			string targetPath = (string)ConcatText(GetFolder(SettingsManager.ItemValues[30]), Resources2.StringTable.Text2(26928));
+			string targetPath = ConcatText(GetFolder(SettingsManager.ItemValues[30]), Resources2.StringTable.Text2(26928));
 			// Both flags start pessimistic. failed is cleared only when every line parsed, and
 			// reportLine only when the first line is rejected.
 			bool reportLine = true;
@@ -37,11 +37,11 @@ namespace Dialogs
 			int lineNumber = 0;
 			try
 			{
-				using (BinaryWriter writer = new BinaryWriter((Stream)bbu(outputPath)))
+				using (BinaryWriter writer = new BinaryWriter(File.Create(outputPath)))
 				{
 					using (FileStream stream = new FileStream(inputPath, FileMode.Open, FileAccess.Read, FileShare.Read))
 					{
-						using (TextReader reader = new StreamReader(stream, (Encoding)ayf()))
+						using (TextReader reader = new StreamReader(stream, Encoding.Default))
 						{
 							bool parsed = false;
 							// The first line must be an unsigned value from 1 to 30000. When it
@@ -54,10 +54,10 @@ namespace Dialogs
 							}
 							else
 							{
-								// counterValue is copied right after the first line is read and before later
+								// skinVersion is copied right after the first line is read and before later
 								// reads can overwrite uintField. Every branch below tests this
 								// copy.
-								counterValue = uintField;
+								skinVersion = uintField;
 								// The && chains stop at the first failing read. This leaves
 								// lineNumber on the offending line, and that number is later shown
 								// to the user.
@@ -72,7 +72,7 @@ namespace Dialogs
 									// share long common runs. Every call consumes exactly one or
 									// more lines in fixed order, so inserting, removing or
 									// reordering a call shifts every later field.
-									if (counterValue < 30000u)
+									if (skinVersion < 30000u)
 									{
 										parsed = ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(27284), ParseMode.Byte, writer, 0, 1);
 									}
@@ -83,7 +83,7 @@ namespace Dialogs
 											&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27238), ref lineNumber);
 									}
 								}
-								if (parsed && counterValue < 30000u)
+								if (parsed && skinVersion < 30000u)
 								{
 									parsed = ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27320), ref lineNumber)
 										&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27356), ref lineNumber);
@@ -95,7 +95,7 @@ namespace Dialogs
 									&& ReadEntryBlock(reader, writer, Resources2.StringTable.Text2(27478), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27512), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27548), ref lineNumber);
-								if (parsed && counterValue >= 30000u)
+								if (parsed && skinVersion >= 30000u)
 								{
 									parsed = ReadPairedEntry(reader, writer, Resources2.StringTable.Text2(27596), ref lineNumber)
 										&& ReadRecord(reader, writer, Resources2.StringTable.Text2(27624), ref lineNumber)
@@ -111,7 +111,7 @@ namespace Dialogs
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(27876), ref lineNumber);
 								if (parsed)
 								{
-									if (counterValue < 30000u)
+									if (skinVersion < 30000u)
 									{
 										parsed = ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(27944), ParseMode.Byte, writer, 0, 1);
 									}
@@ -139,7 +139,7 @@ namespace Dialogs
 									&& ReadPairedEntry(reader, writer, Resources2.StringTable.Text2(28404), ref lineNumber)
 									&& ReadEntryBlock(reader, writer, Resources2.StringTable.Text2(28426), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(28448), ref lineNumber);
-								if (parsed && counterValue >= 30000u)
+								if (parsed && skinVersion >= 30000u)
 								{
 									parsed = ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(28480), ParseMode.Byte, writer, 0, 2)
 										&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(28514), ref lineNumber);
@@ -159,7 +159,7 @@ namespace Dialogs
 									// in the file. For values below 30000, topLeft is read here,
 									// and layout and the other three corners are read near the
 									// end. At 30000 and above, all of them are read together here.
-									if (counterValue < 30000u)
+									if (skinVersion < 30000u)
 									{
 										// Corner values are limited to the range
 										// minFieldCount..maxLineLength (signed) or
@@ -253,7 +253,7 @@ namespace Dialogs
 									&& ReadEntryBlock(reader, writer, Resources2.StringTable.Text2(29902), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(29934), ref lineNumber)
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(29976), ref lineNumber);
-								if (parsed && counterValue < 30000u)
+								if (parsed && skinVersion < 30000u)
 								{
 									parsed = ParseKeyValueLine(reader, ref lineNumber, Resources2.StringTable.Text2(30030), ParseMode.None, writer, 0, 0)
 										&& ReadRecord(reader, writer, Resources2.StringTable.Text2(30074), ref lineNumber);
@@ -265,7 +265,7 @@ namespace Dialogs
 									&& ReadHeaderEntry(reader, writer, Resources2.StringTable.Text2(30196), ref lineNumber);
 								if (parsed)
 								{
-									if (counterValue < 30000u)
+									if (skinVersion < 30000u)
 									{
 										// This late position holds the layout and the three
 										// remaining corners when the value is below 30000. If
@@ -365,23 +365,23 @@ namespace Dialogs
 									}
 								}
 							}
-							// The reader, stream and writer are handed on only after a complete
+							// The reader, stream and writer are closed here only after a complete
 							// parse. On failure they are just disposed by the using blocks.
 							if (parsed)
 							{
 								failed = false;
-								bbv(reader);
-								bbw(stream);
-								bbx(writer);
+								reader.Close();
+								stream.Close();
+								writer.Close();
 							}
 						}
 					}
 				}
 				// This runs after all three using blocks have closed, so the output file is no
-				// longer held open when it is passed on after a failed parse.
+				// longer held open when it is deleted after a failed parse.
 				if (failed)
 				{
-					bby(outputPath);
+					File.Delete(outputPath);
 					if (reportLine)
 					{
 						// The message is built from the input path, lineNumber and two text
@@ -399,7 +399,7 @@ namespace Dialogs
 			catch
 			{
 				// Any exception from opening, reading or writing lands here, reported with the
-				// line number reached so far. The output file is not passed on from this path.
+				// line number reached so far. The output file is not deleted on this path.
 				ShowMessage(ConcatText(SettingsManager.ItemValues[30], Resources2.StringTable.Text2(32572), lineNumber), Resources2.StringTable.Text2(32588), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 				return false;
 			}
@@ -471,58 +471,23 @@ namespace Dialogs
 			// Install happens only after parsing and corner validation have both succeeded.
 			try
 			{
-				beb(outputPath, targetPath, true);
+				File.Copy(outputPath, targetPath, true);
 			}
 			catch
 			{
 				ShowMessage(Resources2.StringTable.Text2(32988), Resources2.StringTable.Text2(33012), MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
 				failed = true;
 			}
-			// Errors while passing on the temporary file are ignored; the result is whether the
+			// Errors while deleting the temporary file are ignored; the result is whether the
 			// install succeeded.
 			try
 			{
-				bby(outputPath);
+				File.Delete(outputPath);
 			}
 			catch
 			{
 			}
 			return !failed;
-		}
-
-		private static Encoding ayf()
-		{
-			return Encoding.Default;
-		}
-
-		private static Stream bbu(string path)
-		{
-			return File.Create(path);
-		}
-
-		private static void bbv(TextReader reader)
-		{
-			reader.Close();
-		}
-
-		private static void bbw(FileStream stream)
-		{
-			stream.Close();
-		}
-
-		private static void bbx(BinaryWriter writer)
-		{
-			writer.Close();
-		}
-
-		private static void bby(string path)
-		{
-			File.Delete(path);
-		}
-
-		private static void beb(string source, string target, bool overwrite)
-		{
-			File.Copy(source, target, overwrite);
 		}
 	}
 }
