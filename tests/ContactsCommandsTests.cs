@@ -234,6 +234,13 @@ namespace App.Tests
             return true;
         }
 
+        // The file is replaced whole, so the store's watcher never reads it half written.
+        static void ReplaceContacts(params string[] lines)
+        {
+            File.WriteAllLines(PhoneStatusWindow.ContactsFile + ".new", lines);
+            File.Replace(PhoneStatusWindow.ContactsFile + ".new", PhoneStatusWindow.ContactsFile, null);
+        }
+
         string Names()
         {
             return string.Join(",", Indexer.Clauses.Select(k => k.SecondaryKey));
@@ -259,20 +266,19 @@ namespace App.Tests
             RecentEntry recent = new RecentEntry { UseCount = 102, Position = 0 };
             Indexer.HistoryEntries.Add(recent);
 
-            File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "101|GeneralField9=Aki", "102|GeneralField9=Hanako|Number0=5551234", "103|GeneralField9=Zed" });
+            ReplaceContacts("101|GeneralField9=Aki", "102|GeneralField9=Hanako|Number0=5551234", "103|GeneralField9=Zed");
             Assert.True(Within(5000, () => Names() == "Aki,Hanako,Zed"));
             Assert.Equal("Hanako", Indexer.Clauses[(int)Run("CurrentErrorCode")].SecondaryKey);
             Assert.Equal(1, recent.Position);
 
             Set(form, "StateKind", Kind.Dialog);
             Set(form, "isPrimed", true);
-            File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "101|GeneralField9=Aki", "103|GeneralField9=Zed" });
+            ReplaceContacts("101|GeneralField9=Aki", "103|GeneralField9=Zed");
             Assert.True(Within(5000, () => form.IsTimerRunning()));
             Set(form, "StateKind", Kind.Ready);
             Assert.Equal("Aki,Hanako,Zed", Names());
-            Assert.True(Within(3000, () => Names() == "Aki,Zed"));
+            Assert.True(Within(3000, () => Names() == "Aki,Zed" && recent.Position == -1));
             Assert.Equal("Zed", Indexer.Clauses[(int)Run("CurrentErrorCode")].SecondaryKey);
-            Assert.Equal(-1, recent.Position);
         }
 
         // After a contact goes, another comes in further down and a third moves to the end, Call
