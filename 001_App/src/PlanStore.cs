@@ -53,7 +53,7 @@ namespace App
         public PlanStore()
         {
             ReleaseCache();
-            bwa(this);
+            AttachInstance(this);
             Version = 1;
             Plans = new List<Job>();
             Entries = new List<string>();
@@ -238,7 +238,7 @@ namespace App
         /// and taken out of length, the rest is left to the caller, and the whole length goes into
         /// the duration. With no free time left nothing changes and false is returned.
         /// </summary>
-        private static bool bvn(object charge, ref TimeSpan[] spans, object store, Job plan, ref TimeSpan length, TaskBase baseTask, Timer2 timer, double price)
+        private static bool BillFreeTime(object charge, ref TimeSpan[] spans, object store, Job plan, ref TimeSpan length, TaskBase baseTask, Timer2 timer, double price)
         {
             Job owner = plan;
 
@@ -480,7 +480,7 @@ namespace App
                     if (recent.Kind == EntryKind.Outgoing)
                     {
                         if (rateTask.ActiveTimer != null)
-                            counted = bvn(charge, ref spans, store, plan, ref length, baseTask, rateTask.ActiveTimer, rateTask.ActiveTimer.Speed);
+                            counted = BillFreeTime(charge, ref spans, store, plan, ref length, baseTask, rateTask.ActiveTimer, rateTask.ActiveTimer.Speed);
 
                         if (rateTask.Delay > 0d)
                         {
@@ -493,7 +493,7 @@ namespace App
                     else
                     {
                         if (rateTask.ActiveTimer != null)
-                            counted = bvn(charge, ref spans, store, plan, ref length, baseTask, rateTask.ActiveTimer, rateTask.ActiveTimer.Phase);
+                            counted = BillFreeTime(charge, ref spans, store, plan, ref length, baseTask, rateTask.ActiveTimer, rateTask.ActiveTimer.Phase);
 
                         if (rateTask.Rate > 0d)
                         {
@@ -515,7 +515,7 @@ namespace App
                         // Night billing follows the same rules as the day part, using the night
                         // part of both this plan and the current plan.
                         if (plan.DelayedItem.ActiveTimer != null)
-                            nightCounted = bvn(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.DelayedItem, plan.DelayedItem.ActiveTimer, plan.DelayedItem.ActiveTimer.Speed);
+                            nightCounted = BillFreeTime(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.DelayedItem, plan.DelayedItem.ActiveTimer, plan.DelayedItem.ActiveTimer.Speed);
 
                         if (plan.DelayedItem.Delay > 0d)
                         {
@@ -528,7 +528,7 @@ namespace App
                     else
                     {
                         if (plan.DelayedItem.ActiveTimer != null)
-                            nightCounted = bvn(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.DelayedItem, plan.DelayedItem.ActiveTimer, plan.DelayedItem.ActiveTimer.Phase);
+                            nightCounted = BillFreeTime(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.DelayedItem, plan.DelayedItem.ActiveTimer, plan.DelayedItem.ActiveTimer.Phase);
 
                         if (plan.DelayedItem.Rate > 0d)
                         {
@@ -595,10 +595,10 @@ namespace App
                 {
                     appointment = (Appointment)items[index];
 
-                    if (dao(appointment).Date == day.Date)
+                    if (appointment.Start.Date == day.Date)
                         break;
 
-                    if (dao(appointment) < day)
+                    if (appointment.Start < day)
                     {
                         low = index + 1;
 
@@ -630,7 +630,7 @@ namespace App
                 {
                     appointment = (Appointment)items[index];
 
-                    if (index != found && dao(appointment).Date != day.Date)
+                    if (index != found && appointment.Start.Date != day.Date)
                         break;
 
                     if (appointment.Categories.Length > 0)
@@ -663,7 +663,7 @@ namespace App
 
                     appointment = (Appointment)items[index];
 
-                    if (dao(appointment).Date != day.Date)
+                    if (appointment.Start.Date != day.Date)
                         break;
 
                     if (appointment.Categories.Length <= 0)
@@ -952,9 +952,9 @@ namespace App
 
                     if (template != null)
                     {
-                        bvz<TaskBase>(ref plan.Worker, template.Worker, false, true);
-                        bvz<DelayedTask>(ref plan.DelayedItem, template.DelayedItem, false, true);
-                        bvz<ReadyTask>(ref plan.ReadyItem, template.ReadyItem, false, true);
+                        MergePart<TaskBase>(ref plan.Worker, template.Worker, false, true);
+                        MergePart<DelayedTask>(ref plan.DelayedItem, template.DelayedItem, false, true);
+                        MergePart<ReadyTask>(ref plan.ReadyItem, template.ReadyItem, false, true);
                     }
                 }
             }
@@ -986,18 +986,13 @@ namespace App
             CacheHost.CacheManager.cab();
         }
 
-        private static void bwa(PlanStore store)
+        private static void AttachInstance(PlanStore store)
         {
-        }
-
-        private static DateTime dao(Appointment appointment)
-        {
-            return appointment.Start;
         }
 
         // A part is replaced by the source part when replace is set, or filled from it when
         // fillMissing is set and the part is missing.
-        internal static void bvz<T>(ref T target, T source, bool replace, bool fillMissing)
+        internal static void MergePart<T>(ref T target, T source, bool replace, bool fillMissing)
         {
             if (replace || (fillMissing && target == null))
                 target = source;

@@ -186,9 +186,9 @@ namespace App
 			{
 				return plan;
 			}
-			PlanStore.bvz<TaskBase>(ref plan.Worker, basePlan.Worker, false, true);
-			PlanStore.bvz<DelayedTask>(ref plan.DelayedItem, basePlan.DelayedItem, false, true);
-			PlanStore.bvz<ReadyTask>(ref plan.ReadyItem, basePlan.ReadyItem, false, true);
+			PlanStore.MergePart<TaskBase>(ref plan.Worker, basePlan.Worker, false, true);
+			PlanStore.MergePart<DelayedTask>(ref plan.DelayedItem, basePlan.DelayedItem, false, true);
+			PlanStore.MergePart<ReadyTask>(ref plan.ReadyItem, basePlan.ReadyItem, false, true);
 			return plan;
 		}
 
