@@ -81,7 +81,7 @@ namespace App.Tests
         [Fact]
         public void ContactsOfTheStoreAreKeyedSortedAndGrouped()
         {
-            SettingsLoader.xk = "_24726"; SettingsLoader.xi = "_24734"; SettingsLoader.xm = "_24790 _24766"; SettingsLoader.xo = "_24826";
+            SettingsLoader.LastNameTemplate = "_24726"; SettingsLoader.FirstNameTemplate = "_24734"; SettingsLoader.NameTemplate = "_24790 _24766"; SettingsLoader.xo = "_24826";
             SettingsLoader.IsEnabledFlag = false;
             File.WriteAllText(PhoneStatusWindow.ContactsFile, "101|GeneralField6=Taro|GeneralField8=Yamada|GeneralField11=Acme\n102|GeneralField6=John|GeneralField8=Smith|GeneralField9=Smith [brown]\n103|GeneralField8=abe\n");
             PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
@@ -98,7 +98,7 @@ namespace App.Tests
         [Fact]
         public void BracketInFileAsGivesTheSortKeyOnlyWhenAsked()
         {
-            SettingsLoader.xk = "_24726"; SettingsLoader.xi = "_24734"; SettingsLoader.xm = "_24790 _24766"; SettingsLoader.xo = "_24826";
+            SettingsLoader.LastNameTemplate = "_24726"; SettingsLoader.FirstNameTemplate = "_24734"; SettingsLoader.NameTemplate = "_24790 _24766"; SettingsLoader.xo = "_24826";
             SettingsLoader.IsEnabledFlag = false;
             PhoneStatusWindow.ContactGeneralInfo info = new PhoneStatusWindow.ContactGeneralInfo();
             info.GeneralField6 = "Taro"; info.GeneralField8 = "Yamada"; info.GeneralField9 = "Yamada [yamada]";
@@ -155,7 +155,7 @@ namespace App.Tests
         [Fact]
         public void RenderFillsTheSecondLine()
         {
-            SettingsLoader.xt = "_25074 (_25086)"; SettingsLoader.xp = "_25042"; SettingsLoader.xq = "_25050";
+            SettingsLoader.SecondLineTemplate = "_25074 (_25086)"; SettingsLoader.TertiaryTemplate = "_25042"; SettingsLoader.DescriptionTemplate = "_25050";
             SortKey key = Key("Abe", 1);
             key.TertiaryKey = "Acme"; key.Description = "Sales"; key.Owner = ""; key.Tag = "";
             Assert.Equal("Acme (Sales)", Indexer.Render(key, ""));

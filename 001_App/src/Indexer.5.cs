@@ -3,7 +3,7 @@ namespace App
     internal partial class Indexer
     {
         /// <summary>
-        /// Builds the display name of a contact from the name template in SettingsLoader.xm, or
+        /// Builds the display name of a contact from the name template in SettingsLoader.NameTemplate, or
         /// copies the fallback when the setting flag is off. The result has spaces trimmed, so an
         /// empty part leaves no stray separators at the ends.
         /// </summary>
@@ -24,16 +24,16 @@ namespace App
             // nothing to the composed name.
             if (TextLength(lastPart) > 0)
             {
-                lastPart = (string)ReplaceText(SettingsLoader.xk, AppStrings.Resources2.byz(24674), lastPart);
+                lastPart = (string)ReplaceText(SettingsLoader.LastNameTemplate, AppStrings.Resources2.byz(24674), lastPart);
             }
             if (TextLength(firstPart) > 0)
             {
-                firstPart = (string)ReplaceText(SettingsLoader.xi, AppStrings.Resources2.byz(24682), firstPart);
+                firstPart = (string)ReplaceText(SettingsLoader.FirstNameTemplate, AppStrings.Resources2.byz(24682), firstPart);
             }
 
             // The middle slot is always filled with an empty string here, so a template that names
             // it never shows text for it.
-            object composed = ReplaceText(ReplaceText(ReplaceText(SettingsLoader.xm, AppStrings.Resources2.byz(24690), firstPart), AppStrings.Resources2.byz(24702), ""), AppStrings.Resources2.byz(24714), lastPart);
+            object composed = ReplaceText(ReplaceText(ReplaceText(SettingsLoader.NameTemplate, AppStrings.Resources2.byz(24690), firstPart), AppStrings.Resources2.byz(24702), ""), AppStrings.Resources2.byz(24714), lastPart);
             char[] separators = new char[1];
             separators[0] = ' ';
             name = (string)cws(composed, separators);
@@ -121,20 +121,20 @@ namespace App
 
                 if (TextLength(part8) > 0)
                 {
-                    part8 = (string)ReplaceText(SettingsLoader.xk, AppStrings.Resources2.byz(24726), part8);
+                    part8 = (string)ReplaceText(SettingsLoader.LastNameTemplate, AppStrings.Resources2.byz(24726), part8);
                 }
                 if (TextLength(part6) > 0)
                 {
-                    part6 = (string)ReplaceText(SettingsLoader.xi, AppStrings.Resources2.byz(24734), part6);
+                    part6 = (string)ReplaceText(SettingsLoader.FirstNameTemplate, AppStrings.Resources2.byz(24734), part6);
                 }
                 // Optional parts are read only when their template is configured, so an empty
                 // template hides that field entirely.
-                if (TextLength(SettingsLoader.xj) > 0)
+                if (TextLength(SettingsLoader.MiddleNameTemplate) > 0)
                 {
                     part7 = (string)bjn(info.GeneralField7);
                     if (TextLength(part7) > 0)
                     {
-                        part7 = (string)ReplaceText(SettingsLoader.xj, AppStrings.Resources2.byz(24742), part7);
+                        part7 = (string)ReplaceText(SettingsLoader.MiddleNameTemplate, AppStrings.Resources2.byz(24742), part7);
                     }
                 }
                 if (TextLength(SettingsLoader.xh) > 0)
@@ -154,7 +154,7 @@ namespace App
                     }
                 }
 
-                object composed = ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(SettingsLoader.xm, AppStrings.Resources2.byz(24766), part6), AppStrings.Resources2.byz(24778), part7), AppStrings.Resources2.byz(24790), part8), AppStrings.Resources2.byz(24802), part1), AppStrings.Resources2.byz(24814), part2);
+                object composed = ReplaceText(ReplaceText(ReplaceText(ReplaceText(ReplaceText(SettingsLoader.NameTemplate, AppStrings.Resources2.byz(24766), part6), AppStrings.Resources2.byz(24778), part7), AppStrings.Resources2.byz(24790), part8), AppStrings.Resources2.byz(24802), part1), AppStrings.Resources2.byz(24814), part2);
                 char[] separators = new char[1];
                 separators[0] = ' ';
                 key.SecondaryKey = (string)cws(composed, separators);
@@ -238,7 +238,7 @@ namespace App
             key.Tag = (string)TrimText(bjn(info.GeneralField14));
 
             // Each value keeps its first limit characters. The primary key is cut with no suffix,
-            // while the others get SettingsLoader.wx appended. With a limit of 10, a 15-character
+            // while the others get SettingsLoader.TruncationSuffix appended. With a limit of 10, a 15-character
             // value loses its last 5 characters.
             if (truncate)
             {
@@ -249,23 +249,23 @@ namespace App
                 }
                 if (TextLength(key.SecondaryKey) > limit)
                 {
-                    key.SecondaryKey = (string)Concat(cwb(key.SecondaryKey, limit, TextLength(key.SecondaryKey) - limit), SettingsLoader.wx);
+                    key.SecondaryKey = (string)Concat(cwb(key.SecondaryKey, limit, TextLength(key.SecondaryKey) - limit), SettingsLoader.TruncationSuffix);
                 }
                 if (TextLength(key.TertiaryKey) > limit)
                 {
-                    key.TertiaryKey = (string)Concat(cwb(key.TertiaryKey, limit, TextLength(key.TertiaryKey) - limit), SettingsLoader.wx);
+                    key.TertiaryKey = (string)Concat(cwb(key.TertiaryKey, limit, TextLength(key.TertiaryKey) - limit), SettingsLoader.TruncationSuffix);
                 }
                 if (TextLength(key.Description) > limit)
                 {
-                    key.Description = (string)Concat(cwb(key.Description, limit, TextLength(key.Description) - limit), SettingsLoader.wx);
+                    key.Description = (string)Concat(cwb(key.Description, limit, TextLength(key.Description) - limit), SettingsLoader.TruncationSuffix);
                 }
                 if (TextLength(key.Owner) > limit)
                 {
-                    key.Owner = (string)Concat(cwb(key.Owner, limit, TextLength(key.Owner) - limit), SettingsLoader.wx);
+                    key.Owner = (string)Concat(cwb(key.Owner, limit, TextLength(key.Owner) - limit), SettingsLoader.TruncationSuffix);
                 }
                 if (TextLength(key.Tag) > limit)
                 {
-                    key.Tag = (string)Concat(cwb(key.Tag, limit, TextLength(key.Tag) - limit), SettingsLoader.wx);
+                    key.Tag = (string)Concat(cwb(key.Tag, limit, TextLength(key.Tag) - limit), SettingsLoader.TruncationSuffix);
                 }
             }
 
@@ -431,7 +431,7 @@ namespace App
         {
             SortKey key = (SortKey)item;
             pattern = ReplaceText(pattern, AppStrings.Resources2.byz(24928), "");
-            string template = SettingsLoader.xt;
+            string template = SettingsLoader.SecondLineTemplate;
             string tertiary = (string)TrimText(ReplaceText(key.TertiaryKey, AppStrings.Resources2.byz(24934), ""));
             string description = (string)ReplaceText(key.Description, AppStrings.Resources2.byz(24940), "");
             string owner = (string)ReplaceText(key.Owner, AppStrings.Resources2.byz(24946), "");
@@ -477,19 +477,19 @@ namespace App
             tag = "";
             if (TextLength(key.TertiaryKey) > 0)
             {
-                tertiary = (string)ReplaceText(SettingsLoader.xp, AppStrings.Resources2.byz(25042), key.TertiaryKey);
+                tertiary = (string)ReplaceText(SettingsLoader.TertiaryTemplate, AppStrings.Resources2.byz(25042), key.TertiaryKey);
             }
             if (TextLength(key.Description) > 0)
             {
-                description = (string)ReplaceText(SettingsLoader.xq, AppStrings.Resources2.byz(25050), key.Description);
+                description = (string)ReplaceText(SettingsLoader.DescriptionTemplate, AppStrings.Resources2.byz(25050), key.Description);
             }
             if (TextLength(key.Owner) > 0)
             {
-                owner = (string)ReplaceText(SettingsLoader.xr, AppStrings.Resources2.byz(25058), key.Owner);
+                owner = (string)ReplaceText(SettingsLoader.OwnerTemplate, AppStrings.Resources2.byz(25058), key.Owner);
             }
             if (TextLength(key.Tag) > 0)
             {
-                tag = (string)ReplaceText(SettingsLoader.xs, AppStrings.Resources2.byz(25066), key.Tag);
+                tag = (string)ReplaceText(SettingsLoader.TagTemplate, AppStrings.Resources2.byz(25066), key.Tag);
             }
 
             return (string)ReplaceText(ReplaceText(ReplaceText(ReplaceText(template, AppStrings.Resources2.byz(25074), tertiary), AppStrings.Resources2.byz(25086), description), AppStrings.Resources2.byz(25098), owner), AppStrings.Resources2.byz(25110), tag);

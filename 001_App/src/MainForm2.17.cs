@@ -42,7 +42,7 @@ namespace App
                 // and nothing is started.
                 if (Indexer.TextLength(target) > 0 && cpw(target, 0) == '\\' && !System.IO.File.Exists(target))
                 {
-                    ayr(string.Concat(target, SettingsLoader.wf), SettingsLoader.we, MainForm.ViewMode.Warning);
+                    ayr(string.Concat(target, SettingsLoader.StartFailedSuffix), SettingsLoader.we, MainForm.ViewMode.Warning);
                     return false;
                 }
                 ThreadPriority priority = SetThreadPriority(ThreadPriority.Normal);
@@ -56,7 +56,7 @@ namespace App
                             // Priority was raised before the launch and must be restored on every
                             // exit path, including this early failure return.
                             SetThreadPriority(priority);
-                            ayr(string.Concat(target, SettingsLoader.wf), SettingsLoader.we, MainForm.ViewMode.Warning);
+                            ayr(string.Concat(target, SettingsLoader.StartFailedSuffix), SettingsLoader.we, MainForm.ViewMode.Warning);
                             return false;
                         }
                         process.WaitForExit();
@@ -83,10 +83,10 @@ namespace App
                         case RecentEntry.EntryKind.Email:
                         case RecentEntry.EntryKind.Browser:
                         case RecentEntry.EntryKind.Picture:
-                            ayr(SettingsLoader.wg, SettingsLoader.we, MainForm.ViewMode.Warning);
+                            ayr(SettingsLoader.StartFailedText, SettingsLoader.we, MainForm.ViewMode.Warning);
                             break;
                         default:
-                            ayr(string.Concat(target, SettingsLoader.wf), SettingsLoader.we, MainForm.ViewMode.Warning);
+                            ayr(string.Concat(target, SettingsLoader.StartFailedSuffix), SettingsLoader.we, MainForm.ViewMode.Warning);
                             break;
                     }
                     return false;

@@ -183,7 +183,7 @@ namespace App
                         pressedImage = ResolveHandle(ref pressedImageOld, ref buttonSize, FallbackHandle, ref pressedName);
 
                         // There is one more slot than there are buttons. The final slot gets the
-                        // lastImage face and the SettingsLoader.xc label.
+                        // lastImage face and the SettingsLoader.FooterButtonText label.
                         normalDcs = new IntPtr[buttons.Length + 1];
                         pressedDcs = new IntPtr[buttons.Length + 1];
                         normalBitmaps = new IntPtr[buttons.Length + 1];
@@ -229,8 +229,8 @@ namespace App
                             {
                                 Canvas.DrawBitmap(normalDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, lastImage, 0, 0, SourceCopy);
                                 Canvas.DrawBitmap(pressedDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, pressedImage, 0, 0, SourceCopy);
-                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[4], (FontLayoutLoader.FrameKind)4, FontLayoutLoader.Outlines[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.xc, ref textRect, false);
-                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[4], (FontLayoutLoader.FrameKind)5, FontLayoutLoader.Fills[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.xc, ref textRect, false);
+                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[4], (FontLayoutLoader.FrameKind)4, FontLayoutLoader.Outlines[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.FooterButtonText, ref textRect, false);
+                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[4], (FontLayoutLoader.FrameKind)5, FontLayoutLoader.Fills[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.FooterButtonText, ref textRect, false);
                             }
 
                             // The fonts are freed on every pass; the DCs and bitmaps live on until

@@ -108,7 +108,7 @@ namespace App
 		  }
 		  catch
 		  {
-		    Navigate(SettingsLoader.te);
+		    Navigate(SettingsLoader.DrawingErrorText);
 		    hasFailed = true;
 		    result = IntPtr.Zero;
 		  }
@@ -137,7 +137,7 @@ namespace App
 		  }
 		  catch
 		  {
-		    Navigate(SettingsLoader.te);
+		    Navigate(SettingsLoader.DrawingErrorText);
 		    hasFailed = true;
 		    result = System.IntPtr.Zero;
 		  }
@@ -178,7 +178,7 @@ namespace App
 		  }
 		  catch
 		  {
-		    Navigate(SettingsLoader.te);
+		    Navigate(SettingsLoader.DrawingErrorText);
 		    hasFailed = true;
 		    result = System.IntPtr.Zero;
 		  }
@@ -220,7 +220,7 @@ namespace App
 		  }
 		  catch
 		  {
-		    Navigate(SettingsLoader.te);
+		    Navigate(SettingsLoader.DrawingErrorText);
 		    hasFailed = true;
 		    // Even when drawing fails, the mask DC and mask bitmap are released, so they never
 		    // leak.
@@ -248,7 +248,7 @@ namespace App
 		      {
 		        if (font == null)
 		        {
-		          Navigate(SettingsLoader.te);
+		          Navigate(SettingsLoader.DrawingErrorText);
 		          hasFailed = true;
 		          return System.IntPtr.Zero;
 		        }
@@ -268,7 +268,7 @@ namespace App
 		  }
 		  catch
 		  {
-		    Navigate(SettingsLoader.te);
+		    Navigate(SettingsLoader.DrawingErrorText);
 		    hasFailed = true;
 		    result = System.IntPtr.Zero;
 		  }
@@ -289,7 +289,7 @@ namespace App
 		    {
 		      if (font == null)
 		      {
-		        Navigate(SettingsLoader.te);
+		        Navigate(SettingsLoader.DrawingErrorText);
 		        hasFailed = true;
 		        result = IntPtr.Zero;
 		      }
@@ -302,7 +302,7 @@ namespace App
 		  }
 		  catch
 		  {
-		    Navigate(SettingsLoader.te);
+		    Navigate(SettingsLoader.DrawingErrorText);
 		    hasFailed = true;
 		    result = IntPtr.Zero;
 		  }

@@ -788,7 +788,7 @@ namespace App
                 store = new PlanStore(); // New clean base rule-set list
 
                 if (showErrors)
-                    MessageBox.Show((string)SettingsLoader.tf, (string)SettingsLoader.we);
+                    MessageBox.Show(SettingsLoader.ReadErrorText, SettingsLoader.we);
 
                 return false; // inconsistent data
             }
@@ -960,7 +960,7 @@ namespace App
             }
             catch
             {
-                MessageBox.Show((string)SettingsLoader.tf, (string)SettingsLoader.we);
+                MessageBox.Show(SettingsLoader.ReadErrorText, SettingsLoader.we);
                 return null;
             }
 

@@ -238,7 +238,7 @@ namespace App
             }
             catch
             {
-                MessageBox.Show(SettingsLoader.tf, SettingsLoader.we);
+                MessageBox.Show(SettingsLoader.ReadErrorText, SettingsLoader.we);
             }
         }
 
@@ -292,7 +292,7 @@ namespace App
             // Targets longer than the configured limit are cut to that length and get a suffix
             // appended.
             if (((string)target).Length > ContactSettings.RetryCount)
-                target = ((string)target).Remove(ContactSettings.RetryCount, ((string)target).Length - ContactSettings.RetryCount) + SettingsLoader.wx;
+                target = ((string)target).Remove(ContactSettings.RetryCount, ((string)target).Length - ContactSettings.RetryCount) + SettingsLoader.TruncationSuffix;
             location = ((string)location).Replace(" &#40;0&#46;0&#46;0&#46;0&#41;", "");
 
             bool cacheable = false;
@@ -427,7 +427,7 @@ namespace App
             catch
             {
                 // Write failures are reported by message only; the in-memory list is kept as is.
-                MessageBox.Show(SettingsLoader.tg, SettingsLoader.we);
+                MessageBox.Show(SettingsLoader.WriteErrorText, SettingsLoader.we);
             }
         }
     }

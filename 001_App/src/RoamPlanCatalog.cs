@@ -89,7 +89,7 @@ namespace App
 				{
 					if (showErrors)
 					{
-						ShowError((object)SettingsLoader.tf, (object)SettingsLoader.we);
+						ShowError(SettingsLoader.ReadErrorText, SettingsLoader.we);
 					}
 					catalog = null;
 					return false;
@@ -171,7 +171,7 @@ namespace App
 				catch
 				{
 					// A partly read plan is not used for billing, as in PlanStore.LoadPrefixPlan.
-					ShowError((object)SettingsLoader.tf, (object)SettingsLoader.we);
+					ShowError(SettingsLoader.ReadErrorText, SettingsLoader.we);
 					plan = null;
 				}
 			}

@@ -3,9 +3,8 @@ namespace App
 	using System.Collections.Generic;
 
 	/// <summary>
-	/// The contacts window's text table, the twin of Dialogs.SettingsLoader. No hidden-string
-	/// number of any of its texts is known, so every text starts empty and each list holds as many
-	/// empty texts as its callers index.
+	/// The contacts window's text table, the twin of Dialogs.SettingsLoader. Every text starts
+	/// empty, and each list holds as many empty texts as its callers index.
 	/// </summary>
 	internal class SettingsLoader
 	{
@@ -36,30 +35,30 @@ namespace App
 		public static string SelectText = "";
 		public static string SyncText = "";
 		public static string ViewText = "";
-		public static string te = "";
-		public static string tf = "";
-		public static string tg = "";
+		public static string DrawingErrorText = "";
+		public static string ReadErrorText = "";
+		public static string WriteErrorText = "";
 		public static string we = "";
-		public static string wf = "";
-		public static string wg = "";
+		public static string StartFailedSuffix = "";
+		public static string StartFailedText = "";
 		public static string wh = "";
-		public static string wx = "";
+		public static string TruncationSuffix = "";
 		public static string wy = "";
 		public static string wz = "";
-		public static string xc = "";
+		public static string FooterButtonText = "";
 		public static string xh = "";
-		public static string xi = "";
-		public static string xj = "";
-		public static string xk = "";
+		public static string FirstNameTemplate = "";
+		public static string MiddleNameTemplate = "";
+		public static string LastNameTemplate = "";
 		public static string xl = "";
-		public static string xm = "";
+		public static string NameTemplate = "";
 		public static string xn = "";
 		public static string xo = "";
-		public static string xp = "";
-		public static string xq = "";
-		public static string xr = "";
-		public static string xs = "";
-		public static string xt = "";
+		public static string TertiaryTemplate = "";
+		public static string DescriptionTemplate = "";
+		public static string OwnerTemplate = "";
+		public static string TagTemplate = "";
+		public static string SecondLineTemplate = "";
 		public static string yb = "";
 		public static string yc = "";
 
