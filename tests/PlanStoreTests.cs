@@ -196,7 +196,7 @@ namespace App.Tests
             call.Added = new DateTime(2024, 3, 2, 0, 1, 0);
             CallRecord charge = new CallRecord();
             Assert.False(ContactSettings.IsRunning);
-            PlanStore.ExportToCalendar(charge, store, call, false, null);
+            PlanStore.ChargeCall(charge, store, call, false, null);
             Assert.Equal(0d, charge.Charge);
             Assert.Equal(TimeSpan.Zero, charge.Duration);
             Assert.Equal(DateTime.MinValue, charge.ModifiedAt);
@@ -285,13 +285,13 @@ namespace App.Tests
             Assert.Null(RoamPlanCatalog.FindPlan(store, catalog, "Net B"));
             Job plan = RoamPlanCatalog.FindPlan(store, catalog, " Net A ");
             Assert.Equal((Job.JobKind)13, plan.Kind);
-            Assert.Equal(1, plan.Priority);
+            Assert.Equal(1, plan.BillingStep);
 
             // A plan file takes its parts from the file, and the missing ones from the base plan.
             PlanFile("_2034_2054", 1, w => { w.Write((byte)13); w.Write((byte)1); w.Write((ushort)30); Part(w, 0.3, 0.3); w.Write(false); w.Write(false); w.Write(false); w.Write(false); });
             plan = RoamPlanCatalog.FindPlan(store, catalog, "Net A");
-            Assert.Equal(30, plan.Priority);
-            Assert.Equal(0.3, plan.Worker.Delay);
+            Assert.Equal(30, plan.BillingStep);
+            Assert.Equal(0.3, plan.Worker.OutgoingRate);
             Assert.Same(baseRoam.DelayedItem, plan.DelayedItem);
 
             // A plan file that breaks off is not used.

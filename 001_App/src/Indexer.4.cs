@@ -236,7 +236,7 @@ namespace App
                                 // Pending alerts are consumed one per applied call, oldest first.
                                 RemoveAlertAt(Labels, 0);
                             }
-                            PlanStore.ExportToCalendar(m_Charge, Clock, m_Row, @as, m_Alert);
+                            PlanStore.ChargeCall(m_Charge, Clock, m_Row, @as, m_Alert);
                             m_Billed = m_Charge.ModifiedAt.ToUniversalTime();
                             m_ChargesChanged = true;
                         }

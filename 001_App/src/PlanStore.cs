@@ -265,7 +265,7 @@ namespace App
                 covered = length;
 
             spans[(int)owner.Kind] = spans[(int)owner.Kind] + covered;
-            AddUnits(charge, ref covered, price, plan.Priority);
+            AddUnits(charge, ref covered, price, plan.BillingStep);
             ((CallRecord)charge).Duration = ((CallRecord)charge).Duration + length;
             length = length - covered;
             return true;
@@ -295,7 +295,7 @@ namespace App
         /// <summary>
         /// Determines credit unit measurement for the specified call properties.
         /// </summary>
-        public static void ExportToCalendar(object charge, object store, object entry, bool useCache, object alert)
+        public static void ChargeCall(object charge, object store, object entry, bool useCache, object alert)
         {
             // Nothing is billed unless the application is running. Calls shorter than one second
             // are also skipped, though ModifiedAt is still updated for them.
@@ -416,13 +416,13 @@ namespace App
                 {
                     length = segmentEnd - segmentStart;
 
-                    // plan.Priority is the billing step in seconds. A day part that does not end
+                    // plan.BillingStep is in seconds. A day part that does not end
                     // on a step boundary is stretched to the next boundary past midnight, and the
                     // next part then starts where this one ended, minus 24 hours.
-                    if ((int)length.TotalSeconds % plan.Priority > 0)
+                    if ((int)length.TotalSeconds % plan.BillingStep > 0)
                     {
                         // billing step runs past midnight: move the end of this part
-                        int billed = ((int)length.TotalSeconds / plan.Priority + 1) * plan.Priority;
+                        int billed = ((int)length.TotalSeconds / plan.BillingStep + 1) * plan.BillingStep;
                         length = segmentStart.Add(new TimeSpan(0, 0, billed));
 
                         // If the stretched step already covers the rest of the call, the final day
@@ -439,7 +439,7 @@ namespace App
                     // The last part ends at the call's end time of day and is rounded up to whole
                     // steps.
                     segmentEnd = recent.LastUsed.Add(duration).TimeOfDay;
-                    length = RoundUp(segmentEnd - segmentStart, plan.Priority);
+                    length = RoundUp(segmentEnd - segmentStart, plan.BillingStep);
                 }
 
                 // Each part is checked on its own calendar day, so a call crossing into a weekend
@@ -466,7 +466,7 @@ namespace App
                     }
                     else
                     {
-                        nightLength = CountPeriodOverlap(ref plan.DelayedItem.Interval, ref plan.DelayedItem.Elapsed, ref segmentStart, ref segmentEnd, plan.Priority);
+                        nightLength = CountPeriodOverlap(ref plan.DelayedItem.Interval, ref plan.DelayedItem.Elapsed, ref segmentStart, ref segmentEnd, plan.BillingStep);
                         length = length - nightLength;
                     }
                 }
@@ -475,16 +475,16 @@ namespace App
                 {
                     bool counted = false;
 
-                    // Outgoing calls use Delay and the timer's Speed. Other calls use Rate and the
-                    // timer's Phase.
+                    // Outgoing calls use the OutgoingRate of the part and of its timer, other calls
+                    // the Rate of both.
                     if (recent.Kind == EntryKind.Outgoing)
                     {
                         if (rateTask.ActiveTimer != null)
-                            counted = BillFreeTime(charge, ref spans, store, plan, ref length, baseTask, rateTask.ActiveTimer, rateTask.ActiveTimer.Speed);
+                            counted = BillFreeTime(charge, ref spans, store, plan, ref length, baseTask, rateTask.ActiveTimer, rateTask.ActiveTimer.OutgoingRate);
 
-                        if (rateTask.Delay > 0d)
+                        if (rateTask.OutgoingRate > 0d)
                         {
-                            AddUnits(charge, ref length, rateTask.Delay, plan.Priority);
+                            AddUnits(charge, ref length, rateTask.OutgoingRate, plan.BillingStep);
 
                             if (!counted)
                                 cost.Duration = cost.Duration + length;
@@ -493,11 +493,11 @@ namespace App
                     else
                     {
                         if (rateTask.ActiveTimer != null)
-                            counted = BillFreeTime(charge, ref spans, store, plan, ref length, baseTask, rateTask.ActiveTimer, rateTask.ActiveTimer.Phase);
+                            counted = BillFreeTime(charge, ref spans, store, plan, ref length, baseTask, rateTask.ActiveTimer, rateTask.ActiveTimer.Rate);
 
                         if (rateTask.Rate > 0d)
                         {
-                            AddUnits(charge, ref length, rateTask.Rate, plan.Priority);
+                            AddUnits(charge, ref length, rateTask.Rate, plan.BillingStep);
 
                             if (!counted)
                                 cost.Duration = cost.Duration + length;
@@ -515,11 +515,11 @@ namespace App
                         // Night billing follows the same rules as the day part, using the night
                         // part of both this plan and the current plan.
                         if (plan.DelayedItem.ActiveTimer != null)
-                            nightCounted = BillFreeTime(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.DelayedItem, plan.DelayedItem.ActiveTimer, plan.DelayedItem.ActiveTimer.Speed);
+                            nightCounted = BillFreeTime(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.DelayedItem, plan.DelayedItem.ActiveTimer, plan.DelayedItem.ActiveTimer.OutgoingRate);
 
-                        if (plan.DelayedItem.Delay > 0d)
+                        if (plan.DelayedItem.OutgoingRate > 0d)
                         {
-                            AddUnits(charge, ref nightLength, plan.DelayedItem.Delay, plan.Priority);
+                            AddUnits(charge, ref nightLength, plan.DelayedItem.OutgoingRate, plan.BillingStep);
 
                             if (!nightCounted)
                                 cost.Duration = cost.Duration + nightLength;
@@ -528,11 +528,11 @@ namespace App
                     else
                     {
                         if (plan.DelayedItem.ActiveTimer != null)
-                            nightCounted = BillFreeTime(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.DelayedItem, plan.DelayedItem.ActiveTimer, plan.DelayedItem.ActiveTimer.Phase);
+                            nightCounted = BillFreeTime(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.DelayedItem, plan.DelayedItem.ActiveTimer, plan.DelayedItem.ActiveTimer.Rate);
 
                         if (plan.DelayedItem.Rate > 0d)
                         {
-                            AddUnits(charge, ref nightLength, plan.DelayedItem.Rate, plan.Priority);
+                            AddUnits(charge, ref nightLength, plan.DelayedItem.Rate, plan.BillingStep);
 
                             if (!nightCounted)
                                 cost.Duration = cost.Duration + nightLength;
@@ -830,7 +830,7 @@ namespace App
                     break;
             }
 
-            job.Priority = input.ReadUInt16();
+            job.BillingStep = input.ReadUInt16();
 
             ReadTimer(input, job.Worker, dayMode, version);
 
@@ -867,7 +867,7 @@ namespace App
             BinaryReader input = (BinaryReader)reader;
             TaskBase task = (TaskBase)target;
 
-            task.Delay = input.ReadDouble();
+            task.OutgoingRate = input.ReadDouble();
             task.Rate = input.ReadDouble();
 
             if (!input.ReadBoolean())
@@ -887,8 +887,8 @@ namespace App
                 task.ActiveTimer.Mode = TimerMode.None;
 
             task.ActiveTimer.Duration = new TimeSpan(input.ReadInt64());
-            task.ActiveTimer.Speed = input.ReadDouble();
-            task.ActiveTimer.Phase = input.ReadDouble();
+            task.ActiveTimer.OutgoingRate = input.ReadDouble();
+            task.ActiveTimer.Rate = input.ReadDouble();
         }
 
         public static void ClearPlans(ref PlanStore store)

@@ -7,18 +7,18 @@ namespace App
     {
         public TimerMode Mode;
         public TimeSpan Duration;
-        public double Speed;
-        public double Phase;
+        public double OutgoingRate;
+        public double Rate;
 
         /// <summary>
-        /// Mode takes the enum default, and duration, speed and phase all start at zero.
+        /// Mode takes the enum default, and the duration and both rates all start at zero.
         /// </summary>
         public Timer2()
         {
             this.Mode = default(TimerMode);
             this.Duration = new TimeSpan();
-            this.Speed = 0;
-            this.Phase = 0;
+            this.OutgoingRate = 0;
+            this.Rate = 0;
         }
     }
 
@@ -42,7 +42,7 @@ namespace App
         }
 
         public JobKind Kind;
-        public ushort Priority;
+        public ushort BillingStep;
         public TaskBase Worker;
         public DelayedTask DelayedItem;
         public ReadyTask ReadyItem;
@@ -51,8 +51,8 @@ namespace App
         public Job(JobKind kind)
         {
             this.Kind = kind;
-            // Every new job starts at priority 1, not 0, so an unset priority never reads as zero.
-            this.Priority = 1;
+            // Every new job starts with a step of 1, not 0, so an unset step never reads as zero.
+            this.BillingStep = 1;
             // Worker is always created, so it is never null after construction, unlike the delayed
             // and ready items.
             this.Worker = new TaskBase();

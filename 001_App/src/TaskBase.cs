@@ -2,7 +2,7 @@ namespace App
 {
     class TaskBase
     {
-        public double Delay;
+        public double OutgoingRate;
         public double Rate;
         public Timer2 ActiveTimer;
 
@@ -11,7 +11,7 @@ namespace App
         /// </summary>
         public TaskBase()
         {
-            this.Delay = 0;
+            this.OutgoingRate = 0;
             this.Rate = 0;
             this.ActiveTimer = null;
         }
