@@ -183,9 +183,9 @@ namespace App.Tests
             Assert.Equal(new[] { Job.JobKind.Listed, Job.JobKind.Basic }, store.Plans.ConvertAll(p => p.Kind).ToArray());
             Assert.Same(store.Plans[1], store.CurrentPlan);
             Assert.Equal("0800,0900", store.Plans[0].Label);
-            Assert.Equal(TimeSpan.FromHours(22), store.Plans[0].DelayedItem.Interval);
-            Assert.Equal(ContactSettings.Toggle.On, store.Plans[0].ReadyItem.Callback);
-            Assert.Equal(TimeSpan.FromMinutes(10), store.CurrentPlan.Worker.ActiveTimer.Duration);
+            Assert.Equal(TimeSpan.FromHours(22), store.Plans[0].NightPart.Interval);
+            Assert.Equal(ContactSettings.Toggle.On, store.Plans[0].OffPeakPart.Callback);
+            Assert.Equal(TimeSpan.FromMinutes(10), store.CurrentPlan.DayPart.ActiveTimer.Duration);
 
             // A call from Friday 21:59:30 to Saturday 00:01:00 has a day part, a night part and a
             // weekend part; unlicensed, nothing is billed and the charge is not touched.
@@ -268,7 +268,7 @@ namespace App.Tests
             ContactSettings.ScrollStep = 3;
             PlanStore store = new PlanStore();
             Job baseRoam = new Job((Job.JobKind)13);
-            baseRoam.DelayedItem = new DelayedTask();
+            baseRoam.NightPart = new DelayedTask();
             store.Plans.Insert(0, baseRoam);
             using (BinaryWriter w = new BinaryWriter(File.Create(dir + "_1986")))
             {
@@ -291,8 +291,8 @@ namespace App.Tests
             PlanFile("_2034_2054", 1, w => { w.Write((byte)13); w.Write((byte)1); w.Write((ushort)30); Part(w, 0.3, 0.3); w.Write(false); w.Write(false); w.Write(false); w.Write(false); });
             plan = RoamPlanCatalog.FindPlan(store, catalog, "Net A");
             Assert.Equal(30, plan.BillingStep);
-            Assert.Equal(0.3, plan.Worker.OutgoingRate);
-            Assert.Same(baseRoam.DelayedItem, plan.DelayedItem);
+            Assert.Equal(0.3, plan.DayPart.OutgoingRate);
+            Assert.Same(baseRoam.NightPart, plan.NightPart);
 
             // A plan file that breaks off is not used.
             File.WriteAllBytes(dir + "_2034_2054", new byte[] { 1, 13, 1 });

@@ -194,14 +194,14 @@ namespace App
                 {
                     case TimerMode.Night:
                         {
-                            task = ((PlanStore)store).CurrentPlan.DelayedItem;
+                            task = ((PlanStore)store).CurrentPlan.NightPart;
                             spans = ((CallRecord)charge).WeekendSlots;
                             break;
                         }
 
                     case TimerMode.Evening:
                         {
-                            task = ((PlanStore)store).CurrentPlan.ReadyItem;
+                            task = ((PlanStore)store).CurrentPlan.OffPeakPart;
                             spans = ((CallRecord)charge).OffPeakSlots;
                             break;
                         }
@@ -211,7 +211,7 @@ namespace App
 
                     case TimerMode.Day:
                         {
-                            task = ((PlanStore)store).CurrentPlan.Worker;
+                            task = ((PlanStore)store).CurrentPlan.DayPart;
                             spans = ((CallRecord)charge).PeakSlots;
                             break;
                         }
@@ -444,29 +444,29 @@ namespace App
 
                 // Each part is checked on its own calendar day, so a call crossing into a weekend
                 // or holiday switches to the off-peak rate.
-                if (IsOffPeakDay(plan.ReadyItem, recent.LastUsed.AddDays((double)day), useCache))
+                if (IsOffPeakDay(plan.OffPeakPart, recent.LastUsed.AddDays(day), useCache))
                 {
-                    rateTask = plan.ReadyItem;
+                    rateTask = plan.OffPeakPart;
                     spans = cost.OffPeakSlots;
-                    baseTask = plans.CurrentPlan.ReadyItem;
+                    baseTask = plans.CurrentPlan.OffPeakPart;
                     nightLength = default(TimeSpan);
                 }
                 else
                 {
-                    rateTask = plan.Worker;
+                    rateTask = plan.DayPart;
                     spans = cost.PeakSlots;
-                    baseTask = plans.CurrentPlan.Worker;
+                    baseTask = plans.CurrentPlan.DayPart;
 
                     // Night time is only split out on normal days, and only when the night period
                     // has a non-empty range. The night share is taken out of the day length and
                     // billed separately at the night rates.
-                    if (plan.DelayedItem == null || plan.DelayedItem.Interval == plan.DelayedItem.Elapsed)
+                    if (plan.NightPart == null || plan.NightPart.Interval == plan.NightPart.Elapsed)
                     {
                         nightLength = default(TimeSpan);
                     }
                     else
                     {
-                        nightLength = CountPeriodOverlap(ref plan.DelayedItem.Interval, ref plan.DelayedItem.Elapsed, ref segmentStart, ref segmentEnd, plan.BillingStep);
+                        nightLength = CountPeriodOverlap(ref plan.NightPart.Interval, ref plan.NightPart.Elapsed, ref segmentStart, ref segmentEnd, plan.BillingStep);
                         length = length - nightLength;
                     }
                 }
@@ -514,12 +514,12 @@ namespace App
                     {
                         // Night billing follows the same rules as the day part, using the night
                         // part of both this plan and the current plan.
-                        if (plan.DelayedItem.ActiveTimer != null)
-                            nightCounted = BillFreeTime(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.DelayedItem, plan.DelayedItem.ActiveTimer, plan.DelayedItem.ActiveTimer.OutgoingRate);
+                        if (plan.NightPart.ActiveTimer != null)
+                            nightCounted = BillFreeTime(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.NightPart, plan.NightPart.ActiveTimer, plan.NightPart.ActiveTimer.OutgoingRate);
 
-                        if (plan.DelayedItem.OutgoingRate > 0d)
+                        if (plan.NightPart.OutgoingRate > 0d)
                         {
-                            AddUnits(charge, ref nightLength, plan.DelayedItem.OutgoingRate, plan.BillingStep);
+                            AddUnits(charge, ref nightLength, plan.NightPart.OutgoingRate, plan.BillingStep);
 
                             if (!nightCounted)
                                 cost.Duration = cost.Duration + nightLength;
@@ -527,12 +527,12 @@ namespace App
                     }
                     else
                     {
-                        if (plan.DelayedItem.ActiveTimer != null)
-                            nightCounted = BillFreeTime(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.DelayedItem, plan.DelayedItem.ActiveTimer, plan.DelayedItem.ActiveTimer.Rate);
+                        if (plan.NightPart.ActiveTimer != null)
+                            nightCounted = BillFreeTime(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.NightPart, plan.NightPart.ActiveTimer, plan.NightPart.ActiveTimer.Rate);
 
-                        if (plan.DelayedItem.Rate > 0d)
+                        if (plan.NightPart.Rate > 0d)
                         {
-                            AddUnits(charge, ref nightLength, plan.DelayedItem.Rate, plan.BillingStep);
+                            AddUnits(charge, ref nightLength, plan.NightPart.Rate, plan.BillingStep);
 
                             if (!nightCounted)
                                 cost.Duration = cost.Duration + nightLength;
@@ -832,21 +832,21 @@ namespace App
 
             job.BillingStep = input.ReadUInt16();
 
-            ReadTimer(input, job.Worker, dayMode, version);
+            ReadTimer(input, job.DayPart, dayMode, version);
 
             if (input.ReadBoolean())
             {
-                job.DelayedItem = new DelayedTask();
-                job.DelayedItem.Interval = new TimeSpan(input.ReadInt64());
-                job.DelayedItem.Elapsed = new TimeSpan(input.ReadInt64());
-                ReadTimer(input, job.DelayedItem, nightMode, version);
+                job.NightPart = new DelayedTask();
+                job.NightPart.Interval = new TimeSpan(input.ReadInt64());
+                job.NightPart.Elapsed = new TimeSpan(input.ReadInt64());
+                ReadTimer(input, job.NightPart, nightMode, version);
             }
 
             if (input.ReadBoolean())
             {
-                job.ReadyItem = new ReadyTask();
-                job.ReadyItem.Callback = (Toggle)input.ReadByte();
-                ReadTimer(input, job.ReadyItem, eveningMode, version);
+                job.OffPeakPart = new ReadyTask();
+                job.OffPeakPart.Callback = (Toggle)input.ReadByte();
+                ReadTimer(input, job.OffPeakPart, eveningMode, version);
             }
 
             if (version > 0)
@@ -952,9 +952,9 @@ namespace App
 
                     if (template != null)
                     {
-                        MergePart<TaskBase>(ref plan.Worker, template.Worker, false, true);
-                        MergePart<DelayedTask>(ref plan.DelayedItem, template.DelayedItem, false, true);
-                        MergePart<ReadyTask>(ref plan.ReadyItem, template.ReadyItem, false, true);
+                        MergePart<TaskBase>(ref plan.DayPart, template.DayPart, false, true);
+                        MergePart<DelayedTask>(ref plan.NightPart, template.NightPart, false, true);
+                        MergePart<ReadyTask>(ref plan.OffPeakPart, template.OffPeakPart, false, true);
                     }
                 }
             }

@@ -43,9 +43,9 @@ namespace App
 
         public JobKind Kind;
         public ushort BillingStep;
-        public TaskBase Worker;
-        public DelayedTask DelayedItem;
-        public ReadyTask ReadyItem;
+        public TaskBase DayPart;
+        public DelayedTask NightPart;
+        public ReadyTask OffPeakPart;
         public string Label;
 
         public Job(JobKind kind)
@@ -53,11 +53,11 @@ namespace App
             this.Kind = kind;
             // Every new job starts with a step of 1, not 0, so an unset step never reads as zero.
             this.BillingStep = 1;
-            // Worker is always created, so it is never null after construction, unlike the delayed
-            // and ready items.
-            this.Worker = new TaskBase();
-            this.DelayedItem = null;
-            this.ReadyItem = null;
+            // DayPart is always created, so it is never null after construction, unlike the night
+            // and off-peak parts.
+            this.DayPart = new TaskBase();
+            this.NightPart = null;
+            this.OffPeakPart = null;
             this.Label = null;
         }
     }

@@ -186,9 +186,9 @@ namespace App
 			{
 				return plan;
 			}
-			PlanStore.MergePart<TaskBase>(ref plan.Worker, basePlan.Worker, false, true);
-			PlanStore.MergePart<DelayedTask>(ref plan.DelayedItem, basePlan.DelayedItem, false, true);
-			PlanStore.MergePart<ReadyTask>(ref plan.ReadyItem, basePlan.ReadyItem, false, true);
+			PlanStore.MergePart<TaskBase>(ref plan.DayPart, basePlan.DayPart, false, true);
+			PlanStore.MergePart<DelayedTask>(ref plan.NightPart, basePlan.NightPart, false, true);
+			PlanStore.MergePart<ReadyTask>(ref plan.OffPeakPart, basePlan.OffPeakPart, false, true);
 			return plan;
 		}
 
