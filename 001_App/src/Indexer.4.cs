@@ -132,7 +132,7 @@ namespace App
                     // The limit stays at 100 unless charging is on, which keeps the per-row
                     // charging branch (limit <= 0) switched off when charges are disabled.
                     int m_Limit = 100;
-                    if (RoamPlanCatalog.GetStatus() == ContactSettings.Toggle.On)
+                    if (ContactSettings.GetPrimaryFlag16384() == ContactSettings.Toggle.On)
                     {
                         m_Limit = GetChargeLimit();
                     }
@@ -153,7 +153,7 @@ namespace App
 
                     int m_r = m_Count - 1;
                     m_RowDay = Records[m_r].LastUsed.Date;
-                    if (RoamPlanCatalog.GetStatus() == ContactSettings.Toggle.On)
+                    if (ContactSettings.GetPrimaryFlag16384() == ContactSettings.Toggle.On)
                     {
                         m_Charge = CallRecord.FindCharge(Clock, ref m_RowDay, out m_Exact);
                     }
@@ -323,7 +323,7 @@ namespace App
         {
             StringBuilder @if;
             TextItem @in;
-            if (RoamPlanCatalog.GetStatus() == ContactSettings.Toggle.Off)
+            if (ContactSettings.GetPrimaryFlag16384() == ContactSettings.Toggle.Off)
             {
                 return;
             }

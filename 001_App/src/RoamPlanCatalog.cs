@@ -36,7 +36,7 @@ namespace App
 			// the store has no base roaming plan; callers must check for null even when the result
 			// is true.
 			catalog = null;
-			if (GetStatus() == default(ContactSettings.Toggle))
+			if (ContactSettings.GetPrimaryFlag16384() == Toggle.Off)
 			{
 				return true;
 			}
@@ -44,7 +44,7 @@ namespace App
 			{
 				return true;
 			}
-			if (GetFieldValue(store, RoamPlanKind) == null)
+			if (PlanStore.FindFirstPlanOfKind(store, RoamPlanKind) == null)
 			{
 				return true;
 			}
@@ -181,7 +181,7 @@ namespace App
 			}
 			// Each part of the loaded plan is merged with the matching part of the store's base
 			// roaming plan; with no base plan the loaded plan is returned unmerged.
-			Job basePlan = (Job)GetFieldValue(store, RoamPlanKind);
+			Job basePlan = PlanStore.FindFirstPlanOfKind(store, RoamPlanKind);
 			if (basePlan == null)
 			{
 				return plan;
@@ -207,18 +207,6 @@ namespace App
 		internal static void ClearPlans(object list)
 		{
 			((List<string>)list).Clear();
-		}
-
-		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ContactSettings.Toggle GetStatus()
-		{
-			return ContactSettings.GetPrimaryFlag16384();
-		}
-
-		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetFieldValue(object store, Job.JobKind kind)
-		{
-			return PlanStore.FindFirstPlanOfKind(store, kind);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
