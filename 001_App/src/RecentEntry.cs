@@ -121,17 +121,17 @@ namespace App
             // The presence of recent.dat marks the new layout; without it the old apps file is
             // read and split into app and cache lists, then both are written back in the new
             // layout.
-            if (System.IO.File.Exists(ContactSettings.AppDirectory + "recent.dat"))
+            if (System.IO.File.Exists(ContactSettings.AppDirectory + RecentFile))
             {
-                ReadEntries("recent.dat", AppsEntry,
+                ReadEntries(RecentFile, AppsEntry,
                    ContactSettings.ImageOpacity, true, false);
 
-                ReadEntries("recent_cache.dat", CacheEntry,
-                    65535, true, true);
+                ReadEntries(RecentCacheFile, CacheEntry,
+                    MaxCacheEntries, true, true);
             }
             else
             {
-                ReadEntries("recent_apps.dat", AppsEntry,
+                ReadEntries(RecentAppsFile, AppsEntry,
                     ContactSettings.ImageOpacity, false, false);
 
                 // Moves cacheable entries out of the app list; the index is stepped back after
@@ -155,13 +155,13 @@ namespace App
                     }
                 }
 
-                WriteEntries("recent.dat", AppsEntry,
+                WriteEntries(RecentFile, AppsEntry,
                     ContactSettings.ImageOpacity, false);
 
-                WriteEntries("recent_cache.dat", CacheEntry,
-                    65535, true);
+                WriteEntries(RecentCacheFile, CacheEntry,
+                    MaxCacheEntries, true);
 
-                Indexer.TryProbe(ContactSettings.AppDirectory + "recent_apps.dat");
+                Indexer.TryProbe(ContactSettings.AppDirectory + RecentAppsFile);
             }
 
             PruneStaleEntries();
@@ -271,14 +271,14 @@ namespace App
             object labelText, object location, object arguments, object displayName)
         {
             InsertEntry<RecentEntry>(Indexer.Entries2, ContactSettings.ImageOpacity, kind, useCount, position, note, target, labelText, location, arguments, displayName, Category.Custom);
-            WriteEntries("recent.dat", Indexer.Entries2, ContactSettings.ImageOpacity, false);
+            WriteEntries(RecentFile, Indexer.Entries2, ContactSettings.ImageOpacity, false);
         }
 
         public static void AddCacheEntry(int useCount, int position, object note, object target,
             object labelText, object location, object arguments, object displayName, Category category)
         {
-            InsertEntry<RecentEntry>(Indexer.Archive, 65535, EntryKind.Call, useCount, position, note, target, labelText, location, arguments, displayName, category);
-            WriteEntries("recent_cache.dat", Indexer.Archive, 65535, true);
+            InsertEntry<RecentEntry>(Indexer.Archive, MaxCacheEntries, EntryKind.Call, useCount, position, note, target, labelText, location, arguments, displayName, category);
+            WriteEntries(RecentCacheFile, Indexer.Archive, MaxCacheEntries, true);
             PruneStaleEntries();
         }
 
@@ -359,12 +359,12 @@ namespace App
 
         public static void SaveApps()
         {
-            WriteEntries("recent.dat", Indexer.Entries2, ContactSettings.ImageOpacity, false);
+            WriteEntries(RecentFile, Indexer.Entries2, ContactSettings.ImageOpacity, false);
         }
 
         public static void SaveCache()
         {
-            WriteEntries("recent_cache.dat", Indexer.Archive, 65535, true);
+            WriteEntries(RecentCacheFile, Indexer.Archive, MaxCacheEntries, true);
         }
 
         private static void WriteEntries(Object fileName, List<RecentEntry> entry, int count, bool withCategory)
