@@ -585,7 +585,7 @@ namespace App
                 int intlngLength;
                 string strDefaultText = AppStrings.Resources2.GetString(26918);
 
-                if (RegCreateKeyEx(HkeyCurrentUser, AppStrings.Resources2.GetString(26924), 0, null, 0, 0,
+                if (RegCreateKeyEx(HkeyCurrentUser, AppStrings.Resources2.GetString(26924), 0, null, REG_OPTION_NON_VOLATILE, 0,
                             IntPtr.Zero, out phkResult, IntPtr.Zero) != 0)
                 {
                     return;

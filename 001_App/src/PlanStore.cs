@@ -738,7 +738,7 @@ namespace App
 
                     // Files with a version above 1 are skipped without error, which leaves the
                     // store empty apart from its default basic plan.
-                    if (fileVersion <= 1)
+                    if (fileVersion <= FormatVersion)
                     {
                         store.Version = reader.ReadByte();
                         int count = reader.ReadUInt16();
@@ -928,7 +928,7 @@ namespace App
                 {
                     byte fileVersion = reader.ReadByte();
 
-                    if (fileVersion <= 1)
+                    if (fileVersion <= FormatVersion)
                     {
                         plan = new Job(JobKind.Prefix);
 

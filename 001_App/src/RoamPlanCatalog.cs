@@ -154,7 +154,7 @@ namespace App
 						byte version = ReadVersionByte(reader);
 						// Versions above 1 are skipped without reading fields, and the plan is
 						// still returned as a new, unread Job.
-						if (version <= 1 && !ReadFieldChecked((object)reader, (object)plan, (int)version))
+						if (version <= PlanStore.FormatVersion && !ReadFieldChecked(reader, plan, version))
 						{
 							plan = null;
 						}
