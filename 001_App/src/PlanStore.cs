@@ -356,7 +356,7 @@ namespace App
                         if (plan.Label == null || plan.Label.Length <= 0)
                             break;
 
-                        string location = (string)RecentEntry.NormalizePath(recent.Location);
+                        string location = RecentEntry.NormalizePath(recent.Location);
                         string[] prefixes = plan.Label.Split(',');
 
                         for (int i = 0; i < prefixes.Length; i++)
@@ -826,7 +826,7 @@ namespace App
 
                 case JobKind.Listed:
                 case JobKind.ListedAlt:
-                    job.Label = (string)RecentEntry.NormalizePath(input.ReadString());
+                    job.Label = RecentEntry.NormalizePath(input.ReadString());
                     break;
             }
 

@@ -49,13 +49,13 @@ namespace App
 				return true;
 			}
 			catalog = new RoamPlanCatalog();
-			path = (string)JoinStrings((object)ContactSettings.AppDirectory, (object)AppStrings.Resources2.byz(1986));
+			path = (string)JoinStrings(ContactSettings.AppDirectory, AppStrings.Resources2.byz(1986));
 			count = 0;
-			if (FileExists((object)path))
+			if (FileExists(path))
 			{
 				try
 				{
-					BinaryReader reader = new BinaryReader((Stream)OpenFile((object)path, FileMode.Open));
+					BinaryReader reader = new BinaryReader((Stream)OpenFile(path, FileMode.Open));
 					try
 					{
 						byte version = ReadVersionByte(reader);
@@ -122,9 +122,9 @@ namespace App
 			}
 			// Plan numbers are 1-based positions in Plans, so the first name matches plan file 1.
 			// Empty padding entries never match because a blank name is rejected above.
-			for (int i = 0; i < CountPlans((object)((RoamPlanCatalog)catalog).Plans); i++)
+			for (int i = 0; i < CountPlans(((RoamPlanCatalog)catalog).Plans); i++)
 			{
-				if (PlanNameEquals((object)((RoamPlanCatalog)catalog).Plans[i], name))
+				if (PlanNameEquals(((RoamPlanCatalog)catalog).Plans[i], name))
 				{
 					planNumber = i + 1;
 					break;
@@ -143,12 +143,12 @@ namespace App
 			Job plan = new Job(RoamPlanKind);
 			// The plan number is substituted into the file name pattern to build the per-plan file
 			// path.
-			string path = (string)JoinPath((object)ContactSettings.AppDirectory, (object)AppStrings.Resources2.byz(2034), ReplaceText((object)AppStrings.Resources2.byz(2054), (object)AppStrings.Resources2.byz(2090), (object)planNumber.ToString()));
-			if (FileExists((object)path))
+			string path = (string)JoinPath(ContactSettings.AppDirectory, AppStrings.Resources2.byz(2034), ReplaceText(AppStrings.Resources2.byz(2054), AppStrings.Resources2.byz(2090), planNumber.ToString()));
+			if (FileExists(path))
 			{
 				try
 				{
-					BinaryReader reader = new BinaryReader((Stream)OpenFile((object)path, FileMode.Open));
+					BinaryReader reader = new BinaryReader((Stream)OpenFile(path, FileMode.Open));
 					try
 					{
 						byte version = ReadVersionByte(reader);
