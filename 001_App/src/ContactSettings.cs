@@ -901,7 +901,7 @@ namespace App
         {
             try
             {
-                int intSecnds = 0;
+                int intEntry = 0;
 
                 using (BinaryReader brFilePath = new BinaryReader(File.Open(strFilePath, FileMode.Open)))
                 {
@@ -915,7 +915,7 @@ namespace App
                         intNumbers = MaxEntryCount;
                     }
 
-                    while (intSecnds < intNumbers)
+                    while (intEntry < intNumbers)
                     {
                         SkinEntry entry = new SkinEntry();
                         // These bytes are cast to Toggle without checking the range, so the file
@@ -957,7 +957,7 @@ namespace App
                         }
 
                         SkinEntries.Add(entry);
-                        intSecnds++;
+                        intEntry++;
                     }
                 }
             }
