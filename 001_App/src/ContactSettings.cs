@@ -585,7 +585,7 @@ namespace App
                 int intlngLength;
                 string strDefaultText = AppStrings.Resources2.GetString(26918);
 
-                if (RegCreateKeyEx(HkeyCurrentUser, AppStrings.Resources2.GetString(26924), 0, null, 0, 0,
+                if (RegCreateKeyEx(HkeyCurrentUser, AppStrings.Resources2.GetString(26924), 0, null, REG_OPTION_NON_VOLATILE, 0,
                             IntPtr.Zero, out phkResult, IntPtr.Zero) != 0)
                 {
                     return;
@@ -901,7 +901,7 @@ namespace App
         {
             try
             {
-                int intSecnds = 0;
+                int intEntry = 0;
 
                 using (BinaryReader brFilePath = new BinaryReader(File.Open(strFilePath, FileMode.Open)))
                 {
@@ -915,7 +915,7 @@ namespace App
                         intNumbers = MaxEntryCount;
                     }
 
-                    while (intSecnds < intNumbers)
+                    while (intEntry < intNumbers)
                     {
                         SkinEntry entry = new SkinEntry();
                         // These bytes are cast to Toggle without checking the range, so the file
@@ -957,7 +957,7 @@ namespace App
                         }
 
                         SkinEntries.Add(entry);
-                        intSecnds++;
+                        intEntry++;
                     }
                 }
             }

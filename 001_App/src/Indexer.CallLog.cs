@@ -130,7 +130,7 @@ namespace App
                     // The limit stays at 100 unless charging is on, which keeps the per-row
                     // charging branch (limit <= 0) switched off when charges are disabled.
                     int m_Limit = 100;
-                    if (RoamPlanCatalog.GetStatus() == ContactSettings.Toggle.On)
+                    if (ContactSettings.GetPrimaryFlag16384() == ContactSettings.Toggle.On)
                     {
                         m_Limit = GetChargeLimit();
                     }
@@ -151,7 +151,7 @@ namespace App
 
                     int m_r = m_Count - 1;
                     m_RowDay = Records[m_r].LastUsed.Date;
-                    if (RoamPlanCatalog.GetStatus() == ContactSettings.Toggle.On)
+                    if (ContactSettings.GetPrimaryFlag16384() == ContactSettings.Toggle.On)
                     {
                         m_Charge = CallRecord.FindCharge(CallPlans, ref m_RowDay, out m_Exact);
                     }
@@ -234,7 +234,7 @@ namespace App
                                 // Pending alerts are consumed one per applied call, oldest first.
                                 RemoveAlertAt(Labels, 0);
                             }
-                            PlanStore.ExportToCalendar(m_Charge, CallPlans, m_Row, rebuild, m_Alert);
+                            PlanStore.ChargeCall(m_Charge, CallPlans, m_Row, rebuild, m_Alert);
                             m_Billed = m_Charge.ModifiedAt.ToUniversalTime();
                             m_ChargesChanged = true;
                         }
@@ -321,7 +321,7 @@ namespace App
         {
             StringBuilder text;
             TextItem row;
-            if (RoamPlanCatalog.GetStatus() == ContactSettings.Toggle.Off)
+            if (ContactSettings.GetPrimaryFlag16384() == ContactSettings.Toggle.Off)
             {
                 return;
             }

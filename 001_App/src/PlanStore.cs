@@ -53,7 +53,7 @@ namespace App
         public PlanStore()
         {
             ReleaseCache();
-            bwa(this);
+            AttachInstance(this);
             Version = 1;
             Plans = new List<Job>();
             Entries = new List<string>();
@@ -194,14 +194,14 @@ namespace App
                 {
                     case TimerMode.Night:
                         {
-                            task = ((PlanStore)store).CurrentPlan.DelayedItem;
+                            task = ((PlanStore)store).CurrentPlan.NightPart;
                             spans = ((CallRecord)charge).WeekendSlots;
                             break;
                         }
 
                     case TimerMode.Evening:
                         {
-                            task = ((PlanStore)store).CurrentPlan.ReadyItem;
+                            task = ((PlanStore)store).CurrentPlan.OffPeakPart;
                             spans = ((CallRecord)charge).OffPeakSlots;
                             break;
                         }
@@ -211,7 +211,7 @@ namespace App
 
                     case TimerMode.Day:
                         {
-                            task = ((PlanStore)store).CurrentPlan.Worker;
+                            task = ((PlanStore)store).CurrentPlan.DayPart;
                             spans = ((CallRecord)charge).PeakSlots;
                             break;
                         }
@@ -238,7 +238,7 @@ namespace App
         /// and taken out of length, the rest is left to the caller, and the whole length goes into
         /// the duration. With no free time left nothing changes and false is returned.
         /// </summary>
-        private static bool bvn(object charge, ref TimeSpan[] spans, object store, Job plan, ref TimeSpan length, TaskBase baseTask, Timer2 timer, double price)
+        private static bool BillFreeTime(object charge, ref TimeSpan[] spans, object store, Job plan, ref TimeSpan length, TaskBase baseTask, Timer2 timer, double price)
         {
             Job owner = plan;
 
@@ -265,7 +265,7 @@ namespace App
                 covered = length;
 
             spans[(int)owner.Kind] = spans[(int)owner.Kind] + covered;
-            AddUnits(charge, ref covered, price, plan.Priority);
+            AddUnits(charge, ref covered, price, plan.BillingStep);
             ((CallRecord)charge).Duration = ((CallRecord)charge).Duration + length;
             length = length - covered;
             return true;
@@ -295,7 +295,7 @@ namespace App
         /// <summary>
         /// Determines credit unit measurement for the specified call properties.
         /// </summary>
-        public static void ExportToCalendar(object charge, object store, object entry, bool useCache, object alert)
+        public static void ChargeCall(object charge, object store, object entry, bool useCache, object alert)
         {
             // Nothing is billed unless the application is running. Calls shorter than one second
             // are also skipped, though ModifiedAt is still updated for them.
@@ -356,7 +356,7 @@ namespace App
                         if (plan.Label == null || plan.Label.Length <= 0)
                             break;
 
-                        string location = (string)RecentEntry.NormalizePath(recent.Location);
+                        string location = RecentEntry.NormalizePath(recent.Location);
                         string[] prefixes = plan.Label.Split(',');
 
                         for (int i = 0; i < prefixes.Length; i++)
@@ -416,13 +416,13 @@ namespace App
                 {
                     length = segmentEnd - segmentStart;
 
-                    // plan.Priority is the billing step in seconds. A day part that does not end
+                    // plan.BillingStep is in seconds. A day part that does not end
                     // on a step boundary is stretched to the next boundary past midnight, and the
                     // next part then starts where this one ended, minus 24 hours.
-                    if ((int)length.TotalSeconds % plan.Priority > 0)
+                    if ((int)length.TotalSeconds % plan.BillingStep > 0)
                     {
                         // billing step runs past midnight: move the end of this part
-                        int billed = ((int)length.TotalSeconds / plan.Priority + 1) * plan.Priority;
+                        int billed = ((int)length.TotalSeconds / plan.BillingStep + 1) * plan.BillingStep;
                         length = segmentStart.Add(new TimeSpan(0, 0, billed));
 
                         // If the stretched step already covers the rest of the call, the final day
@@ -439,34 +439,34 @@ namespace App
                     // The last part ends at the call's end time of day and is rounded up to whole
                     // steps.
                     segmentEnd = recent.LastUsed.Add(duration).TimeOfDay;
-                    length = RoundUp(segmentEnd - segmentStart, plan.Priority);
+                    length = RoundUp(segmentEnd - segmentStart, plan.BillingStep);
                 }
 
                 // Each part is checked on its own calendar day, so a call crossing into a weekend
                 // or holiday switches to the off-peak rate.
-                if (IsOffPeakDay(plan.ReadyItem, recent.LastUsed.AddDays((double)day), useCache))
+                if (IsOffPeakDay(plan.OffPeakPart, recent.LastUsed.AddDays(day), useCache))
                 {
-                    rateTask = plan.ReadyItem;
+                    rateTask = plan.OffPeakPart;
                     spans = cost.OffPeakSlots;
-                    baseTask = plans.CurrentPlan.ReadyItem;
+                    baseTask = plans.CurrentPlan.OffPeakPart;
                     nightLength = default(TimeSpan);
                 }
                 else
                 {
-                    rateTask = plan.Worker;
+                    rateTask = plan.DayPart;
                     spans = cost.PeakSlots;
-                    baseTask = plans.CurrentPlan.Worker;
+                    baseTask = plans.CurrentPlan.DayPart;
 
                     // Night time is only split out on normal days, and only when the night period
                     // has a non-empty range. The night share is taken out of the day length and
                     // billed separately at the night rates.
-                    if (plan.DelayedItem == null || plan.DelayedItem.Interval == plan.DelayedItem.Elapsed)
+                    if (plan.NightPart == null || plan.NightPart.Interval == plan.NightPart.Elapsed)
                     {
                         nightLength = default(TimeSpan);
                     }
                     else
                     {
-                        nightLength = CountPeriodOverlap(ref plan.DelayedItem.Interval, ref plan.DelayedItem.Elapsed, ref segmentStart, ref segmentEnd, plan.Priority);
+                        nightLength = CountPeriodOverlap(ref plan.NightPart.Interval, ref plan.NightPart.Elapsed, ref segmentStart, ref segmentEnd, plan.BillingStep);
                         length = length - nightLength;
                     }
                 }
@@ -475,16 +475,16 @@ namespace App
                 {
                     bool counted = false;
 
-                    // Outgoing calls use Delay and the timer's Speed. Other calls use Rate and the
-                    // timer's Phase.
+                    // Outgoing calls use the OutgoingRate of the part and of its timer, other calls
+                    // the Rate of both.
                     if (recent.Kind == EntryKind.Outgoing)
                     {
                         if (rateTask.ActiveTimer != null)
-                            counted = bvn(charge, ref spans, store, plan, ref length, baseTask, rateTask.ActiveTimer, rateTask.ActiveTimer.Speed);
+                            counted = BillFreeTime(charge, ref spans, store, plan, ref length, baseTask, rateTask.ActiveTimer, rateTask.ActiveTimer.OutgoingRate);
 
-                        if (rateTask.Delay > 0d)
+                        if (rateTask.OutgoingRate > 0d)
                         {
-                            AddUnits(charge, ref length, rateTask.Delay, plan.Priority);
+                            AddUnits(charge, ref length, rateTask.OutgoingRate, plan.BillingStep);
 
                             if (!counted)
                                 cost.Duration = cost.Duration + length;
@@ -493,11 +493,11 @@ namespace App
                     else
                     {
                         if (rateTask.ActiveTimer != null)
-                            counted = bvn(charge, ref spans, store, plan, ref length, baseTask, rateTask.ActiveTimer, rateTask.ActiveTimer.Phase);
+                            counted = BillFreeTime(charge, ref spans, store, plan, ref length, baseTask, rateTask.ActiveTimer, rateTask.ActiveTimer.Rate);
 
                         if (rateTask.Rate > 0d)
                         {
-                            AddUnits(charge, ref length, rateTask.Rate, plan.Priority);
+                            AddUnits(charge, ref length, rateTask.Rate, plan.BillingStep);
 
                             if (!counted)
                                 cost.Duration = cost.Duration + length;
@@ -514,12 +514,12 @@ namespace App
                     {
                         // Night billing follows the same rules as the day part, using the night
                         // part of both this plan and the current plan.
-                        if (plan.DelayedItem.ActiveTimer != null)
-                            nightCounted = bvn(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.DelayedItem, plan.DelayedItem.ActiveTimer, plan.DelayedItem.ActiveTimer.Speed);
+                        if (plan.NightPart.ActiveTimer != null)
+                            nightCounted = BillFreeTime(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.NightPart, plan.NightPart.ActiveTimer, plan.NightPart.ActiveTimer.OutgoingRate);
 
-                        if (plan.DelayedItem.Delay > 0d)
+                        if (plan.NightPart.OutgoingRate > 0d)
                         {
-                            AddUnits(charge, ref nightLength, plan.DelayedItem.Delay, plan.Priority);
+                            AddUnits(charge, ref nightLength, plan.NightPart.OutgoingRate, plan.BillingStep);
 
                             if (!nightCounted)
                                 cost.Duration = cost.Duration + nightLength;
@@ -527,12 +527,12 @@ namespace App
                     }
                     else
                     {
-                        if (plan.DelayedItem.ActiveTimer != null)
-                            nightCounted = bvn(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.DelayedItem, plan.DelayedItem.ActiveTimer, plan.DelayedItem.ActiveTimer.Phase);
+                        if (plan.NightPart.ActiveTimer != null)
+                            nightCounted = BillFreeTime(charge, ref spans, store, plan, ref nightLength, plans.CurrentPlan.NightPart, plan.NightPart.ActiveTimer, plan.NightPart.ActiveTimer.Rate);
 
-                        if (plan.DelayedItem.Rate > 0d)
+                        if (plan.NightPart.Rate > 0d)
                         {
-                            AddUnits(charge, ref nightLength, plan.DelayedItem.Rate, plan.Priority);
+                            AddUnits(charge, ref nightLength, plan.NightPart.Rate, plan.BillingStep);
 
                             if (!nightCounted)
                                 cost.Duration = cost.Duration + nightLength;
@@ -595,10 +595,10 @@ namespace App
                 {
                     appointment = (Appointment)items[index];
 
-                    if (dao(appointment).Date == day.Date)
+                    if (appointment.Start.Date == day.Date)
                         break;
 
-                    if (dao(appointment) < day)
+                    if (appointment.Start < day)
                     {
                         low = index + 1;
 
@@ -630,7 +630,7 @@ namespace App
                 {
                     appointment = (Appointment)items[index];
 
-                    if (index != found && dao(appointment).Date != day.Date)
+                    if (index != found && appointment.Start.Date != day.Date)
                         break;
 
                     if (appointment.Categories.Length > 0)
@@ -663,7 +663,7 @@ namespace App
 
                     appointment = (Appointment)items[index];
 
-                    if (dao(appointment).Date != day.Date)
+                    if (appointment.Start.Date != day.Date)
                         break;
 
                     if (appointment.Categories.Length <= 0)
@@ -738,7 +738,7 @@ namespace App
 
                     // Files with a version above 1 are skipped without error, which leaves the
                     // store empty apart from its default basic plan.
-                    if (fileVersion <= 1)
+                    if (fileVersion <= FormatVersion)
                     {
                         store.Version = reader.ReadByte();
                         int count = reader.ReadUInt16();
@@ -788,7 +788,7 @@ namespace App
                 store = new PlanStore(); // New clean base rule-set list
 
                 if (showErrors)
-                    MessageBox.Show((string)SettingsLoader.tf, (string)SettingsLoader.we);
+                    MessageBox.Show(SettingsLoader.ReadErrorText, SettingsLoader.we);
 
                 return false; // inconsistent data
             }
@@ -826,27 +826,27 @@ namespace App
 
                 case JobKind.Listed:
                 case JobKind.ListedAlt:
-                    job.Label = (string)RecentEntry.NormalizePath(input.ReadString());
+                    job.Label = RecentEntry.NormalizePath(input.ReadString());
                     break;
             }
 
-            job.Priority = input.ReadUInt16();
+            job.BillingStep = input.ReadUInt16();
 
-            ReadTimer(input, job.Worker, dayMode, version);
+            ReadTimer(input, job.DayPart, dayMode, version);
 
             if (input.ReadBoolean())
             {
-                job.DelayedItem = new DelayedTask();
-                job.DelayedItem.Interval = new TimeSpan(input.ReadInt64());
-                job.DelayedItem.Elapsed = new TimeSpan(input.ReadInt64());
-                ReadTimer(input, job.DelayedItem, nightMode, version);
+                job.NightPart = new DelayedTask();
+                job.NightPart.Interval = new TimeSpan(input.ReadInt64());
+                job.NightPart.Elapsed = new TimeSpan(input.ReadInt64());
+                ReadTimer(input, job.NightPart, nightMode, version);
             }
 
             if (input.ReadBoolean())
             {
-                job.ReadyItem = new ReadyTask();
-                job.ReadyItem.Callback = (Toggle)input.ReadByte();
-                ReadTimer(input, job.ReadyItem, eveningMode, version);
+                job.OffPeakPart = new ReadyTask();
+                job.OffPeakPart.Callback = (Toggle)input.ReadByte();
+                ReadTimer(input, job.OffPeakPart, eveningMode, version);
             }
 
             if (version > 0)
@@ -867,7 +867,7 @@ namespace App
             BinaryReader input = (BinaryReader)reader;
             TaskBase task = (TaskBase)target;
 
-            task.Delay = input.ReadDouble();
+            task.OutgoingRate = input.ReadDouble();
             task.Rate = input.ReadDouble();
 
             if (!input.ReadBoolean())
@@ -887,8 +887,8 @@ namespace App
                 task.ActiveTimer.Mode = TimerMode.None;
 
             task.ActiveTimer.Duration = new TimeSpan(input.ReadInt64());
-            task.ActiveTimer.Speed = input.ReadDouble();
-            task.ActiveTimer.Phase = input.ReadDouble();
+            task.ActiveTimer.OutgoingRate = input.ReadDouble();
+            task.ActiveTimer.Rate = input.ReadDouble();
         }
 
         public static void ClearPlans(ref PlanStore store)
@@ -928,7 +928,7 @@ namespace App
                 {
                     byte fileVersion = reader.ReadByte();
 
-                    if (fileVersion <= 1)
+                    if (fileVersion <= FormatVersion)
                     {
                         plan = new Job(JobKind.Prefix);
 
@@ -952,15 +952,15 @@ namespace App
 
                     if (template != null)
                     {
-                        bvz<TaskBase>(ref plan.Worker, template.Worker, false, true);
-                        bvz<DelayedTask>(ref plan.DelayedItem, template.DelayedItem, false, true);
-                        bvz<ReadyTask>(ref plan.ReadyItem, template.ReadyItem, false, true);
+                        MergePart<TaskBase>(ref plan.DayPart, template.DayPart, false, true);
+                        MergePart<DelayedTask>(ref plan.NightPart, template.NightPart, false, true);
+                        MergePart<ReadyTask>(ref plan.OffPeakPart, template.OffPeakPart, false, true);
                     }
                 }
             }
             catch
             {
-                MessageBox.Show((string)SettingsLoader.tf, (string)SettingsLoader.we);
+                MessageBox.Show(SettingsLoader.ReadErrorText, SettingsLoader.we);
                 return null;
             }
 
@@ -986,18 +986,13 @@ namespace App
             CacheHost.CacheManager.cab();
         }
 
-        private static void bwa(PlanStore store)
+        private static void AttachInstance(PlanStore store)
         {
-        }
-
-        private static DateTime dao(Appointment appointment)
-        {
-            return appointment.Start;
         }
 
         // A part is replaced by the source part when replace is set, or filled from it when
         // fillMissing is set and the part is missing.
-        internal static void bvz<T>(ref T target, T source, bool replace, bool fillMissing)
+        internal static void MergePart<T>(ref T target, T source, bool replace, bool fillMissing)
         {
             if (replace || (fillMissing && target == null))
                 target = source;

@@ -121,17 +121,17 @@ namespace App
             // The presence of recent.dat marks the new layout; without it the old apps file is
             // read and split into app and cache lists, then both are written back in the new
             // layout.
-            if (System.IO.File.Exists(ContactSettings.AppDirectory + "recent.dat"))
+            if (System.IO.File.Exists(ContactSettings.AppDirectory + RecentFile))
             {
-                ReadEntries("recent.dat", AppsEntry,
+                ReadEntries(RecentFile, AppsEntry,
                    ContactSettings.ImageOpacity, true, false);
 
-                ReadEntries("recent_cache.dat", CacheEntry,
-                    65535, true, true);
+                ReadEntries(RecentCacheFile, CacheEntry,
+                    MaxCacheEntries, true, true);
             }
             else
             {
-                ReadEntries("recent_apps.dat", AppsEntry,
+                ReadEntries(RecentAppsFile, AppsEntry,
                     ContactSettings.ImageOpacity, false, false);
 
                 // Moves cacheable entries out of the app list; the index is stepped back after
@@ -155,13 +155,13 @@ namespace App
                     }
                 }
 
-                WriteEntries("recent.dat", AppsEntry,
+                WriteEntries(RecentFile, AppsEntry,
                     ContactSettings.ImageOpacity, false);
 
-                WriteEntries("recent_cache.dat", CacheEntry,
-                    65535, true);
+                WriteEntries(RecentCacheFile, CacheEntry,
+                    MaxCacheEntries, true);
 
-                Indexer.TryDeleteFile(ContactSettings.AppDirectory + "recent_apps.dat");
+                Indexer.TryDeleteFile(ContactSettings.AppDirectory + RecentAppsFile);
             }
 
             PruneStaleEntries();
@@ -238,7 +238,7 @@ namespace App
             }
             catch
             {
-                MessageBox.Show(SettingsLoader.tf, SettingsLoader.we);
+                MessageBox.Show(SettingsLoader.ReadErrorText, SettingsLoader.we);
             }
         }
 
@@ -271,14 +271,14 @@ namespace App
             object labelText, object location, object arguments, object displayName)
         {
             InsertEntry<RecentEntry>(Indexer.HistoryEntries, ContactSettings.ImageOpacity, kind, useCount, position, note, target, labelText, location, arguments, displayName, Category.Custom);
-            WriteEntries("recent.dat", Indexer.HistoryEntries, ContactSettings.ImageOpacity, false);
+            WriteEntries(RecentFile, Indexer.HistoryEntries, ContactSettings.ImageOpacity, false);
         }
 
         public static void AddCacheEntry(int useCount, int position, object note, object target,
             object labelText, object location, object arguments, object displayName, Category category)
         {
-            InsertEntry<RecentEntry>(Indexer.Archive, 65535, EntryKind.Call, useCount, position, note, target, labelText, location, arguments, displayName, category);
-            WriteEntries("recent_cache.dat", Indexer.Archive, 65535, true);
+            InsertEntry<RecentEntry>(Indexer.Archive, MaxCacheEntries, EntryKind.Call, useCount, position, note, target, labelText, location, arguments, displayName, category);
+            WriteEntries(RecentCacheFile, Indexer.Archive, MaxCacheEntries, true);
             PruneStaleEntries();
         }
 
@@ -292,7 +292,7 @@ namespace App
             // Targets longer than the configured limit are cut to that length and get a suffix
             // appended.
             if (((string)target).Length > ContactSettings.RetryCount)
-                target = ((string)target).Remove(ContactSettings.RetryCount, ((string)target).Length - ContactSettings.RetryCount) + SettingsLoader.wx;
+                target = ((string)target).Remove(ContactSettings.RetryCount, ((string)target).Length - ContactSettings.RetryCount) + SettingsLoader.TruncationSuffix;
             location = ((string)location).Replace(" &#40;0&#46;0&#46;0&#46;0&#41;", "");
 
             bool cacheable = false;
@@ -359,12 +359,12 @@ namespace App
 
         public static void SaveApps()
         {
-            WriteEntries("recent.dat", Indexer.HistoryEntries, ContactSettings.ImageOpacity, false);
+            WriteEntries(RecentFile, Indexer.HistoryEntries, ContactSettings.ImageOpacity, false);
         }
 
         public static void SaveCache()
         {
-            WriteEntries("recent_cache.dat", Indexer.Archive, 65535, true);
+            WriteEntries(RecentCacheFile, Indexer.Archive, MaxCacheEntries, true);
         }
 
         private static void WriteEntries(Object fileName, List<RecentEntry> entry, int count, bool withCategory)
@@ -427,7 +427,7 @@ namespace App
             catch
             {
                 // Write failures are reported by message only; the in-memory list is kept as is.
-                MessageBox.Show(SettingsLoader.tg, SettingsLoader.we);
+                MessageBox.Show(SettingsLoader.WriteErrorText, SettingsLoader.we);
             }
         }
     }

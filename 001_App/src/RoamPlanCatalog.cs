@@ -36,7 +36,7 @@ namespace App
 			// the store has no base roaming plan; callers must check for null even when the result
 			// is true.
 			catalog = null;
-			if (GetStatus() == default(ContactSettings.Toggle))
+			if (ContactSettings.GetPrimaryFlag16384() == Toggle.Off)
 			{
 				return true;
 			}
@@ -44,18 +44,18 @@ namespace App
 			{
 				return true;
 			}
-			if (GetFieldValue(store, RoamPlanKind) == null)
+			if (PlanStore.FindFirstPlanOfKind(store, RoamPlanKind) == null)
 			{
 				return true;
 			}
 			catalog = new RoamPlanCatalog();
-			path = (string)JoinStrings((object)ContactSettings.AppDirectory, (object)AppStrings.Resources2.byz(1986));
+			path = (string)JoinStrings(ContactSettings.AppDirectory, AppStrings.Resources2.byz(1986));
 			count = 0;
-			if (FileExists((object)path))
+			if (FileExists(path))
 			{
 				try
 				{
-					BinaryReader reader = new BinaryReader((Stream)OpenFile((object)path, FileMode.Open));
+					BinaryReader reader = new BinaryReader((Stream)OpenFile(path, FileMode.Open));
 					try
 					{
 						byte version = ReadVersionByte(reader);
@@ -89,7 +89,7 @@ namespace App
 				{
 					if (showErrors)
 					{
-						ShowError((object)SettingsLoader.tf, (object)SettingsLoader.we);
+						ShowError(SettingsLoader.ReadErrorText, SettingsLoader.we);
 					}
 					catalog = null;
 					return false;
@@ -122,9 +122,9 @@ namespace App
 			}
 			// Plan numbers are 1-based positions in Plans, so the first name matches plan file 1.
 			// Empty padding entries never match because a blank name is rejected above.
-			for (int i = 0; i < CountPlans((object)((RoamPlanCatalog)catalog).Plans); i++)
+			for (int i = 0; i < CountPlans(((RoamPlanCatalog)catalog).Plans); i++)
 			{
-				if (PlanNameEquals((object)((RoamPlanCatalog)catalog).Plans[i], name))
+				if (PlanNameEquals(((RoamPlanCatalog)catalog).Plans[i], name))
 				{
 					planNumber = i + 1;
 					break;
@@ -143,18 +143,18 @@ namespace App
 			Job plan = new Job(RoamPlanKind);
 			// The plan number is substituted into the file name pattern to build the per-plan file
 			// path.
-			string path = (string)JoinPath((object)ContactSettings.AppDirectory, (object)AppStrings.Resources2.byz(2034), ReplaceText((object)AppStrings.Resources2.byz(2054), (object)AppStrings.Resources2.byz(2090), (object)planNumber.ToString()));
-			if (FileExists((object)path))
+			string path = (string)JoinPath(ContactSettings.AppDirectory, AppStrings.Resources2.byz(2034), ReplaceText(AppStrings.Resources2.byz(2054), AppStrings.Resources2.byz(2090), planNumber.ToString()));
+			if (FileExists(path))
 			{
 				try
 				{
-					BinaryReader reader = new BinaryReader((Stream)OpenFile((object)path, FileMode.Open));
+					BinaryReader reader = new BinaryReader((Stream)OpenFile(path, FileMode.Open));
 					try
 					{
 						byte version = ReadVersionByte(reader);
 						// Versions above 1 are skipped without reading fields, and the plan is
 						// still returned as a new, unread Job.
-						if (version <= 1 && !ReadFieldChecked((object)reader, (object)plan, (int)version))
+						if (version <= PlanStore.FormatVersion && !ReadFieldChecked(reader, plan, version))
 						{
 							plan = null;
 						}
@@ -171,7 +171,7 @@ namespace App
 				catch
 				{
 					// A partly read plan is not used for billing, as in PlanStore.LoadPrefixPlan.
-					ShowError((object)SettingsLoader.tf, (object)SettingsLoader.we);
+					ShowError(SettingsLoader.ReadErrorText, SettingsLoader.we);
 					plan = null;
 				}
 			}
@@ -181,14 +181,14 @@ namespace App
 			}
 			// Each part of the loaded plan is merged with the matching part of the store's base
 			// roaming plan; with no base plan the loaded plan is returned unmerged.
-			Job basePlan = (Job)GetFieldValue(store, RoamPlanKind);
+			Job basePlan = PlanStore.FindFirstPlanOfKind(store, RoamPlanKind);
 			if (basePlan == null)
 			{
 				return plan;
 			}
-			PlanStore.bvz<TaskBase>(ref plan.Worker, basePlan.Worker, false, true);
-			PlanStore.bvz<DelayedTask>(ref plan.DelayedItem, basePlan.DelayedItem, false, true);
-			PlanStore.bvz<ReadyTask>(ref plan.ReadyItem, basePlan.ReadyItem, false, true);
+			PlanStore.MergePart<TaskBase>(ref plan.DayPart, basePlan.DayPart, false, true);
+			PlanStore.MergePart<DelayedTask>(ref plan.NightPart, basePlan.NightPart, false, true);
+			PlanStore.MergePart<ReadyTask>(ref plan.OffPeakPart, basePlan.OffPeakPart, false, true);
 			return plan;
 		}
 
@@ -207,18 +207,6 @@ namespace App
 		internal static void ClearPlans(object list)
 		{
 			((List<string>)list).Clear();
-		}
-
-		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ContactSettings.Toggle GetStatus()
-		{
-			return ContactSettings.GetPrimaryFlag16384();
-		}
-
-		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetFieldValue(object store, Job.JobKind kind)
-		{
-			return PlanStore.FindFirstPlanOfKind(store, kind);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
