@@ -469,7 +469,7 @@ namespace App
                     scaledHandle = IntPtr.Zero;
                     NativeMethods.BoundsRect bounds = new NativeMethods.BoundsRect(0, 0, width, height);
                     RenderRegion(targetDc, ref bounds);
-                    ayr(targetDc, 0, 0, width, height, sourceDc, 0, 0, size.Width, size.Height, referenceDc);
+                    Canvas.StretchBlt(targetDc, 0, 0, width, height, sourceDc, 0, 0, size.Width, size.Height, NativeGdi.RasterOp.SrcCopy);
                     // Swapping the old object back returns the scaled bitmap, which must happen
                     // before the DCs are freed.
                     scaledHandle = NativeGdi.SelectObject(targetDc, previousHandle);
@@ -499,7 +499,7 @@ namespace App
             {
                 // Any failure frees whatever handles are still set and reports false. Fields
                 // already cleared are skipped.
-                if (coh(scaledHandle, IntPtr.Zero))
+                if (scaledHandle != IntPtr.Zero)
                 {
                     NativeGdi.DeleteObject(scaledHandle);
                 }

@@ -213,8 +213,8 @@ namespace App
                             NativeGdi.SetBkMode(pressedDcs[index], 1);
                             NativeGdi.SetTextAlign(pressedDcs[index], 6);
 
-                            IntPtr normalFont = clo(FontLayoutLoader.Fonts[17]);
-                            IntPtr pressedFont = clo(FontLayoutLoader.Fonts[17]);
+                            IntPtr normalFont = FontLayoutLoader.Fonts[17].ToHfont();
+                            IntPtr pressedFont = FontLayoutLoader.Fonts[17].ToHfont();
                             normalFont = NativeGdi.SelectObject(normalDcs[index], normalFont);
                             pressedFont = NativeGdi.SelectObject(pressedDcs[index], pressedFont);
 
@@ -360,11 +360,6 @@ namespace App
         private static void chz()
         {
             Redraw(true);
-        }
-
-        private static IntPtr clo(Font font)
-        {
-            return font.ToHfont();
         }
 
         private static void col(Control box, object value)

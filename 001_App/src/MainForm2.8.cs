@@ -93,7 +93,7 @@ namespace App
 		        {
 		          // The scaled case stretches the original size into the smaller target. The plain
 		          // copy below only works when source and target sizes match.
-		          ayr(targetDc, 0, 0, size.Width, size.Height, sourceDc, 0, 0, original.Width, original.Height, hdc);
+		          Canvas.StretchBlt(targetDc, 0, 0, size.Width, size.Height, sourceDc, 0, 0, original.Width, original.Height, NativeGdi.RasterOp.SrcCopy);
 		        }
 		        else
 		        {
@@ -252,14 +252,14 @@ namespace App
 		          hasFailed = true;
 		          return System.IntPtr.Zero;
 		        }
-		        handle = clo(font);
+		        handle = font.ToHfont();
 		      }
 		      finally
 		      {
 		        if (font != null)
 		        {
-		          // The managed Font is passed to cle in every case, including after the early
-		          // return. Only the handle from clo is returned.
+		          // The managed Font is disposed in every case, including after the early return.
+		          // Only its handle is returned.
 		          cle(font);
 		        }
 		      }
@@ -295,7 +295,7 @@ namespace App
 		      }
 		      else
 		      {
-		        handle = clo(font);
+		        handle = font.ToHfont();
 		        result = handle;
 		      }
 		    }
@@ -314,7 +314,7 @@ namespace App
 		{
 		  // The handle is selected back into dc without being deleted; the caller keeps ownership
 		  // of the object that was swapped out.
-		  if (coh(handle, System.IntPtr.Zero))
+		  if (handle != System.IntPtr.Zero)
 		  {
 		    NativeGdi.SelectObject(dc, handle);
 		    handle = System.IntPtr.Zero;
@@ -326,17 +326,17 @@ namespace App
 		{
 		  // Each object is selected out of dc and then deleted, before the DC itself is released,
 		  // and every released reference is set to zero so a second call does nothing.
-		  if (coh(extra, System.IntPtr.Zero))
+		  if (extra != System.IntPtr.Zero)
 		  {
 		    NativeGdi.DeleteObject(NativeGdi.SelectObject(dc, extra));
 		    extra = System.IntPtr.Zero;
 		  }
-		  if (coh(bitmap, System.IntPtr.Zero))
+		  if (bitmap != System.IntPtr.Zero)
 		  {
 		    NativeGdi.DeleteObject(NativeGdi.SelectObject(dc, bitmap));
 		    bitmap = System.IntPtr.Zero;
 		  }
-		  if (coh(dc, System.IntPtr.Zero))
+		  if (dc != System.IntPtr.Zero)
 		  {
 		    NativeGdi.DeleteDC(dc);
 		    dc = System.IntPtr.Zero;
@@ -348,16 +348,16 @@ namespace App
 		{
 		  // Unlike FreeHandleTriple, extra is selected back but neither deleted nor set to zero,
 		  // so the caller keeps it.
-		  if (coh(extra, System.IntPtr.Zero))
+		  if (extra != System.IntPtr.Zero)
 		  {
 		    NativeGdi.SelectObject(dc, extra);
 		  }
-		  if (coh(bitmap, System.IntPtr.Zero))
+		  if (bitmap != System.IntPtr.Zero)
 		  {
 		    NativeGdi.DeleteObject(NativeGdi.SelectObject(dc, bitmap));
 		    bitmap = System.IntPtr.Zero;
 		  }
-		  if (coh(dc, System.IntPtr.Zero))
+		  if (dc != System.IntPtr.Zero)
 		  {
 		    NativeGdi.DeleteDC(dc);
 		    dc = System.IntPtr.Zero;
@@ -367,22 +367,11 @@ namespace App
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private static void FreeHandleSafe(ref IntPtr handle)
 		{
-		  if (coh(handle, System.IntPtr.Zero))
+		  if (handle != System.IntPtr.Zero)
 		  {
 		    NativeGdi.DeleteObject(handle);
 		    handle = System.IntPtr.Zero;
 		  }
-		}
-
-		// The copy is stretched to the target size; the reference DC is not needed for it.
-		private static void ayr(IntPtr target, int x, int y, int width, int height, IntPtr source, int sourceX, int sourceY, int sourceWidth, int sourceHeight, IntPtr reference)
-		{
-		  Canvas.StretchBlt(target, x, y, width, height, source, sourceX, sourceY, sourceWidth, sourceHeight, NativeGdi.RasterOp.SrcCopy);
-		}
-
-		private static bool coh(IntPtr first, IntPtr second)
-		{
-		  return first != second;
 		}
 	}
 }
