@@ -68,7 +68,7 @@ namespace App
                         {
                             // The process object is always released, whether the wait finished or
                             // the launch returned null.
-                            cle(process);
+                            process.Dispose();
                         }
                     }
                 }
@@ -123,7 +123,7 @@ namespace App
                             {
                                 if (second != null)
                                 {
-                                    cle(second);
+                                    second.Dispose();
                                 }
                             }
                         }
@@ -406,7 +406,7 @@ namespace App
             {
                 if (dialog != null)
                 {
-                    cle(dialog);
+                    dialog.Dispose();
                 }
             }
             return fileName;
@@ -487,7 +487,7 @@ namespace App
                     {
                         if (picture != null)
                         {
-                            cle(picture);
+                            picture.Dispose();
                         }
                     }
                     NativeGdi.DeleteObject(scaledHandle);

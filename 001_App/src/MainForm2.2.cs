@@ -356,7 +356,7 @@ namespace App
 			{
 				if (dialog != null)
 				{
-					cle(dialog);
+					dialog.Dispose();
 				}
 			}
 		}

@@ -10,7 +10,7 @@ namespace App
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool DrawTextRuns(object text, object caption, MainForm.ViewMode mode, bool showForm, bool copyBackground, object inputValue, ref string[] buttons)
         {
-            // These codes select how each ayr blit combines source and destination; SourceCopy
+            // These codes select how each blit combines source and destination; SourceCopy
             // overwrites, SourceAnd masks and SourcePaint adds the coloured layer on top of the
             // mask.
             const NativeGdi.RasterOp SourceCopy = (NativeGdi.RasterOp)13369376;
@@ -22,7 +22,7 @@ namespace App
             int shadowOffset = Scale * 2;
             Indexer.ParseFieldIndices(TargetHandle, ref breaks, text, ListFont, FontLayoutLoader.Widths[16], ref parsedCount, FontLayoutLoader.Flags[16]);
             // breaks holds the start offset of each wrapped run plus an end offset, so N+1 entries
-            // give N text lines; clq frees the list after the runs are drawn.
+            // give N text lines; ClearItems empties the list after the runs are drawn.
             int lineCount = Indexer.ItemCount(breaks) - 1;
 
             switch (mode)
@@ -299,26 +299,26 @@ namespace App
                 {
                     form.statusText = (string)text;
                     if (mode == (MainForm.ViewMode)3)
-                        col(form.inputBox, inputValue);
+                        form.inputBox.Text = (string)inputValue;
                     form.viewBounds = new NativeMethods.BoundsRect(viewLeft, viewTop, viewRight, viewBottom);
                     form.selectionBounds = new NativeMethods.BoundsRect(selLeft, selTop, selRight, selBottom);
-                    cqs((Indexer.Kind)28);
+                    StateKind = Indexer.Kind.Dialog;
                     // The frame is 2 Scale units larger than the popup in each direction, to allow
                     // for the shadow offset.
                     ayr(WindowHandle, left, top, frameWidth, frameHeight, BoardRegion.Width, 5, true, true);
                     Canvas.DrawBitmap(WindowHandle, 0, 0, BoardRegion.Width, PaddingSize.Height, TargetHandle, 0, 0, SourceCopy);
                     ShowView(form);
-                    cqs((Indexer.Kind)11);
+                    StateKind = Indexer.Kind.Ready;
                     CloseView(form);
                 }
                 finally
                 {
-                    // The finally block makes sure cle runs for the form even when showing it
+                    // The finally block makes sure the form is disposed even when showing it
                     // throws.
                     if (form != null)
-                        cle(form);
+                        form.Dispose();
                 }
-                chz();
+                Redraw(true);
             }
 
             // Only mode 4 allocates these arrays. Both arrays have buttons.Length + 1 slots, so
@@ -354,17 +354,6 @@ namespace App
         private static void cht()
         {
             Application.DoEvents();
-        }
-
-        // The board under the closed pop-up is drawn again.
-        private static void chz()
-        {
-            Redraw(true);
-        }
-
-        private static void col(Control box, object value)
-        {
-            box.Text = (string)value;
         }
 
         private static void cle(IDisposable item)

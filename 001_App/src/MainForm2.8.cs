@@ -260,7 +260,7 @@ namespace App
 		        {
 		          // The managed Font is disposed in every case, including after the early return.
 		          // Only its handle is returned.
-		          cle(font);
+		          font.Dispose();
 		        }
 		      }
 		      result = handle;

@@ -144,7 +144,7 @@ namespace App
         {
             if (graphics != null)
             {
-                cle(graphics);
+                graphics.Dispose();
                 graphics = null;
             }
         }

@@ -758,7 +758,7 @@ internal partial class MainForm2 : Form {
 		Indexer.SetFlag(ref Indexer.Flag, true);
 		if (refreshTimer != null)
 		{
-			cle(refreshTimer);
+			refreshTimer.Dispose();
 			// Clearing the field makes IsTimerRunning report false and lets ResetTimer create a
 			// new timer next time.
 			refreshTimer = null;
@@ -966,7 +966,7 @@ internal partial class MainForm2 : Form {
 			return;
 		}
 		ReadToken(false);
-		cqs(Indexer.Kind.Pending);
+		StateKind = Indexer.Kind.Pending;
 		if (ContactSettings.DisplayModeSetting != ContactSettings.DisplayMode.Persistent)
 		{
 			Indexer.Process(RecordBase.Mode2.None);
@@ -1121,11 +1121,6 @@ internal partial class MainForm2 : Form {
 	private static void TryHandleInput(ref Indexer.Kind token, Indexer.Kind kind)
 	{
 		Indexer.Kinds.Insert(0, Indexer.Kind.Redraw);
-	}
-
-	private static void cqs(Indexer.Kind kind)
-	{
-		StateKind = kind;
 	}
 
 	/// <summary>
