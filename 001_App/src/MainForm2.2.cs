@@ -597,7 +597,7 @@ namespace App
 			}
 			if (rows > 0)
 			{
-				ActiveIndex = ayr(BlockLocator, ActiveIndex);
+				ActiveIndex = ActivateRow(BlockLocator, ActiveIndex);
 				SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 			}
 		}

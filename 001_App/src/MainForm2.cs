@@ -688,7 +688,7 @@ internal partial class MainForm2 : Form {
 	private void StopWorkerThread()
 	{
 		// Returns at once unless threadStarted is set, so repeated calls are harmless. The
-		// priority is set back to Normal before the thread is handed to ckq.
+		// priority is set back to Normal before the thread is aborted.
 		if (!threadStarted)
 		{
 			return;
@@ -711,7 +711,7 @@ internal partial class MainForm2 : Form {
 		// negative.
 		if (value >= 0)
 		{
-			ActiveIndex = ayr(BlockLocator, value);
+			ActiveIndex = ActivateRow(BlockLocator, value);
 			if (ActiveIndex < 0)
 			{
 				SelectEntry(-1);
@@ -723,7 +723,7 @@ internal partial class MainForm2 : Form {
 		}
 		else if (CurrentErrorCode() >= 0)
 		{
-			SelectEntry(cpp(BlockLocator, CurrentErrorCode()));
+			SelectEntry(ClauseIndexOrNone(BlockLocator, CurrentErrorCode()));
 		}
 		BlockLocator.BuildDetail(TargetHandle);
 	}
@@ -974,13 +974,13 @@ internal partial class MainForm2 : Form {
 		}
 		// A load in progress or a nonzero MainForm.clickCount starts the sync thread and redraws
 		// the list. Otherwise the list is redrawn with the two extra false arguments, and only
-		// when IsFocused is set or chy() returns false.
+		// when IsFocused is set or the window is not minimised.
 		if (IsLoading || MainForm.clickCount > 0)
 		{
 			HasChanges = StartSyncThread(false);
 			ayr(SettingsLoader.wz, SettingsLoader.wy, MainForm.ViewMode.List);
 		}
-		else if (IsFocused || !chy())
+		else if (IsFocused || WindowState != FormWindowState.Minimized)
 		{
 			ayr(SettingsLoader.wz, SettingsLoader.wy, MainForm.ViewMode.List, false, false);
 		}
@@ -1098,9 +1098,9 @@ internal partial class MainForm2 : Form {
 		list.TrimExcess();
 	}
 
-	// A contact row of the list is kept and becomes the one marked row; a header row or a row
+	// A contact row of the list is kept and becomes the one active row; a header row or a row
 	// past the end becomes -1.
-	private static int ayr(Indexer locator, int row)
+	private static int ActivateRow(Indexer locator, int row)
 	{
 		Indexer.Lookups.ForEach(item => item.IsActive = false);
 		if (row < Indexer.ItemCount(Indexer.Lookups) && Indexer.Lookups[row].Owner > EntryKind.Header)
@@ -1112,7 +1112,7 @@ internal partial class MainForm2 : Form {
 	}
 
 	// A clause index still in the list is kept; any other becomes -1.
-	private static int cpp(Indexer locator, int entry)
+	private static int ClauseIndexOrNone(Indexer locator, int entry)
 	{
 		return entry < Indexer.ItemCount(Indexer.Clauses) ? entry : -1;
 	}
@@ -1141,11 +1141,6 @@ internal partial class MainForm2 : Form {
 		ThreadPriority previous = Thread.CurrentThread.Priority;
 		Thread.CurrentThread.Priority = priority;
 		return previous;
-	}
-
-	private bool chy()
-	{
-		return WindowState == FormWindowState.Minimized;
 	}
 
 	/// <summary>
