@@ -16,28 +16,28 @@ namespace App
 			bool first = true;
 			Indexer.Kind mode = CurrentKind();
 			if (mode == Indexer.Kind.auto) {
-				mode = cie();
+				mode = BoardOrientation();
 			}
 			int sourceX;
 			switch (mode) {
 			case Indexer.Kind.top:
-				sourceX = kind == Indexer.Kind.down ? cqf(1) : cqf(0);
+				sourceX = kind == Indexer.Kind.down ? PageLeft(1) : PageLeft(0);
 				break;
 			case Indexer.Kind.last:
-				sourceX = kind == Indexer.Kind.up ? cqf(0) : cqf(1);
+				sourceX = kind == Indexer.Kind.up ? PageLeft(0) : PageLeft(1);
 				break;
 			case Indexer.Kind.bottom:
 			case Indexer.Kind.first:
-				sourceX = kind == Indexer.Kind.pageup ? cqf(1) : cqf(0);
+				sourceX = kind == Indexer.Kind.pageup ? PageLeft(1) : PageLeft(0);
 				break;
 			case Indexer.Kind.end:
-				sourceX = kind == Indexer.Kind.down ? cqf(0) : cqf(1);
+				sourceX = kind == Indexer.Kind.down ? PageLeft(0) : PageLeft(1);
 				break;
 			case Indexer.Kind.landscape:
-				sourceX = kind == Indexer.Kind.left ? cqf(1) : cqf(0);
+				sourceX = kind == Indexer.Kind.left ? PageLeft(1) : PageLeft(0);
 				break;
 			case Indexer.Kind.portrait:
-				sourceX = kind == Indexer.Kind.right ? cqf(0) : cqf(1);
+				sourceX = kind == Indexer.Kind.right ? PageLeft(0) : PageLeft(1);
 				break;
 			default:
 				sourceX = 0;
@@ -47,7 +47,7 @@ namespace App
 			int scroll = KindOffset(kind);
 			int start = -scroll;
 			int visibleHeight = CurrentOffset();
-			int visibleWidth = cig();
+			int visibleWidth = BoardRegion.Width;
 			int index = 0;
 			SlotAllocator slot = PendingItems[index];
 			// When scroll is not positive and start falls outside the first slot's [Anchor,
@@ -175,18 +175,13 @@ namespace App
 		}
 
 		// Auto follows the board: landscape when it is wider than high.
-		private static Indexer.Kind cie()
+		private static Indexer.Kind BoardOrientation()
 		{
 			return BoardRegion.Width > BoardRegion.Height ? Indexer.Kind.landscape : Indexer.Kind.portrait;
 		}
 
-		private static int cig()
-		{
-			return BoardRegion.Width;
-		}
-
 		// Page 0 is the board, page 1 the strip beside it.
-		private static int cqf(int page)
+		private static int PageLeft(int page)
 		{
 			return page * BoardRegion.Width;
 		}

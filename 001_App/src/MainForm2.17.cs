@@ -493,7 +493,7 @@ namespace App
                     NativeGdi.DeleteObject(scaledHandle);
                     scaledHandle = IntPtr.Zero;
                 }
-                cht();
+                Application.DoEvents();
             }
             catch
             {

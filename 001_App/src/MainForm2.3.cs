@@ -305,7 +305,7 @@ namespace App
                     StateKind = Indexer.Kind.Dialog;
                     // The frame is 2 Scale units larger than the popup in each direction, to allow
                     // for the shadow offset.
-                    ayr(WindowHandle, left, top, frameWidth, frameHeight, BoardRegion.Width, 5, true, true);
+                    CopyPopupFrame(WindowHandle, left, top, frameWidth, frameHeight, BoardRegion.Width, 5, true, true);
                     Canvas.DrawBitmap(WindowHandle, 0, 0, BoardRegion.Width, PaddingSize.Height, TargetHandle, 0, 0, SourceCopy);
                     ShowView(form);
                     StateKind = Indexer.Kind.Ready;
@@ -332,7 +332,7 @@ namespace App
                 }
             }
 
-            cht();
+            Application.DoEvents();
             return Aborted;
         }
 
@@ -346,7 +346,7 @@ namespace App
         }
 
         // The frame of the pop-up is copied to the window from the composed copy beside the board.
-        private static void ayr(IntPtr window, int left, int top, int width, int height, int sourceOffset, int steps, bool shadow, bool wait)
+        private static void CopyPopupFrame(IntPtr window, int left, int top, int width, int height, int sourceOffset, int steps, bool shadow, bool wait)
         {
             Canvas.DrawBitmap(window, left, top, width, height, TargetHandle, left + sourceOffset, top, NativeGdi.RasterOp.SrcCopy);
         }
