@@ -40,7 +40,7 @@ namespace App
                 }
                 // A target that starts with a backslash must exist. Otherwise a warning is shown
                 // and nothing is started.
-                if (Indexer.TextLength(target) > 0 && cpw(target, 0) == '\\' && !System.IO.File.Exists(target))
+                if (Indexer.TextLength(target) > 0 && target[0] == '\\' && !System.IO.File.Exists(target))
                 {
                     ayr(string.Concat(target, SettingsLoader.wf), SettingsLoader.we, MainForm.ViewMode.Warning);
                     return false;
@@ -99,13 +99,13 @@ namespace App
                     // This repeats the toggle test from the first check and runs only when the
                     // window was missing before launch. It waits up to 2000 for the window, and
                     // the result must be under 10 before the second launch is tried.
-                    if (windowMissing && ContactSettings.GetPrimaryFlag4() != ContactSettings.Toggle.Off && ContactSettings.GetPrimaryFlag8() != ContactSettings.Toggle.On && aya(ref window, className, windowName, 2000, true, false) < 10)
+                    if (windowMissing && ContactSettings.GetPrimaryFlag4() != ContactSettings.Toggle.Off && ContactSettings.GetPrimaryFlag8() != ContactSettings.Toggle.On && WaitForWindow(ref window, className, windowName, 2000, true, false) < 10)
                     {
                         Thread.Sleep(500);
                         NativeGdi.keybd_event(112, 0, 0, 0);
                         NativeGdi.keybd_event(112, 0, 2, 0);
                         string reference = null;
-                        if (ayb(ref window, ref reference, ref caption, 100, ref className, ref windowName))
+                        if (FindCaptionWindow(ref window, ref reference, ref caption, 100, ref className, ref windowName))
                         {
                             // This pause comes before the second launch with the full arguments,
                             // so the newly found window has time to settle before it receives
@@ -131,7 +131,7 @@ namespace App
                 }
                 else if (kind == RecentEntry.EntryKind.Call && ContactSettings.DisplayModeSetting == ContactSettings.DisplayMode.Extended
                     && string.Compare(target, 0, Strings.StringTable.byz(22880), 0, Indexer.TextLength(Strings.StringTable.byz(22892))) == 0
-                    && aya(ref window, Strings.StringTable.byz(22904), Strings.StringTable.byz(22920), 1000, false, false) < 5)
+                    && WaitForWindow(ref window, Strings.StringTable.byz(22904), Strings.StringTable.byz(22920), 1000, false, false) < 5)
                 {
                     // This runs only in extended display mode, when the target matches at offset 0
                     // and the window appears within 1000 with a result under 5. The two calls are
@@ -140,8 +140,8 @@ namespace App
                     NativeMethods.PostMessageToWindow(window, 257, 13, 0);
                 }
             }
-            // These kinds are not recorded after launch. Every other kind is added through ayr and
-            // then ciz runs.
+            // These kinds are not recorded after launch. Every other kind is added with AddAppEntry
+            // and then SaveApps runs.
             switch (kind)
             {
                 case RecentEntry.EntryKind.Call:
@@ -177,7 +177,7 @@ namespace App
             // notified, so it reads the new value.
             if (NativeMethods.HandlesEqual(window, IntPtr.Zero))
             {
-                if (!axt(RecentEntry.EntryKind.Setting, x, y, DefaultText, number, DefaultText, subject, path, string.Concat(Strings.StringTable.byz(23004), value), false, false))
+                if (!StartAndWatchProcess(RecentEntry.EntryKind.Setting, x, y, DefaultText, number, DefaultText, subject, path, string.Concat(Strings.StringTable.byz(23004), value), false))
                 {
                     return false;
                 }
@@ -200,10 +200,10 @@ namespace App
             string trimmed = (string)Indexer.TrimText(value);
             // The leading character is tested on the trimmed copy, but the removal is done on the
             // untrimmed value. Only one character is removed.
-            if (Indexer.TextLength(trimmed) > 0 && cpw(trimmed, 0) == '+')
+            if (Indexer.TextLength(trimmed) > 0 && trimmed[0] == '+')
             {
                 int index = Indexer.FindText(value, Strings.StringTable.byz(23146));
-                value = cqr(value, index, 1);
+                value = ((string)value).Remove(index, 1);
             }
             return (string)value;
         }
@@ -246,20 +246,20 @@ namespace App
             string prefix = (string)NativeMethods.ReplaceText(entry.Path, Strings.StringTable.byz(23158), "");
             // A leading '0' is stripped only when the entry's IsHidden is On. A leading '+' is
             // stripped only when a prefix will be added.
-            if (cpw(trimmed, 0) == '0')
+            if (trimmed[0] == '0')
             {
                 if (entry.IsHidden == ContactSettings.Toggle.On)
                 {
                     index = Indexer.FindText(text, Strings.StringTable.byz(23164));
-                    text = (string)cqr(text, index, 1);
+                    text = text.Remove(index, 1);
                 }
             }
-            else if (cpw(trimmed, 0) == '+')
+            else if (trimmed[0] == '+')
             {
                 if (Indexer.TextLength(prefix) > 0)
                 {
                     index = Indexer.FindText(text, Strings.StringTable.byz(23170));
-                    text = (string)cqr(text, index, 1);
+                    text = text.Remove(index, 1);
                 }
             }
             // The prefix goes in front and the suffix goes after. Both are skipped when empty.
@@ -334,13 +334,13 @@ namespace App
             {
                 return false;
             }
-            // The dial string is built from the prefixed number. The route is chosen by the cjp
-            // toggle, then by display mode.
+            // The dial string is built from the prefixed number. The route is chosen by the
+            // GetPrimaryFlag16 toggle, then by display mode.
             string dialString = (string)NativeMethods.ReplaceText(fullNumber, Strings.StringTable.byz(23202), "");
             if (ContactSettings.GetPrimaryFlag16() == ContactSettings.Toggle.On)
             {
                 dialString = (string)NativeMethods.ReplaceText(ContactSettings.AddressBookPath, Strings.StringTable.byz(23208), dialString);
-                axt(RecentEntry.EntryKind.Call, x, y, prompt, DefaultText, title, fullNumber, ContactSettings.PrimaryNumber, dialString, false, false);
+                StartAndWatchProcess(RecentEntry.EntryKind.Call, x, y, prompt, DefaultText, title, fullNumber, ContactSettings.PrimaryNumber, dialString, false);
             }
             else if (ContactSettings.DisplayModeSetting == ContactSettings.DisplayMode.Normal)
             {
@@ -349,7 +349,7 @@ namespace App
             else
             {
                 dialString = string.Concat(Strings.StringTable.byz(23216), dialString);
-                axt(RecentEntry.EntryKind.Call, x, y, prompt, DefaultText, title, fullNumber, dialString, DefaultText, false, false);
+                StartAndWatchProcess(RecentEntry.EntryKind.Call, x, y, prompt, DefaultText, title, fullNumber, dialString, DefaultText, false);
             }
             // The call is recorded with the prefixed number and the original number for every dial
             // route.
@@ -429,7 +429,7 @@ namespace App
             {
                 NativeGdi.GetObject(imageHandle, 24, out size);
                 bool keepOriginal = false;
-                // The original file is reused only when cny gives equal results for both paths and
+                // The original file is reused only when both paths have the same extension and
                 // the image already fits the screen with at least one side exactly matching.
                 // Otherwise it is rescaled.
                 if (string.Equals(System.IO.Path.GetExtension(sourcePath), System.IO.Path.GetExtension(targetPath)))
@@ -453,11 +453,11 @@ namespace App
                 else
                 {
                     sourceDc = NativeGdi.CreateCompatibleDC(referenceDc);
-                    // azm returns the object previously held by sourceDc, and imageHandle now
+                    // SelectObject returns the object sourceDc held before, and imageHandle now
                     // refers to that object. This lets the later FreeHandleTriple call put it back
                     // and free both.
                     imageHandle = NativeGdi.SelectObject(sourceDc, imageHandle);
-                    double scale = csb(ScreenSize.Width, ScreenSize.Height, size.Width, size.Height);
+                    double scale = FitScale(ScreenSize.Width, ScreenSize.Height, size.Width, size.Height);
                     int width = (int)Math.Round(size.Width * scale);
                     int height = (int)Math.Round(size.Height * scale);
                     targetDc = NativeGdi.CreateCompatibleDC(referenceDc);
@@ -481,7 +481,7 @@ namespace App
                     Bitmap picture = Image.FromHbitmap(scaledHandle);
                     try
                     {
-                        picture.Save(targetPath, cjq());
+                        picture.Save(targetPath, System.Drawing.Imaging.ImageFormat.Jpeg);
                     }
                     finally
                     {
@@ -555,9 +555,9 @@ namespace App
         {
             int length = 0;
             if (CurrentKind() == Indexer.Kind.Recent)
-                axt(RecentEntry.EntryKind.Sms, 0, 0, DefaultText, DefaultText, DefaultText, DefaultText, SmsScheme + JoinRecentEntries(Indexer.Slots, Indexer.Records), DefaultText, false, false);
+                StartAndWatchProcess(RecentEntry.EntryKind.Sms, 0, 0, DefaultText, DefaultText, DefaultText, DefaultText, SmsScheme + JoinRecentEntries(Indexer.Slots, Indexer.Records), DefaultText, false);
             else
-                axt(RecentEntry.EntryKind.Email, 0, 0, LookupEntryName() ?? DefaultText, DefaultText, DefaultText, DefaultText, MailtoScheme + BuildReport(ref length, true), DefaultText, false, false);
+                StartAndWatchProcess(RecentEntry.EntryKind.Email, 0, 0, LookupEntryName() ?? DefaultText, DefaultText, DefaultText, DefaultText, MailtoScheme + BuildReport(ref length, true), DefaultText, false);
         }
 
         private static void MarkEntry(SortKey key)
@@ -601,16 +601,11 @@ namespace App
             }
         }
 
-        private bool axt(RecentEntry.EntryKind kind, int x, int y, string title, string number, string text, string subject, string target, string arguments, bool waitForExit, bool hidden)
-        {
-            return StartAndWatchProcess(kind, x, y, title, number, text, subject, target, arguments, waitForExit);
-        }
-
         /// <summary>
         /// Waits up to timeout milliseconds, in steps of 100, for the window to appear; returns the
         /// number of steps waited.
         /// </summary>
-        private static int aya(ref IntPtr window, string className, string windowName, int timeout, bool visible, bool foreground)
+        private static int WaitForWindow(ref IntPtr window, string className, string windowName, int timeout, bool visible, bool foreground)
         {
             int steps = 0;
             while ((window = NativeMethods.FindWindow(className, windowName)) == IntPtr.Zero && steps * 100 < timeout)
@@ -621,24 +616,14 @@ namespace App
             return steps;
         }
 
-        private static bool ayb(ref IntPtr window, ref string reference, ref string caption, int timeout, ref string className, ref string windowName)
+        private static bool FindCaptionWindow(ref IntPtr window, ref string reference, ref string caption, int timeout, ref string className, ref string windowName)
         {
             window = NativeMethods.FindWindow(className, caption);
             return window != IntPtr.Zero;
         }
 
-        private static System.Drawing.Imaging.ImageFormat cjq()
-        {
-            return System.Drawing.Imaging.ImageFormat.Jpeg;
-        }
-
-        private static object cqr(object text, int index, int count)
-        {
-            return ((string)text).Remove(index, count);
-        }
-
         // The scale that fits width by height into the screen.
-        private static double csb(int screenWidth, int screenHeight, int width, int height)
+        private static double FitScale(int screenWidth, int screenHeight, int width, int height)
         {
             return Math.Min((double)screenWidth / width, (double)screenHeight / height);
         }
