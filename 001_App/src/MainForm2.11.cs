@@ -91,7 +91,7 @@ namespace App
                     slotIndex++;
                     // If no further slot exists, a new allocator is made on the same handle slot
                     // as the first one. The count changes and the index is stepped back by one so
-                    // it addresses the slot chosen after cpv reorders the list.
+                    // it addresses the slot chosen after RemoveSlotAt reorders the list.
                     if (Indexer.ItemCount(PendingItems) <= slotIndex) {
                         SlotAllocator extra = new SlotAllocator(PendingItems[0].Slot);
                         PendingItems.Add(extra);

@@ -21,23 +21,21 @@ namespace App
         }
 
         /// <summary>
-        /// Runs ShowErrorMessage with message and notify through ckb, passed this form as the
-        /// target; the intro says the error text is shown on the form's thread.
+        /// Runs ShowErrorMessage with message and notify on the form's thread.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Navigate(string message, bool notify)
         {
-            MainForm2 form = this;
             MainForm2.NavigateHandler handler = ShowErrorMessage;
             object[] args = new object[] { message, notify };
-            form.Invoke(handler, args);
+            Invoke(handler, args);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Shutdown()
         {
             Document.SetBusy(false);
-            // Any nonzero DisplayModeSetting takes the crl path; only zero falls through to cml.
+            // Either display mode sets the store busy again.
             if (ContactSettings.DisplayModeSetting != 0)
             {
                 Document.SetBusy(true);
@@ -52,7 +50,7 @@ namespace App
         public void RunLocked(bool redraw)
         {
             object syncObject;
-            // The same object is kept in syncObject so cky releases exactly what ckx took, even if
+            // The same object is kept in syncObject so Exit releases exactly what Enter took, even if
             // SyncRoot changes meanwhile.
             System.Threading.Monitor.Enter(syncObject = SyncRoot);
             try

@@ -163,7 +163,7 @@ namespace App
         {
             // The ready flag is set before any handle is freed, and the order below matters:
             // bitmaps and the pooled slots go first, then the window DC is given back, and only
-            // then is the canvas disposed. ReleaseCanvasDc still takes Canvas, so disposing it
+            // then is the canvas disposed. ReleaseDeviceContext still takes Canvas, so disposing it
             // earlier would hand a dead canvas to that call.
             IsReady = true;
             RenderFrame();
