@@ -253,8 +253,8 @@ namespace App
             // Padding is one fortieth of the width, so a 480 board gets 12.
             Padding = BoardRegion.Width / 40;
 
-            // When app is set, the method stops here and RunPipeline is skipped.
-            if (app)
+            // When IsStarting is set, the method stops here and RunPipeline is skipped.
+            if (IsStarting)
             {
                 return true;
             }
@@ -272,7 +272,7 @@ namespace App
                 ContactSettings.ThumbnailWidth = level;
             }
 
-            api = Limit(5000, (int)NativeGdi.GetTickCount());
+            LevelTicks = Limit(5000, (int)NativeGdi.GetTickCount());
             // The scroll margins grow with Scale, and the speed factor is scaled by 50/1000. For
             // example, a factor of 1000 gives 50.
             ConfigureScroll(BlockLocator, Scale * 10, Scale * 10, (int)(ComputeScale() * 50d / 1000d));

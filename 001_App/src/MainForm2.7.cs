@@ -455,9 +455,9 @@ namespace App
                 // Cleared after Abort so a second call does not abort the same thread again.
                 workerThread = null;
             }
-            // While the constructor loads the skin (app set), it closes the window itself once the
+            // While the constructor loads the skin (IsStarting), it closes the window itself once the
             // window is shown: closed here, the window would be gone before Application.Run.
-            if (close == true && !app)
+            if (close == true && !IsStarting)
             {
                 Close();
             }

@@ -631,9 +631,9 @@ internal partial class MainForm2 : Form {
 	private IContainer components;
 
 	// Set while the constructor loads the skin; the worker thread runs the pipeline then.
-	private static bool app;
+	private static bool IsStarting;
 
-	private static int api;
+	private static int LevelTicks;
 
 	// Ticks of the animation timer after which a moving list is made to settle.
 	private const int TickLimit = 20;
@@ -1034,7 +1034,7 @@ internal partial class MainForm2 : Form {
 		RedrawPending = true;
 		// The window opens on the contact list.
 		Indexer.CurrentSlot = Indexer.Kind.Contacts;
-		app = true;
+		IsStarting = true;
 		// Without a skin there is nothing to show: the window closes as soon as it opens.
 		if (!RenderPage(true, true))
 		{
@@ -1043,7 +1043,7 @@ internal partial class MainForm2 : Form {
 			Shown += delegate { Close(); };
 			return;
 		}
-		app = false;
+		IsStarting = false;
 		// The dialling-prefix list of the range page.
 		inputHandler.BuildSkinEntries();
 		BlockLocator.Rebuild();
