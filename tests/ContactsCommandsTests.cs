@@ -261,7 +261,7 @@ namespace App.Tests
 
             File.WriteAllLines(PhoneStatusWindow.ContactsFile, new[] { "101|GeneralField9=Aki", "102|GeneralField9=Hanako|Number0=5551234", "103|GeneralField9=Zed" });
             Assert.True(Within(5000, () => Names() == "Aki,Hanako,Zed"));
-            Assert.Equal("Hanako", Indexer.Clauses[(int)Run("CurrentErrorCode")].SecondaryKey);
+            Assert.Equal("Hanako", Indexer.Clauses[(int)Run("SelectedEntry")].SecondaryKey);
             Assert.Equal(1, recent.Position);
 
             Set(form, "StateKind", Kind.Dialog);
@@ -271,7 +271,7 @@ namespace App.Tests
             Set(form, "StateKind", Kind.Ready);
             Assert.Equal("Aki,Hanako,Zed", Names());
             Assert.True(Within(3000, () => Names() == "Aki,Zed"));
-            Assert.Equal("Zed", Indexer.Clauses[(int)Run("CurrentErrorCode")].SecondaryKey);
+            Assert.Equal("Zed", Indexer.Clauses[(int)Run("SelectedEntry")].SecondaryKey);
             Assert.Equal(-1, recent.Position);
         }
 

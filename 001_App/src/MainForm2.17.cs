@@ -539,12 +539,12 @@ namespace App
                 ShowStatusMessage(DefaultText, ComposeDisplayText(null, record.Location), record.Label, record.UseCount, record.Position, record.Origin);
                 return;
             }
-            if (CurrentErrorCode() < 0)
+            if (SelectedEntry() < 0)
                 return;
-            SortKey key = Indexer.Clauses[CurrentErrorCode()];
+            SortKey key = Indexer.Clauses[SelectedEntry()];
             foreach (System.Collections.Generic.KeyValuePair<int, string> field in PhoneStatusWindow.Contacts[key.Priority].Numbers)
             {
-                ShowStatusMessage(DefaultText, ComposeDisplayText(null, field.Value), key.SecondaryKey, key.Revision, CurrentErrorCode(), (RecentEntry.Category)field.Key);
+                ShowStatusMessage(DefaultText, ComposeDisplayText(null, field.Value), key.SecondaryKey, key.Revision, SelectedEntry(), (RecentEntry.Category)field.Key);
                 return;
             }
         }

@@ -127,7 +127,7 @@ namespace App
 			case PhoneStatusWindow.NotificationEvent.ItemChangedRemote:
 				// A selected item uses the current index; any other is mapped from its id, and one
 				// that the list cannot place is dropped.
-				clauseIndex = wasSelected ? CurrentErrorCode() : MapIndex(itemId);
+				clauseIndex = wasSelected ? SelectedEntry() : MapIndex(itemId);
 
 				if (clauseIndex < 0)
 				{
@@ -447,7 +447,7 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void MoveSelection()
 		{
-			if (CurrentErrorCode() < 0)
+			if (SelectedEntry() < 0)
 			{
 				return;
 			}
@@ -467,7 +467,7 @@ namespace App
 			// If restoring the selection failed, it falls back to the previous position clamped to
 			// the last lookup, then to row 0 if only clauses remain. With no row, the entries are
 			// reset.
-			if (CurrentErrorCode() < 0)
+			if (SelectedEntry() < 0)
 			{
 				if (Indexer.ItemCount(Indexer.Lookups) > 0)
 				{
@@ -493,7 +493,7 @@ namespace App
 				}
 			}
 
-			if (CurrentErrorCode() >= 0)
+			if (SelectedEntry() >= 0)
 			{
 				ProcessQueue(ActiveIndex);
 				return;

@@ -161,7 +161,7 @@ namespace App {
 					}
 				}
 				// The action key opens the selected contact's detail and Escape leaves it.
-				if (e.KeyCode == Keys.Return && CurrentErrorCode () >= 0)
+				if (e.KeyCode == Keys.Return && SelectedEntry () >= 0)
 					ApplyMode (Indexer.Kind.CustomView);
 				if (e.KeyCode == Keys.Escape && CurrentKind () == Indexer.Kind.CustomView)
 					ApplyMode (Indexer.Kind.Contacts);
@@ -391,8 +391,8 @@ namespace App {
 				} else {
 					int row = BlockLocator.Locate (e.X, e.Y);
 					// A tap on the row already selected marks or unmarks its contact.
-					if (row >= 0 && row == ActiveIndex && CurrentErrorCode () >= 0)
-						MarkEntry (Indexer.Clauses [CurrentErrorCode ()]);
+					if (row >= 0 && row == ActiveIndex && SelectedEntry () >= 0)
+						MarkEntry (Indexer.Clauses [SelectedEntry ()]);
 					ProcessQueue (row);
 				}
 				Redraw (true);

@@ -655,7 +655,7 @@ internal partial class MainForm2 : Form {
 	private Thread syncThread;
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	private static int CurrentErrorCode()
+	private static int SelectedEntry()
 	{
 		return currentEntry;
 	}
@@ -707,7 +707,7 @@ internal partial class MainForm2 : Form {
 	private void ProcessQueue(int value)
 	{
 		// A non-negative value is resolved through BlockLocator, and a negative result is passed
-		// on as -1. A negative value instead reuses the current entry, but only when CurrentErrorCode() is not
+		// on as -1. A negative value instead reuses the current entry, but only when SelectedEntry() is not
 		// negative.
 		if (value >= 0)
 		{
@@ -721,9 +721,9 @@ internal partial class MainForm2 : Form {
 				SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 			}
 		}
-		else if (CurrentErrorCode() >= 0)
+		else if (SelectedEntry() >= 0)
 		{
-			SelectEntry(ClauseIndexOrNone(BlockLocator, CurrentErrorCode()));
+			SelectEntry(ClauseIndexOrNone(BlockLocator, SelectedEntry()));
 		}
 		BlockLocator.BuildDetail(TargetHandle);
 	}
