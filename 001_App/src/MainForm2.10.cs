@@ -1,8 +1,0 @@
-using System.Windows.Forms;
-
-namespace App
-{
-    internal partial class MainForm2 : Form
-    {
-    }
-}
