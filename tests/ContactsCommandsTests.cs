@@ -160,16 +160,16 @@ namespace App.Tests
             Indexer.Ranges.Add(new TextItem(false) { Index = 1 });
             try
             {
-                MainForm2.ActiveIndex3 = 1;
+                MainForm2.DialPlanIndex = 1;
                 Assert.Equal("1234_23176312345678_23188#9", MainForm2.ComposeDisplayText("999", "312345678"));
                 // A number that already holds the marker is left as it is.
                 Assert.Equal("312_23152", MainForm2.ComposeDisplayText(null, "312_23152"));
-                MainForm2.ActiveIndex3 = 0;
+                MainForm2.DialPlanIndex = 0;
                 Assert.Equal("312345678", MainForm2.ComposeDisplayText(null, "312345678"));
             }
             finally
             {
-                MainForm2.ActiveIndex3 = 0;
+                MainForm2.DialPlanIndex = 0;
             }
         }
 
@@ -196,11 +196,11 @@ namespace App.Tests
             string[] none = null;
             while (FontLayoutLoader.Fonts.Count < 20)
                 FontLayoutLoader.Fonts.Add(new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, 10));
-            Run(DialogResult.Cancel, "DrawTextRuns", "_1", "_2", (MainForm.ViewMode)3, true, false, "abc", none);
+            Run(DialogResult.Cancel, "ShowPopup", "_1", "_2", (MainForm.ViewMode)3, true, false, "abc", none);
             Assert.Equal("abc", ((MainForm)shown[0]).inputBox.Text);
             Assert.False(MainForm2.Aborted);
-            Assert.Equal(false, Run("DrawTextRuns", "_1", "_2", (MainForm.ViewMode)4, true, false, null, none));
-            Run("DrawTextRuns", "_1", "_2", (MainForm.ViewMode)4, true, false, null, new[] { "_3", "_4" });
+            Assert.Equal(false, Run("ShowPopup", "_1", "_2", (MainForm.ViewMode)4, true, false, null, none));
+            Run("ShowPopup", "_1", "_2", (MainForm.ViewMode)4, true, false, null, new[] { "_3", "_4" });
             // Unfocused, the full dialog waits while the setting asks for that.
             Set(form, "IsFocused", true);
             Run("RunGuardedSection");

@@ -90,8 +90,8 @@ namespace App.Tests
         public void Dispose()
         {
             form.StopTimer();
-            Set(form, "ActiveIndex2", (ushort)0);
-            MainForm2.ActiveIndex3 = 0;
+            Set(form, "CategoryIndex", (ushort)0);
+            MainForm2.DialPlanIndex = 0;
             Directory.Delete(dir, true);
         }
 
@@ -120,7 +120,7 @@ namespace App.Tests
         {
             Run("HandleMouseDown", form, new MouseEventArgs(MouseButtons.Left, 1, x, ys[0], 0));
             foreach (int y in ys.Skip(1))
-                Run("HandleMouseEvent2", form, new MouseEventArgs(MouseButtons.Left, 0, x, y, 0));
+                Run("HandleMouseMove", form, new MouseEventArgs(MouseButtons.Left, 0, x, y, 0));
             Run("HandleMouseUp", form, new MouseEventArgs(MouseButtons.Left, 1, x, ys.Last(), 0));
         }
 
@@ -186,10 +186,10 @@ namespace App.Tests
             Assert.Equal(new[] { "Golf", "Work" }, Indexer.Nodes.Skip(2).Select(n => n.Text));
             Assert.Equal(new[] { 1, 2 }, Indexer.Nodes.Skip(2).Select(n => (int)n.Codes[0]));
 
-            Set(form, "ActiveIndex2", (ushort)3);
+            Set(form, "CategoryIndex", (ushort)3);
             Run("RunPipeline", false, false);
             Assert.Equal(new[] { 204, 202 }, Indexer.Lookups.Where(r => r.Owner > EntryKind.Header).Select(r => Indexer.Clauses[r.Index].Revision));
-            Set(form, "ActiveIndex2", (ushort)0);
+            Set(form, "CategoryIndex", (ushort)0);
         }
 
         [Fact]
@@ -216,7 +216,7 @@ namespace App.Tests
             Assert.Equal(-90, Scroll(Kind.Contacts));
             // Beside the bar the 220 pixels are split between the group's two stops, the header
             // and Davis; past half way the list is at Davis.
-            Run("HandleMouseEvent2", form, new MouseEventArgs(MouseButtons.Left, 0, 70, 70, 0));
+            Run("HandleMouseMove", form, new MouseEventArgs(MouseButtons.Left, 0, 70, 70, 0));
             Assert.Equal(-100, Scroll(Kind.Contacts));
             Run("HandleMouseUp", form, new MouseEventArgs(MouseButtons.Left, 1, 70, 70, 0));
             Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);
@@ -229,7 +229,7 @@ namespace App.Tests
             PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
             Run("RunPipeline", true, false);
             Run("HandleMouseDown", form, new MouseEventArgs(MouseButtons.Left, 1, 230, 250, 0));
-            Run("HandleMouseEvent2", form, new MouseEventArgs(MouseButtons.Left, 0, 140, 250, 0));
+            Run("HandleMouseMove", form, new MouseEventArgs(MouseButtons.Left, 0, 140, 250, 0));
             Assert.Equal(26 - Indexer.Lookups[13].Rank, Scroll(Kind.Contacts));
         }
 
@@ -327,7 +327,7 @@ namespace App.Tests
             Tick(40);
             Assert.Equal(Kind.RangeView, Indexer.CurrentSlot);
             Touch(100, 50);
-            Assert.Equal(1, MainForm2.ActiveIndex3);
+            Assert.Equal(1, MainForm2.DialPlanIndex);
             Assert.Equal("184_231765550", MainForm2.ComposeDisplayText(null, "5550"));
         }
 
@@ -540,7 +540,7 @@ namespace App.Tests
         [Fact]
         public void ADialPlanIsOnlyAppliedWithAnActiveRange()
         {
-            MainForm2.ActiveIndex3 = 0;
+            MainForm2.DialPlanIndex = 0;
             Assert.Equal("0123", MainForm2.ComposeDisplayText("0123", "+49123"));
             Assert.Equal("+49123", MainForm2.ComposeDisplayText(null, "+49123"));
         }

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace App.Tests
 {
-    // App.MainForm is the contacts window's pop-up; its answer reaches MainForm2.DrawTextRuns
+    // App.MainForm is the contacts window's pop-up; its answer reaches MainForm2.ShowPopup
     // through MainForm2.Aborted, which starts true.
     public class PopupTests
     {

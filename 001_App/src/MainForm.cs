@@ -5,7 +5,7 @@ namespace App
 {
 	/// <summary>
 	/// The contacts window's pop-up: a message, a question, an input box or a list of buttons.
-	/// MainForm2.DrawTextRuns composes its skinned picture on the board and hands over the
+	/// MainForm2.ShowPopup composes its skinned picture on the board and hands over the
 	/// caption, the text, the input box size and the touch rectangles of its buttons; the GDI
 	/// stand-in draws no pixels, so the form shows them with WinForms controls. The answer goes
 	/// to MainForm2.Aborted, which a No or Cancel clears.

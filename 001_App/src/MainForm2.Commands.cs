@@ -221,7 +221,7 @@ namespace App
             }
             // With no active range, primary wins when it is non-null. Otherwise fallback is used
             // unchanged.
-            if (ActiveIndex3 <= 0)
+            if (DialPlanIndex <= 0)
             {
                 return text;
             }
@@ -242,7 +242,7 @@ namespace App
             {
                 return text;
             }
-            ContactSettings.SkinEntry entry = ContactSettings.SkinEntries[Indexer.Ranges[ActiveIndex3].Index];
+            ContactSettings.SkinEntry entry = ContactSettings.SkinEntries[Indexer.Ranges[DialPlanIndex].Index];
             string prefix = (string)NativeMethods.ReplaceText(entry.Path, Strings.StringTable.byz(23158), "");
             // A leading '0' is stripped only when the entry's IsHidden is On. A leading '+' is
             // stripped only when a prefix will be added.
@@ -578,9 +578,9 @@ namespace App
             if (row < 0)
                 return;
             if (kind == Indexer.Kind.RangeView)
-                ActiveIndex3 = (ushort)row;
+                DialPlanIndex = (ushort)row;
             else if (row != picked && kind == Indexer.Kind.NodeList)
-                ActiveIndex2 = LayoutLookups((ushort)row);
+                CategoryIndex = LayoutLookups((ushort)row);
             else if (row == picked)
             {
                 rows[row].IsLocked = !rows[row].IsLocked;

@@ -79,7 +79,7 @@ namespace App
             NativeMethods.BoundsRect bounds = default(NativeMethods.BoundsRect);
             IntPtr hdc = handleTable[slot.Slot];
             int savedAnchor = slot.Anchor;
-            string nodeText = Indexer.Nodes[ActiveIndex2].Text;
+            string nodeText = Indexer.Nodes[CategoryIndex].Text;
 
             while (itemIndex < Indexer.ItemCount(items)) {
                 RankedItem item = items[itemIndex];

@@ -56,7 +56,7 @@ namespace App
             try
             {
                 Document.Reload();
-                RenderPage(redraw, true);
+                LoadSkin(redraw, true);
             }
             finally
             {

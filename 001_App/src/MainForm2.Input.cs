@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace App {
 	internal partial class MainForm2 : Form {
-		private void HandleMouseEvent2 (object sender, MouseEventArgs e) {
+		private void HandleMouseMove (object sender, MouseEventArgs e) {
 			lock (SyncRoot) {
 				if (!IsDragging)
 					return;
@@ -345,7 +345,7 @@ namespace App {
 				// A touch on the letter bar jumps at once and scrubs while the finger moves.
 				if (IsPointInColumn (e.X, e.Y)) {
 					SetKind (Indexer.Kind.GroupIndex);
-					HandleMouseEvent2 (sender, e);
+					HandleMouseMove (sender, e);
 				}
 			}
 		}
@@ -393,7 +393,7 @@ namespace App {
 					// A tap on the row already selected marks or unmarks its contact.
 					if (row >= 0 && row == ActiveIndex && SelectedEntry () >= 0)
 						MarkEntry (Indexer.Clauses [SelectedEntry ()]);
-					ProcessQueue (row);
+					SelectRow (row);
 				}
 				Redraw (true);
 			}

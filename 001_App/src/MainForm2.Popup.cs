@@ -8,7 +8,7 @@ namespace App
     internal partial class MainForm2 : System.Windows.Forms.Form
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static bool DrawTextRuns(object text, object caption, MainForm.ViewMode mode, bool showForm, bool copyBackground, object inputValue, ref string[] buttons)
+        public static bool ShowPopup(object text, object caption, MainForm.ViewMode mode, bool showForm, bool copyBackground, object inputValue, ref string[] buttons)
         {
             // These codes select how each blit combines source and destination; SourceCopy
             // overwrites, SourceAnd masks and SourcePaint adds the coloured layer on top of the
@@ -342,7 +342,7 @@ namespace App
         private static bool ayr(object text, object caption, MainForm.ViewMode mode, bool showForm = true, bool copyBackground = true)
         {
             string[] buttons = null;
-            return DrawTextRuns(text, caption, mode, showForm, copyBackground, null, ref buttons);
+            return ShowPopup(text, caption, mode, showForm, copyBackground, null, ref buttons);
         }
 
         // The frame of the pop-up is copied to the window from the composed copy beside the board.

@@ -114,7 +114,7 @@ namespace App
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ProcessQueue(bool release)
+        private void FreeStrips(bool release)
         {
             // Every pooled slot up to Modulus is visited. The release flag picks the triple free,
             // which also clears the cache slot, or the pair free.
@@ -168,7 +168,7 @@ namespace App
             IsReady = true;
             RenderFrame();
             FreeHandleTriple(ref TargetHandle, ref marginHandle, ref embossHandle);
-            ProcessQueue(true);
+            FreeStrips(true);
             ReleaseDeviceContext();
             Canvas.Close();
         }

@@ -9,7 +9,7 @@ namespace App
     internal partial class MainForm2 : Form
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool RenderPage(bool reloadSkin, bool applySettings)
+        public bool LoadSkin(bool reloadSkin, bool applySettings)
         {
             IsReady = false;
             ReleaseDeviceContext();
@@ -365,7 +365,7 @@ namespace App
                     Indexer.BuildSchedule();
                     Indexer.Apply(true, true);
                 }
-                ActiveIndex2 = LayoutLookups(ActiveIndex2);
+                CategoryIndex = LayoutLookups(CategoryIndex);
                 if (applySettings)
                 {
                     BuildHeaderRow();

@@ -58,7 +58,7 @@ namespace App
 				// The new clause was just appended, so its position is the last index, count minus
 				// one.
 				clauseIndex = Indexer.ItemCount(Indexer.Clauses) - 1;
-				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Added);
+				CategoryIndex = UpdateCursor(CategoryIndex, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Added);
 
 				if (selectedIndex != 0)
 				{
@@ -105,7 +105,7 @@ namespace App
 					}
 				}
 
-				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Removed);
+				CategoryIndex = UpdateCursor(CategoryIndex, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Removed);
 
 				// When the removed item was selected, selection moves to the next item instead of
 				// being restored to selectedIndex.
@@ -147,7 +147,7 @@ namespace App
 					}
 				}
 
-				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Changed);
+				CategoryIndex = UpdateCursor(CategoryIndex, clauseIndex, itemIndex, itemId, Indexer.Cursor2.Changed);
 
 				if (selectedIndex != 0)
 				{
@@ -495,7 +495,7 @@ namespace App
 
 			if (SelectedEntry() >= 0)
 			{
-				ProcessQueue(ActiveIndex);
+				SelectRow(ActiveIndex);
 				return;
 			}
 
@@ -609,7 +609,7 @@ namespace App
 
 		private void ApplyKind(Indexer.Kind kind, int value)
 		{
-			ProcessQueue(value);
+			SelectRow(value);
 		}
 
 		private void BeginNotify()
@@ -676,7 +676,7 @@ namespace App
 
 		private void UpdateBuffers()
 		{
-			RenderPage(false, false);
+			LoadSkin(false, false);
 		}
 
 		private void ReloadTables()

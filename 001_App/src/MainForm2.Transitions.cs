@@ -606,7 +606,7 @@ namespace App
 
         private void ActivateFirstItem()
         {
-            ProcessQueue(0);
+            SelectRow(0);
         }
 
         private void UpdateView()

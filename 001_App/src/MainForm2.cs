@@ -498,9 +498,9 @@ internal partial class MainForm2 : Form {
 
 	private static int selectedIndex;
 
-	private static ushort ActiveIndex2;
+	private static ushort CategoryIndex;
 
-	public static ushort ActiveIndex3;
+	public static ushort DialPlanIndex;
 
 	private static int SelectionStart;
 
@@ -704,7 +704,7 @@ internal partial class MainForm2 : Form {
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	private void ProcessQueue(int value)
+	private void SelectRow(int value)
 	{
 		// A non-negative value is resolved through BlockLocator, and a negative result is passed
 		// on as -1. A negative value instead reuses the current entry, but only when SelectedEntry() is not
@@ -1036,7 +1036,7 @@ internal partial class MainForm2 : Form {
 		Indexer.CurrentSlot = Indexer.Kind.Contacts;
 		IsStarting = true;
 		// Without a skin there is nothing to show: the window closes as soon as it opens.
-		if (!RenderPage(true, true))
+		if (!LoadSkin(true, true))
 		{
 			// The layout loader has shown its own message.
 			ShowErrorMessage(null, false);
@@ -1053,7 +1053,7 @@ internal partial class MainForm2 : Form {
 		animationTimer.Tick += HandleTimer;
 		animationTimer.Tick += HandleTransition;
 		MouseDown += HandleMouseDown;
-		MouseMove += HandleMouseEvent2;
+		MouseMove += HandleMouseMove;
 		MouseUp += HandleMouseUp;
 		KeyDown += HandleKeyDown;
 		FormClosing += HandleClosing;
