@@ -12,16 +12,16 @@ namespace App
     internal partial class MainForm2 : Form {
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void DrawTextRuns(IntPtr target, Indexer.Kind kind, ref List<RankedItem> items) {
-            NativeGdi.RasterOp copyMode = (NativeGdi.RasterOp)0xCC0020;
+            NativeGdi.RasterOp copyMode = NativeGdi.RasterOp.SrcCopy;
             int offset = 0;
             int slotOffset = offset;
             // Reserve is kept free at the bottom. Both loops stop before offset plus reserve
             // reaches the limit.
-            int reserve = KindOffset((Indexer.Kind)3);
+            int reserve = KindOffset(Indexer.Kind.Lookups);
             int limit = CurrentOffset();
             int itemIndex;
             int slotIndex;
-            SyncBlockWindow<RankedItem>((Indexer.Kind)3, ref items, reserve, out itemIndex, out slotIndex, ref offset);
+            SyncBlockWindow<RankedItem>(Indexer.Kind.Lookups, ref items, reserve, out itemIndex, out slotIndex, ref offset);
             // slotOffset is the position inside the current strip. Strips are GlobalLevel units
             // tall.
             slotOffset = offset % SlotAllocator.GlobalLevel;
@@ -105,7 +105,7 @@ namespace App
                 slotOffset = offset % SlotAllocator.GlobalLevel;
                 int head = slotOffset;
                 int anchor = offset;
-                if (item.Owner == (EntryKind)1) {
+                if (item.Owner == EntryKind.Header) {
                     // Rows inside [Anchor, Cursor) are already drawn in this strip and are
                     // skipped. Only rows outside that range are repainted.
                     if (offset < slot.Anchor || slot.Cursor <= offset) {
@@ -113,7 +113,7 @@ namespace App
                         NativeGdi.SelectObject(hdc, HintBitmap);
                         NativeGdi.SetTextAlign(hdc, labelFlags);
                         int labelY = slotOffset + labelTop;
-                        DrawTextRun(hdc, FontLayoutLoader.Thicknesses[1], (FontLayoutLoader.FrameKind)1, FontLayoutLoader.Outlines[7].Value, labelLeft, labelY, item.Label, ref bounds, false);
+                        DrawTextRun(hdc, FontLayoutLoader.Thicknesses[1], FontLayoutLoader.FrameKind.Pen, FontLayoutLoader.Outlines[7].Value, labelLeft, labelY, item.Label, ref bounds, false);
                     }
                     offset += ItemMetrics.Height;
                     slotOffset += ItemMetrics.Height;
@@ -196,7 +196,7 @@ namespace App
             slot.Anchor = savedAnchor;
             // If items remain, the space is full, so no spacer rows are added.
             if (itemIndex < Indexer.ItemCount(items)) {
-                RenderRuns((Indexer.Kind)3, target);
+                RenderRuns(Indexer.Kind.Lookups, target);
                 return;
             }
 
@@ -234,7 +234,7 @@ namespace App
                 }
                 itemIndex++;
             }
-            RenderRuns((Indexer.Kind)3, target);
+            RenderRuns(Indexer.Kind.Lookups, target);
         }
 
         /// <summary>

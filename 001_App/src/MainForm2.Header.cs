@@ -192,7 +192,7 @@ namespace App
 
            NativeGdi.NativeSize size;
            NativeGdi.GetTextExtentExPoint (hdc, text, text.Length, 0, IntPtr.Zero, IntPtr.Zero, out size);
-           SizeF extent = new SizeF ((float)size.Width, (float)size.Height);
+           SizeF extent = new SizeF (size.Width, size.Height);
 
            // Alignment bits 2 and 4 together mean centred text. Centred text wider than its slot
            // would spill both ways, so it is drawn from the slot's left edge and clipped to the
@@ -268,7 +268,7 @@ namespace App
            {
               NativeGdi.NativeSize size;
               NativeGdi.GetTextExtentExPoint (hdc, text, text.Length, 0, IntPtr.Zero, IntPtr.Zero, out size);
-              SizeF extent = new SizeF ((float)size.Width, (float)size.Height);
+              SizeF extent = new SizeF (size.Width, size.Height);
 
               switch (slot)
               {

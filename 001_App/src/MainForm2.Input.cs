@@ -278,7 +278,7 @@ namespace App {
 						if (!TryOpenDevice ())
 							throw new ApplicationException ();
 						ContactSettings.SearchScopeSetting = ContactSettings.SearchScope.Enabled;
-						ApplySetting ((ushort)168);
+						ApplySetting (168);
 					}
 					break;
 				default:

@@ -103,7 +103,7 @@ namespace App
 
 				// Owner values above 1 are entry rows, and the rest are section headers with a
 				// different height.
-				if ((int)item.Owner > 1)
+				if (item.Owner > EntryKind.Header)
 				{
 					// Repaint when outside the drawn range, or when IsActive and IsVisible
 					// disagree, so a selection change forces a redraw even inside the cached

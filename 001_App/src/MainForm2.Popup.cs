@@ -13,9 +13,9 @@ namespace App
             // These codes select how each blit combines source and destination; SourceCopy
             // overwrites, SourceAnd masks and SourcePaint adds the coloured layer on top of the
             // mask.
-            const NativeGdi.RasterOp SourceCopy = (NativeGdi.RasterOp)13369376;
-            const NativeGdi.RasterOp SourcePaint = (NativeGdi.RasterOp)15597702;
-            const NativeGdi.RasterOp SourceAnd = (NativeGdi.RasterOp)8913094;
+            const NativeGdi.RasterOp SourceCopy = NativeGdi.RasterOp.SourceCopy;
+            const NativeGdi.RasterOp SourcePaint = NativeGdi.RasterOp.SourcePaint;
+            const NativeGdi.RasterOp SourceAnd = NativeGdi.RasterOp.SourceAnd;
 
             List<short> breaks = new List<short>();
             int parsedCount = 0;
@@ -133,10 +133,10 @@ namespace App
 
             switch (mode)
             {
-                case (MainForm.ViewMode)0:
-                case (MainForm.ViewMode)1:
+                case MainForm.ViewMode.Question:
+                case MainForm.ViewMode.Warning:
                 case (MainForm.ViewMode)3:
-                    if (mode == (MainForm.ViewMode)1)
+                    if (mode == MainForm.ViewMode.Warning)
                     {
                         viewLeft = left + Indexer.ReadPosition(FontLayoutLoader.Positions, 18, 0);
                         viewTop = footerTop + Indexer.ReadPosition(FontLayoutLoader.Positions, 18, 1);
@@ -222,15 +222,15 @@ namespace App
                             {
                                 Canvas.DrawBitmap(normalDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, normalImage, 0, 0, SourceCopy);
                                 Canvas.DrawBitmap(pressedDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, pressedImage, 0, 0, SourceCopy);
-                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[2], (FontLayoutLoader.FrameKind)2, FontLayoutLoader.Outlines[17].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1), buttons[index], ref textRect, false);
-                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[2], (FontLayoutLoader.FrameKind)3, FontLayoutLoader.Fills[17].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1), buttons[index], ref textRect, false);
+                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[2], FontLayoutLoader.FrameKind.HeaderOutline, FontLayoutLoader.Outlines[17].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1), buttons[index], ref textRect, false);
+                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[2], FontLayoutLoader.FrameKind.HeaderFill, FontLayoutLoader.Fills[17].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1), buttons[index], ref textRect, false);
                             }
                             else
                             {
                                 Canvas.DrawBitmap(normalDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, lastImage, 0, 0, SourceCopy);
                                 Canvas.DrawBitmap(pressedDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, pressedImage, 0, 0, SourceCopy);
-                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[4], (FontLayoutLoader.FrameKind)4, FontLayoutLoader.Outlines[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.xc, ref textRect, false);
-                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[4], (FontLayoutLoader.FrameKind)5, FontLayoutLoader.Fills[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.xc, ref textRect, false);
+                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[4], FontLayoutLoader.FrameKind.FooterOutline, FontLayoutLoader.Outlines[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.xc, ref textRect, false);
+                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[4], FontLayoutLoader.FrameKind.FooterFill, FontLayoutLoader.Fills[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.xc, ref textRect, false);
                             }
 
                             // The fonts are freed on every pass; the DCs and bitmaps live on until

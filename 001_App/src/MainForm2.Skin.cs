@@ -240,7 +240,7 @@ namespace App
                 Scale = BoardRegion.Width / 240;
             }
 
-            ApplyLevel((ushort)0);
+            ApplyLevel(0);
 
             if (metricsChanged)
             {
