@@ -150,7 +150,7 @@ namespace App
 					item = Entries[++index];
 					ownerIndex++;
 					item.Index = ownerIndex;
-					ParseFieldIndices(handle, ref item.ShortItems, item.Details, MainForm2.MixHandle, FontLayoutLoader.Widths[11], ref item.Width, FontLayoutLoader.Flags[11]);
+					ParseFieldIndices(handle, ref item.ShortItems, item.Details, MainForm2.DetailTitleFont, FontLayoutLoader.Widths[11], ref item.Width, FontLayoutLoader.Flags[11]);
 					// The two entries after the header take Entries[0]'s vertical span rather than
 					// getting a span of their own.
 					item.Rank = Entries[0].Rank;
@@ -158,7 +158,7 @@ namespace App
 					item = Entries[++index];
 					ownerIndex++;
 					item.Index = ownerIndex;
-					ParseFieldIndices(handle, ref item.ShortItems, item.Details, MainForm2.TintHandle, FontLayoutLoader.Widths[12], ref item.Width, FontLayoutLoader.Flags[12]);
+					ParseFieldIndices(handle, ref item.ShortItems, item.Details, MainForm2.DetailCaptionFont, FontLayoutLoader.Widths[12], ref item.Width, FontLayoutLoader.Flags[12]);
 					item.Rank = Entries[0].Rank;
 					item.Score = Entries[0].Score;
 					index++;
@@ -214,7 +214,7 @@ namespace App
 				// ownerIndex is the item's current position after the inserts above, so
 				// Entries[ownerIndex] is the source item itself.
 				item = Entries[ownerIndex];
-				ParseFieldIndices(handle, ref item.ShortItems, item.Details, MainForm2.PixelHandle, FontLayoutLoader.Widths[14], ref item.Width, FontLayoutLoader.Flags[14]);
+				ParseFieldIndices(handle, ref item.ShortItems, item.Details, MainForm2.DetailTextFont, FontLayoutLoader.Widths[14], ref item.Width, FontLayoutLoader.Flags[14]);
 				// ShortItems holds segment boundaries, so n boundaries give n - 1 rows. For
 				// example, [0, 5, 12] gives rows of 5 and 7 characters. Fewer than two boundaries
 				// give no text rows.

@@ -110,7 +110,7 @@ namespace App
                     // skipped. Only rows outside that range are repainted.
                     if (offset < slot.Anchor || slot.Cursor <= offset) {
                         NativeGdi.BitBlt(hdc, destX, slotOffset, itemWidth, ItemMetrics.Height, DimPen, srcX, 0, copyMode);
-                        NativeGdi.SelectObject(hdc, HintBitmap);
+                        NativeGdi.SelectObject(hdc, LabelFont);
                         NativeGdi.SetTextAlign(hdc, labelFlags);
                         int labelY = slotOffset + labelTop;
                         DrawTextRun(hdc, FontLayoutLoader.Thicknesses[1], FontLayoutLoader.FrameKind.Pen, FontLayoutLoader.Outlines[7].Value, labelLeft, labelY, item.Label, ref bounds, false);
@@ -142,7 +142,7 @@ namespace App
                             primaryTint.Set(primaryOutline);
                             secondaryTint.Set(secondaryOutline);
                         }
-                        NativeGdi.SelectObject(hdc, ErrorBitmap);
+                        NativeGdi.SelectObject(hdc, PrimaryFont);
                         NativeGdi.SetTextAlign(hdc, primaryFlags);
                         NativeGdi.SetTextColor(hdc, primaryTint.Value);
                         int primaryY = slotOffset + primaryTop;
@@ -158,7 +158,7 @@ namespace App
                         // The second line is optional. An empty or zero-length result draws
                         // nothing below the name.
                         if (Indexer.TextLength(secondaryText) > 0) {
-                            NativeGdi.SelectObject(hdc, ClearBitmap);
+                            NativeGdi.SelectObject(hdc, SecondaryFont);
                             NativeGdi.SetTextAlign(hdc, secondaryFlags);
                             NativeGdi.SetTextColor(hdc, secondaryTint.Value);
                             int secondaryY = slotOffset + secondaryTop;

@@ -434,7 +434,7 @@ namespace App {
 				if (row != null && row.Rank < 0)
 					continue;
 				if (row != null && (row.Kind == ExtendedItem.CellKind.Title || row.Kind == ExtendedItem.CellKind.Caption)) {
-					DrawDetailText (hdc, header, row.Details, row.Kind == ExtendedItem.CellKind.Title ? MixHandle : TintHandle, row.Kind == ExtendedItem.CellKind.Title ? 11 : 12);
+					DrawDetailText (hdc, header, row.Details, row.Kind == ExtendedItem.CellKind.Title ? DetailTitleFont : DetailCaptionFont, row.Kind == ExtendedItem.CellKind.Title ? 11 : 12);
 					continue;
 				}
 				int height = row != null ? row.Score - row.Rank + 1 : SpaceMetrics.Height;
@@ -453,7 +453,7 @@ namespace App {
 				y = header = position % SlotAllocator.GlobalLevel;
 				LayoutSpans (position, y, height, slotIndex);
 				if (row != null && row.Kind >= ExtendedItem.CellKind.GroupText && row.Kind <= ExtendedItem.CellKind.TextLine)
-					DrawDetailText (hdc, y, row.Details, PixelHandle, 14);
+					DrawDetailText (hdc, y, row.Details, DetailTextFont, 14);
 				if (slot.HeadIndex < 0) {
 					slot.HeadIndex = y;
 					slot.Anchor = position;

@@ -147,7 +147,7 @@ namespace App
 							NativeGdi.BitBlt(hdc, iconX, y + iconY, TitleRegion.Width, TitleRegion.Height, icon, 0, 0, NativeGdi.RasterOp.SourcePaint);
 						}
 
-						NativeGdi.SelectObject(hdc, ErrorBitmap);
+						NativeGdi.SelectObject(hdc, PrimaryFont);
 						NativeGdi.SetTextAlign(hdc, textAlign);
 						NativeGdi.SetTextColor(hdc, textTint.Value);
 						int textY = y + textYOffset;
@@ -164,7 +164,7 @@ namespace App
 
 						if (Indexer.TextLength(item.Caption) > 0)
 						{
-							NativeGdi.SelectObject(hdc, ClearBitmap);
+							NativeGdi.SelectObject(hdc, SecondaryFont);
 							NativeGdi.SetTextAlign(hdc, captionAlign);
 							NativeGdi.SetTextColor(hdc, captionTint.Value);
 							int captionY = y + captionYOffset;
@@ -186,7 +186,7 @@ namespace App
 					if (position < slot.Anchor || slot.Cursor <= position)
 					{
 						NativeGdi.BitBlt(hdc, left, y, ItemMetrics.Width, ItemMetrics.Height, DimPen, 0, 0, NativeGdi.RasterOp.SourceCopy);
-						NativeGdi.SelectObject(hdc, HintBitmap);
+						NativeGdi.SelectObject(hdc, LabelFont);
 						NativeGdi.SetTextAlign(hdc, headerAlign);
 						int headerY = y + headerYOffset;
 						DrawTextRun(hdc, FontLayoutLoader.Thicknesses[1], FontLayoutLoader.FrameKind.Pen, FontLayoutLoader.Outlines[7].Value, headerX, headerY, item.Text, ref bounds, false);

@@ -258,7 +258,7 @@ namespace App
             mirrorRect.Left += BoardRegion.Width;
             mirrorRect.Right += BoardRegion.Width;
 
-            NativeGdi.SelectObject(TargetHandle, ResetHandle);
+            NativeGdi.SelectObject(TargetHandle, PopupFont);
             NativeGdi.SetTextAlign(TargetHandle, FontLayoutLoader.Kinds[16]);
             NativeGdi.SetTextColor(TargetHandle, FontLayoutLoader.Outlines[16].Value);
             contentLeft = FontLayoutLoader.Baselines[16] + left;

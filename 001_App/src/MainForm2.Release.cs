@@ -99,18 +99,18 @@ namespace App
             FreeHandleSafe(ref HeaderFont);
             FreeHandleSafe(ref ToolbarFont);
             FreeHandleSafe(ref ItemFont);
-            FreeHandleSafe(ref ErrorBitmap);
-            FreeHandleSafe(ref HintBitmap);
+            FreeHandleSafe(ref PrimaryFont);
+            FreeHandleSafe(ref LabelFont);
             FreeHandleSafe(ref anchorValue);
-            FreeHandleSafe(ref ClearBitmap);
+            FreeHandleSafe(ref SecondaryFont);
             FreeHandleSafe(ref glowHandle);
             FreeHandleSafe(ref shadeHandle);
             FreeHandleSafe(ref ListFont);
-            FreeHandleSafe(ref FallbackPen);
-            FreeHandleSafe(ref ResetHandle);
-            FreeHandleSafe(ref TintHandle);
-            FreeHandleSafe(ref PixelHandle);
-            FreeHandleSafe(ref MixHandle);
+            FreeHandleSafe(ref CursorFont);
+            FreeHandleSafe(ref PopupFont);
+            FreeHandleSafe(ref DetailCaptionFont);
+            FreeHandleSafe(ref DetailTextFont);
+            FreeHandleSafe(ref DetailTitleFont);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -24,17 +24,17 @@ namespace App
             ToolbarFont = GetFontHandle(FontLayoutLoader.Fonts[1]);
             ItemFont = GetFontHandle(FontLayoutLoader.Fonts[2]);
             shadeHandle = GetFontHandle(FontLayoutLoader.Fonts[3]);
-            ErrorBitmap = GetFontHandle(FontLayoutLoader.Fonts[5]);
-            ClearBitmap = GetFontHandle(FontLayoutLoader.Fonts[6]);
-            HintBitmap = GetFontHandle(FontLayoutLoader.Fonts[7]);
+            PrimaryFont = GetFontHandle(FontLayoutLoader.Fonts[5]);
+            SecondaryFont = GetFontHandle(FontLayoutLoader.Fonts[6]);
+            LabelFont = GetFontHandle(FontLayoutLoader.Fonts[7]);
             glowHandle = GetFontHandle(FontLayoutLoader.Fonts[8]);
-            FallbackPen = GetFontHandle(FontLayoutLoader.Fonts[20]);
-            MixHandle = GetFontHandle(FontLayoutLoader.Fonts[11]);
-            TintHandle = GetFontHandle(FontLayoutLoader.Fonts[12]);
-            PixelHandle = GetFontHandle(FontLayoutLoader.Fonts[14]);
+            CursorFont = GetFontHandle(FontLayoutLoader.Fonts[20]);
+            DetailTitleFont = GetFontHandle(FontLayoutLoader.Fonts[11]);
+            DetailCaptionFont = GetFontHandle(FontLayoutLoader.Fonts[12]);
+            DetailTextFont = GetFontHandle(FontLayoutLoader.Fonts[14]);
             anchorValue = GetFontHandle(FontLayoutLoader.Fonts[13]);
             ListFont = GetFontHandle(FontLayoutLoader.Fonts[4]);
-            ResetHandle = GetFontHandle(FontLayoutLoader.Fonts[16]);
+            PopupFont = GetFontHandle(FontLayoutLoader.Fonts[16]);
 
             string headerName = AppStrings.Resources2.GetString(18496);
             string footerName = AppStrings.Resources2.GetString(18520);

@@ -454,19 +454,19 @@ internal partial class MainForm2 : Form {
 
 	private static IntPtr ItemFont;
 
-	private static IntPtr ErrorBitmap;
+	private static IntPtr PrimaryFont;
 
-	public static IntPtr PixelHandle;
+	public static IntPtr DetailTextFont;
 
-	private static IntPtr HintBitmap;
+	private static IntPtr LabelFont;
 
 	private static IntPtr anchorValue;
 
-	public static IntPtr MixHandle;
+	public static IntPtr DetailTitleFont;
 
-	public static IntPtr TintHandle;
+	public static IntPtr DetailCaptionFont;
 
-	private static IntPtr ClearBitmap;
+	private static IntPtr SecondaryFont;
 
 	private static IntPtr glowHandle;
 
@@ -478,9 +478,9 @@ internal partial class MainForm2 : Form {
 
 	private static IntPtr[] cacheSlots;
 
-	private static IntPtr FallbackPen;
+	private static IntPtr CursorFont;
 
-	private static IntPtr ResetHandle;
+	private static IntPtr PopupFont;
 
 	private static Indexer BlockLocator;
 
