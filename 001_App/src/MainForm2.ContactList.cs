@@ -109,7 +109,7 @@ namespace App
                     // Rows inside [Anchor, Cursor) are already drawn in this strip and are
                     // skipped. Only rows outside that range are repainted.
                     if (offset < slot.Anchor || slot.Cursor <= offset) {
-                        NativeGdi.BitBlt(hdc, destX, slotOffset, itemWidth, ItemMetrics.Height, DimPen, srcX, 0, copyMode);
+                        NativeGdi.BitBlt(hdc, destX, slotOffset, itemWidth, ItemMetrics.Height, HeaderRowBitmap, srcX, 0, copyMode);
                         NativeGdi.SelectObject(hdc, LabelFont);
                         NativeGdi.SetTextAlign(hdc, labelFlags);
                         int labelY = slotOffset + labelTop;
@@ -218,7 +218,7 @@ namespace App
                 int head = slotOffset;
                 int anchor = offset;
                 if (offset < slot.Anchor || slot.Cursor <= offset) {
-                    NativeGdi.BitBlt(hdc, destX, slotOffset, SpaceMetrics.Width, SpaceMetrics.Height, AltPen, srcX, 0, copyMode);
+                    NativeGdi.BitBlt(hdc, destX, slotOffset, SpaceMetrics.Width, SpaceMetrics.Height, SpacerBitmap, srcX, 0, copyMode);
                 }
                 offset += SpaceMetrics.Height;
                 slotOffset += SpaceMetrics.Height;

@@ -8,7 +8,7 @@ namespace App
 	internal partial class MainForm2 : Form
 	{
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private IntPtr DrawTextLine(ref IntPtr bitmap, ref NativeGdi.NativeSize size, IntPtr hdc, ref string imageName)
+		private IntPtr LoadSkinBitmap(ref IntPtr bitmap, ref NativeGdi.NativeSize size, IntPtr hdc, ref string imageName)
 		{
 		  bool fromFile;
 		  IntPtr image;
@@ -116,7 +116,7 @@ namespace App
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private IntPtr SetCanvasSize(ref IntPtr bitmap, ref NativeGdi.NativeSize size, IntPtr hdc, int width, int height)
+		private IntPtr CreateBitmapDc(ref IntPtr bitmap, ref NativeGdi.NativeSize size, IntPtr hdc, int width, int height)
 		{
 		  IntPtr dc, result;
 		  try
@@ -186,7 +186,7 @@ namespace App
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private IntPtr CopyPageRegion(ref IntPtr bitmap, IntPtr hdc, IntPtr sourceDc, NativeGdi.NativeSize size, NativeGdi.ColorRef background)
+		private IntPtr BuildMask(ref IntPtr bitmap, IntPtr hdc, IntPtr sourceDc, NativeGdi.NativeSize size, NativeGdi.ColorRef background)
 		{
 		  IntPtr maskDc, mask, targetDc, result;
 		  // This check comes before the try block, so if the mask DC or bitmap cannot be created

@@ -169,7 +169,7 @@ namespace App {
 			}
 		}
 
-		private static void HandleInput (IntPtr handle, Indexer.Kind kind) {
+		private static void DrawList (IntPtr handle, Indexer.Kind kind) {
 			PrepareView (kind, false);
 			UpdateLayout ();
 			switch (kind) {
@@ -246,7 +246,7 @@ namespace App {
 			// Each of the Modulus slots gets its own canvas and a new pending allocator, so every
 			// call adds Modulus entries to PendingItems.
 			for (int i = 0; i < SlotAllocator.Modulus; i++) {
-				handleTable [i] = SetCanvasSize (ref regionTable [i], ref boundsList [i], handle, BoardRegion.Width, baseOffset + SlotAllocator.GlobalLevel);
+				handleTable [i] = CreateBitmapDc (ref regionTable [i], ref boundsList [i], handle, BoardRegion.Width, baseOffset + SlotAllocator.GlobalLevel);
 				NativeGdi.SetBkMode (handleTable [i], 1);
 				PendingItems.Add (new SlotAllocator ());
 			}
@@ -317,13 +317,13 @@ namespace App {
 				if (Canvas.Present (0, 0, BoardRegion.Width, BoardRegion.Height) != 0)
 					return false;
 
-				long first = Device.GetTimestamp ();
+				long first = HighResTimer.GetTimestamp ();
 				Canvas.Present (0, 0, 1, 1);
-				first = Device.GetElapsedMicroseconds (Device.GetTimestamp (), first);
+				first = HighResTimer.GetElapsedMicroseconds (HighResTimer.GetTimestamp (), first);
 
-				long second = Device.GetTimestamp ();
+				long second = HighResTimer.GetTimestamp ();
 				Canvas.Present (0, 0, 1, 1);
-				second = Device.GetElapsedMicroseconds (Device.GetTimestamp (), second);
+				second = HighResTimer.GetElapsedMicroseconds (HighResTimer.GetTimestamp (), second);
 
 				// Returns true only when either 1x1 present takes 4000 or more elapsed units. The
 				// full-size present above must also have returned 0.
@@ -493,7 +493,7 @@ namespace App {
 				return;
 			if (full)
 				RenderPage (CurrentKind (), true);
-			HandleInput (WindowHandle, CurrentKind ());
+			DrawList (WindowHandle, CurrentKind ());
 		}
 
 		// The pinned setting is announced to the window.

@@ -185,7 +185,7 @@ namespace App
 				{
 					if (position < slot.Anchor || slot.Cursor <= position)
 					{
-						NativeGdi.BitBlt(hdc, left, y, ItemMetrics.Width, ItemMetrics.Height, DimPen, 0, 0, NativeGdi.RasterOp.SourceCopy);
+						NativeGdi.BitBlt(hdc, left, y, ItemMetrics.Width, ItemMetrics.Height, HeaderRowBitmap, 0, 0, NativeGdi.RasterOp.SourceCopy);
 						NativeGdi.SelectObject(hdc, LabelFont);
 						NativeGdi.SetTextAlign(hdc, headerAlign);
 						int headerY = y + headerYOffset;
@@ -245,7 +245,7 @@ namespace App
 					int startPosition = position;
 					if (position < slot.Anchor || slot.Cursor <= position)
 					{
-						NativeGdi.BitBlt(hdc, left, y, SpaceMetrics.Width, SpaceMetrics.Height, AltPen, 0, 0, NativeGdi.RasterOp.SourceCopy);
+						NativeGdi.BitBlt(hdc, left, y, SpaceMetrics.Width, SpaceMetrics.Height, SpacerBitmap, 0, 0, NativeGdi.RasterOp.SourceCopy);
 					}
 					position += SpaceMetrics.Height;
 					y += SpaceMetrics.Height;

@@ -178,9 +178,9 @@ namespace App
                         IntPtr pressedImageOld = ScratchHandle;
                         NativeGdi.NativeSize buttonSize = default(NativeGdi.NativeSize);
                         buttonSize.Width = viewRight;
-                        normalImage = ResolveHandle(ref normalImageOld, ref buttonSize, FallbackHandle, ref normalName);
-                        lastImage = ResolveHandle(ref lastImageOld, ref buttonSize, FallbackHandle, ref lastName);
-                        pressedImage = ResolveHandle(ref pressedImageOld, ref buttonSize, FallbackHandle, ref pressedName);
+                        normalImage = LoadButtonImage(ref normalImageOld, ref buttonSize, FallbackHandle, ref normalName);
+                        lastImage = LoadButtonImage(ref lastImageOld, ref buttonSize, FallbackHandle, ref lastName);
+                        pressedImage = LoadButtonImage(ref pressedImageOld, ref buttonSize, FallbackHandle, ref pressedName);
 
                         // There is one more slot than there are buttons. The final slot gets the
                         // lastImage face and the SettingsLoader.xc label.

@@ -9,7 +9,7 @@ namespace App
     internal partial class MainForm2 : Form
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void RenderFrame()
+        private void FreeSkinHandles()
         {
             FreeHandleTriple(ref HighlightHandle, ref unlockHandle, ref ScratchHandle);
             FreeHandleTriple(ref UnderlineHandle, ref syncHandle, ref ScratchHandle);
@@ -30,14 +30,14 @@ namespace App
             FreeHandleTriple(ref HighlightBitmap, ref keyHandle, ref ScratchHandle);
             FreeHandleTriple(ref BackgroundBitmap, ref angleHandle, ref ScratchHandle);
             FreeHandleTriple(ref CursorBitmap, ref depthHandle, ref ScratchHandle);
-            FreeHandleTriple(ref DimPen, ref tagHandle, ref ScratchHandle);
-            FreeHandleTriple(ref AltPen, ref boxHandle, ref ScratchHandle);
+            FreeHandleTriple(ref HeaderRowBitmap, ref tagHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpacerBitmap, ref boxHandle, ref ScratchHandle);
             FreeHandleTriple(ref paletteHandle, ref lineHandle2, ref ScratchHandle);
             FreeHandleTriple(ref stringFormatHandle, ref chipHandle, ref ScratchHandle);
             FreeHandleTriple(ref CellBitmapAlt, ref zHandle, ref ScratchHandle);
             FreeHandleTriple(ref CellBitmap, ref alphaHandle, ref ScratchHandle);
             FreeHandleTriple(ref transformHandle, ref colorHandle, ref ScratchHandle);
-            FreeHandleTriple(ref penHandle, ref hueHandle, ref ScratchHandle);
+            FreeHandleTriple(ref DetailTile, ref hueHandle, ref ScratchHandle);
             FreeHandleTriple(ref gradientHandle, ref saturationHandle, ref ScratchHandle);
             FreeHandleTriple(ref hatchHandle, ref brightnessHandle, ref ScratchHandle);
             FreeHandleTriple(ref textureHandle, ref contrastHandle, ref ScratchHandle);
@@ -166,7 +166,7 @@ namespace App
             // then is the canvas disposed. ReleaseDeviceContext still takes Canvas, so disposing it
             // earlier would hand a dead canvas to that call.
             IsReady = true;
-            RenderFrame();
+            FreeSkinHandles();
             FreeHandleTriple(ref TargetHandle, ref marginHandle, ref embossHandle);
             FreeStrips(true);
             ReleaseDeviceContext();

@@ -42,7 +42,7 @@ namespace App
             string highlightName = AppStrings.Resources2.GetString(18594);
             string backgroundName = AppStrings.Resources2.GetString(18632);
             string cursorName = AppStrings.Resources2.GetString(18670);
-            string dimPenName = AppStrings.Resources2.GetString(18708);
+            string headerRowName = AppStrings.Resources2.GetString(18708);
             string paletteName = AppStrings.Resources2.GetString(18740);
             string stringFormatName = AppStrings.Resources2.GetString(18778);
             string spriteAName = AppStrings.Resources2.GetString(18816);
@@ -70,7 +70,7 @@ namespace App
                 dc = WindowHandle;
             }
 
-            BackgroundBitmap = DrawTextLine(ref angleHandle, ref CharMetrics, dc, ref backgroundName);
+            BackgroundBitmap = LoadSkinBitmap(ref angleHandle, ref CharMetrics, dc, ref backgroundName);
             if (Canvas.BackBuffer != IntPtr.Zero)
             {
                 NativeGdi.ReleaseDC(DeviceHandle, dc);
@@ -79,8 +79,8 @@ namespace App
                 dc = BackgroundBitmap;
             }
 
-            CursorBitmap = DrawTextLine(ref depthHandle, ref CharMetrics, dc, ref cursorName);
-            HighlightBitmap = DrawTextLine(ref keyHandle, ref CharMetrics, dc, ref highlightName);
+            CursorBitmap = LoadSkinBitmap(ref depthHandle, ref CharMetrics, dc, ref cursorName);
+            HighlightBitmap = LoadSkinBitmap(ref keyHandle, ref CharMetrics, dc, ref highlightName);
             // A change in character or item height means the locator's cell geometry is stale, so
             // it is rebuilt further down only in that case.
             if (previousHeight != CharMetrics.Height)
@@ -89,25 +89,25 @@ namespace App
             }
 
             previousHeight = ItemMetrics.Height;
-            DimPen = DrawTextLine(ref tagHandle, ref ItemMetrics, dc, ref dimPenName);
+            HeaderRowBitmap = LoadSkinBitmap(ref tagHandle, ref ItemMetrics, dc, ref headerRowName);
             if (previousHeight != ItemMetrics.Height)
             {
                 metricsChanged = true;
             }
 
-            HeaderBitmap = DrawTextLine(ref indexHandle, ref BackdropSize, dc, ref headerName);
-            FooterBitmap = DrawTextLine(ref linkHandle, ref FooterSize, dc, ref footerName);
-            PageNumberBitmap = DrawTextLine(ref offsetHandle, ref MarginRegion, dc, ref pageNumberName);
-            paletteHandle = DrawTextLine(ref lineHandle2, ref OriginMetrics, dc, ref paletteName);
-            stringFormatHandle = DrawTextLine(ref chipHandle, ref padSize, dc, ref stringFormatName);
-            SpriteHandleA = DrawTextLine(ref dropHandle, ref CellRegion, dc, ref spriteAName);
-            SpriteHandleC = DrawTextLine(ref sliderHandle, ref CellRegion, dc, ref spriteCName);
-            SpriteHandleE = DrawTextLine(ref pinHandle, ref CellRegion, dc, ref spriteEName);
-            statusHandle = DrawTextLine(ref hookHandle, ref CellRegion, dc, ref statusName);
-            SpriteHandleG = DrawTextLine(ref cursorPosHandle, ref CellRegion, dc, ref spriteGName);
-            SpriteHandleI = DrawTextLine(ref dotHandle, ref CellRegion, dc, ref spriteIName);
-            SpriteHandleJ = DrawTextLine(ref gapHandle, ref CellRegion, dc, ref spriteJName);
-            SpriteHandleL = DrawTextLine(ref messageHandle, ref CursorSize, dc, ref spriteLName);
+            HeaderBitmap = LoadSkinBitmap(ref indexHandle, ref BackdropSize, dc, ref headerName);
+            FooterBitmap = LoadSkinBitmap(ref linkHandle, ref FooterSize, dc, ref footerName);
+            PageNumberBitmap = LoadSkinBitmap(ref offsetHandle, ref MarginRegion, dc, ref pageNumberName);
+            paletteHandle = LoadSkinBitmap(ref lineHandle2, ref OriginMetrics, dc, ref paletteName);
+            stringFormatHandle = LoadSkinBitmap(ref chipHandle, ref padSize, dc, ref stringFormatName);
+            SpriteHandleA = LoadSkinBitmap(ref dropHandle, ref CellRegion, dc, ref spriteAName);
+            SpriteHandleC = LoadSkinBitmap(ref sliderHandle, ref CellRegion, dc, ref spriteCName);
+            SpriteHandleE = LoadSkinBitmap(ref pinHandle, ref CellRegion, dc, ref spriteEName);
+            statusHandle = LoadSkinBitmap(ref hookHandle, ref CellRegion, dc, ref statusName);
+            SpriteHandleG = LoadSkinBitmap(ref cursorPosHandle, ref CellRegion, dc, ref spriteGName);
+            SpriteHandleI = LoadSkinBitmap(ref dotHandle, ref CellRegion, dc, ref spriteIName);
+            SpriteHandleJ = LoadSkinBitmap(ref gapHandle, ref CellRegion, dc, ref spriteJName);
+            SpriteHandleL = LoadSkinBitmap(ref messageHandle, ref CursorSize, dc, ref spriteLName);
             // Menu rows take the size of a bottom cell; no code here makes their own images.
             ItemSize = SelectedItemSize = CellRegion;
             // Detail rows and the detail's header band take the list's row height and the rows'
@@ -118,7 +118,7 @@ namespace App
             GlyphSize = CharSize = SpaceSize = CharMetrics;
             TabSize = IndentSize = CellRegion;
 
-            // DrawTextLine reports trouble through hasFailed rather than a return value, so the
+            // LoadSkinBitmap reports trouble through hasFailed rather than a return value, so the
             // flag is checked after each batch of bitmaps.
             if (hasFailed)
             {
@@ -160,7 +160,7 @@ namespace App
 
                 LoadItems(dc);
                 // The target canvas is twice the board width, so two pages can sit side by side.
-                TargetHandle = SetCanvasSize(ref marginHandle, ref PaddingSize, dc, BoardRegion.Width * 2, BoardRegion.Height);
+                TargetHandle = CreateBitmapDc(ref marginHandle, ref PaddingSize, dc, BoardRegion.Width * 2, BoardRegion.Height);
                 // Background mode 1 makes text drawn into the target leave the existing pixels
                 // behind it untouched.
                 NativeGdi.SetBkMode(TargetHandle, 1);
@@ -171,9 +171,9 @@ namespace App
 
             // The marker and selected-page bitmaps are copied from the footer and page-number
             // bitmaps, so those must already be built above.
-            MarkerBitmap = CopyPageRegion(ref commandHandle, dc, FooterBitmap, FooterSize, FontLayoutLoader.Overlays[0]);
-            SelectedPageBitmap = CopyPageRegion(ref actionHandle, dc, PageNumberBitmap, MarginRegion, FontLayoutLoader.Overlays[0]);
-            SpriteHandleM = CopyPageRegion(ref frameHandle2, dc, SpriteHandleL, CursorSize, FontLayoutLoader.Overlays[4]);
+            MarkerBitmap = BuildMask(ref commandHandle, dc, FooterBitmap, FooterSize, FontLayoutLoader.Overlays[0]);
+            SelectedPageBitmap = BuildMask(ref actionHandle, dc, PageNumberBitmap, MarginRegion, FontLayoutLoader.Overlays[0]);
+            SpriteHandleM = BuildMask(ref frameHandle2, dc, SpriteHandleL, CursorSize, FontLayoutLoader.Overlays[4]);
 
             if (hasFailed)
             {
@@ -220,13 +220,13 @@ namespace App
 
             // The space bitmap is one character cell, filled with the skin background colour.
             SpaceMetrics.SetDimensions(CharMetrics.Width, CharMetrics.Height);
-            AltPen = SetCanvasSize(ref boxHandle, ref SpaceMetrics, dc, SpaceMetrics.Width, SpaceMetrics.Height);
+            SpacerBitmap = CreateBitmapDc(ref boxHandle, ref SpaceMetrics, dc, SpaceMetrics.Width, SpaceMetrics.Height);
             IntPtr brush = NativeGdi.CreateSolidBrush(FontLayoutLoader.Background);
             NativeMethods.BoundsRect rect = new NativeMethods.BoundsRect(0, 0, SpaceMetrics.Width, SpaceMetrics.Height);
-            NativeGdi.FillRect(AltPen, ref rect, brush);
+            NativeGdi.FillRect(SpacerBitmap, ref rect, brush);
             // The detail background tile (LayoutSpans) is the same, as no code here loads its own image.
-            penHandle = SetCanvasSize(ref hueHandle, ref clientMetrics, dc, SpaceMetrics.Width, SpaceMetrics.Height);
-            NativeGdi.FillRect(penHandle, ref rect, brush);
+            DetailTile = CreateBitmapDc(ref hueHandle, ref clientMetrics, dc, SpaceMetrics.Width, SpaceMetrics.Height);
+            NativeGdi.FillRect(DetailTile, ref rect, brush);
             NativeGdi.DeleteObject(brush);
 
             // Scale is the board width divided by 240, rounded up. For example, 240 gives 1, 241

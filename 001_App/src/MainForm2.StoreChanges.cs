@@ -390,7 +390,7 @@ namespace App
 					HandleKind(kind);
 				}
 
-				HandleInput(TargetHandle, kind);
+				DrawList(TargetHandle, kind);
 
 				if (kind == Indexer.Kind.Select)
 				{
@@ -411,7 +411,7 @@ namespace App
 
 			case Indexer.Kind.Input:
 			case Indexer.Kind.InputAlt:
-				HandleInput(TargetHandle, PeekKind(1));
+				DrawList(TargetHandle, PeekKind(1));
 				return;
 
 			case Indexer.Kind.Refresh:
@@ -632,7 +632,7 @@ namespace App
 
 		private static void PostKind(IntPtr handle, Indexer.Kind kind)
 		{
-			HandleInput(handle, CurrentKind());
+			DrawList(handle, CurrentKind());
 		}
 
 		private static void UpdateKind(Indexer.Kind kind, bool redraw)

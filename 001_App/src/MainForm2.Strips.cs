@@ -124,12 +124,12 @@ namespace App
 								if (step == 0) {
 									step = clientMetrics.Height;
 								}
-								NativeGdi.BitBlt(dest, destX, baseY + done, clientMetrics.Width - clipWidth, step, penHandle, sourceY, clientMetrics.Height - step, NativeGdi.RasterOp.SrcCopy);
+								NativeGdi.BitBlt(dest, destX, baseY + done, clientMetrics.Width - clipWidth, step, DetailTile, sourceY, clientMetrics.Height - step, NativeGdi.RasterOp.SrcCopy);
 								done += step;
 							} while (done < scroll);
 						}
 						else {
-							NativeGdi.BitBlt(dest, destX, baseY, visibleWidth - clipWidth, Math.Abs(skip), AltPen, sourceY, 0, NativeGdi.RasterOp.SrcCopy);
+							NativeGdi.BitBlt(dest, destX, baseY, visibleWidth - clipWidth, Math.Abs(skip), SpacerBitmap, sourceY, 0, NativeGdi.RasterOp.SrcCopy);
 						}
 						NativeGdi.BitBlt(dest, destX, y - skip, visibleWidth - clipWidth, height + skip, handleTable[slot.Slot], sourceY, 0, NativeGdi.RasterOp.SrcCopy);
 					}
@@ -169,7 +169,7 @@ namespace App
 				if (step > height - drawn) {
 					step = height - drawn;
 				}
-				NativeGdi.BitBlt(src, 0, yoffset, clientMetrics.Width, step, penHandle, 0, offset, NativeGdi.RasterOp.SrcCopy);
+				NativeGdi.BitBlt(src, 0, yoffset, clientMetrics.Width, step, DetailTile, 0, offset, NativeGdi.RasterOp.SrcCopy);
 				drawn += step;
 			} while (drawn < height);
 		}

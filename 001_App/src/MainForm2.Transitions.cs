@@ -468,7 +468,7 @@ namespace App
         /// stretches it into a new bitmap of size.Width by the image's own height; returns a memory
         /// DC holding that bitmap or IntPtr.Zero when no file or image loads.
         /// </summary>
-        private static IntPtr ResolveHandle(ref IntPtr bitmap, ref NativeGdi.NativeSize size, IntPtr deviceContext, ref string fileName)
+        private static IntPtr LoadButtonImage(ref IntPtr bitmap, ref NativeGdi.NativeSize size, IntPtr deviceContext, ref string fileName)
         {
             string path = string.Concat(ContactSettings.SkinsDirectory.ToString(), AppStrings.Resources2.GetString(21212), fileName);
             if (File.Exists(path) == false)

@@ -114,9 +114,9 @@ internal partial class MainForm2 : Form {
 
 	private static IntPtr CursorBitmap;
 
-	private static IntPtr DimPen;
+	private static IntPtr HeaderRowBitmap;
 
-	private static IntPtr AltPen;
+	private static IntPtr SpacerBitmap;
 
 	private static IntPtr paletteHandle;
 
@@ -128,7 +128,7 @@ internal partial class MainForm2 : Form {
 
 	private static IntPtr transformHandle;
 
-	private static IntPtr penHandle;
+	private static IntPtr DetailTile;
 
 	private static IntPtr gradientHandle;
 
@@ -550,7 +550,7 @@ internal partial class MainForm2 : Form {
 
 	private static ContactSettings inputHandler;
 
-	public static HighResolutionTimer Device;
+	public static HighResolutionTimer HighResTimer;
 
 	private PhoneStatusWindow Document;
 
@@ -1020,7 +1020,7 @@ internal partial class MainForm2 : Form {
 		Label = ProgramName;
 		permutationTable = new byte[1];
 		SourceBuffer = new byte[1];
-		Device = new HighResolutionTimer();
+		HighResTimer = new HighResolutionTimer();
 		FormBorderStyle = FormBorderStyle.None;
 		Size = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Size;
 		DeviceHandle = Handle;
