@@ -72,7 +72,7 @@ namespace App
                         }
                     }
                 }
-                else if (!NativeMethods.ExecuteShell(target, launchArguments, NativeMethods.DrawMode.Normal))
+                else if (!NativeMethods.ExecuteShell(target, launchArguments, NativeMethods.ShowCommand.Normal))
                 {
                     // Priority is restored before any warning is shown. Email, browser and picture
                     // launches show one shared message. Other kinds name the target in their
@@ -301,7 +301,7 @@ namespace App
                 case ContactSettings.SortOrder.Minimize:
                     BlockLocator.ApplyRatio(0);
                     BlockLocator.ResetRatio();
-                    NativeMethods.ShowWindow(DeviceHandle, NativeMethods.DrawMode.Minimize);
+                    NativeMethods.ShowWindow(DeviceHandle, NativeMethods.ShowCommand.Minimize);
                     return true;
                 default:
                     return false;

@@ -85,7 +85,7 @@ namespace App {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool ExecuteShell(object path, object args, DrawMode show)
+        public static bool ExecuteShell(object path, object args, ShowCommand show)
         {
             // Size must be filled in before the call; the shell reads it to tell which layout of
             // this structure it was given.
@@ -234,7 +234,7 @@ namespace App {
         [DllImport("coredll.dll", EntryPoint="GetForegroundWindow")]
         public static extern IntPtr GetForegroundWindow();
         [DllImport("coredll.dll", EntryPoint="ShowWindow")]
-        public static extern bool ShowWindow(IntPtr hWnd, NativeMethods.DrawMode nCmdShow);
+        public static extern bool ShowWindow(IntPtr hWnd, NativeMethods.ShowCommand nCmdShow);
         [DllImport("coredll.dll", EntryPoint="FindWindow")]
         public static extern IntPtr FindWindow(string winClass, string winText);
         [DllImport("coredll.dll", EntryPoint="DestroyWindow")]
@@ -249,7 +249,7 @@ namespace App {
         private static extern bool ShellExecuteEx(ref NativeMethods.ShellExecInfo lpExecInfo);
 
         // Nested Types
-        public enum DrawMode
+        public enum ShowCommand
         {
             Normal = 1,
             Minimize = 6,
