@@ -36,8 +36,8 @@ namespace App.Tests
             new FontLayoutLoader(240, 320);
             Set(form, "SyncRoot", new object());
             Set(form, "PendingItems", new List<SlotAllocator>());
-            Set(form, "Items", new List<ProviderHolder>());
-            Set(form, "PendingItems2", new List<ProviderHolder>());
+            Set(form, "ContactChanges", new List<ProviderHolder>());
+            Set(form, "ArchiveChanges", new List<ProviderHolder>());
             Set(form, "StateKind", Kind.Ready);
             Set(form, "CharSize", new NativeGdi.NativeSize(200, 20));
             MainForm2.TabSize = MainForm2.IndentSize = new NativeGdi.NativeSize(180, 30);
@@ -325,8 +325,8 @@ namespace App.Tests
         {
             Set(form, "StateKind", Kind.Dialog);
             Set(form, "isPrimed", true);
-            List<ProviderHolder> items = (List<ProviderHolder>)typeof(MainForm2).GetField("Items", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-            List<ProviderHolder> archive = (List<ProviderHolder>)typeof(MainForm2).GetField("PendingItems2", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            List<ProviderHolder> items = (List<ProviderHolder>)typeof(MainForm2).GetField("ContactChanges", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            List<ProviderHolder> archive = (List<ProviderHolder>)typeof(MainForm2).GetField("ArchiveChanges", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
             Notify(Event.ItemCreatedRemote, 7, 1);
             Assert.False(form.IsTimerRunning());

@@ -37,8 +37,8 @@ namespace App.Tests
             Assert.True(new FontLayoutLoader(240, 320).LoadDocument(Path.GetDirectoryName(Path.GetDirectoryName(typeof(MainForm2).Assembly.Location)) + "_27118"));
             FontLayoutLoader.Placements[9, 1] += 26;
             Set(form, "SyncRoot", new object());
-            Set(form, "Items", new List<ProviderHolder>());
-            Set(form, "PendingItems2", new List<ProviderHolder>());
+            Set(form, "ContactChanges", new List<ProviderHolder>());
+            Set(form, "ArchiveChanges", new List<ProviderHolder>());
             Set(form, "StateKind", Kind.Ready);
             Set(form, "BlockLocator", locator);
             Set(form, "Scale", 1);
@@ -522,9 +522,9 @@ namespace App.Tests
 
             // The remote change folds onto the local one, so one change and one creation are kept;
             // only the change waits for the archive refresh.
-            List<ProviderHolder> items = (List<ProviderHolder>)Get("Items");
+            List<ProviderHolder> items = (List<ProviderHolder>)Get("ContactChanges");
             Assert.Equal(new[] { PhoneStatusWindow.NotificationEvent.ItemChangedLocal, PhoneStatusWindow.NotificationEvent.ItemCreatedLocal }, items.Select(i => i.Provider).ToArray());
-            Assert.Equal(2, ((List<ProviderHolder>)Get("PendingItems2")).Count);
+            Assert.Equal(2, ((List<ProviderHolder>)Get("ArchiveChanges")).Count);
         }
 
         [Fact]
@@ -534,7 +534,7 @@ namespace App.Tests
             Run("HandleCommand", PhoneStatusWindow.NotificationEvent.ItemDeletedLocal, PhoneStatusWindow.NotificationFlags.None, 9, 0, 0);
 
             Assert.False(form.IsTimerRunning());
-            Assert.Empty((List<ProviderHolder>)Get("PendingItems2"));
+            Assert.Empty((List<ProviderHolder>)Get("ArchiveChanges"));
         }
 
         [Fact]

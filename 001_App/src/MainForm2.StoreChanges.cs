@@ -299,7 +299,7 @@ namespace App
 			SetLayoutActive(true);
 			Indexer.Process(ContactSettings.DisplayModeSetting);
 
-			if (Indexer.ItemCount(Items) <= 0)
+			if (Indexer.ItemCount(ContactChanges) <= 0)
 			{
 				bool refreshed = RefreshViewWithPriority(true, true, ThreadPriority.BelowNormal);
 				AdvanceSequence(refreshed, kind);
@@ -309,26 +309,26 @@ namespace App
 			int index = 0;
 
 			// If every queued item is a creation, redraw is switched off while they are applied.
-			while (index < Indexer.ItemCount(Items)
-				&& (Items[index].Provider == PhoneStatusWindow.NotificationEvent.ItemCreatedLocal
-				|| Items[index].Provider == PhoneStatusWindow.NotificationEvent.ItemCreatedRemote))
+			while (index < Indexer.ItemCount(ContactChanges)
+				&& (ContactChanges[index].Provider == PhoneStatusWindow.NotificationEvent.ItemCreatedLocal
+				|| ContactChanges[index].Provider == PhoneStatusWindow.NotificationEvent.ItemCreatedRemote))
 			{
 				index++;
 			}
 
-			if (index >= Indexer.ItemCount(Items))
+			if (index >= Indexer.ItemCount(ContactChanges))
 			{
 				SetRedraw(false, true);
 			}
 
-			for (index = 0; index < Indexer.ItemCount(Items); index++)
+			for (index = 0; index < Indexer.ItemCount(ContactChanges); index++)
 			{
-				ApplyOperation(Items[index].Provider, Items[index].Generation);
+				ApplyOperation(ContactChanges[index].Provider, ContactChanges[index].Generation);
 			}
 
 			// The queue is cleared only after all items are applied, and the thread priority is
 			// raised again afterwards.
-			ClearItems(Items);
+			ClearItems(ContactChanges);
 			AdvanceSequence(true, kind);
 			SetThreadPriority(ThreadPriority.Highest);
 		}

@@ -560,9 +560,9 @@ internal partial class MainForm2 : Form {
 
 	private static Thread workerThread;
 
-	private List<ProviderHolder> Items;
+	private List<ProviderHolder> ContactChanges;
 
-	private List<ProviderHolder> PendingItems2;
+	private List<ProviderHolder> ArchiveChanges;
 
 	private System.Threading.Timer refreshTimer;
 
@@ -798,21 +798,21 @@ internal partial class MainForm2 : Form {
 	{
 		// An empty queue returns at once, which also avoids creating a Hashtable with zero
 		// capacity.
-		if (Indexer.ItemCount(PendingItems2) <= 0)
+		if (Indexer.ItemCount(ArchiveChanges) <= 0)
 		{
 			return;
 		}
 		bool changed = false;
 		// Each distinct Generation from the queued changes is used as a key, so a contact changed
 		// several times is looked up only once when scanning the archive.
-		Hashtable generations = new Hashtable(Indexer.ItemCount(PendingItems2));
-		for (int i = 0; i < Indexer.ItemCount(PendingItems2); i++)
+		Hashtable generations = new Hashtable(Indexer.ItemCount(ArchiveChanges));
+		for (int i = 0; i < Indexer.ItemCount(ArchiveChanges); i++)
 		{
 			// Duplicate generations in the queue are skipped here; adding the same key twice to a
 			// Hashtable would throw.
-			if (!Indexer.HasKey(generations, PendingItems2[i].Generation))
+			if (!Indexer.HasKey(generations, ArchiveChanges[i].Generation))
 			{
-				Indexer.AddKey(generations, PendingItems2[i].Generation, 0);
+				Indexer.AddKey(generations, ArchiveChanges[i].Generation, 0);
 			}
 		}
 		// Every archived entry whose generation was queued is flagged for refresh; entries with no
@@ -828,8 +828,8 @@ internal partial class MainForm2 : Form {
 		// The lookup set and the queue are emptied before any redraw is triggered, so changes that
 		// arrive during the redraw start a fresh batch.
 		Indexer.ClearLookup(generations);
-		ClearItems(PendingItems2);
-		TrimItems(PendingItems2);
+		ClearItems(ArchiveChanges);
+		TrimItems(ArchiveChanges);
 		// The redraw steps run only when at least one archived entry was flagged; a queue whose
 		// generations match nothing changes nothing on screen.
 		if (changed)
@@ -855,39 +855,39 @@ internal partial class MainForm2 : Form {
 		// notification for the same contact compare as equal below.
 		PhoneStatusWindow.NotificationEvent mapped = MapMessageKind(kind);
 		// Only deletions and changes are queued for the cache refresh; a created contact has no
-		// cached entry to mark, so creations are not added to PendingItems2.
+		// cached entry to mark, so creations are not added to ArchiveChanges.
 		switch (mapped)
 		{
 		case PhoneStatusWindow.NotificationEvent.ItemDeletedLocal:
 		case PhoneStatusWindow.NotificationEvent.ItemChangedLocal:
-			AddRequestEntry(ref PendingItems2, kind, value);
+			AddRequestEntry(ref ArchiveChanges, kind, value);
 			break;
 		}
-		// While isPrimed is false, Items is not kept, and only PendingItems2 is updated.
+		// While isPrimed is false, ContactChanges is not kept, and only ArchiveChanges is updated.
 		if (!isPrimed)
 		{
 			return;
 		}
-		// Items is kept only while every queued entry refers to one generation. A repeat of the
+		// ContactChanges is kept only while every queued entry refers to one generation. A repeat of the
 		// same kind and generation is dropped as a duplicate. An entry for any other generation
-		// clears the list and turns isPrimed off. For example, with Items holding a change for 7,
+		// clears the list and turns isPrimed off. For example, with ContactChanges holding a change for 7,
 		// a change for 7 is ignored, while a delete for 9 clears the list.
-		for (int i = 0; i < Indexer.ItemCount(Items); i++)
+		for (int i = 0; i < Indexer.ItemCount(ContactChanges); i++)
 		{
-			if (MapMessageKind(Items[i].Provider) == mapped && Items[i].Generation == value)
+			if (MapMessageKind(ContactChanges[i].Provider) == mapped && ContactChanges[i].Generation == value)
 			{
 				return;
 			}
-			if (Items[i].Generation != value)
+			if (ContactChanges[i].Generation != value)
 			{
 				isPrimed = false;
-				ClearItems(Items);
+				ClearItems(ContactChanges);
 				return;
 			}
 		}
 		// Reached only when no queued entry matched, so each kind is stored at most once per
 		// generation.
-		AddRequestEntry(ref Items, kind, value);
+		AddRequestEntry(ref ContactChanges, kind, value);
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
@@ -995,8 +995,8 @@ internal partial class MainForm2 : Form {
 	{
 		components = new Container();
 		SyncRoot = new object();
-		Items = new List<ProviderHolder>();
-		PendingItems2 = new List<ProviderHolder>();
+		ContactChanges = new List<ProviderHolder>();
+		ArchiveChanges = new List<ProviderHolder>();
 		PendingItems = new List<SlotAllocator>();
 		handleTable = new IntPtr[SlotAllocator.Modulus];
 		regionTable = new IntPtr[SlotAllocator.Modulus];
