@@ -161,11 +161,11 @@ namespace App.Tests
             try
             {
                 MainForm2.DialPlanIndex = 1;
-                Assert.Equal("1234_23176312345678_23188#9", MainForm2.ComposeDisplayText("999", "312345678"));
+                Assert.Equal("1234_23176312345678_23188#9", MainForm2.ApplyDialPlan("999", "312345678"));
                 // A number that already holds the marker is left as it is.
-                Assert.Equal("312_23152", MainForm2.ComposeDisplayText(null, "312_23152"));
+                Assert.Equal("312_23152", MainForm2.ApplyDialPlan(null, "312_23152"));
                 MainForm2.DialPlanIndex = 0;
-                Assert.Equal("312345678", MainForm2.ComposeDisplayText(null, "312345678"));
+                Assert.Equal("312345678", MainForm2.ApplyDialPlan(null, "312345678"));
             }
             finally
             {

@@ -328,7 +328,7 @@ namespace App.Tests
             Assert.Equal(Kind.RangeView, Indexer.CurrentSlot);
             Touch(100, 50);
             Assert.Equal(1, MainForm2.DialPlanIndex);
-            Assert.Equal("184_231765550", MainForm2.ComposeDisplayText(null, "5550"));
+            Assert.Equal("184_231765550", MainForm2.ApplyDialPlan(null, "5550"));
         }
 
         // On the call log a second tap marks a row; Message sends one message to the marked rows.
@@ -479,15 +479,15 @@ namespace App.Tests
             // The header band includes its right edge but not its bottom row; the toolbar icon
             // is its first 26 pixels and the scroll strip its last.
             Assert.Equal(new[] { true, false }, new[] { (240, 25), (0, 26) }.Select(p => (bool)Run("IsWithinBounds", p.Item1, p.Item2)));
-            Assert.Equal(new[] { true, false }, new[] { (26, 0), (27, 0) }.Select(p => (bool)Run("IsValidRow", p.Item1, p.Item2)));
+            Assert.Equal(new[] { true, false }, new[] { (26, 0), (27, 0) }.Select(p => (bool)Run("IsOnToolbarIcon", p.Item1, p.Item2)));
             Assert.Equal(new[] { true, false }, new[] { (214, 0), (213, 0) }.Select(p => (bool)Run("CanMoveVertically", p.Item1, p.Item2)));
             // Below the list is the bottom cell row.
-            Assert.Equal(new[] { true, false }, new[] { (0, 291), (0, 290) }.Select(p => (bool)Run("IsBelowLimit", p.Item1, p.Item2)));
+            Assert.Equal(new[] { true, false }, new[] { (0, 291), (0, 290) }.Select(p => (bool)Run("IsOnBottomCells", p.Item1, p.Item2)));
             // An open menu of two rows sits above its cell, 96 wide, from the board's left.
             Indexer.CurrentSlot = Kind.AlphaList;
             Indexer.AlphaItems.Clear();
             Indexer.AlphaItems.AddRange(new[] { new RankedItem(), new RankedItem() });
-            Assert.Equal(new[] { true, true, false, false }, new[] { (0, 230), (96, 290), (97, 250), (50, 229) }.Select(p => (bool)Run("CanPlaceAt", p.Item1, p.Item2)));
+            Assert.Equal(new[] { true, true, false, false }, new[] { (0, 230), (96, 290), (97, 250), (50, 229) }.Select(p => (bool)Run("IsOnMenu", p.Item1, p.Item2)));
         }
 
         [Fact]
@@ -541,8 +541,8 @@ namespace App.Tests
         public void ADialPlanIsOnlyAppliedWithAnActiveRange()
         {
             MainForm2.DialPlanIndex = 0;
-            Assert.Equal("0123", MainForm2.ComposeDisplayText("0123", "+49123"));
-            Assert.Equal("+49123", MainForm2.ComposeDisplayText(null, "+49123"));
+            Assert.Equal("0123", MainForm2.ApplyDialPlan("0123", "+49123"));
+            Assert.Equal("+49123", MainForm2.ApplyDialPlan(null, "+49123"));
         }
 
         [Fact]

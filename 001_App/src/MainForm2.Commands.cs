@@ -208,7 +208,7 @@ namespace App
             return (string)value;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string ComposeDisplayText(object primary, object fallback)
+        public static string ApplyDialPlan(object primary, object fallback)
         {
             string text;
             if (primary != null)
@@ -284,7 +284,7 @@ namespace App
             return false;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ReleaseResources(bool closing)
+        private bool CloseOrMinimize(bool closing)
         {
             // Nothing is released unless the form is closing. Sort orders other than Close and
             // Minimize leave the form as it is.
@@ -312,11 +312,11 @@ namespace App
         {
             if (e.CloseReason == CloseReason.UserClosing && ContactSettings.SortOrderSetting == ContactSettings.SortOrder.Minimize)
             {
-                e.Cancel = ReleaseResources(true);
+                e.Cancel = CloseOrMinimize(true);
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ShowStatusMessage(string prefix, string number, string title, int x, int y, RecentEntry.Category category)
+        private bool PlaceCall(string prefix, string number, string title, int x, int y, RecentEntry.Category category)
         {
             string fullNumber = string.Concat(prefix, number);
             string prompt = (string)NativeMethods.ReplaceText(SettingsLoader.ItemValues[9], Strings.StringTable.byz(23194), fullNumber);
@@ -518,7 +518,7 @@ namespace App
             int fromEnd = Indexer.ItemCount(Indexer.AlphaItems) - 1 - row;
             bool recent = CurrentKind() == Indexer.Kind.Recent;
             if (fromEnd == 0 && PendingCount <= 0)
-                ReleaseResources(true);
+                CloseOrMinimize(true);
             else if (fromEnd == 1 && (PendingCount > 0 || recent))
                 SendMessage();
             else if (fromEnd == (recent ? 3 : PendingCount > 0 ? 2 : 1))
@@ -536,7 +536,7 @@ namespace App
                 if (row < 0)
                     return;
                 RecentEntry record = Indexer.Records[Indexer.Slots[row].Index];
-                ShowStatusMessage(DefaultText, ComposeDisplayText(null, record.Location), record.Label, record.UseCount, record.Position, record.Origin);
+                PlaceCall(DefaultText, ApplyDialPlan(null, record.Location), record.Label, record.UseCount, record.Position, record.Origin);
                 return;
             }
             if (SelectedEntry() < 0)
@@ -544,7 +544,7 @@ namespace App
             SortKey key = Indexer.Clauses[SelectedEntry()];
             foreach (System.Collections.Generic.KeyValuePair<int, string> field in PhoneStatusWindow.Contacts[key.Priority].Numbers)
             {
-                ShowStatusMessage(DefaultText, ComposeDisplayText(null, field.Value), key.SecondaryKey, key.Revision, SelectedEntry(), (RecentEntry.Category)field.Key);
+                PlaceCall(DefaultText, ApplyDialPlan(null, field.Value), key.SecondaryKey, key.Revision, SelectedEntry(), (RecentEntry.Category)field.Key);
                 return;
             }
         }

@@ -18,7 +18,7 @@ namespace App
             // Reserve is kept free at the bottom. Both loops stop before offset plus reserve
             // reaches the limit.
             int reserve = KindOffset(Indexer.Kind.Lookups);
-            int limit = CurrentOffset();
+            int limit = VisibleHeight();
             int itemIndex;
             int slotIndex;
             SyncBlockWindow<RankedItem>(Indexer.Kind.Lookups, ref items, reserve, out itemIndex, out slotIndex, ref offset);
@@ -269,7 +269,7 @@ namespace App
         }
 
         // The height of the list area.
-        private static int CurrentOffset()
+        private static int VisibleHeight()
         {
             return Indexer.Visible;
         }

@@ -203,7 +203,7 @@ namespace App {
 			}
 			// The lists drawn into the target are then shown from its first page.
 			if (kind == Indexer.Kind.RangeView || kind == Indexer.Kind.GapList || kind == Indexer.Kind.SlotList)
-				Canvas.DrawBitmap (handle, 0, KindTop (kind), BoardRegion.Width, CurrentOffset (), TargetHandle, 0, KindTop (kind), NativeGdi.RasterOp.SrcCopy);
+				Canvas.DrawBitmap (handle, 0, KindTop (kind), BoardRegion.Width, VisibleHeight (), TargetHandle, 0, KindTop (kind), NativeGdi.RasterOp.SrcCopy);
 		}
 
 		private void HandleTimer (object sender, EventArgs e) {
@@ -365,14 +365,14 @@ namespace App {
 				}
 				Indexer.Kind kind = CurrentKind ();
 				if (kind >= Indexer.Kind.AlphaList && kind <= Indexer.Kind.ColumnList) {
-					int item = CanPlaceAt (e.X, e.Y) ? BlockLocator.Locate (e.X, e.Y) : -1;
+					int item = IsOnMenu (e.X, e.Y) ? BlockLocator.Locate (e.X, e.Y) : -1;
 					SetKind (LastKind);
 					if (item >= 0)
 						RunMenuCommand (item);
 				} else if (kind == Indexer.Kind.GroupIndex) {
 					SetKind (LastKind);
-				} else if (IsBelowLimit (e.X, e.Y)) {
-					// The bottom cells, numbered from 1 as CanPlaceAt numbers them: the first opens
+				} else if (IsOnBottomCells (e.X, e.Y)) {
+					// The bottom cells, numbered from 1 as IsOnMenu numbers them: the first opens
 					// the page's menu, the second the category list and the third the dial-prefix
 					// list.
 					int column = e.X / CellRegion.Width + 1;
@@ -381,7 +381,7 @@ namespace App {
 						SetKind (Indexer.Kind.AlphaList);
 					} else if (column == 2 || column == 3)
 						ApplyMode (column == 2 ? Indexer.Kind.NodeList : Indexer.Kind.RangeView);
-				} else if (IsValidRow (e.X, e.Y)) {
+				} else if (IsOnToolbarIcon (e.X, e.Y)) {
 					// The toolbar icon turns to the next view: contacts, call log, recent list.
 					ApplyMode (kind == Indexer.Kind.Contacts ? Indexer.Kind.SlotList : kind == Indexer.Kind.SlotList ? Indexer.Kind.GapList : Indexer.Kind.Contacts);
 				} else if (CanMoveVertically (e.X, e.Y) || IsWithinBounds (e.X, e.Y)) {
@@ -419,7 +419,7 @@ namespace App {
 		// company rows (Title, Caption) share the header's span.
 		private static void DrawCustom (IntPtr handle) {
 			int offset = KindOffset (Indexer.Kind.CustomView);
-			int limit = CurrentOffset ();
+			int limit = VisibleHeight ();
 			int index;
 			int slotIndex;
 			int position = 0;

@@ -20,7 +20,7 @@ namespace App
 			int position = 0;
 			int y = position;
 			int offset = KindOffset(kind);
-			int limit = CurrentOffset();
+			int limit = VisibleHeight();
 			FontLayoutLoader.LayoutSlot primary;
 			FontLayoutLoader.LayoutSlot secondary;
 			switch (kind)
@@ -271,11 +271,11 @@ namespace App
 			int top = Indexer.ReadPosition(FontLayoutLoader.Placements, 9, 1);
 			int width = FontLayoutLoader.Widths[9];
 			int height = FontLayoutLoader.Heights[9];
-			// A zero configured height means the column stretches down to the top of the Main area
-			// at the current scroll offset.
+			// A zero configured height means the column stretches down to the bottom of the list
+			// area.
 			if (height == 0)
 			{
-				int bottom = KindTop(Indexer.Kind.Main) + CurrentOffset();
+				int bottom = KindTop(Indexer.Kind.Main) + VisibleHeight();
 				height = bottom - top;
 			}
 			if (left <= x && x <= left + width && top <= y && y <= top + height)
@@ -298,7 +298,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool IsValidRow(int x, int y)
+		private bool IsOnToolbarIcon(int x, int y)
 		{
 			if (Indexer.ReadPosition(FontLayoutLoader.Positions, 1, 0) <= x && x <= FooterSize.Width
 				&& Indexer.ReadPosition(FontLayoutLoader.Positions, 1, 1) <= y && y < BackdropSize.Height)
@@ -322,11 +322,11 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool IsBelowLimit(int x, int y)
+		private bool IsOnBottomCells(int x, int y)
 		{
-			// Compares the point against the bottom of the visible area at the current scroll
-			// offset. The x value is ignored.
-			if (y > CurrentOffset() + BackdropSize.Height)
+			// Compares the point against the bottom of the list area, where the bottom cells
+			// start. The x value is ignored.
+			if (y > VisibleHeight() + BackdropSize.Height)
 			{
 				return true;
 			}
@@ -334,7 +334,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool CanPlaceAt(int x, int y)
+		private bool IsOnMenu(int x, int y)
 		{
 			int count;
 			int column;

@@ -46,7 +46,7 @@ namespace App
 			int baseY = KindTop(kind);
 			int scroll = KindOffset(kind);
 			int start = -scroll;
-			int visibleHeight = CurrentOffset();
+			int visibleHeight = VisibleHeight();
 			int visibleWidth = BoardRegion.Width;
 			int index = 0;
 			SlotAllocator slot = PendingItems[index];
