@@ -26,9 +26,7 @@ namespace App
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Navigate(string message, bool notify)
         {
-            MainForm2.NavigateHandler handler = ShowErrorMessage;
-            object[] args = new object[] { message, notify };
-            Invoke(handler, args);
+            Invoke(new NavigateHandler(ShowErrorMessage), message, notify);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -117,8 +117,7 @@ namespace App
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void RenderPage (ViewMode mode, bool redraw)
         {
-           Indexer.Kind kind = CurrentKind ();
-           RenderPage (kind, mode, redraw, 0);
+           RenderPage (CurrentKind (), mode, redraw, 0);
         }
 
       /* ************************************************************************************************* */

@@ -740,8 +740,7 @@ internal partial class MainForm2 : Form {
 		// restart is true, so ResetTimer(false) never delays a firing that is already scheduled.
 		if (refreshTimer == null)
 		{
-			TimerCallback timerCallback = new TimerCallback(ProcessEntries);
-			refreshTimer = new System.Threading.Timer(timerCallback, null, dueTime, -1);
+			refreshTimer = new System.Threading.Timer(ProcessEntries, null, dueTime, -1);
 		}
 		else if (restart)
 		{
