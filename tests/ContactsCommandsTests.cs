@@ -35,7 +35,7 @@ namespace App.Tests
             Directory.CreateDirectory(dir);
             new FontLayoutLoader(240, 320);
             Set(form, "SyncRoot", new object());
-            Set(form, "PendingItems", new List<SlotAllocator>());
+            Set(form, "Strips", new List<SlotAllocator>());
             Set(form, "ContactChanges", new List<ProviderHolder>());
             Set(form, "ArchiveChanges", new List<ProviderHolder>());
             Set(form, "StateKind", Kind.Ready);

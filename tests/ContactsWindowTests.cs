@@ -49,7 +49,7 @@ namespace App.Tests
             Set(form, "handleTable", new IntPtr[2]);
             Set(form, "indexTable", new int[2]);
             Set(form, "SpriteHandles", new IntPtr[15]);
-            Set(form, "PendingItems", new List<SlotAllocator> { new SlotAllocator(0), new SlotAllocator(1) });
+            Set(form, "Strips", new List<SlotAllocator> { new SlotAllocator(0), new SlotAllocator(1) });
             SlotAllocator.SetGlobalLevel(288);
             MainForm2.Canvas = new OfflineConnection();
             MainForm2.BoardRegion = new NativeGdi.NativeSize(240, 320);
@@ -388,7 +388,7 @@ namespace App.Tests
             Assert.Equal(4, Indexer.Entries.Count(e => e.Kind == ExtendedItem.CellKind.Spacer));
             // Drawn through the strips from the header at the top of the view down to the row that
             // crosses its bottom (264), the second address, which ends at 281.
-            Assert.Equal(new[] { 0, 281 }, new[] { ((List<SlotAllocator>)Get("PendingItems"))[0].Anchor, ((List<SlotAllocator>)Get("PendingItems"))[0].Cursor });
+            Assert.Equal(new[] { 0, 281 }, new[] { ((List<SlotAllocator>)Get("Strips"))[0].Anchor, ((List<SlotAllocator>)Get("Strips"))[0].Cursor });
             Key(Keys.Escape);
             Tick(40);
             Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);

@@ -75,7 +75,7 @@ namespace App
             NativeGdi.ColorRef secondaryOutline = new NativeGdi.ColorRef(FontLayoutLoader.Outlines[6].Value);
             NativeGdi.ColorRef primaryFill = new NativeGdi.ColorRef(FontLayoutLoader.Fills[5].Value);
             NativeGdi.ColorRef secondaryFill = new NativeGdi.ColorRef(FontLayoutLoader.Fills[6].Value);
-            SlotAllocator slot = PendingItems[slotIndex];
+            SlotAllocator slot = Strips[slotIndex];
             NativeMethods.BoundsRect bounds = default(NativeMethods.BoundsRect);
             IntPtr hdc = handleTable[slot.Slot];
             int savedAnchor = slot.Anchor;
@@ -92,13 +92,13 @@ namespace App
                     // If no further slot exists, a new allocator is made on the same handle slot
                     // as the first one. The count changes and the index is stepped back by one so
                     // it addresses the slot chosen after RemoveSlotAt reorders the list.
-                    if (Indexer.ItemCount(PendingItems) <= slotIndex) {
-                        SlotAllocator extra = new SlotAllocator(PendingItems[0].Slot);
-                        PendingItems.Add(extra);
-                        RemoveSlotAt(PendingItems, 0);
+                    if (Indexer.ItemCount(Strips) <= slotIndex) {
+                        SlotAllocator extra = new SlotAllocator(Strips[0].Slot);
+                        Strips.Add(extra);
+                        RemoveSlotAt(Strips, 0);
                         slotIndex--;
                     }
-                    slot = PendingItems[slotIndex];
+                    slot = Strips[slotIndex];
                     hdc = handleTable[slot.Slot];
                     savedAnchor = slot.Anchor;
                 }
@@ -205,13 +205,13 @@ namespace App
             while (offset + reserve < limit) {
                 if (offset % SlotAllocator.GlobalLevel < slotOffset) {
                     slotIndex++;
-                    if (Indexer.ItemCount(PendingItems) <= slotIndex) {
-                        SlotAllocator extra = new SlotAllocator(PendingItems[0].Slot);
-                        PendingItems.Add(extra);
-                        RemoveSlotAt(PendingItems, 0);
+                    if (Indexer.ItemCount(Strips) <= slotIndex) {
+                        SlotAllocator extra = new SlotAllocator(Strips[0].Slot);
+                        Strips.Add(extra);
+                        RemoveSlotAt(Strips, 0);
                         slotIndex--;
                     }
-                    slot = PendingItems[slotIndex];
+                    slot = Strips[slotIndex];
                     hdc = handleTable[slot.Slot];
                 }
                 slotOffset = offset % SlotAllocator.GlobalLevel;
@@ -254,7 +254,7 @@ namespace App
             slotIndex = 0;
             // The strips start empty on every draw, so rows moved, marked or changed since the
             // last one are never shown stale.
-            PendingItems.ForEach(slot => slot.HeadIndex = slot.TailIndex = slot.Anchor = slot.Cursor = -1);
+            Strips.ForEach(slot => slot.HeadIndex = slot.TailIndex = slot.Anchor = slot.Cursor = -1);
         }
 
         private static void RemoveSlotAt(List<SlotAllocator> slots, int index)

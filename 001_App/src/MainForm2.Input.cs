@@ -243,12 +243,12 @@ namespace App {
 		}
 
 		private void LoadItems (IntPtr handle) {
-			// Each of the Modulus slots gets its own canvas and a new pending allocator, so every
-			// call adds Modulus entries to PendingItems.
+			// Each of the Modulus slots gets its own canvas and a new strip allocator, so every
+			// call adds Modulus entries to Strips.
 			for (int i = 0; i < SlotAllocator.Modulus; i++) {
 				handleTable [i] = CreateBitmapDc (ref regionTable [i], ref boundsList [i], handle, BoardRegion.Width, baseOffset + SlotAllocator.GlobalLevel);
 				NativeGdi.SetBkMode (handleTable [i], 1);
-				PendingItems.Add (new SlotAllocator ());
+				Strips.Add (new SlotAllocator ());
 			}
 		}
 
@@ -426,7 +426,7 @@ namespace App {
 			SyncBlockWindow<ExtendedItem> (Indexer.Kind.CustomView, ref Indexer.Entries, offset, out index, out slotIndex, ref position);
 			int y = position % SlotAllocator.GlobalLevel;
 			int header = y;
-			SlotAllocator slot = PendingItems [slotIndex];
+			SlotAllocator slot = Strips [slotIndex];
 			IntPtr hdc = handleTable [slot.Slot];
 			while (position + offset < limit) {
 				ExtendedItem row = index < Indexer.ItemCount (Indexer.Entries) ? Indexer.Entries [index++] : null;
@@ -442,12 +442,12 @@ namespace App {
 				// strip; past the last strip the first one is used again.
 				if (position % SlotAllocator.GlobalLevel < y) {
 					slotIndex++;
-					if (Indexer.ItemCount (PendingItems) <= slotIndex) {
-						PendingItems.Add (new SlotAllocator (PendingItems [0].Slot));
-						RemoveSlotAt (PendingItems, 0);
+					if (Indexer.ItemCount (Strips) <= slotIndex) {
+						Strips.Add (new SlotAllocator (Strips [0].Slot));
+						RemoveSlotAt (Strips, 0);
 						slotIndex--;
 					}
-					slot = PendingItems [slotIndex];
+					slot = Strips [slotIndex];
 					hdc = handleTable [slot.Slot];
 				}
 				y = header = position % SlotAllocator.GlobalLevel;
@@ -489,7 +489,7 @@ namespace App {
 		/// it first. Nothing is drawn before the strips exist.
 		/// </summary>
 		private static void Redraw (bool full) {
-			if (RefreshSuspended || Indexer.ItemCount (PendingItems) == 0)
+			if (RefreshSuspended || Indexer.ItemCount (Strips) == 0)
 				return;
 			if (full)
 				RenderPage (CurrentKind (), true);

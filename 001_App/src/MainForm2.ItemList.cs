@@ -68,11 +68,11 @@ namespace App
 			// coordinate. When position modulo the page height drops below y, the item has wrapped
 			// into the next page.
 			y = position % SlotAllocator.GlobalLevel;
-			int anchor = PendingItems[slotIndex].Anchor;
+			int anchor = Strips[slotIndex].Anchor;
 			NativeGdi.ColorRef textTint = default(NativeGdi.ColorRef);
 			NativeGdi.ColorRef captionTint = default(NativeGdi.ColorRef);
 			NativeMethods.BoundsRect bounds = default(NativeMethods.BoundsRect);
-			SlotAllocator slot = PendingItems[slotIndex];
+			SlotAllocator slot = Strips[slotIndex];
 			nint hdc = handleTable[slot.Slot];
 
 			while (index < Indexer.ItemCount(items))
@@ -86,14 +86,14 @@ namespace App
 					slotIndex++;
 					// If there are no more slots, the oldest one is recycled. Its buffer handle is
 					// reused for a new slot at the end, so the slot count stays fixed.
-					if (Indexer.ItemCount(PendingItems) <= slotIndex)
+					if (Indexer.ItemCount(Strips) <= slotIndex)
 					{
-						SlotAllocator added = new SlotAllocator(PendingItems[0].Slot);
-						PendingItems.Add(added);
-						RemoveSlotAt(PendingItems, 0);
+						SlotAllocator added = new SlotAllocator(Strips[0].Slot);
+						Strips.Add(added);
+						RemoveSlotAt(Strips, 0);
 						slotIndex--;
 					}
-					slot = PendingItems[slotIndex];
+					slot = Strips[slotIndex];
 					hdc = handleTable[slot.Slot];
 					anchor = slot.Anchor;
 				}
@@ -230,14 +230,14 @@ namespace App
 					if (position % SlotAllocator.GlobalLevel < y)
 					{
 						slotIndex++;
-						if (Indexer.ItemCount(PendingItems) <= slotIndex)
+						if (Indexer.ItemCount(Strips) <= slotIndex)
 						{
-							SlotAllocator added = new SlotAllocator(PendingItems[0].Slot);
-							PendingItems.Add(added);
-							RemoveSlotAt(PendingItems, 0);
+							SlotAllocator added = new SlotAllocator(Strips[0].Slot);
+							Strips.Add(added);
+							RemoveSlotAt(Strips, 0);
 							slotIndex--;
 						}
-						slot = PendingItems[slotIndex];
+						slot = Strips[slotIndex];
 						hdc = handleTable[slot.Slot];
 					}
 					y = position % SlotAllocator.GlobalLevel;

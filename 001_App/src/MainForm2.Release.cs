@@ -130,12 +130,12 @@ namespace App
                 }
             }
 
-            // Pending items are released first and then cleared, so no entry is left holding a
+            // The strips are released first and then cleared, so no entry is left holding a
             // freed resource.
-            if (PendingItems != null)
+            if (Strips != null)
             {
-                TrimItems(PendingItems);
-                ClearItems(PendingItems);
+                TrimItems(Strips);
+                ClearItems(Strips);
             }
         }
 

@@ -49,12 +49,12 @@ namespace App
 			int visibleHeight = VisibleHeight();
 			int visibleWidth = BoardRegion.Width;
 			int index = 0;
-			SlotAllocator slot = PendingItems[index];
+			SlotAllocator slot = Strips[index];
 			// When scroll is not positive and start falls outside the first slot's [Anchor,
 			// Cursor) range, drawing begins at the second slot.
 			if (scroll <= 0 && (start < slot.Anchor || slot.Cursor <= start)) {
 				index++;
-				slot = PendingItems[index];
+				slot = Strips[index];
 			}
 			int y = baseY;
 			int height = 0;
@@ -66,8 +66,8 @@ namespace App
 				dest = Canvas.LockSurface(DisplaySurface.backSurface, dest);
 			}
 			int clipWidth = 0;
-			for (; index < Indexer.ItemCount(PendingItems); index++) {
-				slot = PendingItems[index];
+			for (; index < Indexer.ItemCount(Strips); index++) {
+				slot = Strips[index];
 				y += height;
 				if (y >= visibleHeight + baseY) {
 					break;
@@ -158,7 +158,7 @@ namespace App
 			}
 			int step = 0;
 			int drawn = 0;
-			IntPtr src = handleTable[PendingItems[fontIndex].Slot];
+			IntPtr src = handleTable[Strips[fontIndex].Slot];
 			do {
 				yoffset += step;
 				// Wraps the offset into one tile, then draws up to the tile's end, clamped to what

@@ -546,7 +546,7 @@ internal partial class MainForm2 : Form {
 
 	private static int[] indexTable;
 
-	private static List<SlotAllocator> PendingItems;
+	private static List<SlotAllocator> Strips;
 
 	private static ContactSettings inputHandler;
 
@@ -996,7 +996,7 @@ internal partial class MainForm2 : Form {
 		SyncRoot = new object();
 		ContactChanges = new List<ProviderHolder>();
 		ArchiveChanges = new List<ProviderHolder>();
-		PendingItems = new List<SlotAllocator>();
+		Strips = new List<SlotAllocator>();
 		handleTable = new IntPtr[SlotAllocator.Modulus];
 		regionTable = new IntPtr[SlotAllocator.Modulus];
 		cacheSlots = new IntPtr[SlotAllocator.Modulus];
