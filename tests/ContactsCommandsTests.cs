@@ -35,9 +35,9 @@ namespace App.Tests
             Directory.CreateDirectory(dir);
             new FontLayoutLoader(240, 320);
             Set(form, "SyncRoot", new object());
-            Set(form, "PendingItems", new List<SlotAllocator>());
-            Set(form, "Items", new List<ProviderHolder>());
-            Set(form, "PendingItems2", new List<ProviderHolder>());
+            Set(form, "Strips", new List<SlotAllocator>());
+            Set(form, "ContactChanges", new List<ProviderHolder>());
+            Set(form, "ArchiveChanges", new List<ProviderHolder>());
             Set(form, "StateKind", Kind.Ready);
             Set(form, "CharSize", new NativeGdi.NativeSize(200, 20));
             MainForm2.TabSize = MainForm2.IndentSize = new NativeGdi.NativeSize(180, 30);
@@ -160,16 +160,16 @@ namespace App.Tests
             Indexer.Ranges.Add(new TextItem(false) { Index = 1 });
             try
             {
-                MainForm2.ActiveIndex3 = 1;
-                Assert.Equal("1234_23176312345678_23188#9", MainForm2.ComposeDisplayText("999", "312345678"));
+                MainForm2.DialPlanIndex = 1;
+                Assert.Equal("1234_23176312345678_23188#9", MainForm2.ApplyDialPlan("999", "312345678"));
                 // A number that already holds the marker is left as it is.
-                Assert.Equal("312_23152", MainForm2.ComposeDisplayText(null, "312_23152"));
-                MainForm2.ActiveIndex3 = 0;
-                Assert.Equal("312345678", MainForm2.ComposeDisplayText(null, "312345678"));
+                Assert.Equal("312_23152", MainForm2.ApplyDialPlan(null, "312_23152"));
+                MainForm2.DialPlanIndex = 0;
+                Assert.Equal("312345678", MainForm2.ApplyDialPlan(null, "312345678"));
             }
             finally
             {
-                MainForm2.ActiveIndex3 = 0;
+                MainForm2.DialPlanIndex = 0;
             }
         }
 
@@ -196,11 +196,11 @@ namespace App.Tests
             string[] none = null;
             while (FontLayoutLoader.Fonts.Count < 20)
                 FontLayoutLoader.Fonts.Add(new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, 10));
-            Run(DialogResult.Cancel, "DrawTextRuns", "_1", "_2", (MainForm.ViewMode)3, true, false, "abc", none);
+            Run(DialogResult.Cancel, "ShowPopup", "_1", "_2", (MainForm.ViewMode)3, true, false, "abc", none);
             Assert.Equal("abc", ((MainForm)shown[0]).inputBox.Text);
             Assert.False(MainForm2.Aborted);
-            Assert.Equal(false, Run("DrawTextRuns", "_1", "_2", (MainForm.ViewMode)4, true, false, null, none));
-            Run("DrawTextRuns", "_1", "_2", (MainForm.ViewMode)4, true, false, null, new[] { "_3", "_4" });
+            Assert.Equal(false, Run("ShowPopup", "_1", "_2", (MainForm.ViewMode)4, true, false, null, none));
+            Run("ShowPopup", "_1", "_2", (MainForm.ViewMode)4, true, false, null, new[] { "_3", "_4" });
             // Unfocused, the full dialog waits while the setting asks for that.
             Set(form, "IsFocused", true);
             Run("RunGuardedSection");
@@ -268,7 +268,7 @@ namespace App.Tests
 
             ReplaceContacts("101|GeneralField9=Aki", "102|GeneralField9=Hanako|Number0=5551234", "103|GeneralField9=Zed");
             Assert.True(Within(5000, () => Names() == "Aki,Hanako,Zed"));
-            Assert.Equal("Hanako", Indexer.Clauses[(int)Run("CurrentErrorCode")].SecondaryKey);
+            Assert.Equal("Hanako", Indexer.Clauses[(int)Run("SelectedEntry")].SecondaryKey);
             Assert.Equal(1, recent.Position);
 
             Set(form, "StateKind", Kind.Dialog);
@@ -278,7 +278,7 @@ namespace App.Tests
             Set(form, "StateKind", Kind.Ready);
             Assert.Equal("Aki,Hanako,Zed", Names());
             Assert.True(Within(3000, () => Names() == "Aki,Zed" && recent.Position == -1));
-            Assert.Equal("Zed", Indexer.Clauses[(int)Run("CurrentErrorCode")].SecondaryKey);
+            Assert.Equal("Zed", Indexer.Clauses[(int)Run("SelectedEntry")].SecondaryKey);
         }
 
         // After a contact goes, another comes in further down and a third moves to the end, Call
@@ -331,8 +331,8 @@ namespace App.Tests
         {
             Set(form, "StateKind", Kind.Dialog);
             Set(form, "isPrimed", true);
-            List<ProviderHolder> items = (List<ProviderHolder>)typeof(MainForm2).GetField("Items", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-            List<ProviderHolder> archive = (List<ProviderHolder>)typeof(MainForm2).GetField("PendingItems2", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            List<ProviderHolder> items = (List<ProviderHolder>)typeof(MainForm2).GetField("ContactChanges", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            List<ProviderHolder> archive = (List<ProviderHolder>)typeof(MainForm2).GetField("ArchiveChanges", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
             Notify(Event.ItemCreatedRemote, 7, 1);
             Assert.False(form.IsTimerRunning());

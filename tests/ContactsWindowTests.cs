@@ -37,8 +37,8 @@ namespace App.Tests
             Assert.True(new FontLayoutLoader(240, 320).LoadDocument(Path.GetDirectoryName(Path.GetDirectoryName(typeof(MainForm2).Assembly.Location)) + "_27118"));
             FontLayoutLoader.Placements[9, 1] += 26;
             Set(form, "SyncRoot", new object());
-            Set(form, "Items", new List<ProviderHolder>());
-            Set(form, "PendingItems2", new List<ProviderHolder>());
+            Set(form, "ContactChanges", new List<ProviderHolder>());
+            Set(form, "ArchiveChanges", new List<ProviderHolder>());
             Set(form, "StateKind", Kind.Ready);
             Set(form, "BlockLocator", locator);
             Set(form, "Scale", 1);
@@ -49,7 +49,7 @@ namespace App.Tests
             Set(form, "handleTable", new IntPtr[2]);
             Set(form, "indexTable", new int[2]);
             Set(form, "SpriteHandles", new IntPtr[15]);
-            Set(form, "PendingItems", new List<SlotAllocator> { new SlotAllocator(0), new SlotAllocator(1) });
+            Set(form, "Strips", new List<SlotAllocator> { new SlotAllocator(0), new SlotAllocator(1) });
             SlotAllocator.SetGlobalLevel(288);
             MainForm2.Canvas = new OfflineConnection();
             MainForm2.BoardRegion = new NativeGdi.NativeSize(240, 320);
@@ -90,8 +90,8 @@ namespace App.Tests
         public void Dispose()
         {
             form.StopTimer();
-            Set(form, "ActiveIndex2", (ushort)0);
-            MainForm2.ActiveIndex3 = 0;
+            Set(form, "CategoryIndex", (ushort)0);
+            MainForm2.DialPlanIndex = 0;
             Directory.Delete(dir, true);
         }
 
@@ -120,7 +120,7 @@ namespace App.Tests
         {
             Run("HandleMouseDown", form, new MouseEventArgs(MouseButtons.Left, 1, x, ys[0], 0));
             foreach (int y in ys.Skip(1))
-                Run("HandleMouseEvent2", form, new MouseEventArgs(MouseButtons.Left, 0, x, y, 0));
+                Run("HandleMouseMove", form, new MouseEventArgs(MouseButtons.Left, 0, x, y, 0));
             Run("HandleMouseUp", form, new MouseEventArgs(MouseButtons.Left, 1, x, ys.Last(), 0));
         }
 
@@ -186,10 +186,10 @@ namespace App.Tests
             Assert.Equal(new[] { "Golf", "Work" }, Indexer.Nodes.Skip(2).Select(n => n.Text));
             Assert.Equal(new[] { 1, 2 }, Indexer.Nodes.Skip(2).Select(n => (int)n.Codes[0]));
 
-            Set(form, "ActiveIndex2", (ushort)3);
+            Set(form, "CategoryIndex", (ushort)3);
             Run("RunPipeline", false, false);
             Assert.Equal(new[] { 204, 202 }, Indexer.Lookups.Where(r => r.Owner > EntryKind.Header).Select(r => Indexer.Clauses[r.Index].Revision));
-            Set(form, "ActiveIndex2", (ushort)0);
+            Set(form, "CategoryIndex", (ushort)0);
         }
 
         [Fact]
@@ -216,7 +216,7 @@ namespace App.Tests
             Assert.Equal(-90, Scroll(Kind.Contacts));
             // Beside the bar the 220 pixels are split between the group's two stops, the header
             // and Davis; past half way the list is at Davis.
-            Run("HandleMouseEvent2", form, new MouseEventArgs(MouseButtons.Left, 0, 70, 70, 0));
+            Run("HandleMouseMove", form, new MouseEventArgs(MouseButtons.Left, 0, 70, 70, 0));
             Assert.Equal(-100, Scroll(Kind.Contacts));
             Run("HandleMouseUp", form, new MouseEventArgs(MouseButtons.Left, 1, 70, 70, 0));
             Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);
@@ -229,7 +229,7 @@ namespace App.Tests
             PhoneStatusWindow.Contacts = PhoneStatusWindow.ReadContacts();
             Run("RunPipeline", true, false);
             Run("HandleMouseDown", form, new MouseEventArgs(MouseButtons.Left, 1, 230, 250, 0));
-            Run("HandleMouseEvent2", form, new MouseEventArgs(MouseButtons.Left, 0, 140, 250, 0));
+            Run("HandleMouseMove", form, new MouseEventArgs(MouseButtons.Left, 0, 140, 250, 0));
             Assert.Equal(26 - Indexer.Lookups[13].Rank, Scroll(Kind.Contacts));
         }
 
@@ -327,8 +327,8 @@ namespace App.Tests
             Tick(40);
             Assert.Equal(Kind.RangeView, Indexer.CurrentSlot);
             Touch(100, 50);
-            Assert.Equal(1, MainForm2.ActiveIndex3);
-            Assert.Equal("184_231765550", MainForm2.ComposeDisplayText(null, "5550"));
+            Assert.Equal(1, MainForm2.DialPlanIndex);
+            Assert.Equal("184_231765550", MainForm2.ApplyDialPlan(null, "5550"));
         }
 
         // On the call log a second tap marks a row; Message sends one message to the marked rows.
@@ -388,7 +388,7 @@ namespace App.Tests
             Assert.Equal(4, Indexer.Entries.Count(e => e.Kind == ExtendedItem.CellKind.Spacer));
             // Drawn through the strips from the header at the top of the view down to the row that
             // crosses its bottom (264), the second address, which ends at 281.
-            Assert.Equal(new[] { 0, 281 }, new[] { ((List<SlotAllocator>)Get("PendingItems"))[0].Anchor, ((List<SlotAllocator>)Get("PendingItems"))[0].Cursor });
+            Assert.Equal(new[] { 0, 281 }, new[] { ((List<SlotAllocator>)Get("Strips"))[0].Anchor, ((List<SlotAllocator>)Get("Strips"))[0].Cursor });
             Key(Keys.Escape);
             Tick(40);
             Assert.Equal(Kind.Contacts, Indexer.CurrentSlot);
@@ -479,15 +479,15 @@ namespace App.Tests
             // The header band includes its right edge but not its bottom row; the toolbar icon
             // is its first 26 pixels and the scroll strip its last.
             Assert.Equal(new[] { true, false }, new[] { (240, 25), (0, 26) }.Select(p => (bool)Run("IsWithinBounds", p.Item1, p.Item2)));
-            Assert.Equal(new[] { true, false }, new[] { (26, 0), (27, 0) }.Select(p => (bool)Run("IsValidRow", p.Item1, p.Item2)));
+            Assert.Equal(new[] { true, false }, new[] { (26, 0), (27, 0) }.Select(p => (bool)Run("IsOnToolbarIcon", p.Item1, p.Item2)));
             Assert.Equal(new[] { true, false }, new[] { (214, 0), (213, 0) }.Select(p => (bool)Run("CanMoveVertically", p.Item1, p.Item2)));
             // Below the list is the bottom cell row.
-            Assert.Equal(new[] { true, false }, new[] { (0, 291), (0, 290) }.Select(p => (bool)Run("IsBelowLimit", p.Item1, p.Item2)));
+            Assert.Equal(new[] { true, false }, new[] { (0, 291), (0, 290) }.Select(p => (bool)Run("IsOnBottomCells", p.Item1, p.Item2)));
             // An open menu of two rows sits above its cell, 96 wide, from the board's left.
             Indexer.CurrentSlot = Kind.AlphaList;
             Indexer.AlphaItems.Clear();
             Indexer.AlphaItems.AddRange(new[] { new RankedItem(), new RankedItem() });
-            Assert.Equal(new[] { true, true, false, false }, new[] { (0, 230), (96, 290), (97, 250), (50, 229) }.Select(p => (bool)Run("CanPlaceAt", p.Item1, p.Item2)));
+            Assert.Equal(new[] { true, true, false, false }, new[] { (0, 230), (96, 290), (97, 250), (50, 229) }.Select(p => (bool)Run("IsOnMenu", p.Item1, p.Item2)));
         }
 
         [Fact]
@@ -522,9 +522,9 @@ namespace App.Tests
 
             // The remote change folds onto the local one, so one change and one creation are kept;
             // only the change waits for the archive refresh.
-            List<ProviderHolder> items = (List<ProviderHolder>)Get("Items");
+            List<ProviderHolder> items = (List<ProviderHolder>)Get("ContactChanges");
             Assert.Equal(new[] { PhoneStatusWindow.NotificationEvent.ItemChangedLocal, PhoneStatusWindow.NotificationEvent.ItemCreatedLocal }, items.Select(i => i.Provider).ToArray());
-            Assert.Equal(2, ((List<ProviderHolder>)Get("PendingItems2")).Count);
+            Assert.Equal(2, ((List<ProviderHolder>)Get("ArchiveChanges")).Count);
         }
 
         [Fact]
@@ -534,15 +534,15 @@ namespace App.Tests
             Run("HandleCommand", PhoneStatusWindow.NotificationEvent.ItemDeletedLocal, PhoneStatusWindow.NotificationFlags.None, 9, 0, 0);
 
             Assert.False(form.IsTimerRunning());
-            Assert.Empty((List<ProviderHolder>)Get("PendingItems2"));
+            Assert.Empty((List<ProviderHolder>)Get("ArchiveChanges"));
         }
 
         [Fact]
         public void ADialPlanIsOnlyAppliedWithAnActiveRange()
         {
-            MainForm2.ActiveIndex3 = 0;
-            Assert.Equal("0123", MainForm2.ComposeDisplayText("0123", "+49123"));
-            Assert.Equal("+49123", MainForm2.ComposeDisplayText(null, "+49123"));
+            MainForm2.DialPlanIndex = 0;
+            Assert.Equal("0123", MainForm2.ApplyDialPlan("0123", "+49123"));
+            Assert.Equal("+49123", MainForm2.ApplyDialPlan(null, "+49123"));
         }
 
         [Fact]

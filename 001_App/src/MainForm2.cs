@@ -114,9 +114,9 @@ internal partial class MainForm2 : Form {
 
 	private static IntPtr CursorBitmap;
 
-	private static IntPtr DimPen;
+	private static IntPtr HeaderRowBitmap;
 
-	private static IntPtr AltPen;
+	private static IntPtr SpacerBitmap;
 
 	private static IntPtr paletteHandle;
 
@@ -128,7 +128,7 @@ internal partial class MainForm2 : Form {
 
 	private static IntPtr transformHandle;
 
-	private static IntPtr penHandle;
+	private static IntPtr DetailTile;
 
 	private static IntPtr gradientHandle;
 
@@ -454,19 +454,19 @@ internal partial class MainForm2 : Form {
 
 	private static IntPtr ItemFont;
 
-	private static IntPtr ErrorBitmap;
+	private static IntPtr PrimaryFont;
 
-	public static IntPtr PixelHandle;
+	public static IntPtr DetailTextFont;
 
-	private static IntPtr HintBitmap;
+	private static IntPtr LabelFont;
 
 	private static IntPtr anchorValue;
 
-	public static IntPtr MixHandle;
+	public static IntPtr DetailTitleFont;
 
-	public static IntPtr TintHandle;
+	public static IntPtr DetailCaptionFont;
 
-	private static IntPtr ClearBitmap;
+	private static IntPtr SecondaryFont;
 
 	private static IntPtr glowHandle;
 
@@ -478,9 +478,9 @@ internal partial class MainForm2 : Form {
 
 	private static IntPtr[] cacheSlots;
 
-	private static IntPtr FallbackPen;
+	private static IntPtr CursorFont;
 
-	private static IntPtr ResetHandle;
+	private static IntPtr PopupFont;
 
 	private static Indexer BlockLocator;
 
@@ -498,9 +498,9 @@ internal partial class MainForm2 : Form {
 
 	private static int selectedIndex;
 
-	private static ushort ActiveIndex2;
+	private static ushort CategoryIndex;
 
-	public static ushort ActiveIndex3;
+	public static ushort DialPlanIndex;
 
 	private static int SelectionStart;
 
@@ -546,11 +546,11 @@ internal partial class MainForm2 : Form {
 
 	private static int[] indexTable;
 
-	private static List<SlotAllocator> PendingItems;
+	private static List<SlotAllocator> Strips;
 
 	private static ContactSettings inputHandler;
 
-	public static HighResolutionTimer Device;
+	public static HighResolutionTimer HighResTimer;
 
 	private PhoneStatusWindow Document;
 
@@ -560,9 +560,9 @@ internal partial class MainForm2 : Form {
 
 	private static Thread workerThread;
 
-	private List<ProviderHolder> Items;
+	private List<ProviderHolder> ContactChanges;
 
-	private List<ProviderHolder> PendingItems2;
+	private List<ProviderHolder> ArchiveChanges;
 
 	private System.Threading.Timer refreshTimer;
 
@@ -631,9 +631,9 @@ internal partial class MainForm2 : Form {
 	private IContainer components;
 
 	// Set while the constructor loads the skin; the worker thread runs the pipeline then.
-	private static bool app;
+	private static bool IsStarting;
 
-	private static int api;
+	private static int LevelTicks;
 
 	// Ticks of the animation timer after which a moving list is made to settle.
 	private const int TickLimit = 20;
@@ -655,7 +655,7 @@ internal partial class MainForm2 : Form {
 	private Thread syncThread;
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	private static int CurrentErrorCode()
+	private static int SelectedEntry()
 	{
 		return currentEntry;
 	}
@@ -688,7 +688,7 @@ internal partial class MainForm2 : Form {
 	private void StopWorkerThread()
 	{
 		// Returns at once unless threadStarted is set, so repeated calls are harmless. The
-		// priority is set back to Normal before the thread is handed to ckq.
+		// priority is set back to Normal before the thread is aborted.
 		if (!threadStarted)
 		{
 			return;
@@ -704,14 +704,14 @@ internal partial class MainForm2 : Form {
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	private void ProcessQueue(int value)
+	private void SelectRow(int value)
 	{
 		// A non-negative value is resolved through BlockLocator, and a negative result is passed
-		// on as -1. A negative value instead reuses the current entry, but only when CurrentErrorCode() is not
+		// on as -1. A negative value instead reuses the current entry, but only when SelectedEntry() is not
 		// negative.
 		if (value >= 0)
 		{
-			ActiveIndex = ayr(BlockLocator, value);
+			ActiveIndex = ActivateRow(BlockLocator, value);
 			if (ActiveIndex < 0)
 			{
 				SelectEntry(-1);
@@ -721,9 +721,9 @@ internal partial class MainForm2 : Form {
 				SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 			}
 		}
-		else if (CurrentErrorCode() >= 0)
+		else if (SelectedEntry() >= 0)
 		{
-			SelectEntry(cpp(BlockLocator, CurrentErrorCode()));
+			SelectEntry(ClauseIndexOrNone(BlockLocator, SelectedEntry()));
 		}
 		BlockLocator.BuildDetail(TargetHandle);
 	}
@@ -740,8 +740,7 @@ internal partial class MainForm2 : Form {
 		// restart is true, so ResetTimer(false) never delays a firing that is already scheduled.
 		if (refreshTimer == null)
 		{
-			TimerCallback timerCallback = new TimerCallback(ProcessEntries);
-			refreshTimer = new System.Threading.Timer(timerCallback, null, dueTime, -1);
+			refreshTimer = new System.Threading.Timer(ProcessEntries, null, dueTime, -1);
 		}
 		else if (restart)
 		{
@@ -758,7 +757,7 @@ internal partial class MainForm2 : Form {
 		Indexer.SetFlag(ref Indexer.Flag, true);
 		if (refreshTimer != null)
 		{
-			cle(refreshTimer);
+			refreshTimer.Dispose();
 			// Clearing the field makes IsTimerRunning report false and lets ResetTimer create a
 			// new timer next time.
 			refreshTimer = null;
@@ -798,21 +797,21 @@ internal partial class MainForm2 : Form {
 	{
 		// An empty queue returns at once, which also avoids creating a Hashtable with zero
 		// capacity.
-		if (Indexer.ItemCount(PendingItems2) <= 0)
+		if (Indexer.ItemCount(ArchiveChanges) <= 0)
 		{
 			return;
 		}
 		bool changed = false;
 		// Each distinct Generation from the queued changes is used as a key, so a contact changed
 		// several times is looked up only once when scanning the archive.
-		Hashtable generations = new Hashtable(Indexer.ItemCount(PendingItems2));
-		for (int i = 0; i < Indexer.ItemCount(PendingItems2); i++)
+		Hashtable generations = new Hashtable(Indexer.ItemCount(ArchiveChanges));
+		for (int i = 0; i < Indexer.ItemCount(ArchiveChanges); i++)
 		{
 			// Duplicate generations in the queue are skipped here; adding the same key twice to a
 			// Hashtable would throw.
-			if (!Indexer.HasKey(generations, PendingItems2[i].Generation))
+			if (!Indexer.HasKey(generations, ArchiveChanges[i].Generation))
 			{
-				Indexer.AddKey(generations, PendingItems2[i].Generation, 0);
+				Indexer.AddKey(generations, ArchiveChanges[i].Generation, 0);
 			}
 		}
 		// Every archived entry whose generation was queued is flagged for refresh; entries with no
@@ -828,8 +827,8 @@ internal partial class MainForm2 : Form {
 		// The lookup set and the queue are emptied before any redraw is triggered, so changes that
 		// arrive during the redraw start a fresh batch.
 		Indexer.ClearLookup(generations);
-		ClearItems(PendingItems2);
-		TrimItems(PendingItems2);
+		ClearItems(ArchiveChanges);
+		TrimItems(ArchiveChanges);
 		// The redraw steps run only when at least one archived entry was flagged; a queue whose
 		// generations match nothing changes nothing on screen.
 		if (changed)
@@ -855,39 +854,39 @@ internal partial class MainForm2 : Form {
 		// notification for the same contact compare as equal below.
 		PhoneStatusWindow.NotificationEvent mapped = MapMessageKind(kind);
 		// Only deletions and changes are queued for the cache refresh; a created contact has no
-		// cached entry to mark, so creations are not added to PendingItems2.
+		// cached entry to mark, so creations are not added to ArchiveChanges.
 		switch (mapped)
 		{
 		case PhoneStatusWindow.NotificationEvent.ItemDeletedLocal:
 		case PhoneStatusWindow.NotificationEvent.ItemChangedLocal:
-			AddRequestEntry(ref PendingItems2, kind, value);
+			AddRequestEntry(ref ArchiveChanges, kind, value);
 			break;
 		}
-		// While isPrimed is false, Items is not kept, and only PendingItems2 is updated.
+		// While isPrimed is false, ContactChanges is not kept, and only ArchiveChanges is updated.
 		if (!isPrimed)
 		{
 			return;
 		}
-		// Items is kept only while every queued entry refers to one generation. A repeat of the
+		// ContactChanges is kept only while every queued entry refers to one generation. A repeat of the
 		// same kind and generation is dropped as a duplicate. An entry for any other generation
-		// clears the list and turns isPrimed off. For example, with Items holding a change for 7,
+		// clears the list and turns isPrimed off. For example, with ContactChanges holding a change for 7,
 		// a change for 7 is ignored, while a delete for 9 clears the list.
-		for (int i = 0; i < Indexer.ItemCount(Items); i++)
+		for (int i = 0; i < Indexer.ItemCount(ContactChanges); i++)
 		{
-			if (MapMessageKind(Items[i].Provider) == mapped && Items[i].Generation == value)
+			if (MapMessageKind(ContactChanges[i].Provider) == mapped && ContactChanges[i].Generation == value)
 			{
 				return;
 			}
-			if (Items[i].Generation != value)
+			if (ContactChanges[i].Generation != value)
 			{
 				isPrimed = false;
-				ClearItems(Items);
+				ClearItems(ContactChanges);
 				return;
 			}
 		}
 		// Reached only when no queued entry matched, so each kind is stored at most once per
 		// generation.
-		AddRequestEntry(ref Items, kind, value);
+		AddRequestEntry(ref ContactChanges, kind, value);
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
@@ -966,7 +965,7 @@ internal partial class MainForm2 : Form {
 			return;
 		}
 		ReadToken(false);
-		cqs(Indexer.Kind.Pending);
+		StateKind = Indexer.Kind.Pending;
 		if (ContactSettings.DisplayModeSetting != ContactSettings.DisplayMode.Persistent)
 		{
 			Indexer.Process(RecordBase.Mode2.None);
@@ -974,13 +973,13 @@ internal partial class MainForm2 : Form {
 		}
 		// A load in progress or a nonzero MainForm.clickCount starts the sync thread and redraws
 		// the list. Otherwise the list is redrawn with the two extra false arguments, and only
-		// when IsFocused is set or chy() returns false.
+		// when IsFocused is set or the window is not minimised.
 		if (IsLoading || MainForm.clickCount > 0)
 		{
 			HasChanges = StartSyncThread(false);
 			ayr(SettingsLoader.wz, SettingsLoader.wy, MainForm.ViewMode.List);
 		}
-		else if (IsFocused || !chy())
+		else if (IsFocused || WindowState != FormWindowState.Minimized)
 		{
 			ayr(SettingsLoader.wz, SettingsLoader.wy, MainForm.ViewMode.List, false, false);
 		}
@@ -995,9 +994,9 @@ internal partial class MainForm2 : Form {
 	{
 		components = new Container();
 		SyncRoot = new object();
-		Items = new List<ProviderHolder>();
-		PendingItems2 = new List<ProviderHolder>();
-		PendingItems = new List<SlotAllocator>();
+		ContactChanges = new List<ProviderHolder>();
+		ArchiveChanges = new List<ProviderHolder>();
+		Strips = new List<SlotAllocator>();
 		handleTable = new IntPtr[SlotAllocator.Modulus];
 		regionTable = new IntPtr[SlotAllocator.Modulus];
 		cacheSlots = new IntPtr[SlotAllocator.Modulus];
@@ -1020,7 +1019,7 @@ internal partial class MainForm2 : Form {
 		Label = ProgramName;
 		permutationTable = new byte[1];
 		SourceBuffer = new byte[1];
-		Device = new HighResolutionTimer();
+		HighResTimer = new HighResolutionTimer();
 		FormBorderStyle = FormBorderStyle.None;
 		Size = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Size;
 		DeviceHandle = Handle;
@@ -1034,16 +1033,16 @@ internal partial class MainForm2 : Form {
 		RedrawPending = true;
 		// The window opens on the contact list.
 		Indexer.CurrentSlot = Indexer.Kind.Contacts;
-		app = true;
+		IsStarting = true;
 		// Without a skin there is nothing to show: the window closes as soon as it opens.
-		if (!RenderPage(true, true))
+		if (!LoadSkin(true, true))
 		{
 			// The layout loader has shown its own message.
 			ShowErrorMessage(null, false);
 			Shown += delegate { Close(); };
 			return;
 		}
-		app = false;
+		IsStarting = false;
 		// The dialling-prefix list of the range page.
 		inputHandler.BuildSkinEntries();
 		BlockLocator.Rebuild();
@@ -1053,7 +1052,7 @@ internal partial class MainForm2 : Form {
 		animationTimer.Tick += HandleTimer;
 		animationTimer.Tick += HandleTransition;
 		MouseDown += HandleMouseDown;
-		MouseMove += HandleMouseEvent2;
+		MouseMove += HandleMouseMove;
 		MouseUp += HandleMouseUp;
 		KeyDown += HandleKeyDown;
 		FormClosing += HandleClosing;
@@ -1098,9 +1097,9 @@ internal partial class MainForm2 : Form {
 		list.TrimExcess();
 	}
 
-	// A contact row of the list is kept and becomes the one marked row; a header row or a row
+	// A contact row of the list is kept and becomes the one active row; a header row or a row
 	// past the end becomes -1.
-	private static int ayr(Indexer locator, int row)
+	private static int ActivateRow(Indexer locator, int row)
 	{
 		Indexer.Lookups.ForEach(item => item.IsActive = false);
 		if (row < Indexer.ItemCount(Indexer.Lookups) && Indexer.Lookups[row].Owner > EntryKind.Header)
@@ -1112,7 +1111,7 @@ internal partial class MainForm2 : Form {
 	}
 
 	// A clause index still in the list is kept; any other becomes -1.
-	private static int cpp(Indexer locator, int entry)
+	private static int ClauseIndexOrNone(Indexer locator, int entry)
 	{
 		return entry < Indexer.ItemCount(Indexer.Clauses) ? entry : -1;
 	}
@@ -1121,11 +1120,6 @@ internal partial class MainForm2 : Form {
 	private static void TryHandleInput(ref Indexer.Kind token, Indexer.Kind kind)
 	{
 		Indexer.Kinds.Insert(0, Indexer.Kind.Redraw);
-	}
-
-	private static void cqs(Indexer.Kind kind)
-	{
-		StateKind = kind;
 	}
 
 	/// <summary>
@@ -1146,11 +1140,6 @@ internal partial class MainForm2 : Form {
 		ThreadPriority previous = Thread.CurrentThread.Priority;
 		Thread.CurrentThread.Priority = priority;
 		return previous;
-	}
-
-	private bool chy()
-	{
-		return WindowState == FormWindowState.Minimized;
 	}
 
 	/// <summary>

@@ -455,9 +455,9 @@ namespace App
                 // Cleared after Abort so a second call does not abort the same thread again.
                 workerThread = null;
             }
-            // While the constructor loads the skin (app set), it closes the window itself once the
+            // While the constructor loads the skin (IsStarting), it closes the window itself once the
             // window is shown: closed here, the window would be gone before Application.Run.
-            if (close == true && !app)
+            if (close == true && !IsStarting)
             {
                 Close();
             }
@@ -468,7 +468,7 @@ namespace App
         /// stretches it into a new bitmap of size.Width by the image's own height; returns a memory
         /// DC holding that bitmap or IntPtr.Zero when no file or image loads.
         /// </summary>
-        private static IntPtr ResolveHandle(ref IntPtr bitmap, ref NativeGdi.NativeSize size, IntPtr deviceContext, ref string fileName)
+        private static IntPtr LoadButtonImage(ref IntPtr bitmap, ref NativeGdi.NativeSize size, IntPtr deviceContext, ref string fileName)
         {
             string path = string.Concat(ContactSettings.SkinsDirectory.ToString(), AppStrings.Resources2.GetString(21212), fileName);
             if (File.Exists(path) == false)
@@ -606,7 +606,7 @@ namespace App
 
         private void ActivateFirstItem()
         {
-            ProcessQueue(0);
+            SelectRow(0);
         }
 
         private void UpdateView()

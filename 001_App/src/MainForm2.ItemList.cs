@@ -20,7 +20,7 @@ namespace App
 			int position = 0;
 			int y = position;
 			int offset = KindOffset(kind);
-			int limit = CurrentOffset();
+			int limit = VisibleHeight();
 			FontLayoutLoader.LayoutSlot primary;
 			FontLayoutLoader.LayoutSlot secondary;
 			switch (kind)
@@ -68,11 +68,11 @@ namespace App
 			// coordinate. When position modulo the page height drops below y, the item has wrapped
 			// into the next page.
 			y = position % SlotAllocator.GlobalLevel;
-			int anchor = PendingItems[slotIndex].Anchor;
+			int anchor = Strips[slotIndex].Anchor;
 			NativeGdi.ColorRef textTint = default(NativeGdi.ColorRef);
 			NativeGdi.ColorRef captionTint = default(NativeGdi.ColorRef);
 			NativeMethods.BoundsRect bounds = default(NativeMethods.BoundsRect);
-			SlotAllocator slot = PendingItems[slotIndex];
+			SlotAllocator slot = Strips[slotIndex];
 			nint hdc = handleTable[slot.Slot];
 
 			while (index < Indexer.ItemCount(items))
@@ -86,14 +86,14 @@ namespace App
 					slotIndex++;
 					// If there are no more slots, the oldest one is recycled. Its buffer handle is
 					// reused for a new slot at the end, so the slot count stays fixed.
-					if (Indexer.ItemCount(PendingItems) <= slotIndex)
+					if (Indexer.ItemCount(Strips) <= slotIndex)
 					{
-						SlotAllocator added = new SlotAllocator(PendingItems[0].Slot);
-						PendingItems.Add(added);
-						RemoveSlotAt(PendingItems, 0);
+						SlotAllocator added = new SlotAllocator(Strips[0].Slot);
+						Strips.Add(added);
+						RemoveSlotAt(Strips, 0);
 						slotIndex--;
 					}
-					slot = PendingItems[slotIndex];
+					slot = Strips[slotIndex];
 					hdc = handleTable[slot.Slot];
 					anchor = slot.Anchor;
 				}
@@ -103,7 +103,7 @@ namespace App
 
 				// Owner values above 1 are entry rows, and the rest are section headers with a
 				// different height.
-				if ((int)item.Owner > 1)
+				if (item.Owner > EntryKind.Header)
 				{
 					// Repaint when outside the drawn range, or when IsActive and IsVisible
 					// disagree, so a selection change forces a redraw even inside the cached
@@ -147,7 +147,7 @@ namespace App
 							NativeGdi.BitBlt(hdc, iconX, y + iconY, TitleRegion.Width, TitleRegion.Height, icon, 0, 0, NativeGdi.RasterOp.SourcePaint);
 						}
 
-						NativeGdi.SelectObject(hdc, ErrorBitmap);
+						NativeGdi.SelectObject(hdc, PrimaryFont);
 						NativeGdi.SetTextAlign(hdc, textAlign);
 						NativeGdi.SetTextColor(hdc, textTint.Value);
 						int textY = y + textYOffset;
@@ -164,7 +164,7 @@ namespace App
 
 						if (Indexer.TextLength(item.Caption) > 0)
 						{
-							NativeGdi.SelectObject(hdc, ClearBitmap);
+							NativeGdi.SelectObject(hdc, SecondaryFont);
 							NativeGdi.SetTextAlign(hdc, captionAlign);
 							NativeGdi.SetTextColor(hdc, captionTint.Value);
 							int captionY = y + captionYOffset;
@@ -185,8 +185,8 @@ namespace App
 				{
 					if (position < slot.Anchor || slot.Cursor <= position)
 					{
-						NativeGdi.BitBlt(hdc, left, y, ItemMetrics.Width, ItemMetrics.Height, DimPen, 0, 0, NativeGdi.RasterOp.SourceCopy);
-						NativeGdi.SelectObject(hdc, HintBitmap);
+						NativeGdi.BitBlt(hdc, left, y, ItemMetrics.Width, ItemMetrics.Height, HeaderRowBitmap, 0, 0, NativeGdi.RasterOp.SourceCopy);
+						NativeGdi.SelectObject(hdc, LabelFont);
 						NativeGdi.SetTextAlign(hdc, headerAlign);
 						int headerY = y + headerYOffset;
 						DrawTextRun(hdc, FontLayoutLoader.Thicknesses[1], FontLayoutLoader.FrameKind.Pen, FontLayoutLoader.Outlines[7].Value, headerX, headerY, item.Text, ref bounds, false);
@@ -230,14 +230,14 @@ namespace App
 					if (position % SlotAllocator.GlobalLevel < y)
 					{
 						slotIndex++;
-						if (Indexer.ItemCount(PendingItems) <= slotIndex)
+						if (Indexer.ItemCount(Strips) <= slotIndex)
 						{
-							SlotAllocator added = new SlotAllocator(PendingItems[0].Slot);
-							PendingItems.Add(added);
-							RemoveSlotAt(PendingItems, 0);
+							SlotAllocator added = new SlotAllocator(Strips[0].Slot);
+							Strips.Add(added);
+							RemoveSlotAt(Strips, 0);
 							slotIndex--;
 						}
-						slot = PendingItems[slotIndex];
+						slot = Strips[slotIndex];
 						hdc = handleTable[slot.Slot];
 					}
 					y = position % SlotAllocator.GlobalLevel;
@@ -245,7 +245,7 @@ namespace App
 					int startPosition = position;
 					if (position < slot.Anchor || slot.Cursor <= position)
 					{
-						NativeGdi.BitBlt(hdc, left, y, SpaceMetrics.Width, SpaceMetrics.Height, AltPen, 0, 0, NativeGdi.RasterOp.SourceCopy);
+						NativeGdi.BitBlt(hdc, left, y, SpaceMetrics.Width, SpaceMetrics.Height, SpacerBitmap, 0, 0, NativeGdi.RasterOp.SourceCopy);
 					}
 					position += SpaceMetrics.Height;
 					y += SpaceMetrics.Height;
@@ -271,11 +271,11 @@ namespace App
 			int top = Indexer.ReadPosition(FontLayoutLoader.Placements, 9, 1);
 			int width = FontLayoutLoader.Widths[9];
 			int height = FontLayoutLoader.Heights[9];
-			// A zero configured height means the column stretches down to the top of the Main area
-			// at the current scroll offset.
+			// A zero configured height means the column stretches down to the bottom of the list
+			// area.
 			if (height == 0)
 			{
-				int bottom = KindTop(Indexer.Kind.Main) + CurrentOffset();
+				int bottom = KindTop(Indexer.Kind.Main) + VisibleHeight();
 				height = bottom - top;
 			}
 			if (left <= x && x <= left + width && top <= y && y <= top + height)
@@ -298,7 +298,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool IsValidRow(int x, int y)
+		private bool IsOnToolbarIcon(int x, int y)
 		{
 			if (Indexer.ReadPosition(FontLayoutLoader.Positions, 1, 0) <= x && x <= FooterSize.Width
 				&& Indexer.ReadPosition(FontLayoutLoader.Positions, 1, 1) <= y && y < BackdropSize.Height)
@@ -322,11 +322,11 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool IsBelowLimit(int x, int y)
+		private bool IsOnBottomCells(int x, int y)
 		{
-			// Compares the point against the bottom of the visible area at the current scroll
-			// offset. The x value is ignored.
-			if (y > CurrentOffset() + BackdropSize.Height)
+			// Compares the point against the bottom of the list area, where the bottom cells
+			// start. The x value is ignored.
+			if (y > VisibleHeight() + BackdropSize.Height)
 			{
 				return true;
 			}
@@ -334,7 +334,7 @@ namespace App
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool CanPlaceAt(int x, int y)
+		private bool IsOnMenu(int x, int y)
 		{
 			int count;
 			int column;

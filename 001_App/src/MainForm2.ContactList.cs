@@ -12,16 +12,16 @@ namespace App
     internal partial class MainForm2 : Form {
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void DrawTextRuns(IntPtr target, Indexer.Kind kind, ref List<RankedItem> items) {
-            NativeGdi.RasterOp copyMode = (NativeGdi.RasterOp)0xCC0020;
+            NativeGdi.RasterOp copyMode = NativeGdi.RasterOp.SrcCopy;
             int offset = 0;
             int slotOffset = offset;
             // Reserve is kept free at the bottom. Both loops stop before offset plus reserve
             // reaches the limit.
-            int reserve = KindOffset((Indexer.Kind)3);
-            int limit = CurrentOffset();
+            int reserve = KindOffset(Indexer.Kind.Lookups);
+            int limit = VisibleHeight();
             int itemIndex;
             int slotIndex;
-            SyncBlockWindow<RankedItem>((Indexer.Kind)3, ref items, reserve, out itemIndex, out slotIndex, ref offset);
+            SyncBlockWindow<RankedItem>(Indexer.Kind.Lookups, ref items, reserve, out itemIndex, out slotIndex, ref offset);
             // slotOffset is the position inside the current strip. Strips are GlobalLevel units
             // tall.
             slotOffset = offset % SlotAllocator.GlobalLevel;
@@ -75,11 +75,11 @@ namespace App
             NativeGdi.ColorRef secondaryOutline = new NativeGdi.ColorRef(FontLayoutLoader.Outlines[6].Value);
             NativeGdi.ColorRef primaryFill = new NativeGdi.ColorRef(FontLayoutLoader.Fills[5].Value);
             NativeGdi.ColorRef secondaryFill = new NativeGdi.ColorRef(FontLayoutLoader.Fills[6].Value);
-            SlotAllocator slot = PendingItems[slotIndex];
+            SlotAllocator slot = Strips[slotIndex];
             NativeMethods.BoundsRect bounds = default(NativeMethods.BoundsRect);
             IntPtr hdc = handleTable[slot.Slot];
             int savedAnchor = slot.Anchor;
-            string nodeText = Indexer.Nodes[ActiveIndex2].Text;
+            string nodeText = Indexer.Nodes[CategoryIndex].Text;
 
             while (itemIndex < Indexer.ItemCount(items)) {
                 RankedItem item = items[itemIndex];
@@ -91,29 +91,29 @@ namespace App
                     slotIndex++;
                     // If no further slot exists, a new allocator is made on the same handle slot
                     // as the first one. The count changes and the index is stepped back by one so
-                    // it addresses the slot chosen after cpv reorders the list.
-                    if (Indexer.ItemCount(PendingItems) <= slotIndex) {
-                        SlotAllocator extra = new SlotAllocator(PendingItems[0].Slot);
-                        PendingItems.Add(extra);
-                        RemoveSlotAt(PendingItems, 0);
+                    // it addresses the slot chosen after RemoveSlotAt reorders the list.
+                    if (Indexer.ItemCount(Strips) <= slotIndex) {
+                        SlotAllocator extra = new SlotAllocator(Strips[0].Slot);
+                        Strips.Add(extra);
+                        RemoveSlotAt(Strips, 0);
                         slotIndex--;
                     }
-                    slot = PendingItems[slotIndex];
+                    slot = Strips[slotIndex];
                     hdc = handleTable[slot.Slot];
                     savedAnchor = slot.Anchor;
                 }
                 slotOffset = offset % SlotAllocator.GlobalLevel;
                 int head = slotOffset;
                 int anchor = offset;
-                if (item.Owner == (EntryKind)1) {
+                if (item.Owner == EntryKind.Header) {
                     // Rows inside [Anchor, Cursor) are already drawn in this strip and are
                     // skipped. Only rows outside that range are repainted.
                     if (offset < slot.Anchor || slot.Cursor <= offset) {
-                        NativeGdi.BitBlt(hdc, destX, slotOffset, itemWidth, ItemMetrics.Height, DimPen, srcX, 0, copyMode);
-                        NativeGdi.SelectObject(hdc, HintBitmap);
+                        NativeGdi.BitBlt(hdc, destX, slotOffset, itemWidth, ItemMetrics.Height, HeaderRowBitmap, srcX, 0, copyMode);
+                        NativeGdi.SelectObject(hdc, LabelFont);
                         NativeGdi.SetTextAlign(hdc, labelFlags);
                         int labelY = slotOffset + labelTop;
-                        DrawTextRun(hdc, FontLayoutLoader.Thicknesses[1], (FontLayoutLoader.FrameKind)1, FontLayoutLoader.Outlines[7].Value, labelLeft, labelY, item.Label, ref bounds, false);
+                        DrawTextRun(hdc, FontLayoutLoader.Thicknesses[1], FontLayoutLoader.FrameKind.Pen, FontLayoutLoader.Outlines[7].Value, labelLeft, labelY, item.Label, ref bounds, false);
                     }
                     offset += ItemMetrics.Height;
                     slotOffset += ItemMetrics.Height;
@@ -142,7 +142,7 @@ namespace App
                             primaryTint.Set(primaryOutline);
                             secondaryTint.Set(secondaryOutline);
                         }
-                        NativeGdi.SelectObject(hdc, ErrorBitmap);
+                        NativeGdi.SelectObject(hdc, PrimaryFont);
                         NativeGdi.SetTextAlign(hdc, primaryFlags);
                         NativeGdi.SetTextColor(hdc, primaryTint.Value);
                         int primaryY = slotOffset + primaryTop;
@@ -158,7 +158,7 @@ namespace App
                         // The second line is optional. An empty or zero-length result draws
                         // nothing below the name.
                         if (Indexer.TextLength(secondaryText) > 0) {
-                            NativeGdi.SelectObject(hdc, ClearBitmap);
+                            NativeGdi.SelectObject(hdc, SecondaryFont);
                             NativeGdi.SetTextAlign(hdc, secondaryFlags);
                             NativeGdi.SetTextColor(hdc, secondaryTint.Value);
                             int secondaryY = slotOffset + secondaryTop;
@@ -196,7 +196,7 @@ namespace App
             slot.Anchor = savedAnchor;
             // If items remain, the space is full, so no spacer rows are added.
             if (itemIndex < Indexer.ItemCount(items)) {
-                RenderRuns((Indexer.Kind)3, target);
+                RenderRuns(Indexer.Kind.Lookups, target);
                 return;
             }
 
@@ -205,20 +205,20 @@ namespace App
             while (offset + reserve < limit) {
                 if (offset % SlotAllocator.GlobalLevel < slotOffset) {
                     slotIndex++;
-                    if (Indexer.ItemCount(PendingItems) <= slotIndex) {
-                        SlotAllocator extra = new SlotAllocator(PendingItems[0].Slot);
-                        PendingItems.Add(extra);
-                        RemoveSlotAt(PendingItems, 0);
+                    if (Indexer.ItemCount(Strips) <= slotIndex) {
+                        SlotAllocator extra = new SlotAllocator(Strips[0].Slot);
+                        Strips.Add(extra);
+                        RemoveSlotAt(Strips, 0);
                         slotIndex--;
                     }
-                    slot = PendingItems[slotIndex];
+                    slot = Strips[slotIndex];
                     hdc = handleTable[slot.Slot];
                 }
                 slotOffset = offset % SlotAllocator.GlobalLevel;
                 int head = slotOffset;
                 int anchor = offset;
                 if (offset < slot.Anchor || slot.Cursor <= offset) {
-                    NativeGdi.BitBlt(hdc, destX, slotOffset, SpaceMetrics.Width, SpaceMetrics.Height, AltPen, srcX, 0, copyMode);
+                    NativeGdi.BitBlt(hdc, destX, slotOffset, SpaceMetrics.Width, SpaceMetrics.Height, SpacerBitmap, srcX, 0, copyMode);
                 }
                 offset += SpaceMetrics.Height;
                 slotOffset += SpaceMetrics.Height;
@@ -234,7 +234,7 @@ namespace App
                 }
                 itemIndex++;
             }
-            RenderRuns((Indexer.Kind)3, target);
+            RenderRuns(Indexer.Kind.Lookups, target);
         }
 
         /// <summary>
@@ -254,7 +254,7 @@ namespace App
             slotIndex = 0;
             // The strips start empty on every draw, so rows moved, marked or changed since the
             // last one are never shown stale.
-            PendingItems.ForEach(slot => slot.HeadIndex = slot.TailIndex = slot.Anchor = slot.Cursor = -1);
+            Strips.ForEach(slot => slot.HeadIndex = slot.TailIndex = slot.Anchor = slot.Cursor = -1);
         }
 
         private static void RemoveSlotAt(List<SlotAllocator> slots, int index)
@@ -269,7 +269,7 @@ namespace App
         }
 
         // The height of the list area.
-        private static int CurrentOffset()
+        private static int VisibleHeight()
         {
             return Indexer.Visible;
         }

@@ -58,7 +58,7 @@ namespace App
 				// The new clause was just appended, so its position is the last index, count minus
 				// one.
 				clauseIndex = Indexer.ItemCount(Indexer.Clauses) - 1;
-				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.ContactChange.Added);
+				CategoryIndex = UpdateCursor(CategoryIndex, clauseIndex, itemIndex, itemId, Indexer.ContactChange.Added);
 
 				if (selectedIndex != 0)
 				{
@@ -105,7 +105,7 @@ namespace App
 					}
 				}
 
-				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.ContactChange.Removed);
+				CategoryIndex = UpdateCursor(CategoryIndex, clauseIndex, itemIndex, itemId, Indexer.ContactChange.Removed);
 
 				// When the removed item was selected, selection moves to the next item instead of
 				// being restored to selectedIndex.
@@ -127,7 +127,7 @@ namespace App
 			case PhoneStatusWindow.NotificationEvent.ItemChangedRemote:
 				// A selected item uses the current index; any other is mapped from its id, and one
 				// that the list cannot place is dropped.
-				clauseIndex = wasSelected ? CurrentErrorCode() : MapIndex(itemId);
+				clauseIndex = wasSelected ? SelectedEntry() : MapIndex(itemId);
 
 				if (clauseIndex < 0)
 				{
@@ -147,7 +147,7 @@ namespace App
 					}
 				}
 
-				ActiveIndex2 = UpdateCursor(ActiveIndex2, clauseIndex, itemIndex, itemId, Indexer.ContactChange.Changed);
+				CategoryIndex = UpdateCursor(CategoryIndex, clauseIndex, itemIndex, itemId, Indexer.ContactChange.Changed);
 
 				if (selectedIndex != 0)
 				{
@@ -299,7 +299,7 @@ namespace App
 			SetLayoutActive(true);
 			Indexer.Process(ContactSettings.DisplayModeSetting);
 
-			if (Indexer.ItemCount(Items) <= 0)
+			if (Indexer.ItemCount(ContactChanges) <= 0)
 			{
 				bool refreshed = RefreshViewWithPriority(true, true, ThreadPriority.BelowNormal);
 				AdvanceSequence(refreshed, kind);
@@ -309,26 +309,26 @@ namespace App
 			int index = 0;
 
 			// If every queued item is a creation, redraw is switched off while they are applied.
-			while (index < Indexer.ItemCount(Items)
-				&& (Items[index].Provider == PhoneStatusWindow.NotificationEvent.ItemCreatedLocal
-				|| Items[index].Provider == PhoneStatusWindow.NotificationEvent.ItemCreatedRemote))
+			while (index < Indexer.ItemCount(ContactChanges)
+				&& (ContactChanges[index].Provider == PhoneStatusWindow.NotificationEvent.ItemCreatedLocal
+				|| ContactChanges[index].Provider == PhoneStatusWindow.NotificationEvent.ItemCreatedRemote))
 			{
 				index++;
 			}
 
-			if (index >= Indexer.ItemCount(Items))
+			if (index >= Indexer.ItemCount(ContactChanges))
 			{
 				SetRedraw(false, true);
 			}
 
-			for (index = 0; index < Indexer.ItemCount(Items); index++)
+			for (index = 0; index < Indexer.ItemCount(ContactChanges); index++)
 			{
-				ApplyOperation(Items[index].Provider, Items[index].Generation);
+				ApplyOperation(ContactChanges[index].Provider, ContactChanges[index].Generation);
 			}
 
 			// The queue is cleared only after all items are applied, and the thread priority is
 			// raised again afterwards.
-			ClearItems(Items);
+			ClearItems(ContactChanges);
 			AdvanceSequence(true, kind);
 			SetThreadPriority(ThreadPriority.Highest);
 		}
@@ -356,7 +356,7 @@ namespace App
 			{
 				if (dialog != null)
 				{
-					cle(dialog);
+					dialog.Dispose();
 				}
 			}
 		}
@@ -390,7 +390,7 @@ namespace App
 					HandleKind(kind);
 				}
 
-				HandleInput(TargetHandle, kind);
+				DrawList(TargetHandle, kind);
 
 				if (kind == Indexer.Kind.Select)
 				{
@@ -411,7 +411,7 @@ namespace App
 
 			case Indexer.Kind.Input:
 			case Indexer.Kind.InputAlt:
-				HandleInput(TargetHandle, PeekKind(1));
+				DrawList(TargetHandle, PeekKind(1));
 				return;
 
 			case Indexer.Kind.Refresh:
@@ -447,7 +447,7 @@ namespace App
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void MoveSelection()
 		{
-			if (CurrentErrorCode() < 0)
+			if (SelectedEntry() < 0)
 			{
 				return;
 			}
@@ -467,7 +467,7 @@ namespace App
 			// If restoring the selection failed, it falls back to the previous position clamped to
 			// the last lookup, then to row 0 if only clauses remain. With no row, the entries are
 			// reset.
-			if (CurrentErrorCode() < 0)
+			if (SelectedEntry() < 0)
 			{
 				if (Indexer.ItemCount(Indexer.Lookups) > 0)
 				{
@@ -493,9 +493,9 @@ namespace App
 				}
 			}
 
-			if (CurrentErrorCode() >= 0)
+			if (SelectedEntry() >= 0)
 			{
-				ProcessQueue(ActiveIndex);
+				SelectRow(ActiveIndex);
 				return;
 			}
 
@@ -597,7 +597,7 @@ namespace App
 			}
 			if (rows > 0)
 			{
-				ActiveIndex = ayr(BlockLocator, ActiveIndex);
+				ActiveIndex = ActivateRow(BlockLocator, ActiveIndex);
 				SelectEntry(Indexer.Lookups[ActiveIndex].Index);
 			}
 		}
@@ -609,7 +609,7 @@ namespace App
 
 		private void ApplyKind(Indexer.Kind kind, int value)
 		{
-			ProcessQueue(value);
+			SelectRow(value);
 		}
 
 		private void BeginNotify()
@@ -632,7 +632,7 @@ namespace App
 
 		private static void PostKind(IntPtr handle, Indexer.Kind kind)
 		{
-			HandleInput(handle, CurrentKind());
+			DrawList(handle, CurrentKind());
 		}
 
 		private static void UpdateKind(Indexer.Kind kind, bool redraw)
@@ -676,7 +676,7 @@ namespace App
 
 		private void UpdateBuffers()
 		{
-			RenderPage(false, false);
+			LoadSkin(false, false);
 		}
 
 		private void ReloadTables()

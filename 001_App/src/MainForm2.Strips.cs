@@ -16,28 +16,28 @@ namespace App
 			bool first = true;
 			Indexer.Kind mode = CurrentKind();
 			if (mode == Indexer.Kind.auto) {
-				mode = cie();
+				mode = BoardOrientation();
 			}
 			int sourceX;
 			switch (mode) {
 			case Indexer.Kind.top:
-				sourceX = kind == Indexer.Kind.down ? cqf(1) : cqf(0);
+				sourceX = kind == Indexer.Kind.down ? PageLeft(1) : PageLeft(0);
 				break;
 			case Indexer.Kind.last:
-				sourceX = kind == Indexer.Kind.up ? cqf(0) : cqf(1);
+				sourceX = kind == Indexer.Kind.up ? PageLeft(0) : PageLeft(1);
 				break;
 			case Indexer.Kind.bottom:
 			case Indexer.Kind.first:
-				sourceX = kind == Indexer.Kind.pageup ? cqf(1) : cqf(0);
+				sourceX = kind == Indexer.Kind.pageup ? PageLeft(1) : PageLeft(0);
 				break;
 			case Indexer.Kind.end:
-				sourceX = kind == Indexer.Kind.down ? cqf(0) : cqf(1);
+				sourceX = kind == Indexer.Kind.down ? PageLeft(0) : PageLeft(1);
 				break;
 			case Indexer.Kind.landscape:
-				sourceX = kind == Indexer.Kind.left ? cqf(1) : cqf(0);
+				sourceX = kind == Indexer.Kind.left ? PageLeft(1) : PageLeft(0);
 				break;
 			case Indexer.Kind.portrait:
-				sourceX = kind == Indexer.Kind.right ? cqf(0) : cqf(1);
+				sourceX = kind == Indexer.Kind.right ? PageLeft(0) : PageLeft(1);
 				break;
 			default:
 				sourceX = 0;
@@ -46,15 +46,15 @@ namespace App
 			int baseY = KindTop(kind);
 			int scroll = KindOffset(kind);
 			int start = -scroll;
-			int visibleHeight = CurrentOffset();
-			int visibleWidth = cig();
+			int visibleHeight = VisibleHeight();
+			int visibleWidth = BoardRegion.Width;
 			int index = 0;
-			SlotAllocator slot = PendingItems[index];
+			SlotAllocator slot = Strips[index];
 			// When scroll is not positive and start falls outside the first slot's [Anchor,
 			// Cursor) range, drawing begins at the second slot.
 			if (scroll <= 0 && (start < slot.Anchor || slot.Cursor <= start)) {
 				index++;
-				slot = PendingItems[index];
+				slot = Strips[index];
 			}
 			int y = baseY;
 			int height = 0;
@@ -66,8 +66,8 @@ namespace App
 				dest = Canvas.LockSurface(DisplaySurface.backSurface, dest);
 			}
 			int clipWidth = 0;
-			for (; index < Indexer.ItemCount(PendingItems); index++) {
-				slot = PendingItems[index];
+			for (; index < Indexer.ItemCount(Strips); index++) {
+				slot = Strips[index];
 				y += height;
 				if (y >= visibleHeight + baseY) {
 					break;
@@ -124,12 +124,12 @@ namespace App
 								if (step == 0) {
 									step = clientMetrics.Height;
 								}
-								NativeGdi.BitBlt(dest, destX, baseY + done, clientMetrics.Width - clipWidth, step, penHandle, sourceY, clientMetrics.Height - step, NativeGdi.RasterOp.SrcCopy);
+								NativeGdi.BitBlt(dest, destX, baseY + done, clientMetrics.Width - clipWidth, step, DetailTile, sourceY, clientMetrics.Height - step, NativeGdi.RasterOp.SrcCopy);
 								done += step;
 							} while (done < scroll);
 						}
 						else {
-							NativeGdi.BitBlt(dest, destX, baseY, visibleWidth - clipWidth, Math.Abs(skip), AltPen, sourceY, 0, NativeGdi.RasterOp.SrcCopy);
+							NativeGdi.BitBlt(dest, destX, baseY, visibleWidth - clipWidth, Math.Abs(skip), SpacerBitmap, sourceY, 0, NativeGdi.RasterOp.SrcCopy);
 						}
 						NativeGdi.BitBlt(dest, destX, y - skip, visibleWidth - clipWidth, height + skip, handleTable[slot.Slot], sourceY, 0, NativeGdi.RasterOp.SrcCopy);
 					}
@@ -158,7 +158,7 @@ namespace App
 			}
 			int step = 0;
 			int drawn = 0;
-			IntPtr src = handleTable[PendingItems[fontIndex].Slot];
+			IntPtr src = handleTable[Strips[fontIndex].Slot];
 			do {
 				yoffset += step;
 				// Wraps the offset into one tile, then draws up to the tile's end, clamped to what
@@ -169,24 +169,19 @@ namespace App
 				if (step > height - drawn) {
 					step = height - drawn;
 				}
-				NativeGdi.BitBlt(src, 0, yoffset, clientMetrics.Width, step, penHandle, 0, offset, NativeGdi.RasterOp.SrcCopy);
+				NativeGdi.BitBlt(src, 0, yoffset, clientMetrics.Width, step, DetailTile, 0, offset, NativeGdi.RasterOp.SrcCopy);
 				drawn += step;
 			} while (drawn < height);
 		}
 
 		// Auto follows the board: landscape when it is wider than high.
-		private static Indexer.Kind cie()
+		private static Indexer.Kind BoardOrientation()
 		{
 			return BoardRegion.Width > BoardRegion.Height ? Indexer.Kind.landscape : Indexer.Kind.portrait;
 		}
 
-		private static int cig()
-		{
-			return BoardRegion.Width;
-		}
-
 		// Page 0 is the board, page 1 the strip beside it.
-		private static int cqf(int page)
+		private static int PageLeft(int page)
 		{
 			return page * BoardRegion.Width;
 		}

@@ -40,7 +40,7 @@ namespace App
                 }
                 // A target that starts with a backslash must exist. Otherwise a warning is shown
                 // and nothing is started.
-                if (Indexer.TextLength(target) > 0 && cpw(target, 0) == '\\' && !System.IO.File.Exists(target))
+                if (Indexer.TextLength(target) > 0 && target[0] == '\\' && !System.IO.File.Exists(target))
                 {
                     ayr(string.Concat(target, SettingsLoader.StartFailedSuffix), SettingsLoader.we, MainForm.ViewMode.Warning);
                     return false;
@@ -68,11 +68,11 @@ namespace App
                         {
                             // The process object is always released, whether the wait finished or
                             // the launch returned null.
-                            cle(process);
+                            process.Dispose();
                         }
                     }
                 }
-                else if (!NativeMethods.ExecuteShell(target, launchArguments, NativeMethods.DrawMode.Normal))
+                else if (!NativeMethods.ExecuteShell(target, launchArguments, NativeMethods.ShowCommand.Normal))
                 {
                     // Priority is restored before any warning is shown. Email, browser and picture
                     // launches show one shared message. Other kinds name the target in their
@@ -99,13 +99,13 @@ namespace App
                     // This repeats the toggle test from the first check and runs only when the
                     // window was missing before launch. It waits up to 2000 for the window, and
                     // the result must be under 10 before the second launch is tried.
-                    if (windowMissing && ContactSettings.GetPrimaryFlag4() != ContactSettings.Toggle.Off && ContactSettings.GetPrimaryFlag8() != ContactSettings.Toggle.On && aya(ref window, className, windowName, 2000, true, false) < 10)
+                    if (windowMissing && ContactSettings.GetPrimaryFlag4() != ContactSettings.Toggle.Off && ContactSettings.GetPrimaryFlag8() != ContactSettings.Toggle.On && WaitForWindow(ref window, className, windowName, 2000, true, false) < 10)
                     {
                         Thread.Sleep(500);
                         NativeGdi.keybd_event(112, 0, 0, 0);
                         NativeGdi.keybd_event(112, 0, 2, 0);
                         string reference = null;
-                        if (ayb(ref window, ref reference, ref caption, 100, ref className, ref windowName))
+                        if (FindCaptionWindow(ref window, ref reference, ref caption, 100, ref className, ref windowName))
                         {
                             // This pause comes before the second launch with the full arguments,
                             // so the newly found window has time to settle before it receives
@@ -123,7 +123,7 @@ namespace App
                             {
                                 if (second != null)
                                 {
-                                    cle(second);
+                                    second.Dispose();
                                 }
                             }
                         }
@@ -131,7 +131,7 @@ namespace App
                 }
                 else if (kind == RecentEntry.EntryKind.Call && ContactSettings.DisplayModeSetting == ContactSettings.DisplayMode.Extended
                     && string.Compare(target, 0, Strings.StringTable.byz(22880), 0, Indexer.TextLength(Strings.StringTable.byz(22892))) == 0
-                    && aya(ref window, Strings.StringTable.byz(22904), Strings.StringTable.byz(22920), 1000, false, false) < 5)
+                    && WaitForWindow(ref window, Strings.StringTable.byz(22904), Strings.StringTable.byz(22920), 1000, false, false) < 5)
                 {
                     // This runs only in extended display mode, when the target matches at offset 0
                     // and the window appears within 1000 with a result under 5. The two calls are
@@ -140,8 +140,8 @@ namespace App
                     NativeMethods.PostMessageToWindow(window, 257, 13, 0);
                 }
             }
-            // These kinds are not recorded after launch. Every other kind is added through ayr and
-            // then ciz runs.
+            // These kinds are not recorded after launch. Every other kind is added with AddAppEntry
+            // and then SaveApps runs.
             switch (kind)
             {
                 case RecentEntry.EntryKind.Call:
@@ -177,7 +177,7 @@ namespace App
             // notified, so it reads the new value.
             if (NativeMethods.HandlesEqual(window, IntPtr.Zero))
             {
-                if (!axt(RecentEntry.EntryKind.Setting, x, y, DefaultText, number, DefaultText, subject, path, string.Concat(Strings.StringTable.byz(23004), value), false, false))
+                if (!StartAndWatchProcess(RecentEntry.EntryKind.Setting, x, y, DefaultText, number, DefaultText, subject, path, string.Concat(Strings.StringTable.byz(23004), value), false))
                 {
                     return false;
                 }
@@ -200,15 +200,15 @@ namespace App
             string trimmed = (string)Indexer.TrimText(value);
             // The leading character is tested on the trimmed copy, but the removal is done on the
             // untrimmed value. Only one character is removed.
-            if (Indexer.TextLength(trimmed) > 0 && cpw(trimmed, 0) == '+')
+            if (Indexer.TextLength(trimmed) > 0 && trimmed[0] == '+')
             {
                 int index = Indexer.FindText(value, Strings.StringTable.byz(23146));
-                value = cqr(value, index, 1);
+                value = ((string)value).Remove(index, 1);
             }
             return (string)value;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string ComposeDisplayText(object primary, object fallback)
+        public static string ApplyDialPlan(object primary, object fallback)
         {
             string text;
             if (primary != null)
@@ -221,7 +221,7 @@ namespace App
             }
             // With no active range, primary wins when it is non-null. Otherwise fallback is used
             // unchanged.
-            if (ActiveIndex3 <= 0)
+            if (DialPlanIndex <= 0)
             {
                 return text;
             }
@@ -242,24 +242,24 @@ namespace App
             {
                 return text;
             }
-            ContactSettings.SkinEntry entry = ContactSettings.SkinEntries[Indexer.Ranges[ActiveIndex3].Index];
+            ContactSettings.SkinEntry entry = ContactSettings.SkinEntries[Indexer.Ranges[DialPlanIndex].Index];
             string prefix = (string)NativeMethods.ReplaceText(entry.Path, Strings.StringTable.byz(23158), "");
             // A leading '0' is stripped only when the entry's IsHidden is On. A leading '+' is
             // stripped only when a prefix will be added.
-            if (cpw(trimmed, 0) == '0')
+            if (trimmed[0] == '0')
             {
                 if (entry.IsHidden == ContactSettings.Toggle.On)
                 {
                     index = Indexer.FindText(text, Strings.StringTable.byz(23164));
-                    text = (string)cqr(text, index, 1);
+                    text = text.Remove(index, 1);
                 }
             }
-            else if (cpw(trimmed, 0) == '+')
+            else if (trimmed[0] == '+')
             {
                 if (Indexer.TextLength(prefix) > 0)
                 {
                     index = Indexer.FindText(text, Strings.StringTable.byz(23170));
-                    text = (string)cqr(text, index, 1);
+                    text = text.Remove(index, 1);
                 }
             }
             // The prefix goes in front and the suffix goes after. Both are skipped when empty.
@@ -284,7 +284,7 @@ namespace App
             return false;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ReleaseResources(bool closing)
+        private bool CloseOrMinimize(bool closing)
         {
             // Nothing is released unless the form is closing. Sort orders other than Close and
             // Minimize leave the form as it is.
@@ -301,7 +301,7 @@ namespace App
                 case ContactSettings.SortOrder.Minimize:
                     BlockLocator.ApplyRatio(0);
                     BlockLocator.ResetRatio();
-                    NativeMethods.ShowWindow(DeviceHandle, NativeMethods.DrawMode.Minimize);
+                    NativeMethods.ShowWindow(DeviceHandle, NativeMethods.ShowCommand.Minimize);
                     return true;
                 default:
                     return false;
@@ -312,11 +312,11 @@ namespace App
         {
             if (e.CloseReason == CloseReason.UserClosing && ContactSettings.SortOrderSetting == ContactSettings.SortOrder.Minimize)
             {
-                e.Cancel = ReleaseResources(true);
+                e.Cancel = CloseOrMinimize(true);
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ShowStatusMessage(string prefix, string number, string title, int x, int y, RecentEntry.Category category)
+        private bool PlaceCall(string prefix, string number, string title, int x, int y, RecentEntry.Category category)
         {
             string fullNumber = string.Concat(prefix, number);
             string prompt = (string)NativeMethods.ReplaceText(SettingsLoader.ItemValues[9], Strings.StringTable.byz(23194), fullNumber);
@@ -334,13 +334,13 @@ namespace App
             {
                 return false;
             }
-            // The dial string is built from the prefixed number. The route is chosen by the cjp
-            // toggle, then by display mode.
+            // The dial string is built from the prefixed number. The route is chosen by the
+            // GetPrimaryFlag16 toggle, then by display mode.
             string dialString = (string)NativeMethods.ReplaceText(fullNumber, Strings.StringTable.byz(23202), "");
             if (ContactSettings.GetPrimaryFlag16() == ContactSettings.Toggle.On)
             {
                 dialString = (string)NativeMethods.ReplaceText(ContactSettings.AddressBookPath, Strings.StringTable.byz(23208), dialString);
-                axt(RecentEntry.EntryKind.Call, x, y, prompt, DefaultText, title, fullNumber, ContactSettings.PrimaryNumber, dialString, false, false);
+                StartAndWatchProcess(RecentEntry.EntryKind.Call, x, y, prompt, DefaultText, title, fullNumber, ContactSettings.PrimaryNumber, dialString, false);
             }
             else if (ContactSettings.DisplayModeSetting == ContactSettings.DisplayMode.Normal)
             {
@@ -349,7 +349,7 @@ namespace App
             else
             {
                 dialString = string.Concat(Strings.StringTable.byz(23216), dialString);
-                axt(RecentEntry.EntryKind.Call, x, y, prompt, DefaultText, title, fullNumber, dialString, DefaultText, false, false);
+                StartAndWatchProcess(RecentEntry.EntryKind.Call, x, y, prompt, DefaultText, title, fullNumber, dialString, DefaultText, false);
             }
             // The call is recorded with the prefixed number and the original number for every dial
             // route.
@@ -406,7 +406,7 @@ namespace App
             {
                 if (dialog != null)
                 {
-                    cle(dialog);
+                    dialog.Dispose();
                 }
             }
             return fileName;
@@ -429,7 +429,7 @@ namespace App
             {
                 NativeGdi.GetObject(imageHandle, 24, out size);
                 bool keepOriginal = false;
-                // The original file is reused only when cny gives equal results for both paths and
+                // The original file is reused only when both paths have the same extension and
                 // the image already fits the screen with at least one side exactly matching.
                 // Otherwise it is rescaled.
                 if (string.Equals(System.IO.Path.GetExtension(sourcePath), System.IO.Path.GetExtension(targetPath)))
@@ -453,11 +453,11 @@ namespace App
                 else
                 {
                     sourceDc = NativeGdi.CreateCompatibleDC(referenceDc);
-                    // azm returns the object previously held by sourceDc, and imageHandle now
+                    // SelectObject returns the object sourceDc held before, and imageHandle now
                     // refers to that object. This lets the later FreeHandleTriple call put it back
                     // and free both.
                     imageHandle = NativeGdi.SelectObject(sourceDc, imageHandle);
-                    double scale = csb(ScreenSize.Width, ScreenSize.Height, size.Width, size.Height);
+                    double scale = FitScale(ScreenSize.Width, ScreenSize.Height, size.Width, size.Height);
                     int width = (int)Math.Round(size.Width * scale);
                     int height = (int)Math.Round(size.Height * scale);
                     targetDc = NativeGdi.CreateCompatibleDC(referenceDc);
@@ -469,7 +469,7 @@ namespace App
                     scaledHandle = IntPtr.Zero;
                     NativeMethods.BoundsRect bounds = new NativeMethods.BoundsRect(0, 0, width, height);
                     RenderRegion(targetDc, ref bounds);
-                    ayr(targetDc, 0, 0, width, height, sourceDc, 0, 0, size.Width, size.Height, referenceDc);
+                    Canvas.StretchBlt(targetDc, 0, 0, width, height, sourceDc, 0, 0, size.Width, size.Height, NativeGdi.RasterOp.SrcCopy);
                     // Swapping the old object back returns the scaled bitmap, which must happen
                     // before the DCs are freed.
                     scaledHandle = NativeGdi.SelectObject(targetDc, previousHandle);
@@ -481,25 +481,25 @@ namespace App
                     Bitmap picture = Image.FromHbitmap(scaledHandle);
                     try
                     {
-                        picture.Save(targetPath, cjq());
+                        picture.Save(targetPath, System.Drawing.Imaging.ImageFormat.Jpeg);
                     }
                     finally
                     {
                         if (picture != null)
                         {
-                            cle(picture);
+                            picture.Dispose();
                         }
                     }
                     NativeGdi.DeleteObject(scaledHandle);
                     scaledHandle = IntPtr.Zero;
                 }
-                cht();
+                Application.DoEvents();
             }
             catch
             {
                 // Any failure frees whatever handles are still set and reports false. Fields
                 // already cleared are skipped.
-                if (coh(scaledHandle, IntPtr.Zero))
+                if (scaledHandle != IntPtr.Zero)
                 {
                     NativeGdi.DeleteObject(scaledHandle);
                 }
@@ -518,7 +518,7 @@ namespace App
             int fromEnd = Indexer.ItemCount(Indexer.AlphaItems) - 1 - row;
             bool recent = CurrentKind() == Indexer.Kind.Recent;
             if (fromEnd == 0 && PendingCount <= 0)
-                ReleaseResources(true);
+                CloseOrMinimize(true);
             else if (fromEnd == 1 && (PendingCount > 0 || recent))
                 SendMessage();
             else if (fromEnd == (recent ? 3 : PendingCount > 0 ? 2 : 1))
@@ -536,15 +536,15 @@ namespace App
                 if (row < 0)
                     return;
                 RecentEntry record = Indexer.Records[Indexer.Slots[row].Index];
-                ShowStatusMessage(DefaultText, ComposeDisplayText(null, record.Location), record.Label, record.UseCount, record.Position, record.Origin);
+                PlaceCall(DefaultText, ApplyDialPlan(null, record.Location), record.Label, record.UseCount, record.Position, record.Origin);
                 return;
             }
-            if (CurrentErrorCode() < 0)
+            if (SelectedEntry() < 0)
                 return;
-            SortKey key = Indexer.Clauses[CurrentErrorCode()];
+            SortKey key = Indexer.Clauses[SelectedEntry()];
             foreach (System.Collections.Generic.KeyValuePair<int, string> field in PhoneStatusWindow.Contacts[key.Priority].Numbers)
             {
-                ShowStatusMessage(DefaultText, ComposeDisplayText(null, field.Value), key.SecondaryKey, key.Revision, CurrentErrorCode(), (RecentEntry.Category)field.Key);
+                PlaceCall(DefaultText, ApplyDialPlan(null, field.Value), key.SecondaryKey, key.Revision, SelectedEntry(), (RecentEntry.Category)field.Key);
                 return;
             }
         }
@@ -555,9 +555,9 @@ namespace App
         {
             int length = 0;
             if (CurrentKind() == Indexer.Kind.Recent)
-                axt(RecentEntry.EntryKind.Sms, 0, 0, DefaultText, DefaultText, DefaultText, DefaultText, SmsScheme + JoinRecentEntries(Indexer.Slots, Indexer.Records), DefaultText, false, false);
+                StartAndWatchProcess(RecentEntry.EntryKind.Sms, 0, 0, DefaultText, DefaultText, DefaultText, DefaultText, SmsScheme + JoinRecentEntries(Indexer.Slots, Indexer.Records), DefaultText, false);
             else
-                axt(RecentEntry.EntryKind.Email, 0, 0, LookupEntryName() ?? DefaultText, DefaultText, DefaultText, DefaultText, MailtoScheme + BuildReport(ref length, true), DefaultText, false, false);
+                StartAndWatchProcess(RecentEntry.EntryKind.Email, 0, 0, LookupEntryName() ?? DefaultText, DefaultText, DefaultText, DefaultText, MailtoScheme + BuildReport(ref length, true), DefaultText, false);
         }
 
         private static void MarkEntry(SortKey key)
@@ -578,9 +578,9 @@ namespace App
             if (row < 0)
                 return;
             if (kind == Indexer.Kind.RangeView)
-                ActiveIndex3 = (ushort)row;
+                DialPlanIndex = (ushort)row;
             else if (row != picked && kind == Indexer.Kind.NodeList)
-                ActiveIndex2 = LayoutLookups((ushort)row);
+                CategoryIndex = LayoutLookups((ushort)row);
             else if (row == picked)
             {
                 rows[row].IsLocked = !rows[row].IsLocked;
@@ -601,16 +601,11 @@ namespace App
             }
         }
 
-        private bool axt(RecentEntry.EntryKind kind, int x, int y, string title, string number, string text, string subject, string target, string arguments, bool waitForExit, bool hidden)
-        {
-            return StartAndWatchProcess(kind, x, y, title, number, text, subject, target, arguments, waitForExit);
-        }
-
         /// <summary>
         /// Waits up to timeout milliseconds, in steps of 100, for the window to appear; returns the
         /// number of steps waited.
         /// </summary>
-        private static int aya(ref IntPtr window, string className, string windowName, int timeout, bool visible, bool foreground)
+        private static int WaitForWindow(ref IntPtr window, string className, string windowName, int timeout, bool visible, bool foreground)
         {
             int steps = 0;
             while ((window = NativeMethods.FindWindow(className, windowName)) == IntPtr.Zero && steps * 100 < timeout)
@@ -621,24 +616,14 @@ namespace App
             return steps;
         }
 
-        private static bool ayb(ref IntPtr window, ref string reference, ref string caption, int timeout, ref string className, ref string windowName)
+        private static bool FindCaptionWindow(ref IntPtr window, ref string reference, ref string caption, int timeout, ref string className, ref string windowName)
         {
             window = NativeMethods.FindWindow(className, caption);
             return window != IntPtr.Zero;
         }
 
-        private static System.Drawing.Imaging.ImageFormat cjq()
-        {
-            return System.Drawing.Imaging.ImageFormat.Jpeg;
-        }
-
-        private static object cqr(object text, int index, int count)
-        {
-            return ((string)text).Remove(index, count);
-        }
-
         // The scale that fits width by height into the screen.
-        private static double csb(int screenWidth, int screenHeight, int width, int height)
+        private static double FitScale(int screenWidth, int screenHeight, int width, int height)
         {
             return Math.Min((double)screenWidth / width, (double)screenHeight / height);
         }

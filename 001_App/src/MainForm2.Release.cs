@@ -9,7 +9,7 @@ namespace App
     internal partial class MainForm2 : Form
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void RenderFrame()
+        private void FreeSkinHandles()
         {
             FreeHandleTriple(ref HighlightHandle, ref unlockHandle, ref ScratchHandle);
             FreeHandleTriple(ref UnderlineHandle, ref syncHandle, ref ScratchHandle);
@@ -30,14 +30,14 @@ namespace App
             FreeHandleTriple(ref HighlightBitmap, ref keyHandle, ref ScratchHandle);
             FreeHandleTriple(ref BackgroundBitmap, ref angleHandle, ref ScratchHandle);
             FreeHandleTriple(ref CursorBitmap, ref depthHandle, ref ScratchHandle);
-            FreeHandleTriple(ref DimPen, ref tagHandle, ref ScratchHandle);
-            FreeHandleTriple(ref AltPen, ref boxHandle, ref ScratchHandle);
+            FreeHandleTriple(ref HeaderRowBitmap, ref tagHandle, ref ScratchHandle);
+            FreeHandleTriple(ref SpacerBitmap, ref boxHandle, ref ScratchHandle);
             FreeHandleTriple(ref paletteHandle, ref lineHandle2, ref ScratchHandle);
             FreeHandleTriple(ref stringFormatHandle, ref chipHandle, ref ScratchHandle);
             FreeHandleTriple(ref CellBitmapAlt, ref zHandle, ref ScratchHandle);
             FreeHandleTriple(ref CellBitmap, ref alphaHandle, ref ScratchHandle);
             FreeHandleTriple(ref transformHandle, ref colorHandle, ref ScratchHandle);
-            FreeHandleTriple(ref penHandle, ref hueHandle, ref ScratchHandle);
+            FreeHandleTriple(ref DetailTile, ref hueHandle, ref ScratchHandle);
             FreeHandleTriple(ref gradientHandle, ref saturationHandle, ref ScratchHandle);
             FreeHandleTriple(ref hatchHandle, ref brightnessHandle, ref ScratchHandle);
             FreeHandleTriple(ref textureHandle, ref contrastHandle, ref ScratchHandle);
@@ -99,22 +99,22 @@ namespace App
             FreeHandleSafe(ref HeaderFont);
             FreeHandleSafe(ref ToolbarFont);
             FreeHandleSafe(ref ItemFont);
-            FreeHandleSafe(ref ErrorBitmap);
-            FreeHandleSafe(ref HintBitmap);
+            FreeHandleSafe(ref PrimaryFont);
+            FreeHandleSafe(ref LabelFont);
             FreeHandleSafe(ref anchorValue);
-            FreeHandleSafe(ref ClearBitmap);
+            FreeHandleSafe(ref SecondaryFont);
             FreeHandleSafe(ref glowHandle);
             FreeHandleSafe(ref shadeHandle);
             FreeHandleSafe(ref ListFont);
-            FreeHandleSafe(ref FallbackPen);
-            FreeHandleSafe(ref ResetHandle);
-            FreeHandleSafe(ref TintHandle);
-            FreeHandleSafe(ref PixelHandle);
-            FreeHandleSafe(ref MixHandle);
+            FreeHandleSafe(ref CursorFont);
+            FreeHandleSafe(ref PopupFont);
+            FreeHandleSafe(ref DetailCaptionFont);
+            FreeHandleSafe(ref DetailTextFont);
+            FreeHandleSafe(ref DetailTitleFont);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ProcessQueue(bool release)
+        private void FreeStrips(bool release)
         {
             // Every pooled slot up to Modulus is visited. The release flag picks the triple free,
             // which also clears the cache slot, or the pair free.
@@ -130,12 +130,12 @@ namespace App
                 }
             }
 
-            // Pending items are released first and then cleared, so no entry is left holding a
+            // The strips are released first and then cleared, so no entry is left holding a
             // freed resource.
-            if (PendingItems != null)
+            if (Strips != null)
             {
-                TrimItems(PendingItems);
-                ClearItems(PendingItems);
+                TrimItems(Strips);
+                ClearItems(Strips);
             }
         }
 
@@ -144,7 +144,7 @@ namespace App
         {
             if (graphics != null)
             {
-                cle(graphics);
+                graphics.Dispose();
                 graphics = null;
             }
         }
@@ -163,12 +163,12 @@ namespace App
         {
             // The ready flag is set before any handle is freed, and the order below matters:
             // bitmaps and the pooled slots go first, then the window DC is given back, and only
-            // then is the canvas disposed. ReleaseCanvasDc still takes Canvas, so disposing it
+            // then is the canvas disposed. ReleaseDeviceContext still takes Canvas, so disposing it
             // earlier would hand a dead canvas to that call.
             IsReady = true;
-            RenderFrame();
+            FreeSkinHandles();
             FreeHandleTriple(ref TargetHandle, ref marginHandle, ref embossHandle);
-            ProcessQueue(true);
+            FreeStrips(true);
             ReleaseDeviceContext();
             Canvas.Close();
         }

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace App {
 	internal partial class MainForm2 : Form {
-		private void HandleMouseEvent2 (object sender, MouseEventArgs e) {
+		private void HandleMouseMove (object sender, MouseEventArgs e) {
 			lock (SyncRoot) {
 				if (!IsDragging)
 					return;
@@ -161,7 +161,7 @@ namespace App {
 					}
 				}
 				// The action key opens the selected contact's detail and Escape leaves it.
-				if (e.KeyCode == Keys.Return && CurrentErrorCode () >= 0)
+				if (e.KeyCode == Keys.Return && SelectedEntry () >= 0)
 					ApplyMode (Indexer.Kind.CustomView);
 				if (e.KeyCode == Keys.Escape && CurrentKind () == Indexer.Kind.CustomView)
 					ApplyMode (Indexer.Kind.Contacts);
@@ -169,7 +169,7 @@ namespace App {
 			}
 		}
 
-		private static void HandleInput (IntPtr handle, Indexer.Kind kind) {
+		private static void DrawList (IntPtr handle, Indexer.Kind kind) {
 			PrepareView (kind, false);
 			UpdateLayout ();
 			switch (kind) {
@@ -203,7 +203,7 @@ namespace App {
 			}
 			// The lists drawn into the target are then shown from its first page.
 			if (kind == Indexer.Kind.RangeView || kind == Indexer.Kind.GapList || kind == Indexer.Kind.SlotList)
-				Canvas.DrawBitmap (handle, 0, KindTop (kind), BoardRegion.Width, CurrentOffset (), TargetHandle, 0, KindTop (kind), NativeGdi.RasterOp.SrcCopy);
+				Canvas.DrawBitmap (handle, 0, KindTop (kind), BoardRegion.Width, VisibleHeight (), TargetHandle, 0, KindTop (kind), NativeGdi.RasterOp.SrcCopy);
 		}
 
 		private void HandleTimer (object sender, EventArgs e) {
@@ -243,12 +243,12 @@ namespace App {
 		}
 
 		private void LoadItems (IntPtr handle) {
-			// Each of the Modulus slots gets its own canvas and a new pending allocator, so every
-			// call adds Modulus entries to PendingItems.
+			// Each of the Modulus slots gets its own canvas and a new strip allocator, so every
+			// call adds Modulus entries to Strips.
 			for (int i = 0; i < SlotAllocator.Modulus; i++) {
-				handleTable [i] = SetCanvasSize (ref regionTable [i], ref boundsList [i], handle, BoardRegion.Width, baseOffset + SlotAllocator.GlobalLevel);
+				handleTable [i] = CreateBitmapDc (ref regionTable [i], ref boundsList [i], handle, BoardRegion.Width, baseOffset + SlotAllocator.GlobalLevel);
 				NativeGdi.SetBkMode (handleTable [i], 1);
-				PendingItems.Add (new SlotAllocator ());
+				Strips.Add (new SlotAllocator ());
 			}
 		}
 
@@ -278,7 +278,7 @@ namespace App {
 						if (!TryOpenDevice ())
 							throw new ApplicationException ();
 						ContactSettings.SearchScopeSetting = ContactSettings.SearchScope.Enabled;
-						ApplySetting ((ushort)168);
+						ApplySetting (168);
 					}
 					break;
 				default:
@@ -317,13 +317,13 @@ namespace App {
 				if (Canvas.Present (0, 0, BoardRegion.Width, BoardRegion.Height) != 0)
 					return false;
 
-				long first = Device.GetTimestamp ();
+				long first = HighResTimer.GetTimestamp ();
 				Canvas.Present (0, 0, 1, 1);
-				first = Device.GetElapsedMicroseconds (Device.GetTimestamp (), first);
+				first = HighResTimer.GetElapsedMicroseconds (HighResTimer.GetTimestamp (), first);
 
-				long second = Device.GetTimestamp ();
+				long second = HighResTimer.GetTimestamp ();
 				Canvas.Present (0, 0, 1, 1);
-				second = Device.GetElapsedMicroseconds (Device.GetTimestamp (), second);
+				second = HighResTimer.GetElapsedMicroseconds (HighResTimer.GetTimestamp (), second);
 
 				// Returns true only when either 1x1 present takes 4000 or more elapsed units. The
 				// full-size present above must also have returned 0.
@@ -345,7 +345,7 @@ namespace App {
 				// A touch on the letter bar jumps at once and scrubs while the finger moves.
 				if (IsPointInColumn (e.X, e.Y)) {
 					SetKind (Indexer.Kind.GroupIndex);
-					HandleMouseEvent2 (sender, e);
+					HandleMouseMove (sender, e);
 				}
 			}
 		}
@@ -365,14 +365,14 @@ namespace App {
 				}
 				Indexer.Kind kind = CurrentKind ();
 				if (kind >= Indexer.Kind.AlphaList && kind <= Indexer.Kind.ColumnList) {
-					int item = CanPlaceAt (e.X, e.Y) ? BlockLocator.Locate (e.X, e.Y) : -1;
+					int item = IsOnMenu (e.X, e.Y) ? BlockLocator.Locate (e.X, e.Y) : -1;
 					SetKind (LastKind);
 					if (item >= 0)
 						RunMenuCommand (item);
 				} else if (kind == Indexer.Kind.GroupIndex) {
 					SetKind (LastKind);
-				} else if (IsBelowLimit (e.X, e.Y)) {
-					// The bottom cells, numbered from 1 as CanPlaceAt numbers them: the first opens
+				} else if (IsOnBottomCells (e.X, e.Y)) {
+					// The bottom cells, numbered from 1 as IsOnMenu numbers them: the first opens
 					// the page's menu, the second the category list and the third the dial-prefix
 					// list.
 					int column = e.X / CellRegion.Width + 1;
@@ -381,7 +381,7 @@ namespace App {
 						SetKind (Indexer.Kind.AlphaList);
 					} else if (column == 2 || column == 3)
 						ApplyMode (column == 2 ? Indexer.Kind.NodeList : Indexer.Kind.RangeView);
-				} else if (IsValidRow (e.X, e.Y)) {
+				} else if (IsOnToolbarIcon (e.X, e.Y)) {
 					// The toolbar icon turns to the next view: contacts, call log, recent list.
 					ApplyMode (kind == Indexer.Kind.Contacts ? Indexer.Kind.SlotList : kind == Indexer.Kind.SlotList ? Indexer.Kind.GapList : Indexer.Kind.Contacts);
 				} else if (CanMoveVertically (e.X, e.Y) || IsWithinBounds (e.X, e.Y)) {
@@ -391,9 +391,9 @@ namespace App {
 				} else {
 					int row = BlockLocator.Locate (e.X, e.Y);
 					// A tap on the row already selected marks or unmarks its contact.
-					if (row >= 0 && row == ActiveIndex && CurrentErrorCode () >= 0)
-						MarkEntry (Indexer.Clauses [CurrentErrorCode ()]);
-					ProcessQueue (row);
+					if (row >= 0 && row == ActiveIndex && SelectedEntry () >= 0)
+						MarkEntry (Indexer.Clauses [SelectedEntry ()]);
+					SelectRow (row);
 				}
 				Redraw (true);
 			}
@@ -419,14 +419,14 @@ namespace App {
 		// company rows (Title, Caption) share the header's span.
 		private static void DrawCustom (IntPtr handle) {
 			int offset = KindOffset (Indexer.Kind.CustomView);
-			int limit = CurrentOffset ();
+			int limit = VisibleHeight ();
 			int index;
 			int slotIndex;
 			int position = 0;
 			SyncBlockWindow<ExtendedItem> (Indexer.Kind.CustomView, ref Indexer.Entries, offset, out index, out slotIndex, ref position);
 			int y = position % SlotAllocator.GlobalLevel;
 			int header = y;
-			SlotAllocator slot = PendingItems [slotIndex];
+			SlotAllocator slot = Strips [slotIndex];
 			IntPtr hdc = handleTable [slot.Slot];
 			while (position + offset < limit) {
 				ExtendedItem row = index < Indexer.ItemCount (Indexer.Entries) ? Indexer.Entries [index++] : null;
@@ -434,7 +434,7 @@ namespace App {
 				if (row != null && row.Rank < 0)
 					continue;
 				if (row != null && (row.Kind == ExtendedItem.CellKind.Title || row.Kind == ExtendedItem.CellKind.Caption)) {
-					DrawDetailText (hdc, header, row.Details, row.Kind == ExtendedItem.CellKind.Title ? MixHandle : TintHandle, row.Kind == ExtendedItem.CellKind.Title ? 11 : 12);
+					DrawDetailText (hdc, header, row.Details, row.Kind == ExtendedItem.CellKind.Title ? DetailTitleFont : DetailCaptionFont, row.Kind == ExtendedItem.CellKind.Title ? 11 : 12);
 					continue;
 				}
 				int height = row != null ? row.Score - row.Rank + 1 : SpaceMetrics.Height;
@@ -442,18 +442,18 @@ namespace App {
 				// strip; past the last strip the first one is used again.
 				if (position % SlotAllocator.GlobalLevel < y) {
 					slotIndex++;
-					if (Indexer.ItemCount (PendingItems) <= slotIndex) {
-						PendingItems.Add (new SlotAllocator (PendingItems [0].Slot));
-						RemoveSlotAt (PendingItems, 0);
+					if (Indexer.ItemCount (Strips) <= slotIndex) {
+						Strips.Add (new SlotAllocator (Strips [0].Slot));
+						RemoveSlotAt (Strips, 0);
 						slotIndex--;
 					}
-					slot = PendingItems [slotIndex];
+					slot = Strips [slotIndex];
 					hdc = handleTable [slot.Slot];
 				}
 				y = header = position % SlotAllocator.GlobalLevel;
 				LayoutSpans (position, y, height, slotIndex);
 				if (row != null && row.Kind >= ExtendedItem.CellKind.GroupText && row.Kind <= ExtendedItem.CellKind.TextLine)
-					DrawDetailText (hdc, y, row.Details, PixelHandle, 14);
+					DrawDetailText (hdc, y, row.Details, DetailTextFont, 14);
 				if (slot.HeadIndex < 0) {
 					slot.HeadIndex = y;
 					slot.Anchor = position;
@@ -489,11 +489,11 @@ namespace App {
 		/// it first. Nothing is drawn before the strips exist.
 		/// </summary>
 		private static void Redraw (bool full) {
-			if (RefreshSuspended || Indexer.ItemCount (PendingItems) == 0)
+			if (RefreshSuspended || Indexer.ItemCount (Strips) == 0)
 				return;
 			if (full)
 				RenderPage (CurrentKind (), true);
-			HandleInput (WindowHandle, CurrentKind ());
+			DrawList (WindowHandle, CurrentKind ());
 		}
 
 		// The pinned setting is announced to the window.

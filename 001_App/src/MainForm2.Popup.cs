@@ -8,21 +8,21 @@ namespace App
     internal partial class MainForm2 : System.Windows.Forms.Form
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static bool DrawTextRuns(object text, object caption, MainForm.ViewMode mode, bool showForm, bool copyBackground, object inputValue, ref string[] buttons)
+        public static bool ShowPopup(object text, object caption, MainForm.ViewMode mode, bool showForm, bool copyBackground, object inputValue, ref string[] buttons)
         {
-            // These codes select how each ayr blit combines source and destination; SourceCopy
+            // These codes select how each blit combines source and destination; SourceCopy
             // overwrites, SourceAnd masks and SourcePaint adds the coloured layer on top of the
             // mask.
-            const NativeGdi.RasterOp SourceCopy = (NativeGdi.RasterOp)13369376;
-            const NativeGdi.RasterOp SourcePaint = (NativeGdi.RasterOp)15597702;
-            const NativeGdi.RasterOp SourceAnd = (NativeGdi.RasterOp)8913094;
+            const NativeGdi.RasterOp SourceCopy = NativeGdi.RasterOp.SourceCopy;
+            const NativeGdi.RasterOp SourcePaint = NativeGdi.RasterOp.SourcePaint;
+            const NativeGdi.RasterOp SourceAnd = NativeGdi.RasterOp.SourceAnd;
 
             List<short> breaks = new List<short>();
             int parsedCount = 0;
             int shadowOffset = Scale * 2;
             Indexer.ParseFieldIndices(TargetHandle, ref breaks, text, ListFont, FontLayoutLoader.Widths[16], ref parsedCount, FontLayoutLoader.Flags[16]);
             // breaks holds the start offset of each wrapped run plus an end offset, so N+1 entries
-            // give N text lines; clq frees the list after the runs are drawn.
+            // give N text lines; ClearItems empties the list after the runs are drawn.
             int lineCount = Indexer.ItemCount(breaks) - 1;
 
             switch (mode)
@@ -133,10 +133,10 @@ namespace App
 
             switch (mode)
             {
-                case (MainForm.ViewMode)0:
-                case (MainForm.ViewMode)1:
+                case MainForm.ViewMode.Question:
+                case MainForm.ViewMode.Warning:
                 case (MainForm.ViewMode)3:
-                    if (mode == (MainForm.ViewMode)1)
+                    if (mode == MainForm.ViewMode.Warning)
                     {
                         viewLeft = left + Indexer.ReadPosition(FontLayoutLoader.Positions, 18, 0);
                         viewTop = footerTop + Indexer.ReadPosition(FontLayoutLoader.Positions, 18, 1);
@@ -178,9 +178,9 @@ namespace App
                         IntPtr pressedImageOld = ScratchHandle;
                         NativeGdi.NativeSize buttonSize = default(NativeGdi.NativeSize);
                         buttonSize.Width = viewRight;
-                        normalImage = ResolveHandle(ref normalImageOld, ref buttonSize, FallbackHandle, ref normalName);
-                        lastImage = ResolveHandle(ref lastImageOld, ref buttonSize, FallbackHandle, ref lastName);
-                        pressedImage = ResolveHandle(ref pressedImageOld, ref buttonSize, FallbackHandle, ref pressedName);
+                        normalImage = LoadButtonImage(ref normalImageOld, ref buttonSize, FallbackHandle, ref normalName);
+                        lastImage = LoadButtonImage(ref lastImageOld, ref buttonSize, FallbackHandle, ref lastName);
+                        pressedImage = LoadButtonImage(ref pressedImageOld, ref buttonSize, FallbackHandle, ref pressedName);
 
                         // There is one more slot than there are buttons. The final slot gets the
                         // lastImage face and the SettingsLoader.FooterButtonText label.
@@ -213,8 +213,8 @@ namespace App
                             NativeGdi.SetBkMode(pressedDcs[index], 1);
                             NativeGdi.SetTextAlign(pressedDcs[index], 6);
 
-                            IntPtr normalFont = clo(FontLayoutLoader.Fonts[17]);
-                            IntPtr pressedFont = clo(FontLayoutLoader.Fonts[17]);
+                            IntPtr normalFont = FontLayoutLoader.Fonts[17].ToHfont();
+                            IntPtr pressedFont = FontLayoutLoader.Fonts[17].ToHfont();
                             normalFont = NativeGdi.SelectObject(normalDcs[index], normalFont);
                             pressedFont = NativeGdi.SelectObject(pressedDcs[index], pressedFont);
 
@@ -222,15 +222,15 @@ namespace App
                             {
                                 Canvas.DrawBitmap(normalDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, normalImage, 0, 0, SourceCopy);
                                 Canvas.DrawBitmap(pressedDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, pressedImage, 0, 0, SourceCopy);
-                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[2], (FontLayoutLoader.FrameKind)2, FontLayoutLoader.Outlines[17].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1), buttons[index], ref textRect, false);
-                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[2], (FontLayoutLoader.FrameKind)3, FontLayoutLoader.Fills[17].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1), buttons[index], ref textRect, false);
+                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[2], FontLayoutLoader.FrameKind.HeaderOutline, FontLayoutLoader.Outlines[17].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1), buttons[index], ref textRect, false);
+                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[2], FontLayoutLoader.FrameKind.HeaderFill, FontLayoutLoader.Fills[17].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 17, 1), buttons[index], ref textRect, false);
                             }
                             else
                             {
                                 Canvas.DrawBitmap(normalDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, lastImage, 0, 0, SourceCopy);
                                 Canvas.DrawBitmap(pressedDcs[index], 0, 0, buttonSize.Width, buttonSize.Height, pressedImage, 0, 0, SourceCopy);
-                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[4], (FontLayoutLoader.FrameKind)4, FontLayoutLoader.Outlines[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.FooterButtonText, ref textRect, false);
-                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[4], (FontLayoutLoader.FrameKind)5, FontLayoutLoader.Fills[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.FooterButtonText, ref textRect, false);
+                                DrawTextRun(normalDcs[index], FontLayoutLoader.Thicknesses[4], FontLayoutLoader.FrameKind.FooterOutline, FontLayoutLoader.Outlines[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.FooterButtonText, ref textRect, false);
+                                DrawTextRun(pressedDcs[index], FontLayoutLoader.Thicknesses[4], FontLayoutLoader.FrameKind.FooterFill, FontLayoutLoader.Fills[19].Value, textCenter, Indexer.ReadPosition(FontLayoutLoader.Placements, 19, 1), SettingsLoader.FooterButtonText, ref textRect, false);
                             }
 
                             // The fonts are freed on every pass; the DCs and bitmaps live on until
@@ -258,7 +258,7 @@ namespace App
             mirrorRect.Left += BoardRegion.Width;
             mirrorRect.Right += BoardRegion.Width;
 
-            NativeGdi.SelectObject(TargetHandle, ResetHandle);
+            NativeGdi.SelectObject(TargetHandle, PopupFont);
             NativeGdi.SetTextAlign(TargetHandle, FontLayoutLoader.Kinds[16]);
             NativeGdi.SetTextColor(TargetHandle, FontLayoutLoader.Outlines[16].Value);
             contentLeft = FontLayoutLoader.Baselines[16] + left;
@@ -299,26 +299,26 @@ namespace App
                 {
                     form.statusText = (string)text;
                     if (mode == (MainForm.ViewMode)3)
-                        col(form.inputBox, inputValue);
+                        form.inputBox.Text = (string)inputValue;
                     form.viewBounds = new NativeMethods.BoundsRect(viewLeft, viewTop, viewRight, viewBottom);
                     form.selectionBounds = new NativeMethods.BoundsRect(selLeft, selTop, selRight, selBottom);
-                    cqs((Indexer.Kind)28);
+                    StateKind = Indexer.Kind.Dialog;
                     // The frame is 2 Scale units larger than the popup in each direction, to allow
                     // for the shadow offset.
-                    ayr(WindowHandle, left, top, frameWidth, frameHeight, BoardRegion.Width, 5, true, true);
+                    CopyPopupFrame(WindowHandle, left, top, frameWidth, frameHeight, BoardRegion.Width, 5, true, true);
                     Canvas.DrawBitmap(WindowHandle, 0, 0, BoardRegion.Width, PaddingSize.Height, TargetHandle, 0, 0, SourceCopy);
                     ShowView(form);
-                    cqs((Indexer.Kind)11);
+                    StateKind = Indexer.Kind.Ready;
                     CloseView(form);
                 }
                 finally
                 {
-                    // The finally block makes sure cle runs for the form even when showing it
+                    // The finally block makes sure the form is disposed even when showing it
                     // throws.
                     if (form != null)
-                        cle(form);
+                        form.Dispose();
                 }
-                chz();
+                Redraw(true);
             }
 
             // Only mode 4 allocates these arrays. Both arrays have buttons.Length + 1 slots, so
@@ -332,7 +332,7 @@ namespace App
                 }
             }
 
-            cht();
+            Application.DoEvents();
             return Aborted;
         }
 
@@ -342,11 +342,11 @@ namespace App
         private static bool ayr(object text, object caption, MainForm.ViewMode mode, bool showForm = true, bool copyBackground = true)
         {
             string[] buttons = null;
-            return DrawTextRuns(text, caption, mode, showForm, copyBackground, null, ref buttons);
+            return ShowPopup(text, caption, mode, showForm, copyBackground, null, ref buttons);
         }
 
         // The frame of the pop-up is copied to the window from the composed copy beside the board.
-        private static void ayr(IntPtr window, int left, int top, int width, int height, int sourceOffset, int steps, bool shadow, bool wait)
+        private static void CopyPopupFrame(IntPtr window, int left, int top, int width, int height, int sourceOffset, int steps, bool shadow, bool wait)
         {
             Canvas.DrawBitmap(window, left, top, width, height, TargetHandle, left + sourceOffset, top, NativeGdi.RasterOp.SrcCopy);
         }
@@ -354,22 +354,6 @@ namespace App
         private static void cht()
         {
             Application.DoEvents();
-        }
-
-        // The board under the closed pop-up is drawn again.
-        private static void chz()
-        {
-            Redraw(true);
-        }
-
-        private static IntPtr clo(Font font)
-        {
-            return font.ToHfont();
-        }
-
-        private static void col(Control box, object value)
-        {
-            box.Text = (string)value;
         }
 
         private static void cle(IDisposable item)
